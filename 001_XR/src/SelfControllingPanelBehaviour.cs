@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class SelfControllingPanelBehaviour : BasePanelBehaviour
+{
+    private void Awake()
+    {
+        // Panels of this type start hidden until shown explicitly.
+        InitialisePanel();
+        SetPanelIsShowing(false);
+    }
+}

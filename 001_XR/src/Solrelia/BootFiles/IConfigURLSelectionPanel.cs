@@ -1,0 +1,7 @@
+namespace Solrelia.BootFiles
+{
+	public interface IConfigURLSelectionPanel
+	{
+		void ConfigURLSelected(ConfigurationFileURL configurationFileURL);
+	}
+}

@@ -1,0 +1,154 @@
+using System;
+using System.Collections;
+using UnityEngine;
+
+namespace Tallafen.Guides
+{
+    /// <summary>
+    /// Flat screwdriver: approaches the activator, spins about its local Z for ROTATE_TIME, fades
+    /// out and returns.
+    /// </summary>
+    public class FlatScrewdriver : Tool
+    {
+        #region Constants
+
+        private const float ROTATE_TIME = 1f;
+
+        private const float MOVE_SPEED = 0.2f;
+        /// <summary>
+        /// Passed to MoveTo for the approach and also used as degrees per frame for the spin.
+        /// </summary>
+        private const float ROTATE_SPEED = 3f;
+
+        // all values of the below mentioned constants represent local values, i.e. position relative to tool parent
+
+        private readonly Vector3 OCULUS_POSITION_OFFSET = new Vector3(0.014f, -0.029f, -0.0323f);
+        private readonly Vector3 OCULUS_ROTATION_OFFSET = new Vector3(-44.864f, 1.81f, 2.393f);
+
+        private readonly Vector3 STEAM_POSITION_OFFSET = new Vector3(0.004f, 0.008f, -0.096f);
+        private readonly Vector3 STEAM_ROTATION_OFFSET = new Vector3(-8.496f, 3.4f, -3.633f);
+
+        /// <summary>
+        /// Offset along Z, in metres, exposed publicly for use outside this class.
+        /// </summary>
+        public readonly Vector3 ACTIVATOR_OFFSET = new Vector3(0f, 0f, -0.145500001f);
+
+        private readonly float CAST_RADIUS = 0.02f;
+
+        #endregion
+        #region OffsetProperties
+
+        /// <summary>
+        /// Returns the used position offset based on the current SDK
+        /// </summary>
+        private Vector3 PositionOffset
+        {
+            get
+            {
+                // Any SDK other than Oculus_plugin uses the Steam offsets.
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                {
+                    return OCULUS_POSITION_OFFSET;
+                }
+
+                return STEAM_POSITION_OFFSET;
+            }
+        }
+
+        /// <summary>
+        /// Returns the used rotation offset based on the current SDK
+        /// </summary>
+        private Vector3 RotationOffset
+        {
+            get
+            {
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                {
+                    return OCULUS_ROTATION_OFFSET;
+                }
+
+                return STEAM_ROTATION_OFFSET;
+            }
+        }
+
+        #endregion
+
+        #region Abstract Overrides
+
+        protected override void StartCasting()
+        {
+            if (Equipped)
+            {
+                StartCoroutine(Cast(CAST_RADIUS));
+            }
+        }
+
+        protected override void ApplyOffset()
+        {
+            if (!Equipped)
+                return;
+
+            ToolObj.transform.localPosition = PositionOffset;
+            ToolObj.transform.localEulerAngles = RotationOffset;
+        }
+
+        protected override IEnumerator ManageAnimation(ToolActivator activator)
+        {
+            // The hand-local pose is captured before detaching, for the final restore.
+            var originalParent = ToolObj.transform.parent;
+            var originalLocalPos = ToolObj.transform.localPosition;
+            var originalLocalRot = ToolObj.transform.localEulerAngles;
+
+            ToolObj.transform.parent = null;
+
+            // Turned off before moving, so the marker cannot trigger again during the animation.
+            activator.SetActiveState(false);
+
+            // Move to the activator
+            while ((ToolObj.transform.position - activator.ActiveTransform.position).magnitude > 0.005f ||
+                   Vector3.Angle(
+                       ToolObj.transform.eulerAngles,
+                       activator.ActiveTransform.eulerAngles
+                   ) >= 0.01f)
+            {
+                // The loop ends only within 5 mm and the angle threshold of the activator.
+                MoveTo(
+                    ToolObj.transform,
+                    activator.ActiveTransform.position,
+                    activator.ActiveTransform.rotation, MOVE_SPEED, ROTATE_SPEED);
+                yield return null;
+            }
+
+            // Tool screwdriving animation
+            var time = 0f;
+            // Clockwise activators spin with a negative Z angle. Every other activator type spins
+            // positive.
+            var rotateSpeed = activator.Type == ActivatorType.FlatScrewdriverClockwise ? -ROTATE_SPEED : ROTATE_SPEED;
+
+            while (time < ROTATE_TIME)
+            {
+                // 3 degrees per frame, so the total turn scales with the frame count during the 1
+                // s.
+                ToolObj.transform.rotation *= Quaternion.Euler(0, 0, rotateSpeed);
+                time += Time.deltaTime;
+                yield return null;
+            }
+            yield return new WaitForSeconds(0.1f);
+
+            // Awaited, so the jump back to the hand happens while the tool is invisible.
+            yield return StartCoroutine(FadeToolOut(true));
+
+            // Reset tool position to its original one
+            ToolObj.transform.parent = originalParent;
+            ToolObj.transform.localPosition = originalLocalPos;
+            ToolObj.transform.localEulerAngles = originalLocalRot;
+            
+            // Cleared before the fade-in, so a new animation can start during it.
+            AnimationPlaying = false;
+
+            StartCoroutine(FadeToolIn());
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,14 @@
+using System.Xml.Serialization;
+using XR.Model;
+
+namespace XR.External
+{
+    /// <summary>
+    /// Name/value pair read from XML attributes.
+    /// </summary>
+    public class RendererRecommendation
+    {
+        [XmlAttribute] public string Name;
+        [XmlAttribute] public string Value;
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace XR.UI
+{
+	/// <summary>
+	/// Manages licensing systems for users and devices, offering interfaces for elements to communicate its usage
+	/// </summary>
+	public class LicensingManager : BaseLicensingManager
+	{ }
+}

@@ -1,0 +1,25 @@
+using UnityEngine;
+
+namespace XR.Utility
+{
+    /// <summary>
+    /// Utility extensions for the Material, used for reading a materials properties
+    /// </summary>
+    internal static class MaterialExtensions
+    {
+        public static string ToDataString(this Material material)
+        {
+            // Defaults to 0 for materials that have missing data
+            float metallic = material.HasProperty("_Metallic") ? material.GetFloat("_Metallic") : 0;
+            
+            float smoothness = material.HasProperty("_Glossiness") ? 
+                material.GetFloat("_Glossiness") :
+                (material.HasProperty("_Smoothness") ? 
+                    material.GetFloat("_Smoothness") : 
+                    0);
+            
+            return $"{material.name}," + $"{material.color.r}," + $"{material.color.g}," +
+                $"{material.color.b}," + $"{material.color.a}," + $"{metallic}," + $"{smoothness}";
+        }
+    }
+}
