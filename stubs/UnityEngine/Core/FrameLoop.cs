@@ -1,0 +1,289 @@
+// The stand-in's own entry beside Unity's API: the frame loop that Unity's player runs. The start and the
+// tests call Step/Run to advance frames. Each frame: time advances by a fixed step, posted await
+// continuations run, then Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, end-of-frame
+// coroutines and the deferred Destroy calls, in Unity's order.
+using System;
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+
+namespace UnityEngine
+{
+    public static class FrameLoop
+    {
+        static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
+        static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
+        static readonly List<(Object target, float time)> s_Destroys = new List<(Object, float)>();
+        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
+        static readonly List<Action> s_FrameActions = new List<Action>();
+        static readonly MainThreadContext s_Context = new MainThreadContext();
+        static Thread s_MainThread;
+
+        class InvokeEntry
+        {
+            public MonoBehaviour Owner;
+            public string Method;
+            public float Time;
+            public float Repeat;
+        }
+
+        /// <summary>The SynchronizationContext that runs await continuations on the frame loop.</summary>
+        public static SynchronizationContext MainThreadSynchronizationContext { get { EnsureMainThread(); return s_Context; } }
+        public static bool IsMainThread => s_MainThread == null || Thread.CurrentThread == s_MainThread;
+
+        /// <summary>Makes the calling thread the main thread and installs the frame loop's SynchronizationContext.</summary>
+        public static void EnsureMainThread()
+        {
+            if (s_MainThread == null) s_MainThread = Thread.CurrentThread;
+            if (Thread.CurrentThread == s_MainThread && SynchronizationContext.Current != s_Context)
+                SynchronizationContext.SetSynchronizationContext(s_Context);
+        }
+
+        /// <summary>Runs an action once at the start of each following frame (used by stand-ins that poll).</summary>
+        public static void OnEveryFrame(Action action) { lock (s_FrameActions) s_FrameActions.Add(action); }
+
+        /// <summary>Runs one frame.</summary>
+        public static void Step()
+        {
+            EnsureMainThread();
+            Time.frameCount++;
+            Time.unscaledDeltaTime = Time.FrameStep;
+            Time.deltaTime = Time.FrameStep * Time.timeScale;
+            Time.unscaledTime += Time.unscaledDeltaTime;
+            Time.time += Time.deltaTime;
+
+            Action[] frameActions;
+            lock (s_FrameActions) frameActions = s_FrameActions.ToArray();
+            foreach (var a in frameActions) Guard(a);
+            s_Context.RunPending();
+
+            foreach (var b in Live())
+                if (!b.m_Started && b.isActiveAndEnabled)
+                {
+                    b.m_Started = true;
+                    b.CallMessage("Start");
+                }
+            foreach (var b in Live()) if (b.m_Started && b.isActiveAndEnabled) b.CallMessage("FixedUpdate");
+            foreach (var b in Live()) if (b.m_Started && b.isActiveAndEnabled) b.CallMessage("Update");
+            ResumeCoroutines(endOfFrame: false);
+            RunInvokes();
+            s_Context.RunPending();
+            foreach (var b in Live()) if (b.m_Started && b.isActiveAndEnabled) b.CallMessage("LateUpdate");
+            ResumeCoroutines(endOfFrame: true);
+            RunDestroys();
+            SceneManagement.SceneManager.CompletePendingLoads();
+        }
+
+        /// <summary>Runs the given number of frames.</summary>
+        public static void Run(int frames)
+        {
+            for (int i = 0; i < frames; i++) Step();
+        }
+
+        /// <summary>Runs frames until the condition holds, at most maxFrames; tells whether it held.</summary>
+        public static bool RunUntil(Func<bool> condition, int maxFrames = 10000)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (condition()) return true;
+                Step();
+            }
+            return condition();
+        }
+
+        /// <summary>Sends OnApplicationQuit to every live script, as Unity does when the player quits.</summary>
+        public static void Quit()
+        {
+            foreach (var b in Live()) b.CallMessage("OnApplicationQuit");
+        }
+
+        /// <summary>Destroys every object and restarts time: a fresh player, for the tests.</summary>
+        public static void Reset()
+        {
+            foreach (var go in GameObject.AllLive().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
+            GameObject.ClearAll();
+            ScriptableObject.ClearAll();
+            s_Behaviours.Clear();
+            s_Coroutines.Clear();
+            s_Destroys.Clear();
+            s_Invokes.Clear();
+            lock (s_FrameActions) s_FrameActions.Clear();
+            s_Context.Clear();
+            Time.time = 0f;
+            Time.unscaledTime = 0f;
+            Time.frameCount = 0;
+            Time.timeScale = 1f;
+            Time.LevelLoadTime = 0f;
+            SceneManagement.SceneManager.ResetScenes();
+        }
+
+        static IEnumerable<MonoBehaviour> Live()
+        {
+            s_Behaviours.RemoveAll(b => b.m_Destroyed);
+            return s_Behaviours.ToArray().Where(b => !b.m_Destroyed);
+        }
+
+        internal static void Register(MonoBehaviour behaviour) => s_Behaviours.Add(behaviour);
+
+        static void Guard(Action action)
+        {
+            try { action(); }
+            catch (Exception e) { Debug.LogException(e); }
+        }
+
+        // ---- Destroy ----
+        internal static void ScheduleDestroy(Object target, float delay) => s_Destroys.Add((target, Time.time + Math.Max(0f, delay)));
+
+        static void RunDestroys()
+        {
+            var due = s_Destroys.Where(d => d.time <= Time.time).ToList();
+            s_Destroys.RemoveAll(d => d.time <= Time.time);
+            foreach (var (target, _) in due)
+                if (!target.m_Destroyed) target.DestroyNow();
+        }
+
+        // ---- Coroutines ----
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+        {
+            var c = new Coroutine { Owner = owner, Routine = routine, MethodName = methodName };
+            s_Coroutines.Add(c);
+            Advance(c);
+            return c;
+        }
+
+        internal static void StopCoroutine(MonoBehaviour owner, Func<Coroutine, bool> match)
+        {
+            foreach (var c in s_Coroutines.Where(c => c.Owner == (object)owner && match(c)).ToArray()) Finish(c);
+        }
+
+        internal static void StopCoroutines(MonoBehaviour owner, string methodName)
+        {
+            foreach (var c in s_Coroutines.Where(c => c.Owner == (object)owner && (methodName == null || c.MethodName == methodName)).ToArray())
+                Finish(c);
+        }
+
+        static void Finish(Coroutine c)
+        {
+            c.Done = true;
+            s_Coroutines.Remove(c);
+        }
+
+        /// <summary>Runs the coroutine up to its next yield and records what it waits for.</summary>
+        static void Advance(Coroutine c)
+        {
+            while (true)
+            {
+                bool more;
+                try { more = c.Routine.MoveNext(); }
+                catch (Exception e)
+                {
+                    Debug.LogException(e, c.Owner);
+                    Finish(c);
+                    return;
+                }
+                if (!more || c.Done) { Finish(c); return; }
+                object current = c.Routine.Current;
+                c.YieldFrame = Time.frameCount;
+                switch (current)
+                {
+                    case IEnumerator nested when !(current is CustomYieldInstruction):
+                        var child = new Coroutine { Owner = c.Owner, Routine = nested };
+                        s_Coroutines.Add(child);
+                        Advance(child);
+                        if (child.Done) continue;
+                        c.Waiting = child;
+                        return;
+                    case Coroutine other when other.Done:
+                        continue;
+                    case AsyncOperation op when op.isDone:
+                        c.Waiting = op;
+                        return;
+                    case WaitForSeconds s:
+                        c.ResumeTime = Time.time + s.m_Seconds;
+                        c.Waiting = s;
+                        return;
+                    default:
+                        c.Waiting = current;
+                        return;
+                }
+            }
+        }
+
+        static bool Ready(Coroutine c, bool endOfFrame)
+        {
+            switch (c.Waiting)
+            {
+                case WaitForEndOfFrame _: return endOfFrame;
+                case WaitForSeconds _: return !endOfFrame && Time.time >= c.ResumeTime && Time.frameCount > c.YieldFrame;
+                case CustomYieldInstruction custom: return !endOfFrame && Time.frameCount > c.YieldFrame && !custom.keepWaiting;
+                case Coroutine other: return !endOfFrame && other.Done;
+                case AsyncOperation op: return !endOfFrame && op.isDone && Time.frameCount > c.YieldFrame;
+                default: return !endOfFrame && Time.frameCount > c.YieldFrame;
+            }
+        }
+
+        static void ResumeCoroutines(bool endOfFrame)
+        {
+            foreach (var c in s_Coroutines.ToArray())
+            {
+                if (c.Done || !s_Coroutines.Contains(c)) continue;
+                if (c.Owner == null || c.Owner.m_Destroyed) { Finish(c); continue; }
+                if (Ready(c, endOfFrame)) Advance(c);
+            }
+        }
+
+        // ---- Invoke ----
+        internal static void AddInvoke(MonoBehaviour owner, string method, float delay, float repeat)
+            => s_Invokes.Add(new InvokeEntry { Owner = owner, Method = method, Time = Time.time + delay, Repeat = repeat });
+
+        internal static void CancelInvokes(MonoBehaviour owner, string method)
+            => s_Invokes.RemoveAll(i => i.Owner == (object)owner && (method == null || i.Method == method));
+
+        internal static bool IsInvoking(MonoBehaviour owner, string method)
+            => s_Invokes.Any(i => i.Owner == (object)owner && (method == null || i.Method == method));
+
+        static void RunInvokes()
+        {
+            foreach (var entry in s_Invokes.ToArray())
+            {
+                if (!s_Invokes.Contains(entry) || entry.Time > Time.time) continue;
+                if (entry.Owner.m_Destroyed) { s_Invokes.Remove(entry); continue; }
+                if (entry.Repeat > 0f) entry.Time += entry.Repeat; else s_Invokes.Remove(entry);
+                var method = MonoBehaviour.FindMessage(entry.Owner.GetType(), entry.Method);
+                if (method == null) { Debug.LogError($"Trying to Invoke method: {entry.Owner.GetType().Name}.{entry.Method} couldn't be called."); continue; }
+                try { method.Invoke(entry.Owner, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, entry.Owner); }
+            }
+        }
+
+        /// <summary>Runs posted callbacks (await continuations) on the frame loop, as Unity's context does.</summary>
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly ConcurrentQueue<(SendOrPostCallback, object)> m_Queue = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => m_Queue.Enqueue((d, state));
+            public override void Send(SendOrPostCallback d, object state)
+            {
+                if (IsMainThread) { d(state); return; }
+                using var done = new ManualResetEventSlim();
+                Post(_ => { try { d(state); } finally { done.Set(); } }, null);
+                done.Wait();
+            }
+            public override SynchronizationContext CreateCopy() => this;
+
+            public void RunPending()
+            {
+                int count = m_Queue.Count;
+                for (int i = 0; i < count && m_Queue.TryDequeue(out var item); i++)
+                {
+                    try { item.Item1(item.Item2); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+            }
+            public void Clear() { while (m_Queue.TryDequeue(out _)) { } }
+        }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for Unity's UnityEngine.Time: frame time advances by a fixed step (FrameLoop), so runs repeat exactly.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public const float FrameStep = 1f / 60f;
+
+        public static float time { get; internal set; }
+        public static double timeAsDouble => time;
+        public static float deltaTime { get; internal set; } = FrameStep;
+        public static float unscaledTime { get; internal set; }
+        public static double unscaledTimeAsDouble => unscaledTime;
+        public static float unscaledDeltaTime { get; internal set; } = FrameStep;
+        public static float smoothDeltaTime => deltaTime;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime => time;
+        public static float fixedUnscaledTime => unscaledTime;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; internal set; }
+        public static float realtimeSinceStartup => unscaledTime;
+        public static double realtimeSinceStartupAsDouble => unscaledTime;
+        public static float timeSinceLevelLoad => time - LevelLoadTime;
+        internal static float LevelLoadTime { get; set; }
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static bool inFixedTimeStep => false;
+    }
+}
