@@ -1,0 +1,119 @@
+// Stand-in for Unity's UnityEngine.AnimationCurve, Keyframe and Gradient: they keep their keys and evaluate them.
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Keyframe
+    {
+        public float time;
+        public float value;
+        public float inTangent;
+        public float outTangent;
+
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+
+        public AnimationCurve() { keys = new Keyframe[0]; }
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys.OrderBy(k => k.time).ToArray(); }
+
+        public int length => keys.Length;
+        public Keyframe this[int index] => keys[index];
+
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key)
+        {
+            keys = keys.Append(key).OrderBy(k => k.time).ToArray();
+            return Array.IndexOf(keys, key);
+        }
+
+        /// <summary>Cubic Hermite interpolation between the keys around the time, clamped at the ends.</summary>
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            if (time >= keys[keys.Length - 1].time) return keys[keys.Length - 1].value;
+            int i = 0;
+            while (keys[i + 1].time < time) i++;
+            Keyframe a = keys[i], b = keys[i + 1];
+            float dt = b.time - a.time;
+            float t = (time - a.time) / dt;
+            float t2 = t * t, t3 = t2 * t;
+            return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * dt * a.outTangent
+                 + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+        }
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
+        }
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
+            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
+            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+    }
+
+    [Serializable]
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    [Serializable]
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    [Serializable]
+    public class Gradient
+    {
+        GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public GradientColorKey[] colorKeys { get => m_ColorKeys; set => m_ColorKeys = value.OrderBy(k => k.time).ToArray(); }
+        public GradientAlphaKey[] alphaKeys { get => m_AlphaKeys; set => m_AlphaKeys = value.OrderBy(k => k.time).ToArray(); }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            if (m_ColorKeys.Length > 0)
+            {
+                int i = 0;
+                while (i < m_ColorKeys.Length - 1 && m_ColorKeys[i + 1].time < time) i++;
+                var a = m_ColorKeys[i];
+                var b = m_ColorKeys[Math.Min(i + 1, m_ColorKeys.Length - 1)];
+                c = time <= a.time || a.time == b.time ? a.color : Color.Lerp(a.color, b.color, (time - a.time) / (b.time - a.time));
+            }
+            float alpha = 1f;
+            if (m_AlphaKeys.Length > 0)
+            {
+                int i = 0;
+                while (i < m_AlphaKeys.Length - 1 && m_AlphaKeys[i + 1].time < time) i++;
+                var a = m_AlphaKeys[i];
+                var b = m_AlphaKeys[Math.Min(i + 1, m_AlphaKeys.Length - 1)];
+                alpha = time <= a.time || a.time == b.time ? a.alpha : Mathf.Lerp(a.alpha, b.alpha, (time - a.time) / (b.time - a.time));
+            }
+            c.a = alpha;
+            return c;
+        }
+    }
+}

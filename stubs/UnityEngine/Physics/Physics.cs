@@ -1,0 +1,286 @@
+// Stand-in for Unity's physics module (UnityEngine.Physics, colliders, Rigidbody, RaycastHit, LayerMask):
+// ray and overlap queries test the world bounds of the enabled colliders of active objects (spheres as
+// spheres); no simulation runs. Layer names are the project's settings, which the first commit does not hold:
+// Unity's built-in layers keep their numbers and each other name gets the next free user layer when first asked.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+
+    [Serializable]
+    public struct LayerMask
+    {
+        static readonly List<string> s_Names = new List<string>
+        {
+            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", ""
+        };
+        int m_Mask;
+
+        public int value { get => m_Mask; set => m_Mask = value; }
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
+        public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+
+        public static int NameToLayer(string layerName)
+        {
+            if (string.IsNullOrEmpty(layerName)) return -1;
+            lock (s_Names)
+            {
+                int i = s_Names.IndexOf(layerName);
+                if (i >= 0) return i;
+                if (s_Names.Count >= 32) return -1;
+                s_Names.Add(layerName);
+                return s_Names.Count - 1;
+            }
+        }
+        public static string LayerToName(int layer)
+        {
+            lock (s_Names) return layer >= 0 && layer < s_Names.Count ? s_Names[layer] : "";
+        }
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (var n in layerNames)
+            {
+                int layer = NameToLayer(n);
+                if (layer >= 0) mask |= 1 << layer;
+            }
+            return mask;
+        }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; internal set; }
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Vector2 textureCoord => Vector2.zero;
+        public int triangleIndex => -1;
+    }
+
+    public class Collider : Component
+    {
+        bool m_Enabled = true;
+
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public bool isTrigger { get; set; }
+        public float contactOffset { get; set; } = 0.01f;
+        public PhysicsMaterial sharedMaterial { get; set; }
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
+
+        /// <summary>The local box of this collider, in its transform's space.</summary>
+        internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+
+        public Bounds bounds
+        {
+            get
+            {
+                var local = LocalBounds;
+                var m = transform.localToWorldMatrix;
+                var world = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                {
+                    var corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                    world.Encapsulate(m.MultiplyPoint3x4(corner));
+                }
+                return world;
+            }
+        }
+
+        internal bool Active => m_Enabled && gameObject != null && gameObject.activeInHierarchy && !m_Destroyed;
+
+        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!Active || !Intersect(ray, out float distance, out Vector3 normal) || distance > maxDistance) return false;
+            hitInfo = new RaycastHit { collider = this, distance = distance, point = ray.GetPoint(distance), normal = normal };
+            return true;
+        }
+
+        internal virtual bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        {
+            var b = bounds;
+            normal = -ray.direction;
+            if (!b.IntersectRay(ray, out distance)) return false;
+            var p = ray.GetPoint(distance) - b.center;
+            var e = b.extents;
+            float nx = e.x > 0 ? Math.Abs(p.x) / e.x : 0, ny = e.y > 0 ? Math.Abs(p.y) / e.y : 0, nz = e.z > 0 ? Math.Abs(p.z) / e.z : 0;
+            if (nx >= ny && nx >= nz) normal = new Vector3(Math.Sign(p.x), 0, 0);
+            else if (ny >= nz) normal = new Vector3(0, Math.Sign(p.y), 0);
+            else normal = new Vector3(0, 0, Math.Sign(p.z));
+            return true;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+        internal override Bounds LocalBounds => new Bounds(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        internal override Bounds LocalBounds => new Bounds(center, Vector3.one * radius * 2f);
+        float WorldRadius { get { var s = transform.lossyScale; return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); } }
+
+        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        {
+            Vector3 c = transform.TransformPoint(center);
+            float r = WorldRadius;
+            Vector3 oc = ray.origin - c;
+            float b = Vector3.Dot(oc, ray.direction), q = oc.sqrMagnitude - r * r;
+            float disc = b * b - q;
+            distance = 0f;
+            normal = Vector3.zero;
+            if (disc < 0f) return false;
+            float sq = (float)Math.Sqrt(disc);
+            distance = -b - sq;
+            if (distance < 0f) distance = q <= 0f ? 0f : -b + sq;
+            if (distance < 0f) return false;
+            normal = (ray.GetPoint(distance) - c).normalized;
+            return true;
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 2f;
+        public int direction { get; set; } = 1;
+        internal override Bounds LocalBounds
+        {
+            get
+            {
+                var size = Vector3.one * radius * 2f;
+                size[direction] = Math.Max(height, radius * 2f);
+                return new Bounds(center, size);
+            }
+        }
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+    }
+
+    public class PhysicsMaterial : Object { }
+
+    public class Rigidbody : Component
+    {
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public RigidbodyConstraints constraints { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 position) => transform.position = position;
+        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode) { if (!isKinematic) velocity += mode == ForceMode.VelocityChange || mode == ForceMode.Acceleration ? force : force / mass; }
+        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
+        public void WakeUp() { }
+    }
+
+    public static class Physics
+    {
+        public const int IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5;
+        public const int AllLayers = -1;
+        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static bool queriesHitTriggers { get; set; } = true;
+        public static bool autoSyncTransforms { get; set; }
+        public static void SyncTransforms() { }
+
+        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
+        {
+            bool hitTriggers = triggers == QueryTriggerInteraction.Collide || (triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            return Object.FindObjectsOfType<Collider>().Where(c => c.Active && (layerMask & (1 << c.gameObject.layer)) != 0 && (hitTriggers || !c.isTrigger));
+        }
+
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var hits = new List<RaycastHit>();
+            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+                if (c.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var all = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
+            int n = Math.Min(all.Length, results.Length);
+            Array.Copy(all, results, n);
+            return n;
+        }
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var all = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
+            hitInfo = all.FirstOrDefault();
+            return all.Length > 0;
+        }
+        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(center, halfExtents * 2f);
+            return Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
+        }
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            float best = float.MaxValue;
+            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
+            {
+                var b = c.bounds;
+                b.Expand(radius * 2f);
+                if (b.IntersectRay(ray, out float d) && d <= maxDistance && d < best)
+                {
+                    best = d;
+                    hitInfo = new RaycastHit { collider = c, distance = d, point = c.bounds.ClosestPoint(ray.GetPoint(d)), normal = -ray.direction };
+                }
+            }
+            return hitInfo.collider != null;
+        }
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
+    }
+}
