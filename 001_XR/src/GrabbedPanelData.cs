@@ -1,6 +1,5 @@
 using Solrelia.OpenXR;
 using ControllerPriority = Solrelia.OpenXR.ControllerPriority;
-using ControllerHoldType = Solrelia.OpenXR.ControllerHoldType;
 
 /// <summary>
 /// Class to handle holding the panel status. Inheriting grabbable, obstacles and networked panels is less performant

@@ -8,7 +8,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using XR;
 using XR.External;
-using XR.Helpers;
 using XR.Keyboard;
 using XR.MultiUserClient;
 using XRServer;

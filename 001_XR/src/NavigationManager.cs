@@ -5,8 +5,6 @@ using Unity.Collections;
 using UnityEngine.AI;
 using Solrelia.OpenXR;
 using ControllerPriority = Solrelia.OpenXR.ControllerPriority;
-using ControllerHoldType = Solrelia.OpenXR.ControllerHoldType;
-using ExperienceState = ExperienceStateManager.ExperienceState;
 
 /// <summary>
 /// Manages the dynamic construction of the navigation mesh

@@ -1,9 +1,7 @@
-using XR.ApplicationClient;
 using System.Collections;
 using UnityEngine;
 using XR.MultiUserClient;
 using XR.ProductionLayout;
-using XR.Team;
 
 /// <summary>
 /// Overridden network client that leaves two-handed grab mode before passing host, and exposes the spectating user prefab.

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Solrelia.Components;
 using Solrelia.OpenXR;
 using XR.ProductionLayout;
 using Tallafen.Guides;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 
 using UnityEngine;
 
-using Solrelia.Core;
 using XR.General;
 using XR.External;
 

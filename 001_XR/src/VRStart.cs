@@ -15,7 +15,6 @@ using XR.CADModel;
 using XR.External;
 using XR.General;
 using XR.Measurement;
-using XR.Panels.DataPanel;
 using XR.ProductionLayout;
 using XR.ProductStructure;
 using XR.QRCodes;

@@ -10,7 +10,6 @@ using XR;
 using XR.External;
 using XR.General;
 using XR.MultiUserClient;
-using XR.Workzone;
 
 namespace DalriRa
 {

@@ -3,12 +3,10 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Debug = UnityEngine.Debug;
 using UnityEngine.Rendering.Universal;
-using GLTFast;
 using UnityEngine.UI;
 using System.Linq;
 using UnityEngine.Networking;
 using TMPro;
-using ICSharpCode.SharpZipLib.Zip;
 
 namespace DalriRa
 {

@@ -1,4 +1,3 @@
-using SolreliaScripts.Data;
 using UnityEngine;
 
 namespace DalriRa

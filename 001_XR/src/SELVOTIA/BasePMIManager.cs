@@ -1,8 +1,5 @@
-using ObteFen;
 using System.Collections.Generic;
 using TMPro;
-using ObteRex;
-using ObteRex.Enums;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.External;

@@ -1,5 +1,4 @@
 using System;
-using Solrelia.Core;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using XR;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Solrelia.AlignmentManager;
 using Solrelia.Minimap;
-using Solrelia.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.External;

@@ -4,7 +4,6 @@ using Solrelia.Checklists;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.External;
-using XR.EXRE.Manipulation;
 using XR.MultiUserClient;
 using XR.ProductionLayout;
 using XR.UI;

@@ -14,9 +14,7 @@ using XR.General;
 using XR.External;
 using XR.MultiUserClient;
 using XR.UI;
-using XR.WebClients.Types;
 using XR.Utility;
-using WebRtcCSharp;
 using System;
 using XR.ProductionLayout;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.XR;
 using TMPro;
-using Solrelia.Core;
 using Solrelia.UI;
 using XR.General;
 

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using TMPro;
 using CurvedUI;
 using XR.External;
-using XR.Colors;
 using XR.UI;
 using Solrelia.GraphicsSettings;
 

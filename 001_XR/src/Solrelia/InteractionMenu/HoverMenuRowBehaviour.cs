@@ -3,7 +3,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using XR.External;
-using XR.Colors;
 using XR.UI;
 using TMPro;
 

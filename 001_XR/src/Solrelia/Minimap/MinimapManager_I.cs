@@ -1,5 +1,4 @@
 using MeshLineRenderer;
-using SolreliaScripts.Interfaces.Interactions;
 using UnityEngine;
 using UnityEngine.Rendering;
 using XR;

@@ -3,8 +3,6 @@ using DaltaRia.Utility;
 using System;
 using System.Collections;
 using UnityEngine;
-using WindowsInput;
-using WindowsInput.Native;
 
 namespace Solrelia.OpenXR
 {

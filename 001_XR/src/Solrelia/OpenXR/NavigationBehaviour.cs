@@ -1,9 +1,5 @@
 using System;
 using System.Collections;
-using ClassroomFrame;
-using DevOutreach.Utilities;
-using HTC.UnityPlugin.Vive;
-using Solrelia.Displays;
 using Solrelia.MixedReality;
 using UnityEngine;
 using UnityEngine.SceneManagement;

@@ -1,11 +1,8 @@
 using UnityEngine;
-using XR.Gaze;
 using Solrelia.InteractionMenu;
 using XR.ProductionLayout;
 using UnityEngine.SceneManagement;
 using Solrelia.PathAnalysis.UI;
-using Solrelia.Data;
-using Solrelia.Core;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using XR.ProductionLayout.ComponentManipulationAnalysis;

@@ -13,7 +13,6 @@ using XR.External;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
 using XR.Utility;
 using Solrelia.InteractionMenu;
-using Solrelia.PdfViewer;
 using static System.IO.File;
 using System.IO;
 using System.Threading.Tasks;

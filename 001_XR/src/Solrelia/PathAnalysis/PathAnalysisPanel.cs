@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using XR.ProductionLayout;
-using XR.Models;
 using XR.UI;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
 using XR.General;

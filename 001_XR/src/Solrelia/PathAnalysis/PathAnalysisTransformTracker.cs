@@ -1,4 +1,3 @@
-using Solrelia.Components.Attributes;
 using XR.ProductionLayout;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
 using System;

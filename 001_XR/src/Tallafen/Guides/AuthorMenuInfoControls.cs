@@ -3,8 +3,6 @@ using System.Threading.Tasks;
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.Labels;
 using Tallafen.Guides.UI;
-using GuideEditor;
-using TS_CAD.Common;
 using UnityEngine;
 using XR.Assembly;
 using XR.ProductStructure;

@@ -9,8 +9,6 @@ using XR.Assembly;
 using XR.External;
 using XR.General;
 using XR.ProductionLayout;
-using XR.ProductionLayout.Animation;
-using XR.ProductionLayout.MetaData.Experience;
 
 namespace Tallafen.Guides
 {

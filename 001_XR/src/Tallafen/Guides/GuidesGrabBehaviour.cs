@@ -5,7 +5,6 @@ using Tallafen.Guides.UI;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Solrelia.Guides;
 using Solrelia.InteractionMenu;
 using Solrelia.OpenXR;
 using TS_Outlines;

@@ -1,4 +1,3 @@
-using HighlightingSystem;
 
 namespace Tallafen.Guides
 {

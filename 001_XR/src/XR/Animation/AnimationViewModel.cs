@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using XR.MultiUserClient;
 using XR.Visibility;
-using XR.Q;
 
 namespace XR.Animation
 {

@@ -1,8 +1,5 @@
 using System;
 using UnityEngine;
-using HighlightingSystem;
-using Solrelia.Animations;
-using Solrelia.Core;
 using TMPro;
 using UnityEngine.UI;
 using XR.External;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using TS_Outlines;
 using UnityEngine;
 using XR.ModelLoad;
-using XR.NamingUtility;
 using XR.ProductStructure;
 
 namespace XR.Assembly

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Solrelia.ApplicationState;
-using Solrelia.Messaging;
 using UnityEngine;
 using XR.Assembly;
 using XR.External;

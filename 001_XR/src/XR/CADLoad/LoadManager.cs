@@ -1,15 +1,9 @@
 using Tallafen.Guides;
 using Solrelia.GraphicsSettings;
-using Solrelia.Interaction;
 using Solrelia.InteractionMenu;
 using UnityEngine;
 using UnityEngine.Rendering;
-using XR.BusyState;
-using XR.Core.Bpr.Request;
-using XR.Core.Enterprise;
 using XR.External;
-using XR.External.Download;
-using XR.ExternalLink;
 using XR.General;
 using XR.ModelLoad;
 using XR.Utility;

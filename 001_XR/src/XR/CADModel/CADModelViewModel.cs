@@ -2,7 +2,6 @@ namespace XR.CADModel
 {
     using General;
     using MultiUserClient;
-    using Solrelia.MixedReality.ScenarioManagement.Visualisation;
     using Solrelia.Minimap;
     using Solrelia.OpenXR;
     using UnityEngine;

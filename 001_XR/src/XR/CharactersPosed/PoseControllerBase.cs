@@ -1,4 +1,3 @@
-using Solrelia.ApplicationState;
 using UnityEngine;
 using XR.MultiUserClient;
 using XR.ProductionLayout;

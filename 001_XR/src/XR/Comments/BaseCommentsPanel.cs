@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.Dictation;
-using XR.UI.Keyboard;
 using XR.External;
 using XR.MultiUserClient;
 using XRServer;

@@ -4,7 +4,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using XR.Dictation;
 using XR.UI;
-using XR.UI.Keyboard;
 using XR.External;
 using XR.MediaCapture;
 using XRServer;

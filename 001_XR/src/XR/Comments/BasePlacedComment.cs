@@ -5,7 +5,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-using uScript;
 
 using XR.External;
 using XR.General;

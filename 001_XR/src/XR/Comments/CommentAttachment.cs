@@ -1,7 +1,6 @@
 using UnityEngine;
 using XR.External;
 using XR.General;
-using XR.ModelRenderer;
 using XR.Utility;
 
 namespace XR.Comments

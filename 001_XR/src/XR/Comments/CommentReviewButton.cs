@@ -2,7 +2,6 @@ using System;
 
 using TMPro;
 
-using uScript;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using UnityEngine;
 using XR.Assembly;
 using XR.External;
 using XR.General;
-using XR.TracerSync;
 using XR.Utility;
 
 namespace XR.Comments

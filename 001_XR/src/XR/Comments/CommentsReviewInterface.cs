@@ -2,7 +2,6 @@ using System.IO;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using XR.Audio;
 using XR.External;
 using XR.UI;
 using XR.Utility;

@@ -1,20 +1,15 @@
 using System;
 using System.Collections;
 using TMPro;
-using Solrelia.ApplicationState;
 using Solrelia.InteractionMenu;
-using Solrelia.Messaging;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.UI;
 using XR.General;
-using XR.PrefabWindows;
 using XR.ProductionLayout;
 using XR.Utility;
 using XR.MediaCapture;
-using XR.Voip;
 using Object = UnityEngine.Object;
-using XR.ApplicationState;
 using Solrelia.OpenXR;
 namespace XR.Comments
 {

@@ -1,4 +1,3 @@
-using Solrelia.ApplicationState;
 using Unity.XR.CoreUtils;
 using UnityEngine;
 using XR.Utility;

@@ -2,10 +2,8 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Video;
 using UnityEngine.UI;
-using XR.StatusPrior;
 using Solrelia.InteractionMenu;
 using XR.General;
-using XR.PhysicalMeasurement;
 
 namespace XR.Comments
 {

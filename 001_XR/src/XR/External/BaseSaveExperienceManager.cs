@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Solrelia.PathAnalysis;
 using UnityEngine;
 using XR.ProductionLayout;
-using XR.UI.General;
 
 namespace XR.External
 {

@@ -5,7 +5,6 @@ using UnityEngine;
 using XR.General;
 using XR.ModelSelect;
 using XR.UI;
-using XR.UI.ExtensionMethods;
 using XR.Utility;
 
 namespace XR.External

@@ -1,7 +1,6 @@
 using System;
 using XR.ManageCache;
 using XR.ModelSelect;
-using XR.UI.ExtensionMethods;
 using System.Xml.Serialization;
 using XR.General;
 using System.Threading.Tasks;

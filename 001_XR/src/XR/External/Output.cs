@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using XR.General;
 using XR.ManageCache;
-using XR.UI.ExtensionMethods;
 using XR.Utility;
 using UnityEngine;
 

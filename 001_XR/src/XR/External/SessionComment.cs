@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using XR.Utilities.Extensions;
 
 namespace XR.External
 {

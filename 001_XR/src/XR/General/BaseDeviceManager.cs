@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using XR.State;
 
 namespace XR.General
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using TMPro;
 using UnityEngine;
-using XR.State;
 
 namespace XR.General
 {

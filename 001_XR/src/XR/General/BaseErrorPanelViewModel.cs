@@ -2,7 +2,6 @@ using System;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Serialization;
-using XR.State;
 using XR.Utility;
 
 namespace XR.General

@@ -7,17 +7,12 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.CoroutineTween;
 using UnityEngine.Video;
-using XR.DataContracts;
 using XR.External;
-using XR.FileHandling;
 using XR.General;
-using XR.HardwareAbstraction;
 using XR.Keyboard;
 using XR.ProductionLayout;
 using XR.UI;
 using XR.Utility;
-using VarjoSampleApp.Tracking;
-using static XR.External.BaseRepository;
 
 namespace XR.ManageCache
 {

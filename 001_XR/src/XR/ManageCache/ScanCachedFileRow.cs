@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using UnityEngine.UI.CoroutineTween;
 using UnityEngine.Video;
 using XR.External;
-using XR.FileHandling;
 using XR.General;
 using XR.UI;
 

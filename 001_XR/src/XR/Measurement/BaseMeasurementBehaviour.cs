@@ -7,7 +7,6 @@ using XR.UI;
 using XR.UndoRedo;
 using XR.Visibility;
 using Solrelia.Alignment;
-using XR.Core;
 
 namespace XR.Measurement
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using UnityEngine;
-using Solrelia.Core;
 using XR.Utility;
 
 namespace XR.MediaCapture

@@ -1,4 +1,3 @@
-using Solrelia.Core;
 using UnityEngine;
 using XR.Utility;
 

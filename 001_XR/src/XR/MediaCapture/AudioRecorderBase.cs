@@ -1,5 +1,4 @@
 using System.Collections;
-using Solrelia.Core;
 using UnityEngine;
 
 namespace XR.MediaCapture

@@ -1,7 +1,6 @@
 using XR;
 using XR.External;
 using XR.General;
-using XR.UI.Keyboard;
 using XR.Utility;
 using System;
 using System.Collections;

@@ -5,7 +5,6 @@ using XR.External;
 using XR.General;
 using XR.ManageCache;
 using XR.ProductionLayout;
-using XR.UI2;
 using Debug = UnityEngine.Debug;
 namespace XR.ModelSelect
 {

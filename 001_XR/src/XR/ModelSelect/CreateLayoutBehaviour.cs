@@ -1,15 +1,12 @@
 using System.Xml.Serialization;
 using TMPro;
-using Ara3D;
 using Solrelia;
-using Solrelia.SceneLoads;
 using UnityEngine;
 using XR.ProductionLayout;
 using XR.UI;
 using XR.External;
 using XR.General;
 using XR.Utility;
-using ErrorHandling = XR.External.ErrorHandling;
 using WebClientManager = XR.External.WebClientManager;
 
 namespace XR.ModelSelect

@@ -1,4 +1,3 @@
-using Ara3D;
 using TMPro;
 using UnityEngine;
 using Solrelia.InteractionMenu;
@@ -10,7 +9,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using XR.External;
 using XR.ManageCache;
-using ApplicationEx = XR.External.ApplicationEx;
 using Debug = UnityEngine.Debug;
 
 namespace XR.ModelSelect

@@ -1,5 +1,4 @@
 using DalriRa;
-using DalriRa.Data;
 using XR.External;
 using XR.UserRoles;
 using UnityEngine;

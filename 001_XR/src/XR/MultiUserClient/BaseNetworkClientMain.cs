@@ -1,16 +1,11 @@
 using System.Collections;
 using System.Threading.Tasks;
-using Byn.Net;
 using Solrelia.Checklists;
-using Solrelia.CollectionPointer.Core;
-using Solrelia.Comments;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using XR.External;
 using XR.General;
-using XR.Interfaces;
-using XR.Layers;
 using XR.Utility;
 using XRServer;
 

@@ -7,7 +7,6 @@ using XR.SwapMaterial;
 using XR.Utility;
 using XRServer;
 using XR.General;
-using Solrelia.Core;
 
 namespace XR.MultiUserClient
 {

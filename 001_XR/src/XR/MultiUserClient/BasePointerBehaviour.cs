@@ -1,4 +1,3 @@
-using Byn.Net;
 using UnityEngine;
 using XR.Utility;
 using XRServer;

@@ -3,7 +3,6 @@ using UnityEngine;
 using XR.MultiUserClient;
 using UnityEngine.UI;
 using XR.Assembly;
-using XR.Drawing;
 using XR.External;
 
 namespace XR.ProductStructure

@@ -1,4 +1,3 @@
-using EasyButtons;
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Tallafen.Guides;
 using Tallafen.Guides.Ghosts;
 using Solrelia.Minimap;
-using Solrelia.SectionBox;
 using Solrelia.SwapComponent;
 using UnityEngine;
 using XR.Assembly;

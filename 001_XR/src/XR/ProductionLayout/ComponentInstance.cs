@@ -4,7 +4,6 @@ using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
-using XR.ProductionLayout.Interaction.OpenXR;
 
 namespace XR.ProductionLayout
 {

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using XR.Assembly;
 using XR.External;
-using XR.QA;
 
 namespace XR.ProductionLayout
 {

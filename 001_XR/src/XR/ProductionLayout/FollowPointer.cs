@@ -1,5 +1,4 @@
 using Solrelia.OpenXR;
-using Solrelia.OpenXR.UI;
 using UnityEngine;
 using XR.General;
 

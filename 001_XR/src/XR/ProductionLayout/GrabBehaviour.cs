@@ -13,9 +13,7 @@ using XR.QuadTree;
 using XR.UndoRedo;
 using XR.Utility;
 using UnityEngine;
-using WindowsInput.Native;
 using Varjo.XR;
-using Application = Solrelia.Application;
 using XR.MultiUserClient;
 using GroupingManager = XR.ProductionLayout.Assembly.GroupingManager;
 

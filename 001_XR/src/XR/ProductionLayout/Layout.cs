@@ -1,11 +1,9 @@
 using System;
 using System.Xml.Serialization;
 using Solrelia.OpenXR;
-using Solrelia.PathAnalysis.VideoPlayer;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Unity.XR.CoreUtils;
-using XR.ProductionLayout.Interaction.OpenXR;
 using Object = UnityEngine.Object;
 
 namespace XR.ProductionLayout

@@ -1,4 +1,3 @@
-using TriLibCore.Interfaces;
 using UnityEngine;
 
 namespace XR.ProductionLayout

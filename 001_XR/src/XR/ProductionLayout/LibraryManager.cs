@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using XRDataChannels;
-using UndoRedoHandler = Solrelia.Undo.UndoRedoHandler;
 
 namespace XR.ProductionLayout
 {

@@ -22,21 +22,18 @@ using XR.Assembly;
 using XR.CADLoad;
 using XR.Comments;
 using XR.General;
-using XR.HideGhost;
 using XR.Measurement;
 using XR.MultiUserClient;
 using XR.ProductStructure;
 using XR.QuadTree;
 using XR.RoomTransition;
 using XR.SwapMaterial;
-using XR.Transparency;
 using XR.Utility;
 using XR.UndoRedo;
 using XR.Visibility;
 using XR.Waypoints;
 using XR.CharactersPosed;
 using System.Threading.Tasks;
-using XR.InteractionElement;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
 
 namespace XR.ProductionLayout

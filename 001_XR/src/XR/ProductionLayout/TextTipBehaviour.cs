@@ -1,9 +1,7 @@
 using Solrelia.OpenXR;
-using Solrelia.OpenXR.UI;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.UI;
-using XR.ProductionLayout.Interaction.OpenXR;
 using XR.General;
 
 namespace XR.ProductionLayout

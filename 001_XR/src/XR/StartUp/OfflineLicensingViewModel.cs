@@ -1,5 +1,4 @@
 using XR.General;
-using XR.VR;
 using UnityEngine;
 using XR.Utility;
 

@@ -9,13 +9,9 @@ using Solrelia.BootFiles;
 using Solrelia.Minimap;
 using Solrelia.OpenXR;
 using Unity.XR.CoreUtils;
-using Solrelia.HighlightSystem;
-using Solrelia.VariableSets;
 using XR.Utility;
 using XR.General;
 using XR.External;
-using XR.GridMenu;
-using XR.InputActions;
 using XR.VersionCompatibility;
 
 namespace XR.StartUp

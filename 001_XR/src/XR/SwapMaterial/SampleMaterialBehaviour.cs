@@ -1,5 +1,4 @@
 using UnityEngine;
-using Wacki;
 using XR.General;
 using Solrelia.OpenXR;
 

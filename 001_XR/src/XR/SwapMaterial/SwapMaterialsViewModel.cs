@@ -1,4 +1,3 @@
-using General;
 using TMPro;
 using Solrelia.InteractionMenu;
 using UnityEngine;

@@ -1,4 +1,3 @@
-using Solrelia.App;
 using UnityEngine;
 using Unity.XR.CoreUtils;
 

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Solrelia.App;
-using Solrelia.Core;
 using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.EventSystems;

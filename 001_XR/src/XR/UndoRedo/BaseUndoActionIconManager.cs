@@ -1,5 +1,4 @@
 using UnityEngine;
-using XR.MaterialHandling;
 
 namespace XR.UndoRedo
 {

@@ -4,7 +4,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.UI;
-using XR.UI.HistoryTable;
 
 namespace XR.UndoRedo
 {

@@ -4,7 +4,6 @@ using TMPro;
 
 using Solrelia.InteractionMenu;
 
-using Ubiq.Messaging;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -4,7 +4,6 @@ using Tallafen.Guides.UI;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using XR.Assembly;
-using XR.Guides;
 using XR.ProductStructure;
 
 namespace Tallafen.Guides.AssemblyGroups

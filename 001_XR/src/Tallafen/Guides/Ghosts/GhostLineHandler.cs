@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using System.Linq;
 using XR.Utility;
-using XR.Guides;
 using XR.General;
 
 namespace Tallafen.Guides.Ghosts

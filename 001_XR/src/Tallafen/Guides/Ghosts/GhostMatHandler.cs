@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using XR.Utility;
-using XR.Guides;
 using XR.ProductStructure;
 using XR.General;
 

@@ -1,5 +1,4 @@
 using Tallafen.Guides.AssemblyGroups;
-using GuidesVoip.Network;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;

@@ -1,4 +1,3 @@
-using DilmerGames.Core.Singletons;
 using System;
 using System.Linq;
 using System.Reflection;

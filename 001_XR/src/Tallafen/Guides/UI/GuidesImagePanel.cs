@@ -1,14 +1,11 @@
 using System.Threading.Tasks;
-using DG.Tweening;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.XR;
-using XR.Education;
 using XR.General;
 using XR.External;
 using XR.UI;
-using Exp.VR;
 namespace Tallafen.Guides.UI {
     /// <summary>
     /// Base image panel that fills the image, title and media data shared by its variants.

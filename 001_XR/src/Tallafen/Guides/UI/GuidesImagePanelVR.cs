@@ -1,9 +1,7 @@
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
-using XR.Education;
 using XR.UI;
-using Exp.VR;
 using CurvedUI;
 using UnityEngine.XR;
 namespace Tallafen.Guides.UI {

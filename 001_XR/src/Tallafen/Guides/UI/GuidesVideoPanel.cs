@@ -9,8 +9,6 @@ using UnityEngine.Video;
 using XR.General;
 using XR.External;
 using XR.UI;
-using Exp.VR;
-using DG.Tweening;
 using TMPro;
 namespace Tallafen.Guides.UI {
     /// <summary>

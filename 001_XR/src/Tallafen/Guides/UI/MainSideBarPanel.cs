@@ -1,5 +1,4 @@
 using UnityEngine;
-using Exp.MainUI;
 namespace  Tallafen.Guides.UI {
     /// <summary>
     /// Side bar tab titled "Actions". It only shows or hides itself and keeps its tab.
