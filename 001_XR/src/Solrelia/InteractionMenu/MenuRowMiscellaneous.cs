@@ -1,9 +1,9 @@
 using Dissonance;
 using TMPro;
-using DaltaRia.MetaData;
+using XR.MetaData;
 using UnityEngine;
-using DaltaRia.External;
-using DaltaRia.RoomTransition;
+using XR.External;
+using XR.RoomTransition;
 
 namespace Solrelia.InteractionMenu
 {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
-using DaltaRia.Comments;
-using DaltaRia.External;
-using DaltaRia.MetaData;
-using DaltaRia.SwapMaterial;
+using XR.Comments;
+using XR.External;
+using XR.MetaData;
+using XR.SwapMaterial;
 
 namespace Solrelia.InteractionMenu
 {

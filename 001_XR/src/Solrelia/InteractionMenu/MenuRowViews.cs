@@ -1,4 +1,4 @@
-using DaltaRia.External;
+using XR.External;
 using UnityEngine;
 
 namespace Solrelia.InteractionMenu

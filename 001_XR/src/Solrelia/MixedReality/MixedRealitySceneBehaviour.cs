@@ -2,7 +2,7 @@ namespace Solrelia.MixedReality
 {
     using UnityEngine;
     using UnityEngine.Events;
-    using DaltaRia.General;
+    using XR.General;
 
     /// <summary>
     /// MixedRealitySceneBehaviour class hooks on to mixed reality manager events to ensure the behaviours of the specific scene are

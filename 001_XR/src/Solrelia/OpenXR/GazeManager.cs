@@ -1,5 +1,5 @@
-using DaltaRia.General;
-using DaltaRia.UI;
+using XR.General;
+using XR.UI;
 
 using UnityEngine;
 using UnityEngine.EventSystems;

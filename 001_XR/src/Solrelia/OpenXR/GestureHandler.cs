@@ -1,4 +1,4 @@
-using DaltaRia.Utility;
+using XR.Utility;
 
 using System;
 using System.Collections;

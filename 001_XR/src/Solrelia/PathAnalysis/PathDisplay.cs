@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using DaltaRia.General;
-using DaltaRia.ProductionLayout;
-using DaltaRia.Utility;
+using XR.General;
+using XR.ProductionLayout;
+using XR.Utility;
 using UnityEngine;
 using UnityEngine.Animations;
 using Object = UnityEngine.Object;

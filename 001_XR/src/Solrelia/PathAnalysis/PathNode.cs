@@ -1,4 +1,4 @@
-using DaltaRia.Utility;
+using XR.Utility;
 using UnityEngine;
 using System.Xml.Serialization;
 

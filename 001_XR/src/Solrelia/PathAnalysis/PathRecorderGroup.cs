@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DaltaRia.General;
+using XR.General;
 using UnityEngine;
 
 namespace Solrelia.PathAnalysis

@@ -1,8 +1,8 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using DaltaRia.General;
-using DaltaRia.ProductionLayout;
+using XR.General;
+using XR.ProductionLayout;
 
 namespace Solrelia.PointClouds
 {

@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using XR.External;
 using XR.General;
+using XR.UI;
 using XR.ModelLoad;
 using XR.Utility;
 

@@ -1,6 +1,7 @@
 using TMPro;
 
 using UnityEngine;
+using XR.External;
 
 namespace XR.Comments
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
-using XR.ProductionLayout.Assembly;
 using XR.ProductStructure;
 using Solrelia.OpenXR;
 using Solrelia.InteractionMenu;
@@ -15,7 +14,7 @@ using XR.Utility;
 using UnityEngine;
 using Varjo.XR;
 using XR.MultiUserClient;
-using GroupingManager = XR.ProductionLayout.Assembly.GroupingManager;
+using GroupingManager = XR.ProductionLayout.GroupingManager;
 
 namespace XR.ProductionLayout
 {

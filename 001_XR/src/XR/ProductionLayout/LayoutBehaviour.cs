@@ -36,7 +36,7 @@ using XR.UndoRedo;
 using XR.Visibility;
 using XRServer;
 using CadFileExperience = XR.External.Experience;
-using ComponentInstance = XR.Assembly.ComponentInstance;
+using ComponentInstance = XR.ProductionLayout.ComponentInstance;
 using TS_Ungroup;
 using SELVOTIA;
 using Tallafen.Guides;

@@ -104,7 +104,7 @@ namespace XR.ProductionLayout
         /// </summary>
         public XRServer.LayoutSaveInfo LastLayoutSaveInfo;
 
-        public XR.External.LayoutSourceType LayoutSource => _layoutsLoader.ProductionLayout.GetLayoutSourceType;
+        public LayoutSourceType LayoutSource => _layoutsLoader.ProductionLayout.GetLayoutSourceType;
 
         /// <summary>
         /// A delegate to call once a component is loaded
@@ -861,7 +861,7 @@ namespace XR.ProductionLayout
             {
                 if (_saveAsNewDuringLoad)
                 {
-                    data.savedLayoutComponent.Status = LayoutComponent.ComponentStatus.New;
+                    data.savedLayoutComponent.Status = ComponentStatus.New;
                 }
             }
 
@@ -1499,7 +1499,7 @@ namespace XR.ProductionLayout
                         {
                             file = file,
                             instanceId = instanceId,
-                            isComponent = components[i].Type != XR.External.LayoutComponent.ComponentType.Static,
+                            isComponent = components[i].Type != ComponentType.Scenery,
                             isOwner = false,
                             onCompleted = onCompleted,
                             isUngroupLoad = false,
@@ -1882,7 +1882,7 @@ namespace XR.ProductionLayout
                 {
                     // Only components whose status is New or Moved are moved back, and they return
                     // to their stored initial transform.
-                    if (pair.Value.Status == LayoutComponent.ComponentStatus.New || pair.Value.Status == LayoutComponent.ComponentStatus.Moved)
+                    if (pair.Value.Status == ComponentStatus.New || pair.Value.Status == ComponentStatus.Moved)
                     {
                         layoutComponentsToMove.Add(pair.Key, initialComponentsState[pair.Key]);
                     }
@@ -1989,10 +1989,10 @@ namespace XR.ProductionLayout
         {
             foreach (var component in layoutComponentsToRemove)
             {
-                LayoutBehaviour.Instance.ComponentRemove(component.Key, component.Value.Type != XR.External.LayoutComponent.ComponentType.Static);
+                LayoutBehaviour.Instance.ComponentRemove(component.Key, component.Value.Type != ComponentType.Scenery);
                 if (layoutActionListener != null)
                 {
-                    layoutActionListener.ComponentRemove(component.Key, component.Value.Type != XR.External.LayoutComponent.ComponentType.Static);
+                    layoutActionListener.ComponentRemove(component.Key, component.Value.Type != ComponentType.Scenery);
                 }
             }
         }
@@ -2018,7 +2018,7 @@ namespace XR.ProductionLayout
                     UndoManager.Instance.SetTransform(component.Key, trans);
                     // When the reloaded component arrives, it is marked Unchanged so that a reset
                     // does not count as an edit.
-                    BaseComponentManagerBase.Instance.GetLayoutDataById(component.Key).Status = LayoutComponent.ComponentStatus.Unchanged;
+                    BaseComponentManagerBase.Instance.GetLayoutDataById(component.Key).Status = ComponentStatus.Unchanged;
                 });
 
                 if (componentAsPoseable != null)
@@ -2036,7 +2036,7 @@ namespace XR.ProductionLayout
                     {
                         file = file,
                         instanceId = component.Key,
-                        isComponent = component.Value.Type != XR.External.LayoutComponent.ComponentType.Static,
+                        isComponent = component.Value.Type != ComponentType.Scenery,
                         isOwner = false,
                         onCompleted = transformComplete,
                         isUngroupLoad = false,
@@ -2053,16 +2053,16 @@ namespace XR.ProductionLayout
                     {
                         if (file.BaseModelCADFile != null)
                         {
-                            layoutActionListener.SliceComponentAdd(component.Key, file.Id, file.BaseModelCADFile.Id, component.Value.Type != XR.External.LayoutComponent.ComponentType.Static);
+                            layoutActionListener.SliceComponentAdd(component.Key, file.Id, file.BaseModelCADFile.Id, component.Value.Type != ComponentType.Scenery);
                         }
                         else
                         {
-                            layoutActionListener.ComponentAdd(component.Key, file.Id, component.Value.Type != XR.External.LayoutComponent.ComponentType.Static, component.Value.AdditiveExperiences);
+                            layoutActionListener.ComponentAdd(component.Key, file.Id, component.Value.Type != ComponentType.Scenery, component.Value.AdditiveExperiences);
                         }
 
                         // Static components are sent no transform, because their placement comes
                         // from the scenery.
-                        if (component.Value.Type != XR.External.LayoutComponent.ComponentType.Static)
+                        if (component.Value.Type != ComponentType.Scenery)
                         {
                             layoutActionListener.ComponentTransform(component.Key, component.Value.Position.ToVector3(), component.Value.Orientation.ToEuler());
                         }

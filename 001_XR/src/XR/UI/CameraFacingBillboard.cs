@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace XR.UI
+namespace XR.General
 {
 	public class CameraFacingBillboard : CameraFacingBillboardBase
 	{

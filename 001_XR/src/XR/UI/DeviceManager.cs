@@ -1,7 +1,7 @@
 using UnityEngine;
 using Unity.XR.CoreUtils;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// Global device manager implementation for HMD specific display systems

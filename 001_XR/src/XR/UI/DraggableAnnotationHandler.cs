@@ -4,7 +4,7 @@ using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// Lets the pointer ray or the menu ray drag the label. Trigger handlers are subscribed per ray

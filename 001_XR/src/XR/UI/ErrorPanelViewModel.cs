@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using XR.Utility;
 
-namespace XR.UI
+namespace XR.General
 {
 	public class ErrorPanelViewModel : BaseErrorPanelViewModel
 	{

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// All of the behaviour comes from BaseFaceCamera.

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// Contains global material references to use to communicate with shaders

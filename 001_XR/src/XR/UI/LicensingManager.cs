@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// Manages licensing systems for users and devices, offering interfaces for elements to communicate its usage

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 
-namespace XR.UI
+namespace XR.General
 {
 	public static class MachineID
 	{

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.Events;
 
-namespace XR.UI
+namespace XR.General
 {
 	public class MessagePanelViewModel : BaseMessagePanelViewModel
 	{

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace XR.UI
+namespace XR.General
 {
 	public class ProgressBarDisplay : MonoBehaviour
 	{

@@ -2,7 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.Events;
 
-namespace XR.UI
+namespace XR.General
 {
 	public class ProgressPanelViewModel : BaseProgressPanelViewModel
 	{

@@ -3,7 +3,7 @@ using UnityEngine;
 using XR.Measurement;
 using XR.SwapMaterial;
 using XR.Utility;
-using static XRServer;
+using XRServer;
 
 namespace XR.UndoRedo
 {

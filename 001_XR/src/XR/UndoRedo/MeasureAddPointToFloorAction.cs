@@ -6,7 +6,7 @@ namespace XR.UndoRedo
     using System.Threading.Tasks;
     using XR.SwapMaterial;
     using XR.Utility;
-    using static XRServer;
+    using XRServer;
 
     /// <summary>
     /// A single-mesh measurement, so it references only one component.

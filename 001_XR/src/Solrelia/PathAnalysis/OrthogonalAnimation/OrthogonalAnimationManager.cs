@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using Solrelia.InteractionMenu;
 using Solrelia.Minimap;
 using Solrelia.ModelManipulation;
-using DaltaRia.ProductionLayout;
-using DaltaRia.UndoRedo;
+using XR.ProductionLayout;
+using XR.UndoRedo;
 using UnityEngine;
 
 namespace Solrelia.PathAnalysis.OrthogonalAnimation

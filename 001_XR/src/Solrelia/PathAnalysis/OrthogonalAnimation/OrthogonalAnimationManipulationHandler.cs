@@ -1,5 +1,5 @@
 using Solrelia.ModelManipulation;
-using DaltaRia.ProductionLayout;
+using XR.ProductionLayout;
 using UnityEngine;
 
 namespace Solrelia.PathAnalysis.OrthogonalAnimation {

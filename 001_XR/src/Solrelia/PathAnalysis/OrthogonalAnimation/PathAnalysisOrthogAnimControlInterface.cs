@@ -1,5 +1,5 @@
 using Solrelia.PathAnalysis.OrthogonalAnimation;
-using DaltaRia.ProductionLayout;
+using XR.ProductionLayout;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,4 +1,4 @@
-using Tallafen.Guides.XR.General;
+using XR.General;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Tallafen.Guides.XR.General;
+using XR.General;
 using Solrelia.PointClouds;
 using UnityEngine;
 using UnityEngine.UI;

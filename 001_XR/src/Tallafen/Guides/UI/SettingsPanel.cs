@@ -1,4 +1,4 @@
-using Tallafen.Guides.XR.RoomTransition;
+using XR.RoomTransition;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
