@@ -19,23 +19,6 @@ using Solrelia.Panels;
 /// Each Mode should map to a high-level task in the app, and will require different single-panel icons to be enabled.
 /// Individual rows handle whether they should be active for the current Menu Mode, or hidden instead.
 /// </summary>
-public enum InteractionMenuMode
-{
-    NoInteraction,
-    SelectModel,
-    SingleUserGuides,
-    SingleUserLayouts,
-    MultiUserHostLayouts,
-    MultiUserClient,
-    MultiUserConnecting,
-    PanoramicImages
-}
-public enum InteractionMenuOverrideState
-{
-    None,
-    LayoutComponentManipulationAnalysis,
-    ComponentAnimationSetup
-}
 /// <summary>
 /// Singleton that places, fades and fills the floating menu. It keeps the current mode, the list of
 /// rows and the named exclusive toggle groups.

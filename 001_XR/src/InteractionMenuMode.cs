@@ -19,4 +19,22 @@ public enum InteractionMenuMode
     MultiUserConnecting,
 
     PanoramicImages,
+
+    // Read by older panels and handlers; MultiUserHostLayoutsLocked is set by LayoutBehaviour.
+    MultiUserHostLayoutsLocked,
+    MultiUserHostLayouts3DView,
+    MultiUserHostLayouts3DEdit,
+    MultiUserOperatorView,
+    MultiUserSupervisorView,
+    Menu,
+    ProductStructure,
+    ProductionLayout,
+    Collaboration,
+    BroadcastCollaboration,
+    PreTourMenu,
+    InTourMenu,
+    Pointer,
+    COMPOUND,
+    PLANT,
+    INTEGRATED,
 }

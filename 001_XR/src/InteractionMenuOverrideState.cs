@@ -5,5 +5,8 @@ public enum InteractionMenuOverrideState
 {
     None,
     LayoutComponentManipulationAnalysis,
-    ComponentAnimationSetup
+    ComponentAnimationSetup,
+    PhysicalGraphAnalysis,
+    FullClose,
+    PartialClose
 }

@@ -1728,7 +1728,7 @@ public class MultiUserManager : MonoBehaviour
     {
         if (_isLayoutExperience)
         {
-            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayout);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayouts);
         }
         else
         {

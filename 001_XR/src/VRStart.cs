@@ -832,7 +832,7 @@ public class VRStart : MonoBehaviour
             }
 
             modelContainer.localRotation = AssemblyManager.Instance.AxisRotation;
-            InteractionMenuManager.Instance.SetInteractionMenuMode(_view == ViewType.Layout ? InteractionMenuMode.ProductionLayout : InteractionMenuMode.ProductBuild);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(_view == ViewType.Layout ? InteractionMenuMode.SingleUserLayouts : InteractionMenuMode.SingleUserExperience);
         }
 
         // Set before the experience scene loads, so that scene's start-up code can read the

@@ -3,19 +3,6 @@ using System.Net;
 
 namespace XR.External
 {
-    /// <summary>
-    /// Des and Asc give the direction; the name part picks the server field.
-    /// </summary>
-    public enum SortType
-    {
-        NameDes,
-        NameAsc,
-        SizeAsc,
-        SizeDes,
-        DateAsc,
-        DateDes
-    }
-    
     public static class SortTypeHelper
     {
         /// <summary>

@@ -10,21 +10,6 @@ using Solrelia.Alignment;
 
 namespace XR.Measurement
 {
-    public enum MeasurementType
-    {
-        None,
-        PointToPoint,
-        Offset,
-        Floor,
-        Position
-    }
-
-    public enum MeasurementMode
-    {
-        CreateNode,
-        ModifyNode
-    }
-
     public abstract class BaseMeasurementBehaviour : MonoBehaviour, IMeasurementActionHandler
     {
         /// <summary>
@@ -418,7 +403,7 @@ namespace XR.Measurement
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Metric : MeasurementUnitType.Imperial;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Millimeters : MeasurementUnitType.Inches;
         }
 
         /// <summary>

@@ -43,7 +43,7 @@ namespace XR.Measurement
 
             switch (MeasurementConfiguration.DimensionUnits)
             {
-                case MeasurementUnitType.Millimetres:
+                case MeasurementUnitType.Millimeters:
                     conversionFactor = 1000f;
                     unitIdentifier = "mm";
                     break;

@@ -287,7 +287,7 @@ namespace XR.MultiUserClient
             
             // The platform icon is only ever switched on here and never switched off, so an
             // Unknown platform keeps the icon's prefab state.
-            if (data.devicePlatform != DevicePlatform.Unknown)
+            if (data.devicePlatform != DevicePlatform.None)
             {
                 devicePlatformImage.gameObject.SetActive(true);
             }

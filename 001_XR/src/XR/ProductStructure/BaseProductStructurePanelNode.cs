@@ -243,7 +243,7 @@ namespace XR.ProductStructure
         {
             switch (PairedNode.VisibilityState)
             {
-                case VisualState.Dismissed:
+                case VisualState.SomeChildrenVisible:
                 case VisualState.Hidden:
                     ShowNode(PairedNode.Transform.gameObject);
                     break;

@@ -1001,7 +1001,7 @@ namespace XR.ProductionLayout
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Inches : MeasurementUnitType.Millimetres;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Inches : MeasurementUnitType.Millimeters;
         }
 
         public void MultiSelectMode(bool isOn)
