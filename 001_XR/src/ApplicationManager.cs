@@ -50,6 +50,8 @@ public class ApplicationManager : IUserConfiguration
     private const string SHOW_AVATARS = "ShowAvatars";
     private const string CONTROLLER_TOOLTIPS = "ControllerTooltips";
     private const string POINTER_SMOOTHING_SETTING = "PointerSmoothingSetting";
+    private const string PLAYER_HEIGHT = "PlayerHeight";
+    private const string USING_METRIC = "UsingMetric";
     private SinglePanelManager _experienceUIManager;
 
     private Action<IGazeEnterExitHandler, IGazeRay> _modelGazeEnter;
@@ -342,6 +344,9 @@ public class ApplicationManager : IUserConfiguration
     public string EnableControllerTooltips => CONTROLLER_TOOLTIPS;
 
     public string ConfigFileOverride => CONFIG_FILE_OVERRIDE;
+
+    public string PlayerHeightString => PLAYER_HEIGHT;
+    public string UsingMetricString => USING_METRIC;
 
     /// <summary>
     /// The set of pre defined URLs, can be null
@@ -1503,6 +1508,15 @@ public class ApplicationManager : IUserConfiguration
         }
 
         PlayerPrefs.SetInt(pref, value);
+    }
+
+    /// <summary>
+    /// The VR build keeps no float setting (no player height), so every key is reported as not
+    /// handled and nothing is saved, as the other overloads do for keys they do not handle.
+    /// </summary>
+    public void UpdateSettingsProperty(string pref, float value)
+    {
+        Debug.LogError("PlayerPref " + pref + " isn't handled in UpdateSettingsProperty");
     }
 
     /// <summary>

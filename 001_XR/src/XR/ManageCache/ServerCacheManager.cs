@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using System.Collections.Generic;
-using Solrelia.PathAnalysis;
 using Rebranding;
 
 namespace XR.ManageCache
