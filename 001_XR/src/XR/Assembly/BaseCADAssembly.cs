@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Ionic.Zlib;
-using Netcode.Client;
 using UnityEngine;
 using XR.External;
 using XR.ModelLoad;
