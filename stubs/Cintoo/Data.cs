@@ -1,0 +1,49 @@
+// Stand-in for the Cintoo SDK's Cintoo.Data types: the plain data of scans and models as the SDK hands
+// them over (vertices with optional normal, colour and intensity; colours; optional values; poses).
+namespace Cintoo.Data
+{
+    public class Vector3<T>
+    {
+        public T x;
+        public T y;
+        public T z;
+
+        public Vector3() { }
+        public Vector3(T x, T y, T z) { this.x = x; this.y = y; this.z = z; }
+    }
+
+    public class Color<T>
+    {
+        public T red;
+        public T green;
+        public T blue;
+
+        public Color() { }
+        public Color(T red, T green, T blue) { this.red = red; this.green = green; this.blue = blue; }
+    }
+
+    /// <summary>A value that may be absent.</summary>
+    public struct Optional<T>
+    {
+        public bool hasValue;
+        public T value;
+
+        public Optional(T value) { hasValue = true; this.value = value; }
+    }
+
+    /// <summary>One vertex of a mesh part; normal, color and intensity are null where the source has none.</summary>
+    public class Vertex
+    {
+        public Vector3<float> position = new Vector3<float>();
+        public Vector3<float> normal;
+        public Color<byte> color;
+        public ushort? intensity;
+    }
+
+    /// <summary>Where a scan or model was placed when it was imported.</summary>
+    public class Pose
+    {
+        public Vector3<double> position = new Vector3<double>();
+        public Vector3<double> rotation = new Vector3<double>();
+    }
+}
