@@ -66,12 +66,15 @@ namespace Dissonance
 
         public ReadOnlyCollection<VoicePlayerState> Players => m_Players.AsReadOnly();
 
+        /// <summary>The capture component in use once started (one on this GameObject, else a BasicMicrophoneCapture added to it).</summary>
+        public IMicrophoneCapture MicrophoneCapture { get; private set; }
+
         public VoicePlayerState FindPlayer(string playerId) => m_Players.FirstOrDefault(p => p.Name == playerId);
 
         /// <summary>Stops and restarts the microphone capture with the current MicrophoneName.</summary>
         public void ResetMicrophoneCapture()
         {
-            var capture = GetComponent<BasicMicrophoneCapture>();
+            var capture = MicrophoneCapture;
             if (capture == null) return;
             if (capture.IsRecording) capture.StopCapture();
             capture.StartCapture(m_MicrophoneName);
@@ -82,8 +85,8 @@ namespace Dissonance
             if (string.IsNullOrEmpty(m_LocalPlayerName)) m_LocalPlayerName = Guid.NewGuid().ToString();
             IsStarted = true;
             m_Players.Add(new VoicePlayerState(m_LocalPlayerName, true));
-            var capture = GetComponent<BasicMicrophoneCapture>();
-            if (capture != null) capture.StartCapture(m_MicrophoneName);
+            MicrophoneCapture = GetComponent<IMicrophoneCapture>() ?? gameObject.AddComponent<BasicMicrophoneCapture>();
+            MicrophoneCapture.StartCapture(m_MicrophoneName);
         }
 
         void OnDestroy()

@@ -1,10 +1,18 @@
-// Stand-in for Dissonance Voice Chat's BasicMicrophoneCapture: the component that records the
-// microphone for voice chat. This machine has no microphone, so a capture never starts.
+// Stand-in for Dissonance Voice Chat's IMicrophoneCapture and BasicMicrophoneCapture: the component that
+// records the microphone for voice chat. This machine has no microphone, so a capture never starts.
 using UnityEngine;
 
 namespace Dissonance.Audio.Capture
 {
-    public class BasicMicrophoneCapture : MonoBehaviour
+    public interface IMicrophoneCapture
+    {
+        bool IsRecording { get; }
+        string Device { get; }
+        bool StartCapture(string name);
+        void StopCapture();
+    }
+
+    public class BasicMicrophoneCapture : MonoBehaviour, IMicrophoneCapture
     {
         public bool IsRecording { get; private set; }
         public string Device { get; private set; }
