@@ -43,7 +43,5 @@ namespace Cintoo.Data
     /// <summary>Where a scan or model was placed when it was imported.</summary>
     public class Pose
     {
-        public Vector3<double> position = new Vector3<double>();
-        public Vector3<double> rotation = new Vector3<double>();
     }
 }

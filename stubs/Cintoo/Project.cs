@@ -16,9 +16,7 @@ namespace Cintoo.Viewer.Project
 
     public class Tag
     {
-        public string id = string.Empty;
         public string dataId = string.Empty;
-        public string name = string.Empty;
     }
 
     /// <summary>What failed, as given to ProjectCallbacks.onError.</summary>

@@ -47,7 +47,5 @@ namespace Cintoo.Viewer.Scene
     /// <summary>The part of a project that is opened for viewing.</summary>
     public class Workzone
     {
-        public string id = string.Empty;
-        public string name = string.Empty;
     }
 }
