@@ -21,7 +21,6 @@ using Solrelia;
 using Solrelia.Utility.Model;
 using TMPro;
 using UnityEngine;
-using UnityEngine.XR.OpenXR.NativeTypes;
 using XR;
 using XR.Animation;
 using XR.Assembly;

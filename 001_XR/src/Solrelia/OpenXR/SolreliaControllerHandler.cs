@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.XR.ARSubsystems;
 using UnityEngine.XR.Interaction;
 using UnityEngine.XR.Interaction.Toolkit;
-using UnityEngine.XR.Interaction.Toolkit.Inputs.Simulation;
 using UnityEngine.XR.Interaction.Toolkit.Interactors;
 using XR.ProductionLayout;
 using GrabBehaviour = XR.ProductionLayout.GrabBehaviour;

@@ -6,7 +6,6 @@ namespace XR.CADModel
     using Solrelia.Minimap;
     using Solrelia.OpenXR;
     using UnityEngine;
-    using UnityEngine.SpatialTracking;
     using XR.Assembly;
     using XR.UndoRedo;
     using XR.Utility;
