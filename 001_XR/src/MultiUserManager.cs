@@ -34,6 +34,7 @@ using XR.Visibility;
 using XR.Measurement;
 using XRServer;
 using NGOArrayExtensions = XRServer.NGOStringExtensions;
+using AsyncOperation = UnityEngine.AsyncOperation;
 using System.Threading;
 
 [RequireComponent(typeof(AudioSource))]

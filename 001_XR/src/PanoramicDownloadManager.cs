@@ -11,7 +11,6 @@ using XR.General;
 using XR.External;
 
 using Debug     = UnityEngine.Debug;
-using Directory = UnityEngine.Windows.Directory;
 
 /// <summary>
 /// Downloads a panoramic package to _packagePath, follows its progress by polling the file's size

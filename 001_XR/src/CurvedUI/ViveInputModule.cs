@@ -1,7 +1,6 @@
 using System;
 using UnityEngine.Events;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 
 namespace CurvedUI

@@ -2,7 +2,6 @@ using XR;
 using XR.Animation;
 using XR.External;
 using UnityEngine;
-using UnityEngine.Playables;
 
 namespace TS_Shrinkwrap
 {

@@ -34,6 +34,20 @@ namespace UnityEngine
             return Array.IndexOf(keys, key);
         }
 
+        /// <summary>Gives the key one tangent from the slopes to its neighbours: weight 0 averages them, -1 and 1 take the next or the previous.</summary>
+        public void SmoothTangents(int index, float weight)
+        {
+            if (index < 0 || index >= keys.Length) return;
+            var key = keys[index];
+            bool hasPrev = index > 0, hasNext = index < keys.Length - 1;
+            float m1 = hasPrev ? Slope(keys[index - 1], key) : 0f;
+            float m2 = hasNext ? Slope(key, keys[index + 1]) : 0f;
+            float tangent = hasPrev && hasNext ? (1f + weight) * 0.5f * m1 + (1f - weight) * 0.5f * m2 : hasPrev ? m1 : m2;
+            key.inTangent = key.outTangent = tangent;
+            keys[index] = key;
+        }
+        static float Slope(Keyframe a, Keyframe b) => b.time - a.time == 0f ? 0f : (b.value - a.value) / (b.time - a.time);
+
         /// <summary>Cubic Hermite interpolation between the keys around the time, clamped at the ends.</summary>
         public float Evaluate(float time)
         {

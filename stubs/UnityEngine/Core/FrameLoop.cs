@@ -1,7 +1,7 @@
 // The stand-in's own entry beside Unity's API: the frame loop that Unity's player runs. The start and the
 // tests call Step/Run to advance frames. Each frame: time advances by a fixed step, posted await
 // continuations run, then Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, end-of-frame
-// coroutines and the deferred Destroy calls, in Unity's order.
+// coroutines and the deferred Destroy calls, in Unity's order; Application.onBeforeRender after LateUpdate.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -72,6 +72,7 @@ namespace UnityEngine
             RunInvokes();
             s_Context.RunPending();
             foreach (var b in Live()) if (b.m_Started && b.isActiveAndEnabled) b.CallMessage("LateUpdate");
+            Application.CallBeforeRender();
             ResumeCoroutines(endOfFrame: true);
             RunDestroys();
             SceneManagement.SceneManager.CompletePendingLoads();
@@ -117,6 +118,7 @@ namespace UnityEngine
             Time.frameCount = 0;
             Time.timeScale = 1f;
             Time.LevelLoadTime = 0f;
+            Application.ResetState();
             SceneManagement.SceneManager.ResetScenes();
         }
 

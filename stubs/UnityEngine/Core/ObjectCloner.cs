@@ -46,8 +46,20 @@ namespace UnityEngine
 
         internal static Object CloneAsset(Object original)
         {
-            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-            CopyFields(original, copy, new Dictionary<Object, Object> { [original] = copy }, typeof(Object));
+            // Assets that keep their data in private fields are copied by their own copy constructors.
+            Object copy = original switch
+            {
+                Material material => new Material(material),
+                Mesh mesh => mesh.Copy(),
+                RenderTexture rt => new RenderTexture(rt.width, rt.height, rt.depth, rt.format) { antiAliasing = rt.antiAliasing, useMipMap = rt.useMipMap, dimension = rt.dimension },
+                Texture2D texture => texture.Copy(),
+                _ => null
+            };
+            if (copy == null)
+            {
+                copy = (Object)Activator.CreateInstance(original.GetType(), true);
+                CopyFields(original, copy, new Dictionary<Object, Object> { [original] = copy }, typeof(Object));
+            }
             copy.name = original.name + "(Clone)";
             if (copy is ScriptableObject so) so.SendMessageIfPresent("OnEnable");
             return copy;

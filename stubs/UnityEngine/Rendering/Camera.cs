@@ -144,6 +144,9 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
+        public Experimental.Rendering.GraphicsFormat graphicsFormat => GraphicsFormatUtility.FromRenderTextureFormat(format);
+        /// <summary>Would draw this cubemap as an equirectangular image; nothing is rendered, so the target keeps its contents.</summary>
+        public void ConvertToEquirect(RenderTexture equirect, Camera.MonoOrStereoscopicEye eye = Camera.MonoOrStereoscopicEye.Mono) { }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;

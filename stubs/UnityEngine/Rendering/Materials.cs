@@ -1,5 +1,5 @@
 // Stand-in for Unity's UnityEngine.Shader and Material: a material keeps its shader, colour, textures,
-// keywords and named properties; nothing is drawn.
+// keywords and named properties, Shader its global properties and keywords; nothing is drawn.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -28,6 +28,14 @@ namespace UnityEngine
         }
         public int renderQueue => 2000;
         public bool isSupported => true;
+
+        // Global shader properties and keywords: kept as set; nothing reads them but the shaders.
+        static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
+        static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
+        public static void SetGlobalVector(string name, Vector4 value) { lock (s_Globals) s_Globals[name] = value; }
+        public static void SetGlobalFloat(string name, float value) { lock (s_Globals) s_Globals[name] = value; }
+        public static void EnableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Add(keyword); }
+        public static void DisableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Remove(keyword); }
     }
 
     public class Material : Object

@@ -53,6 +53,9 @@ namespace UnityEngine
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
+        /// <summary>Sends the materials' emission to global illumination: none is computed, so nothing to send.</summary>
+        public void UpdateGIMaterials() { }
+
         public virtual Bounds localBounds => new Bounds(Vector3.zero, Vector3.zero);
 
         /// <summary>The world-space box around the local bounds.</summary>
@@ -149,6 +152,7 @@ namespace UnityEngine
     public class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
+        public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public bool emitting { get; set; } = true;

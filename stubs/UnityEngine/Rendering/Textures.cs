@@ -33,7 +33,17 @@ namespace UnityEngine
             m_Pixels = new Color[Math.Max(0, width * height)];
         }
 
+        public Texture2D(int width, int height, Experimental.Rendering.GraphicsFormat format, int mipCount, Experimental.Rendering.TextureCreationFlags flags)
+            : this(width, height, GraphicsFormatUtility.ToTextureFormat(format), mipCount > 1) { }
+
         public TextureFormat format { get; private set; }
+        internal Texture2D Copy()
+        {
+            var copy = new Texture2D(width, height, format, false) { wrapMode = wrapMode, filterMode = filterMode, anisoLevel = anisoLevel };
+            copy.m_Pixels = (Color[])m_Pixels.Clone();
+            copy.m_EncodedData = (byte[])m_EncodedData?.Clone();
+            return copy;
+        }
         public static Texture2D whiteTexture => Filled(Color.white);
         public static Texture2D blackTexture => Filled(Color.black);
         static Texture2D Filled(Color c)

@@ -4,7 +4,6 @@ using UnityEngine;
 using Solrelia.InteractionMenu;
 using Solrelia.OpenXR;
 using Solrelia.PointClouds;
-using UnityEngine.Android;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;

@@ -1,6 +1,5 @@
 using TMPro;
 using UnityEngine;
-using UnityEngine.SubsystemsImplementation;
 using UnityEngine.UI;
 
 namespace XR.Waypoints

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using Tallafen.Guides.UI;
 using UnityEngine;
-using UnityEngine.Audio;
 using Microphone = UnityEngine.Microphone;
 using Application = UnityEngine.Application;
 using XR.MediaCapture;
