@@ -1729,7 +1729,7 @@ public class MultiUserManager : MonoBehaviour
     {
         if (_isLayoutExperience)
         {
-            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayout);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayouts);
         }
         else
         {

@@ -15,7 +15,6 @@ using XR.CADModel;
 using XR.External;
 using XR.General;
 using XR.Measurement;
-using XR.Panels.DataPanel;
 using XR.ProductionLayout;
 using XR.ProductStructure;
 using XR.QRCodes;
@@ -833,7 +832,7 @@ public class VRStart : MonoBehaviour
             }
 
             modelContainer.localRotation = AssemblyManager.Instance.AxisRotation;
-            InteractionMenuManager.Instance.SetInteractionMenuMode(_view == ViewType.Layout ? InteractionMenuMode.ProductionLayout : InteractionMenuMode.ProductBuild);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(_view == ViewType.Layout ? InteractionMenuMode.SingleUserLayouts : InteractionMenuMode.SingleUserExperience);
         }
 
         // Set before the experience scene loads, so that scene's start-up code can read the

@@ -7,25 +7,9 @@ using XR.UI;
 using XR.UndoRedo;
 using XR.Visibility;
 using Solrelia.Alignment;
-using XR.Core;
 
 namespace XR.Measurement
 {
-    public enum MeasurementType
-    {
-        None,
-        PointToPoint,
-        Offset,
-        Floor,
-        Position
-    }
-
-    public enum MeasurementMode
-    {
-        CreateNode,
-        ModifyNode
-    }
-
     public abstract class BaseMeasurementBehaviour : MonoBehaviour, IMeasurementActionHandler
     {
         /// <summary>
@@ -419,7 +403,7 @@ namespace XR.Measurement
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Metric : MeasurementUnitType.Imperial;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Millimeters : MeasurementUnitType.Inches;
         }
 
         /// <summary>

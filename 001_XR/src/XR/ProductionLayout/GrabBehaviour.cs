@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using XR.ProductionLayout.ComponentManipulationAnalysis;
-using XR.ProductionLayout.Assembly;
 using XR.ProductStructure;
 using Solrelia.OpenXR;
 using Solrelia.InteractionMenu;
@@ -13,11 +12,9 @@ using XR.QuadTree;
 using XR.UndoRedo;
 using XR.Utility;
 using UnityEngine;
-using WindowsInput.Native;
 using Varjo.XR;
-using Application = Solrelia.Application;
 using XR.MultiUserClient;
-using GroupingManager = XR.ProductionLayout.Assembly.GroupingManager;
+using GroupingManager = XR.ProductionLayout.GroupingManager;
 
 namespace XR.ProductionLayout
 {
