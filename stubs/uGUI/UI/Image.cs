@@ -1,0 +1,182 @@
+// Stand-in for Unity's uGUI package (UnityEngine.UI.Image, RawImage): the sprite or texture a UI element shows
+// with its fill, type and aspect settings, its natural size for layout and SetNativeSize, and the alpha hit
+// test read from the sprite's pixels. Nothing is drawn.
+namespace UnityEngine.UI
+{
+    public class Image : MaskableGraphic, ICanvasRaycastFilter, ILayoutElement
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum OriginHorizontal { Left, Right }
+        public enum OriginVertical { Bottom, Top }
+        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
+        public enum Origin180 { Bottom, Left, Top, Right }
+        public enum Origin360 { Bottom, Right, Top, Left }
+
+        [SerializeField] Sprite m_Sprite;
+        [System.NonSerialized] Sprite m_OverrideSprite;
+        [SerializeField] Type m_Type = Type.Simple;
+        [SerializeField] bool m_PreserveAspect;
+        [SerializeField] bool m_FillCenter = true;
+        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
+        [Range(0, 1)] [SerializeField] float m_FillAmount = 1f;
+        [SerializeField] bool m_FillClockwise = true;
+        [SerializeField] int m_FillOrigin;
+        [SerializeField] bool m_UseSpriteMesh;
+        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
+        float m_AlphaHitTestMinimumThreshold;
+
+        protected Image() { }
+
+        public Sprite sprite
+        {
+            get => m_Sprite;
+            set
+            {
+                if (m_Sprite == value) return;
+                m_Sprite = value;
+                SetAllDirty();
+            }
+        }
+        public Sprite overrideSprite
+        {
+            get => activeSprite;
+            set
+            {
+                if (m_OverrideSprite == value) return;
+                m_OverrideSprite = value;
+                SetAllDirty();
+            }
+        }
+        Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
+
+        public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
+        public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect == value) return; m_PreserveAspect = value; SetVerticesDirty(); } }
+        public bool fillCenter { get => m_FillCenter; set { if (m_FillCenter == value) return; m_FillCenter = value; SetVerticesDirty(); } }
+        public FillMethod fillMethod { get => m_FillMethod; set { if (m_FillMethod == value) return; m_FillMethod = value; m_FillOrigin = 0; SetVerticesDirty(); } }
+        public float fillAmount
+        {
+            get => m_FillAmount;
+            set
+            {
+                float v = Mathf.Clamp01(value);
+                if (m_FillAmount == v) return;
+                m_FillAmount = v;
+                SetVerticesDirty();
+            }
+        }
+        public bool fillClockwise { get => m_FillClockwise; set { if (m_FillClockwise == value) return; m_FillClockwise = value; SetVerticesDirty(); } }
+        public int fillOrigin { get => m_FillOrigin; set { if (m_FillOrigin == value) return; m_FillOrigin = value; SetVerticesDirty(); } }
+        public bool useSpriteMesh { get => m_UseSpriteMesh; set { if (m_UseSpriteMesh == value) return; m_UseSpriteMesh = value; SetVerticesDirty(); } }
+        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
+        public float alphaHitTestMinimumThreshold { get => m_AlphaHitTestMinimumThreshold; set => m_AlphaHitTestMinimumThreshold = value; }
+        public bool hasBorder => false;
+
+        public override Texture mainTexture
+        {
+            get
+            {
+                if (activeSprite != null && activeSprite.texture != null) return activeSprite.texture;
+                return m_Material != null && m_Material.mainTexture != null ? m_Material.mainTexture : s_WhiteTexture2D;
+            }
+        }
+
+        /// <summary>Sprite pixels per canvas unit.</summary>
+        public float pixelsPerUnit
+        {
+            get
+            {
+                float spritePixelsPerUnit = activeSprite != null ? activeSprite.pixelsPerUnit : 100f;
+                var c = canvas;
+                float reference = c != null ? c.referencePixelsPerUnit : 100f;
+                return spritePixelsPerUnit / reference;
+            }
+        }
+
+        /// <summary>Sizes the rect to the sprite's pixel size.</summary>
+        public override void SetNativeSize()
+        {
+            if (activeSprite == null) return;
+            float w = activeSprite.rect.width / pixelsPerUnit;
+            float h = activeSprite.rect.height / pixelsPerUnit;
+            rectTransform.anchorMax = rectTransform.anchorMin;
+            rectTransform.sizeDelta = new Vector2(w, h);
+            SetAllDirty();
+        }
+
+        public virtual void CalculateLayoutInputHorizontal() { }
+        public virtual void CalculateLayoutInputVertical() { }
+        public virtual float minWidth => 0f;
+        public virtual float preferredWidth => activeSprite == null ? 0f : activeSprite.rect.width / pixelsPerUnit;
+        public virtual float flexibleWidth => -1f;
+        public virtual float minHeight => 0f;
+        public virtual float preferredHeight => activeSprite == null ? 0f : activeSprite.rect.height / pixelsPerUnit;
+        public virtual float flexibleHeight => -1f;
+        public virtual int layoutPriority => 0;
+
+        /// <summary>With a hit-test threshold set, only points where the sprite's alpha reaches it count as hits.</summary>
+        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera)
+        {
+            if (m_AlphaHitTestMinimumThreshold <= 0f) return true;
+            if (m_AlphaHitTestMinimumThreshold > 1f) return false;
+            var s = activeSprite;
+            if (s == null || s.texture == null) return true;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, screenPoint, eventCamera, out Vector2 local)) return false;
+            Rect r = rectTransform.rect;
+            float u = (local.x - r.x) / r.width, v = (local.y - r.y) / r.height;
+            int x = Mathf.FloorToInt(s.rect.x + u * s.rect.width), y = Mathf.FloorToInt(s.rect.y + v * s.rect.height);
+            return s.texture.GetPixel(x, y).a >= m_AlphaHitTestMinimumThreshold;
+        }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        [SerializeField] Texture m_Texture;
+        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
+
+        protected RawImage() { }
+
+        public override Texture mainTexture
+        {
+            get
+            {
+                if (m_Texture != null) return m_Texture;
+                return m_Material != null && m_Material.mainTexture != null ? m_Material.mainTexture : s_WhiteTexture2D;
+            }
+        }
+
+        public Texture texture
+        {
+            get => m_Texture;
+            set
+            {
+                if (m_Texture == value) return;
+                m_Texture = value;
+                SetVerticesDirty();
+                SetMaterialDirty();
+            }
+        }
+
+        public Rect uvRect
+        {
+            get => m_UVRect;
+            set
+            {
+                if (m_UVRect == value) return;
+                m_UVRect = value;
+                SetVerticesDirty();
+            }
+        }
+
+        /// <summary>Sizes the rect to the shown part of the texture in pixels.</summary>
+        public override void SetNativeSize()
+        {
+            Texture tex = mainTexture;
+            if (tex == null) return;
+            int w = Mathf.RoundToInt(tex.width * uvRect.width);
+            int h = Mathf.RoundToInt(tex.height * uvRect.height);
+            rectTransform.anchorMax = rectTransform.anchorMin;
+            rectTransform.sizeDelta = new Vector2(w, h);
+        }
+    }
+}
