@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
 
 namespace XR.ProductionLayout
 {

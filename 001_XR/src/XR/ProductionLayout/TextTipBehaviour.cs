@@ -1,7 +1,6 @@
 using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
 using XR.General;
 
 namespace XR.ProductionLayout
