@@ -10,6 +10,7 @@ namespace MeshLineRenderer
 		FlatRibbon,
 		Triangle,
 		Square,
-		Circle
+		Circle,
+		Hexagon
 	}
 }
