@@ -11,7 +11,6 @@ using System.Runtime.InteropServices.ComTypes;
 using Solrelia;
 using TMPro;
 using UnityEngine;
-using UnityEngine.XR.OpenXR.NativeTypes;
 using XR;
 using XR.Animation;
 using XR.Assembly;
