@@ -38,11 +38,11 @@ namespace UnityEngine
 
         /// <summary>Writable per-user data of the app: created on first use.</summary>
         public static string persistentDataPath => Ensure(Path.Combine(Root, CompanyName, ProductName));
-        /// <summary>The app's data folder (as &lt;product&gt;_Data beside a player); nothing is shipped in it.</summary>
-        public static string dataPath => RootIsSet
+        /// <summary>The app's data folder (as &lt;product&gt;_Data beside a player's executable); nothing is shipped in it.</summary>
+        static string DataPath => RootIsSet
             ? Path.Combine(Root, CompanyName, ProductName + "_Data")
             : Path.Combine(AppContext.BaseDirectory, ProductName + "_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string streamingAssetsPath => Path.Combine(DataPath, "StreamingAssets");
 
         public static string version
         {

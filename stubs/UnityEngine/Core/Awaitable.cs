@@ -21,12 +21,19 @@ namespace UnityEngine
 
         public bool IsCompleted { get { lock (m_Lock) return m_Completed; } }
 
+        // A thread switch: the continuation, once given, is completed and run on the target thread.
+        Action<Action> m_Switch;
+
         /// <summary>Continues on the main thread: at once when already there, else on the next frame-loop pass.</summary>
         public static Awaitable MainThreadAsync()
         {
             var awaitable = new Awaitable();
             if (FrameLoop.IsMainThread) awaitable.SetResult();
-            else FrameLoop.MainThreadSynchronizationContext.Post(_ => awaitable.SetResult(), null);
+            else
+            {
+                var context = FrameLoop.MainThreadSynchronizationContext;
+                awaitable.m_Switch = run => context.Post(_ => run(), null);
+            }
             return awaitable;
         }
 
@@ -35,7 +42,7 @@ namespace UnityEngine
         {
             var awaitable = new Awaitable();
             if (!FrameLoop.IsMainThread) awaitable.SetResult();
-            else ThreadPool.QueueUserWorkItem(_ => awaitable.SetResult());
+            else awaitable.m_Switch = run => ThreadPool.QueueUserWorkItem(_ => run());
             return awaitable;
         }
 
@@ -58,13 +65,25 @@ namespace UnityEngine
 
         internal void OnCompleted(Action continuation)
         {
+            Action<Action> threadSwitch;
             lock (m_Lock)
             {
-                if (!m_Completed)
+                threadSwitch = m_Switch;
+                m_Switch = null;
+                if (threadSwitch == null && !m_Completed)
                 {
                     m_Continuation += continuation;
                     return;
                 }
+            }
+            if (threadSwitch != null)
+            {
+                threadSwitch(() =>
+                {
+                    SetResult();
+                    continuation();
+                });
+                return;
             }
             continuation();
         }
