@@ -30,9 +30,11 @@ namespace UnityEngine
         }
         static bool RootIsSet => !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XR_DATA_PATH"));
 
+        static readonly HashSet<string> s_Created = new HashSet<string>();
         static string Ensure(string path)
         {
-            Directory.CreateDirectory(path);
+            lock (s_Created)
+                if (s_Created.Add(path)) Directory.CreateDirectory(path);
             return path;
         }
 
@@ -99,14 +101,20 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>A stable id of this machine and user: a hash of the machine and user names, as Unity's is a hash of hardware ids.</summary>
+        /// <summary>A stable id of this machine: the SHA-1 of the system's machine id (or else the machine name), as Unity's is a hash of hardware ids.</summary>
         public static string deviceUniqueIdentifier
         {
             get
             {
-                using var sha = SHA1.Create();
-                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName));
-                return Convert.ToHexString(hash).ToLowerInvariant();
+                string id = Environment.MachineName;
+                try
+                {
+                    string machineId = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : "";
+                    if (machineId.Length > 0) id = machineId;
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(id))).ToLowerInvariant();
             }
         }
         public static int processorCount => Environment.ProcessorCount;

@@ -49,7 +49,7 @@ namespace UnityEngine
         internal void SetResult() => Complete(null);
         internal void SetException(Exception exception) => Complete(ExceptionDispatchInfo.Capture(exception));
 
-        protected void Complete(ExceptionDispatchInfo exception)
+        void Complete(ExceptionDispatchInfo exception)
         {
             Action continuation;
             lock (m_Lock)

@@ -14,7 +14,7 @@ namespace UnityEngine.Video
 #pragma warning restore CS0067
         public event ErrorEventHandler errorReceived;
 
-        public string url { get; set; }
+        public string url { get; set; } = "";
         public bool skipOnDrop { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
         public Texture texture => null;
