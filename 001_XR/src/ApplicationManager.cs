@@ -3,30 +3,18 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using ModelLoadAssembly;
 using Solrelia.BootFiles;
-using Solrelia.DissonanceVOIP;
-using Solrelia.InputSplines;
 using Solrelia.InteractionMenu;
-using Solrelia.Localisation;
 using Solrelia.OpenXR;
-using Solrelia.Projection;
-using Solrelia.Projection.CMR;
-using Solrelia.Projector;
-using Solrelia.SceneMenu;
-using Solrelia.Snapdragon;
 using Ionic.Zip;
 using System.Runtime.InteropServices.ComTypes;
 using Solrelia;
-using Solrelia.Utility.Model;
 using TMPro;
 using UnityEngine;
-using UnityEngine.XR.OpenXR.NativeTypes;
 using XR;
 using XR.Animation;
 using XR.Assembly;
 using XR.CADModel;
-using XR.Collaboration;
 using XR.Comments;
 using XR.External;
 using XR.General;
@@ -37,13 +25,9 @@ using XR.MetaData;
 using XR.MultiUserClient;
 using XR.ProductionLayout;
 using XR.SnapshotSequence;
-using XR.Snipping;
-using XR.Swapper;
 using XR.Utility;
-using ActionType = XR.MultiUserClient.ActionType;
 using Application = UnityEngine.Application;
 using Debug = UnityEngine.Debug;
-using Logger = XR.Utility.Logger;
 using Vector3 = UnityEngine.Vector3;
 
 // Application Manager
@@ -65,6 +49,8 @@ public class ApplicationManager : IUserConfiguration
     private const string SHOW_AVATARS = "ShowAvatars";
     private const string CONTROLLER_TOOLTIPS = "ControllerTooltips";
     private const string POINTER_SMOOTHING_SETTING = "PointerSmoothingSetting";
+    private const string PLAYER_HEIGHT = "PlayerHeight";
+    private const string USING_METRIC = "UsingMetric";
     private SinglePanelManager _experienceUIManager;
 
     private Action<IGazeEnterExitHandler, IGazeRay> _modelGazeEnter;
@@ -357,6 +343,9 @@ public class ApplicationManager : IUserConfiguration
     public string EnableControllerTooltips => CONTROLLER_TOOLTIPS;
 
     public string ConfigFileOverride => CONFIG_FILE_OVERRIDE;
+
+    public string PlayerHeightString => PLAYER_HEIGHT;
+    public string UsingMetricString => USING_METRIC;
 
     /// <summary>
     /// The set of pre defined URLs, can be null
@@ -1518,6 +1507,15 @@ public class ApplicationManager : IUserConfiguration
         }
 
         PlayerPrefs.SetInt(pref, value);
+    }
+
+    /// <summary>
+    /// The VR build keeps no float setting (no player height), so every key is reported as not
+    /// handled and nothing is saved, as the other overloads do for keys they do not handle.
+    /// </summary>
+    public void UpdateSettingsProperty(string pref, float value)
+    {
+        Debug.LogError("PlayerPref " + pref + " isn't handled in UpdateSettingsProperty");
     }
 
     /// <summary>

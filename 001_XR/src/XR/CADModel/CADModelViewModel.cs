@@ -2,11 +2,9 @@ namespace XR.CADModel
 {
     using General;
     using MultiUserClient;
-    using Solrelia.MixedReality.ScenarioManagement.Visualisation;
     using Solrelia.Minimap;
     using Solrelia.OpenXR;
     using UnityEngine;
-    using UnityEngine.SpatialTracking;
     using XR.Assembly;
     using XR.UndoRedo;
     using XR.Utility;
