@@ -30,11 +30,9 @@ namespace UnityEngine
         }
         static bool RootIsSet => !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("XR_DATA_PATH"));
 
-        static readonly HashSet<string> s_Created = new HashSet<string>();
         static string Ensure(string path)
         {
-            lock (s_Created)
-                if (s_Created.Add(path)) Directory.CreateDirectory(path);
+            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
             return path;
         }
 

@@ -44,6 +44,7 @@ namespace UnityEngine
 
         static void Write()
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(s_LoadedFrom));
             string tmp = s_LoadedFrom + ".tmp";
             File.WriteAllText(tmp, JsonSerializer.Serialize(s_Store, s_Json));
             File.Move(tmp, s_LoadedFrom, true);
