@@ -14,7 +14,7 @@ namespace UnityEngine
     public static partial class Application
     {
         internal const string CompanyName = "DefaultCompany";
-        internal const string ProductName = "SpinFire XR - Desktop";
+        internal const string ProductName = "XR";
         static readonly List<string> s_OpenedUrls = new List<string>();
 
         static string Root
