@@ -29,7 +29,7 @@ namespace UnityEngine.EventSystems
                     s_EventSystems.RemoveAt(index);
                     s_EventSystems.Insert(0, value);
                 }
-                else if (index < 0 && value != null) s_EventSystems.Insert(0, value);
+                else if (index < 0) Debug.LogError("Failed setting EventSystem.current to unknown EventSystem " + value);
             }
         }
 

@@ -1,23 +1,12 @@
-// Stand-in for Unity's uGUI package (UnityEngine.UI.Graphic, MaskableGraphic, ICanvasElement, CanvasUpdate):
+// Stand-in for Unity's uGUI package (UnityEngine.UI.Graphic, MaskableGraphic, ICanvasRaycastFilter, IMaterialModifier):
 // a UI element's colour, material and raycast settings, its canvas and CanvasRenderer, the colour cross-fades
-// (tweened on the CanvasRenderer) and the dirty flags that ask for a layout rebuild. No mesh is built.
+// (tweened on the CanvasRenderer), and the dirty notices (a layout one asks for a layout rebuild). No mesh is built.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI.CoroutineTween;
 
 namespace UnityEngine.UI
 {
-    public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
-
-    public interface ICanvasElement
-    {
-        void Rebuild(CanvasUpdate executing);
-        Transform transform { get; }
-        void LayoutComplete();
-        void GraphicUpdateComplete();
-        bool IsDestroyed();
-    }
-
     public interface ICanvasRaycastFilter
     {
         bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera);
@@ -26,7 +15,7 @@ namespace UnityEngine.UI
     [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
-    public abstract class Graphic : UIBehaviour, ICanvasElement
+    public abstract class Graphic : UIBehaviour
     {
         static Material s_DefaultUI;
         static Texture2D s_WhiteTexture;
@@ -36,9 +25,6 @@ namespace UnityEngine.UI
         [SerializeField] bool m_RaycastTarget = true;
         [SerializeField] Vector4 m_RaycastPadding;
 
-        [System.NonSerialized] protected bool m_VertsDirty;
-        [System.NonSerialized] protected bool m_MaterialDirty;
-        [System.NonSerialized] bool m_LayoutDirty;
         [System.NonSerialized] UnityAction m_OnDirtyLayoutCallback;
         [System.NonSerialized] UnityAction m_OnDirtyVertsCallback;
         [System.NonSerialized] UnityAction m_OnDirtyMaterialCallback;
@@ -122,7 +108,6 @@ namespace UnityEngine.UI
         public virtual void SetLayoutDirty()
         {
             if (!IsActive()) return;
-            m_LayoutDirty = true;
             LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
             m_OnDirtyLayoutCallback?.Invoke();
         }
@@ -130,14 +115,12 @@ namespace UnityEngine.UI
         public virtual void SetVerticesDirty()
         {
             if (!IsActive()) return;
-            m_VertsDirty = true;
             m_OnDirtyVertsCallback?.Invoke();
         }
 
         public virtual void SetMaterialDirty()
         {
             if (!IsActive()) return;
-            m_MaterialDirty = true;
             m_OnDirtyMaterialCallback?.Invoke();
         }
 
@@ -147,18 +130,6 @@ namespace UnityEngine.UI
         public void UnregisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback -= action;
         public void RegisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback += action;
         public void UnregisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback -= action;
-
-        /// <summary>Nothing is drawn: a rebuild clears the dirty flags.</summary>
-        public virtual void Rebuild(CanvasUpdate update)
-        {
-            if (update == CanvasUpdate.PreRender)
-            {
-                m_VertsDirty = false;
-                m_MaterialDirty = false;
-            }
-        }
-        public virtual void LayoutComplete() => m_LayoutDirty = false;
-        public virtual void GraphicUpdateComplete() { }
 
         protected override void OnEnable()
         {
@@ -256,23 +227,8 @@ namespace UnityEngine.UI
         Material GetModifiedMaterial(Material baseMaterial);
     }
 
-    public interface IMaskable
-    {
-        void RecalculateMasking();
-    }
-
-    public interface IClippable
-    {
-        GameObject gameObject { get; }
-        void RecalculateClipping();
-        RectTransform rectTransform { get; }
-        void Cull(Rect clipRect, bool validRect);
-        void SetClipRect(Rect value, bool validRect);
-        void SetClipSoftness(Vector2 clipSoftness);
-    }
-
     /// <summary>A graphic that masks (Mask) and clipping rectangles (RectMask2D) above it can hide.</summary>
-    public abstract class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
+    public abstract class MaskableGraphic : Graphic, IMaterialModifier
     {
         [SerializeField] bool m_Maskable = true;
         [System.NonSerialized] bool m_Culled;
@@ -314,9 +270,6 @@ namespace UnityEngine.UI
             return new Rect(corners[0].x, corners[0].y, corners[2].x - corners[0].x, corners[2].y - corners[0].y);
         }
 
-        public virtual void SetClipRect(Rect clipRect, bool validRect) { }
-        public virtual void SetClipSoftness(Vector2 clipSoftness) { }
-        public virtual void RecalculateClipping() { }
         public virtual void RecalculateMasking() => SetMaterialDirty();
     }
 }

@@ -85,20 +85,10 @@ namespace UnityEngine.UI
         }
     }
 
-    public class LayoutRebuilder : ICanvasElement
+    public class LayoutRebuilder
     {
         static readonly List<RectTransform> s_Pending = new List<RectTransform>();
         static bool s_Hooked;
-        RectTransform m_ToRebuild;
-
-        public Transform transform => m_ToRebuild;
-        public bool IsDestroyed() => m_ToRebuild == null;
-        public void Rebuild(CanvasUpdate executing)
-        {
-            if (executing == CanvasUpdate.Layout) ForceRebuildLayoutImmediate(m_ToRebuild);
-        }
-        public void LayoutComplete() { }
-        public void GraphicUpdateComplete() { }
 
         static bool Enabled(Component c) => c != null && (!(c is Behaviour b) || b.isActiveAndEnabled);
 
