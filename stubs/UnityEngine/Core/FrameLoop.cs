@@ -1,7 +1,7 @@
 // The stand-in's own entry beside Unity's API: the frame loop that Unity's player runs. The start and the
 // tests call Step/Run to advance frames. Each frame: time advances by a fixed step, posted await
-// continuations run, then Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, end-of-frame
-// coroutines and the deferred Destroy calls, in Unity's order.
+// continuations run, then Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, the canvases' update
+// (Canvas.willRenderCanvases), end-of-frame coroutines and the deferred Destroy calls, in Unity's order.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -72,6 +72,7 @@ namespace UnityEngine
             RunInvokes();
             s_Context.RunPending();
             foreach (var b in Live()) if (b.m_Started && b.isActiveAndEnabled) b.CallMessage("LateUpdate");
+            Canvas.ForceUpdateCanvases();
             ResumeCoroutines(endOfFrame: true);
             RunDestroys();
             SceneManagement.SceneManager.CompletePendingLoads();

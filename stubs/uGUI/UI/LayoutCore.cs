@@ -1,8 +1,8 @@
 // Stand-in for Unity's uGUI package (UnityEngine.UI layout core: ILayoutElement, ILayoutController,
 // ILayoutGroup, ILayoutSelfController, ILayoutIgnorer, LayoutUtility, LayoutRebuilder): layout is computed for
 // real from the layout elements of each rect. A rebuild first computes the inputs from the leaves up, then
-// sets sizes and positions from the root down, horizontal axis first. Marked rebuilds run on the next frame
-// (or at Canvas.ForceUpdateCanvases).
+// sets sizes and positions from the root down, horizontal axis first. Marked rebuilds run when the canvases
+// update (Canvas.willRenderCanvases: after LateUpdate each frame, or at Canvas.ForceUpdateCanvases).
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -158,7 +158,6 @@ namespace UnityEngine.UI
             if (!s_Hooked)
             {
                 s_Hooked = true;
-                FrameLoop.OnEveryFrame(RebuildPending);
                 Canvas.willRenderCanvases += RebuildPending;
             }
         }
