@@ -422,7 +422,7 @@ namespace Solrelia.Minimap
         {
             // Renders happen only while the panel is open; the camera is rendered manually instead
             // of every frame.
-            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Opened)
+            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Maximised)
             {
                 // render targets if necessary to prepare for vector indicators
                 if (OnBeforeMinimapRender != null)
@@ -513,7 +513,7 @@ namespace Solrelia.Minimap
         // user can move at much lower framerate)
         private void UpdateLiveMapElements()
         {
-            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Opened)
+            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Maximised)
             {
                 if (_playerElement != null)
                 {
@@ -538,7 +538,7 @@ namespace Solrelia.Minimap
         // for scenery a request is given.
         private void UpdateStaticMapElements()
         {
-            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Opened)
+            if (_minimapPanel.CurrentDisplayState == MinimapDisplayState.Maximised)
             {
                 foreach (var waypoint in _waypointElements)
                 {

@@ -348,7 +348,7 @@ namespace Solrelia.Minimap
 
         public void OnCameraDepthSliderValueChanged(float sliderValue)
         {
-            _minimapManager.SetClippingPlaneHeightAboveZero(sliderValue);
+            _minimapManager.SetClippingPlaneHeightAboveZero(sliderValue, true);
         }
 
         public void OnCameraDepthSliderPointerDown()

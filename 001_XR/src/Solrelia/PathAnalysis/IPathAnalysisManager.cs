@@ -9,7 +9,8 @@ namespace Solrelia.PathAnalysis
 		None,
 		RecordAny,
 		StartOnFirstComponent,
-		StoreInList
+		StoreInList,
+		UseNewestTracker
 	}
 
 	public enum TrackedObjectType
