@@ -11,21 +11,6 @@ using XR.Core;
 
 namespace XR.Measurement
 {
-    public enum MeasurementType
-    {
-        None,
-        PointToPoint,
-        Offset,
-        Floor,
-        Position
-    }
-
-    public enum MeasurementMode
-    {
-        CreateNode,
-        ModifyNode
-    }
-
     public abstract class BaseMeasurementBehaviour : MonoBehaviour, IMeasurementActionHandler
     {
         /// <summary>
@@ -419,7 +404,7 @@ namespace XR.Measurement
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Metric : MeasurementUnitType.Imperial;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Millimetres : MeasurementUnitType.Inches;
         }
 
         /// <summary>
@@ -857,7 +842,7 @@ namespace XR.Measurement
                 // disables it. properties.x is the index of the ruler within the manager.
                 if (properties.y == 1.0f)
                 {
-                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB);
+                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB, null);
                 }
                 else
                 {

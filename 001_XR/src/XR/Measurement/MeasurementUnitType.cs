@@ -3,9 +3,9 @@ namespace XR.Measurement
     public enum MeasurementUnitType
     {
         /// <summary>
-        /// Implicit values: Millimeters is 0 and the default for an unset field.
+        /// Implicit values: Millimetres is 0 and the default for an unset field.
         /// </summary>
-        Millimeters,
+        Millimetres,
         Inches
     }
 }
