@@ -36,7 +36,7 @@ namespace XR.Assembly
         /// </summary>
         public string DisplayName { get; }
         
-        public bool IsHighlighted => ActiveOutlineEffects.NodeIsHighlighted(this);
+        public bool IsHighlighted => ActiveOutlineEffects.NodeIsHighlighted((CADNode)this);
 
         public CADNode NextSibling { get; private set; }
 
@@ -73,7 +73,7 @@ namespace XR.Assembly
             get
             {
                 // This field is lazy loaded
-                _ancestors ??= GetAncestors(new List<CADNode>(), this);
+                _ancestors ??= GetAncestors(new List<CADNode>(), (CADNode)this);
                 return _ancestors;
             }
         }
@@ -114,7 +114,7 @@ namespace XR.Assembly
             Type = type;
             // Registers with the parent here, so a node is in its parent's children as soon as it
             // is built.
-            Parent?.AddChild(this);
+            Parent?.AddChild((CADNode)this);
             VisibilityState = VisualState.Visible;
         }
 
@@ -140,7 +140,7 @@ namespace XR.Assembly
 
             MeshNode = nodeVM;
             Transform = nodeVM.transform;
-            MeshNode.SetAssemblyNode(this);
+            MeshNode.SetAssemblyNode((CADNode)this);
         }
 
         public void SetTransform(Transform transform)

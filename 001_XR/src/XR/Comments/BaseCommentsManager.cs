@@ -37,6 +37,14 @@ namespace XR.Comments
         private StickyNoteComment _stickyNoteCommentPrefab;
         [SerializeField]
         private CommentIndicatorViewModel commentIndicator;
+        [SerializeField]
+        private int _maxAudioCommentSeconds = 30;
+        [SerializeField]
+        private float _maxVideoCommentSeconds = 30f;
+        [SerializeField]
+        private float _videoCommentProcessingTimeoutSeconds = 30f;
+        [SerializeField]
+        private bool _captureAudioInVideoComments = true;
 
         public const string COMMENT_AUDIO = "AudioFile";
         public const string COMMENT_TVP_AUDIO = "Voice";
@@ -230,13 +238,13 @@ namespace XR.Comments
 
         public void StartVideoRecording()
         {
-            CurrentVideoCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordVideo();
+            CurrentVideoCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordVideo(_maxVideoCommentSeconds, _videoCommentProcessingTimeoutSeconds, _captureAudioInVideoComments);
             CurrentVideoCaptureManager.OnVideoRecordedWithFilename += SetVideoDataFilePath;
         }
 
         public void StartAudioRecording()
         {
-            CurrentAudioCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordAudio();
+            CurrentAudioCaptureManager = ApplicationManager.Instance.MediaCaptureManager.RecordAudio(_maxAudioCommentSeconds);
             CurrentAudioCaptureManager.OnAudioRecorded += SetAudioData;
         }
 
@@ -576,7 +584,7 @@ namespace XR.Comments
             }
 
             // The VM handles hiding the comments as there is no data with the current config.
-            _commentsVM.ListComments(_highlightedComponent.Value.InstanceName);
+            _commentsVM.ListComments(_highlightedComponent.Value.InstanceName, Array.Empty<SessionComment>());
         }
 
         /// <summary>
@@ -1209,7 +1217,7 @@ namespace XR.Comments
                             else
                             {
                                 placedComment = Instantiate(_stickyNoteCommentPrefab, _placedCommentsContainer);
-                                ((StickyNoteComment)placedComment).SetCommentText(sessionComment.Text);    
+                                ((StickyNoteComment)placedComment).SetCommentText(sessionComment.Text, true);    
                             }
 
                             placedComment.SetLinkedComment(sessionComment, ExtractLastName(vm.InstanceName));
@@ -1500,7 +1508,7 @@ namespace XR.Comments
         {
             // Placement is refused when selections are ignored or placed comments are hidden, so a
             // note cannot be created invisibly.
-            if (_isIgnoringSelections || PlacedCommentsVisibilitySetting == PlacedCommentsVisibility.None)
+            if (_isIgnoringSelections || PlacedCommentsVisibilitySetting == PlacedCommentsVisibility.NotVisible)
             {
                 // Do nothing because placed comments are NOT being shown.
                 AudioFeedbackManager.Instance.Fail();

@@ -211,8 +211,8 @@ namespace XR.Comments
 
         private void OnCommentsPermissionsChanged(CommentsPermissions permissions)
         {
-            // Any permission other than Off lifts the blocking overlay.
-            SetCommentsBlockingPanel(permissions != CommentsPermissions.Off);
+            // Any permission other than None lifts the blocking overlay.
+            SetCommentsBlockingPanel(permissions != CommentsPermissions.None);
             _reviewCommentPage.OnCommentsPermissionsChanged(permissions);
         }
 

@@ -126,12 +126,12 @@ namespace XR.Comments
             _partSelectToggle.SetInteractionToggleGroupKey(activeActionKey);
             _partAttachToggle.SetInteractionToggleGroupKey(activeActionKey);
             _stickyNoteToggle.SetInteractionToggleGroupKey(activeActionKey);
-            InteractionMenuManager.Instance.AddToInteractionToggleGroup(activeActionKey, new() { _partSelectToggle, _partAttachToggle, _stickyNoteToggle });
+            InteractionMenuManager.Instance.AddToInteractionToggleGroup(activeActionKey, new System.Collections.Generic.List<InteractionMenuToggle>() { _partSelectToggle, _partAttachToggle, _stickyNoteToggle });
         }
         
         public void DisbandActionGroupLinking(string activeActionKey)
         {
-            InteractionMenuManager.Instance.RemoveFromInteractionToggleGroup(activeActionKey, new() { _partSelectToggle, _partAttachToggle, _stickyNoteToggle });
+            InteractionMenuManager.Instance.RemoveFromInteractionToggleGroup(activeActionKey, new System.Collections.Generic.List<InteractionMenuToggle>() { _partSelectToggle, _partAttachToggle, _stickyNoteToggle });
         }
 
         #endregion

@@ -40,7 +40,7 @@ namespace XR.Comments
 		/// </summary>
 		protected override void SetInterfaceState(DisplayState state)
 		{
-			_initialPlayOverlay.SetActive(state == DisplayState.BeforePlayback || state == DisplayState.PlaybackComplete);
+			_initialPlayOverlay.SetActive(state == DisplayState.WaitingForInitialPlay || state == DisplayState.PlaybackComplete);
 
 			_playbackHoverMenu.gameObject.SetActive(state == DisplayState.Playing ||
 			                                        state == DisplayState.Paused);

@@ -52,7 +52,7 @@ namespace XR.ProductStructure
                 _actionListener.SetOutlineState(instanceId, path, activeState);
                 // The current colour is sent with the state so a client that turns the outline on
                 // also shows the same colour.
-                NetworkOutlineColourChange(cadNode, cadNode.GetOutlineEffectColour());
+                NetworkOutlineColourChange(cadNode, cadNode.GetOutlineEffectColour(false));
             }
         }
 

@@ -113,7 +113,7 @@ namespace XR.ProductStructure
 
         public void SetDefaultColour(Color colour)
         {
-            ApplicationManager.Instance.SetDefaultHighlightColour(colour);
+            ApplicationManager.Instance.SetDefaultHighlightColour(colour, false);
             SetDefaultColourPickerImageColour(colour);
         }
 

@@ -127,7 +127,7 @@ namespace XR.ProductStructure
             _layoutGroup.padding.left = indent;
             node.SetNavigatorPanelNode(this as ProductStructurePanelNode);
             SetExpandButtonGroupState(ShowExpandButton);
-            _hideShowToggle.gameObject.SetActive(node.Type == NodeType.Container && node.Transform != null);
+            _hideShowToggle.gameObject.SetActive(node.Type == NodeType.Part && node.Transform != null);
             _hideShowToggle.SetToggleVisuals((int)PairedNode.VisibilityState);
             UpdateHighlightState();
             // Alternating row colours come from the sibling index, and the same parity is used
@@ -159,7 +159,7 @@ namespace XR.ProductStructure
 
             _layoutGroup.padding.left = 0;
             SetExpandButtonGroupState(false);
-            _hideShowToggle.gameObject.SetActive(node.Type == NodeType.Container && node.Transform != null);
+            _hideShowToggle.gameObject.SetActive(node.Type == NodeType.Part && node.Transform != null);
             _hideShowToggle.SetToggleVisuals((int)PairedNode.VisibilityState);
             UpdateHighlightState();
             _backgroundImage.color = siblingIndex % 2 == 0 ? _defaultColour : _alternateColour;
@@ -243,7 +243,7 @@ namespace XR.ProductStructure
         {
             switch (PairedNode.VisibilityState)
             {
-                case VisualState.Dismissed:
+                case VisualState.SomeChildrenVisible:
                 case VisualState.Hidden:
                     ShowNode(PairedNode.Transform.gameObject);
                     break;

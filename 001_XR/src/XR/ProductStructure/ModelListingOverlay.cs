@@ -28,7 +28,7 @@ namespace XR.ProductStructure
         public override void SetVisibility(bool visibility, bool a = true)
         {
             gameObject.SetActive(visibility);
-            if (_currentDisplayType == DisplayType.Grouped)
+            if (_currentDisplayType == DisplayType.GroupedCollection)
             {
                 SetGroupedModelHeaderState(true);
             }
@@ -94,7 +94,7 @@ namespace XR.ProductStructure
             {
                 // A grouped view records one colour action per CAD file, while a single view
                 // records it per instance.
-                if (_currentDisplayType == DisplayType.Grouped)
+                if (_currentDisplayType == DisplayType.GroupedListing)
                 {
                     UndoManager.Instance.Add(new OutlineGroupColourAction(node.Assembly.CADFile.Id, colour.ToRGBString(), originalColour.ToRGBString(), node.Assembly.CADFile.Name));
                     ApplicationManager.Instance.UndoActionListener?.OutlineGroupColour(node.Assembly.CADFile.Id, colour.ToRGBString(), originalColour.ToRGBString(), node.Assembly.CADFile.Name);

@@ -226,8 +226,8 @@ namespace XR.ProductStructure
             _colorPickerRect.localPosition -= new Vector3(0, 0, 2);
 
             // The colour is captured before any live preview, so the undo entry can restore it.
-            Color originalColour = node.PairedNode.GetOutlineEffectColour();
-            _colorPicker.SetColorPicker(originalColour);
+            Color originalColour = node.PairedNode.GetOutlineEffectColour(false);
+            _colorPicker.SetColorPicker(originalColour, true);
 
             // On confirm, the change is recorded with the undo manager and also reported to the
             // undo listener, keyed by assembly instance id and node ref string.

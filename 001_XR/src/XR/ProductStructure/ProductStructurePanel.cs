@@ -113,7 +113,7 @@ namespace XR.ProductStructure
             base.ResetOutlineColours();
             // The picker's default swatch is kept in line with the colour restored by the base
             // reset.
-            _colourPicker.SetDefaultColor(_defaultColour);
+            _colourPicker.SetDefaultColor(_defaultColour, true);
         }
         #endregion
 
@@ -213,7 +213,7 @@ namespace XR.ProductStructure
                 var oldColour = ApplicationManager.Instance.DefaultHighlightColour;
                 var newColour = _colourPicker.CurrentColor;
 
-                ApplicationManager.Instance.SetDefaultHighlightColour(newColour);
+                ApplicationManager.Instance.SetDefaultHighlightColour(newColour, true);
                 SetDefaultColourPickerImageColour(newColour);
                 _colourPicker.SetDefaultColor(newColour, true);
 

@@ -97,7 +97,7 @@ namespace XR.ProductStructure
             var isInGuidesMode = GuidesManager.Instance != null;
             // Highlighting is turned off in guides mode, and otherwise applies only to component
             // nodes.
-            UpdateHighlightState(_pairedNode.Type == NodeType.Component && !isInGuidesMode, _pairedNode.IsHighlighted && !isInGuidesMode);
+            UpdateHighlightState(_pairedNode.Type == NodeType.Part && !isInGuidesMode, _pairedNode.IsHighlighted && !isInGuidesMode);
         }
         #endregion
 

@@ -31,7 +31,7 @@ namespace XR.QRCodes
             _buttonContainer.localScale = size;
             _nameLabel.text = codeName;
             // Reuses an existing tracker on the tracked object rather than adding a second one.
-            _transformActivityTracker = _trackedTransform.AddComponentIfMissing<TransformActivityTracker>();
+            _transformActivityTracker = _trackedTransform.gameObject.AddComponentIfMissing<TransformActivityTracker>();
             _transformActivityTracker.OnTransformActivityDetected += OnTrackedTransformActivity;
             RebaseTransformOntoReference(_trackedTransform, _xrOrigin);
         }

@@ -453,7 +453,7 @@ namespace XR.Waypoints
 			_componentManager = ComponentManager.Instance;
 			CADFile baseCADFile = ApplicationManager.Instance.CurrentBaseCADFile;
 			int waypointsExpIndex = -1;
-			for (int i = 0, baseCADFileExpCount = baseCADFile.Experiences.Count; i < baseCADFileExpCount; i++)
+			for (int i = 0, baseCADFileExpCount = baseCADFile.Experiences.Length; i < baseCADFileExpCount; i++)
 			{
 				var exp = baseCADFile.Experiences[i];
 				if (IsWaypoint(exp.Name.ToLower()))
