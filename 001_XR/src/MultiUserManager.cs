@@ -34,6 +34,7 @@ using XR.Visibility;
 using XR.Measurement;
 using XRServer;
 using NGOArrayExtensions = XRServer.NGOStringExtensions;
+using AsyncOperation = UnityEngine.AsyncOperation;
 using System.Threading;
 
 [RequireComponent(typeof(AudioSource))]
@@ -1728,7 +1729,7 @@ public class MultiUserManager : MonoBehaviour
     {
         if (_isLayoutExperience)
         {
-            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayout);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserHostLayouts);
         }
         else
         {

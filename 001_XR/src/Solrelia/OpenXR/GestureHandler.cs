@@ -1,10 +1,8 @@
-using DaltaRia.Utility;
+using XR.Utility;
 
 using System;
 using System.Collections;
 using UnityEngine;
-using WindowsInput;
-using WindowsInput.Native;
 
 namespace Solrelia.OpenXR
 {

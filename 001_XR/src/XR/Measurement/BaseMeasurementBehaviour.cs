@@ -7,7 +7,6 @@ using XR.UI;
 using XR.UndoRedo;
 using XR.Visibility;
 using Solrelia.Alignment;
-using XR.Core;
 
 namespace XR.Measurement
 {
@@ -404,7 +403,7 @@ namespace XR.Measurement
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Millimetres : MeasurementUnitType.Inches;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Millimeters : MeasurementUnitType.Inches;
         }
 
         /// <summary>

@@ -3,9 +3,9 @@ namespace XR.Measurement
     public enum MeasurementUnitType
     {
         /// <summary>
-        /// Implicit values: Millimetres is 0 and the default for an unset field.
+        /// Implicit values: Millimeters is 0 and the default for an unset field.
         /// </summary>
-        Millimetres,
+        Millimeters,
         Inches
     }
 }

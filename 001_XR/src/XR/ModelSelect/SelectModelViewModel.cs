@@ -1,16 +1,13 @@
-using Ara3D;
 using TMPro;
 using UnityEngine;
 using Solrelia.InteractionMenu;
 using Solrelia.OpenXR;
 using Solrelia.PointClouds;
-using UnityEngine.Android;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using XR.External;
 using XR.ManageCache;
-using ApplicationEx = XR.External.ApplicationEx;
 using Debug = UnityEngine.Debug;
 
 namespace XR.ModelSelect

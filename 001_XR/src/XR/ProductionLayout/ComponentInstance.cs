@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
-using XR.ProductionLayout.Interaction.OpenXR;
 
 namespace XR.ProductionLayout
 {

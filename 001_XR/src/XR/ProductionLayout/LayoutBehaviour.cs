@@ -36,7 +36,7 @@ using XR.UndoRedo;
 using XR.Visibility;
 using XRServer;
 using CadFileExperience = XR.External.Experience;
-using ComponentInstance = XR.Assembly.ComponentInstance;
+using ComponentInstance = XR.ProductionLayout.ComponentInstance;
 using TS_Ungroup;
 using SELVOTIA;
 using Tallafen.Guides;
@@ -1001,7 +1001,7 @@ namespace XR.ProductionLayout
 
         public void MeasureUnits(bool isOn)
         {
-            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Inches : MeasurementUnitType.Millimetres;
+            MeasurementConfiguration.DimensionUnits = isOn ? MeasurementUnitType.Inches : MeasurementUnitType.Millimeters;
         }
 
         public void MultiSelectMode(bool isOn)

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Solrelia.App;
-using Solrelia.Core;
 using Solrelia.OpenXR;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-namespace XR.UI
+namespace XR.General
 {
 	/// <summary>
 	/// Lets the pointer ray or the menu ray drag the label. Trigger handlers are subscribed per ray
