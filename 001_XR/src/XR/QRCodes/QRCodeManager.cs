@@ -55,6 +55,8 @@ namespace XR.QRCodes
             {
                 VerboseDebug.Log($"[QRCode] Tracking QR Codes changed to {isMonitoringQRCodes}", LogType.Log);
                 _isMonitoringQRCodes = isMonitoringQRCodes;
+                if (_mixedRealityUtilityKit != null)
+                    _mixedRealityUtilityKit.SetQRCodeTrackingState(isMonitoringQRCodes);
             }
         }
 
