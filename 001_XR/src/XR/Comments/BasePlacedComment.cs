@@ -286,7 +286,7 @@ namespace XR.Comments
                 BaseCommentsPanel.Instance.RefreshCommentsListing();
                 // Other users in the session are told to refresh only after the server has
                 // accepted the delete.
-                BaseNetworkClientMain.Instance.LocalUserBehaviour.NotifyCommentsChangedServerRpc(BaseNetworkClientMain.Instance.LocalUserBehaviour.OwnerClientId);
+                BaseNetworkClientMain.Instance.LocalUserBehaviour.NotifyCommentsChangedServerRpc(BaseNetworkClientMain.Instance.LocalUserBehaviour.OwnerClientId, true);
 
                 Destroy(gameObject);
             }
