@@ -37,7 +37,20 @@ public class PanoramicManager : MonoBehaviour
     /// </summary>
     [SerializeField] private float _waypointSpacing = 2f;
 
+    /// <summary>
+    /// The marker placed for each panoramic waypoint.
+    /// </summary>
+    [SerializeField] private PanoramicWaypointIndicator _waypointIndicatorPrefab;
+
     private readonly List<PanoramicPointBehaviour> _panoramicPoints = new List<PanoramicPointBehaviour>();
+    private readonly List<PanoramicWaypointIndicator> _waypointIndicators = new List<PanoramicWaypointIndicator>();
+
+    /// <summary>
+    /// Set once the waypoints manager has asked for waypoints, so a package read later hands its
+    /// points over as well.
+    /// </summary>
+    private bool _areWaypointsRequested;
+    private WaypointsDefinition _requestedWaypointsDefinition;
 
     public IReadOnlyList<PanoramicPointBehaviour> PanoramicPoints => _panoramicPoints;
     public PanoramicPointBehaviour CurrentPanoramicPoint { get; private set; }
@@ -96,6 +109,11 @@ public class PanoramicManager : MonoBehaviour
             SetLoadingState(downloadManager, PanoramicDownloadManager.LoadState.Rendering);
 
             PanoramicPointsChanged?.Invoke();
+
+            if (_areWaypointsRequested)
+            {
+                ConvertToWaypoints(_requestedWaypointsDefinition);
+            }
 
             if (_panoramicPoints.Count > 0)
             {
@@ -161,11 +179,16 @@ public class PanoramicManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Hands the points to the waypoints manager as panoramic waypoints. Where the given
-    /// definition has a waypoint of the same name, the point takes its place and view rotation.
+    /// Hands the points to the waypoints manager as panoramic waypoints, places a marker for each
+    /// and lists them on the waypoints panel. Where the given definition has a waypoint of the
+    /// same name, the point takes its place and view rotation. Packages read afterwards are
+    /// handed over the same way.
     /// </summary>
     public List<Waypoint> ConvertToWaypoints(WaypointsDefinition waypointsDefinition)
     {
+        _areWaypointsRequested = true;
+        _requestedWaypointsDefinition = waypointsDefinition;
+
         List<Waypoint> waypoints = new List<Waypoint>();
 
         for (int i = 0; i < _panoramicPoints.Count; i++)
@@ -183,9 +206,41 @@ public class PanoramicManager : MonoBehaviour
         if (WaypointsManagerBase.Instance != null)
         {
             WaypointsManagerBase.Instance.OverrideWaypoints = waypoints;
+            (WaypointsManagerBase.Instance.WaypointsPanel as WaypointsPanelBase)?.EnsureCorrectWaypointIdentifierRows(waypoints);
         }
 
+        PlaceWaypointIndicators(waypoints);
+
         return waypoints;
+    }
+
+    /// <summary>
+    /// One marker per waypoint, reusing the markers placed before; markers left over are
+    /// disabled.
+    /// </summary>
+    private void PlaceWaypointIndicators(List<Waypoint> waypoints)
+    {
+        if (_waypointIndicatorPrefab == null)
+        {
+            return;
+        }
+
+        Transform parent = _panoramicPointsParent != null ? _panoramicPointsParent : transform;
+
+        for (int i = 0; i < waypoints.Count; i++)
+        {
+            if (i >= _waypointIndicators.Count)
+            {
+                _waypointIndicators.Add(Instantiate(_waypointIndicatorPrefab, parent));
+            }
+
+            _waypointIndicators[i].SetWaypointDefinition(waypoints[i]);
+        }
+
+        for (int i = waypoints.Count; i < _waypointIndicators.Count; i++)
+        {
+            _waypointIndicators[i].Disable();
+        }
     }
 
     /// <summary>
@@ -202,6 +257,15 @@ public class PanoramicManager : MonoBehaviour
         }
 
         _panoramicPoints.Clear();
+
+        foreach (PanoramicWaypointIndicator indicator in _waypointIndicators)
+        {
+            if (indicator != null)
+            {
+                indicator.Disable();
+            }
+        }
+
         CurrentPanoramicPoint = null;
         CurrentPackagePath = null;
     }

@@ -16,7 +16,7 @@ namespace XR.Utility
                return timeSpan.ToString(@"m\:ss\.fff");
           }
 
-          public static string GetNextAvailableName(string nameTemplate,
+          public static string GetNextAvailableName(this string nameTemplate,
                System.Collections.Generic.List<string> currentNames)
           {
                int index = currentNames.Count + 1;
