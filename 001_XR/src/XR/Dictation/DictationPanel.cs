@@ -16,6 +16,7 @@ namespace XR.Dictation
 	{
 		/// <summary>
 		/// The component that does the speech recognition; it must implement IDictationManager.
+		/// When empty, the application's DictationManager is used (made on first use).
 		/// </summary>
 		[SerializeField] private MonoBehaviour _dictationManager;
 		[SerializeField] private TMP_Text _statusText;
@@ -43,7 +44,7 @@ namespace XR.Dictation
 			set => _textJoinType = value;
 		}
 
-		private IDictationManager DictationManager => _dictationManager as IDictationManager;
+		private IDictationManager DictationManager => _dictationManager != null ? _dictationManager as IDictationManager : XR.Dictation.DictationManager.Instance;
 
 		/// <summary>
 		/// Opens the panel and dictates into the given field. onTextWritten is called after each
@@ -62,7 +63,7 @@ namespace XR.Dictation
 
 			gameObject.SetActive(true);
 
-			IDictationManager dictationManager = DictationManager;
+			IDictationManager dictationManager = _dictationManager != null ? _dictationManager as IDictationManager : XR.Dictation.DictationManager.GetOrCreateInstance();
 			if (inputField == null || dictationManager == null)
 			{
 				SetStatusText(NOT_AVAILABLE_MESSAGE);
