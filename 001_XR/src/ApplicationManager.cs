@@ -359,6 +359,12 @@ public class ApplicationManager : IUserConfiguration
     public string ConfigFileOverride => CONFIG_FILE_OVERRIDE;
 
     /// <summary>
+    /// Keys of settings this client does not keep; UpdateSettingsProperty reports them as not handled.
+    /// </summary>
+    public string PlayerHeightString => "PlayerHeight";
+    public string UsingMetricString => "UsingMetric";
+
+    /// <summary>
     /// The set of pre defined URLs, can be null
     /// </summary>
     public ConfigurationFileURL[] PreDefinedURLs { get; set; }
@@ -1518,6 +1524,14 @@ public class ApplicationManager : IUserConfiguration
         }
 
         PlayerPrefs.SetInt(pref, value);
+    }
+
+    /// <summary>
+    /// No setting of this client is stored as a float, so every key is reported as not handled.
+    /// </summary>
+    public void UpdateSettingsProperty(string pref, float value)
+    {
+        Debug.LogError("PlayerPref " + pref + " isn't handled in UpdateSettingsProperty");
     }
 
     /// <summary>

@@ -177,7 +177,7 @@ public class VRStart : MonoBehaviour
     private void ExitViewer()
     {
         ApplicationManager.Instance.SetCurrentBaseCADFile(null);
-        CameraFadeManager.Instance.FadeToColorOverTime(Color.black);
+        CameraFadeManager.Instance.FadeToColorOverTime(Color.black, 0.2f);
         Invoke(nameof(LoadHomeScene), 0.2f);
     }
 
@@ -359,7 +359,7 @@ public class VRStart : MonoBehaviour
         {
             overlayVM.SetUpperState(false);
         }
-        GazeManager.Instance.GetCorrectGazeRayTooltipHandler(gazeRayHandler).HideTooltip();
+        GazeManager.Instance.GetCorrectGazeRayTooltipHandler(gazeRayHandler).HideTooltip(GazeRayTooltipHandler.GazeRayTooltipType.Close);
 
     }
 
@@ -750,7 +750,7 @@ public class VRStart : MonoBehaviour
             if (_loadedExperienceScene.Equals("ExperiencePanorama"))
             {
                 // Gets the current worldScene.
-                WorldSceneData worldScene = WorldSceneManager.Instance.GetLastLoadedWorldScene();
+                WorldSceneDefinition worldScene = WorldSceneManager.Instance.GetLastLoadedWorldScene();
                 // Updates the world scene returning it to its original state.
                 VRStart.Instance.WorldSceneVM.SetCurrentWorldScene(worldScene);
             }
@@ -933,7 +933,7 @@ public class VRStart : MonoBehaviour
         {
             if (_view == ViewType.Visualization)
             {
-                modelVM.ShowMenu();
+                modelVM.ShowMenu(true);
             }
             else if (_view == ViewType.Snapshots)
             {

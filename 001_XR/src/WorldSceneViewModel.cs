@@ -264,7 +264,7 @@ public class WorldSceneViewModel : MonoBehaviour
     /// A second call while one unload is in progress does nothing at all, and its callback is not
     /// invoked.
     /// </summary>
-    public IEnumerator UnloadCurrentWorldScene(Action onUnloadCompleteAction)
+    public IEnumerator UnloadCurrentWorldScene(Action onUnloadCompleteAction = null)
     {
         if (!_unloadingAdditiveScene)
         {

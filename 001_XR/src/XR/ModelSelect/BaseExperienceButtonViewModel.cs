@@ -358,7 +358,7 @@ namespace XR.ModelSelect
                 bool allowProgressCheck = true;
                 // Only Loading menus follow downloads already in progress. While one is running
                 // the cached check and the offline block are skipped until the monitor finishes.
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Loading)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     // Check if currently downloading - download progress is detectable and not yet complete
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)

@@ -572,7 +572,7 @@ namespace XR.ModelSelect
                 bool monitorDownload = true;
                 // The progress monitor is picked up again only in the Load menu, so a tile rebound
                 // in the middle of a download keeps showing its progress.
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
@@ -644,7 +644,7 @@ namespace XR.ModelSelect
             if (_cacheableDataListing != null)
             {
                 bool monitorDownload = true;
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
@@ -700,7 +700,7 @@ namespace XR.ModelSelect
             if (_cacheableDataListing != null)
             {
                 bool monitorDownload = true;
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
