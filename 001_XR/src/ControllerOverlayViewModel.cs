@@ -261,7 +261,7 @@ public class ControllerOverlayViewModel : MonoBehaviour
 		if (_activeSet >= 0)
 		{
 			overlayData[_activeSet].upperFull.color = disabledColour;
-			if (overlayData[_activeSet].split == TouchpadSplit.On)
+			if (overlayData[_activeSet].split == TouchpadSplit.Horizontal)
 			{
 				overlayData[_activeSet].lower.color = disabledColour;
 			}
@@ -354,7 +354,7 @@ public class ControllerOverlayViewModel : MonoBehaviour
 				rightGripRenderer.gameObject.SetActive(true);
 			}
 
-			if (overlayData[_activeSet].split == TouchpadSplit.On)
+			if (overlayData[_activeSet].split == TouchpadSplit.Horizontal)
 			{
 				overlayData[_activeSet].lower.color = disabledColour;
 				upperRenderer.sharedMaterial = overlayData[_activeSet].upperFull;

@@ -11,7 +11,7 @@ public class ControllerTooltipHandler : MonoBehaviour
     [SerializeField]
     private GameObject _tooltipsContainer = null;
     [SerializeField]
-    private Solrelia.OpenXR.ControllerHandedness _controllerHandedness = Solrelia.OpenXR.ControllerHandedness.None;
+    private Solrelia.OpenXR.ControllerHandedness _controllerHandedness = Solrelia.OpenXR.ControllerHandedness.Unknown;
 
     [Header("Tooltips")]
     [SerializeField]

@@ -531,7 +531,7 @@ void OnDestroy()
 
     if (_graphicsSettingsChangeManager != null)
     {
-        _graphicsSettingsChangeManager.UpdateLightsCollection();
+        _graphicsSettingsChangeManager.UpdateLightsCollection(null);
     }
 }
 }

@@ -136,7 +136,7 @@ namespace XR.External
                     if (modelFile.ModifiedDate == DateTime.MinValue)
                     {
                         // We don't have modified date for the CAD File, so request it.
-                        var (HydratedCADFile, Error) = await WebClientManager.Instance.GetCADFileAsync(modelFile.Id);
+                        var (HydratedCADFile, Error) = await WebClientManager.Instance.GetCADFileAsync(modelFile.Id, false);
                         modelFile.ModifiedDate = HydratedCADFile.ModifiedDate;
                     }
 
@@ -151,7 +151,7 @@ namespace XR.External
                     await additionalFileTask;
                     // The model is already current, so its progress is overridden once the
                     // additional file arrives.
-                    AssociatedCADFile.OverrideDownloadToCacheProgress();
+                    AssociatedCADFile.OverrideDownloadToCacheProgress(true);
                 }
 
             }

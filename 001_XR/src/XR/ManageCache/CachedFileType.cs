@@ -18,6 +18,7 @@ namespace XR.ManageCache
         Output = 4,
         Guide = 5,
         Panoramic = 6,
-        Scan = 7
+        Scan = 7,
+        Video = 8
     }
 }

@@ -103,7 +103,7 @@ namespace XR.ModelSelect
             };
 
             // export the contents of the current scene to a list bytes.
-            var fileData = new SaveLayout().SaveToZipBytes(layoutMetaData);
+            var fileData = new SaveLayout().SaveToZipBytes(layoutMetaData, null);
 
             // Upload Layout File
             string errorMessage = string.Empty;

@@ -418,7 +418,7 @@ namespace XR.ModelSelect
                 {
                     string reason;
 
-                    if (featureType == EFeatureType.NONE)
+                    if (featureType == EFeatureType.Unsupported)
                         reason = "This experience is not supported";
                     else
                         reason = "User not licensed for " + BaseLicensingManager.Instance.GetFeatureNameFromFeatureType(featureType);

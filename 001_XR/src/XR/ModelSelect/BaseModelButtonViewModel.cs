@@ -109,7 +109,7 @@ namespace XR.ModelSelect
             EModelListingSelectableType selectableType = modelListingSelectable.SelectableType;
             // A full reset runs only on first use or when the item type changes. Rebinding to an
             // item of the same type relies on the setter to overwrite every field it shows.
-            if (_previousSelectableType == EModelListingSelectableType.Nothing || (_previousSelectableType != EModelListingSelectableType.Nothing && _previousSelectableType != selectableType))
+            if (_previousSelectableType == EModelListingSelectableType.None || (_previousSelectableType != EModelListingSelectableType.None && _previousSelectableType != selectableType))
             {
                 Deactivate();
             }

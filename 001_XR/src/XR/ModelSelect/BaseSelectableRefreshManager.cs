@@ -105,7 +105,7 @@ namespace XR.ModelSelect
                         _isProcessing = true;
 
                         progress.SetProgress(1f);
-                        progress.ShowProgress("Processing Project Data...", showSpinner: false);
+                        progress.ShowProgress("Processing Project Data...");
                     }
                 }
             }

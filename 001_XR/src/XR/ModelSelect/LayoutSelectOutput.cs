@@ -119,7 +119,7 @@ namespace XR.ModelSelect
         /// </summary>
         public void OnLoadDefaultPressed()
         {
-            _linkedSelectModelPanel.LoadModel(_currentCADFile);
+            _linkedSelectModelPanel.LoadModel(_currentCADFile, null);
             Hide();
         }
 

@@ -90,7 +90,7 @@ namespace XR.StartUp
 
             // Setup server Info
             ServerCacheHandler cachedServerData = Managers.Get<FileCacheManager>().CurrentServerCache;
-            _serverCacheEntry.SetServerCache(cachedServerData);
+            _serverCacheEntry.SetServerCache(cachedServerData, null, null);
 
             // Get licenses
             string licensesMessageString = "";
