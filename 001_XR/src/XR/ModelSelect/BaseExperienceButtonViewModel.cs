@@ -357,7 +357,7 @@ namespace XR.ModelSelect
                 bool allowProgressCheck = true;
                 // Only Loading menus follow downloads already in progress. While one is running
                 // the cached check and the offline block are skipped until the monitor finishes.
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Loading)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     // Check if currently downloading - download progress is detectable and not yet complete
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
@@ -417,7 +417,7 @@ namespace XR.ModelSelect
                 {
                     string reason;
 
-                    if (featureType == EFeatureType.NONE)
+                    if (featureType == EFeatureType.Unsupported)
                         reason = "This experience is not supported";
                     else
                         reason = "User not licensed for " + BaseLicensingManager.Instance.GetFeatureNameFromFeatureType(featureType);

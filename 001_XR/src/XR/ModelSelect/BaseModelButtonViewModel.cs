@@ -109,7 +109,7 @@ namespace XR.ModelSelect
             EModelListingSelectableType selectableType = modelListingSelectable.SelectableType;
             // A full reset runs only on first use or when the item type changes. Rebinding to an
             // item of the same type relies on the setter to overwrite every field it shows.
-            if (_previousSelectableType == EModelListingSelectableType.Nothing || (_previousSelectableType != EModelListingSelectableType.Nothing && _previousSelectableType != selectableType))
+            if (_previousSelectableType == EModelListingSelectableType.None || (_previousSelectableType != EModelListingSelectableType.None && _previousSelectableType != selectableType))
             {
                 Deactivate();
             }
@@ -572,7 +572,7 @@ namespace XR.ModelSelect
                 bool monitorDownload = true;
                 // The progress monitor is picked up again only in the Load menu, so a tile rebound
                 // in the middle of a download keeps showing its progress.
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
@@ -644,7 +644,7 @@ namespace XR.ModelSelect
             if (_cacheableDataListing != null)
             {
                 bool monitorDownload = true;
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
@@ -700,7 +700,7 @@ namespace XR.ModelSelect
             if (_cacheableDataListing != null)
             {
                 bool monitorDownload = true;
-                if (_linkedSelectModelVM.SelectModelMenuType == SelectModelMenuType.Load)
+                if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
