@@ -176,7 +176,7 @@ public class VRStart : MonoBehaviour
     private void ExitViewer()
     {
         ApplicationManager.Instance.SetCurrentBaseCADFile(null);
-        CameraFadeManager.Instance.FadeToColorOverTime(Color.black);
+        CameraFadeManager.Instance.FadeToColorOverTime(Color.black, 0.2f);
         Invoke(nameof(LoadHomeScene), 0.2f);
     }
 
@@ -358,7 +358,7 @@ public class VRStart : MonoBehaviour
         {
             overlayVM.SetUpperState(false);
         }
-        GazeManager.Instance.GetCorrectGazeRayTooltipHandler(gazeRayHandler).HideTooltip();
+        GazeManager.Instance.GetCorrectGazeRayTooltipHandler(gazeRayHandler).HideTooltip(GazeRayTooltipHandler.GazeRayTooltipType.Close);
 
     }
 
@@ -749,7 +749,7 @@ public class VRStart : MonoBehaviour
             if (_loadedExperienceScene.Equals("ExperiencePanorama"))
             {
                 // Gets the current worldScene.
-                WorldSceneData worldScene = WorldSceneManager.Instance.GetLastLoadedWorldScene();
+                WorldSceneDefinition worldScene = WorldSceneManager.Instance.GetLastLoadedWorldScene();
                 // Updates the world scene returning it to its original state.
                 VRStart.Instance.WorldSceneVM.SetCurrentWorldScene(worldScene);
             }
@@ -932,7 +932,7 @@ public class VRStart : MonoBehaviour
         {
             if (_view == ViewType.Visualization)
             {
-                modelVM.ShowMenu();
+                modelVM.ShowMenu(true);
             }
             else if (_view == ViewType.Snapshots)
             {

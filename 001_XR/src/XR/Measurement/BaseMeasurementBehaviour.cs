@@ -841,7 +841,7 @@ namespace XR.Measurement
                 // disables it. properties.x is the index of the ruler within the manager.
                 if (properties.y == 1.0f)
                 {
-                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB);
+                    _alignableInstances[instance].UpdateRayPositions((int)properties.x, pointA, pointB, null);
                 }
                 else
                 {
