@@ -198,7 +198,7 @@ namespace Solrelia.ModelManipulation
         /// A focused handle is made to leave gaze so the new lock or interaction state applies to
         /// its look straight away.
         /// </summary>
-        public void SetInteractionLockedState(bool interactionLocked, bool interactedHandle)
+        public void SetInteractionLockedState(bool interactionLocked, bool interactedHandle = false)
         {
             _interactionLocked = interactionLocked;
             _interactedHandle = interactedHandle;
