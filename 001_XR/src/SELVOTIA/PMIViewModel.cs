@@ -323,7 +323,7 @@ namespace SELVOTIA
 
                         indicesIndex++;
 
-                        PMIFsols fsol = pmiDimension.Fsols[index];
+                        PMIFsol fsol = pmiDimension.Fsols[index];
                         // The colour is packed as 0xRRGGBB, and each byte is taken out by shifting
                         // and masking with 255.
                         int rgb = fsol.Colour;
