@@ -11,6 +11,17 @@ namespace Solrelia.GraphicsSettings
     [CreateAssetMenu(fileName="GraphicsSettingsPreset", menuName = "Solrelia/Graphics Settings/Preset")]
     public class GraphicsSettingsPreset : ScriptableObject
     {
+        /// <summary>
+        /// The values AntiAliasing takes.
+        /// </summary>
+        public enum AntiAliasingTypes
+        {
+            Off = 0,
+            Samples2x = 1,
+            Samples4x = 2,
+            Samples8x = 3
+        }
+
         #region Public Variables
 
         /// <summary>
