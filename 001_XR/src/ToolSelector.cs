@@ -258,7 +258,7 @@ public class ToolSelector : BasePanelBehaviour
         if (tool != null && tool.AvailableWidths != null)
         {
             int activeWidthIndex = 0;
-            for (int i = 0; i < tool.AvailableWidths.Length; i++)
+            for (int i = 0; i < tool.AvailableWidths.Count; i++)
             {
                 var width = tool.AvailableWidths[i];
 

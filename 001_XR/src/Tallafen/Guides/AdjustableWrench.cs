@@ -44,7 +44,7 @@ namespace Tallafen.Guides
             get
             {
                 // Any SDK other than Oculus_plugin falls through to the Steam offsets.
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_POSITION_OFFSET;
                 }
@@ -60,7 +60,7 @@ namespace Tallafen.Guides
         {
             get
             {
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_ROTATION_OFFSET;
                 }

@@ -41,7 +41,7 @@ namespace Tallafen.Guides
             get
             {
                 // Any SDK other than Oculus_plugin uses the Steam offsets.
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_POSITION_OFFSET;
                 }
@@ -57,7 +57,7 @@ namespace Tallafen.Guides
         {
             get
             {
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_ROTATION_OFFSET;
                 }

@@ -42,7 +42,7 @@ namespace Tallafen.Guides
             get
             {
                 // Any SDK other than Oculus_plugin falls back to the Steam offsets.
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_POSITION_OFFSET;
                 }
@@ -58,7 +58,7 @@ namespace Tallafen.Guides
         {
             get
             {
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_ROTATION_OFFSET;
                 }

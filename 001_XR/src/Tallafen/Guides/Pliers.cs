@@ -51,7 +51,7 @@ namespace Tallafen.Guides
             get
             {
                 // Any SDK other than Oculus_plugin uses the Steam offsets.
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_POSITION_OFFSET;
                 }
@@ -67,7 +67,7 @@ namespace Tallafen.Guides
         {
             get
             {
-                if (IRManager.Instance.CurrentVRSDK == VRSDK.Oculus_plugin)
+                if (IRManager.Instance.CurrentVRSDK == VRSDK.OculusQuest)
                 {
                     return OCULUS_ROTATION_OFFSET;
                 }

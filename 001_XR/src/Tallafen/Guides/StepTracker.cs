@@ -281,7 +281,7 @@ namespace Tallafen.Guides
 
             // Deferred, so animation reset and select-mode checks run after the monitors have
             // loaded the step.
-            UnityHelpers.DelayAsync(LateLoadStep);
+            UnityHelpers.DelayAsync(LateLoadStep, 0f);
         }
 
         private void UnloadStep()

@@ -252,7 +252,7 @@ namespace Tallafen.Guides.AssemblyGroups
             _stepTracker.StartMonitoring(this);
             Thumbnail = await NodePhotographer.Instance.GetThumbnail(ActiveTransform, true);
 
-            AuthorMenuInfoPanel.Instance.ShowInfoForGuidesObject(this, forceShow: true);
+            AuthorMenuInfoPanel.Instance.ShowInfoForGuidesObject(this, forceRefresh: true);
         }
 
         public async Task AddNodeToGroup(GuideAssemblyNode nodeToAdd)
@@ -272,7 +272,7 @@ namespace Tallafen.Guides.AssemblyGroups
 
             Thumbnail = await NodePhotographer.Instance.GetThumbnail(ActiveTransform, true);
 
-            ActiveOutlineEffects.Remove(nodeToAdd.CADNode, destroyOutline: false);
+            ActiveOutlineEffects.Remove(nodeToAdd.CADNode, manualRequest: false);
 
             AuthorMenuInfoPanel.Instance.Refresh(false);
         }
@@ -292,7 +292,7 @@ namespace Tallafen.Guides.AssemblyGroups
                 Thumbnail = await NodePhotographer.Instance.GetThumbnail(ActiveTransform, true);
             }
 
-            ActiveOutlineEffects.Remove(nodeToRemove, destroyOutline: false);
+            ActiveOutlineEffects.Remove(nodeToRemove, manualRequest: false);
 
             AuthorMenuInfoPanel.Instance.Refresh(false);
         }

@@ -500,7 +500,8 @@ namespace Tallafen.Guides.UI
                 }
 
                 Color outlineColor = asGroup ? GuidesSettings.Instance.HighlightedGroupColor : GuidesSettings.Instance.HighlightedObjectColor;
-                ActiveOutlineEffects.UpdateVisuals(outlinable, color: outlineColor, outlineMode: OutlineMode.OutlineAll);
+                ActiveOutlineEffects.UpdateColour(outlinable, outlineColor);
+                ActiveOutlineEffects.UpdateMode(outlinable, OutlineMode.OutlineAll);
             }
         }
 
