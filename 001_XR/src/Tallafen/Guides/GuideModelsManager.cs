@@ -171,6 +171,24 @@ namespace Tallafen.Guides
         }
 
         /// <summary>
+        /// The point cloud files that can be added to the guide, as the point cloud manager lists
+        /// them, and whether its reader is free to read one.
+        /// </summary>
+        public CADFile GetPointCloudFile(int index) => PointCloudManager.Instance.PointCloudFiles[index];
+        public bool PointCloudReaderIdle => PointCloudManager.Instance.PointCloudReadManager.LoadingState == LoadingState.Inactive;
+
+        /// <summary>
+        /// Starts reading a point cloud newly added to the guide from the cache.
+        /// </summary>
+        public void LoadNewPointCloud(int index)
+        {
+            var pointCloud = GetPointCloudFile(index);
+            PointCloudManager.Instance.PointCloudReadManager.PTSPath = System.IO.Path.Combine(Managers.Get<FileCacheManager>().CachePath, pointCloud.Name);
+            PointCloudManager.Instance.PointCloudReadManager.PTSFileContainer = pointCloud;
+            PointCloudManager.Instance.PointCloudReadManager.StartRead(true);
+        }
+
+        /// <summary>
         /// Waits for the point cloud reader to go idle before attaching the PointCloudObject to the
         /// anchor, then releases the shared load flag.
         /// </summary>
