@@ -187,9 +187,13 @@ namespace Tallafen.Guides
             }
         }
 
-        private void OnGhostParentGrabStateChanged(bool grabbed, GhostParent ghostParent)
+        /// <summary>
+        /// Called when the object is let go (operator and test modes): close enough to a normal
+        /// target ghost, it snaps onto it.
+        /// </summary>
+        public void TryReachTargetGhost()
         {
-            if (grabbed || ghostParent != this || _guidesManager.IsAuthorMode || !CanBeActivated)
+            if (_guidesManager.IsAuthorMode || !CanBeActivated)
             {
                 return;
             }
@@ -287,24 +291,6 @@ namespace Tallafen.Guides
                 part.AddComponent<MeshRenderer>().sharedMaterials = meshRenderer.sharedMaterials;
                 part.AddComponent<MeshCollider>().sharedMesh = meshFilter.sharedMesh;
             }
-        }
-
-        protected override void Awake()
-        {
-            base.Awake();
-            if (GuidesGrabBehaviour.Instance != null)
-            {
-                GuidesGrabBehaviour.Instance.OnGhostParentGrabStateChanged += OnGhostParentGrabStateChanged;
-            }
-        }
-
-        protected override void OnDestroy()
-        {
-            if (GuidesGrabBehaviour.Instance != null)
-            {
-                GuidesGrabBehaviour.Instance.OnGhostParentGrabStateChanged -= OnGhostParentGrabStateChanged;
-            }
-            base.OnDestroy();
         }
     }
 }

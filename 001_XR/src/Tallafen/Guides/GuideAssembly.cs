@@ -146,11 +146,11 @@ namespace Tallafen.Guides
                     continue;
                 }
                 var node = cadNode.Transform.gameObject.AddComponent<GuideAssemblyNode>();
-                await node.InitialiseFromData(cadNode, this);
                 if (cadNode == CADAssembly.TopNode)
                 {
                     TopNode = node;
                 }
+                await node.InitialiseFromData(cadNode, this);
             }
 
             var groups = DataManager.GetNodeGroups(this);

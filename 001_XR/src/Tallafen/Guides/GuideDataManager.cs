@@ -481,7 +481,7 @@ namespace Tallafen.Guides
                 NodeRef = node.CADNode.NodeRefString,
                 CADLocalPosition = GuidesHelpers.GetString(transform.localPosition),
                 CADLocalRotation = GuidesHelpers.GetString(transform.localEulerAngles)
-            });
+            }, true);
             foreach (var state in data.States)
             {
                 state.Assembled = false;
@@ -497,7 +497,7 @@ namespace Tallafen.Guides
         {
             var assemblyPairing = GetPairing(group.ParentAssembly);
             var assemblyData = (AssemblyXML)assemblyPairing.Data;
-            var data = NewObjectData(new GroupXML { Name = group.Name });
+            var data = NewObjectData(new GroupXML { Name = group.Name }, true);
             assemblyData.Groups.Add(data);
             _pairings[group] = new Pairing { Data = data, Assembly = assemblyData, Model = assemblyPairing.Model };
         }
@@ -1066,14 +1066,17 @@ namespace Tallafen.Guides
         }
 
         /// <summary>
-        /// A new object is hidden on the steps before the current one and visible from it on.
+        /// A new object is hidden on the steps before the current one and visible from it on. Parts
+        /// of an assembly (detached nodes, groups) were there all along, so they start visible on
+        /// every step.
         /// </summary>
-        private T NewObjectData<T>(T data) where T : GuideObjectXML
+        private T NewObjectData<T>(T data, bool visibleOnEarlierSteps = false) where T : GuideObjectXML
         {
             var current = StepTracker.Instance != null ? StepTracker.Instance.CurrentStep : Guid.Empty;
             foreach (var stepId in Steps)
             {
-                data.States.Add(new StepStateXML { StepId = stepId, Active = current == Guid.Empty || !StepIsAfter(current, stepId) });
+                bool active = visibleOnEarlierSteps || current == Guid.Empty || !StepIsAfter(current, stepId);
+                data.States.Add(new StepStateXML { StepId = stepId, Active = active });
             }
             return data;
         }

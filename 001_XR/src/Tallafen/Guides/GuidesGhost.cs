@@ -165,6 +165,18 @@ namespace Tallafen.Guides
             }
         }
 
+        /// <summary>
+        /// When the ghost's object is let go while this ghost is its target, the object checks
+        /// whether it reached it.
+        /// </summary>
+        private void OnGhostParentGrabStateChanged(bool grabbed, GhostParent ghostParent)
+        {
+            if (!grabbed && ghostParent != null && ghostParent == Parent && Parent.TargetGhost == this)
+            {
+                Parent.TryReachTargetGhost();
+            }
+        }
+
         private void SaveParentData()
         {
             if (Parent != null && _stepTracker != null)
@@ -173,8 +185,21 @@ namespace Tallafen.Guides
             }
         }
 
+        protected override void Awake()
+        {
+            base.Awake();
+            if (GuidesGrabBehaviour.Instance != null)
+            {
+                GuidesGrabBehaviour.Instance.OnGhostParentGrabStateChanged += OnGhostParentGrabStateChanged;
+            }
+        }
+
         protected override void OnDestroy()
         {
+            if (GuidesGrabBehaviour.Instance != null)
+            {
+                GuidesGrabBehaviour.Instance.OnGhostParentGrabStateChanged -= OnGhostParentGrabStateChanged;
+            }
             if (Parent != null)
             {
                 Parent.RemoveGhost(this);

@@ -21,6 +21,7 @@ namespace Tallafen.Guides
         /// </summary>
         public async Task InitialiseAsNew(int mediaIndex)
         {
+            ObjectType = GuideObjectType.MediaItem;
             DataManager.CreateNewMediaItemData(this, mediaIndex);
             await Setup();
 
@@ -40,6 +41,7 @@ namespace Tallafen.Guides
 
         public async Task InitialiseFromData(int mediaIndex, int instanceIndex)
         {
+            ObjectType = GuideObjectType.MediaItem;
             DataManager.PairWithData(this, mediaIndex, instanceIndex);
             await Setup();
 
