@@ -433,6 +433,22 @@ namespace Tallafen.Guides
             _pairings[activator] = new Pairing { Tool = toolData, Data = toolData.Instances[instanceIndex] };
         }
 
+        /// <summary>
+        /// Pairs a point cloud read from the guide with the first data of its file not yet paired.
+        /// </summary>
+        public void PairWithPointCloudData(PointCloudObject pointCloud, Guid pointCloudId)
+        {
+            foreach (var data in Data.PointClouds)
+            {
+                if (data.Id == pointCloudId && !IsDataPaired(data))
+                {
+                    _pairings[pointCloud] = new Pairing { Data = data };
+                    return;
+                }
+            }
+            Debug.LogErrorFormat("No guide data for point cloud {0}.", pointCloudId);
+        }
+
         public bool IsPaired(GuidesObject guidesObject)
         {
             return guidesObject != null && _pairings.ContainsKey(guidesObject);
@@ -527,6 +543,13 @@ namespace Tallafen.Guides
             var data = NewObjectData(new ToolInstanceXML { Name = type.ToString() });
             toolData.Instances.Add(data);
             _pairings[activator] = new Pairing { Data = data, Tool = toolData };
+        }
+
+        public void CreateNewPointCloudData(PointCloudObject pointCloud, string pointCloudName, Guid pointCloudId, uint readOneLineInEvery)
+        {
+            var data = NewObjectData(new PointCloudXML { Name = pointCloudName, Id = pointCloudId, ReadOneLineInEvery = readOneLineInEvery });
+            Data.PointClouds.Add(data);
+            _pairings[pointCloud] = new Pairing { Data = data };
         }
 
         public void CreateNewMediaItemData(GuidesMediaItem mediaItem, int mediaIndex)
@@ -1020,6 +1043,15 @@ namespace Tallafen.Guides
         private Pairing GetPairing(GuidesObject guidesObject)
         {
             return guidesObject != null && _pairings.TryGetValue(guidesObject, out var pairing) ? pairing : null;
+        }
+
+        private bool IsDataPaired(GuideObjectXML data)
+        {
+            foreach (var pairing in _pairings.Values)
+            {
+                if (pairing.Data == data) return true;
+            }
+            return false;
         }
 
         private GuideObjectXML GetData(GuidesObject guidesObject)
