@@ -14,7 +14,7 @@ namespace UnityEngine
     public static partial class Application
     {
         internal const string CompanyName = "DefaultCompany";
-        internal const string ProductName = "SpinFire XR - Desktop";
+        internal const string ProductName = "XR";
         static readonly List<string> s_OpenedUrls = new List<string>();
 
         static string Root
@@ -32,17 +32,17 @@ namespace UnityEngine
 
         static string Ensure(string path)
         {
-            Directory.CreateDirectory(path);
+            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
             return path;
         }
 
         /// <summary>Writable per-user data of the app: created on first use.</summary>
         public static string persistentDataPath => Ensure(Path.Combine(Root, CompanyName, ProductName));
-        /// <summary>The app's data folder (as &lt;product&gt;_Data beside a player); nothing is shipped in it.</summary>
-        public static string dataPath => RootIsSet
+        /// <summary>The app's data folder (as &lt;product&gt;_Data beside a player's executable); nothing is shipped in it.</summary>
+        static string DataPath => RootIsSet
             ? Path.Combine(Root, CompanyName, ProductName + "_Data")
             : Path.Combine(AppContext.BaseDirectory, ProductName + "_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
+        public static string streamingAssetsPath => Path.Combine(DataPath, "StreamingAssets");
 
         public static string version
         {
@@ -99,14 +99,20 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        /// <summary>A stable id of this machine and user: a hash of the machine and user names, as Unity's is a hash of hardware ids.</summary>
+        /// <summary>A stable id of this machine: the SHA-1 of the system's machine id (or else the machine name), as Unity's is a hash of hardware ids.</summary>
         public static string deviceUniqueIdentifier
         {
             get
             {
-                using var sha = SHA1.Create();
-                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName));
-                return Convert.ToHexString(hash).ToLowerInvariant();
+                string id = Environment.MachineName;
+                try
+                {
+                    string machineId = File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : "";
+                    if (machineId.Length > 0) id = machineId;
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(id))).ToLowerInvariant();
             }
         }
         public static int processorCount => Environment.ProcessorCount;
