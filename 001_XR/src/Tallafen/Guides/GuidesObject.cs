@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Tallafen.Guides.AssemblyGroups;
 using Tallafen.Guides.UI;
+using TS_Outlines;
 using UnityEngine;
 using XR.Assembly;
 using XR.ProductionLayout;
@@ -15,7 +16,7 @@ namespace Tallafen.Guides
     /// holds what they share (type, name, thumbnail, the transform that moves, the visible state)
     /// and loads and saves its state through the guide's data manager as steps change.
     /// </summary>
-    public abstract class GuidesObject : MonoBehaviour, IStepMonitor
+    public abstract class GuidesObject : MonoBehaviour, IOutlinable, IStepMonitor
     {
         public GuideObjectType ObjectType { get; protected set; }
         public string Name { get; protected set; }
@@ -65,6 +66,24 @@ namespace Tallafen.Guides
         protected GuidesManager _guidesManager;
         protected StepTracker _stepTracker;
         protected GuideDataManager DataManager => _guidesManager.DataManager;
+
+        /// <summary>
+        /// The outline of the object: the classes that declare an outline give theirs, the others
+        /// the outline on their active transform, if any.
+        /// </summary>
+        OutlineExt IOutlinable.Outline
+        {
+            get
+            {
+                switch (this)
+                {
+                    case GuidesComponent component: return component.Outline;
+                    case GuideAssemblyNode node: return node.Outline;
+                    case AssemblyNodeGroup group: return group.Outline;
+                    default: return ActiveTransform != null ? ActiveTransform.GetComponent<OutlineExt>() : null;
+                }
+            }
+        }
 
         #region State
 
