@@ -129,7 +129,7 @@ namespace Tallafen.Guides {
             ControllerOverlayManager.PointerController.SetGripState(active);
             var currentVRSDK = IRManager.Instance.CurrentVRSDK;
             var handedController = SolreliaControllerManager.Instance.ControllerHandler(ControllerHandedness.Right);
-            handedController.SetHandVisualsMode(active ? HandVisualsDisplay.Pointer : HandVisualsDisplay.FullHands);
+            handedController.SetHandVisualsMode(active ? HandVisualsDisplay.Controller : HandVisualsDisplay.Hand);
             if (active) {
                 handedController.SmoothPointerHandler.ResetRayOrigin();
             } else {
