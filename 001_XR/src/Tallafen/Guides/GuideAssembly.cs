@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Tallafen.Guides.AssemblyGroups;
@@ -252,18 +251,6 @@ namespace Tallafen.Guides
             {
                 TopNode.SetActiveState(active);
             }
-        }
-
-        /// <summary>
-        /// The assembly's nodes and groups keep their own step states.
-        /// </summary>
-        public override void SaveData(Guid stepId)
-        {
-        }
-
-        public override void LoadAStep(Guid stepId)
-        {
-            CanBeActivated = true;
         }
 
         /// <summary>

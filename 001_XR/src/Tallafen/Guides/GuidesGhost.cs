@@ -145,14 +145,6 @@ namespace Tallafen.Guides
             SaveParentData();
         }
 
-        public override void LoadAStep(Guid stepId)
-        {
-        }
-
-        public override void UnloadAStep(Guid stepId)
-        {
-        }
-
         public override void Delete()
         {
             if (Parent != null)

@@ -165,10 +165,11 @@ namespace Tallafen.Guides.UI
         /// </summary>
         public void ToggleVisibility()
         {
-            if (Current == null) return;
-            bool visible = !Current.IsCurrentlyActive;
-            Current.SetActiveState(visible);
-            Current.SetVisibilityStateOnStep(visible, CurrentStep);
+            var target = VisibilityTarget;
+            if (target == null) return;
+            bool visible = !target.IsCurrentlyActive;
+            target.SetActiveState(visible);
+            target.SetVisibilityStateOnStep(visible, CurrentStep);
             InfoPanel.Refresh();
         }
 
@@ -177,12 +178,18 @@ namespace Tallafen.Guides.UI
         /// </summary>
         public void CopyVisibilityToFutureSteps()
         {
-            if (Current == null) return;
+            var target = VisibilityTarget;
+            if (target == null) return;
             foreach (var step in StepTracker.Instance.FutureSteps)
             {
-                Current.SetVisibilityStateOnStep(Current.IsCurrentlyActive, step);
+                target.SetVisibilityStateOnStep(target.IsCurrentlyActive, step);
             }
         }
+
+        /// <summary>
+        /// An assembly is shown and hidden through its top node.
+        /// </summary>
+        private static GuidesObject VisibilityTarget => Current != null && Current.IsAssembly ? Current.AsAssembly.TopNode : Current;
 
         public void SetHideScenery(bool hide)
         {
