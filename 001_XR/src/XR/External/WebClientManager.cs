@@ -130,7 +130,7 @@ namespace XR.External
 					// Feature licences are checked in against the old server before the instance
 					// is replaced, because after the swap requests would go to the new base
 					// address. This call is not awaited.
-					_ = BaseLicensingManager.Instance.CheckInAllFeatureLicenses();
+					_ = BaseLicensingManager.Instance.CheckInAllFeatureLicensesAsync();
 				}
 
 				// destroy & sign out previous connections
