@@ -103,9 +103,11 @@ namespace UnityEngine
             foreach (var b in Live()) b.CallMessage("OnApplicationQuit");
         }
 
-        /// <summary>Destroys every object and restarts time: a fresh player, for the tests.</summary>
+        /// <summary>Destroys every object and restarts time: a fresh player on the calling thread, for the tests.</summary>
         public static void Reset()
         {
+            s_MainThread = null;
+            EnsureMainThread();
             foreach (var go in GameObject.AllLive().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
             GameObject.ClearAll();
             ScriptableObject.ClearAll();
