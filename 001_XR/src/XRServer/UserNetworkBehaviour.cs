@@ -287,6 +287,87 @@ namespace XRServer
         }
 
         /// <summary>
+        /// Sets the avatar the other users see for this user.
+        /// </summary>
+        [ServerRpc]
+        public void SetUserDataServerRpc(AvatarData avatarData)
+        {
+            if (_isVerbose) Log($"UserNetworkBehaviour.SetUserData({avatarData}) [ID={OwnerClientId}]");
+            _avatarData.Value = avatarData;
+        }
+
+        /// <summary>
+        /// Loads a model and its experience for the whole session; only the active host may.
+        /// </summary>
+        [ServerRpc]
+        public void LoadServerRpc(string itemId, ExperienceType expType, string expId, bool useLayoutHeightOffset, NGOString[] additiveExperiences)
+        {
+            if (_isVerbose) Log($"UserNetworkBehaviour.Load({itemId}, {expType}, {expId}, {useLayoutHeightOffset}) [ID={OwnerClientId}]");
+            if (_isActiveHost.Value)
+            {
+                var additiveExperienceIds = additiveExperiences?.ToArray();
+                // The session's model object takes the experience first, then the model, which
+                // makes every client load them.
+                foreach (var networkObject in Unity.Netcode.NetworkManager.Singleton.SpawnManager.SpawnedObjectsList)
+                {
+                    var cadModel = networkObject.GetComponent<CADModelNetworkBehaviour>();
+                    if (cadModel == null) continue;
+                    cadModel.SetModelExperienceData(expType, expId, useLayoutHeightOffset,
+                        additiveExperienceIds == null ? null : new System.Collections.Generic.List<string>(additiveExperienceIds));
+                    cadModel.SetModelData(itemId);
+                }
+                _userBehaviour.Load(itemId, expType, expId, useLayoutHeightOffset, additiveExperienceIds);
+            }
+            else Log("UserNetworkBehaviour.Load - Warning: not the active host!");
+        }
+
+        /// <summary>
+        /// Sets the comments permissions of one user; only the active host may.
+        /// </summary>
+        [ServerRpc]
+        public void SetUserCommentsPermissionsServerRpc(ulong clientId, CommentsPermissions permissions)
+        {
+            if (_isVerbose) Log($"UserNetworkBehaviour.SetUserCommentsPermissions({clientId}, {permissions}) [ID={OwnerClientId}]");
+            if (_isActiveHost.Value)
+            {
+                var client = Unity.Netcode.NetworkManager.Singleton.FindClient(clientId);
+                var user = client != null && client.PlayerObject != null ? client.PlayerObject.GetComponent<UserNetworkBehaviour>() : null;
+                if (user != null)
+                {
+                    user.UpdateCommentsPermissions(permissions);
+                }
+                else
+                {
+                    Log("UserNetworkBehaviour.SetUserCommentsPermissions - Warning: user not found!");
+                }
+            }
+            else Log("UserNetworkBehaviour.SetUserCommentsPermissions - Warning: not the active host!");
+        }
+
+        /// <summary>
+        /// Sets the comments permissions of the session by default, kept by every user; only the
+        /// active host may.
+        /// </summary>
+        [ServerRpc]
+        public void SetDefaultCommentsPermissionsServerRpc(CommentsPermissions permissions)
+        {
+            if (_isVerbose) Log($"UserNetworkBehaviour.SetDefaultCommentsPermissions({permissions}) [ID={OwnerClientId}]");
+            if (_isActiveHost.Value)
+            {
+                foreach (var client in Unity.Netcode.NetworkManager.Singleton.ConnectedClientsList)
+                {
+                    var user = client.PlayerObject != null ? client.PlayerObject.GetComponent<UserNetworkBehaviour>() : null;
+                    if (user != null)
+                    {
+                        user.SetDefaultCommentsPermissions(permissions);
+                    }
+                }
+                _userBehaviour.SetDefaultCommentsPermissions(permissions);
+            }
+            else Log("UserNetworkBehaviour.SetDefaultCommentsPermissions - Warning: not the active host!");
+        }
+
+        /// <summary>
         /// Sets the client transform on all clients.
         /// </summary>
         [ClientRpc]

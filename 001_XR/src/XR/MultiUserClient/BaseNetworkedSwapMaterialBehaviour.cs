@@ -174,7 +174,7 @@ namespace XR.MultiUserClient
         public void RemoveMaterialChanges(int instanceId)
         {
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntActionServerRpc((int)NetworkedBehaviourType.SwapMaterial, instanceId, (int)SwapMaterialType.RemoveMaterialChanges, 0);
+                _networkedBehaviourManager.IntActionServerRpc((int)NetworkedBehaviourType.SwapMaterial, instanceId, (int)SwapMaterialType.RemoveChanges, 0);
         }
 
         /// <summary>

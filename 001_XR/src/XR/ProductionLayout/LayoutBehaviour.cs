@@ -2616,7 +2616,7 @@ namespace XR.ProductionLayout
                     {
                         if (!pointerBehaviour.PointerNetworkBehaviour.IsPrimaryPointer.Value)
                         {
-                            pointerBehaviour.SetLaserVisualState(PreferenceManager.Instance.ShowFullLaserPointer ? LaserVisualState.LaserFull : LaserVisualState.LaserRed);
+                            pointerBehaviour.SetLaserVisualState(PreferenceManager.Instance.ShowFullLaserPointer ? LaserVisualState.FullLaser : LaserVisualState.ConstrainedLaser);
                         }
                     }
                 }

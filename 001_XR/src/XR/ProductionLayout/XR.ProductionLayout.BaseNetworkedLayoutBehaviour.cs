@@ -449,13 +449,13 @@ namespace XR.ProductionLayout
                 // PerformAddComponentLogicAsync.
                 _networkedBehaviourManager.IntBoolTextTextArrayActionServerRpc
                 (
-                    modelRef: 2,
-                    actionId: 0,
-                    actionId2: 1,
-                    value: instanceId,
-                    bValue: isComponent,
+                    actionType: 2,
+                    modelRef: 0,
+                    actionId: 1,
+                    intValue: instanceId,
+                    boolValue: isComponent,
                     text: id.ToString(),
-                    text2: additiveExpsStringList.ToArray().ToNGOArray()
+                    texts: additiveExpsStringList.ToArray().ToNGOArray()
                 );
             }
         }
@@ -471,13 +471,13 @@ namespace XR.ProductionLayout
 
                 _networkedBehaviourManager.AnyActionServerRpc
                 (
-                    modelRef: 2,
-                    actionId: 0,
-                    actionId2: (int)LayoutAction.AddSliceComponent,
+                    actionType: 2,
+                    modelRef: 0,
+                    actionId: (int)LayoutAction.AddSliceComponent,
                     bools: bools,
-                    integers: ints,
+                    ints: ints,
                     strings: strings.ToNGOArray(),
-                    vectors: vectors
+                    vector3s: vectors
                 );
             }
         }
@@ -491,11 +491,11 @@ namespace XR.ProductionLayout
         public void SceneryComponentAdd(int sceneryInstance, int componentInstance, string path)
         {
             _networkedBehaviourManager.IntIntTextActionServerRpc(
-                modelRef: 2,
-                actionId: 0,
-                actionId2: 4,
-                value: sceneryInstance,
-                value2: componentInstance,
+                actionType: 2,
+                modelRef: 0,
+                actionId: 4,
+                intValue1: sceneryInstance,
+                intValue2: componentInstance,
                 text: path);
         }
 
@@ -508,11 +508,11 @@ namespace XR.ProductionLayout
         public void SubComponentAdd(int rootInstance, int componentInstance, string path)
         {
             _networkedBehaviourManager.IntIntTextActionServerRpc(
-                modelRef: 2,
-                actionId: 0,
-                actionId2: (int)LayoutAction.AddSubComponent,
-                value: rootInstance,
-                value2: componentInstance,
+                actionType: 2,
+                modelRef: 0,
+                actionId: (int)LayoutAction.AddSubComponent,
+                intValue1: rootInstance,
+                intValue2: componentInstance,
                 text: path);
         }
 
