@@ -316,7 +316,7 @@ public class MultiUserManager : MonoBehaviour
             _performingInitialRefresh = true;
             BaseSelectableRefreshManager.Instance.OnRefreshCompleteAction += OnInitialRefreshComplete;
             BaseSelectableRefreshManager.Instance.OnRefreshErrorAction += OnInitialRefreshFailed;
-            BaseSelectableRefreshManager.Instance.RefreshModels();
+            BaseSelectableRefreshManager.Instance.RefreshModels(false);
         }
 
         while (!_initialModelRefreshComplete)
@@ -923,7 +923,7 @@ public class MultiUserManager : MonoBehaviour
             }
             ExperienceData.ModelId = System.Guid.Empty;
             ExperienceData.Experience = null;
-            ApplicationManager.Instance.SetEverythingLoaded();
+            ApplicationManager.Instance.SetEverythingLoaded(true);
             _hasInitialisedExperience = true;
         }
     }
@@ -1386,7 +1386,7 @@ public class MultiUserManager : MonoBehaviour
         if (expType != EMainExperienceType.Layout)
         {
             UndoManager.Instance.UndoAllAction = ResetToInitialState;
-            ApplicationManager.Instance.SetEverythingLoaded();
+            ApplicationManager.Instance.SetEverythingLoaded(true);
         }
 
         if (expType != EMainExperienceType.None)

@@ -144,7 +144,7 @@ namespace XR.ProductionLayout
                 // the cache
                 if (_isPagedMode)
                 {
-                    AcquireCADFileResult acuisitionResult = BasePagedListingManager.Instance.AcquireIndividualCADFile(modelId, true, doVarjoSubState: false);
+                    AcquireCADFileResult acuisitionResult = BasePagedListingManager.Instance.AcquireIndividualCADFile(modelId, true);
 
                     if (acuisitionResult.CADFile != null)
                         return acuisitionResult.CADFile;
@@ -193,7 +193,7 @@ namespace XR.ProductionLayout
                 // the cache
                 if (_isPagedMode)
                 {
-                    AcquireCADFileResult acuisitionResult = await BasePagedListingManager.Instance.AcquireIndividualCADFileAsync(modelId, true, doVarjoSubState: false);
+                    AcquireCADFileResult acuisitionResult = await BasePagedListingManager.Instance.AcquireIndividualCADFileAsync(modelId, true);
 
                     if (acuisitionResult.CADFile != null)
                         return acuisitionResult.CADFile;

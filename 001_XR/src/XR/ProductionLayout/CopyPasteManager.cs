@@ -309,7 +309,7 @@ namespace XR.ProductionLayout
                 if (layoutData != null)
                 {
                     // Replaced part articulated model
-                    if (layoutData.PoseableType != PoseableType.POSED)
+                    if (layoutData.PoseableType != PoseableType.Solrelia)
                     {
                         // Only posed poseable models are copied; articulated ones are skipped, so
                         // _copiedComponents can end up shorter than componentsToCopy, and Paste

@@ -956,7 +956,7 @@ namespace XR.ProductionLayout
                 if (componentInstance.HasActiveGrabs)
                 {
                     var activeGrabBehaviour = componentInstance.ActiveGrabBehaviours[0];
-                    TwoHandedGrabManager.Instance.StartTwoHandedGrabbing(activeGrabBehaviour.GazeRayHandler, _gazeRayHandler, activeGrabBehaviour, componentInstance);
+                    TwoHandedGrabManager.Instance.StartTwoHandedGrabbing(activeGrabBehaviour.GazeRayHandler, _gazeRayHandler, activeGrabBehaviour, componentInstance, true);
                 }
                 else
                 {
@@ -2205,12 +2205,12 @@ namespace XR.ProductionLayout
             if (controllerHandedness == ControllerHandedness.Right)
             {
                 ControllerOverlayManager.PointerController.SetOverlayVisibilityState(active);
-                _controllerManager.SetControllerVisualDisplayMode(ControllerHandedness.Right, active ? HandVisualsDisplay.ControllerNoAssignedGesture : HandVisualsDisplay.HandNoAssignedGesture);
+                _controllerManager.SetControllerVisualDisplayMode(ControllerHandedness.Right, active ? HandVisualsDisplay.Controller : HandVisualsDisplay.Hand);
             }
             else if (controllerHandedness == ControllerHandedness.Left)
             {
                 ControllerOverlayManager.OtherController.SetOverlayVisibilityState(active);
-                _controllerManager.SetControllerVisualDisplayMode(ControllerHandedness.Left, active ? HandVisualsDisplay.ControllerNoAssignedGesture : HandVisualsDisplay.HandNoAssignedGesture);
+                _controllerManager.SetControllerVisualDisplayMode(ControllerHandedness.Left, active ? HandVisualsDisplay.Controller : HandVisualsDisplay.Hand);
             }
         }
 

@@ -31,7 +31,7 @@ namespace XR.ProductionLayout
             get
             {
                 // Any unit other than millimetres is treated as inches.
-                int index = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? 0 : 1; //0 = mm, 1 = in
+                int index = (int) MeasurementConfiguration.DimensionUnits == (int) MeasurementUnitType.Millimeters ? 0 : 1; //0 = mm, 1 = in
                 float metresPerUnit = index == 0 ? 0.001f : 0.0254f;
 
                 // Small, Medium and Large index the preset table. CustomMaxSelect uses the slider
@@ -99,7 +99,7 @@ namespace XR.ProductionLayout
             // inches the value is used as is.
             int displayValue = (int) value;
 
-            if ((int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters)
+            if ((int) MeasurementConfiguration.DimensionUnits == (int) MeasurementUnitType.Millimeters)
             {
                 displayValue *= 10;
                 _incrementalMoveValueText.text = $"{displayValue}mm";

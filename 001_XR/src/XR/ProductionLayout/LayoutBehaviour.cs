@@ -220,7 +220,7 @@ namespace XR.ProductionLayout
                 // another thread.
                 MainThreadDispatcher.Instance.Call(() =>
                 {
-                    ProductionLayoutManager.Instance.LoadMissingModel(file, instanceId, isComponent);
+                    ProductionLayoutManager.Instance.LoadMissingModel(file, instanceId, isComponent, false, null);
                 });
 
                 return false;
@@ -428,7 +428,7 @@ namespace XR.ProductionLayout
                 {
                     var instance = ComponentInstance.EnsureComponentInstance(meshTrans.gameObject, componentAssy.transform);
                     // Disassembled scenery parts carry the network instance id but no model id.
-                    instance.SetReferences(componentInstance, Guid.Empty);
+                    instance.SetReferences(componentInstance, Guid.Empty, null);
                     BaseComponentManagerBase.Instance.AddDisassembledScenery(sceneryInstance, instance);
 
                     // Undo for disassembled scenery is keyed by the mesh name string, not the
@@ -510,7 +510,7 @@ namespace XR.ProductionLayout
                 if (meshTrans != null)
                 {
                     var instance = ComponentInstance.EnsureComponentInstance(meshTrans.gameObject, componentAssy.transform);
-                    instance.SetReferences(componentInstance, Guid.Empty);
+                    instance.SetReferences(componentInstance, Guid.Empty, null);
                 }
                 else
                 {
@@ -585,7 +585,7 @@ namespace XR.ProductionLayout
             CADFile file = PoseableModelManager.Instance.GetPoseableModelByName(poseableModelName);
             if (file != null)
             {
-                ProductionLayoutManager.Instance.LoadPosedModel(file, instance);
+                ProductionLayoutManager.Instance.LoadPosedModel(file, instance, false, null);
             }
             else
             {
@@ -695,7 +695,7 @@ namespace XR.ProductionLayout
             // instance id, as in ComponentAdd.
             if (file != null)
             {
-                ProductionLayoutManager.Instance.LoadModel(file, instanceId, isComponent);
+                ProductionLayoutManager.Instance.LoadModel(file, instanceId, isComponent, false, null, null);
             }
             else
             {
@@ -706,7 +706,7 @@ namespace XR.ProductionLayout
                 file.Name = outputId.ToString();
                 MainThreadDispatcher.Instance.Call(() =>
                 {
-                    ProductionLayoutManager.Instance.LoadMissingModel(file, instanceId, isComponent);
+                    ProductionLayoutManager.Instance.LoadMissingModel(file, instanceId, isComponent, false, null);
                 });
             }
         }
@@ -947,7 +947,7 @@ namespace XR.ProductionLayout
             // dirty fix to two handed mode not releasing
             if (!isOn && _grabManager != null)
             {
-                _grabManager.TerminateGrabForHand(ControllerHandedness.Left, forceRelease:false);
+                _grabManager.TerminateGrabForHand(ControllerHandedness.Left, isLayoutExit:false);
             }
 
             //In two handed mode swap out the Grab ghost toggle for an Auto Rotate ghost
@@ -1363,7 +1363,7 @@ namespace XR.ProductionLayout
             {
                 // The cast selects the base interface's ComponentAdd overload. The returned task
                 // is not awaited.
-                _ = ((ILayoutActionListenerBase)_actionListener).ComponentAdd(instanceId, modelId, isComponent, additiveExperiences);
+                ((ILayoutActionListenerBase)_actionListener).ComponentAdd(instanceId, modelId, isComponent, additiveExperiences);
 
                 if (isComponent)
                 {
@@ -1654,7 +1654,7 @@ namespace XR.ProductionLayout
 
                     if (ApplicationManager.Instance.UndoActionListener != null)
                     {
-                        ApplicationManager.Instance.UndoActionListener.AddPosed(instanceId, file.Name, trans.localPosition, trans.localRotation);
+                        ApplicationManager.Instance.UndoActionListener.AddPosed(instanceId, file.Name, trans.localPosition, trans.localRotation, true);
                     }
 
                     _layoutMenuManager.ComponentVM.RefreshView(_layoutMenuManager.ComponentVM.CurrentDataViewMode != EDataViewMode.Scenery);
@@ -1693,7 +1693,7 @@ namespace XR.ProductionLayout
                     for (var i = 0; i < file.Experiences.Length; i++)
                     {
                         var expType = file.Experiences[i].ExperienceType;
-                        if (expType == EExperienceType.ProductStructure ||
+                        if (expType == EExperienceType.PMI ||
                             expType == EExperienceType.Animation)
                         {
                             additiveExperiences.Add(file.Experiences[i].Id);
@@ -1734,7 +1734,7 @@ namespace XR.ProductionLayout
                     }
                     else
                     {
-                        _ = ((ILayoutActionListenerBase)_actionListener).ComponentAdd(instanceId, file.Id, isComponent, additiveExperiences);
+                        ((ILayoutActionListenerBase)_actionListener).ComponentAdd(instanceId, file.Id, isComponent, additiveExperiences);
                     }
                 }
 
@@ -2023,11 +2023,11 @@ namespace XR.ProductionLayout
                 _actionListener.ComponentRemove(assy.InstanceId, false);
             }
 
-            UndoManager.Instance.Add(new DeleteAction(assy.InstanceId, assy.CadFile.Id, assy.transform.localPosition, assy.transform.localRotation, false));
+            UndoManager.Instance.Add(new DeleteAction(assy.InstanceId, assy.CadFile.Id, assy.transform.localPosition, assy.transform.localRotation, false, null));
 
             if (ApplicationManager.Instance.UndoActionListener != null)
             {
-                ApplicationManager.Instance.UndoActionListener.Delete(assy.InstanceId, assy.CadFile.Id, assy.transform.localPosition, assy.transform.localRotation, false);
+                ApplicationManager.Instance.UndoActionListener.Delete(assy.InstanceId, assy.CadFile.Id, assy.transform.localPosition, assy.transform.localRotation, false, null);
             }
 
             RemoveComponent(assy.InstanceId, false);

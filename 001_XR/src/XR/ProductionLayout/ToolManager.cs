@@ -217,7 +217,7 @@ namespace XR.ProductionLayout
         {
             _pointerOverlay.SetTouchpadState(active);
             _pointerOverlay.SetGripState(active);
-            SolreliaControllerManager.Instance.SetHandState(ControllerHandedness.Right, active ? HandVisualsDisplay.OpenHand : HandVisualsDisplay.Hidden);
+            SolreliaControllerManager.Instance.SetHandState(ControllerHandedness.Right, active ? HandVisualsDisplay.Hand : HandVisualsDisplay.Unknown);
             if (ApplicationManager.Instance.ControllerTooltipsEnabled)
             {
                 ControllerTooltipsManager.Instance.SetControllerTooltipVisibilityOverride(ControllerHandedness.Right, active);
