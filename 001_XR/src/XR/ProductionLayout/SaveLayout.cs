@@ -16,7 +16,7 @@ namespace XR.ProductionLayout
     /// </summary>
     public class SaveLayout
     {
-        public byte[] SaveToZipBytes(Layout layoutData, List<PathAnalysisDefinition> pathAnalysisData, ToolLines lineData = null)
+        public byte[] SaveToZipBytes(Layout layoutData, List<PathAnalysisDefinition> pathAnalysisData = null, ToolLines lineData = null)
         {
             byte[] resultData = null;
 
