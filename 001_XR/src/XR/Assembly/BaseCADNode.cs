@@ -35,7 +35,7 @@ namespace XR.Assembly
         /// </summary>
         public string DisplayName { get; }
         
-        public bool IsHighlighted => ActiveOutlineEffects.NodeIsHighlighted(this);
+        public bool IsHighlighted => ActiveOutlineEffects.NodeIsHighlighted((CADNode)this);
 
         public CADNode NextSibling { get; private set; }
 
@@ -72,7 +72,7 @@ namespace XR.Assembly
             get
             {
                 // This field is lazy loaded
-                _ancestors ??= GetAncestors(new List<CADNode>(), this);
+                _ancestors ??= GetAncestors(new List<CADNode>(), (CADNode)this);
                 return _ancestors;
             }
         }
@@ -113,7 +113,7 @@ namespace XR.Assembly
             Type = type;
             // Registers with the parent here, so a node is in its parent's children as soon as it
             // is built.
-            Parent?.AddChild(this);
+            Parent?.AddChild((CADNode)this);
             VisibilityState = VisualState.Visible;
         }
 
@@ -139,7 +139,7 @@ namespace XR.Assembly
 
             MeshNode = nodeVM;
             Transform = nodeVM.transform;
-            MeshNode.SetAssemblyNode(this);
+            MeshNode.SetAssemblyNode((CADNode)this);
         }
 
         public void SetTransform(Transform transform)

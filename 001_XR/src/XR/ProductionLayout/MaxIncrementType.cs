@@ -1,9 +1,8 @@
 namespace XR.ProductionLayout
 {
     /// <summary>
-    /// The step size chosen for incremental moves. Small, Medium and Large index the preset step
-    /// sizes; the two custom settings come after them and take the step from the slider or from
-    /// the text field.
+    /// The chosen incremental move step. Small, Medium and Large index the preset step table, so
+    /// they come first and in that order; the custom steps come after them.
     /// </summary>
     public enum MaxIncrementType
     {
