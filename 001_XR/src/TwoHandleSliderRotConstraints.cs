@@ -172,7 +172,7 @@ public class TwoHandleSliderRotConstraints : TwoHandleSlider
     {
         // Disabling this component also disables its child sliders and fades the group, which is
         // how the panel greys out a blocked axis.
-        foreach (var slider in GetComponentsInChildren<LanviTra.TwoHandle3DSlider>())
+        foreach (var slider in GetComponentsInChildren<Slider>())
         {
             slider.enabled = false;
         }
@@ -182,7 +182,7 @@ public class TwoHandleSliderRotConstraints : TwoHandleSlider
 
     private void OnEnable()
     {
-        foreach (var slider in GetComponentsInChildren<LanviTra.TwoHandle3DSlider>())
+        foreach (var slider in GetComponentsInChildren<Slider>())
         {
             slider.enabled = true;
         }

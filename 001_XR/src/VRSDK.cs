@@ -6,5 +6,7 @@ public enum VRSDK
     SteamVR,
     OculusQuest,
     Wave,
-    OpenXR
+    OpenXR,
+    OculusRift,
+    ValveIndex
 };
