@@ -20,10 +20,10 @@ namespace XR.Waypoints
 
 		public override void TeleportToWaypoint(Waypoint waypointSelected)
 		{
-			// Feet waypoints map to positioning type 0 and all others to 1. Panoramic points pass
+			// Feet waypoints map to positioning type 1 (feet) and all others to 0 (head). Panoramic points pass
 			// a null rotation, while other points use the indicator's rotation.
 			NavigationBehaviour.Instance.TeleportToPoint(
-					(PlayerPositioningType)(waypointSelected.Type == WaypointType.FeetPosition ? 0 : 1),
+					(PlayerPositioningType)(waypointSelected.Type == WaypointType.FeetPosition ? 1 : 0),
 					waypointSelected.LinkedIndicator.Transform.position,
 					waypointSelected is PanoramicWaypoint ? (Quaternion?)null : waypointSelected.LinkedIndicator.Transform.rotation,
 					0.2f,
