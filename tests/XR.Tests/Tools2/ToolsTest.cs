@@ -44,7 +44,7 @@ namespace XR.Tests.Tools2
             return menu;
         }
 
-        /// <summary>The panels manager and the panel list it places panels with.</summary>
+        /// <summary>The panels manager and the panel list it places panels with (in front of the main camera).</summary>
         protected static PanelsManager Panels()
         {
             var manager = new GameObject("PanelsManager").AddComponent<PanelsManager>();
@@ -147,6 +147,18 @@ namespace XR.Tests.Tools2
             SetField(metaData, "_metaDataFilteringPanel", Ui.Child(metaData, "Filtering").AddComponent<XR.MetaData.MetaDataFilteringPanel>());
             ApplicationManager.Instance.SetMetaDataPanel(metaData);
             ApplicationManager.Instance.SetCurrentBaseCADFile(file);
+        }
+
+        /// <summary>
+        /// The file cache that start-up registers once connected (here in the test's data folder), using the
+        /// cache of the connected server.
+        /// </summary>
+        protected FileCacheManager FileCache()
+        {
+            var cache = new TutorialSupportedCacheManager(DataPath);
+            Managers.Add<FileCacheManager>(cache);
+            cache.ChangeServerCache(System.Guid.NewGuid(), "127.0.0.1");
+            return cache;
         }
 
         /// <summary>
