@@ -13,7 +13,7 @@ using Xunit;
 namespace XR.Tests.Tools2
 {
     /// <summary>J15: undo, redo, undo all and roll back through the history panel and the undo manager.</summary>
-    public class UndoTests : EngineTest
+    public class UndoTests : ToolsTest
     {
         readonly UndoManager _undo = UndoManager.Instance;
 
@@ -150,10 +150,10 @@ namespace XR.Tests.Tools2
         sealed class Step : IUndoAction
         {
             readonly List<string> _log;
-            public Step(string name, List<string> log) { ShortDescription = name; _log = log; }
+            public Step(string name, List<string> log, bool large = false) { ShortDescription = name; _log = log; IsConfirmationRequired = large; }
             public string ShortDescription { get; }
             public string DetailText => ShortDescription;
-            public bool IsConfirmationRequired => false;
+            public bool IsConfirmationRequired { get; }
             public Task Undo() { _log.Add("undo " + ShortDescription); return Task.CompletedTask; }
             public Task Redo() { _log.Add("redo " + ShortDescription); return Task.CompletedTask; }
         }
@@ -239,6 +239,51 @@ namespace XR.Tests.Tools2
             await _undo.UndoAllAsync();
             await _undo.UndoAllAsync();
             Assert.Equal(2, resets.Count);
+        }
+
+        [Fact]
+        public void UndoingALargeChangeAndUndoingAllAskTheUserFirst()
+        {
+            var menu = Menu();
+            var dialog = Make<XR.ProductionLayout.QuestionDialogViewModel>("Question");
+            var question = Ui.Text(dialog, "Question");
+            SetField(dialog, "questionText", question);
+            SetField(dialog, "yesButton", Ui.Child(dialog, "Yes"));
+            SetField(dialog, "noButton", Ui.Child(dialog, "No"));
+            SetField(dialog, "cancelButton", Ui.Child(dialog, "Cancel"));
+            SetField(menu, "_questionDialogVM", dialog);
+            var panel = HistoryPanel();
+            ExperienceData.Experience = new Experience { Type = "ProductionLayout" };
+            int resets = 0;
+            _undo.UndoAllAction = p => { resets++; return Task.CompletedTask; };
+            var log = new List<string>();
+            _undo.Add(new Step("small", log));
+            _undo.Add(new Step("Delete", log, large: true));
+
+            panel.Controller.OnUndoButtonPressedAsync();
+            Assert.True(dialog.gameObject.activeSelf);
+            Assert.Equal("Undo Delete\nAre you sure that you want to undo changes to a large file?", question.text);
+            Assert.Empty(log);
+            dialog.No();
+            FrameLoop.Step();
+            Assert.Empty(log);
+            Assert.Equal("Delete", panel.UndoLabel.text);
+
+            panel.Controller.OnUndoButtonPressedAsync();
+            dialog.Yes();
+            FrameLoop.Step();
+            Assert.Equal(new[] { "undo Delete" }, log);
+            Assert.Equal("small", panel.UndoLabel.text);
+
+            // undo all always asks
+            panel.Controller.OnUndoAllButtonPressed();
+            Assert.StartsWith("Undo All", question.text);
+            Assert.Equal(0, resets);
+            dialog.Yes();
+            FrameLoop.Step();
+            Assert.Equal(1, resets);
+            Assert.False(panel.Undo.interactable);
+            Assert.Equal("<i>nothing to undo</i>", panel.UndoLabel.text);
         }
 
         [Fact]
