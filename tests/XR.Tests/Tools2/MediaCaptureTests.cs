@@ -135,7 +135,7 @@ namespace XR.Tests.Tools2
             var trimmed = SaveWav.TrimSilence(spoken, 0.005f);
             var kept = new float[trimmed.samples];
             trimmed.GetData(kept, 0);
-            Assert.True(kept.Length >= 699);
+            Assert.Equal(700, kept.Length);
             Assert.Equal(0.2f, kept[0]);
             Assert.Null(SaveWav.TrimSilence(AudioClip.Create("Audio", 1000, 1, 44100, false), 0.005f));
         }

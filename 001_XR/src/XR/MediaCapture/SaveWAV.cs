@@ -66,8 +66,8 @@ namespace XR.MediaCapture
             
             if (samples.Count > 0)
             {
-                // The backward scan stops at index 441, so at least 441 samples stay. If a loud
-                // sample is found at i, removing from i also drops that sample.
+                // The backward scan stops at index 441, so at least 442 samples stay. The last loud
+                // sample found at i is kept.
                 for (i = samples.Count - 1; i > 441; i--)
                 {
                     if (Mathf.Abs(samples[i]) > min)
@@ -76,9 +76,9 @@ namespace XR.MediaCapture
                     }
                 }
 
-                if (samples.Count > i)
+                if (samples.Count > i + 1)
                 {
-                    samples.RemoveRange(i, samples.Count - i);
+                    samples.RemoveRange(i + 1, samples.Count - i - 1);
                 }
             }
 
