@@ -96,6 +96,13 @@ namespace XR.Tests.Solrelia
             Root = new GameObject("XR Rig");
             Root.SetActive(false);
 
+            // The managers come first in the scene, so they wake before the rig's hands.
+            var managers = new GameObject("Managers");
+            managers.transform.SetParent(Root.transform, false);
+            Gestures = managers.AddComponent<GestureManager>();
+            Tooltips = managers.AddComponent<ControllerTooltipsManager>();
+            MixedReality = managers.AddComponent<MixedRealityManager>();
+
             OriginObject = new GameObject("XR Origin");
             OriginObject.transform.SetParent(Root.transform, false);
             Origin = OriginObject.AddComponent<XROrigin>();
@@ -106,11 +113,6 @@ namespace XR.Tests.Solrelia
             Head = cameraObject.transform;
             Origin.Camera = Camera;
 
-            var managers = new GameObject("Managers");
-            managers.transform.SetParent(Root.transform, false);
-            Gestures = managers.AddComponent<GestureManager>();
-            Tooltips = managers.AddComponent<ControllerTooltipsManager>();
-            MixedReality = managers.AddComponent<MixedRealityManager>();
 
             Right = MakeHand("Right Controller", ControllerPriority.Primary, ControllerHandedness.Right, new Vector3(0.2f, 1.2f, 0.3f));
             Left = MakeHand("Left Controller", ControllerPriority.Secondary, ControllerHandedness.Left, new Vector3(-0.2f, 1.2f, 0.3f));
@@ -123,7 +125,7 @@ namespace XR.Tests.Solrelia
             var hand = new Hand { Object = new GameObject(name) };
             hand.Object.transform.SetParent(OriginObject.transform, false);
             hand.Object.transform.localPosition = position;
-            hand.Device = InputSystem.AddDevice<TestTouchController>(name);
+            hand.Device = InputSystem.AddDevice<TestTouchController>("OculusTouchControllerOpenXR");
             InputSystem.SetDeviceUsage(hand.Device, handedness == ControllerHandedness.Right ? "RightHand" : "LeftHand");
 
             hand.Handler = hand.Object.AddComponent<SolreliaControllerHandler>();
@@ -156,6 +158,113 @@ namespace XR.Tests.Solrelia
             var action = new InputAction(field.Trim('_'), InputActionType.Value, "<XRController>{" + usage + "}/" + control);
             EngineTest_SetField(controller, field, new InputActionProperty(action));
             return action;
+        }
+
+        public GazeManager Gaze { get; private set; }
+        public SolreliaControllerManager Controllers { get; private set; }
+        public VRControllerDisplayManager ControllerDisplay { get; private set; }
+
+        /// <summary>
+        /// The pointer rays of both hands as the player scene holds them: the smoothed pointer, XRI's ray interactor
+        /// read through DaltaRiaRayInteractor, the gaze ray handler, and the gaze, pointer-smoothing and event
+        /// system managers. The right hand's ray is the pointer ray, the left hand's the menu ray.
+        /// </summary>
+        public XRRig AddPointers()
+        {
+            var managers = Gestures.gameObject;
+            Gaze = managers.AddComponent<GazeManager>();
+            var switcher = managers.AddComponent<EventSystemSwitcher>();
+            var smoothing = managers.AddComponent<SmoothPointerManager>();
+            EngineTest_SetField(Gestures, "_gazeManager", Gaze);
+            var rays = new DaltaRiaRayInteractor[2];
+            var pointers = new SmoothPointerHandler[2];
+            var gazeRays = new GazeRayHandler[2];
+            int i = 0;
+            foreach (var hand in new[] { Right, Left })
+            {
+                var pointer = new GameObject("Pointer");
+                pointer.transform.SetParent(hand.Object.transform, false);
+                var curve = hand.Object.AddComponent<BezierCurvePath>();
+                var smooth = hand.Object.AddComponent<SmoothPointerHandler>();
+                EngineTest_SetField(smooth, "_pointerTransform", pointer.transform);
+                EngineTest_SetField(smooth, "_pointerTargetTransform", hand.Object.transform);
+                EngineTest_SetField(smooth, "_bezierCurvePath", curve);
+                EngineTest_SetField(smooth, "_pointerStartsActive", true);
+                var xrRay = hand.Object.AddComponent<UnityEngine.XR.Interaction.Toolkit.Interactors.XRRayInteractor>();
+                var ray = hand.Object.AddComponent<DaltaRiaRayInteractor>();
+                EngineTest_SetField(ray, "_eventSystemSwitcher", switcher);
+                EngineTest_SetField(ray, "_smoothPointerHandler", smooth);
+                EngineTest_SetField(ray, "_xrRayInteractor", xrRay);
+                EngineTest_SetField(ray, "_raycastLayerMask", (LayerMask)(-1));
+                var gazeRay = hand.Object.AddComponent<GazeRayHandler>();
+                EngineTest_SetField(gazeRay, "_gazeManager", Gaze);
+                EngineTest_SetField(gazeRay, "_rayInteractor", ray);
+                EngineTest_SetField(hand.Handler, "_smoothPointerHandler", smooth);
+                EngineTest_SetField(hand.Handler, "_gazeRayHandler", gazeRay);
+                rays[i] = ray; pointers[i] = smooth; gazeRays[i] = gazeRay; i++;
+            }
+            EngineTest_SetField(Gaze, "_daltaRiaRayInteractors", rays);
+            EngineTest_SetField(Gaze, "_pointerRay", gazeRays[0]);
+            EngineTest_SetField(Gaze, "_menuRay", gazeRays[1]);
+            EngineTest_SetField(smoothing, "_smoothPointerHandlers", pointers);
+            EngineTest_SetField(smoothing, "_pointerSmoothingSettingList", new System.Collections.Generic.List<PointerSmoothingSettings>
+            {
+                new PointerSmoothingSettings { UseSmoothing = false },
+                new PointerSmoothingSettings { UseSmoothing = true, PositionSmoothing = 0.002f, RotationSmoothing = 0.5f },
+                new PointerSmoothingSettings { UseSmoothing = true, PositionSmoothing = 0.005f, RotationSmoothing = 1.5f },
+                new PointerSmoothingSettings { UseSmoothing = true, PositionSmoothing = 0.01f, RotationSmoothing = 3f },
+            });
+            return this;
+        }
+
+        /// <summary>
+        /// The controller manager of the player scene with each hand's tracking, display, haptics and hand-model
+        /// handlers, the controller display manager with the given controller definitions, and the device manager.
+        /// The tracking and display handlers find their device through a reference to the hand's tracking-state action.
+        /// </summary>
+        public XRRig AddControllers(params ControllerTypeDefinition[] definitions)
+        {
+            var managers = Gestures.gameObject;
+            managers.AddComponent<XR.General.DeviceManager>();
+            Controllers = managers.AddComponent<SolreliaControllerManager>();
+            ControllerDisplay = managers.AddComponent<VRControllerDisplayManager>();
+            EngineTest_SetField(Controllers, "_rightController", Right.Handler);
+            EngineTest_SetField(Controllers, "_leftController", Left.Handler);
+            EngineTest_SetField(Controllers, "_gestureManager", Gestures);
+            EngineTest_SetField(ControllerDisplay, "_controllerManager", Controllers);
+            EngineTest_SetField(ControllerDisplay, "_controllerTypeDefinitions", definitions);
+            EngineTest_SetField(ControllerDisplay, "_fallbackControllerTypeDefinition", definitions.Length > 0 ? definitions[0] : null);
+            foreach (var hand in new[] { Right, Left })
+            {
+                string usage = hand == Right ? "RightHand" : "LeftHand";
+                var trackingState = InputActionReference.Create(new InputAction(usage + " tracking", InputActionType.Value, "<XRController>{" + usage + "}/trackingState"));
+                trackingState.action.Enable();
+                var visuals = new GameObject("Controller Visuals");
+                visuals.transform.SetParent(hand.Object.transform, false);
+                var modelHolder = new GameObject("Controller Model Holder");
+                modelHolder.transform.SetParent(visuals.transform, false);
+                var handHolder = new GameObject("Hand Model Holder");
+                handHolder.transform.SetParent(visuals.transform, false);
+                var handModel = handHolder.AddComponent<HandModelBehaviour>();
+                EngineTest_SetField(handModel, "_handAnimator", handHolder.AddComponent<Animator>());
+
+                var tracking = hand.Object.AddComponent<ControllerTrackingHandler>();
+                EngineTest_SetField(tracking, "_actionReference", trackingState);
+                EngineTest_SetField(tracking, "_controller", visuals);
+                var display = hand.Object.AddComponent<ControllerDisplayHandler>();
+                EngineTest_SetField(display, "_controllerInputAction", trackingState);
+                var haptics = hand.Object.AddComponent<ControllerHapticsHandler>();
+                EngineTest_SetField(haptics, "_hapticAction", new InputActionProperty(new InputAction(usage + " haptic", InputActionType.PassThrough, "<XRController>{" + usage + "}/*")));
+                var handDisplay = hand.Object.AddComponent<HandDisplayHandler>();
+                EngineTest_SetField(handDisplay, "_controllerModelHolder", modelHolder);
+                EngineTest_SetField(handDisplay, "_handModelHolder", handHolder);
+                EngineTest_SetField(handDisplay, "_handModelBehaviour", handModel);
+                EngineTest_SetField(hand.Handler, "_controllerTrackingHandler", tracking);
+                EngineTest_SetField(hand.Handler, "_controllerDisplayHandler", display);
+                EngineTest_SetField(hand.Handler, "_controllerHapticsHandler", haptics);
+                EngineTest_SetField(hand.Handler, "_handDisplayHandler", handDisplay);
+            }
+            return this;
         }
 
         /// <summary>Wakes the rig (and whatever the test parented under Root).</summary>
