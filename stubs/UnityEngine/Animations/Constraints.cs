@@ -17,7 +17,11 @@ namespace UnityEngine.Animations
     public sealed class ParentConstraint : Behaviour
     {
         static readonly List<ParentConstraint> s_Live = new List<ParentConstraint>();
-        readonly List<ConstraintSource> m_Sources = new List<ConstraintSource>();
+        // Serialized as in Unity, so Instantiate copies a constraint's sources and settings.
+        [SerializeField] List<ConstraintSource> m_Sources = new List<ConstraintSource>();
+        [SerializeField] bool m_Active;
+        [SerializeField] Vector3 m_TranslationAtRest;
+        [SerializeField] Vector3 m_RotationAtRest;
 
         static ParentConstraint() { Application.BeforeRenderInternal += EvaluateAll; }
 
@@ -31,9 +35,9 @@ namespace UnityEngine.Animations
             lock (s_Live) s_Live.Add(this);
         }
 
-        public bool constraintActive { get; set; }
-        public Vector3 translationAtRest { get; set; }
-        public Vector3 rotationAtRest { get; set; }
+        public bool constraintActive { get => m_Active; set => m_Active = value; }
+        public Vector3 translationAtRest { get => m_TranslationAtRest; set => m_TranslationAtRest = value; }
+        public Vector3 rotationAtRest { get => m_RotationAtRest; set => m_RotationAtRest = value; }
         public int sourceCount => m_Sources.Count;
 
         public int AddSource(ConstraintSource source)

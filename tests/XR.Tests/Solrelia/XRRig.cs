@@ -267,6 +267,21 @@ namespace XR.Tests.Solrelia
             return this;
         }
 
+        /// <summary>
+        /// The player's runtime managers: IRManager naming the XR origin as the player (for a Quest headset, the SDK
+        /// for which IRManager sets a player), and IRPlayerManager, which reads the head from the gaze manager's
+        /// camera. Needs AddPointers for the gaze manager.
+        /// </summary>
+        public XRRig AddPlayer()
+        {
+            var managers = Gestures.gameObject;
+            var ir = managers.AddComponent<IRManager>();
+            EngineTest_SetField(ir, "_currentVRSDK", VRSDK.OculusQuest);
+            EngineTest_SetField(ir, "_xrOrigin", OriginObject.transform);
+            managers.AddComponent<IRPlayerManager>();
+            return this;
+        }
+
         /// <summary>Wakes the rig (and whatever the test parented under Root).</summary>
         public XRRig Wake()
         {
