@@ -28,6 +28,50 @@ namespace XR.Tests.Solrelia
             return licensing;
         }
 
+        /// <summary>
+        /// The CoreUI scene's floating panels: the panels manager and its list interface with the row prefab. The
+        /// interface is set up when it wakes, as the CoreUI scene manager does in its Awake.
+        /// </summary>
+        public static global::Solrelia.Panels.PanelsManager Panels(GameObject parent)
+        {
+            var go = Child(parent, "Panels Manager");
+            var manager = go.AddComponent<global::Solrelia.Panels.PanelsManager>();
+            var ui = Add<global::Solrelia.Panels.PanelsManagerInterface>(go, "Panels Interface");
+            var panelsParent = Child(go, "Panels").transform;
+            XRRig.EngineTest_SetField(manager, "_panelsParent", panelsParent);
+            XRRig.EngineTest_SetField(ui, "_panelsParent", panelsParent);
+            XRRig.EngineTest_SetField(ui, "_rowParent", Child(ui.gameObject, "Rows").transform);
+            var row = Add<global::Solrelia.Panels.PanelInterfaceListRow>(null, "Panel Row");
+            row.gameObject.SetActive(false);
+            XRRig.EngineTest_SetField(row, "_panelNameText", Add<TextMeshProUGUI>(row.gameObject, "Name"));
+            XRRig.EngineTest_SetField(row, "_panelIconImage", Add<Image>(row.gameObject, "Icon"));
+            XRRig.EngineTest_SetField(row, "_closeButton", Add<Button>(row.gameObject, "Close"));
+            XRRig.EngineTest_SetField(row, "_pinStateToggle", Add<Toggle>(row.gameObject, "Pin"));
+            XRRig.EngineTest_SetField(row, "_showHideStateButtonImage", Add<Image>(row.gameObject, "Show Hide"));
+            XRRig.EngineTest_SetField(ui, "_panelRowPrefab", row);
+            go.AddComponent<PanelsInterfaceStarter>().Interface = ui;
+            return manager;
+        }
+
+        /// <summary>Sets up the panel list interface when the panels wake, as CoreUISceneManager.Awake does.</summary>
+        public sealed class PanelsInterfaceStarter : MonoBehaviour
+        {
+            public global::Solrelia.Panels.PanelsManagerInterface Interface;
+            void Awake() => Interface.Initialise();
+        }
+
+        /// <summary>The title bar every floating panel carries (name, icon, close and lock).</summary>
+        public static void TitleBar(BasePanelBehaviour panel)
+        {
+            var bar = Add<global::Solrelia.Panels.PanelTitleBar>(panel.gameObject, "Title Bar");
+            XRRig.EngineTest_SetField(bar, "_panelRoot", panel.transform);
+            XRRig.EngineTest_SetField(bar, "_titleText", Add<TextMeshProUGUI>(bar.gameObject, "Title"));
+            XRRig.EngineTest_SetField(bar, "_iconImage", Add<Image>(bar.gameObject, "Icon"));
+            XRRig.EngineTest_SetField(bar, "_closeButton", Add<Button>(bar.gameObject, "Close"));
+            XRRig.EngineTest_SetField(bar, "_lockToggle", Add<Toggle>(bar.gameObject, "Lock"));
+            XRRig.EngineTest_SetField(panel, "_panelTitleBar", bar);
+        }
+
         /// <summary>A progress panel with its bar and message.</summary>
         public static ProgressPanelViewModel ProgressPanel(GameObject parent)
         {
