@@ -72,6 +72,26 @@ namespace XR.Tests.Solrelia
             XRRig.EngineTest_SetField(panel, "_panelTitleBar", bar);
         }
 
+        /// <summary>
+        /// Opens a model as the start scene leaves it for the tools: the CoreUI meta data panel registered with the
+        /// application manager (which clears it on a new model), then the model as the current base CAD file.
+        /// </summary>
+        public static void SetCurrentModel(XR.External.CADFile file)
+        {
+            if (ApplicationManager.Instance.MetaDataDisplay == null)
+            {
+                var go = Child(null, "Meta Data Panel");
+                go.SetActive(false);
+                var panel = go.AddComponent<XR.MetaData.MetaDataPanelViewModel>();
+                XRRig.EngineTest_SetField(panel, "_nameText", Add<TextMeshProUGUI>(go, "Name"));
+                XRRig.EngineTest_SetField(panel, "_noMetaDataMessage", Add<TextMeshProUGUI>(go, "No Meta Data"));
+                XRRig.EngineTest_SetField(panel, "_metaDataFilteringButton", Child(go, "Filtering Button"));
+                XRRig.EngineTest_SetField(panel, "_metaDataFilteringPanel", Add<XR.MetaData.MetaDataFilteringPanel>(go, "Filtering"));
+                ApplicationManager.Instance.SetMetaDataPanel(panel);
+            }
+            ApplicationManager.Instance.SetCurrentBaseCADFile(file);
+        }
+
         /// <summary>A progress panel with its bar and message.</summary>
         public static ProgressPanelViewModel ProgressPanel(GameObject parent)
         {

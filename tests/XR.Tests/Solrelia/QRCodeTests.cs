@@ -1,0 +1,68 @@
+using QRCodes;
+using TMPro;
+using UnityEngine;
+using XR.Assembly;
+using XR.CADModel;
+using XR.External;
+using XR.General;
+using Xunit;
+using static XR.Tests.Solrelia.ScenePieces;
+
+namespace XR.Tests.Solrelia
+{
+    /// <summary>J9: align the user and the model to a QR code whose pose the tracker has given.</summary>
+    public class QRCodeTests : EngineTest
+    {
+        readonly XRRig _rig;
+
+        public QRCodeTests() { _rig = new XRRig(); }
+
+        public override void Dispose()
+        {
+            _rig.Dispose();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void TheQRButtonPutsTheUsersFloorUnderTheCodeFacingItAndStandsTheModelOnIt()
+        {
+            _rig.AddPointers();
+            _rig.OriginObject.AddComponent<XROriginManager>();
+
+            // A model open outside a layout: its view model, the mesh container and a root part one metre high.
+            var model = ScenePieces.Child(_rig.Root, "Model");
+            model.transform.position = new Vector3(-1, 0.2f, 5);
+            model.AddComponent<CADModelViewModel>();
+            var container = ScenePieces.Child(model, "Mesh Container");
+            var part = ScenePieces.Child(container, "Press");
+            part.AddComponent<MeshNodeViewModel>().MeshBounds = new Bounds(Vector3.zero, new Vector3(2, 1, 2));
+
+            // The QR code the tracker found: lying flat on a table, turned a quarter to the right.
+            var qr = ScenePieces.Child(_rig.Root, "QR Code");
+            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
+            var centre = ScenePieces.Child(qr, "Centre").transform;
+            centre.SetPositionAndRotation(new Vector3(2, 0.9f, 3), Quaternion.Euler(0, 90, 0));
+            SetField(behaviour, "_centreQR", centre);
+            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
+            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
+                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            _rig.Wake();
+            FrameLoop.Step();
+            var file = new CADFile { Name = "Press", Id = System.Guid.NewGuid() };
+            SetCurrentModel(file);
+            AssemblyManager.Instance.ManageAssembly(container, file);
+
+            Assert.Equal("Set XR Origin to floor and\nplace Model on QR Code", GetField<TMP_Text>(behaviour, "_buttonActionText").text);
+            behaviour.OnQRCodeButtonPressed();
+
+            // The user's origin stands on the floor under the code, facing the way the code points.
+            var origin = _rig.OriginObject.transform;
+            Assert.Equal(new Vector3(2, 0, 3), origin.position);
+            Assert.True(Vector3.Angle(origin.forward, Vector3.right) < 0.01f, "origin faces " + origin.forward);
+            // The model takes the code's turn and its lowest point (half its height below it) sits on the code.
+            Assert.True(Quaternion.Angle(model.transform.rotation, centre.rotation) < 0.01f);
+            Assert.True((model.transform.position - new Vector3(2, 1.4f, 3)).magnitude < 1e-4f, "model at " + model.transform.position);
+            Assert.False(GetField<Transform>(behaviour, "_guideLine").gameObject.activeSelf);
+        }
+    }
+}
