@@ -20,41 +20,12 @@ namespace XR.Tests.Solrelia
             base.Dispose();
         }
 
-        /// <summary>The CoreUI scene's minimap: the manager with its camera high above the floor, the panels manager and the minimap panel.</summary>
         MinimapPanel MakeMinimap(out Camera camera)
         {
             var root = new GameObject("Minimap");
             root.SetActive(false);
             Panels(root);
-            var manager = root.AddComponent<MinimapManager>();
-            camera = Add<Camera>(root, "Minimap Camera");
-            camera.orthographic = true;
-            camera.transform.position = new Vector3(0, 50, 0);
-            camera.transform.rotation = Quaternion.Euler(90, 0, 0);
-            SetField(manager, "_minimapCamera", camera);
-            SetField(manager, "_cameraClippingPlaneVisualiser", Child(camera.gameObject, "Clipping Plane"));
-            // Serialized lists, empty in the scene.
-            SetField(manager, "_collaborationUserElements", new System.Collections.Generic.List<MinimapElement>());
-            SetField(manager, "_pinElements", new System.Collections.Generic.List<MinimapElement>());
-            SetField(manager, "_waypointElements", new System.Collections.Generic.List<MinimapElement>());
-
-            var panel = Add<MinimapPanel>(root, "Minimap Panel");
-            panel.gameObject.AddComponent<RectTransform>();
-            TitleBar(panel);
-            SetField(panel, "_mapImage", Add<RawImage>(panel.gameObject, "Map"));
-            var elements = Add<RectTransform>(panel.gameObject, "Elements");
-            elements.sizeDelta = new Vector2(400, 400);
-            SetField(panel, "_mapElementsRT", elements);
-            SetField(panel, "_elementIndicatorParent", elements.transform);
-            SetField(panel, "_layersButton", Add<Button>(panel.gameObject, "Layers"));
-            SetField(panel, "_mapControlButton", Add<Button>(panel.gameObject, "Map Control"));
-            SetField(panel, "_layersInterface", Child(panel.gameObject, "Layers Interface"));
-            SetField(panel, "_otherUsersLayerToggle", Child(panel.gameObject, "Users Layer"));
-            SetField(panel, "_markersLayerToggle", Child(panel.gameObject, "Markers Layer"));
-            SetField(panel, "_mapControlInterface", Child(panel.gameObject, "Map Control Interface"));
-            SetField(panel, "_mapZoomButtonIn", Add<ButtonBehaviour>(panel.gameObject, "Zoom In"));
-            SetField(panel, "_mapZoomButtonOut", Add<ButtonBehaviour>(panel.gameObject, "Zoom Out"));
-            SetField(panel, "_cameraDepthSlider", Add<Slider>(panel.gameObject, "Depth"));
+            var panel = Minimap(root, out camera);
             root.SetActive(true);
             return panel;
         }

@@ -92,6 +92,41 @@ namespace XR.Tests.Solrelia
             ApplicationManager.Instance.SetCurrentBaseCADFile(file);
         }
 
+        /// <summary>The CoreUI scene's minimap: the manager with its camera high above the floor, and the minimap panel (needs Panels).</summary>
+        public static global::Solrelia.Minimap.MinimapPanel Minimap(GameObject root, out Camera camera)
+        {
+            var manager = Add<global::Solrelia.Minimap.MinimapManager>(root, "Minimap Manager");
+            camera = Add<Camera>(root, "Minimap Camera");
+            camera.orthographic = true;
+            camera.transform.position = new Vector3(0, 50, 0);
+            camera.transform.rotation = Quaternion.Euler(90, 0, 0);
+            XRRig.EngineTest_SetField(manager, "_minimapCamera", camera);
+            XRRig.EngineTest_SetField(manager, "_cameraClippingPlaneVisualiser", Child(camera.gameObject, "Clipping Plane"));
+            // Serialized lists, empty in the scene.
+            XRRig.EngineTest_SetField(manager, "_collaborationUserElements", new System.Collections.Generic.List<global::Solrelia.Minimap.MinimapElement>());
+            XRRig.EngineTest_SetField(manager, "_pinElements", new System.Collections.Generic.List<global::Solrelia.Minimap.MinimapElement>());
+            XRRig.EngineTest_SetField(manager, "_waypointElements", new System.Collections.Generic.List<global::Solrelia.Minimap.MinimapElement>());
+
+            var panel = Add<global::Solrelia.Minimap.MinimapPanel>(root, "Minimap Panel");
+            panel.gameObject.AddComponent<RectTransform>();
+            TitleBar(panel);
+            XRRig.EngineTest_SetField(panel, "_mapImage", Add<RawImage>(panel.gameObject, "Map"));
+            var elements = Add<RectTransform>(panel.gameObject, "Elements");
+            elements.sizeDelta = new Vector2(400, 400);
+            XRRig.EngineTest_SetField(panel, "_mapElementsRT", elements);
+            XRRig.EngineTest_SetField(panel, "_elementIndicatorParent", elements.transform);
+            XRRig.EngineTest_SetField(panel, "_layersButton", Add<Button>(panel.gameObject, "Layers"));
+            XRRig.EngineTest_SetField(panel, "_mapControlButton", Add<Button>(panel.gameObject, "Map Control"));
+            XRRig.EngineTest_SetField(panel, "_layersInterface", Child(panel.gameObject, "Layers Interface"));
+            XRRig.EngineTest_SetField(panel, "_otherUsersLayerToggle", Child(panel.gameObject, "Users Layer"));
+            XRRig.EngineTest_SetField(panel, "_markersLayerToggle", Child(panel.gameObject, "Markers Layer"));
+            XRRig.EngineTest_SetField(panel, "_mapControlInterface", Child(panel.gameObject, "Map Control Interface"));
+            XRRig.EngineTest_SetField(panel, "_mapZoomButtonIn", Add<ButtonBehaviour>(panel.gameObject, "Zoom In"));
+            XRRig.EngineTest_SetField(panel, "_mapZoomButtonOut", Add<ButtonBehaviour>(panel.gameObject, "Zoom Out"));
+            XRRig.EngineTest_SetField(panel, "_cameraDepthSlider", Add<Slider>(panel.gameObject, "Depth"));
+            return panel;
+        }
+
         /// <summary>A progress panel with its bar and message.</summary>
         public static ProgressPanelViewModel ProgressPanel(GameObject parent)
         {
