@@ -129,5 +129,82 @@ namespace XR.Tests.Solrelia
             Assert.True(head.z > walked.z + 1f, "head " + head + " walked " + walked);
             Assert.Equal(1.6f, head.y, 2);
         }
+    
+        /// <summary>Pushes the right stick fully in a direction for a number of frames, then lets it go.</summary>
+        void Push(Vector2 stick, int frames)
+        {
+            _rig.Right.Stick(stick);
+            FrameLoop.Run(frames);
+            _rig.Right.Stick(Vector2.zero);
+            FrameLoop.Run(5);
+        }
+
+        [Fact]
+        public void WalkingStopsAtTheRoomBoundsAndFlyingLetsTheHeadButNotTheRigReachTheFloor()
+        {
+            var nav = AddNavigation(out _);
+            _rig.Wake();
+            nav.StartNavigation();
+            // A four-metre room, floor at zero.
+            nav.SetNavigationBounds(new Bounds(new Vector3(0, 2, 0), new Vector3(4, 4, 4)));
+            FrameLoop.Step();
+
+            // A long walk forward ends at the bounds' edge, two metres out.
+            Push(new Vector2(0, 1), 300);
+            Assert.Equal(2f, _rig.OriginObject.transform.position.z, 3);
+
+            // A stick resting inside the dead zone moves nothing.
+            var before = _rig.OriginObject.transform.position;
+            Push(new Vector2(0.05f, 0.05f), 60);
+            Assert.Equal(before, _rig.OriginObject.transform.position);
+
+            // Fly (one menu press), looking straight down: the rig sinks until the head, 1.6 m above it, is at the floor.
+            _rig.Right.Press(_rig.Right.Menu);
+            FrameLoop.Step();
+            _rig.Right.Release(_rig.Right.Menu);
+            _rig.Head.localRotation = Quaternion.Euler(90, 0, 0);
+            Push(new Vector2(0, 1), 300);
+            Assert.Equal(-1.6f, _rig.OriginObject.transform.position.y, 3);
+            Assert.Equal(0f, _rig.Head.position.y, 3);
+        }
+
+        [Fact]
+        public void TheRightButtonSnapTurnsNinetyDegreesAboutTheHeadAndTeleportsAreRefusedWhileNotAllowed()
+        {
+            var nav = AddNavigation(out var teleport);
+            _rig.AddPlayer();
+            _rig.Wake();
+            nav.StartNavigation();
+            FrameLoop.Step();
+            _rig.Head.localPosition = new Vector3(0.3f, 1.6f, 0.2f);
+            var head = _rig.Head.position;
+
+            // Two quick presses: the second comes while the first turn is still fading, and is ignored.
+            _rig.Right.Press(_rig.Right.Rotate);
+            FrameLoop.Step();
+            _rig.Right.Release(_rig.Right.Rotate);
+            _rig.Right.Press(_rig.Right.Rotate);
+            FrameLoop.Step();
+            _rig.Right.Release(_rig.Right.Rotate);
+            FrameLoop.Run(30);
+            Assert.Equal(90f, _rig.OriginObject.transform.eulerAngles.y, 2);
+            Assert.True((_rig.Head.position - head).magnitude < 1e-4f, "head moved to " + _rig.Head.position);
+
+            // While teleporting is not allowed (as during a path recording), a teleport request does nothing.
+            bool allowedChanged = false;
+            nav.TeleportIsAllowedStateChanged += allowed => allowedChanged = !allowed;
+            nav.TeleportIsAllowed = false;
+            Assert.True(allowedChanged);
+            var origin = _rig.OriginObject.transform.position;
+            nav.TeleportToPoint(PlayerPositioningType.FeetPosition, new Vector3(5, 0, 5));
+            FrameLoop.Run(30);
+            Assert.Equal(origin, _rig.OriginObject.transform.position);
+
+            // Allowed again, the same request moves the feet there.
+            nav.TeleportIsAllowed = true;
+            nav.TeleportToPoint(PlayerPositioningType.FeetPosition, new Vector3(5, 0, 5));
+            FrameLoop.Run(30);
+            Assert.True((new Vector3(_rig.Head.position.x, 0, _rig.Head.position.z) - new Vector3(5, 0, 5)).magnitude < 1e-3f, "head over " + _rig.Head.position);
+        }
     }
 }
