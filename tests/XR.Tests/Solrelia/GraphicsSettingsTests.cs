@@ -73,5 +73,45 @@ namespace XR.Tests.Solrelia
             Assert.Equal(3, next.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.AntiAliasing));
             Assert.Equal(8, nextAsset.msaaSampleCount);
         }
+    
+        [Theory]
+        [InlineData(0, "Low")]
+        [InlineData(2, "High")]
+        [InlineData(7, "Medium")]
+        [InlineData(-1, "Medium")]
+        public void APresetIndexFromAnEarlierSessionPicksThatPresetAndAnUnknownOneFallsBackToMedium(int storedIndex, string expected)
+        {
+            PlayerPrefs.SetInt("PreviousGraphicsSettingsIndex", storedIndex);
+            var manager = MakeManager(out var asset);
+            Assert.Equal(expected, manager.GetPresetFromIndex(storedIndex).Name);
+            Assert.Equal(storedIndex, manager.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.Preset));
+            int expectedSamples = expected == "Low" ? 1 : expected == "Medium" ? 2 : 8;
+            Assert.Equal(expectedSamples, asset.msaaSampleCount);
+        }
+
+        [Fact]
+        public void PendingChangesListWhatDiffersAndResettingDiscardsThem()
+        {
+            var manager = MakeManager(out var asset);
+
+            // Choosing Low in the panel is pending until applied: the list names each setting that would change.
+            Assert.True(manager.OnSelectionValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.Preset, 0));
+            Assert.False(manager.CurrentSelectionMatchesInUse);
+            var changes = manager.GetPendingPresetChanges().ConvertAll(c => c.ToString());
+            Assert.Contains(changes, c => c.Contains("Preset") && c.Contains("High") && c.Contains("Low"));
+            Assert.Contains(changes, c => c.Contains("Shadows Distance") && c.Contains("100m") && c.Contains("0m"));
+            Assert.Equal(8, asset.msaaSampleCount);
+
+            // Reset returns the selection to what is in use; nothing is pending and nothing was saved.
+            manager.ResetToInUseConfiguration();
+            Assert.True(manager.CurrentSelectionMatchesInUse);
+            Assert.Empty(manager.GetPendingPresetChanges());
+            Assert.False(PlayerPrefs.HasKey("PreviousGraphicsSettingsIndex"));
+
+            // A second edit while already custom stays on the same custom copy (no reload of the preset).
+            manager.OnSliderValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.ShadowDistance, 30f);
+            Assert.False(manager.OnSliderValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.EyeTextureResolutionScale, 0.9f));
+            Assert.Equal(30f, manager.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.ShadowDistance));
+        }
     }
 }
