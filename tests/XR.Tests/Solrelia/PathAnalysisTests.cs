@@ -238,5 +238,43 @@ namespace XR.Tests.Solrelia
             Assert.False(GetField<Toggle>(overview, "_playToggle").isOn);
             Assert.Equal(1f, overview.PathProgress);
         }
+    
+        static PathAnalysisDefinition Definition(string name, System.Guid id)
+            => new PathAnalysisDefinition { Name = name, GUID = id, Paths = new List<global::Solrelia.PathAnalysis.Path>() };
+
+        [Fact]
+        public void ASaveKeepsTheLayoutsAnalysesLessTheDeletedOnesWithEditedOnesReplacingTheirOriginals()
+        {
+            _rig.AddPointers().AddControllers();
+            var manager = AddPathAnalysis();
+            _rig.Wake();
+            FrameLoop.Step();
+            manager.EnsureInstance();
+            var a = Definition("Path A", System.Guid.NewGuid());
+            var b = Definition("Path B", System.Guid.NewGuid());
+            manager.SetInitialPathAnalysisDefinitions(new List<PathAnalysisDefinition> { a, b });
+
+            // A is deleted, B is saved again after an edit, and C is a new recording.
+            manager.DeletePathAnalysisDefinition(a);
+            var editedB = Definition("Path B", b.GUID);
+            manager.SavePathAnalysisDefinitionToLayout(editedB, null);
+            var c = Definition("Path C", System.Guid.Empty);
+            manager.SavePathAnalysisDefinitionToLayout(c, null);
+
+            Assert.NotEqual(System.Guid.Empty, c.GUID);
+            Assert.Equal("2 unsaved Path Analysis recordings and 1 unsaved Path Analysis deletion", manager.GetUnsavedContentString());
+            Assert.False(manager.CheckNewInstanceNameIsUnique("path b"));
+            Assert.True(manager.CheckNewInstanceNameIsUnique("Path A"));
+            var toSave = manager.GetInstanceDefinitionsToList();
+            Assert.Equal(new[] { editedB, c }, toSave);
+
+            // Deleting a recording not yet saved just drops it; after the layout save nothing is pending.
+            manager.DeletePathAnalysisDefinition(c);
+            Assert.Equal(1, manager.UnsavedPathRecordingsCount);
+            manager.NotifyLayoutSaveCompletedAsync().Wait();
+            Assert.False(manager.HasUnsavedChanges);
+            Assert.True(manager.CheckDefinitionIsSavedToLayout(editedB));
+            Assert.Equal("", manager.GetUnsavedContentString());
+        }
     }
 }
