@@ -103,5 +103,61 @@ namespace XR.Tests.Solrelia
             Assert.Equal(new Vector3(4, 4, 4), holder.GetComponent<BoxCollider>().size);
             Assert.False(error.gameObject.activeSelf);
         }
+    
+        [Theory]
+        [InlineData("1 2 3", 1f, 1f, 1f)]
+        [InlineData("1 2 3 0.25", 0.25f, 0.25f, 0.25f)]
+        [InlineData("1 2 3 51", 0.2f, 0.2f, 0.2f)]
+        [InlineData("1 2 3 -2048", 0f, 0f, 0f)]
+        [InlineData("1,2,3,255,0,51", 1f, 0f, 0.2f)]
+        [InlineData("1\t2\t3\t-5\t0\t255\t0", 0f, 1f, 0f)]
+        public void EachPointLineFormatGivesItsColour(string line, float r, float g, float b)
+        {
+            File.WriteAllText(Path.Combine(_cache.CachePath, "one.pts"), "1\n" + line.Replace("\\t", "\t") + "\n");
+            var (reader, _, _) = MakePointClouds();
+            FrameLoop.Step();
+            GameObject built = null;
+            reader.PointCloudBuilt += holder => built = holder;
+            reader.SetFile(new CADFile { Name = "one.pts" }, 1);
+            reader.StartRead(true);
+            Assert.True(RunUntil(() => built != null));
+            var colour = built.GetComponentInChildren<MeshFilter>().sharedMesh.colors[0];
+            Assert.Equal(new Color(r, g, b, 1f), colour);
+        }
+
+        [Fact]
+        public void AMissingFileIsReportedAndASecondReadIsRefusedWhileOneRuns()
+        {
+            var (reader, ui, error) = MakePointClouds();
+            FrameLoop.Step();
+
+            reader.SetFile(new CADFile { Name = "gone.pts" }, 1);
+            Assert.Null(reader.StartRead(true));
+            Assert.True(error.gameObject.activeSelf);
+            Assert.Equal("Point Cloud", Title(error));
+            Assert.StartsWith("The point cloud file could not be found", Message(error));
+
+            var big = new System.Text.StringBuilder("200000\n");
+            for (int i = 0; i < 200000; i++) big.Append(i).Append(" 0 0\n");
+            File.WriteAllText(Path.Combine(_cache.CachePath, "big.pts"), big.ToString());
+            reader.SetFile(new CADFile { Name = "big.pts" }, 1);
+            var first = reader.StartRead(true);
+            Assert.NotNull(first);
+            Assert.Null(reader.StartRead(true));
+            Assert.Equal("A point cloud is already being read.", Message(error));
+
+            // With the override on, a new read cancels the running one and takes its place.
+            reader.SetOverrideQuestionOverride(true);
+            GameObject built = null;
+            reader.PointCloudBuilt += holder => built = holder;
+            var second = reader.StartRead(true);
+            Assert.NotNull(second);
+            // The cancelled read winds down without ending the new one: the reader is busy until the new cloud is built.
+            Assert.True(RunUntil(() => reader.LoadingState == LoadingState.Inactive, 30));
+            Assert.NotNull(built);
+            Assert.Same(second, built);
+            Assert.Equal(200000, reader.PointsRead);
+            Assert.Equal(4, second.GetComponentsInChildren<PointMesh>().Length);
+        }
     }
 }

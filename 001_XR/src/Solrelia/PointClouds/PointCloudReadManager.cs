@@ -165,7 +165,7 @@ namespace Solrelia.PointClouds
 
             if (readTask.IsCanceled || token.IsCancellationRequested)
             {
-                FinishLoad();
+                FinishCancelledLoad(token);
                 yield break;
             }
 
@@ -201,7 +201,7 @@ namespace Solrelia.PointClouds
             {
                 if (token.IsCancellationRequested || holder == null)
                 {
-                    FinishLoad();
+                    FinishCancelledLoad(token);
                     yield break;
                 }
 
@@ -370,6 +370,18 @@ namespace Solrelia.PointClouds
                 lossyScale.x != 0f ? worldBounds.size.x / Mathf.Abs(lossyScale.x) : worldBounds.size.x,
                 lossyScale.y != 0f ? worldBounds.size.y / Mathf.Abs(lossyScale.y) : worldBounds.size.y,
                 lossyScale.z != 0f ? worldBounds.size.z / Mathf.Abs(lossyScale.z) : worldBounds.size.z);
+        }
+
+        /// <summary>
+        /// Ends a stopped read; a read cancelled because a new one replaced it leaves the state and
+        /// progress to the new read.
+        /// </summary>
+        private void FinishCancelledLoad(CancellationToken token)
+        {
+            if (_readCancellation == null || _readCancellation.Token == token)
+            {
+                FinishLoad();
+            }
         }
 
         private void FinishLoad()
