@@ -57,5 +57,51 @@ namespace XR.Tests.Solrelia
             Assert.Equal(1f, menus.MenuCanvas.GetComponent<CanvasGroup>().alpha);
             Assert.True(menus.Menu.InteractionMenuActive);
         }
+    
+        void PressLeftMenu()
+        {
+            _rig.Left.Press(_rig.Left.Menu);
+            FrameLoop.Step();
+            _rig.Left.Release(_rig.Left.Menu);
+        }
+
+        [Fact]
+        public void TheOverlayMenuTakesTheHandMenusPlaceAndStopsTheStickUntilItClosesAndGuidesKeepTheHandMenuAway()
+        {
+            _rig.AddPointers().AddControllers();
+            var menus = new HandMenuRig(_rig);
+            _rig.Wake();
+            menus.Wake();
+            FrameLoop.Run(2);
+            // The player scene's player manager reports ready, which arms the overlay's menu button.
+            ScenePieces.Child(null, "Player Manager").AddComponent<PlayerManager>();
+            menus.Menu.SetInteractionMenuMode(InteractionMenuMode.SingleUserLayouts);
+            FrameLoop.Run(60);
+            Assert.Equal(FadeState.FullyVisible, menus.Menu.CurrentFadeState);
+
+            // The left menu button opens the overlay: the hand menu goes, and the stick no longer drives gestures.
+            PressLeftMenu();
+            FrameLoop.Run(30);
+            Assert.True(menus.Overlay.MenuActive);
+            Assert.True(_rig.Gestures.OverlayMenuActive);
+            Assert.Equal(FadeState.FullyHidden, menus.Menu.CurrentFadeState);
+            _rig.Right.Stick(new Vector2(0, 1));
+            Assert.Equal(Vector2.zero, _rig.Right.Gesture.TouchPadValue);
+            _rig.Right.Stick(Vector2.zero);
+
+            // Closing it brings the hand menu back where it was.
+            PressLeftMenu();
+            FrameLoop.Run(60);
+            Assert.False(menus.Overlay.MenuActive);
+            Assert.False(_rig.Gestures.OverlayMenuActive);
+            Assert.Equal(FadeState.FullyVisible, menus.Menu.CurrentFadeState);
+
+            // In a guide the hand menu is hidden and the trigger does not bring it back.
+            menus.Menu.SetInteractionMenuMode(InteractionMenuMode.SingleUserGuides);
+            FrameLoop.Run(30);
+            PullLeftTrigger();
+            FrameLoop.Run(30);
+            Assert.False(menus.MenuCanvas.activeInHierarchy);
+        }
     }
 }

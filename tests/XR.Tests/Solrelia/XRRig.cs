@@ -101,6 +101,9 @@ namespace XR.Tests.Solrelia
             managers.transform.SetParent(Root.transform, false);
             Gestures = managers.AddComponent<GestureManager>();
             Tooltips = managers.AddComponent<ControllerTooltipsManager>();
+            var hints = new GameObject("Hint Tooltips");
+            hints.transform.SetParent(managers.transform, false);
+            EngineTest_SetField(Tooltips, "_hintTooltipsContainer", hints);
             MixedReality = managers.AddComponent<MixedRealityManager>();
 
             OriginObject = new GameObject("XR Origin");
