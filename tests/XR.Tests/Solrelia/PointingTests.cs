@@ -64,5 +64,42 @@ namespace XR.Tests.Solrelia
             // The haptic pulse goes to the OpenXR runtime, and none runs here: nothing reaches the device.
             Assert.Equal(0f, _rig.Right.Device.lastImpulseAmplitude);
         }
+    
+        void PullRightTrigger()
+        {
+            _rig.Right.Press(_rig.Right.Trigger);
+            FrameLoop.Step();
+            _rig.Right.Release(_rig.Right.Trigger);
+            FrameLoop.Step();
+        }
+
+        [Fact]
+        public void ATriggerSelectsThroughAChildMeshToItsParentButNotWhileTheTriggerIsBlocked()
+        {
+            _rig.AddPointers().AddControllers();
+            var audio = ScenePieces.Child(_rig.Root, "Audio Feedback");
+            var source = audio.AddComponent<AudioSource>();
+            SetField(audio.AddComponent<AudioFeedbackManager>(), "_selectClip", AudioClip.Create("select", 44100, 1, 44100, false));
+
+            // A part whose handler sits on the part and whose collider is on its mesh, one level down.
+            var part = ScenePieces.Child(_rig.Root, "Lever");
+            part.transform.position = _rig.Right.Object.transform.position + new Vector3(0, 0, 3);
+            part.AddComponent<Button>();
+            part.AddComponent<InputFeedbackBehaviour>();
+            ScenePieces.Child(part, "Lever Mesh").AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+            _rig.Wake();
+            FrameLoop.Run(2);
+
+            // Blocked (another tool owns the trigger): nothing is selected.
+            _rig.Right.Gesture.BlockTrigger = true;
+            PullRightTrigger();
+            Assert.False(source.isPlaying);
+            _rig.Right.Gesture.BlockTrigger = false;
+
+            // Unblocked: the mesh is hit and the part's own handler answers.
+            Assert.Equal("Lever Mesh", _rig.Gaze.PointerRay.FocusedObject.name);
+            PullRightTrigger();
+            Assert.True(source.isPlaying);
+        }
     }
 }
