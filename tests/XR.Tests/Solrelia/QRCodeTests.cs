@@ -64,5 +64,47 @@ namespace XR.Tests.Solrelia
             Assert.True((model.transform.position - new Vector3(2, 1.4f, 3)).magnitude < 1e-4f, "model at " + model.transform.position);
             Assert.False(GetField<Transform>(behaviour, "_guideLine").gameObject.activeSelf);
         }
+    
+        [Fact]
+        public void ASavedQROffsetPutsThatPointOfTheModelOnAnUprightCodeAndTheGuideShowsIt()
+        {
+            _rig.AddPointers();
+            _rig.OriginObject.AddComponent<XROriginManager>();
+            var model = ScenePieces.Child(_rig.Root, "Model");
+            model.AddComponent<CADModelViewModel>();
+            var container = ScenePieces.Child(model, "Mesh Container");
+            var part = ScenePieces.Child(container, "Frame");
+            part.AddComponent<MeshNodeViewModel>().MeshBounds = new Bounds(Vector3.zero, Vector3.one);
+
+            // A code fixed upright on a wall: its forward (out of the printed face) points up, its up along the wall.
+            var qr = ScenePieces.Child(_rig.Root, "QR Code");
+            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
+            var centre = ScenePieces.Child(qr, "Centre").transform;
+            centre.SetPositionAndRotation(new Vector3(4, 1.2f, 0), Quaternion.Euler(-90, 90, 0));
+            SetField(behaviour, "_centreQR", centre);
+            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
+            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
+                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            _rig.Wake();
+            FrameLoop.Step();
+            // The model's file keeps the point to put on the code, in the root's own space.
+            var file = new CADFile { Name = "Frame", Id = System.Guid.NewGuid(), RendererRecommendations = new[]
+                { new RendererRecommendation { Name = "QR_CODE_OFFSET", Value = "0,-0.5,0.25" } } };
+            SetCurrentModel(file);
+            AssemblyManager.Instance.ManageAssembly(container, file);
+
+            // The guide marks the saved point and draws a line from the model's root to it.
+            behaviour.OnShowPositionGuide();
+            var offsetMarker = GetField<Transform>(behaviour, "_offsetIndicator");
+            Assert.True(offsetMarker.gameObject.activeSelf);
+            Assert.Equal(part.transform.TransformPoint(new Vector3(0, -0.5f, 0.25f)), offsetMarker.position);
+            Assert.True(GetField<Transform>(behaviour, "_offsetLine").gameObject.activeSelf);
+
+            behaviour.OnQRCodeButtonPressed();
+            // With the code's forward pointing up, the origin turns to face along the code's up instead.
+            Assert.True(Vector3.Angle(_rig.OriginObject.transform.forward, Vector3.ProjectOnPlane(centre.up, Vector3.up)) < 0.01f);
+            // The saved point, not the model's lowest point, lands on the code's centre.
+            Assert.True((part.transform.TransformPoint(new Vector3(0, -0.5f, 0.25f)) - centre.position).magnitude < 1e-4f);
+        }
     }
 }
