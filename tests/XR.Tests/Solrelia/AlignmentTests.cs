@@ -58,8 +58,8 @@ namespace XR.Tests.Solrelia
 
         static AlignableSurface Face(AlignableObject alignable, int side) => alignable.GetComponentsInChildren<AlignableSurface>(true)[side];
 
-        [Fact]
-        public void PickingTheTableTopThenTheCratesBottomAndConfirmingSetsTheCrateOnTheTableWithAnUndoStep()
+        /// <summary>The layout with its component and alignment managers, beside the CoreUI scene's minimap.</summary>
+        (AlignmentManager, XR.ProductionLayout.ComponentManager, Material, Material, Material) Setup()
         {
             var material = new Material(Shader.Find("Standard")) { name = "Default" };
             _rig.AddPointers().AddControllers();
@@ -75,7 +75,13 @@ namespace XR.Tests.Solrelia
             minimapRoot.SetActive(true);
             FrameLoop.Step();
             minimap.Initialise();
+            return (alignment, components, material, selected, alignable);
+        }
 
+        [Fact]
+        public void PickingTheTableTopThenTheCratesBottomAndConfirmingSetsTheCrateOnTheTableWithAnUndoStep()
+        {
+            var (alignment, components, material, selected, alignable) = Setup();
             var table = LayoutPieces.AddPart(components, "Table", new Vector3(2, 1, 2), new Vector3(0, 0.5f, 0), 1);
             var crate = LayoutPieces.AddPart(components, "Crate", new Vector3(1, 1, 1), new Vector3(3, 2, 1), 2);
             var tableFaces = Faces(table);
@@ -110,6 +116,30 @@ namespace XR.Tests.Solrelia
             alignment.EndAlignment();
             Assert.False(alignment.AlignmentActive);
             Assert.False(Face(crateFaces, 2).gameObject.activeInHierarchy);
+        }
+    
+        [Fact]
+        public void ALockedPartCannotBeChosenToMoveSoConfirmingChangesNothing()
+        {
+            var (alignment, components, material, _, _) = Setup();
+            var table = LayoutPieces.AddPart(components, "Table", new Vector3(2, 1, 2), new Vector3(0, 0.5f, 0), 1);
+            var crate = LayoutPieces.AddPart(components, "Crate", new Vector3(1, 1, 1), new Vector3(3, 2, 1), 2, ComponentType.Locked);
+            var tableFaces = Faces(table);
+            var crateFaces = Faces(crate);
+            alignment.BeginAlignment();
+
+            alignment.ToggleNominateAlignmentSurface();
+            Face(tableFaces, 3).OnSelect();
+            alignment.ToggleNominateAlignableSurface();
+            Face(crateFaces, 2).OnSelect();
+            Assert.NotSame(material, Face(crateFaces, 2).GetSurfaceRenderer().sharedMaterial);
+            Assert.Equal("Locked", Face(crateFaces, 2).GetSurfaceRenderer().sharedMaterial.name);
+
+            bool done = false;
+            alignment.StartCoroutine(alignment.ConfirmAlignment(() => done = true));
+            Assert.True(RunUntil(() => done, 2));
+            Assert.Equal(new Vector3(3, 2, 1), crate.transform.position);
+            Assert.Null(UndoManager.Instance.UndoAction);
         }
     }
 }
