@@ -4,9 +4,9 @@ using UnityEngine.UI;
 using XR.ProductionLayout;
 using XR.UndoRedo;
 using Xunit;
-using static XR.Tests.Solrelia.ScenePieces;
+using static XR.Tests.SolreliaJobs.ScenePieces;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J8: align one layout part's face onto another's (surface-to-surface alignment).</summary>
     public class AlignmentTests : EngineTest

@@ -5,9 +5,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using XR.External;
 using Xunit;
-using static XR.Tests.Solrelia.ScenePieces;
+using static XR.Tests.SolreliaJobs.ScenePieces;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J7: checklists in a layout (the server's checklist list; the feature is off in a single-user layout).</summary>
     public class ChecklistTests : EngineTest

@@ -6,7 +6,7 @@ using UnityEngine.Rendering.Universal;
 using UnityEngine.XR;
 using Xunit;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J10: change graphics quality (presets, a custom preset, its file and the next session).</summary>
     public class GraphicsSettingsTests : EngineTest

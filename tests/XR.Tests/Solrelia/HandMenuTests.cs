@@ -2,7 +2,7 @@ using Solrelia.OpenXR;
 using UnityEngine;
 using Xunit;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J3: the hand-held interaction menu, opened and closed with the left trigger.</summary>
     public class HandMenuTests : EngineTest

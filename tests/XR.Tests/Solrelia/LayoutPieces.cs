@@ -4,7 +4,7 @@ using XR.Assembly;
 using XR.External;
 using XR.ProductionLayout;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>
     /// The parts of the ExperienceLayout scene that hold a layout's components: the component manager with its

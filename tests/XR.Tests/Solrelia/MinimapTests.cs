@@ -3,9 +3,9 @@ using Solrelia.Panels;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using static XR.Tests.Solrelia.ScenePieces;
+using static XR.Tests.SolreliaJobs.ScenePieces;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J11: the minimap panel (an orthographic camera drawn into the panel) with its zoom and pan buttons.</summary>
     public class MinimapTests : EngineTest

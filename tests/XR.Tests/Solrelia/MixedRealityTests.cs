@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J12: mixed-reality passthrough, on a machine with no passthrough device (no Varjo, Meta or VIVE runtime).</summary>
     public class MixedRealityTests : EngineTest

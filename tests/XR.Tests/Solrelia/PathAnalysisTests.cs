@@ -10,7 +10,7 @@ using UnityEngine.Animations;
 using XR.ProductionLayout;
 using Xunit;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J4-J6: path analysis in a layout: recording head and hands, saving into the layout file, playing back.</summary>
     public class PathAnalysisTests : EngineTest

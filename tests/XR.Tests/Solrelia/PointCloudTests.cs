@@ -6,9 +6,9 @@ using UnityEngine.UI;
 using XR.External;
 using XR.General;
 using Xunit;
-using static XR.Tests.Solrelia.ScenePieces;
+using static XR.Tests.SolreliaJobs.ScenePieces;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J14: load a .pts point cloud from the file cache into a layout.</summary>
     public class PointCloudTests : EngineTest

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J2: point with the controller ray, select with the trigger, and get the controller model and feedback.</summary>
     public class PointingTests : EngineTest

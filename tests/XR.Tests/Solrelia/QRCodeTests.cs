@@ -6,9 +6,9 @@ using XR.CADModel;
 using XR.External;
 using XR.General;
 using Xunit;
-using static XR.Tests.Solrelia.ScenePieces;
+using static XR.Tests.SolreliaJobs.ScenePieces;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>J9: align the user and the model to a QR code whose pose the tracker has given.</summary>
     public class QRCodeTests : EngineTest

@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using XR.General;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>The small UI pieces many of the program's panels hold: progress and error panels, labelled controls.</summary>
     public static class ScenePieces

@@ -7,7 +7,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.XR;
 
-namespace XR.Tests.Solrelia
+namespace XR.Tests.SolreliaJobs
 {
     /// <summary>
     /// A touch controller as an Input System layout gives it (what the OpenXR interaction profiles add to
