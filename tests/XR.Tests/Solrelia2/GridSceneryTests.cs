@@ -7,6 +7,7 @@ namespace XR.Tests.Solrelia2
     /// <summary>J24: the grid room takes the size bucket of the loaded model and sets the navigation bounds to it.</summary>
     public class GridSceneryTests : EngineTest
     {
+        readonly XRRig _rig;
         readonly Solrelia.OpenXR.NavigationBehaviour _navigation;
         readonly GridSceneryBehaviour _room;
         readonly Transform[] _walls = new Transform[4];
@@ -22,7 +23,15 @@ namespace XR.Tests.Solrelia2
         public GridSceneryTests()
         {
             new GameObject("CoroutineManager").AddComponent<CoroutineManager>();
-            _navigation = Rig.Navigation();
+            _rig = new XRRig();
+            var navigationObject = new GameObject("Navigation");
+            navigationObject.transform.SetParent(_rig.Root.transform, false);
+            _navigation = navigationObject.AddComponent<Solrelia.OpenXR.NavigationBehaviour>();
+            SetField(_navigation, "_gestureManager", _rig.Gestures);
+            SetField(_navigation, "_mixedRealityManager", _rig.MixedReality);
+            SetField(_navigation, "_xrOrigin", _rig.OriginObject.transform);
+            SetField(_navigation, "_hmdTransform", _rig.Head);
+            _rig.Wake();
 
             _room = Make<GridSceneryBehaviour>("GridRoom");
             _room.gameObject.AddComponent<BoxCollider>();
@@ -45,6 +54,12 @@ namespace XR.Tests.Solrelia2
             // Width, the model diameter it takes to exceed, height.
             SetField(_room, "_sizeSettings", new List<GridSizeOptions> { new GridSizeOptions(20, 0, 4), new GridSizeOptions(50, 15, 8), new GridSizeOptions(100, 40, 12) });
             _room.gameObject.SetActive(true);
+        }
+
+        public override void Dispose()
+        {
+            _rig.Dispose();
+            base.Dispose();
         }
 
         [Fact]
