@@ -167,12 +167,13 @@ namespace UnityEngine
         bool m_Instanced;
 
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
-        /// <summary>As in Unity, the first read of mesh gives this filter its own copy.</summary>
+        /// <summary>As in Unity, the first read of mesh gives this filter its own copy, or a new empty mesh when none is assigned.</summary>
         public Mesh mesh
         {
             get
             {
-                if (m_Mesh != null && !m_Instanced) { m_Mesh = m_Mesh.Copy(); m_Instanced = true; }
+                if (m_Mesh == null) { m_Mesh = new Mesh(); m_Instanced = true; }
+                else if (!m_Instanced) { m_Mesh = m_Mesh.Copy(); m_Instanced = true; }
                 return m_Mesh;
             }
             set { m_Mesh = value; m_Instanced = true; }
