@@ -173,6 +173,15 @@ namespace SELVOTIA
             }
         }
 
+        /// <summary>
+        /// The panel is opened after the PMI is handed to it, often before its definition is processed: the
+        /// display is brought up to date whenever the panel becomes active.
+        /// </summary>
+        private void OnEnable()
+        {
+            RefreshDisplay();
+        }
+
         private void OnDestroy()
         {
             LinkViewModel(null);

@@ -9,6 +9,22 @@ using XR.General;
 
 namespace XR.Tests.Solrelia2
 {
+    /// <summary>
+    /// Prefabs for a test: objects that stay out of play (under an inactive holder) yet are themselves active, so
+    /// that Instantiate gives live, active copies as a prefab asset does.
+    /// </summary>
+    static class Prefabs
+    {
+        public static T Make<T>(string name) where T : Component
+        {
+            var holder = GameObject.Find("Prefabs") ?? new GameObject("Prefabs");
+            holder.SetActive(false);
+            var go = new GameObject(name);
+            go.transform.SetParent(holder.transform, false);
+            return go.AddComponent<T>();
+        }
+    }
+
     /// <summary>The program's message, progress and error panels, made as their prefabs hold them (title and text fields, a progress bar).</summary>
     static class Panels
     {
