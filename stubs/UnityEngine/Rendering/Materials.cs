@@ -29,13 +29,16 @@ namespace UnityEngine
         public int renderQueue => 2000;
         public bool isSupported => true;
 
-        // Global shader properties and keywords: kept as set; nothing reads them but the shaders.
+        // Global shader properties and keywords: kept as set and read back as Unity's getters give them; no shader runs.
         static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
         static readonly HashSet<string> s_GlobalKeywords = new HashSet<string>();
         public static void SetGlobalVector(string name, Vector4 value) { lock (s_Globals) s_Globals[name] = value; }
         public static void SetGlobalFloat(string name, float value) { lock (s_Globals) s_Globals[name] = value; }
+        public static Vector4 GetGlobalVector(string name) { lock (s_Globals) return s_Globals.TryGetValue(name, out var v) && v is Vector4 vector ? vector : Vector4.zero; }
+        public static float GetGlobalFloat(string name) { lock (s_Globals) return s_Globals.TryGetValue(name, out var v) && v is float value ? value : 0f; }
         public static void EnableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Remove(keyword); }
+        public static bool IsKeywordEnabled(string keyword) { lock (s_GlobalKeywords) return s_GlobalKeywords.Contains(keyword); }
     }
 
     public class Material : Object
