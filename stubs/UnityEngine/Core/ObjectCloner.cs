@@ -1,6 +1,8 @@
 // Part of the UnityEngine.Object stand-in: what Instantiate copies. As Unity's serializer does, it copies the
-// serialized fields (public, or marked [SerializeField]) of each component, deep-copies serializable
-// lists, arrays and plain classes, and points references to objects inside the copied hierarchy at their copies.
+// serialized fields (public, or marked [SerializeField]) of each component, and the whole state of the engine's
+// own components that are not behaviours (renderers' materials, mesh filters' meshes, colliders' shapes), which
+// Unity serializes too; it deep-copies serializable lists, arrays and plain classes, and points references to
+// objects inside the copied hierarchy at their copies.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,8 +17,21 @@ namespace UnityEngine
             var pairs = new List<(Component from, Component to)>();
             var root = CloneObjects(source, map, pairs);
             foreach (var (from, to) in pairs)
-                if (!(from is Transform)) CopyFields(from, to, map, typeof(Component));
+            {
+                if (from is Transform) continue;
+                CopyFields(from, to, map, typeof(Component));
+                if (!(from is Behaviour) && from.GetType().Assembly == typeof(Object).Assembly) CopyEngineState(from, to, map);
+            }
             return root;
+        }
+
+        /// <summary>The fields an engine component keeps its settings in (events and delegates aside).</summary>
+        static void CopyEngineState(Component from, Component to, Dictionary<Object, Object> map)
+        {
+            for (var t = from.GetType(); t != null && t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!f.IsInitOnly && !IsSerialized(f) && !typeof(Delegate).IsAssignableFrom(f.FieldType))
+                        f.SetValue(to, CopyValue(f.GetValue(from), map, 0));
         }
 
         static GameObject CloneObjects(GameObject source, Dictionary<Object, Object> map, List<(Component, Component)> pairs)

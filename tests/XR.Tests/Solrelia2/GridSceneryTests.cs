@@ -8,7 +8,7 @@ namespace XR.Tests.Solrelia2
     public class GridSceneryTests : EngineTest
     {
         readonly XRRig _rig;
-        readonly Solrelia.OpenXR.NavigationBehaviour _navigation;
+        readonly global::Solrelia.OpenXR.NavigationBehaviour _navigation;
         readonly GridSceneryBehaviour _room;
         readonly Transform[] _walls = new Transform[4];
 
@@ -26,7 +26,7 @@ namespace XR.Tests.Solrelia2
             _rig = new XRRig();
             var navigationObject = new GameObject("Navigation");
             navigationObject.transform.SetParent(_rig.Root.transform, false);
-            _navigation = navigationObject.AddComponent<Solrelia.OpenXR.NavigationBehaviour>();
+            _navigation = navigationObject.AddComponent<global::Solrelia.OpenXR.NavigationBehaviour>();
             SetField(_navigation, "_gestureManager", _rig.Gestures);
             SetField(_navigation, "_mixedRealityManager", _rig.MixedReality);
             SetField(_navigation, "_xrOrigin", _rig.OriginObject.transform);

@@ -83,14 +83,18 @@ namespace XR.Tests.Solrelia2
     /// <summary>
     /// The program working offline from the cache of a server it used before (the web service panel's "work
     /// offline" path): the licensing manager, the file cache of that server, and the experience files it holds.
+    /// The web client points at a server on this machine that has nothing to give, so the cache's refresh
+    /// attempts end at once.
     /// </summary>
     sealed class OfflineCache : IDisposable
     {
         public readonly FileCacheManager Cache;
         public readonly LicensingManager Licensing;
+        readonly FakeWebService _server = new FakeWebService();
 
         public OfflineCache(string dataPath)
         {
+            WebClientManager.Create(_server.BaseUrl);
             var licensingObject = new GameObject("LicensingManager");
             Licensing = licensingObject.AddComponent<LicensingManager>();
             FrameLoop.Step();
@@ -112,6 +116,10 @@ namespace XR.Tests.Solrelia2
             return path;
         }
 
-        public void Dispose() => Managers.Remove<FileCacheManager>(Cache);
+        public void Dispose()
+        {
+            Managers.Remove<FileCacheManager>(Cache);
+            _server.Dispose();
+        }
     }
 }

@@ -46,7 +46,7 @@ namespace XR.Tests.Solrelia2
             // The menu's panels toggle shows the list, a row per available panel, by name.
             _menus.Menu.SetPanelsDisplayActiveState(true);
             Assert.True(_panels.Interface.gameObject.activeSelf);
-            var rows = _panels.Rows.GetComponentsInChildren<Solrelia.Panels.PanelInterfaceListRow>();
+            var rows = _panels.Rows.GetComponentsInChildren<global::Solrelia.Panels.PanelInterfaceListRow>();
             Assert.Equal(new[] { "Comments", "Metadata" }, rows.Select(PanelsRig.Name));
             Assert.Same(_panels.ShowingIcon, PanelsRig.ShowHideIcon(_panels.RowOf(_metadata)));
 
@@ -71,7 +71,7 @@ namespace XR.Tests.Solrelia2
             Assert.False(_metadata.gameObject.activeSelf);
             _panels.RowOf(_comments).OnClosePanelButtonPressed();
             Assert.False(_comments.IsAvailable || _comments.gameObject.activeSelf);
-            Assert.Equal(new[] { "Metadata" }, _panels.Rows.GetComponentsInChildren<Solrelia.Panels.PanelInterfaceListRow>().Select(PanelsRig.Name));
+            Assert.Equal(new[] { "Metadata" }, _panels.Rows.GetComponentsInChildren<global::Solrelia.Panels.PanelInterfaceListRow>().Select(PanelsRig.Name));
         }
     
         [Fact]

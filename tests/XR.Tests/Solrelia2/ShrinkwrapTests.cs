@@ -74,7 +74,7 @@ namespace XR.Tests.Solrelia2
             Assert.True(GameObject.Find("Pump").transform.GetChild(2).gameObject.activeSelf);
             Assert.False(_progress.gameObject.activeSelf);
 
-            var menuRow = new GameObject("MenuRowMiscellaneous").AddComponent<Solrelia.InteractionMenu.MenuRowMiscellaneous>();
+            var menuRow = new GameObject("MenuRowMiscellaneous").AddComponent<global::Solrelia.InteractionMenu.MenuRowMiscellaneous>();
             menuRow.OnShrinkwrapValueChanged(false);
             Assert.True(_impeller.activeSelf);
             menuRow.OnShrinkwrapValueChanged(true);
