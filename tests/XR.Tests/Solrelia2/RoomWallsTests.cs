@@ -124,5 +124,51 @@ namespace XR.Tests.Solrelia2
             FrameLoop.Step();
             Assert.True(wall == null);
         }
+    
+        DynamicWallBehaviour DrawWall(float fromX, float toX)
+        {
+            AimAtFloor(fromX);
+            Press(_rig.Right.Trigger, true);
+            var wall = _walls.CurrentWall;
+            for (int i = 1; i <= 5; i++) AimAtFloor(fromX + (toX - fromX) * i / 5f);
+            Press(_rig.Right.Trigger, false);
+            FrameLoop.Step();
+            return wall;
+        }
+
+        [Fact]
+        public void AWallStartedOnAnotherContinuesFromItsNearerEnd_AndAWallOfNoLengthIsNotKept()
+        {
+            _walls.IsInDrawingMode(true);
+            var first = DrawWall(0f, 1f);
+            first.WallHeight = 2f;
+
+            // Started on the first wall near its far end: the new wall starts at that end.
+            _hand.rotation = Quaternion.LookRotation(new Vector3(0.9f, 1.2f, 1.5f) - _hand.position);
+            FrameLoop.Step();
+            Assert.Equal(_wallLayer, _rig.Gaze.PointerRay.Hit.collider.gameObject.layer);
+            Press(_rig.Right.Trigger, true);
+            var second = _walls.CurrentWall;
+            Assert.NotSame(first, second);
+            Assert.Equal(2f, second.WallHeight);
+            Press(_rig.Right.Trigger, false);
+            FrameLoop.Run(2);
+            Assert.True(second == null);
+
+            var chained = new Vector3(1f, 0, 1.5f);
+            _hand.rotation = Quaternion.LookRotation(new Vector3(0.9f, 1.2f, 1.5f) - _hand.position);
+            FrameLoop.Step();
+            Press(_rig.Right.Trigger, true);
+            var third = _walls.CurrentWall;
+            for (int i = 1; i <= 5; i++)
+            {
+                _hand.rotation = Quaternion.LookRotation(new Vector3(1f, 0, 1.5f - 0.2f * i) - _hand.position);
+                FrameLoop.Step();
+            }
+            Press(_rig.Right.Trigger, false);
+            FrameLoop.Step();
+            Assert.True((third.ClosestWallEnd(chained) - chained).magnitude < 0.03f);
+            Assert.True((third.WallEnd - new Vector3(1f, 0, 0.5f)).magnitude < 0.05f);
+        }
     }
 }
