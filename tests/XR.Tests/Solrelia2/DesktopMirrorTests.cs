@@ -2,6 +2,8 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>J24: the grid room takes the size bucket of the loaded model and sets the navigation bounds to it.</summary>

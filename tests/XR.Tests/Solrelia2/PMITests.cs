@@ -10,6 +10,8 @@ using XR.Assembly;
 using XR.External;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>J16: a model's PMI experience (pmi.xml) is loaded, listed in the PMI panel, and its views turn their dimensions on.</summary>

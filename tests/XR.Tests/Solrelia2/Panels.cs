@@ -94,10 +94,10 @@ namespace XR.Tests.Solrelia2
 
         public OfflineCache(string dataPath)
         {
-            WebClientManager.Create(_server.BaseUrl);
             var licensingObject = new GameObject("LicensingManager");
             Licensing = licensingObject.AddComponent<LicensingManager>();
             FrameLoop.Step();
+            WebClientManager.Create(_server.BaseUrl);
             Cache = new TutorialSupportedCacheManager(dataPath);
             Managers.Add<FileCacheManager>(Cache);
             Cache.ChangeServerCache(Guid.NewGuid(), "plant-a.example");

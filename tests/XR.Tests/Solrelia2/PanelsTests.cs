@@ -3,6 +3,8 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>J26: floating panels are listed, shown and summoned from the list, minimised, kept aside and brought back, and closed.</summary>

@@ -3,6 +3,8 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>J23: room walls drawn on the floor with the right trigger, shown full, ghosted or as a line, and removed with the grip.</summary>

@@ -5,6 +5,8 @@ using UnityEngine;
 using XR.ProductionLayout;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>J20: a tool line drawn with the right trigger is kept in the layout (toolLines.xml) and drawn again when the layout is opened.</summary>

@@ -5,6 +5,8 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using Xunit;
 
+using XR.Tests.SolreliaJobs;
+
 namespace XR.Tests.Solrelia2
 {
     /// <summary>
