@@ -62,6 +62,7 @@ namespace TS_Ungroup
         [System.Obsolete]
         public void RequestNodeUngroup()
         {
+            _ = RequestNodeUngroupAsync();
         }
 
         public async Task RequestNodeUngroupAsync()
