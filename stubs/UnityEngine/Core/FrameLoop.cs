@@ -2,7 +2,7 @@
 // tests call Step/Run to advance frames. Each frame: time advances by a fixed step, posted await
 // continuations run, then Start, FixedUpdate, Update, coroutines, Invoke, LateUpdate, the canvases' update
 // (Canvas.willRenderCanvases), Application.onBeforeRender, end-of-frame coroutines and the deferred Destroy
-// calls, in Unity's order.
+// calls, in Unity's order. The [RuntimeInitializeOnLoadMethod] methods run once, when the loop first starts.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -41,6 +41,41 @@ namespace UnityEngine
             if (s_MainThread == null) s_MainThread = Thread.CurrentThread;
             if (Thread.CurrentThread == s_MainThread && SynchronizationContext.Current != s_Context)
                 SynchronizationContext.SetSynchronizationContext(s_Context);
+            if (!s_RuntimeInitialized)
+            {
+                s_RuntimeInitialized = true;
+                RunRuntimeInitializers();
+            }
+        }
+
+        static bool s_RuntimeInitialized;
+
+        /// <summary>
+        /// Calls the static methods marked [RuntimeInitializeOnLoadMethod], once per process, in the order of their
+        /// load types, as the player does when it starts.
+        /// </summary>
+        static void RunRuntimeInitializers()
+        {
+            var methods = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => !a.IsDynamic && !a.FullName.StartsWith("System") && !a.FullName.StartsWith("Microsoft"))
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(x => x.attribute != null && x.method.GetParameters().Length == 0 && !x.method.ContainsGenericParameters)
+                .OrderBy(x => x.attribute.loadType switch
+                {
+                    RuntimeInitializeLoadType.SubsystemRegistration => 0,
+                    RuntimeInitializeLoadType.AfterAssembliesLoaded => 1,
+                    RuntimeInitializeLoadType.BeforeSplashScreen => 2,
+                    RuntimeInitializeLoadType.BeforeSceneLoad => 3,
+                    _ => 4
+                })
+                .ToList();
+            foreach (var (method, _) in methods)
+            {
+                try { method.Invoke(null, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            }
         }
 
         /// <summary>Runs an action once at the start of each following frame (used by stand-ins that poll).</summary>
