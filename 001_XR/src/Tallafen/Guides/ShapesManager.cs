@@ -87,14 +87,14 @@ namespace Tallafen.Guides
 
         private void LoadStartingShapes()
         {
+            // Cleared right away; StartingShapesLoaded reads false until the coroutine sets it
+            // again at the end.
+            _startingShapesLoaded = false;
             // The flag is true only after a full load, so this check always passes here.
             if (!_startingShapesLoaded)
             {
                 StartCoroutine(ManageShapeLoad());
             }
-            // Cleared right away; StartingShapesLoaded reads false until the coroutine sets it
-            // again at the end.
-            _startingShapesLoaded = false;
         }
         
         private IEnumerator ManageShapeLoad()
