@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using Xunit;
 using Solrelia.OpenXR;
 using Tallafen.Guides;
 using Tallafen.Guides.Comments;
@@ -27,6 +29,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
         protected GuideEndPanel EndPanel;
         protected QuitGuidePanel QuitPanel;
         protected OutlinePanelViewModel OutlinePanel;
+        protected MediaPanel MediaPanel;
         protected FakeWebService Web;
 
         protected GuideSceneTest(Xunit.Abstractions.ITestOutputHelper output) : base(output)
@@ -54,6 +57,38 @@ namespace XR.Tests.GuidesLayoutMultiUser
         protected static T Button<T>(Component panel, string field) => GetField<T>(panel, field);
 
         /// <summary>
+        /// The author's thumbnail of a tool (in the media panel, opened on its tools tab), by its name.
+        /// </summary>
+        protected Tallafen.Guides.UI.Thumbnail ToolThumbnail(string name)
+        {
+            MediaPanel.SetPanelActiveState(true);
+            Button<Button>(MediaPanel, "_showToolsButton").onClick.Invoke();
+            Tallafen.Guides.UI.Thumbnail found = null;
+            Assert.True(RunUntil(() => (found = GetField<GameObject>(MediaPanel, "_thumbnailContainer")
+                .GetComponentsInChildren<Tallafen.Guides.UI.Thumbnail>().FirstOrDefault(t => GetField<TMP_Text>(t, "_nameText").text == name)) != null, 5),
+                "No thumbnail " + name);
+            return found;
+        }
+
+        /// <summary>The guide file inside an uploaded package.</summary>
+        protected GuideXML ReadPackage(byte[] package)
+        {
+            var file = Path.Combine(DataPath, Guid.NewGuid() + ".exp");
+            File.WriteAllBytes(file, package);
+            var loader = new LoadGuideFile();
+            Assert.True(loader.LoadFromZip(file, out var error), error);
+            return loader.GuideXML;
+        }
+
+        /// <summary>Waits for the guide's upload (POST Guides) and gives its fields.</summary>
+        protected Dictionary<string, Multipart.Part> WaitForGuideUpload(double seconds = 15)
+        {
+            FakeWebService.Request upload = null;
+            Assert.True(RunUntil(() => (upload = Web.Requests.FirstOrDefault(r => r.Method == "POST" && r.Path == "Guides")) != null, seconds), "The guide was not uploaded.");
+            return Multipart.Read(upload);
+        }
+
+        /// <summary>
         /// The guide served by the web service and the guides scene opened on it (VRStart's part: the layout is
         /// in, then GuidesManager.LoadGuide), up to the start panel being ready.
         /// </summary>
@@ -73,27 +108,14 @@ namespace XR.Tests.GuidesLayoutMultiUser
 
         protected void BuildGuideScene()
         {
-            MainCamera();
-
-            // The rig: gestures, controllers (no grab behaviours in guides), the grab manager, the menus.
-            Add<GestureManager>(
-                ("_primaryControllerGestureHandler", Child<GestureHandler>(null, false)),
-                ("_secondaryControllerGestureHandler", Child<GestureHandler>(null, false)));
-            var controllers = Standby<SolreliaControllerManager>();
-            SetField(controllers, "_rightController", Child<SolreliaControllerHandler>());
-            SetField(controllers, "_leftController", Child<SolreliaControllerHandler>());
-            Add<GrabManager>(("_floorIndicator", Go("Floor indicator")));
-            Standby<InteractionMenuManager>();
-            Standby<AddComponentPanel>();
-            Standby<VRStart>();
-            Standby<OverlayMenuManager>();
-            SetField(Standby<Solrelia.Minimap.MinimapManager>(), "_minimapPanel", Child<Solrelia.Minimap.MinimapPanel>(null, false));
+            BuildRig();
 
             // The layout scene the guide stands in: its manager (loaded, nothing loading) and the component root.
             Standby<ProductionLayoutManager>();
             var components = Wired<ComponentManager>(null);
             SetStatic(typeof(BaseComponentManagerBase), "Instance", components);
             Go("Station").transform.SetParent(components.transform, false);
+            AddWired<Solrelia.PointClouds.PointCloudManager>();
 
             // The guides scene.
             Guides = Add<GuidesManager>(("_objectsToKeep", new List<GameObject>()));
@@ -114,7 +136,8 @@ namespace XR.Tests.GuidesLayoutMultiUser
             cadToggle.graphic = cadToggle.gameObject.AddComponent<Image>();
             cadToggle.gameObject.AddComponent<CanvasGroup>();
             cadToggle.gameObject.AddComponent<ButtonBehaviour>();
-            var media = AddWiredTo<MediaPanel>(canvas.transform, ("_cadPositionToggle", cadToggle));
+            MediaPanel = AddWiredTo<MediaPanel>(canvas.transform, ("_cadPositionToggle", cadToggle),
+                ("_thumbnailPrefab", WiredPrefab<Tallafen.Guides.UI.Thumbnail>("Thumbnail").gameObject));
             var settings = AddWiredTo<SettingsPanel>(canvas.transform);
             QuitPanel = AddWiredTo<QuitGuidePanel>(canvas.transform, ("_layoutRects", new RectTransform[0]));
             AddWiredTo<ProgressPanel>(canvas.transform);
@@ -125,16 +148,22 @@ namespace XR.Tests.GuidesLayoutMultiUser
                 ("_stepPanel", StepPanel),
                 ("_endPanel", EndPanel),
                 ("_outlinePanelVM", OutlinePanel),
-                ("_mediaPanel", media),
+                ("_mediaPanel", MediaPanel),
                 ("_settingsPanel", settings),
                 ("_quitPanel", QuitPanel));
 
             Add<AuthorMenuManager>(("_authorMenu", Child<AuthorMenu>(null, false)));
-            AddWired<TetherSphere>(("_tetherLine", Child<TetherLineBehaviour>(null, false)));
+            AddWired<TetherSphere>(("_tetherLine", Wired<TetherLineBehaviour>(null)));
             Add<GuideModelsManager>(("_guidesManager", Guides), ("_modelHolder", Go("Models").transform));
             Add<GuideMediaManager>(("_mediaContainer", Go("Media").transform));
             AddWired<ShapesManager>(("_guidesManager", Guides), ("_modelsManager", GuideModelsManager.Instance));
-            Add<ToolboxVR>(("_activatorContainer", Go("Activators").transform));
+            var clothPrefab = Prefab("Cloth activator", typeof(ToolActivator), typeof(BoxCollider));
+            var toolbox = AddWired<ToolboxVR>(("_clothObject", clothPrefab));
+            foreach (var (field, tool) in new[] { ("_flatScrewdriver", GuidesTool.FlatScrewdriver), ("_combiWrench", GuidesTool.Combiwrench),
+                ("_phillipsScrewdriver", GuidesTool.PhillipsScrewdriver), ("_cloth", GuidesTool.Cloth), ("_pliers", GuidesTool.Pliers),
+                ("_pistolGun", GuidesTool.PistolGun), ("_adjustableWrench", GuidesTool.AdjustableWrench) })
+                SetField(GetField<Tool>(toolbox, field), "_toolType", tool);
+            AddWiredTo<AuthorMenuInfoPanel>(canvas.transform);
         }
     }
 }

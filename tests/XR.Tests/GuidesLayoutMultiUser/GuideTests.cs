@@ -56,5 +56,44 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.True(EndPanel.gameObject.activeSelf);
             Assert.False(StepPanel.gameObject.activeSelf);
         }
+
+        [Fact]
+        public void AuthorGuide_AddsAStepATetherAndAToolThenSavesThePackage()
+        {
+            var xml = NewGuide("Pump service", 1);
+            OpenGuide(xml);
+            Web.On("POST", "Guides", r => FakeWebService.Response.Text("ok"));
+
+            Button<Button>(StartPanel, "_authorButton").onClick.Invoke();
+            Assert.True(RunUntil(() => StepPanel.gameObject.activeSelf, 5));
+            Assert.True(Guides.IsAuthorMode);
+
+            Button<Button>(OutlinePanel, "_addStepButton").onClick.Invoke();
+            var newStep = StepTracker.Instance.CurrentStep;
+            Assert.NotEqual(xml.Tasks[0].Steps[0].StepID, newStep);
+            Button<TMP_InputField>(OutlinePanel, "_stepNameInput").onEndEdit.Invoke("Loosen the bolts");
+            Button<Button>(StepPanel, "_generateTetherButton").onClick.Invoke();
+            Button<Button>(ToolThumbnail("Cloth"), "_button").onClick.Invoke();
+            FrameLoop.Step();
+
+            QuitPanel.SaveClicked();
+            var upload = WaitForGuideUpload();
+
+            Assert.Equal("True", upload["Overwrite"].Text);
+            Assert.Equal(xml.Id.ToString(), upload["Id"].Text);
+            Assert.Equal("guide.exp", upload["file"].FileName);
+            var saved = ReadPackage(upload["file"].Data);
+            Assert.Equal(new[] { xml.Tasks[0].Steps[0].StepID, newStep }, saved.Tasks[0].Steps.Select(s => s.StepID));
+            Assert.Equal("Loosen the bolts", saved.Tasks[0].Steps[1].Name);
+            Assert.NotEqual("", saved.Tasks[0].Steps[1].TetherPosition);
+            var cloth = Assert.Single(saved.Tools);
+            Assert.Equal("Cloth", cloth.Name);
+            var states = Assert.Single(cloth.Instances).States;
+            Assert.False(states.Single(st => st.StepId == xml.Tasks[0].Steps[0].StepID).Active);
+            Assert.True(states.Single(st => st.StepId == newStep).Active);
+            var message = Button<TextMeshProUGUI>(QuitPanel, "_messageText");
+            Assert.True(RunUntil(() => message.text == "Guide saved.", 10));
+            Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
+        }
     }
 }

@@ -13,7 +13,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
     /// Base of this area's tests: the player's log is kept (errors and exceptions are written to the test
     /// output), and objects are put in the scene as a scene would hold them.
     /// </summary>
-    public abstract class SceneTest : EngineTest
+    public abstract partial class SceneTest : EngineTest
     {
         protected readonly ITestOutputHelper Output;
         protected readonly List<string> Errors = new List<string>();
@@ -87,22 +87,64 @@ namespace XR.Tests.GuidesLayoutMultiUser
         /// Fills the component's unset serialized references: engine and UI parts with active children, the
         /// program's own components with inactive children (a child panel or a prefab, asleep until shown).
         /// </summary>
-        protected static void Wire(Component component)
+        protected static void Wire(Component component) => Wire(component, 3);
+
+        static void Wire(Component component, int depth)
         {
             for (var t = component.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.GetValue(component) is Array array)
+                    {
+                        // A sized array of references (the inspector's slots): each empty slot gets its part.
+                        for (int i = 0; i < array.Length; i++)
+                            if (array.GetValue(i) == null) array.SetValue(Part(f.FieldType.GetElementType(), component.transform, f.Name + i, depth), i);
+                        continue;
+                    }
                     if (f.GetValue(component) != null) continue;
-                    var value = Part(f.FieldType, component.transform, f.Name);
+                    var value = Part(f.FieldType, component.transform, f.Name, depth);
                     if (value != null) f.SetValue(component, value);
                 }
             }
         }
 
-        static object Part(Type type, Transform parent, string name)
+        /// <summary>
+        /// A prefab: an active object kept under an inactive holder, so it does not wake itself, while the
+        /// copies Instantiate makes of it wake where they are put.
+        /// </summary>
+        protected static GameObject Prefab(string name, params Type[] components)
         {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform, false);
+            foreach (var type in components) prefab.AddComponent(type);
+            return prefab;
+        }
+
+        /// <summary>A prefab of a component, its references filled as Wire does.</summary>
+        protected static T WiredPrefab<T>(string name) where T : Component
+        {
+            var component = Prefab(name, typeof(T)).GetComponent<T>();
+            Wire(component);
+            return component;
+        }
+
+        static object Part(Type type, Transform parent, string name, int depth)
+        {
+            if (name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 && !type.IsArray && !type.IsGenericType)
+            {
+                if (type == typeof(GameObject)) return Prefab(name);
+                if (typeof(Component).IsAssignableFrom(type) && !type.IsAbstract)
+                {
+                    var prefab = Prefab(name, type == typeof(Transform) ? new Type[0] : new[] { type });
+                    var prefabComponent = type == typeof(Transform) ? prefab.transform : prefab.GetComponent(type);
+                    if (!(type.Namespace ?? "").StartsWith("UnityEngine") && depth > 0) Wire(prefabComponent, depth - 1);
+                    return prefabComponent;
+                }
+            }
             if (type == typeof(GameObject))
             {
                 var go = new GameObject(name);
@@ -121,11 +163,13 @@ namespace XR.Tests.GuidesLayoutMultiUser
             if (!(ns.StartsWith("UnityEngine") || ns.StartsWith("TMPro")))
             {
                 // A part of the program's own (a child panel, a prefab): there, but asleep until the code shows it.
-                if (type.IsAbstract) return null;
+                if (type.IsAbstract || depth <= 0) return null;
                 var part = new GameObject(name);
                 part.SetActive(false);
                 part.transform.SetParent(parent, false);
-                return part.AddComponent(type);
+                var partComponent = part.AddComponent(type);
+                Wire(partComponent, depth - 1);
+                return partComponent;
             }
             Type concrete = type;
             if (type == typeof(TMPro.TMP_Text) || type == typeof(UnityEngine.UI.Graphic) || type == typeof(UnityEngine.UI.MaskableGraphic))
@@ -135,7 +179,19 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var child = new GameObject(name);
             child.transform.SetParent(parent, false);
             if (concrete == typeof(Transform)) return child.transform;
-            return child.GetComponent(concrete) ?? child.AddComponent(concrete);
+            var made = child.GetComponent(concrete) ?? child.AddComponent(concrete);
+            if (made is UnityEngine.UI.Selectable selectable && selectable.targetGraphic == null)
+            {
+                // A control is drawn by an image of its own (its target graphic), a toggle shows a checkmark.
+                selectable.targetGraphic = child.AddComponent<UnityEngine.UI.Image>();
+                if (selectable is UnityEngine.UI.Toggle toggle)
+                {
+                    var checkmark = new GameObject("Checkmark");
+                    checkmark.transform.SetParent(child.transform, false);
+                    toggle.graphic = checkmark.AddComponent<UnityEngine.UI.Image>();
+                }
+            }
+            return made;
         }
 
         /// <summary>An inactive object with a component (for a serialized reference to a child panel or a prefab).</summary>
@@ -164,6 +220,14 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var component = Make<T>();
             SetStatic(typeof(T), "Instance", component);
+            return component;
+        }
+
+        /// <summary>Standby, with its serialized references filled as Wire does.</summary>
+        protected static T StandbyWired<T>() where T : Component
+        {
+            var component = Standby<T>();
+            Wire(component);
             return component;
         }
 

@@ -1,0 +1,43 @@
+using Solrelia.OpenXR;
+using UnityEngine;
+
+namespace XR.Tests.GuidesLayoutMultiUser
+{
+    public abstract partial class SceneTest
+    {
+        /// <summary>
+        /// The headset rig that stays across scenes, as far as the experiences reach it: the main camera, the
+        /// gesture and gaze managers (with the pointer rays, idle: no controller is tracked), the controller
+        /// handlers and overlays, the manipulation manager and its box, the grab manager; the menus that the
+        /// experiences only move or switch stand by.
+        /// </summary>
+        protected static void BuildRig()
+        {
+            MainCamera();
+            Add<GestureManager>(
+                ("_primaryControllerGestureHandler", Child<GestureHandler>(null, false)),
+                ("_secondaryControllerGestureHandler", Child<GestureHandler>(null, false)));
+            var gaze = Make<GazeManager>();
+            SetField(gaze, "_pointerRay", Wired<GazeRayHandler>(null, ("_gazeManager", gaze)));
+            SetField(gaze, "_menuRay", Wired<GazeRayHandler>(null, ("_gazeManager", gaze)));
+            Wire(gaze);
+            gaze.gameObject.SetActive(true);
+
+            var controllers = Standby<SolreliaControllerManager>();
+            SetField(controllers, "_rightController", Child<SolreliaControllerHandler>());
+            SetField(controllers, "_leftController", Child<SolreliaControllerHandler>());
+            var overlays = Make<ControllerOverlayManager>();
+            Wire(overlays);
+            SetStatic(typeof(ControllerOverlayManager), "_instance", overlays);
+            Add<GrabManager>(("_floorIndicator", Go("Floor indicator")));
+            AddWired<ManipulationManager>(("_manipulationHandler", AddWired<Solrelia.ModelManipulation.ManipulationHandler>()));
+
+            Standby<InteractionMenuManager>();
+            Standby<AddComponentPanel>();
+            Standby<VRStart>();
+            Standby<OverlayMenuManager>();
+            StandbyWired<ControllerTooltipsManager>();
+            SetField(Standby<Solrelia.Minimap.MinimapManager>(), "_minimapPanel", Child<Solrelia.Minimap.MinimapPanel>(null, false));
+        }
+    }
+}
