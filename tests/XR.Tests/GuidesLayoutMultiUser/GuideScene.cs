@@ -30,6 +30,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
         protected QuitGuidePanel QuitPanel;
         protected OutlinePanelViewModel OutlinePanel;
         protected MediaPanel MediaPanel;
+        protected GuidesCommentsPanel CommentsPanel;
         protected FakeWebService Web;
 
         protected GuideSceneTest(Xunit.Abstractions.ITestOutputHelper output) : base(output)
@@ -50,6 +51,17 @@ namespace XR.Tests.GuidesLayoutMultiUser
                 xml.Tasks.Add(task);
             }
             return xml;
+        }
+
+        /// <summary>A tool activator in the guide file, to be used on the given step (hidden on the others).</summary>
+        protected static void AddActivator(GuideXML xml, ActivatorType type, Guid onStep)
+        {
+            var tool = xml.Tools.Find(t => t.Name == type.ToString());
+            if (tool == null) xml.Tools.Add(tool = new ToolXML { Name = type.ToString() });
+            var instance = new ToolInstanceXML { Name = type.ToString() };
+            foreach (var step in StepIds(xml))
+                instance.States.Add(new StepStateXML { StepId = step, Active = step == onStep, Position = "0.5 1.2 0.8", Rotation = "0 0 0" });
+            tool.Instances.Add(instance);
         }
 
         protected static List<Guid> StepIds(GuideXML xml) => xml.Tasks.SelectMany(t => t.Steps).Select(s => s.StepID).ToList();
@@ -141,6 +153,9 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var settings = AddWiredTo<SettingsPanel>(canvas.transform);
             QuitPanel = AddWiredTo<QuitGuidePanel>(canvas.transform, ("_layoutRects", new RectTransform[0]));
             AddWiredTo<ProgressPanel>(canvas.transform);
+            CommentsPanel = Wired<GuidesCommentsPanel>(canvas.transform, ("_commentButtons", new GuidesCommentEntry[0]), ("_layoutRects", new RectTransform[0]));
+            SetField(CommentsPanel, "_commentsManager", Add<GuidesCommentsManagerVR>(("_commentsPanel", CommentsPanel)));
+            CommentsPanel.gameObject.SetActive(true);
             AddWiredTo<GuidesUIVR>(canvas.transform,
                 ("_guidesCanvasGroup", canvas),
                 ("_canvasGroups", new List<CanvasGroup> { canvas }),
@@ -150,10 +165,12 @@ namespace XR.Tests.GuidesLayoutMultiUser
                 ("_outlinePanelVM", OutlinePanel),
                 ("_mediaPanel", MediaPanel),
                 ("_settingsPanel", settings),
-                ("_quitPanel", QuitPanel));
+                ("_quitPanel", QuitPanel),
+                ("_commentsPanel", CommentsPanel));
 
             Add<AuthorMenuManager>(("_authorMenu", Child<AuthorMenu>(null, false)));
             AddWired<TetherSphere>(("_tetherLine", Wired<TetherLineBehaviour>(null)));
+            AddWired<CameraSystem>();
             Add<GuideModelsManager>(("_guidesManager", Guides), ("_modelHolder", Go("Models").transform));
             Add<GuideMediaManager>(("_mediaContainer", Go("Media").transform));
             AddWired<ShapesManager>(("_guidesManager", Guides), ("_modelsManager", GuideModelsManager.Instance));
@@ -162,7 +179,12 @@ namespace XR.Tests.GuidesLayoutMultiUser
             foreach (var (field, tool) in new[] { ("_flatScrewdriver", GuidesTool.FlatScrewdriver), ("_combiWrench", GuidesTool.Combiwrench),
                 ("_phillipsScrewdriver", GuidesTool.PhillipsScrewdriver), ("_cloth", GuidesTool.Cloth), ("_pliers", GuidesTool.Pliers),
                 ("_pistolGun", GuidesTool.PistolGun), ("_adjustableWrench", GuidesTool.AdjustableWrench) })
-                SetField(GetField<Tool>(toolbox, field), "_toolType", tool);
+            {
+                // The tools hang in the toolbox, their models hidden until one is equipped.
+                var toolComponent = GetField<Tool>(toolbox, field);
+                SetField(toolComponent, "_toolType", tool);
+                toolComponent.gameObject.SetActive(true);
+            }
             AddWiredTo<AuthorMenuInfoPanel>(canvas.transform);
         }
     }

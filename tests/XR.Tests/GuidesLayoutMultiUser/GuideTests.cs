@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Tallafen.Guides;
 using Tallafen.Guides.XML;
@@ -94,6 +95,55 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var message = Button<TextMeshProUGUI>(QuitPanel, "_messageText");
             Assert.True(RunUntil(() => message.text == "Guide saved.", 10));
             Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
+        }
+
+        [Fact]
+        public void CommentOnAStep_TheOperatorsCommentIsSavedWithTheGuideOnExit()
+        {
+            var xml = NewGuide("Pump service", 2);
+            OpenGuide(xml);
+            Web.On("POST", "Guides", r => FakeWebService.Response.Text("ok"));
+            Button<Button>(StartPanel, "_operatorButton").onClick.Invoke();
+            Assert.True(RunUntil(() => StepPanel.gameObject.activeSelf, 5));
+
+            Button<Button>(StepPanel, "_commentsButton").onClick.Invoke();
+            CommentsPanel.RecordTextCommentClicked();
+            Button<TMP_InputField>(CommentsPanel, "_commentText").text = "The bolt is seized";
+            CommentsPanel.AcceptComment();
+            FrameLoop.Step();
+            Button<Button>(StepPanel, "_quitButton").onClick.Invoke();
+            Assert.True(GetField<GameObject>(QuitPanel, "_yesButton").activeSelf);
+            QuitPanel.ExitYesClicked();
+            var upload = WaitForGuideUpload();
+
+            var comment = Assert.Single(ReadPackage(upload["file"].Data).Comments);
+            Assert.Equal("The bolt is seized", comment.Text);
+            Assert.Equal(xml.Tasks[0].Steps[0].StepID, comment.StepId);
+            Assert.Equal(Tallafen.Guides.Comments.GuideCommentType.Text, comment.Type);
+            Assert.Equal("True", upload["Overwrite"].Text);
+            Assert.True(RunUntil(() => GetField<TextMeshProUGUI>(QuitPanel, "_messageText").text == "Comments saved.", 10));
+            Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
+        }
+
+        [Fact]
+        public void AutoPlay_UsesTheStepsToolAndPlaysThroughToTheEndPanel()
+        {
+            var xml = NewGuide("Pump service", 3);
+            var steps = StepIds(xml);
+            AddActivator(xml, ActivatorType.Cloth, steps[1]);
+            OpenGuide(xml);
+            var visited = new List<Guid>();
+            var activated = new List<bool>();
+            StepTracker.Instance.OnLoadStep += () => visited.Add(StepTracker.Instance.CurrentStep);
+            StepTracker.Instance.OnUnloadStep += () => activated.Add(Guides.ProgressTracker.ToolActivatorsThisStep.All(a => a.HasBeenActivated));
+
+            Button<Button>(StartPanel, "_autoPlaybackButton").onClick.Invoke();
+
+            Assert.True(RunUntil(() => EndPanel.gameObject.activeSelf, 20));
+            Assert.Equal(steps, visited);
+            Assert.Single(Toolbox.Instance.GetComponentsInChildren<ToolActivator>(true));
+            Assert.All(activated, Assert.True);
+            Assert.Equal(GuideDifficulty.Level1, DifficultyManager.Instance.Difficulty);
         }
     }
 }

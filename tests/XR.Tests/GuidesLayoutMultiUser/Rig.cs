@@ -14,9 +14,11 @@ namespace XR.Tests.GuidesLayoutMultiUser
         protected static void BuildRig()
         {
             MainCamera();
-            Add<GestureManager>(
-                ("_primaryControllerGestureHandler", Child<GestureHandler>(null, false)),
-                ("_secondaryControllerGestureHandler", Child<GestureHandler>(null, false)));
+            // The controllers' gesture handlers: there, but reading no input (no controller is tracked).
+            var primary = Child<GestureHandler>();
+            var secondary = Child<GestureHandler>();
+            primary.enabled = secondary.enabled = false;
+            Add<GestureManager>(("_primaryControllerGestureHandler", primary), ("_secondaryControllerGestureHandler", secondary));
             var gaze = Make<GazeManager>();
             SetField(gaze, "_pointerRay", Wired<GazeRayHandler>(null, ("_gazeManager", gaze)));
             SetField(gaze, "_menuRay", Wired<GazeRayHandler>(null, ("_gazeManager", gaze)));
@@ -24,20 +26,22 @@ namespace XR.Tests.GuidesLayoutMultiUser
             gaze.gameObject.SetActive(true);
 
             var controllers = Standby<SolreliaControllerManager>();
-            SetField(controllers, "_rightController", Child<SolreliaControllerHandler>());
-            SetField(controllers, "_leftController", Child<SolreliaControllerHandler>());
+            SetField(controllers, "_rightController", Wired<SolreliaControllerHandler>(null));
+            SetField(controllers, "_leftController", Wired<SolreliaControllerHandler>(null));
+            StandbyWired<IRManager>();
             var overlays = Make<ControllerOverlayManager>();
             Wire(overlays);
             SetStatic(typeof(ControllerOverlayManager), "_instance", overlays);
             Add<GrabManager>(("_floorIndicator", Go("Floor indicator")));
             AddWired<ManipulationManager>(("_manipulationHandler", AddWired<Solrelia.ModelManipulation.ManipulationHandler>()));
 
-            Standby<InteractionMenuManager>();
+            StandbyWired<InteractionMenuManager>();
             Standby<AddComponentPanel>();
             Standby<VRStart>();
             Standby<OverlayMenuManager>();
             StandbyWired<ControllerTooltipsManager>();
             SetField(Standby<Solrelia.Minimap.MinimapManager>(), "_minimapPanel", Child<Solrelia.Minimap.MinimapPanel>(null, false));
+            ApplicationManager.Instance.SetMetaDataPanel(StandbyWired<XR.MetaData.MetaDataPanelViewModel>());
         }
     }
 }
