@@ -75,11 +75,10 @@ namespace Tallafen.Guides {
             // The guide counts as failed unless the pass branch below clears this.
             Failed = true;
 
-			// Integer division runs before the multiply, so this is 0 unless failures reach the
-			// step count: 3 of 10 gives 0, and 10 of 10 gives 100.
-			var passPoints = (TotalMinorFailures / stepsInGuide) * 100;
+			// The share of the steps passed, in percent: 3 minor failures in 10 steps give 70.
+			var passPoints = ((stepsInGuide - TotalMinorFailures) * 100) / stepsInGuide;
             //pass
-            if (passPoints > passRate)
+            if (passPoints >= passRate)
             {
                 if (TotalCriticalFailures == 0)
                 {
