@@ -40,6 +40,11 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Standby<VRStart>();
             Standby<OverlayMenuManager>();
             StandbyWired<ControllerTooltipsManager>();
+            // The panels manager and its list of panels.
+            var panelsInterface = Wired<Solrelia.Panels.PanelsManagerInterface>(null,
+                ("_panelRowPrefab", WiredPrefab<Solrelia.Panels.PanelInterfaceListRow>("Panel row")));
+            AddWired<Solrelia.Panels.PanelsManager>(("_interface", panelsInterface));
+            panelsInterface.Initialise();
             SetField(Standby<Solrelia.Minimap.MinimapManager>(), "_minimapPanel", Child<Solrelia.Minimap.MinimapPanel>(null, false));
             ApplicationManager.Instance.SetMetaDataPanel(StandbyWired<XR.MetaData.MetaDataPanelViewModel>());
         }
