@@ -35,11 +35,17 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Add<GrabManager>(("_floorIndicator", Go("Floor indicator")));
             AddWired<ManipulationManager>(("_manipulationHandler", AddWired<Solrelia.ModelManipulation.ManipulationHandler>()));
 
-            StandbyWired<InteractionMenuManager>();
+            // The interaction menu stands by; it faces the user's camera (what its wake-up takes).
+            SetField(StandbyWired<InteractionMenuManager>(), "_cameraTransform", Camera.main.transform);
             Standby<AddComponentPanel>();
             Standby<VRStart>();
             Standby<OverlayMenuManager>();
             StandbyWired<ControllerTooltipsManager>();
+            AddWired<CameraFadeManager>();
+            Add<CoroutineManager>();
+            StandbyWired<XR.Animation.AnimationManager>();
+            StandbyWired<Solrelia.InteractionMenu.MenuRowMeasure>();
+            StandbyWired<XR.CADLoad.LoadManager>();
             // The panels manager and its list of panels.
             var panelsInterface = Wired<Solrelia.Panels.PanelsManagerInterface>(null,
                 ("_panelRowPrefab", WiredPrefab<Solrelia.Panels.PanelInterfaceListRow>("Panel row")));

@@ -1,0 +1,68 @@
+using System;
+using System.Linq;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+using XR.General;
+using XR.ModelSelect;
+using XR.MultiUserClient;
+using XRServer;
+
+namespace XR.Tests.GuidesLayoutMultiUser
+{
+    /// <summary>
+    /// The "MultiUser" scene as the session code expects it: the network client (its NetworkManager and
+    /// transport, the client manager) and the multi-user manager, over the rig and the menus that the
+    /// start-up scene leaves (model selection, progress and error panels).
+    /// </summary>
+    public abstract class MultiUserSceneTest : SceneTest
+    {
+        protected NetworkClientMain Client;
+        protected NetworkManager ClientNetwork;
+        protected UnityTransport ClientTransport;
+        protected MultiUserManager Session;
+        protected ErrorPanelViewModel ErrorPanel;
+        protected FakeWebService Web;
+
+        protected MultiUserSceneTest(Xunit.Abstractions.ITestOutputHelper output) : base(output) { }
+
+        /// <summary>A port on this machine that nothing listens on.</summary>
+        protected static ushort FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var port = (ushort)((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>The rig, the start-up scene's menus, and the session settings the lobby stores.</summary>
+        protected void BuildStartup(ushort port, string userName = "ann")
+        {
+            Web = StartWebService();
+            BuildRig();
+            var app = ApplicationManager.Instance;
+            app.SetMenus(Wired<SelectModelViewModel>(null));
+            app.SetProgressIndicator(AddWired<ProgressPanelViewModel>());
+            ErrorPanel = Wired<ErrorPanelViewModel>(null);
+            app.SetErrorDisplay(ErrorPanel);
+            StandbyWired<Solrelia.OpenXR.NavigationBehaviour>();
+            MultiUserGlobalData.SetData("Line 3 review", port, new AvatarData { userName = userName, colour = Color.blue, body = AvatarBody.Head | AvatarBody.Torso }, Guid.Empty, string.Empty);
+        }
+
+        /// <summary>The "MultiUser" scene: the network client (with a short connect timeout) and the session manager.</summary>
+        protected void BuildMultiUserScene(int connectTimeoutMs = 250, int connectAttempts = 4)
+        {
+            ClientTransport = Make<UnityTransport>();
+            ClientTransport.ConnectTimeoutMS = connectTimeoutMs;
+            ClientTransport.MaxConnectAttempts = connectAttempts;
+            ClientNetwork = ClientTransport.gameObject.AddComponent<NetworkManager>();
+            ClientNetwork.NetworkConfig.NetworkTransport = ClientTransport;
+            ClientTransport.gameObject.SetActive(true);
+            StandbyWired<MultiUserConnectionsManager>();
+            Client = AddWired<NetworkClientMain>(("_networkManager", ClientNetwork), ("_unityTransport", ClientTransport),
+                ("_clientManager", AddWired<ClientManager>()));
+            Session = AddWired<MultiUserManager>();
+        }
+    }
+}
