@@ -50,6 +50,35 @@ namespace XR.Tests.GuidesLayoutMultiUser
             MultiUserGlobalData.SetData("Line 3 review", port, new AvatarData { userName = userName, colour = Color.blue, body = AvatarBody.Head | AvatarBody.Torso }, Guid.Empty, string.Empty);
         }
 
+        /// <summary>
+        /// A session server in this process, listening on the port (the session server program's part: the
+        /// transport and the NetworkManager; the program's own client code connects to it).
+        /// </summary>
+        protected NetworkManager HostSessionServer(ushort port, bool asHost = false)
+        {
+            var transport = Make<UnityTransport>();
+            transport.SetConnectionData("127.0.0.1", port, "0.0.0.0");
+            var server = transport.gameObject.AddComponent<NetworkManager>();
+            server.NetworkConfig.NetworkTransport = transport;
+            transport.gameObject.SetActive(true);
+            Xunit.Assert.True(asHost ? server.StartHost() : server.StartServer());
+            return server;
+        }
+
+        /// <summary>
+        /// The session's action relay (NetworkedBehaviourManager) spawned by the server, as the session server
+        /// program spawns it: its action manager and the controllers of each action type come with it.
+        /// </summary>
+        protected XRServer.NetworkedBehaviourManager SpawnActionRelay(NetworkManager server)
+        {
+            var relay = Make<NetworkObject>("Networked behaviours");
+            var manager = relay.gameObject.AddComponent<XRServer.NetworkedBehaviourManager>();
+            relay.gameObject.SetActive(true);
+            Xunit.Assert.Same(server, relay.NetworkManager);
+            relay.Spawn();
+            return manager;
+        }
+
         /// <summary>The "MultiUser" scene: the network client (with a short connect timeout) and the session manager.</summary>
         protected void BuildMultiUserScene(int connectTimeoutMs = 250, int connectAttempts = 4)
         {
@@ -60,6 +89,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
             ClientNetwork.NetworkConfig.NetworkTransport = ClientTransport;
             ClientTransport.gameObject.SetActive(true);
             StandbyWired<MultiUserConnectionsManager>();
+            StandbyWired<XR.ProductStructure.ProductStructureManager>();
             Client = AddWired<NetworkClientMain>(("_networkManager", ClientNetwork), ("_unityTransport", ClientTransport),
                 ("_clientManager", AddWired<ClientManager>()));
             Session = AddWired<MultiUserManager>();

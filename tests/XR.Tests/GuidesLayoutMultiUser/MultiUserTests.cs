@@ -61,5 +61,33 @@ namespace XR.Tests.GuidesLayoutMultiUser
             ErrorPanel.OnClose();
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "Startup", 10));
         }
+
+        /// <summary>
+        /// Joining a session hosted here: the client connects and tells the web service it joined; a server
+        /// that then never sends the session's start (the presenter state) within 10 s is taken as lost: the
+        /// client disconnects and the user is told.
+        /// </summary>
+        [Fact]
+        public void JoinSession_AHostedSessionIsJoinedThenLeftWhenItNeverStarts()
+        {
+            var port = FreePort();
+            BuildStartup(port);
+            // The Netcode singleton is the program's own client (the server is made after it).
+            BuildMultiUserScene();
+            var server = HostSessionServer(port);
+
+            Assert.True(RunUntil(() => Client.IsConnected, 5));
+            Assert.False(Client.IsConnecting);
+            Assert.Single(server.ConnectedClientsIds, id => id != NetworkManager.ServerClientId);
+            Assert.True(RunUntil(() => Web.Requests.Any(r => r.Path == "MultiUserSessions/UserConnection"), 5));
+            Assert.Contains("SessionName=Line%203%20review", Web.Requests.First(r => r.Path == "MultiUserSessions/UserConnection").Body);
+
+            Assert.True(RunUntil(() => ErrorPanel.gameObject.activeSelf, 20));
+            Assert.True(Time.time >= 10f);
+            Assert.Equal("Server Error", GetField<TMP_Text>(ErrorPanel, "_titleText").text);
+            Assert.Equal("Communication with the server has been lost.", Client.Error);
+            Assert.True(Client.HasShutdown);
+            Assert.Empty(server.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId));
+        }
     }
 }

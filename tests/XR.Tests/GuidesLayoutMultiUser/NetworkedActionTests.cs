@@ -1,0 +1,97 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+using XR.MultiUserClient;
+using XR.ProductionLayout;
+using XR.UndoRedo;
+using XRServer;
+
+namespace XR.Tests.GuidesLayoutMultiUser
+{
+    /// <summary>Networked edits in a session: the action relay, networked undo, the state sent to late joiners.</summary>
+    public class NetworkedActionTests : MultiUserSceneTest
+    {
+        public NetworkedActionTests(ITestOutputHelper output) : base(output) { }
+
+        NetworkManager _server;
+        NetworkedBehaviourManager _relay;
+
+        /// <summary>A session hosted here with its action relay, and the program's client joined to it.</summary>
+        void JoinSessionWithRelay()
+        {
+            var port = FreePort();
+            BuildStartup(port);
+            _server = HostSessionServer(port, asHost: true);
+            BuildMultiUserScene();
+            SetStatic(typeof(BaseComponentManagerBase), "Instance", Wired<ComponentManager>(null));
+            Assert.True(RunUntil(() => Client.IsConnected, 5));
+            _relay = SpawnActionRelay(_server);
+            FrameLoop.Step();
+            UndoManager.Instance.Clear();
+            OnDispose(() => UndoManager.Instance.Clear());
+        }
+
+        static List<IUndoAction> History(string stack) => GetField<Stack<IUndoAction>>(UndoManager.Instance, stack).ToList();
+
+        /// <summary>
+        /// A presenter's move goes out as the undo listener's bytes through the relay and comes back into the
+        /// session's undo history as the same move; a networked undo moves it to the redo side.
+        /// </summary>
+        [Fact]
+        public void NetworkedUndo_APresentersMoveReachesTheSessionsUndoHistory()
+        {
+            JoinSessionWithRelay();
+            var listener = ApplicationManager.Instance.UndoActionListener;
+            Assert.IsType<NetworkedUndoBehaviour>(listener);
+
+            var move = new MoveAction(7, new Vector3(1, 0, 2), Quaternion.Euler(0, 90, 0), new Vector3(3, 0, 2), Quaternion.identity);
+            move.NetworkUndoAction(listener);
+
+            var received = Assert.IsType<MoveAction>(Assert.Single(History("_undoActions")));
+            Assert.NotSame(move, received);
+            Assert.Equal(7, GetField<int>(received, "_instanceId"));
+            Assert.Equal(new Vector3(1, 0, 2), GetField<Vector3>(received, "_undoPosition"));
+            Assert.Equal(new Vector3(3, 0, 2), GetField<Vector3>(received, "_redoPosition"));
+            Assert.True(Quaternion.Angle(Quaternion.Euler(0, 90, 0), GetField<Quaternion>(received, "_undoRotation")) < 0.01f);
+
+            ((NetworkedUndoBehaviour)listener).Undo();
+            Assert.Empty(History("_undoActions"));
+            Assert.Same(received, Assert.Single(History("_redoActions")));
+        }
+
+        /// <summary>
+        /// The session's state of an action type reaches a user who joins late whole when it is small, and in
+        /// 1300-byte chunks announced first and sent one a frame after a second when it is larger; either way the
+        /// user's action manager ends with the same bytes.
+        /// </summary>
+        [Theory]
+        [InlineData(1340, 0)]
+        [InlineData(3000, 3)]
+        public void LateJoin_TheSessionStateArrivesWholeOrInChunks(int size, int chunks)
+        {
+            JoinSessionWithRelay();
+            const int actionType = 42;
+            var actions = (NetworkedActionManager)GetField<INetworkedActionManager>(_relay, "_networkedActionManager");
+            var state = Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
+            actions.SetState(actionType, state);
+            var incoming = GetField<IDictionary>(actions, "_incomingStates");
+
+            _relay.SetStatesForUser(Client.LocalUserBehaviour != null ? Client.LocalUserBehaviour.OwnerClientId : 1);
+
+            Assert.Equal(chunks > 0, incoming.Contains(actionType));
+            if (chunks > 0)
+            {
+                Assert.Equal(chunks, ((ValueTuple<int, List<byte[]>>)incoming[actionType]).Item1);
+                FrameLoop.Run(30);
+                Assert.True(incoming.Contains(actionType));
+                Assert.True(RunUntil(() => !incoming.Contains(actionType), 5));
+            }
+            Assert.Equal(state, actions.GetStatesOfSession()[actionType]);
+        }
+    }
+}
