@@ -11,8 +11,9 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        Material[] m_Materials = new Material[0];
-        bool m_Enabled = true;
+        // Serialized, as in Unity: a copy made by Instantiate keeps the materials and the enabled state.
+        [SerializeField] Material[] m_Materials = new Material[0];
+        [SerializeField] bool m_Enabled = true;
         bool m_Instanced;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
