@@ -14,6 +14,7 @@ using Xunit;
 using Xunit.Abstractions;
 using XR.External;
 using XR.General;
+using XR.ProductionLayout;
 
 namespace XR.Tests.GuidesLayoutMultiUser
 {
@@ -208,6 +209,29 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.True(upload.ContainsKey("Folder"));
             Assert.True(upload.ContainsKey("Layout"));
             Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
+        }
+
+        /// <summary>
+        /// While a guide runs, the production layout's components are locked for the guide (only the
+        /// guide's own objects may be moved).
+        /// </summary>
+        [Fact]
+        public void StartGuide_LocksTheLayoutsComponents()
+        {
+            var xml = NewGuide("Pump service", 1);
+            Web = StartWebService();
+            Web.On("GET", "Guides/" + xml.Id, r => FakeWebService.Response.Bytes(new SaveGuide().SaveToZipBytes(xml)));
+            BuildGuideScene();
+            var station = BaseComponentManagerBase.Instance.transform.GetChild(0);
+            var robot = AddTo<ComponentInstance>(station);
+            FrameLoop.Step();
+            Guides.LoadGuide(new Guide { Id = xml.Id, Name = xml.Name, ModifiedDate = DateTime.UtcNow });
+            Assert.True(RunUntil(() => GuideModelsManager.Instance.StartingModelsLoaded && ShapesManager.Instance.StartingShapesLoaded, 10));
+            Assert.False(robot.GuidesLockOn);
+
+            Start("_operatorButton");
+
+            Assert.True(robot.GuidesLockOn);
         }
     }
 }

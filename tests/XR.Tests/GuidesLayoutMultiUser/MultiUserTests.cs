@@ -89,5 +89,32 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.True(Client.HasShutdown);
             Assert.Empty(server.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId));
         }
+
+        /// <summary>
+        /// The lobby starts no session without a name, and tells the user when the web service refuses one
+        /// (a session of that name is already running); the user stays in the lobby.
+        /// </summary>
+        [Theory]
+        [InlineData("", 200, "Please enter a name for the session.")]
+        [InlineData("Line 3 review", 409, "The session could not be opened as it may currently be running - try to join the session")]
+        public void HostSession_TheLobbyRefusesOrReportsARefusedSession(string sessionName, int status, string message)
+        {
+            BuildStartup(0);
+            Web.On("POST", "MultiUserSessions/Start", r => FakeWebService.Response.Text("", status));
+            var lobby = AddWired<LobbyViewModel>();
+            FrameLoop.Step();
+            GetField<TMP_InputField>(lobby, "createUserName").text = "ann";
+            GetField<TMP_InputField>(lobby, "createSessionName").text = sessionName;
+
+            lobby.CreateSession();
+
+            var error = GetField<ErrorPanelViewModel>(lobby, "_errorPanelVM");
+            Assert.True(RunUntil(() => error.gameObject.activeInHierarchy, 10));
+            Assert.Equal("Create Session", GetField<TMP_Text>(error, "_titleText").text);
+            Assert.Equal(message, GetField<TMP_Text>(error, "_errorText").text);
+            Assert.Equal(status == 409, Web.Requests.Any(r => r.Path == "MultiUserSessions/Start"));
+            FrameLoop.Run(10);
+            Assert.NotEqual("MultiUser", SceneManager.GetActiveScene().name);
+        }
     }
 }
