@@ -264,14 +264,14 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var web = new FakeWebService();
             OnDispose(web.Dispose);
-#pragma warning disable CS0612
-            WebClientManager.Create(web.BaseUrl);
-#pragma warning restore CS0612
             if (LicensingManager.Instance == null)
             {
                 Add<LicensingManager>();
                 FrameLoop.Step();
             }
+#pragma warning disable CS0612
+            WebClientManager.Create(web.BaseUrl);
+#pragma warning restore CS0612
             Managers.Add<FileCacheManager>(new FileCacheManager(Path.Combine(DataPath, "XR")));
             return web;
         }
