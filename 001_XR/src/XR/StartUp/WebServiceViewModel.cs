@@ -320,7 +320,7 @@ namespace XR.StartUp
 
                 _callback(true);
             }
-            else if (!string.IsNullOrEmpty(BaseLicensingManager.Instance.Error) && BaseLicensingManager.Instance.Error.EndsWith("(403) StartupInProgress."))
+            else if (!string.IsNullOrEmpty(BaseLicensingManager.Instance.Error) && BaseLicensingManager.Instance.Error.EndsWith(" StartupInProgress."))
             {
                 if (_autoRetryOnStartupError)
                 {

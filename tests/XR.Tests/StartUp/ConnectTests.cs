@@ -1,0 +1,157 @@
+using System;
+using System.Linq;
+using Solrelia.BootFiles;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.External;
+using XR.ManageCache;
+using XR.StartUp;
+using Xunit;
+
+#pragma warning disable CS0612 // WebClientManager.Create is the call the program makes
+
+namespace XR.Tests.StartUp
+{
+    /// <summary>J1: connecting to a web service from the web-service panel, and the rules its validation follows.</summary>
+    public class ConnectTests : StartUpTest
+    {
+        /// <summary>The panel as the StartUp scene holds it; the start had pointed the client at a server that is down.</summary>
+        internal sealed class Panel
+        {
+            public WebServiceViewModel VM;
+            public TextMeshProUGUI Error;
+            public Toggle Local, Default, Custom, ConfigFile;
+            public TMP_InputField Url;
+            public bool? Result;
+
+            public static Panel Open(FakeWebService downServer)
+            {
+                var p = new Panel();
+                p.VM = Make<WebServiceViewModel>();
+                SetField(p.VM, "errorText", p.Error = Ui<TextMeshProUGUI>("Error"));
+                SetField(p.VM, "localToggle", p.Local = Ui<Toggle>("Local"));
+                SetField(p.VM, "defaultToggle", p.Default = Ui<Toggle>("Default"));
+                SetField(p.VM, "customToggle", p.Custom = Ui<Toggle>("Custom"));
+                SetField(p.VM, "configFileToggle", p.ConfigFile = Ui<Toggle>("ConfigFile"));
+                SetField(p.VM, "openConfigURLSelectionPanelButton", Make<ConfigURLListingRow>());
+                SetField(p.VM, "configFileURLSelectionPanel", Make<ConfigURLSelectionPanel>());
+                SetField(p.VM, "customUrl", p.Url = Ui<TMP_InputField>("Url"));
+                SetField(p.VM, "exitButton", new GameObject("Exit"));
+                SetField(p.VM, "backButton", new GameObject("Back"));
+                SetField(p.VM, "progressBar", ProgressPanel());
+                SetField(p.VM, "workOfflineButton", Ui<Button>("WorkOffline"));
+                SetField(p.VM, "_offlineModeUI", new GameObject("OfflineMode"));
+                SetField(p.VM, "_offlineLicensingViewModel", Make<OfflineLicensingViewModel>());
+                SetField(p.VM, "_ignoreProxyIndicator", new GameObject("IgnoreProxy"));
+                SetField(p.VM, "_cacheSelectionPanel", Make<CacheSelectionPanel>());
+                p.Custom.onValueChanged.AddListener(p.VM.OnCustomWebToggle);
+                p.VM.gameObject.SetActive(true);
+                FrameLoop.Step();
+
+                WebClientManager.Create(downServer.BaseUrl);
+                p.VM.Show(ok => p.Result = ok);
+                return p;
+            }
+
+            public void ApplyCustom(string url)
+            {
+                Custom.isOn = true;
+                Url.text = url;
+                VM.Apply();
+            }
+        }
+
+        readonly FakeWebService _downServer = new FakeWebService();
+
+        public ConnectTests()
+        {
+            _downServer.On("POST", "", r => FakeWebService.Response.Text("", 503));
+            RegisterCache();
+        }
+
+        public override void Dispose()
+        {
+            _downServer.Dispose();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void Apply_with_a_custom_url_connects_remembers_the_url_and_switches_to_the_servers_cache()
+        {
+            ServeRunningServer(Functionality("UserBasedLicensing", true));
+            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
+            var panel = Panel.Open(_downServer);
+
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => panel.Result != null));
+            Assert.True(panel.Result);
+            Assert.False(panel.VM.gameObject.activeSelf);
+            Assert.Equal(Server.BaseUrl, WebClientManager.Instance.WebURL);
+            Assert.True(WebClientManager.Instance.IsEnabled);
+            Assert.Equal(Server.BaseUrl, PlayerPrefs.GetString("CustomURL"));
+            Assert.Contains(Server.BaseUrl, PlayerPrefs.GetString("CustomURLs").Split(','));
+            var cache = XR.General.Managers.Get<FileCacheManager>();
+            Assert.True(RunUntil(() => cache.CurrentServerCache?.ServerID == ServerId));
+            Assert.EndsWith(ServerId.ToString(), cache.CachePath);
+            Assert.Single(Sent("POST", ""));
+            Assert.Single(Sent("GET", "ClientApp/Functionality"));
+            Assert.Single(Sent("GET", "ClientApp/VR/Preferences"));
+        }
+
+        [Theory]
+        [InlineData(503, "Service Unavailable", "Call failed with ServiceUnavailable. Please try again later.")]
+        [InlineData(200, "", "Call failed with OK. Please try again later.")]
+        public void A_server_that_is_not_ready_is_refused_with_the_reason_shown(int status, string body, string shownError)
+        {
+            Server.On("POST", "", r => WithCacheId(FakeWebService.Response.Text(body, status)));
+            var panel = Panel.Open(_downServer);
+
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => panel.Error.text?.EndsWith(shownError) == true));
+            Assert.Null(panel.Result);
+            Assert.True(panel.VM.gameObject.activeSelf);
+            Assert.False(WebClientManager.Instance.IsEnabled);
+            Assert.Equal(Guid.Empty, WebClientManager.Instance.ServerID);
+            Assert.Equal("", PlayerPrefs.GetString("CustomURL"));
+            Assert.Empty(Sent("GET", "ClientApp/Functionality"));
+        }
+
+        [Fact]
+        public void A_server_still_starting_up_is_asked_once_more_after_ten_seconds()
+        {
+            Server.On("POST", "", r => FakeWebService.Response.Text("The Web Service is starting up"));
+            var panel = Panel.Open(_downServer);
+
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => !Licensing.IsChecking));
+            Assert.Single(Sent("POST", ""));
+            FrameLoop.Run(9 * 60 + 50);
+            Assert.False(Licensing.IsChecking);
+            FrameLoop.Run(20);
+            Assert.True(Licensing.IsChecking); // asked again 10 s after the answer
+            Assert.True(RunUntil(() => !Licensing.IsChecking));
+            Assert.Equal(2, Sent("POST", "").Length);
+            FrameLoop.Run(30 * 60);
+            Assert.Equal(2, Sent("POST", "").Length);
+            Assert.Null(panel.Result);
+            Assert.False(WebClientManager.Instance.IsEnabled);
+        }
+
+        [Fact]
+        public void A_typed_address_that_is_not_an_absolute_url_is_refused_before_any_call()
+        {
+            var panel = Panel.Open(_downServer);
+
+            panel.ApplyCustom("server.example/tvp");
+
+            Assert.Equal("Please enter a valid URL address.", panel.Error.text);
+            Assert.Equal(_downServer.BaseUrl, WebClientManager.Instance.WebURL);
+            FrameLoop.Run(10);
+            Assert.Empty(Server.Requests);
+        }
+    }
+}

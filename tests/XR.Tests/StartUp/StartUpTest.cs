@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.External;
+using XR.General;
+using XR.UI;
+using XR.VersionCompatibility;
+
+namespace XR.Tests.StartUp
+{
+    /// <summary>
+    /// Base of the start-up tests. The program keeps its connection, settings and managers in plain C#
+    /// singletons that outlive a scene (WebClientManager, ApplicationManager, Managers, PreferenceManager,
+    /// SoftwareVersionManager); a new run of the program starts without them, so each test starts from them
+    /// fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
+    /// (its Start makes it the instance) and the file cache that StartUpManager.Awake registers.
+    /// </summary>
+    public abstract class StartUpTest : EngineTest
+    {
+        protected readonly FakeWebService Server = new FakeWebService();
+        protected readonly Guid ServerId = Guid.NewGuid();
+        protected LicensingManager Licensing;
+
+        protected StartUpTest()
+        {
+            ResetProgramSingletons();
+            Licensing = new GameObject("LicensingManager").AddComponent<LicensingManager>();
+            FrameLoop.Step();
+        }
+
+        public override void Dispose()
+        {
+            Server.Dispose();
+            base.Dispose();
+        }
+
+        /// <summary>The file cache as StartUpManager.Awake registers it (common folder beside the data folder).</summary>
+        protected FileCacheManager RegisterCache()
+        {
+            if (!Managers.Has<FileCacheManager>())
+                Managers.Add<FileCacheManager>(new TutorialSupportedCacheManager(ApplicationManager.XR_COMMON_FOLDER_PATH));
+            return Managers.Get<FileCacheManager>();
+        }
+
+        static void ResetProgramSingletons()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+            typeof(WebClientManager).GetField("_instance", Static).SetValue(null, null);
+
+            // A new ApplicationManager (its constructor reads the fresh preferences); the model listing
+            // singleton subscribed to the old one once, so its handler moves over.
+            var appField = typeof(ApplicationManager).GetField("_instance", Static);
+            var old = (ApplicationManager)appField.GetValue(null);
+            var fresh = (ApplicationManager)Activator.CreateInstance(typeof(ApplicationManager), true);
+            var eventField = typeof(ApplicationManager).GetField("TVPConnectionChanged", BindingFlags.Instance | BindingFlags.NonPublic);
+            if (eventField.GetValue(old) is Action handlers)
+                foreach (var h in handlers.GetInvocationList().Where(h => h.Target is XR.ModelSelect.BaseListingManager))
+                    fresh.TVPConnectionChanged += (Action)h;
+            appField.SetValue(null, fresh);
+            typeof(ApplicationManager).GetField("_commonXRFolderPath", Static).SetValue(null, null);
+
+            ((IDictionary)typeof(Managers).GetField("_managers", Static).GetValue(null)).Clear();
+            ((IDictionary)typeof(BasePreferenceManager).GetField("_preferences", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PreferenceManager.Instance)).Clear();
+            ((IList)typeof(SoftwareVersionManager).GetField("_serverSoftwareDataElements", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SoftwareVersionManager.Instance)).Clear();
+        }
+
+        // ---- the web service's answers, in the formats the program reads ----
+
+        /// <summary>The service answers the validation POST as a running server, naming its cache id.</summary>
+        protected void ServeRunningServer(string functionality = "")
+        {
+            Server.On("POST", "", r => WithCacheId(FakeWebService.Response.Text("Web Service running")));
+            Server.On("GET", "ClientApp/Functionality", r => Xml("ArrayOfFunctionality", functionality));
+            Server.On("GET", "ClientApp/VR/Preferences", r => Xml("ArrayOfPreference", ""));
+        }
+
+        protected FakeWebService.Response WithCacheId(FakeWebService.Response response)
+        {
+            response.Headers["X-Cache-ID"] = ServerId.ToString();
+            return response;
+        }
+
+        protected static FakeWebService.Response Xml(string root, string inner, string attributes = "")
+            => new FakeWebService.Response
+            {
+                Body = Encoding.UTF8.GetBytes($"<?xml version=\"1.0\" encoding=\"utf-8\"?><{root} xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"{attributes}>{inner}</{root}>"),
+                ContentType = "application/xml"
+            };
+
+        protected static string Functionality(string name, bool available, string version = "")
+            => $"<Functionality><Name>{name}</Name><Desc>{name}</Desc><Available>{available.ToString().ToLowerInvariant()}</Available><Version>{version}</Version></Functionality>";
+
+        protected static string Preference(string name, string value)
+            => $"<Preference><Name>{name}</Name><Value>{value}</Value></Preference>";
+
+        protected FakeWebService.Request[] Sent(string method, string path)
+            => Server.Requests.Where(r => r.Method == method && r.Path.Equals(path, StringComparison.OrdinalIgnoreCase)).ToArray();
+
+        // ---- scene objects as the scenes hold them ----
+
+        protected static T Ui<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
+
+        protected static ProgressPanelViewModel ProgressPanel()
+        {
+            var panel = Make<ProgressPanelViewModel>("ProgressPanel");
+            SetField(panel, "_progressBar", Ui<Image>());
+            SetField(panel, "_progressMessage", Ui<TextMeshProUGUI>());
+            return panel;
+        }
+
+        protected static ErrorPanelViewModel ErrorPanel()
+        {
+            var panel = Make<ErrorPanelViewModel>("ErrorPanel");
+            SetField(panel, "_titleText", Ui<TextMeshProUGUI>());
+            SetField(panel, "_errorText", Ui<TextMeshProUGUI>());
+            return panel;
+        }
+
+        protected static MessagePanelViewModel MessagePanel()
+        {
+            var panel = Make<MessagePanelViewModel>("MessagePanel");
+            SetField(panel, "_titleText", Ui<TextMeshProUGUI>());
+            SetField(panel, "_messageText", Ui<TextMeshProUGUI>());
+            return panel;
+        }
+
+        protected static string Title(Component panel) => GetField<TMP_Text>(panel, "_titleText").text;
+        protected static string Message(MessagePanelViewModel panel) => GetField<TMP_Text>(panel, "_messageText").text;
+        protected static string Message(ErrorPanelViewModel panel) => GetField<TMP_Text>(panel, "_errorText").text;
+    }
+}
