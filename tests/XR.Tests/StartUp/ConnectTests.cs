@@ -16,52 +16,6 @@ namespace XR.Tests.StartUp
     /// <summary>J1: connecting to a web service from the web-service panel, and the rules its validation follows.</summary>
     public class ConnectTests : StartUpTest
     {
-        /// <summary>The panel as the StartUp scene holds it; the start had pointed the client at a server that is down.</summary>
-        internal sealed class Panel
-        {
-            public WebServiceViewModel VM;
-            public TextMeshProUGUI Error;
-            public Toggle Local, Default, Custom, ConfigFile;
-            public TMP_InputField Url;
-            public bool? Result;
-
-            public static Panel Open(FakeWebService downServer)
-            {
-                var p = new Panel();
-                p.VM = Make<WebServiceViewModel>();
-                SetField(p.VM, "errorText", p.Error = Ui<TextMeshProUGUI>("Error"));
-                SetField(p.VM, "localToggle", p.Local = Ui<Toggle>("Local"));
-                SetField(p.VM, "defaultToggle", p.Default = Ui<Toggle>("Default"));
-                SetField(p.VM, "customToggle", p.Custom = Ui<Toggle>("Custom"));
-                SetField(p.VM, "configFileToggle", p.ConfigFile = Ui<Toggle>("ConfigFile"));
-                SetField(p.VM, "openConfigURLSelectionPanelButton", Make<ConfigURLListingRow>());
-                SetField(p.VM, "configFileURLSelectionPanel", Make<ConfigURLSelectionPanel>());
-                SetField(p.VM, "customUrl", p.Url = Ui<TMP_InputField>("Url"));
-                SetField(p.VM, "exitButton", new GameObject("Exit"));
-                SetField(p.VM, "backButton", new GameObject("Back"));
-                SetField(p.VM, "progressBar", ProgressPanel());
-                SetField(p.VM, "workOfflineButton", Ui<Button>("WorkOffline"));
-                SetField(p.VM, "_offlineModeUI", new GameObject("OfflineMode"));
-                SetField(p.VM, "_offlineLicensingViewModel", Make<OfflineLicensingViewModel>());
-                SetField(p.VM, "_ignoreProxyIndicator", new GameObject("IgnoreProxy"));
-                SetField(p.VM, "_cacheSelectionPanel", Make<CacheSelectionPanel>());
-                p.Custom.onValueChanged.AddListener(p.VM.OnCustomWebToggle);
-                p.VM.gameObject.SetActive(true);
-                FrameLoop.Step();
-
-                WebClientManager.Create(downServer.BaseUrl);
-                p.VM.Show(ok => p.Result = ok);
-                return p;
-            }
-
-            public void ApplyCustom(string url)
-            {
-                Custom.isOn = true;
-                Url.text = url;
-                VM.Apply();
-            }
-        }
-
         readonly FakeWebService _downServer = new FakeWebService();
 
         public ConnectTests()
@@ -81,7 +35,7 @@ namespace XR.Tests.StartUp
         {
             ServeRunningServer(Functionality("UserBasedLicensing", true));
             Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
-            var panel = Panel.Open(_downServer);
+            var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom(Server.BaseUrl);
 
@@ -106,7 +60,7 @@ namespace XR.Tests.StartUp
         public void A_server_that_is_not_ready_is_refused_with_the_reason_shown(int status, string body, string shownError)
         {
             Server.On("POST", "", r => WithCacheId(FakeWebService.Response.Text(body, status)));
-            var panel = Panel.Open(_downServer);
+            var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom(Server.BaseUrl);
 
@@ -123,7 +77,7 @@ namespace XR.Tests.StartUp
         public void A_server_still_starting_up_is_asked_once_more_after_ten_seconds()
         {
             Server.On("POST", "", r => FakeWebService.Response.Text("The Web Service is starting up"));
-            var panel = Panel.Open(_downServer);
+            var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom(Server.BaseUrl);
 
@@ -144,7 +98,7 @@ namespace XR.Tests.StartUp
         [Fact]
         public void A_typed_address_that_is_not_an_absolute_url_is_refused_before_any_call()
         {
-            var panel = Panel.Open(_downServer);
+            var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom("server.example/tvp");
 

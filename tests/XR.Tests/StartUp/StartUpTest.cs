@@ -20,7 +20,7 @@ namespace XR.Tests.StartUp
     /// fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
     /// (its Start makes it the instance) and the file cache that StartUpManager.Awake registers.
     /// </summary>
-    public abstract class StartUpTest : EngineTest
+    public abstract partial class StartUpTest : EngineTest
     {
         protected readonly FakeWebService Server = new FakeWebService();
         protected readonly Guid ServerId = Guid.NewGuid();

@@ -1928,7 +1928,7 @@ namespace XR.General
 
             foreach (ServerCacheHandler cacheHandler in _fileCacheManager.ServerCacheHandlers)
             {
-                Task<bool> offlineCapableTask = IsCacheOfflineCapableAsync(cacheHandler);
+                Task<bool> offlineCapableTask = Task.Run(() => IsCacheOfflineCapableAsync(cacheHandler));
                 offlineCapableTask.Wait();
                 if (offlineCapableTask.Result)
                 {
