@@ -25,6 +25,16 @@ namespace XR.Tests.StartUp
 
             public static SignInPanel Open()
             {
+                var p = Build();
+                p.Ad.gameObject.SetActive(true);
+                p.VM.gameObject.SetActive(true);
+                FrameLoop.Step();
+                return p;
+            }
+
+            /// <summary>The panel as the scene holds it, not yet shown.</summary>
+            public static SignInPanel Build()
+            {
                 if (AADManager.Instance == null) Ui<AADManager>();
                 var p = new SignInPanel();
                 p.Ad = Make<ActiveDirectoryUIManager>();
@@ -46,7 +56,9 @@ namespace XR.Tests.StartUp
                 SetField(p.VM, "_rememberMe", p.RememberMe = Ui<Toggle>("RememberMe"));
                 SetField(p.VM, "_signInButton", p.SignIn = Button("SignIn"));
                 SetField(p.VM, "_signOutButton", p.SignOut = Button("SignOut"));
-                SetField(p.VM, "_disableAll", new GameObject("DisableAll"));
+                var disableAll = new GameObject("DisableAll");
+                disableAll.SetActive(false);
+                SetField(p.VM, "_disableAll", disableAll);
                 SetField(p.VM, "_connectedAsText", p.ConnectedAs = Ui<TextMeshProUGUI>("ConnectedAs"));
                 SetField(p.VM, "_headerText", p.Header = Ui<TextMeshProUGUI>("Header"));
                 SetField(p.VM, "_signInUI", new GameObject("SignInUI"));
@@ -54,9 +66,6 @@ namespace XR.Tests.StartUp
                 SetField(p.VM, "_adUIManager", p.Ad);
                 p.SignIn.GetComponent<Button>().onClick.AddListener(() => p.VM.SignIn());
                 p.VM.SignInStatusChanged = ok => p.SignedIn = ok;
-                p.Ad.gameObject.SetActive(true);
-                p.VM.gameObject.SetActive(true);
-                FrameLoop.Step();
                 return p;
             }
 

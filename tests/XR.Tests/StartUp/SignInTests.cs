@@ -55,6 +55,22 @@ namespace XR.Tests.StartUp
         }
 
         [Theory]
+        [InlineData("ada+vr@example.com", "p+ss&word=1")]
+        [InlineData("r&d.team@example.com", "100% sure")]
+        public void Credentials_reach_the_server_as_typed(string email, string password)
+        {
+            Server.On("POST", "SignIn", r => SignedIn());
+            var panel = SignInPanel.Open();
+
+            panel.Enter(email, password);
+
+            Assert.True(RunUntil(() => panel.SignedIn != null));
+            var form = HttpUtility.ParseQueryString(Sent("POST", "SignIn").Single().Body);
+            Assert.Equal(email, form["Email"]);
+            Assert.Equal(password, form["Password"]);
+        }
+
+        [Theory]
         [InlineData(200, "Invalid e-mail address or password", "Failed to sign in.\nFailed to sign in: Invalid e-mail address or password")]
         [InlineData(401, "Account locked", "Failed to sign in.\nFailed to sign in: Account locked")]
         public void A_refused_sign_in_shows_the_servers_answer_and_leaves_the_client_signed_out(int status, string body, string shown)

@@ -23,6 +23,18 @@ namespace XR.Tests.StartUp
 
             public static WebServicePanel Open(FakeWebService downServer)
             {
+                var p = Build();
+                p.VM.gameObject.SetActive(true);
+                FrameLoop.Step();
+
+                WebClientManager.Create(downServer.BaseUrl);
+                p.VM.Show(ok => p.Result = ok);
+                return p;
+            }
+
+            /// <summary>The panel as the scene holds it, not yet shown.</summary>
+            public static WebServicePanel Build()
+            {
                 var p = new WebServicePanel();
                 p.VM = Make<WebServiceViewModel>();
                 SetField(p.VM, "errorText", p.Error = Ui<TextMeshProUGUI>("Error"));
@@ -42,11 +54,6 @@ namespace XR.Tests.StartUp
                 SetField(p.VM, "_ignoreProxyIndicator", new GameObject("IgnoreProxy"));
                 SetField(p.VM, "_cacheSelectionPanel", Make<CacheSelectionPanel>());
                 p.Custom.onValueChanged.AddListener(p.VM.OnCustomWebToggle);
-                p.VM.gameObject.SetActive(true);
-                FrameLoop.Step();
-
-                WebClientManager.Create(downServer.BaseUrl);
-                p.VM.Show(ok => p.Result = ok);
                 return p;
             }
 

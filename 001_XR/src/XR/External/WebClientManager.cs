@@ -476,7 +476,7 @@ namespace XR.External
 			// The body is split on both '=' and '&'. For example, "guid=A&name=B" gives [guid, A,
 			// name, B], so index 1 is the guid value and index 3 the name value. A value that
 			// itself contains '=' or '&' changes the count, and the data is treated as invalid.
-			bool hasValidData = (contentArray.Length == 4) || (contentArray.Length == 6); // either guid=..&name..=..&user=... or guid=..&name..=..&user=..&createdby..=..
+			bool hasValidData = (contentArray.Length == 4) || (contentArray.Length == 6) || (contentArray.Length == 8); // either guid=..&name..=..&user=... or guid=..&name..=..&user=..&createdby..=..
 
 			ApplicationManager.Instance.SetDefaultLayoutDetails(hasValidData ? contentArray[1] : string.Empty, hasValidData ? contentArray[3] : string.Empty);
 		}
@@ -757,7 +757,7 @@ namespace XR.External
 			if (!_isEnabled) { return "server not enabled"; }
 
             var content = new StringBuilder();
-            content.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeUriString(name) + "&");
+            content.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeDataString(name) + "&");
 			content.Append(Uri.EscapeUriString("Password") + "=" + Uri.EscapeDataString(password) + "&");
 			content.Append(Uri.EscapeUriString("DeviceType") + "=" + Uri.EscapeDataString(ApplicationManager.Instance.DeviceModel));
 
