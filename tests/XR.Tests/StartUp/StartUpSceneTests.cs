@@ -65,6 +65,38 @@ namespace XR.Tests.StartUp
         }
     
         [Fact]
+        public void When_the_last_server_does_not_answer_the_web_service_panel_opens_and_leaving_it_quits()
+        {
+            Server.On("POST", "", r => FakeWebService.Response.Text("", 503));
+            var scene = StartUpScene.Load();
+
+            Assert.True(RunUntil(() => scene.WebService.VM.gameObject.activeSelf));
+            Assert.Equal("Call failed with ServiceUnavailable. Please try again later.", scene.WebService.Error.text);
+            Assert.False(scene.SignIn.VM.gameObject.activeSelf);
+            Assert.False(scene.Options.gameObject.activeSelf);
+            Assert.False(Application.QuitRequested);
+
+            scene.WebService.VM.Exit();
+
+            Assert.True(Application.QuitRequested);
+        }
+
+        [Fact]
+        public void A_last_server_still_starting_up_is_asked_once_more_after_ten_seconds()
+        {
+            Server.On("POST", "", r => FakeWebService.Response.Text("The Web Service is starting up"));
+            StartUpScene.Load();
+
+            Assert.True(RunUntil(() => Sent("POST", "").Length == 1 && !Licensing.IsChecking));
+            FrameLoop.Run(9 * 60 + 30);
+            Assert.Single(Sent("POST", ""));
+            Assert.True(RunUntil(() => Sent("POST", "").Length == 2));
+            Assert.True(RunUntil(() => !Licensing.IsChecking));
+            FrameLoop.Run(30 * 60);
+            Assert.Equal(2, Sent("POST", "").Length);
+        }
+
+        [Fact]
         public void Start_fades_out_and_loads_the_Visualisation_scene()
         {
             var scene = Start();
