@@ -11,6 +11,8 @@ using XR.General;
 using XR.UI;
 using XR.VersionCompatibility;
 
+#pragma warning disable CS0612 // WebClientManager.Create is the call the program makes
+
 namespace XR.Tests.StartUp
 {
     /// <summary>
@@ -79,6 +81,36 @@ namespace XR.Tests.StartUp
             Server.On("GET", "ClientApp/VR/Preferences", r => Xml("ArrayOfPreference", ""));
         }
 
+        /// <summary>
+        /// Connects as StartUpManager.StartOnValidate does after a successful start (validation, client
+        /// functionality, then the connection-changed notice that switches the cache to the server's).
+        /// </summary>
+        protected void Connect(string functionality = "")
+        {
+            ServeRunningServer(functionality);
+            var cache = RegisterCache();
+            WebClientManager.Create(Server.BaseUrl);
+            Licensing.StartTVPValidateRequest();
+            Xunit.Assert.True(RunUntil(() => !Licensing.IsChecking) && Licensing.IsValid);
+            Licensing.RefreshClientFunctionality();
+            Xunit.Assert.True(RunUntil(() => !Licensing.IsProcessing));
+            Licensing.WriteTVPLicensingVersionToPlayerPrefs();
+            ApplicationManager.Instance.NotifyTVPConnectionChanged();
+            Xunit.Assert.True(RunUntil(() => cache.CurrentServerCache?.ServerID == ServerId));
+        }
+
+        /// <summary>A model on the server: its listing entry, its info call and its file.</summary>
+        protected CADFile ServeModel(string name, byte[] file, DateTime modified, Guid? id = null)
+        {
+            var model = new CADFile { Id = id ?? Guid.NewGuid(), Name = name, FileSize = file.Length, ModifiedDate = modified };
+            Server.On("GET", $"Models/{model.Id}/info", r => Xml("ArrayOfCADFile", CadFileXml(model)));
+            Server.On("GET", $"binarymodels/{model.Id}", r => FakeWebService.Response.Bytes(file));
+            return model;
+        }
+
+        protected static string CadFileXml(CADFile model)
+            => $"<CADFile><Id>{model.Id}</Id><Name>{model.Name}</Name><FileSize>{model.FileSize}</FileSize><ModifiedDate>{model.ModifiedDate.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}</ModifiedDate></CADFile>";
+
         protected FakeWebService.Response WithCacheId(FakeWebService.Response response)
         {
             response.Headers["X-Cache-ID"] = ServerId.ToString();
@@ -104,6 +136,14 @@ namespace XR.Tests.StartUp
         // ---- scene objects as the scenes hold them ----
 
         protected static T Ui<T>(string name = null) where T : Component => new GameObject(name ?? typeof(T).Name).AddComponent<T>();
+
+        /// <summary>A part of a prefab or panel: a child, so that copies of the prefab get their own.</summary>
+        protected static T Child<T>(Component parent, string name) where T : Component
+        {
+            var child = Ui<T>(name);
+            child.transform.SetParent(parent.transform, false);
+            return child;
+        }
 
         protected static ProgressPanelViewModel ProgressPanel()
         {
