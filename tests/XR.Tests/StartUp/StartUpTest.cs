@@ -85,9 +85,10 @@ namespace XR.Tests.StartUp
         /// Connects as StartUpManager.StartOnValidate does after a successful start (validation, client
         /// functionality, then the connection-changed notice that switches the cache to the server's).
         /// </summary>
-        protected void Connect(string functionality = "")
+        protected void Connect(string functionality = "", string userFeatures = "")
         {
             ServeRunningServer(functionality);
+            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", userFeatures));
             var cache = RegisterCache();
             WebClientManager.Create(Server.BaseUrl);
             Licensing.StartTVPValidateRequest();
@@ -95,6 +96,11 @@ namespace XR.Tests.StartUp
             Licensing.RefreshClientFunctionality();
             Xunit.Assert.True(RunUntil(() => !Licensing.IsProcessing));
             Licensing.WriteTVPLicensingVersionToPlayerPrefs();
+            if (Licensing.UserBasedLicensing)
+            {
+                Licensing.SetWorkOfflineStatus(false);
+                Licensing.GetAvailableUserFeatures();
+            }
             ApplicationManager.Instance.NotifyTVPConnectionChanged();
             Xunit.Assert.True(RunUntil(() => cache.CurrentServerCache?.ServerID == ServerId));
         }
@@ -123,6 +129,8 @@ namespace XR.Tests.StartUp
                 Body = Encoding.UTF8.GetBytes($"<?xml version=\"1.0\" encoding=\"utf-8\"?><{root} xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\"{attributes}>{inner}</{root}>"),
                 ContentType = "application/xml"
             };
+
+        protected static string Feature(string id) => $"<Feature><Id>{id}</Id><Name>{id}</Name><Description>{id}</Description></Feature>";
 
         protected static string Functionality(string name, bool available, string version = "")
             => $"<Functionality><Name>{name}</Name><Desc>{name}</Desc><Available>{available.ToString().ToLowerInvariant()}</Available><Version>{version}</Version></Functionality>";
