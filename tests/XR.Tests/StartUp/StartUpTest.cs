@@ -54,16 +54,13 @@ namespace XR.Tests.StartUp
             const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
             typeof(WebClientManager).GetField("_instance", Static).SetValue(null, null);
 
-            // A new ApplicationManager (its constructor reads the fresh preferences); the model listing
-            // singleton subscribed to the old one once, so its handler moves over.
-            var appField = typeof(ApplicationManager).GetField("_instance", Static);
-            var old = (ApplicationManager)appField.GetValue(null);
-            var fresh = (ApplicationManager)Activator.CreateInstance(typeof(ApplicationManager), true);
-            var eventField = typeof(ApplicationManager).GetField("TVPConnectionChanged", BindingFlags.Instance | BindingFlags.NonPublic);
-            if (eventField.GetValue(old) is Action handlers)
-                foreach (var h in handlers.GetInvocationList().Where(h => h.Target is XR.ModelSelect.BaseListingManager))
-                    fresh.TVPConnectionChanged += (Action)h;
-            appField.SetValue(null, fresh);
+            // A new ApplicationManager (its constructor reads the fresh preferences), then the listing
+            // managers that keep the last run's listings (the model listing subscribes to the new one).
+            typeof(ApplicationManager).GetField("_instance", Static).SetValue(null, Activator.CreateInstance(typeof(ApplicationManager), true));
+            typeof(XR.ModelSelect.ListingManager).GetField("_instance", Static).SetValue(null, Activator.CreateInstance(typeof(XR.ModelSelect.ListingManager), true));
+            var paged = XR.ModelSelect.BasePagedListingManager.Instance;
+            ((IList)typeof(XR.ModelSelect.BasePagedListingManager).GetField("_pagedModeCADFileCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(paged)).Clear();
+            ((IDictionary)typeof(XR.ModelSelect.BasePagedListingManager).GetField("_currentPageRequests", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(paged)).Clear();
             typeof(ApplicationManager).GetField("_commonXRFolderPath", Static).SetValue(null, null);
 
             ((IDictionary)typeof(Managers).GetField("_managers", Static).GetValue(null)).Clear();
@@ -115,7 +112,23 @@ namespace XR.Tests.StartUp
         }
 
         protected static string CadFileXml(CADFile model)
-            => $"<CADFile><Id>{model.Id}</Id><Name>{model.Name}</Name><FileSize>{model.FileSize}</FileSize><ModifiedDate>{model.ModifiedDate.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}</ModifiedDate></CADFile>";
+            => $"<CADFile><Id>{model.Id}</Id><Name>{model.Name}</Name><FileSize>{model.FileSize}</FileSize><ModifiedDate>{model.ModifiedDate.ToUniversalTime():yyyy-MM-ddTHH:mm:ssZ}</ModifiedDate>" +
+               (model.Folder == null ? "" : $"<Folder>{model.Folder}</Folder><FolderId>{model.FolderId}</FolderId>") + "</CADFile>";
+
+        protected static readonly Guid CommonFolderId = Guid.NewGuid(), UserFolderId = Guid.NewGuid();
+
+        /// <summary>The server's folders: the shared "Common" one and a user's own.</summary>
+        protected static readonly string Folders =
+            $"<Folder><Id>{CommonFolderId}</Id><Name>Common</Name><Description /><Type>Common</Type><ParentId>{Guid.Empty}</ParentId></Folder>" +
+            $"<Folder><Id>{UserFolderId}</Id><Name>ada@example.com</Name><Description /><Type>User</Type><ParentId>{Guid.Empty}</ParentId></Folder>";
+
+        /// <summary>The full listing: the models, their checksum and (no) project folders.</summary>
+        protected void ServeListing(string checksum, params CADFile[] models)
+        {
+            Server.On("GET", "models", r => Xml("ArrayOfCADFile", string.Concat(models.Select(CadFileXml))));
+            Server.On("GET", "models/checksum", r => FakeWebService.Response.Text(checksum));
+            Server.On("GET", "userdata/folders", r => Xml("ArrayOfFolder", Folders));
+        }
 
         protected FakeWebService.Response WithCacheId(FakeWebService.Response response)
         {

@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using XR.External;
+using XR.General;
+using Xunit;
+
+namespace XR.Tests.StartUp
+{
+    /// <summary>J9: the model selection menu lists the server's models (the full listing, kept in the cache).</summary>
+    public class ModelListingTests : StartUpTest
+    {
+        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
+
+        static CADFile Model(string name, string folder) => new CADFile
+        {
+            Id = Guid.NewGuid(), Name = name, Folder = folder, FolderId = folder == "Common" ? CommonFolderId : UserFolderId, FileSize = 1000, ModifiedDate = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc)
+        };
+
+        void SignIn()
+        {
+            Server.On("POST", "SignIn", r =>
+            {
+                var response = FakeWebService.Response.Text("Sign in successful");
+                response.Headers["Set-Cookie"] = "TVPSession=abc123; path=/";
+                return response;
+            });
+            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync("ada@example.com", "s3cret pass"));
+            Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
+        }
+
+        [Fact]
+        public void Opening_the_menu_lists_the_servers_models_and_keeps_the_listing_in_the_cache()
+        {
+            Connect(UserBased);
+            SignIn();
+            ServeListing("crc-1", Model("Pump housing", "Common"), Model("Gearbox", "ada@example.com"), Model("Conveyor", "Common"), Model("Valve", "Common"));
+
+            var menu = ModelSelectionMenu.Open(tiles: 3);
+
+            Assert.True(RunUntil(() => menu.Shown.Length == 3));
+            Assert.Equal(new[] { "Conveyor", "Gearbox", "Pump housing" }, menu.Shown); // name order
+            Assert.Equal("1 of 2", menu.PageText.text);
+            Assert.True(menu.PageDown.interactable);
+            Assert.False(menu.PageUp.interactable);
+            var cache = Managers.Get<FileCacheManager>();
+            Assert.True(File.Exists(Path.Combine(cache.CachePath, "models.dat")));
+            Assert.True(File.Exists(Path.Combine(cache.CachePath, "projects.dat")));
+            Assert.Equal("crc-1", cache.LastChecksum);
+            Assert.NotEmpty(Sent("GET", "models"));
+            Assert.Contains(Sent("GET", "userdata/folders"), r => r.Query.Contains("recursive=true"));
+
+            menu.VM.PageNext();
+
+            Assert.Equal(new[] { "Valve" }, menu.Shown);
+            Assert.Equal("2 of 2", menu.PageText.text);
+            Assert.False(menu.PageDown.interactable);
+            Assert.True(menu.PageUp.interactable);
+        }
+    
+        [Theory]
+        [InlineData(false, new[] { "Conveyor", "Pump housing" })]
+        [InlineData(true, new[] { "Conveyor", "Gearbox", "Pump housing" })]
+        public void Signed_out_only_the_common_models_are_listed(bool signedIn, string[] listed)
+        {
+            Connect(UserBased);
+            if (signedIn) SignIn();
+            ServeListing("crc-1", Model("Pump housing", "Common"), Model("Gearbox", "ada@example.com"), Model("Conveyor", "Common"));
+
+            var menu = ModelSelectionMenu.Open(tiles: 4);
+
+            Assert.True(RunUntil(() => menu.Shown.Length == listed.Length));
+            FrameLoop.Run(3);
+            Assert.Equal(listed, menu.Shown);
+        }
+
+        [Fact]
+        public void A_listing_the_server_cannot_give_is_reported_and_closing_the_report_leaves_the_menu()
+        {
+            Connect(UserBased);
+            Server.On("GET", "models", r => FakeWebService.Response.Text("Database offline", 500));
+            Server.On("GET", "models/checksum", r => FakeWebService.Response.Text("", 500));
+            Server.On("GET", "userdata/folders", r => Xml("ArrayOfFolder", ""));
+            var menu = ModelSelectionMenu.Open();
+            bool exited = false;
+            menu.VM.ExitScene += () => exited = true;
+
+            Assert.True(RunUntil(() => menu.ErrorPanel.gameObject.activeSelf));
+            Assert.Equal("Model Selection", Title(menu.ErrorPanel));
+            Assert.Equal("No Models are available.\n\nPlease try again later.", Message(menu.ErrorPanel));
+            Assert.Empty(menu.Shown);
+
+            menu.ErrorPanel.OnClose();
+            Assert.True(exited);
+        }
+    }
+}
