@@ -82,9 +82,10 @@ namespace XR.Tests.StartUp
         /// Connects as StartUpManager.StartOnValidate does after a successful start (validation, client
         /// functionality, then the connection-changed notice that switches the cache to the server's).
         /// </summary>
-        protected void Connect(string functionality = "", string userFeatures = "")
+        protected void Connect(string functionality = "", string userFeatures = "", string preferences = "")
         {
             ServeRunningServer(functionality);
+            Server.On("GET", "ClientApp/VR/Preferences", r => Xml("ArrayOfPreference", preferences));
             Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", userFeatures));
             var cache = RegisterCache();
             WebClientManager.Create(Server.BaseUrl);
@@ -93,6 +94,8 @@ namespace XR.Tests.StartUp
             Licensing.RefreshClientFunctionality();
             Xunit.Assert.True(RunUntil(() => !Licensing.IsProcessing));
             Licensing.WriteTVPLicensingVersionToPlayerPrefs();
+            PreferenceManager.Instance.BeginRefresh();
+            Xunit.Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
             if (Licensing.UserBasedLicensing)
             {
                 Licensing.SetWorkOfflineStatus(false);
