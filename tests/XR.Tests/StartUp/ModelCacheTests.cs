@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using XR.External;
+using XR.General;
+using XR.ManageCache;
+using XR.ModelSelect;
+using Xunit;
+
+namespace XR.Tests.StartUp
+{
+    /// <summary>J11: a model tile's cache button downloads the model to the server's cache, or deletes it from there.</summary>
+    public class ModelCacheTests : StartUpTest
+    {
+        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
+        static readonly DateTime Modified = new DateTime(2024, 5, 1, 10, 30, 0, DateTimeKind.Utc);
+
+        CADFile _model;
+        ModelSelectionMenu _menu;
+
+        void OpenMenuWith(Func<FakeWebService.Response> modelFile)
+        {
+            Connect(UserBased);
+            _model = ServeModel("Pump housing", new byte[1], Modified);
+            _model.Folder = "Common";
+            _model.FolderId = CommonFolderId;
+            Server.On("GET", $"binarymodels/{_model.Id}", r => modelFile());
+            ServeListing("crc-1", _model);
+            _menu = ModelSelectionMenu.Open(tiles: 2);
+            Assert.True(RunUntil(() => _menu.Shown.Length == 1));
+        }
+
+        string Label => GetField<TMP_Text>(GetField<FileCacheStatusIndicatorButton>(_menu.Tiles[0], "_cachedIndicatorButton"), "_cachedStatusTextLabel").text;
+
+        [Fact]
+        public void The_cache_button_downloads_the_model_dated_as_on_the_server_then_deletes_it()
+        {
+            var content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+            OpenMenuWith(() => { System.Threading.Thread.Sleep(300); return FakeWebService.Response.Bytes(content); });
+            var cache = Managers.Get<FileCacheManager>();
+            Assert.Equal("Download", Label);
+
+            _menu.PressCacheButton(0);
+
+            // The tile follows the download from the next frame on; a frame lasts long enough here for
+            // the download to have started (the tile does not follow one that has not).
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => _menu.Tiles[0].CADFile.DownloadToCacheProgress >= 0, 5000));
+            Assert.True(RunUntil(() => _menu.Tiles[0].IsCached));
+            string file = Path.Combine(cache.CachePath, _model.Id.ToString());
+            Assert.Equal(content, File.ReadAllBytes(file));
+            Assert.Equal(Modified, File.GetLastWriteTimeUtc(file));
+            Assert.StartsWith(Path.Combine(ApplicationManager.XR_COMMON_FOLDER_PATH, "cache", ServerId.ToString()), file);
+            Assert.True(cache.GetCachedStatus(CachedFileType.Model, _model.Id));
+            Assert.Equal("Delete", Label);
+
+            _menu.PressCacheButton(0);
+
+            Assert.False(File.Exists(file));
+            Assert.False(cache.GetCachedStatus(CachedFileType.Model, _model.Id));
+            Assert.False(_menu.Tiles[0].IsCached);
+            Assert.Equal("Download", Label);
+        }
+
+        [Theory]
+        [InlineData(404)]
+        [InlineData(200)] // an empty answer
+        public void A_download_the_server_cannot_give_leaves_nothing_in_the_cache(int status)
+        {
+            OpenMenuWith(() => FakeWebService.Response.Bytes(new byte[0], status));
+            var cache = Managers.Get<FileCacheManager>();
+
+            var listed = _menu.Tiles[0].CADFile;
+            _menu.PressCacheButton(0);
+
+            Assert.True(RunUntil(() => Sent("GET", $"binarymodels/{_model.Id}").Length == 1 && listed.DownloadToCacheProgress < 0));
+            FrameLoop.Run(5);
+            Assert.False(File.Exists(Path.Combine(cache.CachePath, _model.Id.ToString())));
+            Assert.False(_menu.Tiles[0].IsCached);
+            Assert.Equal("Download", Label);
+        }
+    }
+}
