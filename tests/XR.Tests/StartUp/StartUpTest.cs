@@ -64,6 +64,14 @@ namespace XR.Tests.StartUp
             typeof(ApplicationManager).GetField("_commonXRFolderPath", Static).SetValue(null, null);
 
             ((IDictionary)typeof(Managers).GetField("_managers", Static).GetValue(null)).Clear();
+
+            // The main-thread invoker: a fresh player's main thread is this one, and work queued for
+            // the last player (whose frame loop has gone) is dropped with it.
+            var invoker = typeof(MainThreadInvoker).GetField("_instance", Static).GetValue(null);
+            typeof(MainThreadInvoker).GetField("_mainThreadID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, System.Threading.Thread.CurrentThread.ManagedThreadId);
+            typeof(MainThreadInvoker).GetField("_dispatcherTask", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, null);
+            var queue = (System.Collections.Concurrent.ConcurrentQueue<Action>)typeof(MainThreadInvoker).GetField("_actionQueue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(invoker);
+            while (queue.TryDequeue(out _)) { }
             ((IDictionary)typeof(BasePreferenceManager).GetField("_preferences", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PreferenceManager.Instance)).Clear();
             ((IList)typeof(SoftwareVersionManager).GetField("_serverSoftwareDataElements", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SoftwareVersionManager.Instance)).Clear();
         }
