@@ -1095,7 +1095,7 @@ namespace XR.External
 			// The session is given an expiry ten years ahead, in round-trip format with offset.
 			// For example, 2020-01-01T00:00:00 becomes 2030-01-01T00:00:00.0000000+00:00 for a UTC
 			// clock.
-			content.AppendFormat("&ValidTo={0}", Uri.EscapeUriString(DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"))); // DateTime 10 years into future - roundtrip format
+			content.AppendFormat("&ValidTo={0}", Uri.EscapeDataString(DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"))); // DateTime 10 years into future - roundtrip format
 
 			if (isAllUsers) {
 				// InviteAll takes priority. With it set, the `users` list is not sent.
