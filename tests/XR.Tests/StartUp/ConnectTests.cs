@@ -107,5 +107,69 @@ namespace XR.Tests.StartUp
             FrameLoop.Run(10);
             Assert.Empty(Server.Requests);
         }
+    
+        [Theory]
+        [InlineData("https://old.example/", "https://old.example/,{url}")]
+        [InlineData("{url},https://old.example/", "https://old.example/,{url}")] // a known address moves to the end
+        [InlineData("", "{url}")]
+        public void A_working_typed_address_joins_the_end_of_the_address_history(string history, string expected)
+        {
+            ServeRunningServer(Functionality("UserBasedLicensing", true));
+            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
+            if (history != "") PlayerPrefs.SetString("CustomURLs", history.Replace("{url}", Server.BaseUrl));
+            var panel = WebServicePanel.Open(_downServer);
+
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => panel.Result != null));
+            Assert.Equal(expected.Replace("{url}", Server.BaseUrl), PlayerPrefs.GetString("CustomURLs"));
+        }
+
+        [Fact]
+        public void The_address_history_keeps_the_last_fifty()
+        {
+            ServeRunningServer(Functionality("UserBasedLicensing", true));
+            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
+            var old = Enumerable.Range(1, 50).Select(i => $"https://tvp{i}.example/").ToArray();
+            PlayerPrefs.SetString("CustomURLs", string.Join(",", old));
+            var panel = WebServicePanel.Open(_downServer);
+
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => panel.Result != null));
+            var history = PlayerPrefs.GetString("CustomURLs").Split(',');
+            Assert.Equal(50, history.Length);
+            Assert.Equal(old.Skip(1).Append(Server.BaseUrl), history);
+        }
+
+        [Fact]
+        public void A_server_that_starts_naming_its_cache_keeps_the_cache_it_had_by_host_name()
+        {
+            bool namesItsCache = false;
+            Server.On("POST", "", r => namesItsCache ? WithCacheId(FakeWebService.Response.Text("Web Service running")) : FakeWebService.Response.Text("Web Service running"));
+            Server.On("GET", "ClientApp/Functionality", r => Xml("ArrayOfFunctionality", Functionality("UserBasedLicensing", true)));
+            Server.On("GET", "ClientApp/VR/Preferences", r => Xml("ArrayOfPreference", ""));
+            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
+            var cache = XR.General.Managers.Get<FileCacheManager>();
+            var panel = WebServicePanel.Open(_downServer);
+            panel.ApplyCustom(Server.BaseUrl);
+            Assert.True(RunUntil(() => panel.Result != null && cache.CurrentServerCache != null));
+            var firstId = cache.CurrentServerCache.ServerID;
+            Assert.NotEqual(ServerId, firstId);
+            Assert.True(cache.CurrentServerCache.ServerCacheHasAlias("127.0.0.1"));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(cache.CachePath, "earlier-download"), "kept");
+
+            namesItsCache = true;
+            panel.Result = null;
+            panel.VM.Show(ok => panel.Result = ok);
+            panel.ApplyCustom(Server.BaseUrl);
+
+            Assert.True(RunUntil(() => panel.Result != null && cache.CurrentServerCache.ServerID == ServerId));
+            Assert.Single(cache.ServerCacheHandlers);
+            Assert.EndsWith(ServerId.ToString(), cache.CachePath);
+            Assert.Equal("kept", System.IO.File.ReadAllText(System.IO.Path.Combine(cache.CachePath, "earlier-download")));
+            Assert.Equal("FlexibleLicensing", PlayerPrefs.GetString(ServerId + ":TVPLicenseVersion"));
+            Assert.False(PlayerPrefs.HasKey(firstId + ":TVPLicenseVersion"));
+        }
     }
 }
