@@ -30,18 +30,11 @@ namespace XR.Tests.StartUp
         {
             RegisterCache();
             ServeRunningServer();
-            Server.On("POST", "SignIn", r =>
-            {
-                var response = FakeWebService.Response.Text("Sign in successful");
-                response.Headers["Set-Cookie"] = "TVPSession=abc123; path=/";
-                return response;
-            });
             Server.On("GET", "MultiUserSessions/GetRunning", r => Xml("ArrayOfSessionData",
                 "<SessionData name=\"Weekly review\" creator=\"bob@example.com\" port=\"7801\" isRunning=\"true\" />"));
             Server.On("GET", "MultiUserSessions/GetPrevious", r => Xml("ArrayOfSessionData", ""));
             WebClientManager.Create(Server.BaseUrl);
-            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync("ada@example.com", "s3cret pass"));
-            Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
+            SignInAs("ada@example.com");
         }
 
         void OpenLobby()

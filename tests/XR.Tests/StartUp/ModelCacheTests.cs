@@ -14,7 +14,6 @@ namespace XR.Tests.StartUp
     /// <summary>J11: a model tile's cache button downloads the model to the server's cache, or deletes it from there.</summary>
     public class ModelCacheTests : StartUpTest
     {
-        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
         static readonly DateTime Modified = new DateTime(2024, 5, 1, 10, 30, 0, DateTimeKind.Utc);
 
         CADFile _model;

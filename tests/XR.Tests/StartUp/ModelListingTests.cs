@@ -11,30 +11,17 @@ namespace XR.Tests.StartUp
     /// <summary>J9: the model selection menu lists the server's models (the full listing, kept in the cache).</summary>
     public class ModelListingTests : StartUpTest
     {
-        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
 
         static CADFile Model(string name, string folder) => new CADFile
         {
             Id = Guid.NewGuid(), Name = name, Folder = folder, FolderId = folder == "Common" ? CommonFolderId : UserFolderId, FileSize = 1000, ModifiedDate = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc)
         };
 
-        void SignIn()
-        {
-            Server.On("POST", "SignIn", r =>
-            {
-                var response = FakeWebService.Response.Text("Sign in successful");
-                response.Headers["Set-Cookie"] = "TVPSession=abc123; path=/";
-                return response;
-            });
-            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync("ada@example.com", "s3cret pass"));
-            Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
-        }
-
         [Fact]
         public void Opening_the_menu_lists_the_servers_models_and_keeps_the_listing_in_the_cache()
         {
             Connect(UserBased);
-            SignIn();
+            SignInAs("ada@example.com");
             ServeListing("crc-1", Model("Pump housing", "Common"), Model("Gearbox", "ada@example.com"), Model("Conveyor", "Common"), Model("Valve", "Common"));
 
             var menu = ModelSelectionMenu.Open(tiles: 3);
@@ -65,7 +52,7 @@ namespace XR.Tests.StartUp
         public void Signed_out_only_the_common_models_are_listed(bool signedIn, string[] listed)
         {
             Connect(UserBased);
-            if (signedIn) SignIn();
+            if (signedIn) SignInAs("ada@example.com");
             ServeListing("crc-1", Model("Pump housing", "Common"), Model("Gearbox", "ada@example.com"), Model("Conveyor", "Common"));
 
             var menu = ModelSelectionMenu.Open(tiles: 4);

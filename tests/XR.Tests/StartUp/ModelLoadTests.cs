@@ -22,7 +22,6 @@ namespace XR.Tests.StartUp
     /// </summary>
     public class ModelLoadTests : StartUpTest
     {
-        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
 
         /// <summary>A pump of two parts (a housing of one triangle, a two-triangle flange under an impeller node) as binary glTF.</summary>
         static byte[] PumpGlb()

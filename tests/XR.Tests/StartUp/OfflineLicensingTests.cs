@@ -19,7 +19,6 @@ namespace XR.Tests.StartUp
     /// </summary>
     public class OfflineLicensingTests : StartUpTest
     {
-        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
         const string CanRetain = "<Functionality><Name>CanRetainUserBasedLicenses</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
 
         OfflineLicensingViewModel _vm;
@@ -65,18 +64,6 @@ namespace XR.Tests.StartUp
             return ts;
         }
 
-        void SignIn()
-        {
-            Server.On("POST", "SignIn", r =>
-            {
-                var response = FakeWebService.Response.Text("Sign in successful");
-                response.Headers["Set-Cookie"] = "TVPSession=abc123; path=/";
-                return response;
-            });
-            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync("ada@example.com", "s3cret pass"));
-            Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
-        }
-
         [Theory]
         [InlineData("", false, "In order to request offline licenses, first connect to a web service that is using User Based Licensing")]
         [InlineData(UserBased, false, "Sign in to begin the process of requesting offline licenses")]
@@ -85,7 +72,7 @@ namespace XR.Tests.StartUp
         public void Licences_can_be_taken_offline_only_from_a_user_licensing_server_that_allows_it_once_signed_in(string functionality, bool signedIn, string refusal)
         {
             Connect(functionality, Feature("XR_Visualization"));
-            if (signedIn) SignIn();
+            if (signedIn) SignInAs("ada@example.com");
             OpenPanel();
 
             _vm.ViewRetainLicensesUI();
@@ -101,7 +88,7 @@ namespace XR.Tests.StartUp
         public void A_licence_the_server_refuses_is_not_taken_offline()
         {
             Connect(UserBased + CanRetain, Feature("XR_Visualization"));
-            SignIn();
+            SignInAs("ada@example.com");
             Server.On("POST", "License/CheckoutUserLicenseFeatureFile", r => FakeWebService.Response.Text("All Visualization licences are in use.", 202));
             OpenPanel();
             _vm.ViewRetainLicensesUI();
@@ -129,7 +116,7 @@ namespace XR.Tests.StartUp
         public void With_no_licence_chosen_nothing_is_asked_of_the_server()
         {
             Connect(UserBased + CanRetain, Feature("XR_Visualization"));
-            SignIn();
+            SignInAs("ada@example.com");
             OpenPanel();
 
             _vm.TakeLicensesOffline();

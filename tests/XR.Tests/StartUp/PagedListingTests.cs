@@ -9,7 +9,6 @@ namespace XR.Tests.StartUp
     /// <summary>J10: with the server's paged listing preference on, the menu asks the server for one page at a time.</summary>
     public class PagedListingTests : StartUpTest
     {
-        const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
 
         static readonly string[] Names = { "Conveyor", "Gearbox", "Pump housing", "Robot cell", "Valve" };
 

@@ -17,13 +17,16 @@ namespace XR.Tests.StartUp
 {
     /// <summary>
     /// Base of the start-up tests. The program keeps its connection, settings and managers in plain C#
-    /// singletons that outlive a scene (WebClientManager, ApplicationManager, Managers, PreferenceManager,
-    /// SoftwareVersionManager); a new run of the program starts without them, so each test starts from them
-    /// fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
+    /// singletons that outlive a scene (WebClientManager, ApplicationManager, Managers, the listing managers,
+    /// the main-thread invoker, PreferenceManager, SoftwareVersionManager); a new run of the program starts
+    /// without them, so each test starts from them fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
     /// (its Start makes it the instance) and the file cache that StartUpManager.Awake registers.
     /// </summary>
     public abstract partial class StartUpTest : EngineTest
     {
+        /// <summary>The client functionality of a server with user-based licensing.</summary>
+        protected const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
+
         protected readonly FakeWebService Server = new FakeWebService();
         protected readonly Guid ServerId = Guid.NewGuid();
         protected LicensingManager Licensing;
@@ -113,6 +116,19 @@ namespace XR.Tests.StartUp
             Xunit.Assert.True(RunUntil(() => cache.CurrentServerCache?.ServerID == ServerId));
         }
 
+        /// <summary>Signs the web client in as the program's sign-in does (the session cookie included).</summary>
+        protected void SignInAs(string user)
+        {
+            Server.On("POST", "SignIn", r =>
+            {
+                var response = FakeWebService.Response.Text("Sign in successful");
+                response.Headers["Set-Cookie"] = "TVPSession=abc123; path=/";
+                return response;
+            });
+            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync(user, "s3cret pass"));
+            Xunit.Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
+        }
+
         /// <summary>A model on the server: its listing entry, its info call and its file.</summary>
         protected CADFile ServeModel(string name, byte[] file, DateTime modified, Guid? id = null)
         {
@@ -133,7 +149,7 @@ namespace XR.Tests.StartUp
             $"<Folder><Id>{CommonFolderId}</Id><Name>Common</Name><Description /><Type>Common</Type><ParentId>{Guid.Empty}</ParentId></Folder>" +
             $"<Folder><Id>{UserFolderId}</Id><Name>ada@example.com</Name><Description /><Type>User</Type><ParentId>{Guid.Empty}</ParentId></Folder>";
 
-        /// <summary>The full listing: the models, their checksum and (no) project folders.</summary>
+        /// <summary>The full listing: the models, their checksum and the folders.</summary>
         protected void ServeListing(string checksum, params CADFile[] models)
         {
             Server.On("GET", "models", r => Xml("ArrayOfCADFile", string.Concat(models.Select(CadFileXml))));
