@@ -476,7 +476,7 @@ namespace XR.External
 			// The body is split on both '=' and '&'. For example, "guid=A&name=B" gives [guid, A,
 			// name, B], so index 1 is the guid value and index 3 the name value. A value that
 			// itself contains '=' or '&' changes the count, and the data is treated as invalid.
-			bool hasValidData = (contentArray.Length == 4) || (contentArray.Length == 6); // either guid=..&name..=..&user=... or guid=..&name..=..&user=..&createdby..=..
+			bool hasValidData = (contentArray.Length == 4) || (contentArray.Length == 6) || (contentArray.Length == 8); // either guid=..&name..=..&user=... or guid=..&name..=..&user=..&createdby..=..
 
 			ApplicationManager.Instance.SetDefaultLayoutDetails(hasValidData ? contentArray[1] : string.Empty, hasValidData ? contentArray[3] : string.Empty);
 		}
@@ -757,7 +757,7 @@ namespace XR.External
 			if (!_isEnabled) { return "server not enabled"; }
 
             var content = new StringBuilder();
-            content.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeUriString(name) + "&");
+            content.Append(Uri.EscapeUriString("Email") + "=" + Uri.EscapeDataString(name) + "&");
 			content.Append(Uri.EscapeUriString("Password") + "=" + Uri.EscapeDataString(password) + "&");
 			content.Append(Uri.EscapeUriString("DeviceType") + "=" + Uri.EscapeDataString(ApplicationManager.Instance.DeviceModel));
 
@@ -1095,7 +1095,7 @@ namespace XR.External
 			// The session is given an expiry ten years ahead, in round-trip format with offset.
 			// For example, 2020-01-01T00:00:00 becomes 2030-01-01T00:00:00.0000000+00:00 for a UTC
 			// clock.
-			content.AppendFormat("&ValidTo={0}", Uri.EscapeUriString(DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"))); // DateTime 10 years into future - roundtrip format
+			content.AppendFormat("&ValidTo={0}", Uri.EscapeDataString(DateTime.Now.AddYears(10).ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz"))); // DateTime 10 years into future - roundtrip format
 
 			if (isAllUsers) {
 				// InviteAll takes priority. With it set, the `users` list is not sent.
