@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using SharpGLTF.Schema2;
+using UnityEngine;
+using UnityEngine.Rendering;
+using XR.Assembly;
+using XR.CADLoad;
+using XR.External;
+using XR.ModelLoad;
+using XR.UndoRedo;
+using GltfMaterial = SharpGLTF.Schema2.Material;
+using GltfMesh = SharpGLTF.Schema2.Mesh;
+using NVector3 = System.Numerics.Vector3;
+using NVector4 = System.Numerics.Vector4;
+using UMaterial = UnityEngine.Material;
+
+namespace XR.Tests.Tools
+{
+    /// <summary>
+    /// A model loaded as the program loads one: the loader's objects, its node view models, its CAD assembly and
+    /// the assembly manager that holds it.
+    /// </summary>
+    public sealed class LoadedModel
+    {
+        public Transform Container;
+        public Transform Root;
+        public CADFile File;
+        public CADAssembly Assembly;
+        public Dictionary<string, MeshNodeViewModel> Components;
+
+        public MeshNodeViewModel Node(string instanceName) => Components[instanceName];
+        public Transform Part(string name) => FindDeep(Root, name);
+
+        static Transform FindDeep(Transform t, string name)
+        {
+            if (t.name == name) return t;
+            foreach (Transform child in t)
+            {
+                var found = FindDeep(child, name);
+                if (found != null) return found;
+            }
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The scene pieces the tools jobs share: a small binary glTF model written with SharpGLTF, loaded through the
+    /// program's ModelLoadFactory and joined the way BaseLoadManager and VRStart join a main model; and plain uGUI
+    /// widgets for the serialized fields of a prefab that a job only draws with.
+    /// </summary>
+    public static class ToolsScene
+    {
+        /// <summary>
+        /// Writes "Pump.glb": scene Pump with Body (a 1 m cube, "Steel"), Cover (1 x 0.2 x 1 box, 1 m up, "Paint")
+        /// and Fixings, a group of two bolts (0.1 m cubes, "Steel"). Lengths are in metres, as glTF has them.
+        /// </summary>
+        public static string WritePumpGlb(string folder)
+        {
+            var model = ModelRoot.CreateModel();
+            var scene = model.UseScene("Pump");
+
+            var steel = Material(model, "Steel", new NVector4(0.6f, 0.6f, 0.6f, 1f), 1f, 0.2f);
+            var paint = Material(model, "Paint", new NVector4(0.8f, 0.1f, 0.1f, 1f), 0f, 0.5f);
+
+            var body = scene.CreateNode("Body");
+            body.Mesh = Box(model, "BodyMesh", new NVector3(1f, 1f, 1f), steel);
+
+            var cover = scene.CreateNode("Cover");
+            cover.Mesh = Box(model, "CoverMesh", new NVector3(1f, 0.2f, 1f), paint);
+            cover.LocalMatrix = System.Numerics.Matrix4x4.CreateTranslation(0f, 1f, 0f);
+
+            var fixings = scene.CreateNode("Fixings");
+            var boltMesh = Box(model, "BoltMesh", new NVector3(0.1f, 0.1f, 0.1f), steel);
+            var bolt1 = fixings.CreateNode("Bolt1");
+            bolt1.Mesh = boltMesh;
+            bolt1.LocalMatrix = System.Numerics.Matrix4x4.CreateTranslation(0.4f, 0.55f, 0.4f);
+            var bolt2 = fixings.CreateNode("Bolt2");
+            bolt2.Mesh = boltMesh;
+            bolt2.LocalMatrix = System.Numerics.Matrix4x4.CreateTranslation(-0.4f, 0.55f, 0.4f);
+
+            string path = Path.Combine(folder, "Pump.glb");
+            model.SaveGLB(path);
+            return path;
+        }
+
+        static GltfMaterial Material(ModelRoot model, string name, NVector4 colour, float metallic, float roughness)
+        {
+            var material = model.CreateMaterial(name);
+            material.InitializePBRMetallicRoughness();
+            var baseColour = material.FindChannel("BaseColor").Value;
+            baseColour.Color = colour;
+            var metallicRoughness = material.FindChannel("MetallicRoughness").Value;
+            metallicRoughness.SetFactor("MetallicFactor", metallic);
+            metallicRoughness.SetFactor("RoughnessFactor", roughness);
+            return material;
+        }
+
+        static GltfMesh Box(ModelRoot model, string name, NVector3 size, GltfMaterial material)
+        {
+            var h = size / 2f;
+            var corners = new NVector3[8];
+            for (int i = 0; i < 8; i++)
+            {
+                corners[i] = new NVector3((i & 1) == 0 ? -h.X : h.X, (i & 2) == 0 ? -h.Y : h.Y, (i & 4) == 0 ? -h.Z : h.Z);
+            }
+            // Two triangles a face, wound counter-clockwise seen from outside.
+            var indices = new uint[]
+            {
+                0, 4, 6, 0, 6, 2,   // -X
+                1, 3, 7, 1, 7, 5,   // +X
+                0, 1, 5, 0, 5, 4,   // -Y
+                2, 6, 7, 2, 7, 3,   // +Y
+                0, 2, 3, 0, 3, 1,   // -Z
+                4, 5, 7, 4, 7, 6,   // +Z
+            };
+
+            var positionBytes = new byte[corners.Length * 12];
+            for (int i = 0; i < corners.Length; i++)
+            {
+                BitConverter.GetBytes(corners[i].X).CopyTo(positionBytes, i * 12);
+                BitConverter.GetBytes(corners[i].Y).CopyTo(positionBytes, i * 12 + 4);
+                BitConverter.GetBytes(corners[i].Z).CopyTo(positionBytes, i * 12 + 8);
+            }
+            var indexBytes = new byte[indices.Length * 4];
+            for (int i = 0; i < indices.Length; i++)
+            {
+                BitConverter.GetBytes(indices[i]).CopyTo(indexBytes, i * 4);
+            }
+
+            var positions = model.CreateAccessor();
+            positions.SetVertexData(model.UseBufferView(positionBytes, 0, null, 0, BufferMode.ARRAY_BUFFER), 0, corners.Length,
+                new SharpGLTF.Memory.AttributeFormat(DimensionType.VEC3, EncodingType.FLOAT, false));
+            var triangles = model.CreateAccessor();
+            triangles.SetIndexData(model.UseBufferView(indexBytes, 0, null, 0, BufferMode.ELEMENT_ARRAY_BUFFER), 0, indices.Length,
+                IndexEncodingType.UNSIGNED_INT);
+
+            var mesh = model.CreateMesh(name);
+            var primitive = mesh.CreatePrimitive();
+            primitive.SetVertexAccessor("POSITION", positions);
+            primitive.SetIndexAccessor(triangles);
+            primitive.Material = material;
+            return mesh;
+        }
+
+        /// <summary>
+        /// Loads the file under the container as the program loads a main model: ModelLoadFactory with the
+        /// templates LoadManager.Start hands it, then BaseLoadManager's joins (a MeshNodeViewModel on each node that
+        /// has bounds and is no mesh, the CADAssembly, AssemblyManager.ManageAssembly, AssignMonoBehaviours), then
+        /// what VRStart.LoadModel/MonitorModelLoad do (clear the previous model and undo history, set the base CAD
+        /// file, move the objects to the CADModel layer). The scene needs an awake AssemblyDictionary.
+        /// </summary>
+        public static LoadedModel LoadModel(string glbPath, Transform container, float timeoutSeconds = 20)
+        {
+            // VRStart.LoadModel: the previous model and history go.
+            AssemblyDictionary.Instance.Clear();
+            AssemblyManager.Instance.Clear();
+            UndoManager.Instance.Clear();
+
+            if (ApplicationManager.Instance.MetaDataDisplay == null) MetaDataPanel();
+            var file = new CADFile(Guid.NewGuid(), Path.GetFileName(glbPath), DateTime.UtcNow, new FileInfo(glbPath).Length, null);
+            ApplicationManager.Instance.SetCurrentBaseCADFile(file);
+
+            int hiddenLayer = LayerMask.NameToLayer("Hidden");
+            var opaque = new UMaterial(Shader.Find("Universal Render Pipeline/Lit")) { name = "Opaque" };
+            var transparent = new UMaterial(Shader.Find("Universal Render Pipeline/Lit")) { name = "Transparent" };
+            ModelLoadFactory.Instance.Initialise(opaque, transparent, null, null, hiddenLayer, 1, false, ShadowCastingMode.On, true,
+                LightProbeUsage.BlendProbes, ReflectionProbeUsage.Simple);
+
+            var load = ModelLoadFactory.Instance.CreateModelFromFileAsync(container, glbPath, ApplicationManager.Instance.IsDoubleSided, false, false,
+                CancellationToken.None, null);
+            var limit = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (!load.IsCompleted)
+            {
+                if (DateTime.UtcNow > limit) throw new TimeoutException("the model did not load");
+                FrameLoop.Step();
+                Thread.Sleep(1);
+            }
+            var result = load.Result;
+            if (!result.hasCompletedSuccessfully) throw new InvalidOperationException(result.errorMessage);
+
+            file.UnitScale = result.unitScale;
+            file.Diameter = result.modelDiameter;
+
+            // BaseLoadManager.CreateMeshNodeVMs
+            foreach (var obj in result.nodeBounds.AllBoundsObjects)
+            {
+                if (result.nodeBounds.TryGetBounds(obj, out var data) && !data.isLeaf)
+                {
+                    var meshVM = obj.AddComponent<MeshNodeViewModel>();
+                    meshVM.RendererBounds = data.rendererBounds;
+                    meshVM.MeshBounds = data.meshBounds;
+                    meshVM.CentreR = data.centre;
+                    meshVM.GlobalScale = Vector3.one * data.scale;
+                }
+            }
+            var assembly = new CADAssembly(result.assemblyDefinition);
+            AssemblyManager.Instance.ManageAssembly(container.gameObject, file);
+            assembly.AssignMonoBehaviours(AssemblyManager.Instance.GetAllComponents(), AssemblyManager.Instance.CadFile);
+
+            // VRStart.MonitorModelLoad: BaseLoadManager.SetModelLayers moves the hidden layer to the model layer.
+            var layers = new GameObject("LoadManager");
+            layers.SetActive(false);
+            var loadManager = layers.AddComponent<LoadManager>();
+            SetField(loadManager, "_hiddenLayer", hiddenLayer);
+            SetField(loadManager, "_modelLayer", LayerMask.NameToLayer("CADModel"));
+            loadManager.SetModelLayers(AssemblyManager.Instance.Root.transform);
+            UnityEngine.Object.DestroyImmediate(layers);
+
+            var components = new Dictionary<string, MeshNodeViewModel>();
+            AssemblyManager.Instance.GetAllComponents(components);
+            return new LoadedModel
+            {
+                Container = container,
+                Root = AssemblyManager.Instance.Root.transform,
+                File = file,
+                Assembly = assembly,
+                Components = components
+            };
+        }
+
+        /// <summary>
+        /// The CoreUI scene's metadata panel with its filtering panel, registered as CoreUISceneManager registers it
+        /// (ApplicationManager.SetMetaDataPanel); left asleep, since waking it needs the interaction menu.
+        /// </summary>
+        public static XR.MetaData.MetaDataPanelViewModel MetaDataPanel()
+        {
+            var panelObject = new GameObject("MetaDataPanel");
+            panelObject.SetActive(false);
+            var panel = panelObject.AddComponent<XR.MetaData.MetaDataPanelViewModel>();
+            var filteringObject = new GameObject("MetaDataFilteringPanel");
+            filteringObject.SetActive(false);
+            filteringObject.transform.SetParent(panelObject.transform, false);
+            var filtering = filteringObject.AddComponent<XR.MetaData.MetaDataFilteringPanel>();
+            Widgets(filtering);
+            SetField(panel, "_metaDataFilteringPanel", filtering);
+            Widgets(panel);
+            ApplicationManager.Instance.SetMetaDataPanel(panel);
+            return panel;
+        }
+
+        /// <summary>
+        /// Fills each empty serialized field of an engine or uGUI type (GameObject, a component, a Material) with a
+        /// fresh plain object under the component, as a prefab's own widgets would be; project types are left for
+        /// the test to wire.
+        /// </summary>
+        public static void Widgets(Component component)
+        {
+            for (var t = component.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+            {
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
+                    if (f.GetValue(component) != null && !(f.GetValue(component) is UnityEngine.Object o && o == null)) continue;
+                    var type = f.FieldType;
+                    if (type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(UnityEngine.UI.Image).Assembly
+                        && type.Assembly != typeof(TMPro.TMP_Text).Assembly) continue;
+                    if (type == typeof(TMPro.TMP_Text)) type = typeof(TMPro.TextMeshProUGUI);
+                    else if (type == typeof(Renderer)) type = typeof(MeshRenderer);
+                    else if (type == typeof(Collider)) type = typeof(BoxCollider);
+                    else if (type == typeof(UnityEngine.UI.Graphic) || type == typeof(UnityEngine.UI.MaskableGraphic)) type = typeof(UnityEngine.UI.Image);
+                    else if (type == typeof(UnityEngine.UI.Selectable)) type = typeof(UnityEngine.UI.Button);
+                    if (type.IsAbstract) continue;
+                    object value = null;
+                    if (type == typeof(GameObject))
+                    {
+                        var go = new GameObject(f.Name);
+                        go.transform.SetParent(component.transform, false);
+                        value = go;
+                    }
+                    else if (type == typeof(Transform) || type == typeof(RectTransform))
+                    {
+                        var go = new GameObject(f.Name);
+                        go.transform.SetParent(component.transform, false);
+                        value = type == typeof(RectTransform) ? go.AddComponent<RectTransform>() : go.transform;
+                    }
+                    else if (typeof(Component).IsAssignableFrom(type))
+                    {
+                        var go = new GameObject(f.Name);
+                        go.transform.SetParent(component.transform, false);
+                        value = go.AddComponent(type);
+                    }
+                    else if (type == typeof(UMaterial))
+                    {
+                        value = new UMaterial(Shader.Find("Universal Render Pipeline/Lit")) { name = f.Name };
+                    }
+                    if (value != null) f.SetValue(component, value);
+                }
+            }
+        }
+
+        public static void SetField(object target, string field, object value)
+        {
+            for (var t = target.GetType(); t != null; t = t.BaseType)
+            {
+                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (f == null) continue;
+                f.SetValue(target, value);
+                return;
+            }
+            throw new MissingFieldException(target.GetType().Name, field);
+        }
+    }
+}
