@@ -8,7 +8,7 @@ using Xunit;
 namespace XR.Tests.Tools
 {
     /// <summary>J9: hide a part, show the last hidden part, show all.</summary>
-    public class HideShowTests : EngineTest
+    public class HideShowTests : ToolsTest
     {
         LoadedModel _model;
         HideShowManager _hideShow;
@@ -57,6 +57,7 @@ namespace XR.Tests.Tools
             Assert.Equal(VisualState.Visible, _model.Assembly.TopNode.VisibilityState);
             FrameLoop.Step();
             Assert.Empty(_model.Root.GetComponentsInChildren<HiddenItem>(true));
+            AssertNoExceptions();
         }
     }
 }

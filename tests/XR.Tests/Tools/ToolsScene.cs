@@ -242,45 +242,39 @@ namespace XR.Tests.Tools
         }
 
         /// <summary>
-        /// Fills each empty serialized field of an engine or uGUI type (GameObject, a component, a Material) with a
-        /// fresh plain object under the component, as a prefab's own widgets would be; project types are left for
-        /// the test to wire.
+        /// Fills each empty serialized field of an engine, uGUI or TextMeshPro type (GameObject, a component, a
+        /// Material), or of one of the project's own plain widgets (XR.UI, Solrelia.UI: toggles, scrollers, input
+        /// fields; no managers), with a fresh object under the component, as a prefab's own widgets would be. The
+        /// project's widgets get theirs in turn. Other project types are left for the test to wire.
         /// </summary>
-        public static void Widgets(Component component)
+        public static void Widgets(Component component) => Widgets(component, 3);
+
+        static void Widgets(Component component, int depth)
         {
             for (var t = component.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
-                    if (f.GetValue(component) != null && !(f.GetValue(component) is UnityEngine.Object o && o == null)) continue;
-                    var type = f.FieldType;
-                    if (type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(UnityEngine.UI.Image).Assembly
-                        && type.Assembly != typeof(TMPro.TMP_Text).Assembly) continue;
-                    if (type == typeof(TMPro.TMP_Text)) type = typeof(TMPro.TextMeshProUGUI);
-                    else if (type == typeof(Renderer)) type = typeof(MeshRenderer);
-                    else if (type == typeof(Collider)) type = typeof(BoxCollider);
-                    else if (type == typeof(UnityEngine.UI.Graphic) || type == typeof(UnityEngine.UI.MaskableGraphic)) type = typeof(UnityEngine.UI.Image);
-                    else if (type == typeof(UnityEngine.UI.Selectable)) type = typeof(UnityEngine.UI.Button);
-                    if (type.IsAbstract) continue;
+                    var current = f.GetValue(component);
+                    if (current != null && !(current is UnityEngine.Object o && o == null)) continue;
+                    var type = Concrete(f.FieldType);
+                    if (type == null) continue;
                     object value = null;
                     if (type == typeof(GameObject))
                     {
-                        var go = new GameObject(f.Name);
-                        go.transform.SetParent(component.transform, false);
-                        value = go;
+                        value = Child(component, f.Name);
                     }
-                    else if (type == typeof(Transform) || type == typeof(RectTransform))
+                    else if (type == typeof(Transform))
                     {
-                        var go = new GameObject(f.Name);
-                        go.transform.SetParent(component.transform, false);
-                        value = type == typeof(RectTransform) ? go.AddComponent<RectTransform>() : go.transform;
+                        value = Child(component, f.Name).transform;
                     }
                     else if (typeof(Component).IsAssignableFrom(type))
                     {
-                        var go = new GameObject(f.Name);
-                        go.transform.SetParent(component.transform, false);
-                        value = go.AddComponent(type);
+                        if (!IsEngineType(type) && depth == 0) continue;
+                        var made = Child(component, f.Name).AddComponent(type);
+                        if (!IsEngineType(type)) Widgets(made, depth - 1);
+                        value = made;
                     }
                     else if (type == typeof(UMaterial))
                     {
@@ -289,6 +283,41 @@ namespace XR.Tests.Tools
                     if (value != null) f.SetValue(component, value);
                 }
             }
+        }
+
+        static GameObject Child(Component parent, string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent.transform, false);
+            return go;
+        }
+
+        static bool IsEngineType(Type type) => type.Assembly == typeof(GameObject).Assembly
+            || type.Assembly == typeof(UnityEngine.UI.Image).Assembly || type.Assembly == typeof(TMPro.TMP_Text).Assembly;
+
+        static bool IsProjectWidget(Type type) => type.Assembly == typeof(ApplicationManager).Assembly && type.Namespace != null
+            && (type.Namespace == "XR.UI" || type.Namespace == "Solrelia.UI")
+            && typeof(MonoBehaviour).IsAssignableFrom(type)
+            && type.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null
+            && type.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null;
+
+        /// <summary>The type to make for a field: itself, or for an abstract one a plain concrete kind.</summary>
+        static Type Concrete(Type type)
+        {
+            if (type == typeof(TMPro.TMP_Text)) return typeof(TMPro.TextMeshProUGUI);
+            if (type == typeof(Renderer)) return typeof(MeshRenderer);
+            if (type == typeof(Collider)) return typeof(BoxCollider);
+            if (type == typeof(UnityEngine.UI.Graphic) || type == typeof(UnityEngine.UI.MaskableGraphic)) return typeof(UnityEngine.UI.Image);
+            if (type == typeof(UnityEngine.UI.Selectable)) return typeof(UnityEngine.UI.Button);
+            if (type == typeof(GameObject) || type == typeof(UMaterial)) return type;
+            if (IsEngineType(type)) return type.IsAbstract ? null : type;
+            if (!IsProjectWidget(type)) return null;
+            if (!type.IsAbstract) return type;
+            foreach (var candidate in type.Assembly.GetTypes())
+            {
+                if (!candidate.IsAbstract && type.IsAssignableFrom(candidate) && candidate.Namespace == type.Namespace) return candidate;
+            }
+            return null;
         }
 
         public static void SetField(object target, string field, object value)

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+namespace XR.Tests.Tools
+{
+    /// <summary>
+    /// Base of the tools tests: records the exceptions the frame loop catches and logs (a script message or a
+    /// coroutine that threw), so a test can tell a job that finished from one that broke off in the middle.
+    /// </summary>
+    public abstract class ToolsTest : EngineTest
+    {
+        protected readonly List<string> Exceptions = new List<string>();
+
+        protected ToolsTest()
+        {
+            Application.logMessageReceived += OnLog;
+        }
+
+        void OnLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Exception) lock (Exceptions) Exceptions.Add(condition + "\n" + stackTrace);
+        }
+
+        protected void AssertNoExceptions()
+        {
+            lock (Exceptions) Assert.True(Exceptions.Count == 0, string.Join("\n---\n", Exceptions));
+        }
+
+        public override void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            base.Dispose();
+        }
+    }
+}
