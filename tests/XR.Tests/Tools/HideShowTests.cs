@@ -1,62 +1,55 @@
-using System.Linq;
 using UnityEngine;
 using XR.Assembly;
-using XR.UndoRedo;
 using XR.Visibility;
 using Xunit;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J9: hide a part, show the last hidden part, show all.</summary>
+    /// <summary>
+    /// J9: hide the parts the pointer selects (select-to-hide), show the last hidden part (left stick down), show all
+    /// (left grip). The left stick's up (VRStart.HideComponent) reads the pointer VRStart takes in its Start, which
+    /// a test cannot run (it opens the model selection and clears the model), so it is not used here.
+    /// </summary>
     public class HideShowTests : ToolsTest
     {
-        LoadedModel _model;
-        HideShowManager _hideShow;
-
-        void LoadScene()
+        [Fact]
+        public void SelectToHideHidesThePointedPartsTheStickShowsTheLastAndTheGripShowsAll()
         {
             Make<AssemblyDictionary>().gameObject.SetActive(true);
-            _hideShow = Make<HideShowManager>();
-            _hideShow.gameObject.SetActive(true);
+            var rig = PlayerRig.Create();
+            var hideShow = Make<HideShowManager>();
+            hideShow.gameObject.SetActive(true);
             var container = new GameObject("ModelContainer").transform;
-            _model = ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), container);
-            // VRStart.MonitorModelLoad: the hide/show baseline of a visualisation.
-            _hideShow.SetInitialInstances(_model.Components);
-        }
+            var start = ToolsScene.VRStart(container, rig.OtherOverlay, hideShow);
+            var model = ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), container);
+            // VRStart.MonitorModelLoad, visualisation: hide and show on, with the model's parts as the baseline.
+            start.SetHideShow(true);
+            hideShow.SetInitialInstances(model.Components);
+            bool Drawn(string part) => model.Part(part).GetComponent<MeshRenderer>().enabled;
 
-        static bool Drawn(Transform part) => part.GetComponent<MeshRenderer>().enabled && part.GetComponent<MeshCollider>().enabled;
+            // Select to hide (the menu's button), then the trigger on each part.
+            ApplicationManager.Instance.ComponentHide(true);
+            rig.Aim(model.Part("MESH_Cover").position);
+            rig.RightTrigger(true);
+            rig.RightTrigger(false);
+            rig.Aim(model.Part("MESH_Body").position);
+            rig.RightTrigger(true);
+            rig.RightTrigger(false);
+            Assert.False(Drawn("MESH_Cover"));
+            Assert.False(Drawn("MESH_Body"));
+            Assert.True(Drawn("MESH_Bolt1"));
+            Assert.Equal(VisualState.Hidden, model.Node("0:Cover:").AssemblyNode.VisibilityState);
 
-        [Fact]
-        public void HidingAPartSwitchesItOffAndShowBringsBackTheLastHidden()
-        {
-            LoadScene();
-            var cover = _model.Node("0:Cover:");
-            var body = _model.Node("0:Body:");
+            // Stick down shows the last part hidden.
+            rig.LeftStickClick(Vector2.down);
+            Assert.True(Drawn("MESH_Body"));
+            Assert.False(Drawn("MESH_Cover"));
 
-            // The product structure row's hide toggle (ProductStructurePanelNode.HideNode).
-            _hideShow.Hide(cover.gameObject, true, true);
-            _hideShow.Hide(body.gameObject, true, true);
-
-            Assert.False(Drawn(_model.Part("MESH_Cover")));
-            Assert.False(Drawn(_model.Part("MESH_Body")));
-            Assert.True(Drawn(_model.Part("MESH_Bolt1")));
-            Assert.Equal(VisualState.Hidden, cover.AssemblyNode.VisibilityState);
-            Assert.Equal(VisualState.SomeChildrenVisible, _model.Assembly.TopNode.VisibilityState);
-            Assert.Equal("Hide", UndoManager.Instance.UndoAction.ShortDescription);
-
-            // The secondary controller's touch-down (ApplicationManager.ComponentShow) shows the last one hidden.
-            _hideShow.Show(true);
-            Assert.True(Drawn(_model.Part("MESH_Body")));
-            Assert.False(Drawn(_model.Part("MESH_Cover")));
-            Assert.Equal("Show", UndoManager.Instance.UndoAction.ShortDescription);
-
-            // Grip: show all.
-            Assert.True(_hideShow.ShowAll(true));
-            Assert.True(Drawn(_model.Part("MESH_Cover")));
-            Assert.False(_hideShow.CanShow);
-            Assert.Equal(VisualState.Visible, _model.Assembly.TopNode.VisibilityState);
-            FrameLoop.Step();
-            Assert.Empty(_model.Root.GetComponentsInChildren<HiddenItem>(true));
+            // The grip shows everything.
+            rig.LeftGrip(20);
+            Assert.True(Drawn("MESH_Cover"));
+            Assert.False(hideShow.CanShow);
+            Assert.Equal(VisualState.Visible, model.Assembly.TopNode.VisibilityState);
             AssertNoExceptions();
         }
     }

@@ -222,6 +222,26 @@ namespace XR.Tests.Tools
         }
 
         /// <summary>
+        /// The VRStart of the start scene, woken but not started: its Awake hooks the pointer's select and gaze and the
+        /// metadata request into ApplicationManager as the program does, while its Start, which opens the model
+        /// selection and would clear a loaded model, is not run (the component stays disabled).
+        /// </summary>
+        public static VRStart VRStart(Transform modelContainer, ControllerOverlayViewModel overlay, XR.Visibility.HideShowManager hideShow = null,
+            XR.MetaData.MetaDataManager metaData = null)
+        {
+            var go = new GameObject("VRStart");
+            go.SetActive(false);
+            var start = go.AddComponent<VRStart>();
+            start.enabled = false;
+            SetField(start, "modelContainer", modelContainer);
+            SetField(start, "overlayVM", overlay);
+            SetField(start, "_hideShowManager", hideShow);
+            SetField(start, "dataPanelManager", metaData);
+            go.SetActive(true);
+            return start;
+        }
+
+        /// <summary>
         /// The CoreUI scene's metadata panel with its filtering panel, registered as CoreUISceneManager registers it
         /// (ApplicationManager.SetMetaDataPanel); left asleep, since waking it needs the interaction menu.
         /// </summary>
@@ -243,8 +263,8 @@ namespace XR.Tests.Tools
 
         /// <summary>
         /// Fills each empty serialized field of an engine, uGUI or TextMeshPro type (GameObject, a component, a
-        /// Material), or of one of the project's own plain widgets (XR.UI, Solrelia.UI: toggles, scrollers, input
-        /// fields; no managers), with a fresh object under the component, as a prefab's own widgets would be. The
+        /// Material), or of one of the project's own plain widgets (XR.UI, Solrelia.UI, Solrelia.Panels: toggles,
+        /// scrollers, input fields, title bars; no managers), with a fresh object under the component, as a prefab's own widgets would be. The
         /// project's widgets get theirs in turn. Other project types are left for the test to wire.
         /// </summary>
         public static void Widgets(Component component) => Widgets(component, 3);
@@ -258,6 +278,11 @@ namespace XR.Tests.Tools
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     var current = f.GetValue(component);
                     if (current != null && !(current is UnityEngine.Object o && o == null)) continue;
+                    if (f.FieldType.IsArray && current == null)
+                    {
+                        f.SetValue(component, Array.CreateInstance(f.FieldType.GetElementType(), 0));
+                        continue;
+                    }
                     var type = Concrete(f.FieldType);
                     if (type == null) continue;
                     object value = null;
@@ -285,6 +310,14 @@ namespace XR.Tests.Tools
             }
         }
 
+        /// <summary>Adds a component to the (inactive) object and gives it its widgets.</summary>
+        public static T Add<T>(GameObject go) where T : Component
+        {
+            var component = go.AddComponent<T>();
+            Widgets(component);
+            return component;
+        }
+
         static GameObject Child(Component parent, string name)
         {
             var go = new GameObject(name);
@@ -296,7 +329,7 @@ namespace XR.Tests.Tools
             || type.Assembly == typeof(UnityEngine.UI.Image).Assembly || type.Assembly == typeof(TMPro.TMP_Text).Assembly;
 
         static bool IsProjectWidget(Type type) => type.Assembly == typeof(ApplicationManager).Assembly && type.Namespace != null
-            && (type.Namespace == "XR.UI" || type.Namespace == "Solrelia.UI")
+            && (type.Namespace == "XR.UI" || type.Namespace == "Solrelia.UI" || type.Namespace == "Solrelia.Panels")
             && typeof(MonoBehaviour).IsAssignableFrom(type)
             && type.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null
             && type.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic) == null;

@@ -15,11 +15,27 @@ namespace XR.Tests.Tools
         protected ToolsTest()
         {
             Application.logMessageReceived += OnLog;
+
+            // ApplicationManager lives for the whole process; each test starts the player afresh, with no tool mode
+            // on and no tool hooked to the pointer.
+            var app = ApplicationManager.Instance;
+            app.OnGazeEnterMeshNode = null;
+            app.OnGazeExitMeshNode = null;
+            app.OnSelectMeshNode = null;
+            app.OnAttachMeshNode = null;
+            app.OnStickyNoteMeshNode = null;
+            app.OnShowComponent = null;
+            app.OnShowAllComponents = null;
+            app.OnChangeSwapMaterialMode = null;
+            app.SetSwapMaterialMode(false);
+            app.ComponentHide(false);
+            app.SetShowMetaDataMode(false);
+            app.SetEverythingLoaded(false);
         }
 
         void OnLog(string condition, string stackTrace, LogType type)
         {
-            if (type == LogType.Exception) lock (Exceptions) Exceptions.Add(condition + "\n" + stackTrace);
+            if (type == LogType.Exception) lock (Exceptions) Exceptions.Add(condition + "\n" + stackTrace + "\n(logged from)\n" + System.Environment.StackTrace);
         }
 
         protected void AssertNoExceptions()
