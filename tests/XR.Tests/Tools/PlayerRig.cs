@@ -134,6 +134,8 @@ namespace XR.Tests.Tools
             var rowPrefab = new GameObject("PanelRow");
             rowPrefab.SetActive(false);
             SetField(panelsInterface, "_panelRowPrefab", Add<Solrelia.Panels.PanelInterfaceListRow>(rowPrefab));
+            // Where panels are placed: beside the list, not in it.
+            SetField(panelsInterface, "_panelsParent", Child(panelsObject, "PanelsContainer").transform);
             Widgets(panelsInterface);
             SetField(rig.Panels, "_interface", panelsInterface);
             Widgets(rig.Panels);

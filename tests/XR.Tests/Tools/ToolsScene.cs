@@ -242,8 +242,9 @@ namespace XR.Tests.Tools
         }
 
         /// <summary>
-        /// The CoreUI scene's metadata panel with its filtering panel, registered as CoreUISceneManager registers it
-        /// (ApplicationManager.SetMetaDataPanel); left asleep, since waking it needs the interaction menu.
+        /// The CoreUI scene's metadata panel with its row prefabs and its filtering panel, registered as
+        /// CoreUISceneManager registers it (ApplicationManager.SetMetaDataPanel). It is left asleep and not
+        /// initialised: waking it needs the interaction menu (a test with the player rig wakes it).
         /// </summary>
         public static XR.MetaData.MetaDataPanelViewModel MetaDataPanel()
         {
@@ -254,11 +255,23 @@ namespace XR.Tests.Tools
             filteringObject.SetActive(false);
             filteringObject.transform.SetParent(panelObject.transform, false);
             var filtering = filteringObject.AddComponent<XR.MetaData.MetaDataFilteringPanel>();
+            SetField(filtering, "_rowCategoryPrefab", Prefab<XR.MetaData.FilteringRowCategory>("FilteringCategoryRow"));
+            SetField(filtering, "_rowDataPrefab", Prefab<XR.MetaData.FilteringRowData>("FilteringDataRow"));
             Widgets(filtering);
             SetField(panel, "_metaDataFilteringPanel", filtering);
+            SetField(panel, "_categoryPrefab", Prefab<XR.MetaData.CategoryPanelViewModel>("CategoryRow"));
+            SetField(panel, "_itemPrefab", Prefab<XR.MetaData.ItemPanelViewModel>("ItemRow"));
             Widgets(panel);
             ApplicationManager.Instance.SetMetaDataPanel(panel);
             return panel;
+        }
+
+        /// <summary>A prefab: an inactive object with the component and its widgets.</summary>
+        public static T Prefab<T>(string name) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            return Add<T>(go);
         }
 
         /// <summary>
