@@ -22,13 +22,13 @@ namespace XR.Tests.Tools
         public void SelectingAPartInInfoModeShowsItsMetadataFromTheService()
         {
             using var service = new FakeWebService();
-            WebClientManager.Create(service.BaseUrl);
-
-            Make<AssemblyDictionary>().gameObject.SetActive(true);
-            var rig = PlayerRig.Create();
-            // The start-up scene's licensing manager and file cache (StartUpManager registers the cache).
+            // The start-up scene's licensing manager, the web client pointed at the service, and the file cache
+            // (StartUpManager registers it).
             Make<LicensingManager>().gameObject.SetActive(true);
             FrameLoop.Step();
+            WebClientManager.Create(service.BaseUrl);
+            Make<AssemblyDictionary>().gameObject.SetActive(true);
+            var rig = PlayerRig.Create();
             if (!Managers.Has<FileCacheManager>())
             {
                 Managers.Add<FileCacheManager>(new TutorialSupportedCacheManager(ApplicationManager.XR_COMMON_FOLDER_PATH));
