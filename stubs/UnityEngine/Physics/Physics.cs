@@ -1,6 +1,7 @@
 // Stand-in for Unity's physics module (UnityEngine.Physics, colliders, Rigidbody, RaycastHit, LayerMask):
 // ray and overlap queries test the world bounds of the enabled colliders of active objects (spheres as
-// spheres); no simulation runs. Layer names are the project's settings, which the first commit does not hold:
+// spheres; rays against a non-convex mesh collider test its mesh's triangles and report the triangle hit);
+// no simulation runs. Layer names are the project's settings, which the first commit does not hold:
 // Unity's built-in layers keep their numbers and each other name gets the next free user layer when first asked.
 using System;
 using System.Collections.Generic;
@@ -64,7 +65,9 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Vector2 textureCoord => Vector2.zero;
-        public int triangleIndex => -1;
+        int m_TriangleIndex;
+        /// <summary>The triangle of a mesh collider's mesh that the ray hit; -1 for other colliders.</summary>
+        public int triangleIndex { get => collider is MeshCollider ? m_TriangleIndex : -1; internal set => m_TriangleIndex = value; }
     }
 
     public class Collider : Component
@@ -104,9 +107,12 @@ namespace UnityEngine
         {
             hitInfo = default;
             if (!Active || !Intersect(ray, out float distance, out Vector3 normal) || distance > maxDistance) return false;
-            hitInfo = new RaycastHit { collider = this, distance = distance, point = ray.GetPoint(distance), normal = normal };
+            hitInfo = new RaycastHit { collider = this, distance = distance, point = ray.GetPoint(distance), normal = normal, triangleIndex = HitTriangle };
             return true;
         }
+
+        /// <summary>The triangle the last Intersect hit, for colliders made of triangles.</summary>
+        internal virtual int HitTriangle => -1;
 
         internal virtual bool Intersect(Ray ray, out float distance, out Vector3 normal)
         {
@@ -175,9 +181,50 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
+        int m_HitTriangle = -1;
+
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds;
+        internal override int HitTriangle => m_HitTriangle;
+
+        /// <summary>A convex collider or a mesh without triangles is its bounds; otherwise the nearest triangle the ray crosses.</summary>
+        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        {
+            m_HitTriangle = -1;
+            int[] triangles = sharedMesh != null ? sharedMesh.triangles : null;
+            if (convex || triangles == null || triangles.Length < 3) return base.Intersect(ray, out distance, out normal);
+
+            var m = transform.localToWorldMatrix;
+            Vector3[] vertices = sharedMesh.vertices;
+            distance = float.MaxValue;
+            normal = Vector3.zero;
+            for (int t = 0; t + 2 < triangles.Length; t += 3)
+            {
+                Vector3 a = m.MultiplyPoint3x4(vertices[triangles[t]]);
+                Vector3 b = m.MultiplyPoint3x4(vertices[triangles[t + 1]]);
+                Vector3 c = m.MultiplyPoint3x4(vertices[triangles[t + 2]]);
+                // Moller-Trumbore, both faces.
+                Vector3 e1 = b - a, e2 = c - a;
+                Vector3 p = Vector3.Cross(ray.direction, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Math.Abs(det) < 1e-12f) continue;
+                float inv = 1f / det;
+                Vector3 s0 = ray.origin - a;
+                float u = Vector3.Dot(s0, p) * inv;
+                if (u < 0f || u > 1f) continue;
+                Vector3 q = Vector3.Cross(s0, e1);
+                float v = Vector3.Dot(ray.direction, q) * inv;
+                if (v < 0f || u + v > 1f) continue;
+                float d = Vector3.Dot(e2, q) * inv;
+                if (d < 0f || d >= distance) continue;
+                distance = d;
+                m_HitTriangle = t / 3;
+                normal = Vector3.Cross(e1, e2).normalized;
+                if (Vector3.Dot(normal, ray.direction) > 0f) normal = -normal;
+            }
+            return m_HitTriangle >= 0;
+        }
     }
 
     public class PhysicsMaterial : Object { }

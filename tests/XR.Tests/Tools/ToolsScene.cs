@@ -266,13 +266,26 @@ namespace XR.Tests.Tools
             return panel;
         }
 
-        /// <summary>A prefab: an inactive object with the component and its widgets.</summary>
-        public static T Prefab<T>(string name) where T : Component
+        static GameObject _prefabs;
+
+        /// <summary>
+        /// The root object of a prefab: active itself, as a prefab asset is, so its copies wake where they are put, but
+        /// kept under an inactive holder, so the prefab itself never wakes.
+        /// </summary>
+        public static GameObject PrefabObject(string name)
         {
+            if (_prefabs == null)
+            {
+                _prefabs = new GameObject("Prefabs");
+                _prefabs.SetActive(false);
+            }
             var go = new GameObject(name);
-            go.SetActive(false);
-            return Add<T>(go);
+            go.transform.SetParent(_prefabs.transform, false);
+            return go;
         }
+
+        /// <summary>A prefab with the component and its widgets.</summary>
+        public static T Prefab<T>(string name) where T : Component => Add<T>(PrefabObject(name));
 
         /// <summary>
         /// Fills each empty serialized field of an engine, uGUI or TextMeshPro type (GameObject, a component, a
