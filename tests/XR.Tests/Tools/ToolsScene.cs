@@ -379,6 +379,34 @@ namespace XR.Tests.Tools
             return null;
         }
 
+        /// <summary>The parts of a multipart/form-data request the program sent: each form field's name and content.</summary>
+        public static Dictionary<string, byte[]> FormParts(FakeWebService.Request request)
+        {
+            var parts = new Dictionary<string, byte[]>();
+            string contentType = request.Headers["Content-Type"];
+            string boundary = "--" + contentType.Substring(contentType.IndexOf("boundary=", StringComparison.Ordinal) + 9).Trim('"');
+            byte[] body = request.BodyBytes;
+            var latin = System.Text.Encoding.GetEncoding("ISO-8859-1");
+            string text = latin.GetString(body);
+            int at = text.IndexOf(boundary, StringComparison.Ordinal);
+            while (at >= 0)
+            {
+                int start = at + boundary.Length;
+                if (text.Length >= start + 2 && text.Substring(start, 2) == "--") break;
+                int headersEnd = text.IndexOf("\r\n\r\n", start, StringComparison.Ordinal);
+                int next = text.IndexOf(boundary, headersEnd, StringComparison.Ordinal);
+                string headers = text.Substring(start, headersEnd - start);
+                var name = System.Text.RegularExpressions.Regex.Match(headers, "name=\"?([^\";\r\n]+)\"?").Groups[1].Value;
+                int contentStart = headersEnd + 4;
+                int contentEnd = next - 2; // the CRLF before the boundary
+                var content = new byte[contentEnd - contentStart];
+                Array.Copy(body, contentStart, content, 0, content.Length);
+                parts[name] = content;
+                at = next;
+            }
+            return parts;
+        }
+
         public static void SetField(object target, string field, object value)
         {
             for (var t = target.GetType(); t != null; t = t.BaseType)
