@@ -19,9 +19,7 @@ namespace XR.Tests.Tools
         {
             using var service = new FakeWebService();
             service.On("POST", "Experiences", _ => FakeWebService.Response.Text(""));
-            Make<LicensingManager>().gameObject.SetActive(true);
-            FrameLoop.Step();
-            WebClientManager.Create(service.BaseUrl);
+            Services(service);
 
             Make<AssemblyDictionary>().gameObject.SetActive(true);
             var rig = PlayerRig.Create();

@@ -22,17 +22,9 @@ namespace XR.Tests.Tools
         public void SelectingAPartInInfoModeShowsItsMetadataFromTheService()
         {
             using var service = new FakeWebService();
-            // The start-up scene's licensing manager, the web client pointed at the service, and the file cache
-            // (StartUpManager registers it).
-            Make<LicensingManager>().gameObject.SetActive(true);
-            FrameLoop.Step();
-            WebClientManager.Create(service.BaseUrl);
+            ToolsScene.Services(service);
             Make<AssemblyDictionary>().gameObject.SetActive(true);
             var rig = PlayerRig.Create();
-            if (!Managers.Has<FileCacheManager>())
-            {
-                Managers.Add<FileCacheManager>(new TutorialSupportedCacheManager(ApplicationManager.XR_COMMON_FOLDER_PATH));
-            }
 
             // The CoreUI metadata panel, initialised as CoreUISceneManager does, and VRStart's metadata manager.
             var panel = ToolsScene.MetaDataPanel();

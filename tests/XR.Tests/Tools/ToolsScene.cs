@@ -222,6 +222,37 @@ namespace XR.Tests.Tools
         }
 
         /// <summary>
+        /// What the start-up scene leaves running for the tools that talk to the web service: the licensing manager,
+        /// the web client pointed at the service (WebClientManager.Create, as a new connection does), and the file
+        /// cache that StartUpManager registers, using a server cache of its own as it does once connected.
+        /// </summary>
+        public static FileCacheManager Services(FakeWebService service)
+        {
+            new GameObject("LicensingManager").AddComponent<XR.General.LicensingManager>();
+            FrameLoop.Step();
+            WebClientManager.Create(service.BaseUrl);
+            var cache = new TutorialSupportedCacheManager(ApplicationManager.XR_COMMON_FOLDER_PATH);
+            XR.General.Managers.Add<FileCacheManager>(cache);
+            cache.ChangeServerCache(Guid.NewGuid(), "fake-service");
+            return cache;
+        }
+
+        /// <summary>A zip of the given entries, as the service holds an experience package.</summary>
+        public static byte[] Zip(params (string name, string text)[] entries)
+        {
+            using var stream = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, text) in entries)
+                {
+                    using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                    writer.Write(text);
+                }
+            }
+            return stream.ToArray();
+        }
+
+        /// <summary>
         /// The VRStart of the start scene, woken but not started: its Awake hooks the pointer's select and gaze and the
         /// metadata request into ApplicationManager as the program does, while its Start, which opens the model
         /// selection and would clear a loaded model, is not run (the component stays disabled).
