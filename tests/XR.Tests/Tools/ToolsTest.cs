@@ -31,6 +31,8 @@ namespace XR.Tests.Tools
             app.ComponentHide(false);
             app.SetShowMetaDataMode(false);
             app.SetEverythingLoaded(false);
+            XR.External.ExperienceData.Experience = null;
+            XR.External.ExperienceData.ModelId = System.Guid.Empty;
         }
 
         void OnLog(string condition, string stackTrace, LogType type)

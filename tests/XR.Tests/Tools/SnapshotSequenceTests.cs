@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using TS_Outlines;
+using UnityEngine;
+using UnityEngine.UI;
+using XR.Annotations;
+using XR.Assembly;
+using XR.External;
+using XR.SnapshotSequence;
+using Xunit;
+using static XR.Tests.Tools.ToolsScene;
+
+namespace XR.Tests.Tools
+{
+    /// <summary>
+    /// J4: play a snapshot sequence with its annotations. The first commit has no concrete snapshot sequence manager
+    /// (the ExperienceSnapshots scene that would hold one is not in the repository), so the test's manager is the
+    /// smallest subclass of BaseSnapshotSequenceManager: it records what the base asks it to show.
+    /// </summary>
+    public class SnapshotSequenceTests : ToolsTest
+    {
+        sealed class SceneSnapshotManager : BaseSnapshotSequenceManager
+        {
+            public readonly List<string> Shown = new List<string>();
+            public float Progress;
+            protected override void ShowProgress(string message) => Shown.Add(message);
+            protected override void SetProgress(float value) => Progress = value;
+            protected override void ShowError(string message) => Shown.Add("Error: " + message);
+            protected override void SetErrorCloseAction(Action closeAction) { }
+        }
+
+        const string Snapshots =
+            "<snapshots title=\"Pump service\">" +
+            "<snapshot name=\"Overview\" description=\"The whole pump\">" +
+            "<camera eye=\"0,1,-3\" target=\"0,0,0\" up_vector=\"0,1,0\" field_of_view=\"60\" />" +
+            "<display_instances><instance name=\"00000001Body\" /><instance name=\"00000001Cover\" /></display_instances>" +
+            "<annotations><annotation text=\"Cover plate\" position=\"0.5,1.5,0\" Anchor=\"0,1,0\">" +
+            "<associations><association anchor_instance_name=\"00000001Cover\" /></associations></annotation></annotations>" +
+            "</snapshot>" +
+            "<snapshot name=\"Fixings\" description=\"Under the cover\">" +
+            "<camera eye=\"0,1,-3\" target=\"0,0,0\" up_vector=\"0,1,0\" field_of_view=\"60\" />" +
+            "<display_instances><instance name=\"00000001Fixings\" /></display_instances>" +
+            "<transparent_instances><instance name=\"00000001Body\" /></transparent_instances>" +
+            "</snapshot></snapshots>";
+
+        [Fact]
+        public void TheSequenceLoadsFromTheExperienceAndEachStepShowsItsPartsAndAnnotations()
+        {
+            using var service = new FakeWebService();
+            var experience = new Experience(Guid.NewGuid(), "Service steps", "Snapshots", DateTime.UtcNow, "ServiceSteps.exp");
+            service.On("GET", $"Experiences/{experience.Id}", _ => FakeWebService.Response.Bytes(Zip(("snapshots.xml", Snapshots))));
+            Services(service);
+            Make<AssemblyDictionary>().gameObject.SetActive(true);
+            var rig = PlayerRig.Create();
+            var model = LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
+            // VRStart.LoadModel with a snapshots experience chosen.
+            ExperienceData.ModelId = model.File.Id;
+            ExperienceData.Experience = new Experience(experience);
+
+            // The experience scene: its annotation manager (with the label prefab) and the sequence manager.
+            var annotations = Make<AnnotationManager>();
+            var labelPrefab = PrefabObject("Annotation");
+            labelPrefab.AddComponent<LineRenderer>();
+            var label = new GameObject("Label");
+            label.transform.SetParent(labelPrefab.transform, false);
+            label.AddComponent<VerticalLayoutGroup>();
+            var annotation = labelPrefab.AddComponent<AnnotationViewModel>();
+            SetField(annotation, "_canvasRT", label.AddComponent<RectTransform>());
+            Widgets(annotation);
+            SetField(annotations, "_annotationPrefab", annotation);
+            annotations.gameObject.SetActive(true);
+            var sequence = Make<SceneSnapshotManager>();
+            var view = Make<SnapshotSequenceViewModel>("SnapshotSequencePanel");
+            var seeThrough = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "SeeThrough" };
+            SetField(view, "_transparentMaterial", seeThrough);
+            Widgets(view);
+            SetField(sequence, "_snapshotSeqVM", view);
+            sequence.gameObject.SetActive(true);
+
+            Assert.True(RunUntil(() => view.StageCount == 2), string.Join("; ", sequence.Shown));
+            Assert.Contains(service.Requests, r => r.Path == $"Experiences/{experience.Id}");
+            Assert.Equal("Processing Snapshot Sequence Experience...", sequence.Shown.Single());
+            Assert.Equal(1f, sequence.Progress);
+            bool Drawn(string part) => model.Part(part).GetComponent<MeshRenderer>().enabled;
+
+            // Step 1: body and cover, with the cover's annotation, which outlines the cover.
+            FrameLoop.Run(2);
+            Assert.Equal("Overview", view.CurrentSnapshot.name);
+            Assert.True(Drawn("MESH_Body") && Drawn("MESH_Cover"));
+            Assert.False(Drawn("MESH_Bolt1"));
+            var label1 = model.Root.GetComponentsInChildren<AnnotationViewModel>().Single();
+            Assert.Equal("Cover plate", label1.GetComponentInChildren<TMP_Text>().text);
+            Assert.Equal(new Vector3(0.5f, 1.5f, 0f), label1.transform.localPosition);
+            Assert.True(model.Node("0:Cover:").GetComponent<OutlineExt>().enabled);
+
+            // Next (the sequence menu): the fixings, with the body see-through and the cover gone.
+            Assert.True(sequence.Next());
+            FrameLoop.Step();
+            Assert.Equal("Fixings", view.CurrentSnapshot.name);
+            Assert.True(Drawn("MESH_Bolt1") && Drawn("MESH_Body"));
+            Assert.False(Drawn("MESH_Cover"));
+            Assert.Same(seeThrough, model.Part("MESH_Body").GetComponent<MeshRenderer>().sharedMaterial);
+            Assert.Empty(model.Root.GetComponentsInChildren<AnnotationViewModel>());
+            Assert.False(sequence.Next());
+
+            // Home: back to the first step, the body's own material again.
+            Assert.True(sequence.Home());
+            Assert.Equal("Overview", view.CurrentSnapshot.name);
+            Assert.Equal("Steel", model.Part("MESH_Body").GetComponent<MeshRenderer>().sharedMaterial.name);
+            Assert.False(Drawn("MESH_Bolt1"));
+            AssertNoExceptions();
+        }
+    }
+}
