@@ -32,6 +32,7 @@ namespace XR.Tests.Tools
             axis.SetParent(root.transform, false);
             var bar = GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform;
             bar.SetParent(axis, false);
+            bar.localScale = new Vector3(0.005f, 1f, 0.005f);
             RulerEndNode End(string name)
             {
                 var node = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -59,7 +60,8 @@ namespace XR.Tests.Tools
             ToolsScene.SetField(ruler, "rulerType", System.Enum.Parse(typeof(RulerLine).GetNestedType("RulerType", System.Reflection.BindingFlags.NonPublic), rulerType));
             SetField(ruler, "_rulerLine", bar);
             SetField(ruler, "_rulerLineStartNode", End("Start"));
-            if (rulerType == "PointToPoint" || rulerType == "Offset") SetField(ruler, "_rulerLineEndNode", End("End"));
+            // A position ruler is a single point; the others have an end cap (the floor ruler's sits on the floor).
+            if (rulerType != "Position") SetField(ruler, "_rulerLineEndNode", End("End"));
             SetField(ruler, "rulerText", text);
             SetField(ruler, "_draggableAnnotationHandler", label);
             SetField(ruler, "_mainRulerLineRenderers", new List<Renderer> { bar.GetComponent<Renderer>() });
@@ -158,6 +160,125 @@ namespace XR.Tests.Tools
             Assert.Equal(new Vector3(0.5f, 0.5f, -0.5f), restored.AttachmentPointStart.position);
             Assert.Equal("55.678in", Label(restored));
             AssertNoExceptions();
+        }
+
+        /// <summary>Each kind of ruler: its label, and undo and redo of its creation.</summary>
+        [Theory]
+        [InlineData("Point", "1414.214mm")]
+        [InlineData("Offset", "Offset:\n<color=red>X</color> = 1000mm\n<color=blue>Y</color> = 0mm\n<color=green>Z</color> = 1000mm\n(1414.214mm)")]
+        [InlineData("Floor", "500mm")]
+        [InlineData("Position", "Position:\nX = 500mm\nY = -500mm\nZ = 500mm")]
+        public void EachRulerKindShowsItsMeasureAndUndoRedoTakesItAwayAndBack(string kind, string label)
+        {
+            LoadScene();
+            _measure.MeasureUnits(true);
+            bool twoPoints = kind == "Point" || kind == "Offset";
+            switch (kind)
+            {
+                case "Point": _measure.MeasurePoint(true); break;
+                case "Offset": _measure.MeasureOffset(true); break;
+                case "Floor": _measure.MeasureFloor(true); break;
+                case "Position": _measure.MeasurePosition(true); break;
+            }
+            var a = new Vector3(0.4f, 0.4f, -0.5f);
+            PullTriggerFromTo(a, twoPoints ? new Vector3(-0.4f, -0.4f, -0.5f) : a);
+
+            var ruler = _measure.GetComponentsInChildren<RulerLine>().Single();
+            Assert.Equal(label, Label(ruler));
+            Assert.Equal(new Vector3(0.5f, 0.5f, -0.5f), ruler.AttachmentPointStart.position);
+
+            UndoManager.Instance.UndoAsync().Wait();
+            FrameLoop.Step();
+            Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
+            UndoManager.Instance.RedoAsync().Wait();
+            FrameLoop.Step();
+            var restored = _measure.GetComponentsInChildren<RulerLine>().Single();
+            Assert.Equal(label, Label(restored));
+            Assert.Equal(ruler.InstanceId, restored.InstanceId);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void DeleteAllAsksFirstAndItsUndoBringsEveryRulerBack()
+        {
+            LoadScene();
+            _measure.MeasureUnits(true);
+            _measure.MeasurePoint(true);
+            PullTriggerFromTo(new Vector3(0.4f, 0.4f, -0.5f), new Vector3(-0.4f, -0.4f, -0.5f));
+            PullTriggerFromTo(new Vector3(0.4f, 1.05f, -0.5f), new Vector3(-0.4f, 0.95f, -0.5f));
+            Assert.Equal(2, _measure.GetComponentsInChildren<RulerLine>().Length);
+
+            // The menu's delete all: nothing goes until the question is answered.
+            _measure.MeasureDeleteAll();
+            Assert.Equal(2, _measure.GetComponentsInChildren<RulerLine>().Length);
+            _rig.Menu.QuestionDlg.Yes();
+            FrameLoop.Step();
+            Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
+
+            UndoManager.Instance.UndoAsync().Wait();
+            FrameLoop.Step();
+            Assert.Equal(new[] { "1019.804mm", "1414.214mm" }, _measure.GetComponentsInChildren<RulerLine>().Select(Label).OrderBy(l => l).ToArray());
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void ARulerReleasedOffTheModelIsDiscardedAndSnapOffKeepsTheHitPoint()
+        {
+            LoadScene();
+            _measure.MeasurePoint(true);
+            PullTriggerFromTo(new Vector3(0.4f, 0.4f, -0.5f), new Vector3(3f, 0.4f, -0.5f));
+            Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
+            Assert.Null(UndoManager.Instance.UndoAction);
+
+            // Vertex snap off (the menu's toggle): the ends stay where the pointer hit.
+            _measure.VertexSnap(false);
+            PullTriggerFromTo(new Vector3(0.4f, 0.4f, -0.5f), new Vector3(-0.4f, 0.4f, -0.5f));
+            var ruler = _measure.GetComponentsInChildren<RulerLine>().Single();
+            Assert.True(Vector3.Distance(new Vector3(0.4f, 0.4f, -0.5f), ruler.AttachmentPointStart.position) < 1e-4f);
+            Assert.True(Vector3.Distance(new Vector3(-0.4f, 0.4f, -0.5f), ruler.AttachmentPointEnd.position) < 1e-4f);
+            AssertNoExceptions();
+        }
+
+        [Fact]
+        public void ALocalRulerTakesTheIdAfterTheHighestIdReceivedFromTheSession()
+        {
+            LoadScene();
+            _measure.MeasureUnits(true);
+            // A ruler received from the session (as the network listener delivers it) with id 7; its ends are on
+            // no part, so they are placed in the measurement's own space.
+            _measure.MeasurementPointToPoint(7, new[]
+            {
+                new XRServer.StringVector3Struct { StringValue = "", VectorValue = new Vector3(0.5f, 2f, -0.5f) },
+                new XRServer.StringVector3Struct { StringValue = "", VectorValue = new Vector3(-0.5f, 2f, -0.5f) },
+            });
+            FrameLoop.Step();
+            var received = _measure.GetComponentsInChildren<RulerLine>().Single();
+            Assert.Equal(7, received.InstanceId);
+            Assert.Equal("1000mm", Label(received));
+
+            _measure.MeasurePoint(true);
+            PullTriggerFromTo(new Vector3(0.4f, 0.4f, -0.5f), new Vector3(-0.4f, -0.4f, -0.5f));
+            Assert.Equal(new[] { 7, 8 }, _measure.GetComponentsInChildren<RulerLine>().Select(r => r.InstanceId).OrderBy(i => i).ToArray());
+            AssertNoExceptions();
+        }
+
+        /// <summary>RulerDisplayManager's units and rounding: three places at most, no trailing zeros, scene units over the scale.</summary>
+        [Theory]
+        [InlineData(MeasurementUnitType.Millimeters, 1f, 1.5f, "1500mm")]
+        [InlineData(MeasurementUnitType.Millimeters, 1f, 0.0012346f, "1.235mm")]
+        [InlineData(MeasurementUnitType.Millimeters, 1f, 2f, "2000mm")]
+        [InlineData(MeasurementUnitType.Inches, 1f, 0.0254f, "1in")]
+        [InlineData(MeasurementUnitType.Inches, 1f, 0.5f, "19.685in")]
+        [InlineData(MeasurementUnitType.Millimeters, 2f, 1f, "500mm")]
+        [InlineData(MeasurementUnitType.Millimeters, 0f, 1f, "1000mm")]
+        [InlineData(MeasurementUnitType.Millimeters, -4f, 0.25f, "250mm")]
+        public void DistancesAreShownInTheChosenUnitRoundedToThreePlaces(MeasurementUnitType units, float scale, float value, string shown)
+        {
+            var display = Make<RulerDisplayManager>();
+            display.gameObject.SetActive(true);
+            display.SetGlobalScale(scale);
+            MeasurementConfiguration.DimensionUnits = units;
+            Assert.Equal(shown, display.GetDistanceString(value));
         }
     }
 }

@@ -149,6 +149,7 @@ namespace XR.Tests.Tools
             var menuCanvas = Child(menuObject, "InteractionMenuCanvas");
             menuCanvas.AddComponent<CanvasGroup>();
             SetField(rig.Menu, "_interactionMenuCanvasGO", menuCanvas);
+            SetField(rig.Menu, "_questionDialogVM", Add<XR.ProductionLayout.QuestionDialogViewModel>(Child(menuObject, "QuestionDialog")));
             Widgets(rig.Menu);
 
             switcherObject.SetActive(true);
