@@ -123,6 +123,7 @@ namespace XR.Tests.Tools
             SetField(rig.ControllerCanvas, "_debugPanel", Add<XR.Diagnostics.FPSViewModel>(Child(canvases, "DebugPanel")));
             Widgets(rig.ControllerCanvas);
             canvases.AddComponent<AudioFeedbackManager>();
+            canvases.AddComponent<CoroutineManager>();
 
             var panelsObject = new GameObject("Panels");
             panelsObject.SetActive(false);
