@@ -77,5 +77,71 @@ namespace XR.Tests.Tools
             Assert.Empty(_swap.GetChangedRenderers());
             AssertNoExceptions();
         }
-    }
+    
+        /// <summary>A swap received from the session (or replayed by undo) paints by the sender's selection mode.</summary>
+        [Theory]
+        [InlineData(MaterialSelectionMode.Selected, new[] { "MESH_Bolt1" })]
+        [InlineData(MaterialSelectionMode.Default, new[] { "MESH_Body", "MESH_Bolt1", "MESH_Bolt2" })]
+        [InlineData(MaterialSelectionMode.Siblings, new[] { "MESH_Bolt1", "MESH_Bolt2" })]
+        public void ASwapPaintsThePartsItsSelectionModeTakesAndResetRestoresThem(MaterialSelectionMode mode, string[] painted)
+        {
+            LoadScene();
+            _swap.ChangeMaterial("0:Fixings:Bolt1:MESH_Bolt1", mode, "Red,1,0,0,1,0.5,0.3");
+
+            string[] red = _model.Root.GetComponentsInChildren<MeshRenderer>().Where(r => r.sharedMaterial.name == "Red").Select(r => r.name).OrderBy(n => n).ToArray();
+            Assert.Equal(painted, red);
+            Assert.Equal("Paint", _model.Part("MESH_Cover").GetComponent<MeshRenderer>().sharedMaterial.name);
+
+            // The panel's reset puts back the selection's own materials.
+            _panel.ResetMaterial();
+            Assert.All(painted, p => Assert.Equal("Steel", _model.Part(p).GetComponent<MeshRenderer>().sharedMaterial.name));
+            AssertNoExceptions();
+        }
+
+        [Theory]
+        [InlineData("Red,1,0,0,1,0.5,0.3", "Opaque")]
+        [InlineData("Glass,0.2,0.4,0.6,0.5,0,0.9", "Transparent")]
+        public void AMaterialTravelsAsTextAndComesBackOnTheOpaqueOrTransparentBase(string data, string baseName)
+        {
+            LoadScene();
+            var opaque = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Opaque" };
+            opaque.SetFloat("_Smoothness", 0f);
+            var transparent = new Material(opaque) { name = "Transparent" };
+            transparent.SetFloat("_Surface", 1f);
+            ToolsScene.SetField(_swap, "_opaqueMaterial", opaque);
+            ToolsScene.SetField(_swap, "_transparentMaterial", transparent);
+
+            var material = _swap.InterpretMaterial(data);
+            var fields = data.Split(',');
+            Assert.Equal(fields[0], material.name);
+            Assert.Equal(new Color(float.Parse(fields[1]), float.Parse(fields[2]), float.Parse(fields[3]), float.Parse(fields[4])), material.color);
+            Assert.Equal(float.Parse(fields[5]), material.GetFloat("_Metallic"));
+            Assert.Equal(float.Parse(fields[6]), material.GetFloat("_Smoothness"));
+            Assert.Equal(baseName == "Transparent" ? 1f : 0f, material.GetFloat("_Surface"));
+        }
+
+        [Fact]
+        public void UndoingResetAllPaintsThePartsAgain()
+        {
+            LoadScene();
+            ApplicationManager.Instance.SetSwapMaterialVisibility(true);
+            var blue = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Blue", color = Color.blue };
+            _panel.SelectMaterial(blue);
+            _rig.Aim(_model.Part("MESH_Cover").position);
+            _rig.RightTrigger(true);
+            _rig.RightTrigger(false);
+
+            _panel.ResetMaterials();
+            var cover = _model.Part("MESH_Cover").GetComponent<MeshRenderer>();
+            Assert.Equal("Paint", cover.sharedMaterial.name);
+
+            UndoManager.Instance.UndoAsync().Wait();
+            Assert.Equal("Blue", cover.sharedMaterial.name);
+            Assert.Equal(Color.blue, cover.sharedMaterial.color);
+            Assert.Equal("Steel", _model.Part("MESH_Body").GetComponent<MeshRenderer>().sharedMaterial.name);
+            UndoManager.Instance.RedoAsync().Wait();
+            Assert.Equal("Paint", cover.sharedMaterial.name);
+            AssertNoExceptions();
+        }
+}
 }
