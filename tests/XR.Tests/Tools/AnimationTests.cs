@@ -24,39 +24,60 @@ namespace XR.Tests.Tools
             "<Instance Name=\"Cover\">" + Frame(0, 0, 1000, 0) + Frame(1, 0, 1250, 0) + Frame(2, 0, 1500, 0) + "</Instance>" +
             "</Frameset></Framesets>";
 
-        [Fact]
-        public void TheAnimationOfTheModelsExperienceLoadsFromTheServiceAndPlaysToItsLastFrame()
+        FakeWebService _service;
+        AnimationManager _manager;
+        AnimationInterfacePanel _overview;
+        LoadedModel _model;
+        Experience _experience;
+
+        /// <summary>
+        /// The CoreUI animation manager and panel, a loaded model, and its animation experience handed to the manager
+        /// as VRStart.MonitorModelLoad does. The service holds the given package. The player starts working offline
+        /// (until a licence check on the start-up screens passes), and offline an experience is fetched only when an
+        /// earlier session left it in the cache: an out-of-date copy is there unless told otherwise.
+        /// </summary>
+        AnimationController LoadScene(byte[] package, bool cached = true)
         {
-            using var service = new FakeWebService();
-            var experience = new Experience(Guid.NewGuid(), "Lift cover", "Animation", DateTime.UtcNow, "LiftCover.exp");
-            service.On("GET", $"Experiences/{experience.Id}", _ => FakeWebService.Response.Bytes(Zip(("animation.xml", LiftCover))));
-            var cache = Services(service);
-            // The player starts working offline (until a licence check on the start-up screens passes), and offline
-            // an experience is fetched only when an earlier session left it in the cache: one is there, out of date.
-            System.IO.File.WriteAllText(System.IO.Path.Combine(cache.CachePath, experience.Id + experience.File), "out of date");
+            _service = new FakeWebService();
+            _experience = new Experience(Guid.NewGuid(), "Lift cover", "Animation", DateTime.UtcNow, "LiftCover.exp");
+            _service.On("GET", $"Experiences/{_experience.Id}", _ => FakeWebService.Response.Bytes(package));
+            var cache = Services(_service);
+            if (cached) System.IO.File.WriteAllText(System.IO.Path.Combine(cache.CachePath, _experience.Id + _experience.File), "out of date");
             Make<AssemblyDictionary>().gameObject.SetActive(true);
 
             // The CoreUI animation manager with its animations panel, and the animation controller prefab.
-            var manager = Make<AnimationManager>();
-            var overview = Make<AnimationInterfacePanel>();
-            SetField(overview, "_animationPreviewRowPrefab", Prefab<AnimationPreviewRow>("AnimationPreviewRow"));
-            Widgets(overview);
+            _manager = Make<AnimationManager>();
+            _overview = Make<AnimationInterfacePanel>();
+            SetField(_overview, "_animationPreviewRowPrefab", Prefab<AnimationPreviewRow>("AnimationPreviewRow"));
+            Widgets(_overview);
             var controllerPrefab = PrefabObject("AnimationController");
             SetField(controllerPrefab.AddComponent<AnimationController>(), "_animationViewModel", controllerPrefab.AddComponent<AnimationViewModel>());
-            SetField(manager, "_animationExperienceManagerPrefab", controllerPrefab.GetComponent<AnimationController>());
-            SetField(manager, "_animationOverview", overview);
-            Widgets(manager);
-            manager.gameObject.SetActive(true);
-            overview.gameObject.SetActive(true);
-            manager.Initialise();
+            SetField(_manager, "_animationExperienceManagerPrefab", controllerPrefab.GetComponent<AnimationController>());
+            SetField(_manager, "_animationOverview", _overview);
+            Widgets(_manager);
+            _manager.gameObject.SetActive(true);
+            _overview.gameObject.SetActive(true);
+            _manager.Initialise();
 
-            var model = LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
-            model.File.Experiences = new[] { experience };
+            _model = LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
+            _model.File.Experiences = new[] { _experience };
             // VRStart.MonitorModelLoad: the file's animation experiences go to the animation manager.
-            BaseAnimationManager.Instance.ManageNewAnimationExperience(-1, AssemblyManager.Instance.Root.transform, model.File,
-                model.File.Experiences.Where(e => e.ExperienceType == EExperienceType.Animation).ToList());
+            BaseAnimationManager.Instance.ManageNewAnimationExperience(-1, AssemblyManager.Instance.Root.transform, _model.File,
+                _model.File.Experiences.Where(e => e.ExperienceType == EExperienceType.Animation).ToList());
+            return _manager.GetComponentInChildren<AnimationController>();
+        }
 
-            var controller = manager.GetComponentInChildren<AnimationController>();
+        public override void Dispose()
+        {
+            _service?.Dispose();
+            base.Dispose();
+        }
+
+        [Fact]
+        public void TheAnimationOfTheModelsExperienceLoadsFromTheServiceAndPlaysToItsLastFrame()
+        {
+            var controller = LoadScene(Zip(("animation.xml", LiftCover)));
+            var (service, experience, model, manager, overview) = (_service, _experience, _model, _manager, _overview);
             Assert.True(RunUntil(() => controller.AnimationVM.PlaybackReady), "the animation did not load");
             Assert.Contains(service.Requests, r => r.Path == $"Experiences/{experience.Id}");
             Assert.True(ApplicationManager.Instance.AnimationAvailable);
@@ -82,5 +103,46 @@ namespace XR.Tests.Tools
             Assert.Equal(new Vector3(0f, 1f, 0f), cover.localPosition);
             AssertNoExceptions();
         }
-    }
+    
+        [Fact]
+        public void WithLoopOnPlayWrapsToTheFirstFrameAndFastRewindAtTheStartWithoutLoopDoesNothing()
+        {
+            var controller = LoadScene(Zip(("animation.xml", LiftCover)));
+            Assert.True(RunUntil(() => controller.AnimationVM.PlaybackReady));
+            var vm = controller.AnimationVM;
+
+            vm.FastRewind();
+            Assert.Equal(AnimationPlaybackMode.None, vm.CurrentPlaybackMode);
+
+            vm.SetLoopEnabled(true);
+            vm.Play();
+            var seen = new System.Collections.Generic.List<int>();
+            RunUntil(() => { seen.Add(vm.CurrentFrame); return seen.Count > 40; }, 5);
+            Assert.Equal(AnimationPlaybackMode.Play, vm.CurrentPlaybackMode);
+            Assert.True(seen.SkipWhile(f => f != 2).Skip(1).Contains(0), "played past the last frame back to the first");
+            vm.Pause();
+            Assert.Equal(AnimationPlaybackMode.Pause, vm.CurrentPlaybackMode);
+            AssertNoExceptions();
+        }
+
+        /// <summary>A package that cannot be had or read is reported, and nothing is offered to play.</summary>
+        [Theory]
+        [InlineData("offline, not cached", "The experience file is not available at this time.")]
+        [InlineData("no animation.xml", "The animation data could not be found!")]
+        [InlineData("no framesets", "The animation data holds no framesets.")]
+        public void APackageThatCannotBeReadIsReportedAndNothingPlays(string package, string error)
+        {
+            var controller = package switch
+            {
+                "offline, not cached" => LoadScene(Zip(("animation.xml", LiftCover)), cached: false),
+                "no animation.xml" => LoadScene(Zip(("readme.txt", "no animation"))),
+                _ => LoadScene(Zip(("animation.xml", "<Framesets count=\"0\" type=\"relative\" />"))),
+            };
+            Assert.True(RunUntil(() => Errors.Any(e => e.StartsWith("Animation Load Error: "))));
+            Assert.StartsWith("Animation Load Error: " + error, Errors.Single(e => e.StartsWith("Animation Load Error: ")));
+            Assert.False(controller.AnimationVM.PlaybackReady);
+            Assert.Equal(package == "offline, not cached", _service.Requests.IsEmpty);
+            AssertNoExceptions();
+        }
+}
 }

@@ -11,6 +11,7 @@ namespace XR.Tests.Tools
     public abstract class ToolsTest : EngineTest
     {
         protected readonly List<string> Exceptions = new List<string>();
+        protected readonly List<string> Errors = new List<string>();
 
         protected ToolsTest()
         {
@@ -37,6 +38,7 @@ namespace XR.Tests.Tools
 
         void OnLog(string condition, string stackTrace, LogType type)
         {
+            if (type == LogType.Error) lock (Errors) Errors.Add(condition);
             if (type == LogType.Exception) lock (Exceptions) Exceptions.Add(condition + "\n" + stackTrace + "\n(logged from)\n" + System.Environment.StackTrace);
         }
 
