@@ -43,6 +43,7 @@ namespace XR.Tests.Tools
         public InteractionMenuManager Menu;
         public ControllerCanvasManager ControllerCanvas;
         public Solrelia.Panels.PanelsManager Panels;
+        public Solrelia.Minimap.MinimapManager Minimap;
         public Hand Right;
         public Hand Left;
 
@@ -164,6 +165,15 @@ namespace XR.Tests.Tools
             // CoreUISceneManager.Awake: the panels list links itself to the panels manager.
             panelsInterface.Initialise();
             menuObject.SetActive(true);
+            // The minimap and its panel (CoreUISceneManager.Start initialises the panel).
+            var minimapObject = new GameObject("Minimap");
+            minimapObject.SetActive(false);
+            rig.Minimap = minimapObject.AddComponent<Solrelia.Minimap.MinimapManager>();
+            Widgets(rig.Minimap);
+            minimapObject.SetActive(true);
+            var minimapPanel = Child(menuObject, "MinimapPanel");
+            minimapPanel.SetActive(false);
+            Add<Solrelia.Minimap.MinimapPanel>(minimapPanel).Initialise();
             // VRStart puts the menu in the visualisation mode once a model is loaded.
             rig.Menu.SetInteractionMenuMode(InteractionMenuMode.SingleUserVisualisation);
             switcher.SetUIInputModuleType(EventSystemSwitcher.UIInputModuleType.XR);

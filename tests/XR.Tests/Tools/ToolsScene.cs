@@ -340,6 +340,11 @@ namespace XR.Tests.Tools
                         f.SetValue(component, Array.CreateInstance(f.FieldType.GetElementType(), 0));
                         continue;
                     }
+                    if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>) && current == null)
+                    {
+                        f.SetValue(component, Activator.CreateInstance(f.FieldType));
+                        continue;
+                    }
                     var type = Concrete(f.FieldType);
                     if (type == null) continue;
                     object value = null;
