@@ -592,8 +592,9 @@ namespace XR.Comments
         /// </summary>
         public void ShowAllComments()
         {
-            // We are viewing all comments, so simply pass in ALL of them.
-            _commentsVM.ListComments(MultiUserGlobalData.SessionName, _sessionComments);
+            // We are viewing all comments, so simply pass in ALL of them. A failed fetch leaves no list
+            // (playback is still flagged ready), which lists as no comments.
+            _commentsVM.ListComments(MultiUserGlobalData.SessionName, _sessionComments ?? Array.Empty<SessionComment>());
         }
 
         /// <summary>
