@@ -35,7 +35,10 @@ namespace UnityEngine
         public static SynchronizationContext MainThreadSynchronizationContext { get { EnsureMainThread(); return s_Context; } }
         public static bool IsMainThread => s_MainThread == null || Thread.CurrentThread == s_MainThread;
 
-        /// <summary>Makes the calling thread the main thread and installs the frame loop's SynchronizationContext.</summary>
+        /// <summary>
+        /// Makes the calling thread the main thread and installs the frame loop's SynchronizationContext there, as
+        /// Unity's main thread always has its context (objects and script messages ask for it too).
+        /// </summary>
         public static void EnsureMainThread()
         {
             if (s_MainThread == null) s_MainThread = Thread.CurrentThread;

@@ -23,6 +23,7 @@ namespace UnityEngine
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
+            FrameLoop.EnsureMainThread();
             this.name = name;
             bool rect = components != null && components.Contains(typeof(RectTransform));
             m_Transform = rect ? new RectTransform() : new Transform();

@@ -37,6 +37,7 @@ namespace UnityEngine
         /// <summary>Calls a message if this script has it; a message that returns IEnumerator runs as a coroutine.</summary>
         internal bool CallMessage(string name, object argument = null)
         {
+            FrameLoop.EnsureMainThread();
             var method = FindMessage(GetType(), name);
             if (method == null) return false;
             try

@@ -85,7 +85,7 @@ namespace XR.Tests.SolreliaJobs
             Assert.Equal(1, manager.UnsavedPathRecordingsCount);
 
             // What the layout save writes: the layout file with pathAnalysis.xml, read back as the layout loader does.
-            var toSave = BaseComponentManagerBase.Instance.GetPathAnalysisDefinitionsAsync().Result;
+            var toSave = Await(BaseComponentManagerBase.Instance.GetPathAnalysisDefinitionsAsync());
             var zip = System.IO.Path.Combine(DataPath, "layout.exp");
             File.WriteAllBytes(zip, new SaveLayout().SaveToZipBytes(new Layout(), toSave));
             var loader = new LoadProductionLayoutFile();
@@ -271,7 +271,7 @@ namespace XR.Tests.SolreliaJobs
             // Deleting a recording not yet saved just drops it; after the layout save nothing is pending.
             manager.DeletePathAnalysisDefinition(c);
             Assert.Equal(1, manager.UnsavedPathRecordingsCount);
-            manager.NotifyLayoutSaveCompletedAsync().Wait();
+            Await(manager.NotifyLayoutSaveCompletedAsync());
             Assert.False(manager.HasUnsavedChanges);
             Assert.True(manager.CheckDefinitionIsSavedToLayout(editedB));
             Assert.Equal("", manager.GetUnsavedContentString());

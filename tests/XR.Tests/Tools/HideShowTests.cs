@@ -103,17 +103,17 @@ namespace XR.Tests.Tools
             Assert.Null(hideShow.Show(true));
 
             // Undo of that show hides the group again; redo shows it.
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             Assert.False(model.Part("MESH_Bolt2").GetComponent<MeshRenderer>().enabled);
             Assert.Equal(VisualState.Hidden, model.Node("0:Fixings:").AssemblyNode.VisibilityState);
-            UndoManager.Instance.RedoAsync().Wait();
+            Await(UndoManager.Instance.RedoAsync());
             Assert.True(model.Part("MESH_Bolt2").GetComponent<MeshRenderer>().enabled);
 
             // Undo of show all hides again every part it showed.
             hideShow.Hide(model.Node("0:Body:").gameObject, true, true);
             hideShow.Hide(model.Node("0:Cover:").gameObject, true, true);
             hideShow.ShowAll(true);
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             Assert.False(model.Part("MESH_Body").GetComponent<MeshRenderer>().enabled);
             Assert.False(model.Part("MESH_Cover").GetComponent<MeshRenderer>().enabled);
             Assert.True(model.Part("MESH_Bolt1").GetComponent<MeshRenderer>().enabled);

@@ -135,7 +135,7 @@ namespace XR.Tests.Tools
             Assert.Equal(0f, moved.y, 1);
             Assert.NotNull(UndoManager.Instance.UndoAction);
 
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             FrameLoop.Step();
             Assert.True(Vector3.Distance(before, _modelView.position) < 1e-4f);
             AssertNoExceptions();

@@ -151,10 +151,10 @@ namespace XR.Tests.Tools
             Assert.Equal("55.678in", Label(ruler));
 
             // Undo takes the ruler away; redo puts it back on the same part.
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             FrameLoop.Step();
             Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
-            UndoManager.Instance.RedoAsync().Wait();
+            Await(UndoManager.Instance.RedoAsync());
             FrameLoop.Step();
             var restored = _measure.GetComponentsInChildren<RulerLine>().Single();
             Assert.Equal(new Vector3(0.5f, 0.5f, -0.5f), restored.AttachmentPointStart.position);
@@ -187,10 +187,10 @@ namespace XR.Tests.Tools
             Assert.Equal(label, Label(ruler));
             Assert.Equal(new Vector3(0.5f, 0.5f, -0.5f), ruler.AttachmentPointStart.position);
 
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             FrameLoop.Step();
             Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
-            UndoManager.Instance.RedoAsync().Wait();
+            Await(UndoManager.Instance.RedoAsync());
             FrameLoop.Step();
             var restored = _measure.GetComponentsInChildren<RulerLine>().Single();
             Assert.Equal(label, Label(restored));
@@ -215,7 +215,7 @@ namespace XR.Tests.Tools
             FrameLoop.Step();
             Assert.Empty(_measure.GetComponentsInChildren<RulerLine>());
 
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             FrameLoop.Step();
             Assert.Equal(new[] { "1019.804mm", "1414.214mm" }, _measure.GetComponentsInChildren<RulerLine>().Select(Label).OrderBy(l => l).ToArray());
             AssertNoExceptions();

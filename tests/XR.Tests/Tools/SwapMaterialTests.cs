@@ -66,9 +66,9 @@ namespace XR.Tests.Tools
             Assert.NotNull(UndoManager.Instance.UndoAction);
 
             // Undo puts the material the part had back.
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             Assert.Same(original, cover.sharedMaterial);
-            UndoManager.Instance.RedoAsync().Wait();
+            Await(UndoManager.Instance.RedoAsync());
             Assert.Equal("Blue", cover.sharedMaterial.name);
 
             // Panel: reset all materials.
@@ -135,11 +135,11 @@ namespace XR.Tests.Tools
             var cover = _model.Part("MESH_Cover").GetComponent<MeshRenderer>();
             Assert.Equal("Paint", cover.sharedMaterial.name);
 
-            UndoManager.Instance.UndoAsync().Wait();
+            Await(UndoManager.Instance.UndoAsync());
             Assert.Equal("Blue", cover.sharedMaterial.name);
             Assert.Equal(Color.blue, cover.sharedMaterial.color);
             Assert.Equal("Steel", _model.Part("MESH_Body").GetComponent<MeshRenderer>().sharedMaterial.name);
-            UndoManager.Instance.RedoAsync().Wait();
+            Await(UndoManager.Instance.RedoAsync());
             Assert.Equal("Paint", cover.sharedMaterial.name);
             AssertNoExceptions();
         }

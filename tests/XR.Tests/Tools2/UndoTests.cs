@@ -159,15 +159,15 @@ namespace XR.Tests.Tools2
         }
 
         [Fact]
-        public async Task UndoAndRedoGoInReverseOrderAndANewActionDropsTheRedos()
+        public void UndoAndRedoGoInReverseOrderAndANewActionDropsTheRedos()
         {
             var log = new List<string>();
             Step a = new Step("a", log), b = new Step("b", log), c = new Step("c", log);
             _undo.Add(a); _undo.Add(b); _undo.Add(c);
 
-            await _undo.UndoAsync();
-            await _undo.UndoAsync();
-            await _undo.RedoAsync();
+            Await(_undo.UndoAsync());
+            Await(_undo.UndoAsync());
+            Await(_undo.RedoAsync());
             Assert.Equal(new[] { "undo c", "undo b", "redo b" }, log);
             Assert.Same(b, _undo.UndoAction);
             Assert.Same(c, _undo.RedoAction);
@@ -180,7 +180,7 @@ namespace XR.Tests.Tools2
             // a paused history keeps its entries but neither undoes nor redoes
             _undo.SetState(false);
             Assert.False(_undo.CanUndo);
-            await _undo.UndoAsync();
+            Await(_undo.UndoAsync());
             Assert.Same(d, _undo.UndoAction);
             Assert.Equal(3, log.Count);
             _undo.SetState(true);
@@ -188,34 +188,34 @@ namespace XR.Tests.Tools2
         }
 
         [Fact]
-        public async Task RollingToAnEntryUndoesOrRedoesEverythingBetweenInOrder()
+        public void RollingToAnEntryUndoesOrRedoesEverythingBetweenInOrder()
         {
             var log = new List<string>();
             var steps = "abcd".Select(n => new Step(n.ToString(), log)).ToArray();
             foreach (var s in steps) _undo.Add(s);
 
             // back: the later entries are undone newest first and the chosen one becomes current
-            await _undo.RollToAction(steps[1]);
+            Await(_undo.RollToAction(steps[1]));
             Assert.Equal(new[] { "undo d", "undo c" }, log);
             Assert.Same(steps[1], _undo.UndoAction);
             Assert.Same(steps[2], _undo.RedoAction);
 
             // forward: the entries up to and including the chosen one are redone oldest first
             log.Clear();
-            await _undo.RollToAction(steps[3]);
+            Await(_undo.RollToAction(steps[3]));
             Assert.Equal(new[] { "redo c", "redo d" }, log);
             Assert.Same(steps[3], _undo.UndoAction);
             Assert.False(_undo.CanRedo);
 
             // an entry that is not in the history changes nothing
             log.Clear();
-            await _undo.RollToAction(new Step("x", log));
+            Await(_undo.RollToAction(new Step("x", log)));
             Assert.Empty(log);
             Assert.Same(steps[3], _undo.UndoAction);
         }
 
         [Fact]
-        public async Task UndoAllResetsTheSceneOnceAndKeepsEveryEntryForRedo()
+        public void UndoAllResetsTheSceneOnceAndKeepsEveryEntryForRedo()
         {
             // in a layout the layout manager owns the reset of undo all
             ExperienceData.Experience = new Experience { Type = "ProductionLayout" };
@@ -225,19 +225,19 @@ namespace XR.Tests.Tools2
             Step a = new Step("a", log), b = new Step("b", log);
             _undo.Add(a); _undo.Add(b);
 
-            await _undo.UndoAllAsync();
+            Await(_undo.UndoAllAsync());
             Assert.Empty(log);
             Assert.Equal(new[] { Vector3.zero }, resets);
             Assert.False(_undo.CanUndo);
             Assert.Same(a, _undo.RedoAction);
 
-            await _undo.RedoAsync();
-            await _undo.RedoAsync();
+            Await(_undo.RedoAsync());
+            Await(_undo.RedoAsync());
             Assert.Equal(new[] { "redo a", "redo b" }, log);
 
             // with nothing to undo, undo all does not reset the scene
-            await _undo.UndoAllAsync();
-            await _undo.UndoAllAsync();
+            Await(_undo.UndoAllAsync());
+            Await(_undo.UndoAllAsync());
             Assert.Equal(2, resets.Count);
         }
 
