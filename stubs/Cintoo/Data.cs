@@ -9,7 +9,6 @@ namespace Cintoo.Data
         public T z;
 
         public Vector3() { }
-        public Vector3(T x, T y, T z) { this.x = x; this.y = y; this.z = z; }
     }
 
     public class Color<T>
@@ -19,7 +18,6 @@ namespace Cintoo.Data
         public T blue;
 
         public Color() { }
-        public Color(T red, T green, T blue) { this.red = red; this.green = green; this.blue = blue; }
     }
 
     /// <summary>A value that may be absent.</summary>
@@ -27,8 +25,6 @@ namespace Cintoo.Data
     {
         public bool hasValue;
         public T value;
-
-        public Optional(T value) { hasValue = true; this.value = value; }
     }
 
     /// <summary>One vertex of a mesh part; normal, color and intensity are null where the source has none.</summary>

@@ -19,8 +19,6 @@ namespace Cintoo.Network
         }
 
         public string Url { get; }
-        /// <summary>The session signs in through the Cintoo cloud, which this machine can't reach.</summary>
-        public bool IsSignedIn => false;
         public bool IsReleased { get; private set; }
 
         /// <summary>Frees the SDK's native session; the session can't be used afterwards.</summary>

@@ -46,14 +46,6 @@ namespace Unity.Collections
         ushort utf8LengthInBytes;
         fixed byte bytes[30];
 
-        public FixedString32Bytes(string source)
-        {
-            utf8LengthInBytes = 0;
-            fixed (byte* b = bytes) FixedStringUtf8.Copy(source, b, ref utf8LengthInBytes, UTF8MaxLengthInBytes, nameof(FixedString32Bytes));
-        }
-
-        public static implicit operator FixedString32Bytes(string b) => new FixedString32Bytes(b);
-
         public int Length
         {
             readonly get => utf8LengthInBytes;
@@ -70,7 +62,6 @@ namespace Unity.Collections
             set { if (value != UTF8MaxLengthInBytes) throw new ArgumentOutOfRangeException(nameof(value), $"{nameof(FixedString32Bytes)} has a fixed capacity of {UTF8MaxLengthInBytes}"); }
         }
         public readonly bool IsEmpty => utf8LengthInBytes == 0;
-        public readonly string Value => ToString();
 
         public byte this[int index]
         {
@@ -158,7 +149,6 @@ namespace Unity.Collections
             set { if (value != UTF8MaxLengthInBytes) throw new ArgumentOutOfRangeException(nameof(value), $"{nameof(FixedString64Bytes)} has a fixed capacity of {UTF8MaxLengthInBytes}"); }
         }
         public readonly bool IsEmpty => utf8LengthInBytes == 0;
-        public readonly string Value => ToString();
 
         public byte this[int index]
         {
@@ -228,8 +218,6 @@ namespace Unity.Collections
             fixed (byte* b = bytes) FixedStringUtf8.Copy(source, b, ref utf8LengthInBytes, UTF8MaxLengthInBytes, nameof(FixedString128Bytes));
         }
 
-        public static implicit operator FixedString128Bytes(string b) => new FixedString128Bytes(b);
-
         public int Length
         {
             readonly get => utf8LengthInBytes;
@@ -246,7 +234,6 @@ namespace Unity.Collections
             set { if (value != UTF8MaxLengthInBytes) throw new ArgumentOutOfRangeException(nameof(value), $"{nameof(FixedString128Bytes)} has a fixed capacity of {UTF8MaxLengthInBytes}"); }
         }
         public readonly bool IsEmpty => utf8LengthInBytes == 0;
-        public readonly string Value => ToString();
 
         public byte this[int index]
         {
@@ -310,14 +297,6 @@ namespace Unity.Collections
         ushort utf8LengthInBytes;
         fixed byte bytes[510];
 
-        public FixedString512Bytes(string source)
-        {
-            utf8LengthInBytes = 0;
-            fixed (byte* b = bytes) FixedStringUtf8.Copy(source, b, ref utf8LengthInBytes, UTF8MaxLengthInBytes, nameof(FixedString512Bytes));
-        }
-
-        public static implicit operator FixedString512Bytes(string b) => new FixedString512Bytes(b);
-
         public int Length
         {
             readonly get => utf8LengthInBytes;
@@ -334,7 +313,6 @@ namespace Unity.Collections
             set { if (value != UTF8MaxLengthInBytes) throw new ArgumentOutOfRangeException(nameof(value), $"{nameof(FixedString512Bytes)} has a fixed capacity of {UTF8MaxLengthInBytes}"); }
         }
         public readonly bool IsEmpty => utf8LengthInBytes == 0;
-        public readonly string Value => ToString();
 
         public byte this[int index]
         {
@@ -398,14 +376,6 @@ namespace Unity.Collections
         ushort utf8LengthInBytes;
         fixed byte bytes[4094];
 
-        public FixedString4096Bytes(string source)
-        {
-            utf8LengthInBytes = 0;
-            fixed (byte* b = bytes) FixedStringUtf8.Copy(source, b, ref utf8LengthInBytes, UTF8MaxLengthInBytes, nameof(FixedString4096Bytes));
-        }
-
-        public static implicit operator FixedString4096Bytes(string b) => new FixedString4096Bytes(b);
-
         public int Length
         {
             readonly get => utf8LengthInBytes;
@@ -422,7 +392,6 @@ namespace Unity.Collections
             set { if (value != UTF8MaxLengthInBytes) throw new ArgumentOutOfRangeException(nameof(value), $"{nameof(FixedString4096Bytes)} has a fixed capacity of {UTF8MaxLengthInBytes}"); }
         }
         public readonly bool IsEmpty => utf8LengthInBytes == 0;
-        public readonly string Value => ToString();
 
         public byte this[int index]
         {

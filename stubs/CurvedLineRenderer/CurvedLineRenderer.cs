@@ -10,10 +10,6 @@ public class CurvedLineRenderer : MonoBehaviour
 {
     public float lineSegmentSize = 0.15f;
     public float lineWidth = 0.1f;
-    [Header("Gizmos")]
-    public bool showGizmos = true;
-    public float gizmoSize = 0.1f;
-    public Color gizmoColor = new Color(1f, 0f, 0f, 0.5f);
 
     Vector3[] linePositions = new Vector3[0];
     Vector3[] linePositionsOld = new Vector3[0];

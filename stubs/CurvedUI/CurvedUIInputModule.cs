@@ -9,10 +9,7 @@ public class CurvedUIInputModule : BaseInputModule
 {
     public enum CUIControlMethod { MOUSE = 0, GAZE = 1, WORLD_MOUSE = 2, CUSTOM_RAY = 3, VIVE = 4, OCULUS_TOUCH = 5, STEAMVR_LEGACY = 6, UNITY_XR = 7, STEAMVR_2 = 8 }
 
-    [SerializeField] CUIControlMethod controlMethod = CUIControlMethod.UNITY_XR;
     PointerEventData m_PointerData;
-
-    public CUIControlMethod ControlMethod { get => controlMethod; set => controlMethod = value; }
 
     public override bool IsPointerOverGameObject(int pointerId) => m_PointerData != null && m_PointerData.pointerEnter != null;
 

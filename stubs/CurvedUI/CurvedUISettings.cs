@@ -13,18 +13,14 @@ namespace CurvedUI
 
         [SerializeField] CurvedUIShape shape = CurvedUIShape.CYLINDER;
         [SerializeField] int angle = 90;
-        [SerializeField] int vertAngle = 90;
         [SerializeField] float quality = 1f;
         [SerializeField] bool interactable = true;
         [SerializeField] bool blocksRaycasts = true;
-        [SerializeField] bool raycastMyLayerOnly = true;
 
         public CurvedUIShape Shape { get => shape; set { if (shape == value) return; shape = value; SettingsChanged(); } }
         public int Angle { get => angle; set { if (angle == value) return; angle = value; SettingsChanged(); } }
-        public int VerticalAngle { get => vertAngle; set { if (vertAngle == value) return; vertAngle = value; SettingsChanged(); } }
         public float Quality { get => quality; set { if (quality == value) return; quality = Mathf.Clamp(value, 0.1f, 3f); SettingsChanged(); } }
         public bool Interactable { get => interactable; set => interactable = value; }
-        public bool RaycastMyLayerOnly { get => raycastMyLayerOnly; set => raycastMyLayerOnly = value; }
 
         /// <summary>Whether the canvas takes raycasts: its raycaster finds nothing and its collider is off when it does not.</summary>
         public bool BlocksRaycasts

@@ -64,8 +64,6 @@ namespace Dissonance
             }
         }
 
-        public ReadOnlyCollection<VoicePlayerState> Players => m_Players.AsReadOnly();
-
         /// <summary>The capture component in use once started (one on this GameObject, else a BasicMicrophoneCapture added to it).</summary>
         public IMicrophoneCapture MicrophoneCapture { get; private set; }
 

@@ -47,21 +47,7 @@ public class ColorPicker : MonoBehaviour
     /// <summary>Whether the colour differs from the one last assigned as the initial colour.</summary>
     public bool ColorChanged => _color != _initialColor;
 
-    public float H { get => _hue; set { _hue = Mathf.Clamp01(value); HSVChanged(); SendChangedEvent(); } }
-    public float S { get => _saturation; set { _saturation = Mathf.Clamp01(value); HSVChanged(); SendChangedEvent(); } }
-    public float V { get => _brightness; set { _brightness = Mathf.Clamp01(value); HSVChanged(); SendChangedEvent(); } }
-    public float R { get => _color.r; set { _color.r = Mathf.Clamp01(value); RGBChanged(); SendChangedEvent(); } }
-    public float G { get => _color.g; set { _color.g = Mathf.Clamp01(value); RGBChanged(); SendChangedEvent(); } }
-    public float B { get => _color.b; set { _color.b = Mathf.Clamp01(value); RGBChanged(); SendChangedEvent(); } }
-    public float A { get => _color.a; set { _color.a = Mathf.Clamp01(value); SendChangedEvent(); } }
-
     void RGBChanged() => Color.RGBToHSV(_color, out _hue, out _saturation, out _brightness);
-
-    void HSVChanged()
-    {
-        Color rgb = Color.HSVToRGB(_hue, _saturation, _brightness, false);
-        _color = new Color(rgb.r, rgb.g, rgb.b, _color.a);
-    }
 
     void SendChangedEvent()
     {

@@ -114,8 +114,6 @@ namespace UnityEngine.InputSystem
                 $"Cannot read value of type '{typeof(TValue).Name}' from action '{name}' (its value is of type '{m_Value.GetType().Name}')");
         }
 
-        public object ReadValueAsObject() => m_Value;
-
         // ---- the stand-in's entry (not Unity API): drives the action as a device would ----
 
         /// <summary>Starts the action with a value (e.g. a trigger beginning to move). Returns false if the action is disabled.</summary>
@@ -190,17 +188,6 @@ namespace UnityEngine.InputSystem
             public InputAction action { get; }
             public InputActionPhase phase { get; }
             public InputControl control { get; }
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-
-            public TValue ReadValue<TValue>() where TValue : struct
-            {
-                if (m_Value == null) return default;
-                if (m_Value is TValue value) return value;
-                throw new InvalidOperationException($"Cannot read value of type '{typeof(TValue).Name}' from action '{action?.name}'");
-            }
-            public object ReadValueAsObject() => m_Value;
         }
     }
 

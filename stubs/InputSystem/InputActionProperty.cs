@@ -18,13 +18,6 @@ namespace UnityEngine.InputSystem
             m_Reference = null;
         }
 
-        public InputActionProperty(InputActionReference reference)
-        {
-            m_UseReference = true;
-            m_Action = null;
-            m_Reference = reference;
-        }
-
         /// <summary>The referenced action when the property uses a reference, else the action it holds.</summary>
         public InputAction action => m_UseReference ? (m_Reference != null ? m_Reference.action : null) : m_Action;
         public InputActionReference reference => m_UseReference ? m_Reference : null;

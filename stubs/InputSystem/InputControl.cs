@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         public string name { get; internal set; }
-        public string displayName => name;
         public InputDevice device { get; internal set; }
         public InputControl parent { get; internal set; }
 
@@ -29,8 +28,6 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue() => m_Value;
         public override object ReadValueAsObject() => m_Value;
-
-        internal void WriteValue(TValue value) => m_Value = value;
         internal override void WriteValueFromObject(object value)
         {
             if (!(value is TValue typed))

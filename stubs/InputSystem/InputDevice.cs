@@ -1,6 +1,6 @@
 // Stand-in for the Input System's devices: UnityEngine.InputSystem.InputDevice, TrackedDevice, InputSystem
 // (devices, AddDevice, RemoveDevice, SetDeviceUsage, onDeviceChange), InputDeviceChange, and
-// UnityEngine.InputSystem.XR (XRController, XRControllerWithRumble, XRHMD). No hardware is connected:
+// UnityEngine.InputSystem.XR (XRController, XRControllerWithRumble). No hardware is connected:
 // InputSystem.devices is empty until a caller adds a device with AddDevice, as Unity's own input tests do.
 using System;
 using System.Collections.Generic;
@@ -115,7 +115,6 @@ namespace UnityEngine.InputSystem
 
 namespace UnityEngine.InputSystem.XR
 {
-    public class XRHMD : TrackedDevice { }
 
     public class XRController : TrackedDevice { }
 

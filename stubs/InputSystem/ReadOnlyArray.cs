@@ -23,8 +23,6 @@ namespace UnityEngine.InputSystem.Utilities
             }
         }
 
-        public TValue[] ToArray() => m_Array == null ? new TValue[0] : (TValue[])m_Array.Clone();
-
         public IEnumerator<TValue> GetEnumerator()
         {
             for (int i = 0; i < Count; i++) yield return m_Array[i];

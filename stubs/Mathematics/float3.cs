@@ -20,13 +20,10 @@ namespace Unity.Mathematics
             this.z = z;
         }
 
-        public float3(float v) : this(v, v, v) { }
-
         public static readonly float3 zero = default;
 
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator float3(float v) => new float3(v);
 
         public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -45,16 +42,13 @@ namespace Unity.Mathematics
     public static class math
     {
         public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float3 cross(float3 a, float3 b) => new float3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float length(float3 v) => (float)Math.Sqrt(dot(v, v));
         public static float distance(float3 a, float3 b) => length(b - a);
-        public static float3 normalize(float3 v) => v / length(v);
         /// <summary>The normalized vector, or defaultValue when v is too short to normalize.</summary>
         public static float3 normalizesafe(float3 v, float3 defaultValue = default)
         {
             float lengthSquared = dot(v, v);
             return lengthSquared > 1.17549435e-38f ? v / (float)Math.Sqrt(lengthSquared) : defaultValue;
         }
-        public static float3 lerp(float3 a, float3 b, float t) => a + (b - a) * t;
     }
 }

@@ -26,17 +26,12 @@ namespace Meta.XR.Telemetry
         public TelemetryProductType productType { get; set; }
         /// <summary>Essential events are sent even when optional telemetry is not consented to.</summary>
         public bool isEssential { get; set; }
-        public IReadOnlyDictionary<string, string> fields => m_Fields;
 
         public UnifiedEventData SetMetadata(string key, string value)
         {
             m_Fields[key] = value ?? "";
             return this;
         }
-
-        public UnifiedEventData SetMetadata(string key, bool value) => SetMetadata(key, value ? "true" : "false");
-        public UnifiedEventData SetMetadata(string key, long value) => SetMetadata(key, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        public UnifiedEventData SetMetadata(string key, double value) => SetMetadata(key, value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
 
         public void Send()
         {

@@ -101,27 +101,15 @@ namespace Unity.Netcode
         readonly TReaderWriter m_Implementation;
 
         internal BufferSerializer(TReaderWriter implementation) { m_Implementation = implementation; }
-
-        public bool IsReader => m_Implementation.IsReader;
         public bool IsWriter => m_Implementation.IsWriter;
         public FastBufferReader GetFastBufferReader() => m_Implementation.GetFastBufferReader();
         public FastBufferWriter GetFastBufferWriter() => m_Implementation.GetFastBufferWriter();
 
         public void SerializeValue(ref string s, bool oneByteChars = false) => m_Implementation.SerializeValue(ref s, oneByteChars);
-        public void SerializeValue(ref byte value) => m_Implementation.SerializeValue(ref value);
-        public void SerializeValue(ref Vector2 value) => m_Implementation.SerializeValue(ref value);
         public void SerializeValue(ref Vector3 value) => m_Implementation.SerializeValue(ref value);
-        public void SerializeValue(ref Vector4 value) => m_Implementation.SerializeValue(ref value);
-        public void SerializeValue(ref Quaternion value) => m_Implementation.SerializeValue(ref value);
         public void SerializeValue(ref Color value) => m_Implementation.SerializeValue(ref value);
-        public void SerializeValue(ref Color32 value) => m_Implementation.SerializeValue(ref value);
-        public void SerializeValue(ref Vector3[] value) => m_Implementation.SerializeValue(ref value);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IEquatable<T> => m_Implementation.SerializeValue(ref value, unused);
-        public void SerializeValue<T>(ref T[] value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IEquatable<T> => m_Implementation.SerializeValue(ref value, unused);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum => m_Implementation.SerializeValue(ref value, unused);
-        public void SerializeValue<T>(ref T value, FastBufferWriter.ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy => m_Implementation.SerializeValue(ref value, unused);
-        public void SerializeValue<T>(ref T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new() => m_Implementation.SerializeValue(ref value, unused);
-        public void SerializeValue<T>(ref T[] value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new() => m_Implementation.SerializeValue(ref value, unused);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForFixedStrings unused = default) where T : unmanaged, INativeList<byte>, IUTF8Bytes => m_Implementation.SerializeValue(ref value, unused);
     }
 }

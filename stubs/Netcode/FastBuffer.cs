@@ -18,7 +18,6 @@ namespace Unity.Netcode
         public struct ForStructs { }
         public struct ForNetworkSerializable { }
         public struct ForFixedStrings { }
-        public struct ForGeneral { }
 
         internal sealed class Handle
         {
@@ -41,32 +40,11 @@ namespace Unity.Netcode
                 Allocator = allocator,
             };
         }
-
-        public bool IsInitialized => m_Handle != null;
-        public int Position => H.Position;
         public int Length => Math.Max(H.Length, H.Position);
-        public int Capacity => H.Buffer.Length;
-        public int MaxCapacity => H.MaxCapacity;
 
         Handle H => m_Handle ?? throw new InvalidOperationException("The FastBufferWriter has not been created (use new FastBufferWriter(size, allocator)).");
 
         public void Dispose() => m_Handle = null;
-
-        public void Seek(int where)
-        {
-            if (where < 0 || where > Length) throw new ArgumentOutOfRangeException(nameof(where));
-            H.Length = Length;
-            H.Position = where;
-        }
-
-        public void Truncate(int where = -1)
-        {
-            if (where == -1) where = Position;
-            H.Length = Math.Min(Length, where);
-            H.Position = Math.Min(H.Position, H.Length);
-        }
-
-        public bool TryBeginWrite(int bytes) => Position + bytes <= MaxCapacity;
 
         public byte[] ToArray()
         {
@@ -96,8 +74,6 @@ namespace Unity.Netcode
             h.Position += bytes.Length;
             if (h.Position > h.Length) h.Length = h.Position;
         }
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
-            => WriteBytesSafe(new ReadOnlySpan<byte>(value, offset, size < 0 ? value.Length - offset : size));
         public void WriteByteSafe(byte value) => WriteBytesSafe(new ReadOnlySpan<byte>(ref value));
 
         internal void WriteUnmanagedSafe<T>(in T value) where T : unmanaged
@@ -118,18 +94,13 @@ namespace Unity.Netcode
             else
                 WriteBytesSafe(MemoryMarshal.AsBytes(s.AsSpan()));
         }
-
-        public void WriteValueSafe(in byte value) => WriteByteSafe(value);
         public void WriteValueSafe(in Vector2 value) => WriteUnmanagedSafe(value);
         public void WriteValueSafe(in Vector3 value) => WriteUnmanagedSafe(value);
         public void WriteValueSafe(in Vector4 value) => WriteUnmanagedSafe(value);
         public void WriteValueSafe(in Quaternion value) => WriteUnmanagedSafe(value);
         public void WriteValueSafe(in Color value) => WriteUnmanagedSafe(value);
         public void WriteValueSafe(in Color32 value) => WriteUnmanagedSafe(value);
-        public void WriteValueSafe(Vector2[] value) => WriteUnmanagedArraySafe(value);
         public void WriteValueSafe(Vector3[] value) => WriteUnmanagedArraySafe(value);
-        public void WriteValueSafe(Quaternion[] value) => WriteUnmanagedArraySafe(value);
-        public void WriteValueSafe(Color[] value) => WriteUnmanagedArraySafe(value);
 
         public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IEquatable<T>
             => WriteUnmanagedSafe(value);
@@ -137,12 +108,8 @@ namespace Unity.Netcode
             => WriteUnmanagedArraySafe(value);
         public void WriteValueSafe<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum
             => WriteUnmanagedSafe(value);
-        public void WriteValueSafe<T>(T[] value, ForEnums unused = default) where T : unmanaged, Enum
-            => WriteUnmanagedArraySafe(value);
         public void WriteValueSafe<T>(in T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy
             => WriteUnmanagedSafe(value);
-        public void WriteValueSafe<T>(in T value, ForNetworkSerializable unused = default) where T : INetworkSerializable
-            => WriteNetworkSerializable(value);
         public void WriteValueSafe<T>(T[] value, ForNetworkSerializable unused = default) where T : INetworkSerializable
         {
             WriteUnmanagedSafe(value == null ? -1 : value.Length);
@@ -186,28 +153,9 @@ namespace Unity.Netcode
         public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
             : this(writer.ToArray(), copyAllocator, length, offset) { }
 
-        public bool IsInitialized => m_Handle != null;
-        public int Position => H.Position;
-        public int Length => H.Length;
-
         Handle H => m_Handle ?? throw new InvalidOperationException("The FastBufferReader has not been created.");
 
         public void Dispose() => m_Handle = null;
-
-        public void Seek(int where)
-        {
-            if (where < 0 || where > Length) throw new ArgumentOutOfRangeException(nameof(where));
-            H.Position = where;
-        }
-
-        public bool TryBeginRead(int bytes) => Position + bytes <= Length;
-
-        public byte[] ToArray()
-        {
-            var copy = new byte[Length];
-            Array.Copy(H.Buffer, copy, copy.Length);
-            return copy;
-        }
 
         ReadOnlySpan<byte> Take(int bytes)
         {
@@ -218,8 +166,6 @@ namespace Unity.Netcode
             h.Position += bytes;
             return span;
         }
-
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0) => Take(size).CopyTo(value.AsSpan(offset));
         public void ReadByteSafe(out byte value) => value = Take(1)[0];
 
         internal void ReadUnmanagedSafe<T>(out T value) where T : unmanaged
@@ -248,18 +194,13 @@ namespace Unity.Netcode
                 s = new string(MemoryMarshal.Cast<byte, char>(Take((int)length * sizeof(char))));
             }
         }
-
-        public void ReadValueSafe(out byte value) => ReadByteSafe(out value);
         public void ReadValueSafe(out Vector2 value) => ReadUnmanagedSafe(out value);
         public void ReadValueSafe(out Vector3 value) => ReadUnmanagedSafe(out value);
         public void ReadValueSafe(out Vector4 value) => ReadUnmanagedSafe(out value);
         public void ReadValueSafe(out Quaternion value) => ReadUnmanagedSafe(out value);
         public void ReadValueSafe(out Color value) => ReadUnmanagedSafe(out value);
         public void ReadValueSafe(out Color32 value) => ReadUnmanagedSafe(out value);
-        public void ReadValueSafe(out Vector2[] value) => ReadUnmanagedArraySafe(out value);
         public void ReadValueSafe(out Vector3[] value) => ReadUnmanagedArraySafe(out value);
-        public void ReadValueSafe(out Quaternion[] value) => ReadUnmanagedArraySafe(out value);
-        public void ReadValueSafe(out Color[] value) => ReadUnmanagedArraySafe(out value);
 
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IEquatable<T>
             => ReadUnmanagedSafe(out value);
@@ -267,12 +208,8 @@ namespace Unity.Netcode
             => ReadUnmanagedArraySafe(out value);
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum
             => ReadUnmanagedSafe(out value);
-        public void ReadValueSafe<T>(out T[] value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum
-            => ReadUnmanagedArraySafe(out value);
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy
             => ReadUnmanagedSafe(out value);
-        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-            => ReadNetworkSerializable(out value);
         public void ReadValueSafe<T>(out T[] value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
         {
             ReadUnmanagedSafe(out int count);

@@ -23,7 +23,6 @@ namespace Unity.Netcode
                 return m_NetworkObject;
             }
         }
-        public bool HasNetworkObject => NetworkObject != null;
 
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
 
@@ -32,8 +31,6 @@ namespace Unity.Netcode
         public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
-        public bool IsOwnedByServer => NetworkObject != null && NetworkObject.IsOwnedByServer;
-        public bool IsLocalPlayer => NetworkObject != null && NetworkObject.IsLocalPlayer;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
         public ushort NetworkBehaviourId { get; internal set; }

@@ -17,15 +17,11 @@ namespace Unity.Netcode
     [Serializable]
     public class NetworkConfig
     {
-        public ushort ProtocolVersion;
         public NetworkTransport NetworkTransport;
         public GameObject PlayerPrefab;
         public bool ConnectionApproval;
         /// <summary>The payload a client sends with its connection request.</summary>
         public byte[] ConnectionData = Array.Empty<byte>();
-        public uint TickRate = 30;
-        public int ClientConnectionBufferTimeout = 10;
-        public bool EnableSceneManagement = true;
     }
 
     public struct ConnectionApprovalRequest
@@ -38,7 +34,6 @@ namespace Unity.Netcode
     {
         public bool Approved;
         public bool CreatePlayerObject;
-        public uint? PlayerPrefabHash;
         public Vector3? Position;
         public Quaternion? Rotation;
         public bool Pending;
@@ -60,7 +55,6 @@ namespace Unity.Netcode
         ulong m_NextClientId = 1;
         NetworkSpawnManager m_OwnSpawnManager;
         NetworkSpawnManager m_SpawnManager;
-        NetworkSceneManager m_SceneManager;
 
         // client side
         bool m_Connecting;
@@ -85,7 +79,6 @@ namespace Unity.Netcode
             private set => m_SpawnManager = value;
         }
         NetworkSpawnManager OwnSpawnManager => m_OwnSpawnManager ??= new NetworkSpawnManager(this);
-        public NetworkSceneManager SceneManager => m_SceneManager ??= new NetworkSceneManager(this);
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
@@ -121,15 +114,6 @@ namespace Unity.Netcode
             {
                 if (IsServer) return m_ConnectedClients.Keys.ToList();
                 return m_Server != null ? m_Server.m_ConnectedClients.Keys.ToList() : new List<ulong>();
-            }
-        }
-        public NetworkClient LocalClient
-        {
-            get
-            {
-                if (IsServer) { m_ConnectedClients.TryGetValue(LocalClientId, out var own); return own; }
-                if (m_Server != null && m_Server.m_ConnectedClients.TryGetValue(LocalClientId, out var client)) return client;
-                return null;
             }
         }
 
@@ -322,21 +306,6 @@ namespace Unity.Netcode
                 OnClientDisconnectCallback?.Invoke(LocalClientId);
                 ShutdownInternal();
             }
-        }
-
-        // ---------------- disconnecting ----------------
-
-        public void DisconnectClient(ulong clientId) => DisconnectClient(clientId, string.Empty);
-
-        public void DisconnectClient(ulong clientId, string reason)
-        {
-            if (!IsServer) throw new NotServerException("Only server can disconnect remote clients. Please use `Shutdown()` instead.");
-            if (clientId == ServerClientId) throw new InvalidOperationException("The host's own client can't be disconnected: use Shutdown() instead.");
-            if (!m_InProcessClients.TryGetValue(clientId, out var client)) return;
-            client.DisconnectReason = reason ?? string.Empty;
-            RemoveClient(clientId);
-            client.OnClientDisconnectCallback?.Invoke(clientId);
-            client.ShutdownInternal();
         }
 
         void RemoveClient(ulong clientId)

@@ -25,8 +25,6 @@ namespace Unity.Netcode
         public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
 
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
-        public bool IsOwnedByServer => OwnerClientId == NetworkManager.ServerClientId;
-        public bool IsLocalPlayer => IsPlayerObject && IsOwner;
 
         /// <summary>The NetworkBehaviours on this object and its children that belong to it.</summary>
         public List<NetworkBehaviour> ChildNetworkBehaviours
@@ -47,7 +45,6 @@ namespace Unity.Netcode
         }
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false, destroyWithScene);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true, destroyWithScene);
 
         void SpawnInternal(ulong ownerClientId, bool playerObject, bool destroyWithScene)
@@ -82,32 +79,6 @@ namespace Unity.Netcode
             foreach (var behaviour in ChildNetworkBehaviours)
                 if (behaviour != null) behaviour.InternalOnNetworkDespawn();
         }
-
-        /// <summary>Despawns the object on the server; destroys it too unless destroy is false.</summary>
-        public void Despawn(bool destroy = true)
-        {
-            if (!IsSpawned)
-            {
-                Debug.LogError("Object is not spawned!");
-                return;
-            }
-            var manager = NetworkManager;
-            if (!manager.IsServer)
-                throw new NotServerException($"Only server can despawn {nameof(NetworkObject)}s");
-            manager.SpawnManager.Despawn(this, destroy);
-        }
-
-        public void ChangeOwnership(ulong newOwnerClientId)
-        {
-            var manager = NetworkManager;
-            if (!manager.IsServer)
-                throw new NotServerException("Only the server can change ownership");
-            if (!IsSpawned)
-                throw new SpawnStateException("Object is not spawned");
-            manager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
-        }
-
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
 
         internal void OwnerChanged(ulong previousOwner, ulong newOwner, NetworkManager manager)
         {

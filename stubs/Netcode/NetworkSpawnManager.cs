@@ -19,7 +19,6 @@ namespace Unity.Netcode
 
         public ulong ClientId { get; }
         public NetworkObject PlayerObject { get; internal set; }
-        public List<NetworkObject> OwnedObjects => m_SpawnManager.SpawnedObjectsList.Where(o => o.OwnerClientId == ClientId).ToList();
     }
 
     public class NetworkSpawnManager
@@ -33,7 +32,6 @@ namespace Unity.Netcode
 
         internal NetworkSpawnManager(NetworkManager networkManager)
         {
-            m_NetworkManager = networkManager;
             SpawnedObjects = new Dictionary<ulong, NetworkObject>();
             SpawnedObjectsList = new HashSet<NetworkObject>();
         }
@@ -41,15 +39,12 @@ namespace Unity.Netcode
         /// <summary>A client in this process sees the objects of the server it is connected to.</summary>
         internal NetworkSpawnManager(NetworkManager networkManager, NetworkSpawnManager serverView)
         {
-            m_NetworkManager = networkManager;
             SpawnedObjects = serverView.SpawnedObjects;
             SpawnedObjectsList = serverView.SpawnedObjectsList;
         }
 
         public NetworkObject GetPlayerNetworkObject(ulong clientId)
             => SpawnedObjectsList.FirstOrDefault(o => o.IsPlayerObject && o.OwnerClientId == clientId);
-
-        public NetworkObject GetLocalPlayerObject() => GetPlayerNetworkObject(m_NetworkManager.LocalClientId);
 
         internal void Spawn(NetworkObject networkObject, NetworkManager manager, ulong ownerClientId, bool playerObject, bool destroyWithScene)
         {
@@ -97,21 +92,7 @@ namespace Unity.Netcode
         }
     }
 
-    public enum SceneEventProgressStatus { None, Started, SceneNotLoaded, SceneEventInProgress, InvalidSceneName, ServerOnlyAction, InternalNetcodeError, SceneFailedVerification }
-
     public class NetworkSceneManager
     {
-        readonly NetworkManager m_NetworkManager;
-
-        internal NetworkSceneManager(NetworkManager networkManager) { m_NetworkManager = networkManager; }
-
-        /// <summary>The server loads a scene for the whole session.</summary>
-        public SceneEventProgressStatus LoadScene(string sceneName, LoadSceneMode loadSceneMode)
-        {
-            if (!m_NetworkManager.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
-            if (string.IsNullOrEmpty(sceneName)) return SceneEventProgressStatus.InvalidSceneName;
-            SceneManager.LoadScene(sceneName, loadSceneMode);
-            return SceneEventProgressStatus.Started;
-        }
     }
 }

@@ -29,20 +29,12 @@ namespace Unity.Netcode
         public NetworkVariableWritePermission WritePerm { get; }
         public string Name { get; internal set; }
 
-        public NetworkBehaviour GetBehaviour() => m_NetworkBehaviour;
-
         /// <summary>Binds the variable to the behaviour that holds it (done when the object spawns).</summary>
         public void Initialize(NetworkBehaviour networkBehaviour) => m_NetworkBehaviour = networkBehaviour;
 
         public virtual void SetDirty(bool isDirty) => m_IsDirty = isDirty;
         public virtual bool IsDirty() => m_IsDirty;
         public virtual void ResetDirty() => m_IsDirty = false;
-
-        public bool CanClientRead(ulong clientId)
-        {
-            if (ReadPerm == NetworkVariableReadPermission.Everyone || m_NetworkBehaviour == null) return true;
-            return clientId == NetworkManager.ServerClientId || clientId == m_NetworkBehaviour.OwnerClientId;
-        }
 
         public bool CanClientWrite(ulong clientId)
         {
@@ -164,38 +156,11 @@ namespace Unity.Netcode
             }
         }
 
-        public List<T>.Enumerator GetEnumerator() => m_List.GetEnumerator();
-
         public void Add(T item)
         {
             CheckWrite();
             m_List.Add(item);
             Raise(NetworkListEvent<T>.EventType.Add, item, m_List.Count - 1);
-        }
-
-        public void Insert(int index, T item)
-        {
-            CheckWrite();
-            m_List.Insert(index, item);
-            Raise(NetworkListEvent<T>.EventType.Insert, item, index);
-        }
-
-        public bool Remove(T item)
-        {
-            CheckWrite();
-            int index = m_List.IndexOf(item);
-            if (index < 0) return false;
-            m_List.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.Remove, item, index);
-            return true;
-        }
-
-        public void RemoveAt(int index)
-        {
-            CheckWrite();
-            T item = m_List[index];
-            m_List.RemoveAt(index);
-            Raise(NetworkListEvent<T>.EventType.RemoveAt, item, index);
         }
 
         public void Clear()
@@ -204,9 +169,6 @@ namespace Unity.Netcode
             m_List.Clear();
             Raise(NetworkListEvent<T>.EventType.Clear, default, 0);
         }
-
-        public bool Contains(T item) => m_List.Contains(item);
-        public int IndexOf(T item) => m_List.IndexOf(item);
 
         void Raise(NetworkListEvent<T>.EventType type, T value, int index, T previous = default)
         {

@@ -126,7 +126,6 @@ namespace Unity.Netcode
 
         public static void Write(FastBufferWriter writer, ref T value) => Serializer.Write(writer, ref value);
         public static void Read(FastBufferReader reader, ref T value) => Serializer.Read(reader, ref value);
-        public static void Duplicate(in T value, ref T duplicatedValue) => Serializer.Duplicate(value, ref duplicatedValue);
 
         static INetworkVariableSerializer<T> DefaultSerializer()
         {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 
 namespace Unity.Netcode
 {
-    public enum RpcDelivery { Reliable = 0, Unreliable = 1 }
 
     public enum SendTo
     {
@@ -26,10 +25,6 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
-        public bool RequireOwnership;
-        public bool DeferLocal;
-        public bool AllowTargetOverride;
 
         public SendTo Target { get; }
 
@@ -39,7 +34,6 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : RpcAttribute
     {
-        public new bool RequireOwnership = true;
         public ServerRpcAttribute() : base(SendTo.Server) { }
     }
 
@@ -75,47 +69,11 @@ namespace Unity.Netcode
     public struct RpcSendParams
     {
         public BaseRpcTarget Target;
-
-        public static implicit operator RpcSendParams(BaseRpcTarget target) => new RpcSendParams { Target = target };
-    }
-
-    public struct RpcReceiveParams
-    {
-        public ulong SenderClientId;
     }
 
     public struct RpcParams
     {
         public RpcSendParams Send;
-        public RpcReceiveParams Receive;
-
-        public static implicit operator RpcParams(RpcSendParams send) => new RpcParams { Send = send };
         public static implicit operator RpcParams(BaseRpcTarget target) => new RpcParams { Send = new RpcSendParams { Target = target } };
-    }
-
-    public struct ServerRpcSendParams { }
-
-    public struct ServerRpcReceiveParams
-    {
-        public ulong SenderClientId;
-    }
-
-    public struct ServerRpcParams
-    {
-        public ServerRpcSendParams Send;
-        public ServerRpcReceiveParams Receive;
-    }
-
-    public struct ClientRpcSendParams
-    {
-        public IReadOnlyList<ulong> TargetClientIds;
-    }
-
-    public struct ClientRpcReceiveParams { }
-
-    public struct ClientRpcParams
-    {
-        public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 }

@@ -17,7 +17,6 @@ namespace Paroxe.PdfRenderer
         public event PDFViewerEventHandler OnDocumentLoadFailed;
 
         public string FilePath { get => m_FilePath; set => m_FilePath = value ?? ""; }
-        public bool LoadOnEnable { get => m_LoadOnEnable; set => m_LoadOnEnable = value; }
         public bool IsLoaded => false;
         public string LastLoadError { get; private set; } = "";
 

@@ -67,13 +67,6 @@ namespace UnityEngine.Splines
         /// <summary>Number of Bezier curves: one between each pair of neighbouring knots (and last to first when closed).</summary>
         public int CurveCount => m_Closed ? m_Knots.Count : Math.Max(0, m_Knots.Count - 1);
 
-        public void Add(BezierKnot knot, TangentMode mode = TangentMode.Broken)
-        {
-            m_Knots.Add(knot);
-            m_TangentModes.Add(mode);
-            Changed();
-        }
-
         public void AddRange(IEnumerable<float3> positions, TangentMode mode = TangentMode.AutoSmooth)
         {
             foreach (var position in positions)

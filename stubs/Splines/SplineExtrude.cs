@@ -23,12 +23,10 @@ namespace UnityEngine.Splines
         float m_LastRebuildTime = float.NegativeInfinity;
 
         public SplineContainer Container { get => m_Container; set => m_Container = value; }
-        public bool RebuildOnSplineChange { get => m_RebuildOnSplineChange; set => m_RebuildOnSplineChange = value; }
         /// <summary>Most automatic rebuilds a second; 0 leaves rebuilding to Rebuild calls.</summary>
         public int RebuildFrequency { get => m_RebuildFrequency; set => m_RebuildFrequency = Mathf.Max(0, value); }
         public int Sides { get => m_Sides; set => m_Sides = Mathf.Max(3, value); }
         public float SegmentsPerUnit { get => m_SegmentsPerUnit; set => m_SegmentsPerUnit = Mathf.Max(0.0001f, value); }
-        public bool Capped { get => m_Capped; set => m_Capped = value; }
         public float Radius { get => m_Radius; set => m_Radius = Mathf.Max(0.00001f, value); }
 
         void Update()

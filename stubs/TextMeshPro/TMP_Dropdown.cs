@@ -20,9 +20,6 @@ namespace TMPro
 
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
-            public OptionData(string text, Sprite image, Color color) { this.text = text; this.image = image; this.color = color; }
 
             public string text { get => m_Text; set => m_Text = value; }
             public Sprite image { get => m_Image; set => m_Image = value; }
@@ -39,28 +36,16 @@ namespace TMPro
         [Serializable]
         public class DropdownEvent : UnityEvent<int> { }
 
-        [SerializeField] RectTransform m_Template;
         [SerializeField] TMP_Text m_CaptionText;
         [SerializeField] Image m_CaptionImage;
         [SerializeField] Graphic m_Placeholder;
-        [SerializeField] TMP_Text m_ItemText;
-        [SerializeField] Image m_ItemImage;
         [SerializeField] int m_Value;
         [SerializeField] OptionDataList m_Options = new OptionDataList();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
-        [SerializeField] float m_AlphaFadeSpeed = 0.15f;
 
         protected TMP_Dropdown() { }
-
-        public RectTransform template { get => m_Template; set { m_Template = value; RefreshShownValue(); } }
-        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
-        public TMP_Text itemText { get => m_ItemText; set { m_ItemText = value; RefreshShownValue(); } }
-        public Image itemImage { get => m_ItemImage; set { m_ItemImage = value; RefreshShownValue(); } }
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public float alphaFadeSpeed { get => m_AlphaFadeSpeed; set => m_AlphaFadeSpeed = value; }
 
         public int value
         {
@@ -105,19 +90,7 @@ namespace TMPro
             if (m_Placeholder != null) m_Placeholder.enabled = options.Count == 0 || m_Value == -1;
         }
 
-        public void AddOptions(List<OptionData> options)
-        {
-            this.options.AddRange(options);
-            RefreshShownValue();
-        }
-
         public void AddOptions(List<string> options)
-        {
-            foreach (var o in options) this.options.Add(new OptionData(o));
-            RefreshShownValue();
-        }
-
-        public void AddOptions(List<Sprite> options)
         {
             foreach (var o in options) this.options.Add(new OptionData(o));
             RefreshShownValue();

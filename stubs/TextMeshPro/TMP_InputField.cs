@@ -52,7 +52,6 @@ namespace TMPro
         [SerializeField] OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] bool m_ReadOnly;
-        [SerializeField] bool m_RichText = true;
         [SerializeField] bool m_OnFocusSelectAll = true;
         [SerializeField] bool m_ResetOnDeActivation = true;
         [SerializeField] bool m_RestoreOriginalTextOnEscape = true;
@@ -76,79 +75,13 @@ namespace TMPro
             set => SetText(value, true);
         }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
-        public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
-        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public TMP_FontAsset fontAsset
-        {
-            get => m_GlobalFontAsset;
-            set
-            {
-                m_GlobalFontAsset = value;
-                if (m_TextComponent != null) m_TextComponent.font = value;
-                if (m_Placeholder is TMP_Text p) p.font = value;
-            }
-        }
-        public float pointSize
-        {
-            get => m_GlobalPointSize;
-            set
-            {
-                m_GlobalPointSize = Math.Max(0f, value);
-                if (m_TextComponent != null) m_TextComponent.fontSize = m_GlobalPointSize;
-                if (m_Placeholder is TMP_Text p) p.fontSize = m_GlobalPointSize;
-            }
-        }
         public bool isFocused => m_AllowInput;
         public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
-        public bool richText { get => m_RichText; set { m_RichText = value; if (m_TextComponent != null) m_TextComponent.richText = value; } }
         public bool multiLine => m_LineType != LineType.SingleLine;
-        public char asteriskChar { get => m_AsteriskChar; set { m_AsteriskChar = value; UpdateLabel(); } }
-        public bool wasCanceled => m_WasCanceled;
-        public bool onFocusSelectAll { get => m_OnFocusSelectAll; set => m_OnFocusSelectAll = value; }
-        public bool resetOnDeActivation { get => m_ResetOnDeActivation; set => m_ResetOnDeActivation = value; }
-        public bool restoreOriginalTextOnEscape { get => m_RestoreOriginalTextOnEscape; set => m_RestoreOriginalTextOnEscape = value; }
-        public bool shouldActivateOnSelect { get => m_ShouldActivateOnSelect; set => m_ShouldActivateOnSelect = value; }
-        public string regexValue { get => m_RegexValue; set => m_RegexValue = value; }
-        public TMP_InputValidator inputValidator { get => m_InputValidator; set { m_InputValidator = value; SetToCustom(CharacterValidation.CustomValidator); } }
 
         public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
-        public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
-        public TextSelectionEvent onTextSelection { get => m_OnTextSelection; set => m_OnTextSelection = value; }
-        public TextSelectionEvent onEndTextSelection { get => m_OnEndTextSelection; set => m_OnEndTextSelection = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public OnValidateInput onValidateInput { get => m_OnValidateInput; set => m_OnValidateInput = value; }
-
-        public int characterLimit
-        {
-            get => m_CharacterLimit;
-            set
-            {
-                m_CharacterLimit = Math.Max(0, value);
-                if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) SetText(m_Text, true);
-            }
-        }
-
-        public int caretPosition
-        {
-            get => m_StringSelectPosition;
-            set { stringPosition = value; }
-        }
-        public int stringPosition
-        {
-            get => m_StringSelectPosition;
-            set
-            {
-                m_StringPosition = m_StringSelectPosition = Mathf.Clamp(value, 0, m_Text.Length);
-            }
-        }
-        public int selectionAnchorPosition { get => m_StringPosition; set => m_StringPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int selectionFocusPosition { get => m_StringSelectPosition; set => m_StringSelectPosition = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int selectionStringAnchorPosition { get => selectionAnchorPosition; set => selectionAnchorPosition = value; }
-        public int selectionStringFocusPosition { get => selectionFocusPosition; set => selectionFocusPosition = value; }
 
         public ContentType contentType
         {
@@ -160,20 +93,6 @@ namespace TMPro
                 EnforceContentType();
             }
         }
-        public LineType lineType
-        {
-            get => m_LineType;
-            set
-            {
-                if (m_LineType == value) return;
-                m_LineType = value;
-                if (m_ContentType != ContentType.Standard && m_ContentType != ContentType.Autocorrected) m_ContentType = ContentType.Custom;
-                if (m_TextComponent != null) m_TextComponent.enableWordWrapping = multiLine;
-            }
-        }
-        public InputType inputType { get => m_InputType; set { if (m_InputType == value) return; m_InputType = value; SetToCustom(); UpdateLabel(); } }
-        public TouchScreenKeyboardType keyboardType { get => m_KeyboardType; set { if (m_KeyboardType == value) return; m_KeyboardType = value; SetToCustom(); } }
-        public CharacterValidation characterValidation { get => m_CharacterValidation; set { if (m_CharacterValidation == value) return; m_CharacterValidation = value; SetToCustom(); } }
 
         /// <summary>Sets the line type, input type, keyboard and validation that the content type stands for.</summary>
         void EnforceContentType()
@@ -201,23 +120,6 @@ namespace TMPro
             if (m_TextComponent != null) m_TextComponent.enableWordWrapping = multiLine;
             SetText(m_Text, true);
             UpdateLabel();
-        }
-
-        void SetToCustom()
-        {
-            if (m_ContentType == ContentType.Custom) return;
-            m_ContentType = ContentType.Custom;
-        }
-
-        void SetToCustom(CharacterValidation validation)
-        {
-            if (m_ContentType == ContentType.Custom)
-            {
-                m_CharacterValidation = validation;
-                return;
-            }
-            m_ContentType = ContentType.Custom;
-            m_CharacterValidation = validation;
         }
 
         /// <summary>The character to insert at pos under the character validation, or '\0' to refuse it.</summary>
@@ -317,18 +219,6 @@ namespace TMPro
             if (m_WasCanceled && m_RestoreOriginalTextOnEscape) text = m_OriginalText;
             if (!preserveSelection && m_ResetOnDeActivation) m_StringPosition = m_StringSelectPosition = 0;
             m_OnEndEdit.Invoke(m_Text);
-        }
-
-        public void MoveTextEnd(bool shift)
-        {
-            m_StringSelectPosition = m_Text.Length;
-            if (!shift) m_StringPosition = m_StringSelectPosition;
-        }
-
-        public void MoveTextStart(bool shift)
-        {
-            m_StringSelectPosition = 0;
-            if (!shift) m_StringPosition = m_StringSelectPosition;
         }
 
         public override void OnSelect(BaseEventData eventData)

@@ -61,16 +61,10 @@ namespace TMPro
             field = value;
             SetAllTextDirty();
         }
-
-        public TMP_FontAsset font { get => m_fontAsset; set => SetLayoutProperty(ref m_fontAsset, value); }
         public virtual Material fontSharedMaterial { get => m_sharedMaterial != null ? m_sharedMaterial : m_fontAsset != null ? m_fontAsset.material : null; set { m_sharedMaterial = value; SetMaterialDirty(); } }
         public virtual Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float fontSize { get => m_fontSize; set => SetLayoutProperty(ref m_fontSize, value); }
-        public float fontSizeMin { get => m_fontSizeMin; set => SetLayoutProperty(ref m_fontSizeMin, value); }
-        public float fontSizeMax { get => m_fontSizeMax; set => SetLayoutProperty(ref m_fontSizeMax, value); }
-        public bool enableAutoSizing { get => m_enableAutoSizing; set => SetLayoutProperty(ref m_enableAutoSizing, value); }
         public FontStyles fontStyle { get => m_fontStyle; set => SetLayoutProperty(ref m_fontStyle, value); }
-        public bool isUsingBold => (m_fontStyle & FontStyles.Bold) != 0;
         public TextAlignmentOptions alignment { get => m_textAlignment; set => SetLayoutProperty(ref m_textAlignment, value); }
         public HorizontalAlignmentOptions horizontalAlignment
         {
@@ -82,26 +76,12 @@ namespace TMPro
             get => (VerticalAlignmentOptions)((int)m_textAlignment & 0xFF00);
             set => alignment = (TextAlignmentOptions)(((int)m_textAlignment & 0xFF) | (int)value);
         }
-        public float characterSpacing { get => m_characterSpacing; set => SetLayoutProperty(ref m_characterSpacing, value); }
-        public float lineSpacing { get => m_lineSpacing; set => SetLayoutProperty(ref m_lineSpacing, value); }
-        public bool richText { get => m_isRichText; set => SetLayoutProperty(ref m_isRichText, value); }
         public TextWrappingModes textWrappingMode { get => m_TextWrappingMode; set => SetLayoutProperty(ref m_TextWrappingMode, value); }
         public bool enableWordWrapping
         {
             get => m_TextWrappingMode == TextWrappingModes.Normal || m_TextWrappingMode == TextWrappingModes.PreserveWhitespace;
             set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
         }
-        public TextOverflowModes overflowMode { get => m_overflowMode; set => SetLayoutProperty(ref m_overflowMode, value); }
-        public Vector4 margin { get => m_margin; set => SetLayoutProperty(ref m_margin, value); }
-        public int maxVisibleCharacters { get => m_maxVisibleCharacters; set => SetLayoutProperty(ref m_maxVisibleCharacters, value); }
-        public int maxVisibleLines { get => m_maxVisibleLines; set => SetLayoutProperty(ref m_maxVisibleLines, value); }
-        public bool isRightToLeftText { get => m_isRightToLeft; set => SetLayoutProperty(ref m_isRightToLeft, value); }
-        public float alpha
-        {
-            get => color.a;
-            set { Color c = color; c.a = value; color = c; }
-        }
-        public bool havePropertiesChanged { get => m_havePropertiesChanged; set { if (value) SetAllTextDirty(); else m_havePropertiesChanged = false; } }
 
         public TMP_TextInfo textInfo
         {
@@ -112,53 +92,7 @@ namespace TMPro
             }
         }
 
-        public bool isTextOverflowing { get { EnsureLayout(); return m_isTextOverflowing; } }
-        public float renderedWidth { get { EnsureLayout(); return m_renderedWidth; } }
-        public float renderedHeight { get { EnsureLayout(); return m_renderedHeight; } }
-
-        void EnsureLayout()
-        {
-            if (m_textInfo == null || m_havePropertiesChanged) GenerateTextInfo();
-        }
-
         public void SetText(string sourceText) => text = sourceText;
-        public void SetText(string sourceText, bool syncTextInputBox) => text = sourceText;
-        public void SetText(StringBuilder sourceText) => text = sourceText?.ToString();
-        public void SetText(string sourceText, float arg0) => text = Format(sourceText, arg0, 0f, 0f);
-        public void SetText(string sourceText, float arg0, float arg1) => text = Format(sourceText, arg0, arg1, 0f);
-        public void SetText(string sourceText, float arg0, float arg1, float arg2) => text = Format(sourceText, arg0, arg1, arg2);
-
-        /// <summary>Replaces {n} with argument n, and {n:d} with argument n to d decimals.</summary>
-        static string Format(string source, float arg0, float arg1, float arg2)
-        {
-            if (source == null) return "";
-            var args = new[] { arg0, arg1, arg2 };
-            var sb = new StringBuilder();
-            for (int i = 0; i < source.Length; i++)
-            {
-                int close = source[i] == '{' ? source.IndexOf('}', i) : -1;
-                if (close > i + 1)
-                {
-                    string spec = source.Substring(i + 1, close - i - 1);
-                    string[] parts = spec.Split(':');
-                    if (int.TryParse(parts[0], out int n) && n >= 0 && n < 3)
-                    {
-                        int decimals = parts.Length > 1 && int.TryParse(parts[1], out int d) ? d : 0;
-                        sb.Append(args[n].ToString("F" + decimals, CultureInfo.InvariantCulture));
-                        i = close;
-                        continue;
-                    }
-                }
-                sb.Append(source[i]);
-            }
-            return sb.ToString();
-        }
-
-        public string GetParsedText()
-        {
-            EnsureLayout();
-            return m_parsedText;
-        }
 
         /// <summary>Lays the text out now.</summary>
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => GenerateTextInfo();
@@ -275,10 +209,6 @@ namespace TMPro
             m_havePropertiesChanged = false;
         }
 
-        public Vector2 GetPreferredValues() => new Vector2(preferredWidth, preferredHeight);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, float.PositiveInfinity, float.PositiveInfinity);
-
         /// <summary>The size the text needs: its widest line, and its lines' height when wrapped at the given width.</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
@@ -311,12 +241,6 @@ namespace TMPro
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public class TextMeshProUGUI : TMP_Text, ILayoutElement
-    {
-    }
-
-    [DisallowMultipleComponent]
-    [RequireComponent(typeof(MeshRenderer))]
-    public class TextMeshPro : TMP_Text, ILayoutElement
     {
     }
 }

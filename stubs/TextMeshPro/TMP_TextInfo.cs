@@ -10,7 +10,6 @@ namespace TMPro
         public int index;
         public int stringLength;
         public int lineNumber;
-        public int pageNumber;
         public bool isVisible;
         public float pointSize;
         public Vector3 origin;
@@ -31,7 +30,6 @@ namespace TMPro
         public int characterCount;
         public int visibleCharacterCount;
         public int spaceCount;
-        public int wordCount;
         public int firstCharacterIndex;
         public int lastCharacterIndex;
         public float length;

@@ -24,7 +24,6 @@ public class VdmDesktopManager : MonoBehaviour
     public Vector2Int CursorPosition { get; private set; }
     public bool LeftButtonDown { get; private set; }
     public bool RightButtonDown { get; private set; }
-    public int ScreenCount => 0;
 
     void Awake() => Instance = this;
 

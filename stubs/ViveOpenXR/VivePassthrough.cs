@@ -48,13 +48,10 @@ namespace VIVE.OpenXR.Passthrough
     {
         readonly ulong m_Handle;
 
-        public XrPassthroughHTC(ulong handle) { m_Handle = handle; }
-
         public bool Equals(XrPassthroughHTC other) => m_Handle == other.m_Handle;
         public override bool Equals(object obj) => obj is XrPassthroughHTC other && Equals(other);
         public override int GetHashCode() => m_Handle.GetHashCode();
         public override string ToString() => m_Handle.ToString();
-        public static implicit operator ulong(XrPassthroughHTC passthrough) => passthrough.m_Handle;
     }
 
     public delegate void OnPassthroughSessionDestroyDelegate(XrPassthroughHTC passthroughID);

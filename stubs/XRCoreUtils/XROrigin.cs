@@ -35,36 +35,12 @@ namespace Unity.XR.CoreUtils
             set => m_OriginBaseGameObject = value;
         }
 
-        public GameObject CameraFloorOffsetObject
-        {
-            get => m_CameraFloorOffsetObject;
-            set
-            {
-                m_CameraFloorOffsetObject = value;
-                ApplyCameraFloorOffset();
-            }
-        }
-
         public TrackingOriginMode RequestedTrackingOriginMode
         {
             get => m_RequestedTrackingMode;
             set
             {
                 m_RequestedTrackingMode = value;
-                ApplyCameraFloorOffset();
-            }
-        }
-
-        /// <summary>The mode the XR input subsystem reports; none runs, so it stays NotSpecified.</summary>
-        public TrackingOriginMode CurrentTrackingOriginMode { get; private set; } = TrackingOriginMode.NotSpecified;
-
-        /// <summary>Camera height above the origin used when the floor is not tracked.</summary>
-        public float CameraYOffset
-        {
-            get => m_CameraYOffset;
-            set
-            {
-                m_CameraYOffset = value;
                 ApplyCameraFloorOffset();
             }
         }

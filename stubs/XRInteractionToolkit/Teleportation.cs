@@ -38,12 +38,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion
     {
         [SerializeField] LocomotionMediator m_Mediator;
 
-        public LocomotionMediator mediator
-        {
-            get => m_Mediator;
-            set => m_Mediator = value;
-        }
-
         public LocomotionState locomotionState { get; private set; } = LocomotionState.Idle;
         public bool isLocomotionActive => locomotionState == LocomotionState.Preparing || locomotionState == LocomotionState.Moving;
 
@@ -143,19 +137,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Locomotion.Teleportation
     public abstract class BaseTeleportationInteractable : XRBaseInteractable
     {
         [SerializeField] TeleportationProvider m_TeleportationProvider;
-        [SerializeField] MatchOrientation m_MatchOrientation = MatchOrientation.WorldSpaceUp;
-
-        public TeleportationProvider teleportationProvider
-        {
-            get => m_TeleportationProvider;
-            set => m_TeleportationProvider = value;
-        }
-
-        public MatchOrientation matchOrientation
-        {
-            get => m_MatchOrientation;
-            set => m_MatchOrientation = value;
-        }
 
         protected override void Awake()
         {

@@ -56,18 +56,6 @@ namespace UnityEngine.XR.Interaction.Toolkit
 
         XRControllerState m_ControllerState;
 
-        public bool enableInputTracking
-        {
-            get => m_EnableInputTracking;
-            set => m_EnableInputTracking = value;
-        }
-
-        public bool enableInputActions
-        {
-            get => m_EnableInputActions;
-            set => m_EnableInputActions = value;
-        }
-
         public XRControllerState currentControllerState
         {
             get => m_ControllerState ??= new XRControllerState();

@@ -9,8 +9,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactables
     {
         [SerializeField] List<Collider> m_Colliders = new List<Collider>();
 
-        public List<Collider> colliders => m_Colliders;
-
         protected virtual void Awake()
         {
             m_Colliders.RemoveAll(c => c == null);

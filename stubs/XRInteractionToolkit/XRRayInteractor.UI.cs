@@ -13,18 +13,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
         XRUIInputModule m_InputModule;
         Vector3[] m_UILinePoints;
 
-        public bool enableUIInteraction
-        {
-            get => m_EnableUIInteraction;
-            set
-            {
-                if (m_EnableUIInteraction == value) return;
-                m_EnableUIInteraction = value;
-                if (value) RegisterWithInputModule();
-                else UnregisterFromInputModule();
-            }
-        }
-
         protected virtual void OnEnable()
         {
             if (m_EnableUIInteraction) RegisterWithInputModule();

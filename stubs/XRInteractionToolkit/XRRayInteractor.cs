@@ -29,9 +29,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
         [SerializeField] float m_ControlPointDistance = 10f;
         [SerializeField] float m_ControlPointHeight = 5f;
         [SerializeField] int m_SampleFrequency = 20;
-
-        public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public float maxRaycastDistance { get => m_MaxRaycastDistance; set => m_MaxRaycastDistance = value; }
         /// <summary>Where the ray starts and which way it points; this object's transform unless another is set.</summary>
         public Transform rayOriginTransform
         {
@@ -97,21 +94,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.Interactors
             }
             numPoints = count;
             return true;
-        }
-
-        /// <summary>Casts the line, segment by segment, against the colliders in raycastMask; the first hit wins.</summary>
-        public bool TryGetCurrent3DRaycastHit(out RaycastHit raycastHit)
-        {
-            raycastHit = default;
-            Vector3[] points = null;
-            if (!GetLinePoints(ref points, out int numPoints)) return false;
-            for (int i = 1; i < numPoints; i++)
-            {
-                Vector3 segment = points[i] - points[i - 1];
-                if (Physics.Raycast(points[i - 1], segment, out raycastHit, segment.magnitude, m_RaycastMask.value)) return true;
-            }
-            raycastHit = default;
-            return false;
         }
 
         static void Ensure(ref Vector3[] points, int count)

@@ -22,14 +22,6 @@ namespace UnityEngine.XR.Management
 
         public XRLoader activeLoader { get; private set; }
         public bool isInitializationComplete { get; private set; }
-        public IReadOnlyList<XRLoader> activeLoaders => m_Loaders;
-
-        public bool TryAddLoader(XRLoader loader)
-        {
-            if (loader == null || m_Loaders.Contains(loader) || activeLoader != null) return false;
-            m_Loaders.Add(loader);
-            return true;
-        }
 
         /// <summary>Initializes the first loader that can start; with none, activeLoader stays null.</summary>
         public void InitializeLoaderSync()
@@ -45,34 +37,6 @@ namespace UnityEngine.XR.Management
             }
             if (activeLoader == null) Debug.LogWarning("No XR loader initialized: no XR runtime or device is available.");
             isInitializationComplete = true;
-        }
-
-        /// <summary>The coroutine form of InitializeLoaderSync, trying one loader per frame.</summary>
-        public IEnumerator InitializeLoader()
-        {
-            if (activeLoader != null) yield break;
-            foreach (var loader in m_Loaders)
-            {
-                if (loader != null && loader.Initialize())
-                {
-                    activeLoader = loader;
-                    break;
-                }
-                yield return null;
-            }
-            if (activeLoader == null) Debug.LogWarning("No XR loader initialized: no XR runtime or device is available.");
-            isInitializationComplete = true;
-        }
-
-        public void StartSubsystems() => activeLoader?.Start();
-        public void StopSubsystems() => activeLoader?.Stop();
-
-        public void DeinitializeLoader()
-        {
-            activeLoader?.Stop();
-            activeLoader?.Deinitialize();
-            activeLoader = null;
-            isInitializationComplete = false;
         }
     }
 
@@ -105,12 +69,6 @@ namespace UnityEngine.XR.Management
         {
             get => m_LoaderManagerInstance;
             set => m_LoaderManagerInstance = value;
-        }
-
-        public bool InitManagerOnStart
-        {
-            get => m_InitManagerOnStart;
-            set => m_InitManagerOnStart = value;
         }
     }
 }

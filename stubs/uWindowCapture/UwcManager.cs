@@ -26,7 +26,6 @@ namespace uWindowCapture
     /// <summary>A captured desktop window: its handle, title, position and size in desktop pixels, and its pixels once captured.</summary>
     public class UwcWindow
     {
-        public UwcWindow(int id) { this.id = id; }
 
         public int id { get; }
         public IntPtr handle { get; internal set; }
@@ -64,8 +63,6 @@ namespace uWindowCapture
     {
         static readonly Dictionary<int, UwcWindow> s_Windows = new Dictionary<int, UwcWindow>();
         static UwcManager s_Instance;
-
-        public static UwcManager instance => s_Instance;
         public static Dictionary<int, UwcWindow> windows => s_Windows;
         public static UwcWindow cursorWindow => null;
         public static UwcWindowAddedEvent onWindowAdded => s_Instance != null ? s_Instance.m_OnWindowAdded : null;
@@ -88,7 +85,5 @@ namespace uWindowCapture
                 if (!string.IsNullOrEmpty(partialTitle) && w.title.Contains(partialTitle)) return w;
             return null;
         }
-
-        public static UwcWindow Find(int id) => s_Windows.TryGetValue(id, out var w) ? w : null;
     }
 }

@@ -80,6 +80,5 @@ namespace uWindowCapture
 
     public class UwcWindowListItem : MonoBehaviour
     {
-        public UwcWindow window { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using UnityEngine;
 using Unity.Netcode;
 using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 #pragma warning disable 162
 #pragma warning disable 219
 #pragma warning disable 414

@@ -24,14 +24,10 @@ namespace Unity.Netcode.Transports.UTP
             public string ServerListenAddress;
         }
 
-        public const int InitialMaxPacketQueueSize = 128;
-
         /// <summary>Time to wait for the server's answer to one connection attempt.</summary>
         public int ConnectTimeoutMS = 1000;
         /// <summary>Attempts before a client gives up connecting.</summary>
         public int MaxConnectAttempts = 60;
-        public int DisconnectTimeoutMS = 30000;
-        public int HeartbeatTimeoutMS = 500;
 
         public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777, ServerListenAddress = null };
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Animator and ParticleSystem: plain holders. An animator keeps the parameters
-// set on it (no state machine or clips run); a particle system keeps its main-module settings and whether it
-// is playing (no particles are simulated or drawn).
+// set on it (no state machine or clips run); a particle system keeps its main-module settings (no particles
+// are simulated or drawn, so Play and Stop change nothing to see).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,7 +20,6 @@ namespace UnityEngine
     {
         float m_StartLifetime = 5f;
         float m_Duration = 5f;
-        bool m_Playing;
 
         public struct MinMaxCurve
         {
@@ -39,10 +38,9 @@ namespace UnityEngine
         }
 
         public MainModule main => new MainModule(this);
-        public bool isPlaying => m_Playing;
 
-        public void Play() => m_Playing = true;
-        public void Stop() => m_Playing = false;
+        public void Play() { }
+        public void Stop() { }
         /// <summary>Removes the live particles: none are simulated, so there are none to remove.</summary>
         public void Clear() { }
     }

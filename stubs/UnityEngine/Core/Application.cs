@@ -82,7 +82,6 @@ namespace UnityEngine
             QuitRequested = true;
             FrameLoop.Quit();
         }
-        public static void Quit(int exitCode) => Quit();
         internal static void ResetState()
         {
             QuitRequested = false;

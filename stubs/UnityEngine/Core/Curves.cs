@@ -25,14 +25,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys.OrderBy(k => k.time).ToArray(); }
 
         public int length => keys.Length;
-        public Keyframe this[int index] => keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            keys = keys.Append(key).OrderBy(k => k.time).ToArray();
-            return Array.IndexOf(keys, key);
-        }
 
         /// <summary>Gives the key one tangent from the slopes to its neighbours: weight 0 averages them, -1 and 1 take the next or the previous.</summary>
         public void SmoothTangents(int index, float weight)
@@ -69,10 +61,6 @@ namespace UnityEngine
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
         }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     [Serializable]
@@ -99,35 +87,5 @@ namespace UnityEngine
 
         public GradientColorKey[] colorKeys { get => m_ColorKeys; set => m_ColorKeys = value.OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => m_AlphaKeys; set => m_AlphaKeys = value.OrderBy(k => k.time).ToArray(); }
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (m_ColorKeys.Length > 0)
-            {
-                int i = 0;
-                while (i < m_ColorKeys.Length - 1 && m_ColorKeys[i + 1].time < time) i++;
-                var a = m_ColorKeys[i];
-                var b = m_ColorKeys[Math.Min(i + 1, m_ColorKeys.Length - 1)];
-                c = time <= a.time || a.time == b.time ? a.color : Color.Lerp(a.color, b.color, (time - a.time) / (b.time - a.time));
-            }
-            float alpha = 1f;
-            if (m_AlphaKeys.Length > 0)
-            {
-                int i = 0;
-                while (i < m_AlphaKeys.Length - 1 && m_AlphaKeys[i + 1].time < time) i++;
-                var a = m_AlphaKeys[i];
-                var b = m_AlphaKeys[Math.Min(i + 1, m_AlphaKeys.Length - 1)];
-                alpha = time <= a.time || a.time == b.time ? a.alpha : Mathf.Lerp(a.alpha, b.alpha, (time - a.time) / (b.time - a.time));
-            }
-            c.a = alpha;
-            return c;
-        }
     }
 }

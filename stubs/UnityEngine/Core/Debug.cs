@@ -76,40 +76,16 @@ namespace UnityEngine
     public static class Debug
     {
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());
-        public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message) => unityLogger.Log(LogType.Log, message);
-        public static void Log(object message, Object context) => unityLogger.Log(LogType.Log, message, context);
         public static void LogFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Log, null, format, args);
-        public static void LogFormat(Object context, string format, params object[] args) => unityLogger.LogFormat(LogType.Log, context, format, args);
         public static void LogWarning(object message) => unityLogger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => unityLogger.Log(LogType.Warning, message, context);
         public static void LogWarningFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Warning, null, format, args);
-        public static void LogWarningFormat(Object context, string format, params object[] args) => unityLogger.LogFormat(LogType.Warning, context, format, args);
         public static void LogError(object message) => unityLogger.Log(LogType.Error, message);
-        public static void LogError(object message, Object context) => unityLogger.Log(LogType.Error, message, context);
         public static void LogErrorFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Error, null, format, args);
-        public static void LogErrorFormat(Object context, string format, params object[] args) => unityLogger.LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => unityLogger.LogException(exception, null);
         public static void LogException(Exception exception, Object context) => unityLogger.LogException(exception, context);
-        public static void LogAssertion(object message) => unityLogger.Log(LogType.Assert, message);
-
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition) { if (!condition) unityLogger.Log(LogType.Assert, "Assertion failed"); }
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition, object message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
-        [Conditional("UNITY_ASSERTIONS")] public static void Assert(bool condition, string message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
-        [Conditional("UNITY_ASSERTIONS")] public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) unityLogger.LogFormat(LogType.Assert, null, format, args); }
-
-        // Lines drawn in the editor's scene view: nothing is drawn in a player.
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) { }
-        public static void Break() { }
     }
 
     public static partial class Application

@@ -19,7 +19,6 @@ namespace UnityEngine
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<(Object target, float time)> s_Destroys = new List<(Object, float)>();
         static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
-        static readonly List<Action> s_FrameActions = new List<Action>();
         static readonly MainThreadContext s_Context = new MainThreadContext();
         static Thread s_MainThread;
 
@@ -81,9 +80,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Runs an action once at the start of each following frame (used by stand-ins that poll).</summary>
-        public static void OnEveryFrame(Action action) { lock (s_FrameActions) s_FrameActions.Add(action); }
-
         /// <summary>Runs one frame.</summary>
         public static void Step()
         {
@@ -94,9 +90,6 @@ namespace UnityEngine
             Time.unscaledTime += Time.unscaledDeltaTime;
             Time.time += Time.deltaTime;
 
-            Action[] frameActions;
-            lock (s_FrameActions) frameActions = s_FrameActions.ToArray();
-            foreach (var a in frameActions) Guard(a);
             s_Context.RunPending();
 
             foreach (var b in Live())
@@ -153,7 +146,6 @@ namespace UnityEngine
             s_Coroutines.Clear();
             s_Destroys.Clear();
             s_Invokes.Clear();
-            lock (s_FrameActions) s_FrameActions.Clear();
             s_Context.Clear();
             Time.time = 0f;
             Time.unscaledTime = 0f;
@@ -171,12 +163,6 @@ namespace UnityEngine
         }
 
         internal static void Register(MonoBehaviour behaviour) => s_Behaviours.Add(behaviour);
-
-        static void Guard(Action action)
-        {
-            try { action(); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
 
         // ---- Destroy ----
         internal static void ScheduleDestroy(Object target, float delay) => s_Destroys.Add((target, Time.time + Math.Max(0f, delay)));
@@ -285,9 +271,6 @@ namespace UnityEngine
 
         internal static void CancelInvokes(MonoBehaviour owner, string method)
             => s_Invokes.RemoveAll(i => i.Owner == (object)owner && (method == null || i.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => s_Invokes.Any(i => i.Owner == (object)owner && (method == null || i.Method == method));
 
         static void RunInvokes()
         {

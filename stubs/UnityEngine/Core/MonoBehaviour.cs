@@ -5,7 +5,6 @@ using System;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Reflection;
-using System.Threading;
 
 namespace UnityEngine
 {
@@ -15,12 +14,6 @@ namespace UnityEngine
         internal bool m_Awoken;
         internal bool m_Started;
         internal bool m_EnableCalled;
-        CancellationTokenSource m_DestroyCancellation;
-
-        public bool useGUILayout { get; set; } = true;
-        public CancellationToken destroyCancellationToken => (m_DestroyCancellation ??= new CancellationTokenSource()).Token;
-
-        public static void print(object message) => Debug.Log(message);
 
         internal static MethodInfo FindMessage(Type type, string name)
         {
@@ -100,7 +93,6 @@ namespace UnityEngine
             FrameLoop.StopCoroutines(this, null);
             FrameLoop.CancelInvokes(this, null);
             if (m_Awoken) CallMessage("OnDestroy");
-            m_DestroyCancellation?.Cancel();
         }
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -113,24 +105,13 @@ namespace UnityEngine
             }
             return FrameLoop.StartCoroutine(this, routine, null);
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var method = FindMessage(GetType(), methodName);
-            if (method == null) { Debug.LogError($"Coroutine '{methodName}' couldn't be started!"); return null; }
-            var routine = (IEnumerator)method.Invoke(this, method.GetParameters().Length == 0 ? null : new[] { value });
-            return gameObject.activeInHierarchy ? FrameLoop.StartCoroutine(this, routine, methodName) : null;
-        }
         public void StopCoroutine(IEnumerator routine) { if (routine != null) FrameLoop.StopCoroutine(this, c => c.Routine == routine); }
         public void StopCoroutine(Coroutine routine) { if (routine != null) FrameLoop.StopCoroutine(this, c => c == routine); }
-        public void StopCoroutine(string methodName) => FrameLoop.StopCoroutines(this, methodName);
         public void StopAllCoroutines() => FrameLoop.StopCoroutines(this, null);
 
         public void Invoke(string methodName, float time) => FrameLoop.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => FrameLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => FrameLoop.CancelInvokes(this, null);
         public void CancelInvoke(string methodName) => FrameLoop.CancelInvokes(this, methodName);
-        public bool IsInvoking() => FrameLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => FrameLoop.IsInvoking(this, methodName);
     }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
         }
-        public Vector3 anchoredPosition3D { get => localPosition; set => localPosition = value; }
 
         Vector2 ParentSize => parent is RectTransform p ? p.rect.size : Vector2.zero;
 

@@ -9,19 +9,10 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; } = FrameStep;
         public static float unscaledTime { get; internal set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; } = FrameStep;
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
-        public static float fixedUnscaledTime => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => unscaledTime;
-        public static float timeSinceLevelLoad => time - LevelLoadTime;
         internal static float LevelLoadTime { get; set; }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => false;
     }
 }

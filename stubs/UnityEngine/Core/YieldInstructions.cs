@@ -13,7 +13,6 @@ namespace UnityEngine
     }
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract class CustomYieldInstruction : IEnumerator
     {
@@ -75,13 +74,7 @@ namespace UnityEngine
 
         public bool isDone => m_IsDone;
         public float progress { get; protected internal set; }
-        public int priority { get; set; }
         public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_IsDone) value(this); else m_Completed += value; }
-            remove => m_Completed -= value;
-        }
 
         /// <summary>Marks the operation done and raises completed.</summary>
         protected internal void Complete()

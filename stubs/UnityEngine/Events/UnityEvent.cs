@@ -20,8 +20,6 @@ namespace UnityEngine.Events
         protected void RemoveDelegate(Delegate d) => m_Listeners.Remove(d);
         protected Delegate[] Snapshot() => m_Listeners.ToArray();
         public void RemoveAllListeners() => m_Listeners.Clear();
-        public int GetPersistentEventCount() => 0;
-        internal int ListenerCount => m_Listeners.Count;
     }
 
     [Serializable]
@@ -47,21 +45,8 @@ namespace UnityEngine.Events
     }
 
     [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => AddDelegate(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => RemoveDelegate(call);
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (UnityAction<T0, T1> d in Snapshot()) d(arg0, arg1);
-        }
-    }
-
-    [Serializable]
     public class UnityEvent<T0, T1, T2> : UnityEventBase
     {
-        public void AddListener(UnityAction<T0, T1, T2> call) => AddDelegate(call);
-        public void RemoveListener(UnityAction<T0, T1, T2> call) => RemoveDelegate(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2)
         {
             foreach (UnityAction<T0, T1, T2> d in Snapshot()) d(arg0, arg1, arg2);

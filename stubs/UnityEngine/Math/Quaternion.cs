@@ -22,12 +22,6 @@ namespace UnityEngine
             set => this = Euler(value);
         }
         public Quaternion normalized => Normalize(this);
-
-        public void Set(float newX, float newY, float newZ, float newW) { x = newX; y = newY; z = newZ; w = newW; }
-        public void Normalize() { this = Normalize(this); }
-        public void SetLookRotation(Vector3 view) { this = LookRotation(view); }
-        public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
         public void ToAngleAxis(out float angle, out Vector3 axis)
         {
             var q = Normalize(this);

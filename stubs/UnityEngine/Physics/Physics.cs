@@ -10,10 +10,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezePosition = 14, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezeRotation = 112, FreezeAll = 126 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 
     [Serializable]
     public struct LayerMask
@@ -40,10 +36,6 @@ namespace UnityEngine
                 return s_Names.Count - 1;
             }
         }
-        public static string LayerToName(int layer)
-        {
-            lock (s_Names) return layer >= 0 && layer < s_Names.Count ? s_Names[layer] : "";
-        }
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -63,7 +55,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public Vector2 textureCoord => Vector2.zero;
         int m_TriangleIndex;
         /// <summary>The triangle of a mesh collider's mesh that the ray hit; -1 for other colliders.</summary>
@@ -76,9 +67,6 @@ namespace UnityEngine
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         /// <summary>The local box of this collider, in its transform's space.</summary>
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
@@ -102,7 +90,6 @@ namespace UnityEngine
         internal bool Active => m_Enabled && gameObject != null && gameObject.activeInHierarchy && !m_Destroyed;
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -227,40 +214,17 @@ namespace UnityEngine
         }
     }
 
-    public class PhysicsMaterial : Object { }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode) { if (!isKinematic) velocity += mode == ForceMode.VelocityChange || mode == ForceMode.Acceleration ? force : force / mass; }
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
-        public static void SyncTransforms() { }
 
         static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
@@ -275,15 +239,6 @@ namespace UnityEngine
                 if (c.Raycast(ray, out var hit, maxDistance)) hits.Add(hit);
             return hits.OrderBy(h => h.distance).ToArray();
         }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
-        }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -291,43 +246,10 @@ namespace UnityEngine
             hitInfo = all.FirstOrDefault();
             return all.Length > 0;
         }
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var box = new Bounds(center, halfExtents * 2f);
-            return Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(box)).ToArray();
-        }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            float best = float.MaxValue;
-            foreach (var c in Colliders(layerMask, queryTriggerInteraction))
-            {
-                var b = c.bounds;
-                b.Expand(radius * 2f);
-                if (b.IntersectRay(ray, out float d) && d <= maxDistance && d < best)
-                {
-                    best = d;
-                    hitInfo = new RaycastHit { collider = c, distance = d, point = c.bounds.ClosestPoint(ray.GetPoint(d)), normal = -ray.direction };
-                }
-            }
-            return hitInfo.collider != null;
-        }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCast(new Ray(origin, direction), radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
     }
 }

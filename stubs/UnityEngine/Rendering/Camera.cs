@@ -6,27 +6,13 @@ namespace UnityEngine
 {
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum StereoTargetEyeMask { None, Left, Right, Both }
-
-    public struct Resolution
-    {
-        public int width;
-        public int height;
-        public int refreshRate;
-    }
 
     public static class Screen
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static int sleepTimeout { get; set; }
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static Resolution[] resolutions => new[] { currentResolution };
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; fullScreen = fullscreen; }
-        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { Screen.width = width; Screen.height = height; fullScreenMode = fullscreenMode; }
     }
 
     public class Camera : Behaviour
@@ -34,31 +20,20 @@ namespace UnityEngine
         public enum MonoOrStereoscopicEye { Left, Right, Mono }
 
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
-        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public StereoTargetEyeMask stereoTargetEye { get; set; } = StereoTargetEyeMask.Both;
-        public bool stereoEnabled => false;
-        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
         public float aspect { get => (float)pixelWidth / pixelHeight; set { } }
-        public bool allowHDR { get; set; }
-        public bool allowMSAA { get; set; } = true;
 
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
         public Matrix4x4 projectionMatrix
         {
             get
@@ -87,13 +62,11 @@ namespace UnityEngine
             if (w == 0f) w = 1E-06f;
             return new Vector3((clip.x / w + 1f) * 0.5f, (clip.y / w + 1f) * 0.5f, -view.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 position, MonoOrStereoscopicEye eye) => WorldToViewportPoint(position);
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
         }
-        public Vector3 WorldToScreenPoint(Vector3 position, MonoOrStereoscopicEye eye) => WorldToScreenPoint(position);
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             float depth = position.z;
@@ -107,9 +80,7 @@ namespace UnityEngine
             }
             return transform.TransformPoint(local);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
         public Ray ViewportPointToRay(Vector3 position)
         {
             Vector3 near = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));
@@ -117,29 +88,21 @@ namespace UnityEngine
             return new Ray(orthographic ? near : transform.position, orthographic ? transform.forward : far - transform.position);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public Ray ScreenPointToRay(Vector3 position, MonoOrStereoscopicEye eye) => ScreenPointToRay(position);
 
         public void Render() { }
-        public bool RenderToCubemap(Cubemap cubemap) => false;
-        public bool RenderToCubemap(RenderTexture cubemap) => false;
-        public bool RenderToCubemap(RenderTexture cubemap, int faceMask) => false;
         public bool RenderToCubemap(RenderTexture cubemap, int faceMask, MonoOrStereoscopicEye stereoEye) => false;
-        public void ResetProjectionMatrix() { }
     }
 
     public sealed class Cubemap : Texture
     {
-        public Cubemap(int width, TextureFormat format, bool mipmap) { this.width = width; height = width; }
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
 
     public class RenderTexture : Texture
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; this.depth = depth; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
 
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
@@ -150,15 +113,8 @@ namespace UnityEngine
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
-        public bool IsCreated() => m_Created;
-        public bool Create() { m_Created = true; return true; }
-        public void Release() { m_Created = false; }
-        bool m_Created;
-
-        public static RenderTexture GetTemporary(int width, int height) => new RenderTexture(width, height, 0);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
-        public static void ReleaseTemporary(RenderTexture temp) { temp?.Release(); }
+        public bool Create() => true;
+        public void Release() { }
     }
 }
 

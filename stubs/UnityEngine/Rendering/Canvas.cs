@@ -3,7 +3,6 @@
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
 
     public sealed class Canvas : Behaviour
     {
@@ -14,10 +13,6 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public float planeDistance { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
         public Canvas rootCanvas
         {
@@ -46,14 +41,10 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         Color m_Color = Color.white;
-        float m_Alpha = 1f;
 
         public bool cull { get; set; }
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
-        public void SetAlpha(float alpha) => m_Alpha = alpha;
-        public float GetAlpha() => m_Alpha;
-        public void Clear() { }
     }
 
     public static class RectTransformUtility
@@ -75,9 +66,7 @@ namespace UnityEngine
             worldPoint = ray.GetPoint(distance);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var local) && rect.rect.Contains(local);
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam != null ? (Vector2)cam.WorldToScreenPoint(worldPoint) : (Vector2)worldPoint;
     }
 }

@@ -51,8 +51,6 @@ namespace UnityEngine
     public struct LOD
     {
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
-        public Renderer[] renderers;
     }
 
     public class LODGroup : Component

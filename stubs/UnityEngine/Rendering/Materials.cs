@@ -12,22 +12,6 @@ namespace UnityEngine
 
         /// <summary>Every shader name is known: materials only keep their properties.</summary>
         public static Shader Find(string name) => string.IsNullOrEmpty(name) ? null : new Shader(name);
-        public static int PropertyToID(string name)
-        {
-            lock (s_Ids)
-            {
-                if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1;
-                return id;
-            }
-        }
-        internal static string NameOf(int id)
-        {
-            lock (s_Ids)
-                foreach (var kv in s_Ids) if (kv.Value == id) return kv.Key;
-            return "#" + id;
-        }
-        public int renderQueue => 2000;
-        public bool isSupported => true;
 
         // Global shader properties and keywords: kept as set and read back as Unity's getters give them; no shader runs.
         static readonly Dictionary<string, object> s_Globals = new Dictionary<string, object>();
@@ -35,7 +19,6 @@ namespace UnityEngine
         public static void SetGlobalVector(string name, Vector4 value) { lock (s_Globals) s_Globals[name] = value; }
         public static void SetGlobalFloat(string name, float value) { lock (s_Globals) s_Globals[name] = value; }
         public static Vector4 GetGlobalVector(string name) { lock (s_Globals) return s_Globals.TryGetValue(name, out var v) && v is Vector4 vector ? vector : Vector4.zero; }
-        public static float GetGlobalFloat(string name) { lock (s_Globals) return s_Globals.TryGetValue(name, out var v) && v is float value ? value : 0f; }
         public static void EnableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (s_GlobalKeywords) s_GlobalKeywords.Remove(keyword); }
         public static bool IsKeywordEnabled(string keyword) { lock (s_GlobalKeywords) return s_GlobalKeywords.Contains(keyword); }
@@ -62,44 +45,23 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public string[] shaderKeywords { get => new List<string>(m_Keywords).ToArray(); set { m_Keywords.Clear(); if (value != null) m_Keywords.UnionWith(value); } }
 
         T Get<T>(string name, T fallback) => m_Properties.TryGetValue(name, out var v) && v is T t ? t : fallback;
         public bool HasProperty(string name) => m_Properties.ContainsKey(name) || name == "_Color" || name == "_MainTex";
-        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-        public bool HasColor(string name) => HasProperty(name);
         public bool HasFloat(string name) => HasProperty(name);
         public Color GetColor(string name) => Get(name, name == "_Color" || name == "_BaseColor" ? Color.white : Color.clear);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => m_Properties[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public float GetFloat(string name) => Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetFloat(string name, float value) => m_Properties[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)Get(name, 0f);
         public void SetInt(string name, int value) => m_Properties[name] = (float)value;
-        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInteger(string name) => GetInt(name);
-        public void SetInteger(string name, int value) => SetInt(name, value);
         public Vector4 GetVector(string name) => Get(name, Vector4.zero);
         public void SetVector(string name, Vector4 value) => m_Properties[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => m_Properties[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Vector2 GetTextureScale(string name) => Get(name + "_ST_scale", Vector2.one);
         public void SetTextureScale(string name, Vector2 value) => m_Properties[name + "_ST_scale"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST_offset", Vector2.zero);
         public void SetTextureOffset(string name, Vector2 value) => m_Properties[name + "_ST_offset"] = value;
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            foreach (var kv in mat.m_Properties) m_Properties[kv.Key] = kv.Value;
-            m_Keywords.UnionWith(mat.m_Keywords);
-        }
     }
 }

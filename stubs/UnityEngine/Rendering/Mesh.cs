@@ -36,15 +36,12 @@ namespace UnityEngine
         }
 
         public Rendering.IndexFormat indexFormat { get; set; } = Rendering.IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount => m_Vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])value.Clone(); }
         public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = (Vector2[])value.Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])value.Clone(); }
-        public Color32[] colors32 { get => Array.ConvertAll(m_Colors, c => (Color32)c); set => m_Colors = Array.ConvertAll(value, c => (Color)c); }
         public int[] triangles
         {
             get => m_SubMeshes.Where(s => s.topology == MeshTopology.Triangles).SelectMany(s => s.indices).ToArray();
@@ -63,29 +60,19 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); else uv2 = uvs.ToArray(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs; else uv2 = uvs; }
-        public void SetTriangles(int[] triangles, int submesh) => SetIndices(triangles, MeshTopology.Triangles, submesh);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(triangles, submesh);
         public void SetTriangles(List<int> triangles, int submesh) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh);
-        public int[] GetTriangles(int submesh) => m_SubMeshes[submesh].topology == MeshTopology.Triangles ? (int[])m_SubMeshes[submesh].indices.Clone() : new int[0];
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
             if (submesh >= m_SubMeshes.Count) subMeshCount = submesh + 1;
             m_SubMeshes[submesh] = ((int[])indices.Clone(), topology);
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices.ToArray(), topology, submesh);
-        public int[] GetIndices(int submesh) => (int[])m_SubMeshes[submesh].indices.Clone();
         public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].topology;
-        public uint GetIndexCount(int submesh) => (uint)m_SubMeshes[submesh].indices.Length;
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -118,10 +105,6 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-        public void RecalculateTangents() { m_Tangents = new Vector4[m_Vertices.Length]; }
-        public void MarkDynamic() { }
-        public void Optimize() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 }
 

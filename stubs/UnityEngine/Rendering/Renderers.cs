@@ -17,15 +17,11 @@ namespace UnityEngine
         bool m_Instanced;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Rendering.LightProbeUsage lightProbeUsage { get; set; } = Rendering.LightProbeUsage.BlendProbes;
         public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; } = Rendering.ReflectionProbeUsage.BlendProbes;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
 
         public Material sharedMaterial
         {
@@ -51,8 +47,6 @@ namespace UnityEngine
             m_Instanced = true;
             m_Materials = m_Materials.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
         }
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
         /// <summary>Sends the materials' emission to global illumination: none is computed, so nothing to send.</summary>
         public void UpdateGIMaterials() { }
@@ -85,22 +79,14 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
         public override Bounds localBounds => sharedMesh?.bounds ?? base.localBounds;
     }
 
     public class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
         public override Bounds localBounds => sprite != null ? sprite.bounds : base.localBounds;
     }
-
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
 
     public class LineRenderer : Renderer
     {
@@ -112,18 +98,11 @@ namespace UnityEngine
             set { var p = m_Positions; Array.Resize(ref p, Math.Max(0, value)); m_Positions = p; }
         }
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
@@ -131,12 +110,6 @@ namespace UnityEngine
         {
             int n = Math.Min(positions.Length, m_Positions.Length);
             Array.Copy(positions, m_Positions, n);
-        }
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, m_Positions.Length);
-            Array.Copy(m_Positions, positions, n);
-            return n;
         }
         public override Bounds localBounds
         {
@@ -156,9 +129,6 @@ namespace UnityEngine
         public float minVertexDistance { get; set; } = 0.1f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public bool emitting { get; set; } = true;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public void Clear() { }
     }
 

@@ -7,7 +7,6 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, BGRA32 = 14, RGBAHalf = 17, RGBAFloat = 20, DXT1 = 10, DXT5 = 12 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum SpriteMeshType { FullRect, Tight }
 
     public class Texture : Object
     {
@@ -54,14 +53,10 @@ namespace UnityEngine
         }
 
         public Color GetPixel(int x, int y) => m_Pixels.Length == 0 ? Color.clear : m_Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
         public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(m_Pixels, c => (Color32)c);
         public void SetPixels(Color[] colors) { Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length)); }
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public bool Reinitialize(int width, int height)
         {
             this.width = width;
@@ -69,9 +64,7 @@ namespace UnityEngine
             m_Pixels = new Color[width * height];
             return true;
         }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
         public void ReadPixels(Rect source, int destX, int destY) { }
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
 
         /// <summary>Keeps the encoded image and reads its size from a PNG or JPEG header; the pixels are not decoded.</summary>
         public bool LoadImage(byte[] data) => LoadImage(data, false);
@@ -83,11 +76,7 @@ namespace UnityEngine
             m_EncodedData = (byte[])data.Clone();
             return true;
         }
-        public void LoadRawTextureData(byte[] data) { m_EncodedData = (byte[])data.Clone(); }
-        public byte[] GetRawTextureData() => m_EncodedData ?? new byte[0];
         public byte[] EncodeToPNG() => m_EncodedData != null && ImageHeader.IsPng(m_EncodedData) ? (byte[])m_EncodedData.Clone() : ImageHeader.BlankPng(width, height);
-        public byte[] EncodeToJPG() => m_EncodedData != null && ImageHeader.IsJpeg(m_EncodedData) ? (byte[])m_EncodedData.Clone() : EncodeToPNG();
-        public byte[] EncodeToJPG(int quality) => EncodeToJPG();
     }
 
     /// <summary>Reads image sizes from PNG and JPEG headers and writes a blank PNG of a size.</summary>
@@ -186,7 +175,5 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
             => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-            => Create(texture, rect, pivot, pixelsPerUnit);
     }
 }

@@ -8,13 +8,6 @@ using System.Linq;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; }
-    }
 
     [Serializable]
     public struct Scene : IEquatable<Scene>
@@ -22,20 +15,14 @@ namespace UnityEngine.SceneManagement
         internal int m_Handle;
 
         internal Scene(int handle) { m_Handle = handle; }
-
-        public int handle => m_Handle;
         public string name => SceneManager.Info(this)?.Name;
-        public string path => SceneManager.Info(this) is { } i ? "Assets/Scenes/" + i.Name + ".unity" : null;
-        public int buildIndex => SceneManager.Info(this)?.BuildIndex ?? -1;
         public bool isLoaded => SceneManager.Info(this)?.Loaded ?? false;
         public bool IsValid() => SceneManager.Info(this) != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             int h = m_Handle;
             return GameObject.AllLive().Where(g => g.transform.parent == null && g.scene.m_Handle == h).ToArray();
         }
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(GetRootGameObjects()); }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -67,10 +54,6 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene> sceneUnloaded;
         public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => s_Scenes.Count(s => s != s_DontDestroy);
-        public static int sceneCountInBuildSettings => BuildScenes.Count;
-        public static int loadedSceneCount => s_Scenes.Count(s => s != s_DontDestroy && s.Loaded);
-
         internal static SceneInfo Info(Scene scene) => s_Scenes.FirstOrDefault(s => s.Handle == scene.m_Handle);
         internal static Scene DontDestroyOnLoadScene
         {
@@ -99,13 +82,11 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged?.Invoke(previous, scene);
             return true;
         }
-        public static Scene GetSceneAt(int index) => new Scene(s_Scenes.Where(s => s != s_DontDestroy).ElementAt(index).Handle);
         public static Scene GetSceneByName(string name)
         {
             var info = s_Scenes.FirstOrDefault(s => s != s_DontDestroy && (s.Name == name || "Assets/Scenes/" + s.Name + ".unity" == name));
             return new Scene(info?.Handle ?? 0);
         }
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Scenes.FirstOrDefault(s => s.BuildIndex == buildIndex && s != s_DontDestroy)?.Handle ?? 0);
 
         static SceneInfo NewScene(string name)
         {
@@ -114,40 +95,22 @@ namespace UnityEngine.SceneManagement
             return info;
         }
 
-        static string NameOf(int buildIndex)
-        {
-            if (buildIndex < 0 || buildIndex >= BuildScenes.Count)
-                throw new ArgumentException($"Scene with build index {buildIndex} couldn't be loaded because it has not been added to the build settings.");
-            return BuildScenes[buildIndex];
-        }
-
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex) => LoadScene(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameOf(sceneBuildIndex), mode);
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
             s_Pending.Add((op, () => Load(sceneName, mode)));
         }
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters)
-        {
-            LoadScene(sceneName, parameters.loadSceneMode);
-            return default;
-        }
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameOf(sceneBuildIndex), LoadSceneMode.Single);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(NameOf(sceneBuildIndex), mode);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
             s_Pending.Add((op, () => Load(sceneName, mode)));
             return op;
         }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             var info = Info(scene);
@@ -156,15 +119,6 @@ namespace UnityEngine.SceneManagement
             s_Pending.Add((op, () => Unload(info)));
             return op;
         }
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options) => UnloadSceneAsync(scene);
-
-        public static Scene CreateScene(string sceneName)
-        {
-            var info = NewScene(sceneName);
-            info.Loaded = true;
-            return new Scene(info.Handle);
-        }
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.MoveToScene(scene);
 
         static void Load(string sceneName, LoadSceneMode mode)
         {

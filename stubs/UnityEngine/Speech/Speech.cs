@@ -10,16 +10,6 @@ namespace UnityEngine.Windows.Speech
     public enum ConfidenceLevel { High, Medium, Low, Rejected }
     public enum DictationCompletionCause { Complete, AudioQualityFailure, Canceled, TimeoutExceeded, PauseLimitExceeded, NetworkFailure, MicrophoneUnavailable, UnknownError }
 
-    public static class PhraseRecognitionSystem
-    {
-        public delegate void StatusDelegate(SpeechSystemStatus status);
-#pragma warning disable CS0067 // the status never changes: there is no recognizer
-        public static event StatusDelegate OnStatusChanged;
-#pragma warning restore CS0067
-        public static bool isSupported => false;
-        public static SpeechSystemStatus Status => SpeechSystemStatus.Failed;
-    }
-
     public sealed class DictationRecognizer : IDisposable
     {
         public delegate void DictationHypothesisDelegate(string text);
@@ -35,8 +25,6 @@ namespace UnityEngine.Windows.Speech
         public event DictationErrorHandler DictationError;
 
         public SpeechSystemStatus Status { get; private set; } = SpeechSystemStatus.Stopped;
-        public float AutoSilenceTimeoutSeconds { get; set; } = 20f;
-        public float InitialSilenceTimeoutSeconds { get; set; } = 5f;
         bool m_Disposed;
 
         /// <summary>Would start listening: with no recognizer the start fails, reported on the next frame.</summary>

@@ -14,8 +14,6 @@ namespace UnityEngine.XR.Interaction.Toolkit.UI
 
         Canvas m_Canvas;
 
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-
         Canvas canvas => m_Canvas != null ? m_Canvas : (m_Canvas = GetComponent<Canvas>());
 
         protected override void OnEnable()

@@ -19,8 +19,6 @@ namespace UnityEngine.EventSystems
         readonly EventSystem m_EventSystem;
 
         public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-
-        public BaseInputModule currentInputModule => m_EventSystem != null ? m_EventSystem.currentInputModule : null;
         public GameObject selectedObject
         {
             get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
@@ -38,7 +36,6 @@ namespace UnityEngine.EventSystems
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
 
         GameObject m_PointerPress;
         public List<GameObject> hovered = new List<GameObject>();
@@ -62,7 +59,6 @@ namespace UnityEngine.EventSystems
         public GameObject lastPress { get; private set; }
         public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
-        public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
         public bool eligibleForClick { get; set; }
@@ -79,7 +75,6 @@ namespace UnityEngine.EventSystems
         public bool useDragThreshold { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
-        public float pressure { get; set; } = 1f;
         public Camera enterEventCamera => pointerCurrentRaycast.module != null ? pointerCurrentRaycast.module.eventCamera : null;
         public Camera pressEventCamera => pointerPressRaycast.module != null ? pointerPressRaycast.module.eventCamera : null;
 
@@ -94,8 +89,6 @@ namespace UnityEngine.EventSystems
                 m_PointerPress = value;
             }
         }
-
-        public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
         public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 
         public override string ToString()
@@ -111,8 +104,6 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingGroupID;
-        public int sortingGroupOrder;
         public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
@@ -121,20 +112,6 @@ namespace UnityEngine.EventSystems
         public int displayIndex;
 
         public bool isValid => module != null && gameObject != null;
-
-        public void Clear()
-        {
-            gameObject = null;
-            module = null;
-            distance = 0f;
-            index = 0f;
-            depth = 0;
-            sortingLayer = 0;
-            sortingOrder = 0;
-            worldNormal = Vector3.up;
-            worldPosition = Vector3.zero;
-            screenPosition = Vector2.zero;
-        }
 
         public override string ToString()
             => isValid ? $"{gameObject.name} by {module.GetType().Name}, distance {distance}, depth {depth}, at {worldPosition}, screen {screenPosition}" : "";

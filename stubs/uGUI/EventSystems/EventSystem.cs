@@ -14,9 +14,6 @@ namespace UnityEngine.EventSystems
         GameObject m_CurrentSelected;
         bool m_SelectionGuard;
 
-        [SerializeField] GameObject m_FirstSelected;
-        [SerializeField] bool m_sendNavigationEvents = true;
-        [SerializeField] int m_DragThreshold = 10;
 
         public static EventSystem current
         {
@@ -32,14 +29,8 @@ namespace UnityEngine.EventSystems
                 else if (index < 0) Debug.LogError("Failed setting EventSystem.current to unknown EventSystem " + value);
             }
         }
-
-        public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
-        public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
-        public bool isFocused { get; internal set; } = true;
 
         public void UpdateModules()
         {
@@ -68,41 +59,6 @@ namespace UnityEngine.EventSystems
             }
             finally { m_SelectionGuard = false; }
         }
-
-        /// <summary>Asks every active raycaster for its hits, nearest and top-most first.</summary>
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
-        {
-            raycastResults.Clear();
-            foreach (var module in RaycasterManager.GetRaycasters())
-            {
-                if (module == null || !module.IsActive()) continue;
-                module.Raycast(eventData, raycastResults);
-            }
-            raycastResults.Sort(RaycastComparer);
-        }
-
-        static int RaycastComparer(RaycastResult lhs, RaycastResult rhs)
-        {
-            if (lhs.module != rhs.module)
-            {
-                Camera lc = lhs.module != null ? lhs.module.eventCamera : null, rc = rhs.module != null ? rhs.module.eventCamera : null;
-                if (lc != null && rc != null && lc.depth != rc.depth) return rc.depth.CompareTo(lc.depth);
-                int lp = lhs.module != null ? lhs.module.sortOrderPriority : int.MinValue, rp = rhs.module != null ? rhs.module.sortOrderPriority : int.MinValue;
-                if (lp != rp) return rp.CompareTo(lp);
-                lp = lhs.module != null ? lhs.module.renderOrderPriority : int.MinValue;
-                rp = rhs.module != null ? rhs.module.renderOrderPriority : int.MinValue;
-                if (lp != rp) return rp.CompareTo(lp);
-            }
-            if (lhs.sortingLayer != rhs.sortingLayer) return rhs.sortingLayer.CompareTo(lhs.sortingLayer);
-            if (lhs.sortingOrder != rhs.sortingOrder) return rhs.sortingOrder.CompareTo(lhs.sortingOrder);
-            if (lhs.depth != rhs.depth && lhs.module != null && rhs.module != null && lhs.module.rootRaycaster == rhs.module.rootRaycaster)
-                return rhs.depth.CompareTo(lhs.depth);
-            if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
-            return lhs.index.CompareTo(rhs.index);
-        }
-
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId) => m_CurrentInputModule != null && m_CurrentInputModule.IsPointerOverGameObject(pointerId);
 
         protected override void OnEnable()
         {

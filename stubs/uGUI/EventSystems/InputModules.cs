@@ -36,8 +36,6 @@ namespace UnityEngine.EventSystems
                 if (r.gameObject != null) return r;
             return new RaycastResult();
         }
-
-        protected static MoveDirection DetermineMoveDirection(float x, float y) => DetermineMoveDirection(x, y, 0.6f);
         protected static MoveDirection DetermineMoveDirection(float x, float y, float deadZone)
         {
             if (new Vector2(x, y).sqrMagnitude < deadZone * deadZone) return MoveDirection.None;
@@ -118,26 +116,11 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseRaycaster : UIBehaviour
     {
-        BaseRaycaster m_RootRaycaster;
 
         public abstract void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList);
         public abstract Camera eventCamera { get; }
         public virtual int sortOrderPriority => int.MinValue;
         public virtual int renderOrderPriority => int.MinValue;
-
-        /// <summary>The top-most raycaster above this one in the hierarchy.</summary>
-        public BaseRaycaster rootRaycaster
-        {
-            get
-            {
-                if (m_RootRaycaster == null)
-                {
-                    var above = GetComponentsInParent<BaseRaycaster>();
-                    m_RootRaycaster = above.Length > 0 ? above[above.Length - 1] : null;
-                }
-                return m_RootRaycaster;
-            }
-        }
 
         protected override void OnEnable()
         {
@@ -154,7 +137,6 @@ namespace UnityEngine.EventSystems
         protected override void OnTransformParentChanged()
         {
             base.OnTransformParentChanged();
-            m_RootRaycaster = null;
         }
 
         public override string ToString() => $"Name: {gameObject}\neventCamera: {eventCamera}\nsortOrderPriority: {sortOrderPriority}\nrenderOrderPriority: {renderOrderPriority}";
@@ -167,11 +149,6 @@ namespace UnityEngine.EventSystems
         public static void AddRaycaster(BaseRaycaster baseRaycaster)
         {
             if (!s_Raycasters.Contains(baseRaycaster)) s_Raycasters.Add(baseRaycaster);
-        }
-        public static List<BaseRaycaster> GetRaycasters()
-        {
-            s_Raycasters.RemoveAll(r => r == null);
-            return new List<BaseRaycaster>(s_Raycasters);
         }
         public static void RemoveRaycasters(BaseRaycaster baseRaycaster) => s_Raycasters.Remove(baseRaycaster);
     }

@@ -19,6 +19,5 @@ namespace UnityEngine.EventSystems
         protected virtual void OnCanvasHierarchyChanged() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
-        public bool IsDestroyed() => this == null;
     }
 }

@@ -23,7 +23,6 @@ namespace UnityEngine.UI
         [SerializeField] protected Material m_Material;
         [SerializeField] Color m_Color = Color.white;
         [SerializeField] bool m_RaycastTarget = true;
-        [SerializeField] Vector4 m_RaycastPadding;
 
         [System.NonSerialized] UnityAction m_OnDirtyLayoutCallback;
         [System.NonSerialized] UnityAction m_OnDirtyVertsCallback;
@@ -46,7 +45,6 @@ namespace UnityEngine.UI
             }
         }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get => m_RaycastPadding; set => m_RaycastPadding = value; }
 
         public RectTransform rectTransform => transform as RectTransform;
 
@@ -124,13 +122,6 @@ namespace UnityEngine.UI
             m_OnDirtyMaterialCallback?.Invoke();
         }
 
-        public void RegisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback += action;
-        public void UnregisterDirtyLayoutCallback(UnityAction action) => m_OnDirtyLayoutCallback -= action;
-        public void RegisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback += action;
-        public void UnregisterDirtyVerticesCallback(UnityAction action) => m_OnDirtyVertsCallback -= action;
-        public void RegisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback += action;
-        public void UnregisterDirtyMaterialCallback(UnityAction action) => m_OnDirtyMaterialCallback -= action;
-
         protected override void OnEnable()
         {
             base.OnEnable();
@@ -184,9 +175,6 @@ namespace UnityEngine.UI
             return true;
         }
 
-        public Rect GetPixelAdjustedRect() => rectTransform.rect;
-        public Vector2 PixelAdjustPoint(Vector2 point) => point;
-
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
             => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
 
@@ -230,26 +218,12 @@ namespace UnityEngine.UI
     /// <summary>A graphic that masks (Mask) and clipping rectangles (RectMask2D) above it can hide.</summary>
     public abstract class MaskableGraphic : Graphic, IMaterialModifier
     {
-        [SerializeField] bool m_Maskable = true;
         [System.NonSerialized] bool m_Culled;
 
         [System.Serializable]
         public class CullStateChangedEvent : UnityEvent<bool> { }
 
         [SerializeField] CullStateChangedEvent m_OnCullStateChanged = new CullStateChangedEvent();
-
-        public CullStateChangedEvent onCullStateChanged { get => m_OnCullStateChanged; set => m_OnCullStateChanged = value; }
-        public bool maskable
-        {
-            get => m_Maskable;
-            set
-            {
-                if (m_Maskable == value) return;
-                m_Maskable = value;
-                SetMaterialDirty();
-            }
-        }
-        public bool isMaskingGraphic { get; set; }
 
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
 

@@ -11,15 +11,10 @@ namespace UnityEngine.UI
         public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
 
         [SerializeField] bool m_IgnoreReversedGraphics = true;
-        [SerializeField] BlockingObjects m_BlockingObjects = BlockingObjects.None;
         [SerializeField] protected LayerMask m_BlockingMask = -1;
         Canvas m_Canvas;
 
         protected GraphicRaycaster() { }
-
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
-        public LayerMask blockingMask { get => m_BlockingMask; set => m_BlockingMask = value; }
 
         Canvas canvas => m_Canvas != null ? m_Canvas : (m_Canvas = GetComponent<Canvas>());
 

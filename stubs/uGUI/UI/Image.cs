@@ -7,23 +7,11 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
-        public enum Origin360 { Bottom, Right, Top, Left }
 
         [SerializeField] Sprite m_Sprite;
         [System.NonSerialized] Sprite m_OverrideSprite;
-        [SerializeField] Type m_Type = Type.Simple;
         [SerializeField] bool m_PreserveAspect;
-        [SerializeField] bool m_FillCenter = true;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [Range(0, 1)] [SerializeField] float m_FillAmount = 1f;
-        [SerializeField] bool m_FillClockwise = true;
-        [SerializeField] int m_FillOrigin;
-        [SerializeField] bool m_UseSpriteMesh;
-        [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
         float m_AlphaHitTestMinimumThreshold;
 
         protected Image() { }
@@ -49,11 +37,7 @@ namespace UnityEngine.UI
             }
         }
         Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
-
-        public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect == value) return; m_PreserveAspect = value; SetVerticesDirty(); } }
-        public bool fillCenter { get => m_FillCenter; set { if (m_FillCenter == value) return; m_FillCenter = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => m_FillMethod; set { if (m_FillMethod == value) return; m_FillMethod = value; m_FillOrigin = 0; SetVerticesDirty(); } }
         public float fillAmount
         {
             get => m_FillAmount;
@@ -65,12 +49,6 @@ namespace UnityEngine.UI
                 SetVerticesDirty();
             }
         }
-        public bool fillClockwise { get => m_FillClockwise; set { if (m_FillClockwise == value) return; m_FillClockwise = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { if (m_FillOrigin == value) return; m_FillOrigin = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get => m_UseSpriteMesh; set { if (m_UseSpriteMesh == value) return; m_UseSpriteMesh = value; SetVerticesDirty(); } }
-        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
-        public float alphaHitTestMinimumThreshold { get => m_AlphaHitTestMinimumThreshold; set => m_AlphaHitTestMinimumThreshold = value; }
-        public bool hasBorder => false;
 
         public override Texture mainTexture
         {

@@ -54,9 +54,6 @@ namespace UnityEngine.UI
 
         protected AspectRatioFitter() { }
 
-        public AspectMode aspectMode { get => m_AspectMode; set { if (m_AspectMode == value) return; m_AspectMode = value; SetDirty(); } }
-        public float aspectRatio { get => m_AspectRatio; set { if (m_AspectRatio == value) return; m_AspectRatio = value; SetDirty(); } }
-
         RectTransform rectTransform => transform as RectTransform;
 
         protected override void OnEnable() { base.OnEnable(); SetDirty(); }
@@ -94,8 +91,6 @@ namespace UnityEngine.UI
         public virtual void SetLayoutVertical() { }
 
         protected void SetDirty() => UpdateRect();
-        public bool IsComponentValidOnObject() => GetComponent<Canvas>() == null || m_AspectMode == AspectMode.None;
-        public bool IsAspectModeValid() => true;
     }
 
     /// <summary>Sets the scale factor of its canvas: for a screen-space canvas from the screen size and the mode, for a world-space canvas its dynamic pixels per unit.</summary>
@@ -122,17 +117,6 @@ namespace UnityEngine.UI
         Canvas m_Canvas;
 
         protected CanvasScaler() { }
-
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set => m_UiScaleMode = value; }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set => m_ScaleFactor = Mathf.Max(0.01f, value); }
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set => m_ReferenceResolution = value; }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set => m_ScreenMatchMode = value; }
-        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set => m_MatchWidthOrHeight = value; }
-        public float dynamicPixelsPerUnit { get => m_DynamicPixelsPerUnit; set => m_DynamicPixelsPerUnit = value; }
-        public Unit physicalUnit { get => m_PhysicalUnit; set => m_PhysicalUnit = value; }
-        public float fallbackScreenDPI { get => m_FallbackScreenDPI; set => m_FallbackScreenDPI = value; }
-        public float defaultSpriteDPI { get => m_DefaultSpriteDPI; set => m_DefaultSpriteDPI = Mathf.Max(1f, value); }
 
         protected override void OnEnable()
         {

@@ -30,10 +30,6 @@ namespace UnityEngine.UI
         [SerializeField] RectTransform m_Viewport;
         [SerializeField] Scrollbar m_HorizontalScrollbar;
         [SerializeField] Scrollbar m_VerticalScrollbar;
-        [SerializeField] ScrollbarVisibility m_HorizontalScrollbarVisibility;
-        [SerializeField] ScrollbarVisibility m_VerticalScrollbarVisibility;
-        [SerializeField] float m_HorizontalScrollbarSpacing;
-        [SerializeField] float m_VerticalScrollbarSpacing;
         [SerializeField] ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
 
         Vector2 m_PointerStartLocalCursor;
@@ -53,40 +49,8 @@ namespace UnityEngine.UI
         public RectTransform content { get => m_Content; set => m_Content = value; }
         public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get => m_HorizontalScrollbarVisibility; set => m_HorizontalScrollbarVisibility = value; }
-        public ScrollbarVisibility verticalScrollbarVisibility { get => m_VerticalScrollbarVisibility; set => m_VerticalScrollbarVisibility = value; }
-        public float horizontalScrollbarSpacing { get => m_HorizontalScrollbarSpacing; set => m_HorizontalScrollbarSpacing = value; }
-        public float verticalScrollbarSpacing { get => m_VerticalScrollbarSpacing; set => m_VerticalScrollbarSpacing = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar != null) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_HorizontalScrollbar != null && isActiveAndEnabled) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
-
-        public Scrollbar verticalScrollbar
-        {
-            get => m_VerticalScrollbar;
-            set
-            {
-                if (m_VerticalScrollbar != null) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
-                m_VerticalScrollbar = value;
-                if (m_VerticalScrollbar != null && isActiveAndEnabled) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
-            }
-        }
 
         protected RectTransform viewRect => m_Viewport != null ? m_Viewport : transform as RectTransform;
 

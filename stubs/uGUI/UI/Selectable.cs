@@ -71,20 +71,18 @@ namespace UnityEngine.UI
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
 
         [SerializeField] Mode m_Mode;
-        [SerializeField] bool m_WrapAround;
         [SerializeField] Selectable m_SelectOnUp;
         [SerializeField] Selectable m_SelectOnDown;
         [SerializeField] Selectable m_SelectOnLeft;
         [SerializeField] Selectable m_SelectOnRight;
 
         public Mode mode { get => m_Mode; set => m_Mode = value; }
-        public bool wrapAround { get => m_WrapAround; set => m_WrapAround = value; }
         public Selectable selectOnUp { get => m_SelectOnUp; set => m_SelectOnUp = value; }
         public Selectable selectOnDown { get => m_SelectOnDown; set => m_SelectOnDown = value; }
         public Selectable selectOnLeft { get => m_SelectOnLeft; set => m_SelectOnLeft = value; }
         public Selectable selectOnRight { get => m_SelectOnRight; set => m_SelectOnRight = value; }
 
-        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic, m_WrapAround = false };
+        public static Navigation defaultNavigation => new Navigation { m_Mode = Mode.Automatic };
 
         public bool Equals(Navigation other) => mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown
             && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
@@ -93,17 +91,6 @@ namespace UnityEngine.UI
     [Serializable]
     public class AnimationTriggers
     {
-        [SerializeField] string m_NormalTrigger = "Normal";
-        [SerializeField] string m_HighlightedTrigger = "Highlighted";
-        [SerializeField] string m_PressedTrigger = "Pressed";
-        [SerializeField] string m_SelectedTrigger = "Selected";
-        [SerializeField] string m_DisabledTrigger = "Disabled";
-
-        public string normalTrigger { get => m_NormalTrigger; set => m_NormalTrigger = value; }
-        public string highlightedTrigger { get => m_HighlightedTrigger; set => m_HighlightedTrigger = value; }
-        public string pressedTrigger { get => m_PressedTrigger; set => m_PressedTrigger = value; }
-        public string selectedTrigger { get => m_SelectedTrigger; set => m_SelectedTrigger = value; }
-        public string disabledTrigger { get => m_DisabledTrigger; set => m_DisabledTrigger = value; }
     }
 
     [SelectionBase]
@@ -126,20 +113,8 @@ namespace UnityEngine.UI
 
         protected Selectable() { }
 
-        public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
-        public static int allSelectableCount => s_Selectables.Count;
-        public static int AllSelectablesNoAlloc(Selectable[] selectables)
-        {
-            int count = Math.Min(selectables.Length, s_Selectables.Count);
-            s_Selectables.CopyTo(0, selectables, 0, count);
-            return count;
-        }
-
         public Navigation navigation { get => m_Navigation; set { m_Navigation = value; OnSetProperty(); } }
-        public Transition transition { get => m_Transition; set { if (m_Transition == value) return; m_Transition = value; OnSetProperty(); } }
         public ColorBlock colors { get => m_Colors; set { if (m_Colors == value) return; m_Colors = value; OnSetProperty(); } }
-        public SpriteState spriteState { get => m_SpriteState; set { m_SpriteState = value; OnSetProperty(); } }
-        public AnimationTriggers animationTriggers { get => m_AnimationTriggers; set { m_AnimationTriggers = value; OnSetProperty(); } }
         public Graphic targetGraphic { get => m_TargetGraphic; set { if (m_TargetGraphic == value) return; m_TargetGraphic = value; OnSetProperty(); } }
         public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
 
@@ -326,18 +301,6 @@ namespace UnityEngine.UI
                 case MoveDirection.Left: Navigate(eventData, FindSelectableOnLeft()); break;
                 case MoveDirection.Down: Navigate(eventData, FindSelectableOnDown()); break;
             }
-        }
-
-        protected bool IsHighlighted()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerInside && !isPointerDown && !hasSelection;
-        }
-
-        protected bool IsPressed()
-        {
-            if (!IsActive() || !IsInteractable()) return false;
-            return isPointerDown;
         }
 
         void EvaluateAndTransitionToSelectionState()

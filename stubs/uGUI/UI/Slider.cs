@@ -25,10 +25,6 @@ namespace UnityEngine.UI
         [SerializeField] SliderEvent m_OnValueChanged = new SliderEvent();
 
         protected Slider() { }
-
-        public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float minValue { get => m_MinValue; set { if (m_MinValue == value) return; m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
         public float maxValue { get => m_MaxValue; set { if (m_MaxValue == value) return; m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
         public bool wholeNumbers { get => m_WholeNumbers; set { if (m_WholeNumbers == value) return; m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
@@ -149,8 +145,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
     }
 
     public class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler
@@ -171,9 +165,6 @@ namespace UnityEngine.UI
 
         protected Scrollbar() { }
 
-        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
-
         public float value
         {
             get
@@ -188,7 +179,6 @@ namespace UnityEngine.UI
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         public float size { get => m_Size; set { float v = Mathf.Clamp01(value); if (m_Size == v) return; m_Size = v; UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { if (m_NumberOfSteps == value) return; m_NumberOfSteps = value; Set(m_Value); UpdateVisuals(); } }
         public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         float stepSize => m_NumberOfSteps > 1 ? 1f / (m_NumberOfSteps - 1) : 0.1f;
@@ -289,7 +279,5 @@ namespace UnityEngine.UI
         }
 
         public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
-
-        public void SetDirection(Direction direction, bool includeRectLayouts) => this.direction = direction;
     }
 }

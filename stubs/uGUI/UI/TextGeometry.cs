@@ -90,8 +90,6 @@ namespace UnityEngine.UI
             lineCount = visible.Length == 0 ? 0 : line + 1;
             return glyphs;
         }
-
-        public static float LineHeight(float fontSize, float lineSpacing) => fontSize * LineHeightFactor + lineSpacing;
     }
 
     [RequireComponent(typeof(CanvasRenderer))]
@@ -100,9 +98,7 @@ namespace UnityEngine.UI
         [TextArea(3, 10)] [SerializeField] protected string m_Text = string.Empty;
         [SerializeField] int m_FontSize = 14;
         [SerializeField] bool m_RichText = true;
-        [SerializeField] bool m_BestFit;
         [SerializeField] float m_LineSpacing = 1f;
-        [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
 
         protected Text() { }
 
@@ -118,11 +114,6 @@ namespace UnityEngine.UI
                 SetLayoutDirty();
             }
         }
-        public int fontSize { get => m_FontSize; set { if (m_FontSize == value) return; m_FontSize = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public bool supportRichText { get => m_RichText; set { if (m_RichText == value) return; m_RichText = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public bool resizeTextForBestFit { get => m_BestFit; set { if (m_BestFit == value) return; m_BestFit = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public float lineSpacing { get => m_LineSpacing; set { if (m_LineSpacing == value) return; m_LineSpacing = value; SetVerticesDirty(); SetLayoutDirty(); } }
-        public TextAnchor alignment { get => m_Alignment; set { if (m_Alignment == value) return; m_Alignment = value; SetVerticesDirty(); SetLayoutDirty(); } }
 
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
