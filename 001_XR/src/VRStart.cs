@@ -596,6 +596,9 @@ public class VRStart : MonoBehaviour
                                         break;
                                 }
                             }
+
+                            if (materialConfigurationExperiences.Count > 0)
+                                _swapMaterialManager.ManageMaterialConfigurationExperiences(file.Id, materialConfigurationExperiences);
                             
                             if (hasAnimation)
                             {
@@ -671,6 +674,8 @@ public class VRStart : MonoBehaviour
                                         break;
                                 }
                             }
+                            if (materialConfigurationExperiences.Count > 0)
+                                _swapMaterialManager.ManageMaterialConfigurationExperiences(file.Id, materialConfigurationExperiences);
                         }
                         break;
                     case ViewType.PanoramicImages:
