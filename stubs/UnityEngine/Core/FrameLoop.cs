@@ -19,7 +19,7 @@ namespace UnityEngine
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<(Object target, float time)> s_Destroys = new List<(Object, float)>();
         static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
-        static readonly MainThreadContext s_Context = new MainThreadContext();
+        static MainThreadContext s_Context = new MainThreadContext();
         static Thread s_MainThread;
 
         class InvokeEntry
@@ -138,6 +138,7 @@ namespace UnityEngine
         public static void Reset()
         {
             s_MainThread = null;
+            s_Context = new MainThreadContext(); // the last player's pending and late continuations die with it
             EnsureMainThread();
             foreach (var go in GameObject.AllLive().Where(g => g.transform.parent == null).ToArray()) go.DestroyNow();
             GameObject.ClearAll();
@@ -146,7 +147,6 @@ namespace UnityEngine
             s_Coroutines.Clear();
             s_Destroys.Clear();
             s_Invokes.Clear();
-            s_Context.Clear();
             Time.time = 0f;
             Time.unscaledTime = 0f;
             Time.frameCount = 0;
@@ -310,7 +310,6 @@ namespace UnityEngine
                     catch (Exception e) { Debug.LogException(e); }
                 }
             }
-            public void Clear() { while (m_Queue.TryDequeue(out _)) { } }
         }
     }
 }

@@ -272,7 +272,9 @@ namespace XR.Tests.GuidesLayoutMultiUser
 #pragma warning disable CS0612
             WebClientManager.Create(web.BaseUrl);
 #pragma warning restore CS0612
-            Managers.Add<FileCacheManager>(new FileCacheManager(Path.Combine(DataPath, "XR")));
+            var cache = new FileCacheManager(Path.Combine(DataPath, "XR"));
+            Managers.Add<FileCacheManager>(cache);
+            cache.ChangeServerCache(System.Guid.NewGuid(), "127.0.0.1"); // the connected server's cache
             return web;
         }
     }

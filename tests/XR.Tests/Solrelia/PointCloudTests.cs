@@ -20,6 +20,7 @@ namespace XR.Tests.SolreliaJobs
             StartLicensing();
             _cache = new TutorialSupportedCacheManager(DataPath);
             Managers.Add<FileCacheManager>(_cache);
+            _cache.ChangeServerCache(System.Guid.NewGuid(), "127.0.0.1"); // the connected server's cache
         }
 
         /// <summary>The layout's point cloud objects: the manager, its reader, the point mesh prefab and the loading panel.</summary>

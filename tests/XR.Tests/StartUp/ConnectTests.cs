@@ -86,7 +86,7 @@ namespace XR.Tests.StartUp
             FrameLoop.Run(9 * 60 + 50);
             Assert.False(Licensing.IsChecking);
             FrameLoop.Run(20);
-            Assert.True(Licensing.IsChecking); // asked again 10 s after the answer
+            Assert.True(Licensing.IsChecking || Sent("POST", "").Length == 2); // asked again 10 s after the answer (answered already, or not yet)
             Assert.True(RunUntil(() => !Licensing.IsChecking));
             Assert.Equal(2, Sent("POST", "").Length);
             FrameLoop.Run(30 * 60);

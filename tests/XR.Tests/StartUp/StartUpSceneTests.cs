@@ -128,6 +128,7 @@ namespace XR.Tests.StartUp
         {
             Server.On("GET", "ClientApp/ServerSoftware", r => Xml("ArrayOfSoftware", xrServerInstalled ? Software("XRServer", "1.0.0") : ""));
             var scene = Start();
+            Assert.True(RunUntil(() => Sent("GET", "ClientApp/ServerSoftware").Length == 1 && !XR.VersionCompatibility.SoftwareVersionManager.Instance.IsProcessing));
 
             scene.Options.StartVisualisation(true);
 
@@ -175,7 +176,7 @@ namespace XR.Tests.StartUp
             Assert.NotSame(scene.DefaultLogo, scene.CompanyLogo.sprite);
             Assert.Equal(64, scene.CompanyLogo.sprite.texture.width);
             Assert.Same(scene.CompanyLogo.sprite, ApplicationManager.Instance.CompanyLogo);
-            Assert.True(ApplicationManager.Instance.HasDefaultLayout);
+            Assert.True(RunUntil(() => ApplicationManager.Instance.HasDefaultLayout)); // asked for without waiting
             Assert.Equal("8d3c5a0e-64a4-4c1f-9d6e-0a4f1f3f6b11", ApplicationManager.Instance.DefaultLayoutModelID);
             Assert.Equal("Line 1", ApplicationManager.Instance.DefaultLayoutExperienceName);
         }
@@ -194,6 +195,7 @@ namespace XR.Tests.StartUp
 
             Assert.True(RunUntil(() => scene.CompanyLogo.sprite != null));
             Assert.Same(scene.DefaultLogo, scene.CompanyLogo.sprite);
+            Assert.True(RunUntil(() => ApplicationManager.Instance.DefaultLayoutModelID != null)); // asked for without waiting
             Assert.Equal(modelId, ApplicationManager.Instance.DefaultLayoutModelID);
             Assert.Equal(layoutName, ApplicationManager.Instance.DefaultLayoutExperienceName);
         }

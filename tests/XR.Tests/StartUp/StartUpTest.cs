@@ -17,9 +17,9 @@ namespace XR.Tests.StartUp
 {
     /// <summary>
     /// Base of the start-up tests. The program keeps its connection, settings and managers in plain C#
-    /// singletons that outlive a scene (WebClientManager, ApplicationManager, Managers, the listing managers,
-    /// the main-thread invoker, PreferenceManager, SoftwareVersionManager); a new run of the program starts
-    /// without them, so each test starts from them fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
+    /// singletons that outlive a scene (WebClientManager, ApplicationManager, the listing managers, and those
+    /// that EngineTest resets for every test); a new run of the program starts without them, so each test
+    /// starts from them fresh. The kept scene then holds what StartUp needs before its own objects wake: the LicensingManager
     /// (its Start makes it the instance) and the file cache that StartUpManager.Awake registers.
     /// </summary>
     public abstract partial class StartUpTest : EngineTest
@@ -64,19 +64,6 @@ namespace XR.Tests.StartUp
             var paged = XR.ModelSelect.BasePagedListingManager.Instance;
             ((IList)typeof(XR.ModelSelect.BasePagedListingManager).GetField("_pagedModeCADFileCache", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(paged)).Clear();
             ((IDictionary)typeof(XR.ModelSelect.BasePagedListingManager).GetField("_currentPageRequests", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(paged)).Clear();
-            typeof(ApplicationManager).GetField("_commonXRFolderPath", Static).SetValue(null, null);
-
-            ((IDictionary)typeof(Managers).GetField("_managers", Static).GetValue(null)).Clear();
-
-            // The main-thread invoker: a fresh player's main thread is this one, and work queued for
-            // the last player (whose frame loop has gone) is dropped with it.
-            var invoker = typeof(MainThreadInvoker).GetField("_instance", Static).GetValue(null);
-            typeof(MainThreadInvoker).GetField("_mainThreadID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, System.Threading.Thread.CurrentThread.ManagedThreadId);
-            typeof(MainThreadInvoker).GetField("_dispatcherTask", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(invoker, null);
-            var queue = (System.Collections.Concurrent.ConcurrentQueue<Action>)typeof(MainThreadInvoker).GetField("_actionQueue", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(invoker);
-            while (queue.TryDequeue(out _)) { }
-            ((IDictionary)typeof(BasePreferenceManager).GetField("_preferences", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PreferenceManager.Instance)).Clear();
-            ((IList)typeof(SoftwareVersionManager).GetField("_serverSoftwareDataElements", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SoftwareVersionManager.Instance)).Clear();
         }
 
         // ---- the web service's answers, in the formats the program reads ----

@@ -31,6 +31,8 @@ namespace XR.Tests
             public byte[] Body = new byte[0];
             public string ContentType = "text/plain";
             public Dictionary<string, string> Headers = new Dictionary<string, string>();
+            /// <summary>Milliseconds between the two halves of the body, as a download over a network takes a while.</summary>
+            public int PauseMidBody;
 
             public static Response Text(string text, int status = 200) => new Response { Status = status, Body = Encoding.UTF8.GetBytes(text ?? "") };
             public static Response Bytes(byte[] data, int status = 200) => new Response { Status = status, Body = data, ContentType = "application/octet-stream" };
@@ -93,7 +95,14 @@ namespace XR.Tests
                     context.Response.ContentType = response.ContentType;
                     foreach (var h in response.Headers) context.Response.Headers[h.Key] = h.Value;
                     context.Response.ContentLength64 = response.Body.Length;
-                    context.Response.OutputStream.Write(response.Body, 0, response.Body.Length);
+                    int half = response.PauseMidBody > 0 ? response.Body.Length / 2 : response.Body.Length;
+                    context.Response.OutputStream.Write(response.Body, 0, half);
+                    if (half < response.Body.Length)
+                    {
+                        context.Response.OutputStream.Flush();
+                        Thread.Sleep(response.PauseMidBody);
+                        context.Response.OutputStream.Write(response.Body, half, response.Body.Length - half);
+                    }
                     context.Response.Close();
                 }
                 catch (Exception) { }

@@ -154,6 +154,8 @@ namespace XR.Tests.Tools
         /// </summary>
         public static LoadedModel LoadModel(string glbPath, Transform container, float timeoutSeconds = 20)
         {
+            // The scene's objects have started (a model is picked frames after the scene opens).
+            FrameLoop.Step();
             // VRStart.LoadModel: the previous model and history go.
             AssemblyDictionary.Instance.Clear();
             AssemblyManager.Instance.Clear();

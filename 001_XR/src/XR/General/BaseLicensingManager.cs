@@ -1031,8 +1031,8 @@ namespace XR.General
             }
             finally
             {
-                IsChecking = false;
                 Error = error;
+                IsChecking = false;
             }
         }
 
