@@ -57,7 +57,7 @@ namespace Solrelia.SwapComponent
             _layoutBehaviour = LayoutBehaviour.Instance;
             // The lock state is read once here and afterwards only changes through SetLockedState.
             _componentState = BaseComponentManagerBase.Instance.GetLayoutDataById(_componentInstance.InstanceId).Type;
-            _modelTriangleTracker = GetComponent<ModelTriangleDefinitionTracker>();
+            _modelTriangleTracker = GetComponentInChildren<ModelTriangleDefinitionTracker>(true);
 
             _groupingManager = GroupingManager.Instance;
             _groupedComponent = GetComponent<GroupedComponent>();
