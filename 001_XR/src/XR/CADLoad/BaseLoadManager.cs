@@ -385,6 +385,8 @@ namespace XR.CADLoad
 		/// </summary>
 		private async Task<LoadManagerResult> DownloadUngroupedFileAsync(string fileName,CancellationToken cancelToken)
 		{
+			// Called on a thread-pool task: the model is built on Unity's main thread, as in DownloadFileAsync
+			await Awaitable.MainThreadAsync();
 			Transform modelContainer = new GameObject("Container").transform;
 
 			// visibility model is a relic...
