@@ -11,7 +11,7 @@ namespace XR.MultiUserClient
 	/// A remote user's avatar: clicking it hands the host role to that user, and selecting its
 	/// minimap element teleports to them.
 	/// </summary>
-	public class RemoteUserBehaviour : BaseRemoteUserBehaviour, IPointerClickHandler
+	public class RemoteUserBehaviour : BaseRemoteUserBehaviour, IPointerClickHandler, IRemoteUser
 	{
 		private ulong _networkID;
 

@@ -1,0 +1,84 @@
+using System.Linq;
+using Solrelia.OpenXR;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+using XR.General;
+using XR.MultiUserClient;
+using XRServer;
+
+namespace XR.Tests.GuidesLayoutMultiUser
+{
+    /// <summary>J8: the presenter of a session passes the presenter role to another user.</summary>
+    public class SessionModelTests : MultiUserSceneTest
+    {
+        public SessionModelTests(ITestOutputHelper output) : base(output) { }
+
+        NetworkManager _server;
+        UserNetworkBehaviour _presenter;
+        UserNetworkBehaviour _other;
+
+        /// <summary>
+        /// A session hosted here with two users, this process's own (the presenter, "ann") and another who
+        /// joined ("bob"), and the session's model object, spawned as the session server program spawns them.
+        /// </summary>
+        void JoinSessionWithTwoUsers()
+        {
+            var port = FreePort();
+            BuildStartup(port);
+            _server = HostSessionServer(port, asHost: true);
+            Add<XROriginManager>();
+            // The controllers' grab behaviours, asleep in this rig, with what their start takes from it.
+            foreach (var hand in new[] { ControllerHandedness.Right, ControllerHandedness.Left })
+                SetField(SolreliaControllerManager.Instance.ControllerHandler(hand).GrabBehaviour, "_gestureManager", GestureManager.Instance);
+            BuildMultiUserScene();
+            // The avatar prefab of the other users, with its two controller placeholders.
+            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
+            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
+            Wire(avatar);
+            SetField(Client, "remoteUserPrefab", avatar.gameObject);
+            Assert.True(RunUntil(() => Client.IsConnected, 5));
+
+            Spawn<CADModelNetworkBehaviour>("CAD model", NetworkManager.ServerClientId, false);
+            _presenter = Spawn<UserNetworkBehaviour>("ann", NetworkManager.ServerClientId, true);
+            _presenter.SetActiveHost();
+            var otherId = _server.ConnectedClientsIds.Single(id => id != NetworkManager.ServerClientId);
+            _other = Spawn<UserNetworkBehaviour>("bob", otherId, true);
+            // The session has started for this user: the presenter state arrived and the session manager is initialised.
+            Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter && !GetField<bool>(Session, "_isInitialising"), 5));
+        }
+
+        T Spawn<T>(string name, ulong owner, bool player) where T : NetworkBehaviour
+        {
+            var networkObject = Make<NetworkObject>(name);
+            var behaviour = networkObject.gameObject.AddComponent<T>();
+            networkObject.gameObject.SetActive(true);
+            if (player) networkObject.SpawnAsPlayerObject(owner);
+            else networkObject.Spawn();
+            return behaviour;
+        }
+
+        /// <summary>
+        /// The presenter clicks the other user's avatar: the presenter role passes to that user, this user
+        /// becomes a client that follows, and the avatar shows the other user as the presenter.
+        /// </summary>
+        [Fact]
+        public void PassPresenter_ClickingAnotherUsersAvatarMakesThemThePresenter()
+        {
+            JoinSessionWithTwoUsers();
+            var avatar = UnityEngine.Object.FindObjectsOfType<ClientNetworkBehaviour>().Single(u => !u.IsLocalPlayer).RemoteUser;
+            Assert.Equal(_other.OwnerClientId, GetField<ulong>(avatar, "_networkID"));
+            Assert.False(avatar.IsRemoteUserHost);
+
+            avatar.PromoteUserToHost();
+
+            Assert.True(RunUntil(() => _other.IsActiveHost, 5));
+            Assert.False(_presenter.IsActiveHost);
+            Assert.False(Client.IsPresenter);
+            Assert.False(Session.IsPresenter);
+            Assert.True(avatar.IsRemoteUserHost);
+            Assert.False(((CadModelBehaviour)Client.ModelBehaviour).IsHosting);
+        }
+    }
+}
