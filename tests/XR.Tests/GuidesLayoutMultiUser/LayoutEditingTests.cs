@@ -5,12 +5,9 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
-using XR.Assembly;
 using XR.External;
 using XR.ProductionLayout;
-using XR.Tests.Solrelia2;
 using XR.Tests.Tools;
-using XR.UndoRedo;
 using XR.Utility;
 
 namespace XR.Tests.GuidesLayoutMultiUser
@@ -40,31 +37,13 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return file;
         }
 
-        /// <summary>
-        /// The Pump model loaded, then its layout "Line 3" opened from the cache, holding the Press at (1, 0, 2); the
-        /// layout scene's managers as far as the load, the edits and the save reach them.
-        /// </summary>
+        /// <summary>The Pump model's layout "Line 3" opened from the cache, holding the Press at (1, 0, 2).</summary>
         void OpenLayout()
         {
             _web = StartWebService();
             _web.On("GET", "ClientApp/VR/Preferences", r => FakeWebService.Response.Text("<ArrayOfPreference/>"));
-            PreferenceManager.Instance.BeginRefresh();
-            Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
-            // The transition clipping setting off (on unless the user turns it off); the player keeps it.
-            bool transition = ApplicationManager.Instance.IsTransitionMode;
-            ApplicationManager.Instance.SetTransitionMode(false);
-            OnDispose(() => ApplicationManager.Instance.SetTransitionMode(transition));
-
-            _rig = PlayerRig.Create();
-            Wire(_rig.Minimap.MinimapPanel);
-            Add<AssemblyDictionary>();
-            ApplicationManager.Instance.SetProgressIndicator(Panels.Progress());
-            _model = ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), Go("ModelContainer").transform);
             _press = Component("Press");
             _fan = Component("Fan");
-
-            var experience = new Experience(Guid.NewGuid(), "Line 3", "FactoryLayout", Modified, "Line 3.exp");
-            _model.File.Experiences = new[] { experience };
             var layout = new Layout
             {
                 name = "Line 3",
@@ -74,63 +53,10 @@ namespace XR.Tests.GuidesLayoutMultiUser
                         Position = "1 0 2", Orientation = Vector3.zero.ToMatrix(), Station = "", Status = ComponentStatus.Unchanged }
                 }
             };
-            string cached = Path.Combine(XR.General.Managers.Get<FileCacheManager>().CachePath, _model.File.Id + experience.File);
-            File.WriteAllBytes(cached, new SaveLayout().SaveToZipBytes(layout));
-            File.SetLastWriteTimeUtc(cached, Modified);
-            ExperienceData.ModelId = _model.File.Id;
-            ExperienceData.Experience = experience;
-
-            // The CoreUI scene's product structure panel, which lists each loaded model (its row prefabs' widgets).
-            var structure = Wired<XR.ProductStructure.ProductStructurePanel>(null);
-            var groupRow = GetField<Component>(structure.ModelListingOverlay, "_groupedModelButtonPrefab");
-            ToolsScene.Widgets(groupRow);
-            ToolsScene.Widgets(GetField<Component>(groupRow, "_threeStateLockToggle"));
-            ToolsScene.Widgets(GetField<Component>(structure.ModelListingOverlay, "_modelButtonPrefab"));
-            SetStatic(typeof(XR.ProductStructure.BaseProductStructurePanel), "Instance", structure);
-            // The layout's menu stands by (waking it needs the whole interaction menu), with its panels.
-            var layoutMenu = Standby<InteractionMenuLayoutManager>();
-            SetField(layoutMenu, "_progressPanelVM", Panels.Progress());
-            SetField(layoutMenu, "_errorPanelVM", Panels.Error());
-            Wire(layoutMenu);
-            var cintooType = GetField<object>(layoutMenu.ComponentVM, "_cintooTypeStruct");
-            cintooType.GetType().GetField("ToggleObject").SetValue(cintooType, Go("Cintoo"));
-            SetField(layoutMenu.ComponentVM, "_cintooTypeStruct", cintooType);
-            StandbyWired<Solrelia.InteractionMenu.MenuRowLayoutManipulate>();
-            // The managers the loads, the edits and the save touch; the load manager awake, its Start not run.
-            StandbyWired<SaveExperienceManager>().gameObject.SetActive(true);
-            Standby<Solrelia.GraphicsSettings.GraphicsSettingsManager>();
-            Add<XR.Visibility.HideShowManager>();
-            StandbyWired<XR.SwapMaterial.SwapMaterialManager>();
-            StandbyWired<XR.ProductStructure.ProductStructureManager>();
-            StandbyWired<XR.Animation.AnimationManager>();
-            StandbyWired<Solrelia.Checklists.ChecklistsManager>();
-            StandbyWired<NavigationManager>();
-            StandbyWired<Solrelia.OpenXR.NavigationBehaviour>();
-            StandbyWired<Solrelia.SwapComponent.SwapComponentManager>();
-            Standby<Solrelia.PathAnalysis.PathAnalysisManager>().EnsureInstance();
-            Standby<MeshLineRenderer.DrawMeshLineManager>();
-            var loader = Make<XR.CADLoad.LoadManager>();
-            loader.enabled = false;
-            loader.gameObject.SetActive(true);
-            var listed = new[] { _model.File, _press, _fan };
-            Standby<LibraryManager>().Refresh(ref listed);
-            var waypoints = Standby<XR.Waypoints.WaypointsManager>();
-            SetField(waypoints, "_waypointsDefinition", new XR.Waypoints.WaypointsDefinition());
-            var waypointsPanel = PanelsRig.Panel<XR.Waypoints.WaypointsPanel>("Waypoints");
-            Wire(waypointsPanel);
-            SetField(waypoints, "_waypointsPanel", waypointsPanel);
-            Wire(waypoints);
-
-            // The layout scene: its main-thread dispatcher, component root, layout behaviour (standing by) and manager.
-            Add<DalriRa.MainThreadDispatcher>();
-            var components = AddWired<ComponentManager>();
-            _layout = StandbyWired<LayoutBehaviour>();
-            SetField(_layout, "_controllerTooltipsManager", _rig.Tooltips);
-            SetField(_layout, "_compManager", components);
-            SetField(_layout, "_layoutMenuManager", layoutMenu);
+            (_rig, _model, _layout) = OpenLayoutScene(new[] { _press, _fan },
+                (new Experience(Guid.NewGuid(), "Line 3", "FactoryLayout", Modified, "Line 3.exp"), new SaveLayout().SaveToZipBytes(layout)));
             // Of its Start, the edits need the manipulation manager it keeps.
             SetField(_layout, "_manipulationManager", AddWired<ManipulationManager>(("_manipulationHandler", AddWired<Solrelia.ModelManipulation.ManipulationHandler>())));
-            UndoManager.Instance.Activate();
             AddWired<ProductionLayoutManager>();
             Assert.True(RunUntil(() => ProductionLayoutManager.Instance.HasLayoutLoaded));
         }

@@ -79,6 +79,41 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return manager;
         }
 
+        /// <summary>
+        /// The start-up scene, then a session hosted here (the host's own client is this process's user) with the
+        /// rig's XR origin and the controllers' grab behaviours, asleep in this rig, given what their start takes.
+        /// </summary>
+        protected NetworkManager HostSessionWithRig()
+        {
+            var port = FreePort();
+            BuildStartup(port);
+            var server = HostSessionServer(port, asHost: true);
+            Add<XROriginManager>();
+            foreach (var hand in new[] { Solrelia.OpenXR.ControllerHandedness.Right, Solrelia.OpenXR.ControllerHandedness.Left })
+                SetField(Solrelia.OpenXR.SolreliaControllerManager.Instance.ControllerHandler(hand).GrabBehaviour, "_gestureManager", Solrelia.OpenXR.GestureManager.Instance);
+            return server;
+        }
+
+        /// <summary>The client's avatar prefab of the session's users, with its two controller placeholders.</summary>
+        protected void UseAvatarPrefab()
+        {
+            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
+            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
+            Wire(avatar);
+            SetField(Client, "remoteUserPrefab", avatar.gameObject);
+        }
+
+        /// <summary>A session object spawned by the server, as the session server program spawns it; a player object is its owner's user.</summary>
+        protected static T Spawn<T>(string name, ulong owner, bool player) where T : NetworkBehaviour
+        {
+            var networkObject = Make<NetworkObject>(name);
+            var behaviour = networkObject.gameObject.AddComponent<T>();
+            networkObject.gameObject.SetActive(true);
+            if (player) networkObject.SpawnAsPlayerObject(owner);
+            else networkObject.Spawn();
+            return behaviour;
+        }
+
         /// <summary>The "MultiUser" scene: the network client (with a short connect timeout) and the session manager.</summary>
         protected void BuildMultiUserScene(int connectTimeoutMs = 250, int connectAttempts = 4)
         {

@@ -1,13 +1,10 @@
 using System;
 using System.IO;
-using System.Linq;
-using Solrelia.OpenXR;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
 using XR.External;
-using XR.General;
 using XR.ModelSelect;
 using XR.MultiUserClient;
 using XR.Tests.Tools;
@@ -30,12 +27,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
         /// </summary>
         void JoinSessionAsPresenter()
         {
-            var port = FreePort();
-            BuildStartup(port);
-            _server = HostSessionServer(port, asHost: true);
-            Add<XROriginManager>();
-            foreach (var hand in new[] { ControllerHandedness.Right, ControllerHandedness.Left })
-                SetField(SolreliaControllerManager.Instance.ControllerHandler(hand).GrabBehaviour, "_gestureManager", GestureManager.Instance);
+            _server = HostSessionWithRig();
             // The measurement behaviour of the rig, which clears its rulers when an experience starts.
             Standby<XR.Measurement.MeasurementBehaviour>();
             // The model's dictionary and the material swapper, which a model load clears.
@@ -64,11 +56,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
             comments.gameObject.SetActive(true);
             // This scene has no room transition.
             SetField(Session, "transitionManager", null);
-            // The avatar prefab of the users, with its two controller placeholders.
-            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
-            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
-            Wire(avatar);
-            SetField(Client, "remoteUserPrefab", avatar.gameObject);
+            UseAvatarPrefab();
             Assert.True(RunUntil(() => Client.IsConnected, 5));
 
             var relay = SpawnActionRelay(_server);
@@ -81,16 +69,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
             _presenter = Spawn<UserNetworkBehaviour>("ann", NetworkManager.ServerClientId, true);
             _presenter.SetActiveHost();
             Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter && !GetField<bool>(Session, "_isInitialising"), 5));
-        }
-
-        T Spawn<T>(string name, ulong owner, bool player) where T : NetworkBehaviour
-        {
-            var networkObject = Make<NetworkObject>(name);
-            var behaviour = networkObject.gameObject.AddComponent<T>();
-            networkObject.gameObject.SetActive(true);
-            if (player) networkObject.SpawnAsPlayerObject(owner);
-            else networkObject.Spawn();
-            return behaviour;
         }
 
         /// <summary>

@@ -1,10 +1,7 @@
 using System.Linq;
-using Solrelia.OpenXR;
 using Unity.Netcode;
-using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
-using XR.General;
 using XR.MultiUserClient;
 using XRServer;
 
@@ -25,19 +22,9 @@ namespace XR.Tests.GuidesLayoutMultiUser
         /// </summary>
         void JoinSessionWithTwoUsers()
         {
-            var port = FreePort();
-            BuildStartup(port);
-            _server = HostSessionServer(port, asHost: true);
-            Add<XROriginManager>();
-            // The controllers' grab behaviours, asleep in this rig, with what their start takes from it.
-            foreach (var hand in new[] { ControllerHandedness.Right, ControllerHandedness.Left })
-                SetField(SolreliaControllerManager.Instance.ControllerHandler(hand).GrabBehaviour, "_gestureManager", GestureManager.Instance);
+            _server = HostSessionWithRig();
             BuildMultiUserScene();
-            // The avatar prefab of the other users, with its two controller placeholders.
-            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
-            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
-            Wire(avatar);
-            SetField(Client, "remoteUserPrefab", avatar.gameObject);
+            UseAvatarPrefab();
             Assert.True(RunUntil(() => Client.IsConnected, 5));
 
             Spawn<CADModelNetworkBehaviour>("CAD model", NetworkManager.ServerClientId, false);
@@ -47,16 +34,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
             _other = Spawn<UserNetworkBehaviour>("bob", otherId, true);
             // The session has started for this user: the presenter state arrived and the session manager is initialised.
             Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter && !GetField<bool>(Session, "_isInitialising"), 5));
-        }
-
-        T Spawn<T>(string name, ulong owner, bool player) where T : NetworkBehaviour
-        {
-            var networkObject = Make<NetworkObject>(name);
-            var behaviour = networkObject.gameObject.AddComponent<T>();
-            networkObject.gameObject.SetActive(true);
-            if (player) networkObject.SpawnAsPlayerObject(owner);
-            else networkObject.Spawn();
-            return behaviour;
         }
 
         /// <summary>

@@ -7,7 +7,6 @@ using TS_Ungroup;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
-using XR.Assembly;
 using XR.External;
 using XR.ProductionLayout;
 using XR.Tests.GuidesLayoutMultiUser;
@@ -52,14 +51,6 @@ namespace XR.Tests.Solrelia2
             return model.WriteGLB().ToArray();
         }
 
-        /// <summary>An experience package of the model, where the cache keeps it once downloaded.</summary>
-        void Cache(Experience experience, byte[] package)
-        {
-            string path = Path.Combine(XR.General.Managers.Get<FileCacheManager>().CachePath, _model.File.Id + experience.File);
-            File.WriteAllBytes(path, package);
-            File.SetLastWriteTimeUtc(path, Modified);
-        }
-
         static byte[] Zip(params (string name, byte[] data)[] entries)
         {
             using var zip = new Ionic.Zip.ZipFile();
@@ -69,94 +60,21 @@ namespace XR.Tests.Solrelia2
             return stream.ToArray();
         }
 
-        /// <summary>
-        /// The Pump model loaded, then its layout opened: the layout scene's managers as far as the layout's load, the
-        /// ungroup mode and the undo reach them, with the web service's preferences switching ungroup on or off.
-        /// </summary>
+        /// <summary>The Pump model's layout opened, with the web service's preferences switching ungroup on or off.</summary>
         void OpenLayout(bool enableUngroup)
         {
             var web = StartWebService();
             web.On("GET", "ClientApp/VR/Preferences", r => FakeWebService.Response.Text(enableUngroup
                 ? "<ArrayOfPreference><Preference><Name>EnableUngroupStructure</Name><Value>true</Value></Preference></ArrayOfPreference>"
                 : "<ArrayOfPreference/>"));
-            PreferenceManager.Instance.BeginRefresh();
-            Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
-            // The transition clipping setting off (on unless the user turns it off); the player keeps it.
-            bool transition = ApplicationManager.Instance.IsTransitionMode;
-            ApplicationManager.Instance.SetTransitionMode(false);
-            OnDispose(() => ApplicationManager.Instance.SetTransitionMode(transition));
-
-            _rig = PlayerRig.Create();
-            Wire(_rig.Minimap.MinimapPanel); // its zoom buttons, which the layout's load updates
-            Add<AssemblyDictionary>();
-            ApplicationManager.Instance.SetProgressIndicator(Panels.Progress());
-            _model = ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), Go("ModelContainer").transform);
-
             // The model's layout and its ungroup package, naming the Fixings group and its sub-model.
-            var layout = new Experience(Guid.NewGuid(), "Line 3", "FactoryLayout", Modified, "Line 3.exp");
-            var ungroup = new Experience(Guid.NewGuid(), "Ungroup", "ungroup", Modified, "Pump_Ungroup.exp");
-            _model.File.Experiences = new[] { layout, ungroup };
-            Cache(layout, new SaveLayout().SaveToZipBytes(new Layout { name = "Line 3" }));
-            Cache(ungroup, Zip(("ungroup.xml", Encoding.UTF8.GetBytes(
-                "<?xml version=\"1.0\"?><AlternateGeometry><Object name=\"Fixings\" file=\"Fixings.bin\" /></AlternateGeometry>")),
-                ("Fixings.bin", FixingsDetail())));
-            ExperienceData.ModelId = _model.File.Id;
-            ExperienceData.Experience = layout;
-
-            // The CoreUI scene's product structure panel, which lists each loaded model (its row prefabs' widgets).
-            var structure = Wired<XR.ProductStructure.ProductStructurePanel>(null);
-            var groupRow = GetField<Component>(structure.ModelListingOverlay, "_groupedModelButtonPrefab");
-            ToolsScene.Widgets(groupRow);
-            ToolsScene.Widgets(GetField<Component>(groupRow, "_threeStateLockToggle"));
-            ToolsScene.Widgets(GetField<Component>(structure.ModelListingOverlay, "_modelButtonPrefab"));
-            SetStatic(typeof(XR.ProductStructure.BaseProductStructurePanel), "Instance", structure);
-            // The layout's menu stands by (waking it needs the whole interaction menu), with its panels.
-            var layoutMenu = Standby<InteractionMenuLayoutManager>();
-            SetField(layoutMenu, "_progressPanelVM", Panels.Progress());
-            SetField(layoutMenu, "_errorPanelVM", Panels.Error());
-            Wire(layoutMenu);
-            // The component list's Cintoo type toggle, which the layout shows.
-            var cintooType = GetField<object>(layoutMenu.ComponentVM, "_cintooTypeStruct");
-            cintooType.GetType().GetField("ToggleObject").SetValue(cintooType, Go("Cintoo"));
-            SetField(layoutMenu.ComponentVM, "_cintooTypeStruct", cintooType);
-            StandbyWired<Solrelia.InteractionMenu.MenuRowLayoutManipulate>();
-            // The managers the loads and the removal touch; the load manager awake, its Start (which sets up the
-            // model factory, already set up by the model's load) not run.
-            StandbyWired<SaveExperienceManager>();
-            Standby<Solrelia.GraphicsSettings.GraphicsSettingsManager>();
-            Add<XR.Visibility.HideShowManager>();
-            StandbyWired<XR.SwapMaterial.SwapMaterialManager>();
-            StandbyWired<XR.ProductStructure.ProductStructureManager>();
-            StandbyWired<XR.Animation.AnimationManager>();
-            StandbyWired<Solrelia.Checklists.ChecklistsManager>();
-            StandbyWired<NavigationManager>();
-            StandbyWired<Solrelia.OpenXR.NavigationBehaviour>();
-            StandbyWired<Solrelia.SwapComponent.SwapComponentManager>();
-            var loader = Make<XR.CADLoad.LoadManager>();
-            loader.enabled = false;
-            loader.gameObject.SetActive(true);
-            // The library the model listing filled (the Pump, a scenery model).
-            var listed = new[] { _model.File };
-            Standby<LibraryManager>().Refresh(ref listed);
-            // The waypoints the layout processes once loaded (none): the scene holds an empty definition and a panel.
-            var waypoints = Standby<XR.Waypoints.WaypointsManager>();
-            SetField(waypoints, "_waypointsDefinition", new XR.Waypoints.WaypointsDefinition());
-            var waypointsPanel = PanelsRig.Panel<XR.Waypoints.WaypointsPanel>("Waypoints");
-            Wire(waypointsPanel);
-            SetField(waypoints, "_waypointsPanel", waypointsPanel);
-            Wire(waypoints);
-
-            // The layout scene: its main-thread dispatcher, component root, ungroup manager, layout behaviour (standing
-            // by) and layout manager.
-            Add<DalriRa.MainThreadDispatcher>();
-            var components = AddWired<ComponentManager>();
-            _layout = StandbyWired<LayoutBehaviour>();
+            (_rig, _model, _layout) = OpenLayoutScene(new CADFile[0],
+                (new Experience(Guid.NewGuid(), "Line 3", "FactoryLayout", Modified, "Line 3.exp"), new SaveLayout().SaveToZipBytes(new Layout { name = "Line 3" })),
+                (new Experience(Guid.NewGuid(), "Ungroup", "ungroup", Modified, "Pump_Ungroup.exp"), Zip(("ungroup.xml", Encoding.UTF8.GetBytes(
+                    "<?xml version=\"1.0\"?><AlternateGeometry><Object name=\"Fixings\" file=\"Fixings.bin\" /></AlternateGeometry>")),
+                    ("Fixings.bin", FixingsDetail()))));
             SetField(_layout, "ungroupManager", AddWired<UngroupManager>());
-            SetField(_layout, "_controllerTooltipsManager", _rig.Tooltips);
-            SetField(_layout, "_compManager", components);
-            SetField(_layout, "_layoutMenuManager", layoutMenu);
-            // The layout's undo (its behaviour's Start); the history, one for the process, active as once anything moved.
-            UndoManager.Instance.Activate();
+            // The history, one for the process, active as once anything moved.
             UndoManager.Instance.SetState(true);
             Add<ProductionLayoutManager>();
         }

@@ -57,7 +57,7 @@ namespace XR.Tests.Tools
             SetField(label, "_textCanvas", canvas.transform);
             Widgets(label);
 
-            ToolsScene.SetField(ruler, "rulerType", System.Enum.Parse(typeof(RulerLine).GetNestedType("RulerType", System.Reflection.BindingFlags.NonPublic), rulerType));
+            SetField(ruler, "rulerType", System.Enum.Parse(typeof(RulerLine).GetNestedType("RulerType", System.Reflection.BindingFlags.NonPublic), rulerType));
             SetField(ruler, "_rulerLine", bar);
             SetField(ruler, "_rulerLineStartNode", End("Start"));
             // A position ruler is a single point; the others have an end cap (the floor ruler's sits on the floor).

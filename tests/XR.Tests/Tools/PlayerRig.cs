@@ -6,6 +6,7 @@ using UnityEngine.XR.Interaction.Toolkit.Interactors;
 using XR.General;
 using XR.ProductionLayout;
 using static XR.Tests.Tools.ToolsScene;
+using static XR.Tests.EngineTest;
 
 namespace XR.Tests.Tools
 {

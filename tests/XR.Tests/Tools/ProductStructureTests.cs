@@ -30,9 +30,9 @@ namespace XR.Tests.Tools
             ToolsScene.Widgets(rowPrefab);
             var picker = Make<ProductStructureColorPicker>();
             ToolsScene.Widgets(picker);
-            ToolsScene.SetField(_overlay, "_productStructurePanel", panel);
-            ToolsScene.SetField(_overlay, "_nodeUIPrefab", rowPrefab);
-            ToolsScene.SetField(_overlay, "_colorPicker", picker);
+            SetField(_overlay, "_productStructurePanel", panel);
+            SetField(_overlay, "_nodeUIPrefab", rowPrefab);
+            SetField(_overlay, "_colorPicker", picker);
             ToolsScene.Widgets(_overlay);
             _overlay.Initialise();
         }

@@ -23,11 +23,11 @@ namespace XR.Tests.Tools
             // The swap material manager of the start scene and its panel in the CoreUI scene.
             _swap = Make<SwapMaterialManager>();
             _panel = Make<SwapMaterialsViewModel>("SwapMaterialPanel");
-            ToolsScene.SetField(_panel, "_swapManager", _swap);
+            SetField(_panel, "_swapManager", _swap);
             ToolsScene.Widgets(_panel);
             // The panel's swap toggle turns the tool on (its Inspector hook).
             GetField<UnityEngine.UI.Toggle>(_panel, "_materialSwapToggle").onValueChanged.AddListener(_panel.SetMaterialSwapEnabled);
-            ToolsScene.SetField(_swap, "_materialSwapVM", _panel);
+            SetField(_swap, "_materialSwapVM", _panel);
             ToolsScene.Widgets(_swap);
             _swap.gameObject.SetActive(true);
             _panel.Initialise();
@@ -108,8 +108,8 @@ namespace XR.Tests.Tools
             opaque.SetFloat("_Smoothness", 0f);
             var transparent = new Material(opaque) { name = "Transparent" };
             transparent.SetFloat("_Surface", 1f);
-            ToolsScene.SetField(_swap, "_opaqueMaterial", opaque);
-            ToolsScene.SetField(_swap, "_transparentMaterial", transparent);
+            SetField(_swap, "_opaqueMaterial", opaque);
+            SetField(_swap, "_transparentMaterial", transparent);
 
             var material = _swap.InterpretMaterial(data);
             var fields = data.Split(',');

@@ -206,8 +206,8 @@ namespace XR.Tests.Tools
             var layers = new GameObject("LoadManager");
             layers.SetActive(false);
             var loadManager = layers.AddComponent<LoadManager>();
-            SetField(loadManager, "_hiddenLayer", hiddenLayer);
-            SetField(loadManager, "_modelLayer", LayerMask.NameToLayer("CADModel"));
+            EngineTest.SetField(loadManager, "_hiddenLayer", hiddenLayer);
+            EngineTest.SetField(loadManager, "_modelLayer", LayerMask.NameToLayer("CADModel"));
             loadManager.SetModelLayers(AssemblyManager.Instance.Root.transform);
             UnityEngine.Object.DestroyImmediate(layers);
 
@@ -266,10 +266,10 @@ namespace XR.Tests.Tools
             go.SetActive(false);
             var start = go.AddComponent<VRStart>();
             start.enabled = false;
-            SetField(start, "modelContainer", modelContainer);
-            SetField(start, "overlayVM", overlay);
-            SetField(start, "_hideShowManager", hideShow);
-            SetField(start, "dataPanelManager", metaData);
+            EngineTest.SetField(start, "modelContainer", modelContainer);
+            EngineTest.SetField(start, "overlayVM", overlay);
+            EngineTest.SetField(start, "_hideShowManager", hideShow);
+            EngineTest.SetField(start, "dataPanelManager", metaData);
             go.SetActive(true);
             return start;
         }
@@ -288,12 +288,12 @@ namespace XR.Tests.Tools
             filteringObject.SetActive(false);
             filteringObject.transform.SetParent(panelObject.transform, false);
             var filtering = filteringObject.AddComponent<XR.MetaData.MetaDataFilteringPanel>();
-            SetField(filtering, "_rowCategoryPrefab", Prefab<XR.MetaData.FilteringRowCategory>("FilteringCategoryRow"));
-            SetField(filtering, "_rowDataPrefab", Prefab<XR.MetaData.FilteringRowData>("FilteringDataRow"));
+            EngineTest.SetField(filtering, "_rowCategoryPrefab", Prefab<XR.MetaData.FilteringRowCategory>("FilteringCategoryRow"));
+            EngineTest.SetField(filtering, "_rowDataPrefab", Prefab<XR.MetaData.FilteringRowData>("FilteringDataRow"));
             Widgets(filtering);
-            SetField(panel, "_metaDataFilteringPanel", filtering);
-            SetField(panel, "_categoryPrefab", Prefab<XR.MetaData.CategoryPanelViewModel>("CategoryRow"));
-            SetField(panel, "_itemPrefab", Prefab<XR.MetaData.ItemPanelViewModel>("ItemRow"));
+            EngineTest.SetField(panel, "_metaDataFilteringPanel", filtering);
+            EngineTest.SetField(panel, "_categoryPrefab", Prefab<XR.MetaData.CategoryPanelViewModel>("CategoryRow"));
+            EngineTest.SetField(panel, "_itemPrefab", Prefab<XR.MetaData.ItemPanelViewModel>("ItemRow"));
             Widgets(panel);
             ApplicationManager.Instance.SetMetaDataPanel(panel);
             return panel;
@@ -443,18 +443,6 @@ namespace XR.Tests.Tools
                 at = next;
             }
             return parts;
-        }
-
-        public static void SetField(object target, string field, object value)
-        {
-            for (var t = target.GetType(); t != null; t = t.BaseType)
-            {
-                var f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (f == null) continue;
-                f.SetValue(target, value);
-                return;
-            }
-            throw new MissingFieldException(target.GetType().Name, field);
         }
     }
 }
