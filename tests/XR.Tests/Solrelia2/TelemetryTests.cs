@@ -10,7 +10,7 @@ namespace XR.Tests.Solrelia2
     /// <summary>J29: part 002 sends an AgentBridge telemetry event; the Meta telemetry stand-in writes it to the log.</summary>
     public class TelemetryTests : EngineTest
     {
-        // The class is internal to part 002 and has no caller in the repo: it is reached as a caller would be, by name.
+        // The class is internal to part 002, which lets only its example see it: the test reaches it by name.
         static void SendEvent(string name, Action<UnifiedEventData> configure, bool isEssential)
         {
             var type = Type.GetType("Meta.XR.AI.AgentBridge.Telemetry.AgentBridgeTelemetry, AgentBridgeTelemetry", true);
