@@ -4,10 +4,12 @@ using System.Linq;
 using TMPro;
 using TS_Outlines;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 using XR.Annotations;
 using XR.Assembly;
 using XR.External;
+using XR.General;
 using XR.SnapshotSequence;
 using Xunit;
 using static XR.Tests.Tools.ToolsScene;
@@ -15,22 +17,11 @@ using static XR.Tests.Tools.ToolsScene;
 namespace XR.Tests.Tools
 {
     /// <summary>
-    /// J4: play a snapshot sequence with its annotations. The first commit has no concrete snapshot sequence manager
-    /// (the ExperienceSnapshots scene that would hold one is not in the repository), so the test's manager is the
-    /// smallest subclass of BaseSnapshotSequenceManager: it records what the base asks it to show.
+    /// J4: play a snapshot sequence with its annotations, through the experience scene's SnapshotSequenceManager,
+    /// which reports on the application's progress indicator and error display.
     /// </summary>
     public class SnapshotSequenceTests : ToolsTest
     {
-        sealed class SceneSnapshotManager : BaseSnapshotSequenceManager
-        {
-            public readonly List<string> Shown = new List<string>();
-            public float Progress;
-            protected override void ShowProgress(string message) => Shown.Add(message);
-            protected override void SetProgress(float value) => Progress = value;
-            protected override void ShowError(string message) => Shown.Add("Error: " + message);
-            protected override void SetErrorCloseAction(Action closeAction) { }
-        }
-
         const string Snapshots =
             "<snapshots title=\"Pump service\">" +
             "<snapshot name=\"Overview\" description=\"The whole pump\">" +
@@ -45,19 +36,42 @@ namespace XR.Tests.Tools
             "<transparent_instances><instance name=\"00000001Body\" /></transparent_instances>" +
             "</snapshot></snapshots>";
 
+        /// <summary>
+        /// The experience chosen as VRStart chooses it, its package on the service, and the application's progress
+        /// indicator (recording each message it shows) and error display, as the menu scene registers them.
+        /// </summary>
+        static (List<string> progressShown, ProgressPanelViewModel progress, ErrorPanelViewModel error) ChooseExperience(FakeWebService service,
+            byte[] package, Guid modelId)
+        {
+            var experience = new Experience(Guid.NewGuid(), "Service steps", "Snapshots", DateTime.UtcNow, "ServiceSteps.exp");
+            service.On("GET", $"Experiences/{experience.Id}", _ => FakeWebService.Response.Bytes(package));
+            ExperienceData.ModelId = modelId;
+            ExperienceData.Experience = new Experience(experience);
+
+            var progress = Add<ProgressPanelViewModel>(new GameObject("ProgressPanel"));
+            var progressShown = new List<string>();
+            var onShow = new UnityEvent();
+            onShow.AddListener(() => progressShown.Add(progress.Message));
+            SetField(progress, "_panelShowCallback", onShow);
+            var error = Add<ErrorPanelViewModel>(new GameObject("ErrorPanel"));
+            error.gameObject.SetActive(false);
+            ApplicationManager.Instance.SetProgressIndicator(progress);
+            ApplicationManager.Instance.SetErrorDisplay(error);
+            return (progressShown, progress, error);
+        }
+
+        static string[] Texts(Component panel) => panel.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text).ToArray();
+
         [Fact]
         public void TheSequenceLoadsFromTheExperienceAndEachStepShowsItsPartsAndAnnotations()
         {
             using var service = new FakeWebService();
-            var experience = new Experience(Guid.NewGuid(), "Service steps", "Snapshots", DateTime.UtcNow, "ServiceSteps.exp");
-            service.On("GET", $"Experiences/{experience.Id}", _ => FakeWebService.Response.Bytes(Zip(("snapshots.xml", Snapshots))));
             Services(service);
             Make<AssemblyDictionary>().gameObject.SetActive(true);
             var rig = PlayerRig.Create();
             var model = LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
             // VRStart.LoadModel with a snapshots experience chosen.
-            ExperienceData.ModelId = model.File.Id;
-            ExperienceData.Experience = new Experience(experience);
+            var (progressShown, progress, error) = ChooseExperience(service, Zip(("snapshots.xml", Snapshots)), model.File.Id);
 
             // The experience scene: its annotation manager (with the label prefab) and the sequence manager.
             var annotations = Make<AnnotationManager>();
@@ -71,7 +85,7 @@ namespace XR.Tests.Tools
             Widgets(annotation);
             SetField(annotations, "_annotationPrefab", annotation);
             annotations.gameObject.SetActive(true);
-            var sequence = Make<SceneSnapshotManager>();
+            var sequence = Make<SnapshotSequenceManager>();
             var view = Make<SnapshotSequenceViewModel>("SnapshotSequencePanel");
             var seeThrough = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "SeeThrough" };
             SetField(view, "_transparentMaterial", seeThrough);
@@ -79,10 +93,11 @@ namespace XR.Tests.Tools
             SetField(sequence, "_snapshotSeqVM", view);
             sequence.gameObject.SetActive(true);
 
-            Assert.True(RunUntil(() => view.StageCount == 2), string.Join("; ", sequence.Shown));
-            Assert.Contains(service.Requests, r => r.Path == $"Experiences/{experience.Id}");
-            Assert.Equal("Processing Snapshot Sequence Experience...", sequence.Shown.Single());
-            Assert.Equal(1f, sequence.Progress);
+            Assert.True(RunUntil(() => view.StageCount == 2), string.Join("; ", Texts(error)));
+            Assert.Contains(service.Requests, r => r.Path == $"Experiences/{ExperienceData.Experience.Id}");
+            Assert.Equal("Processing Snapshot Sequence Experience...", progressShown.Single());
+            Assert.False(progress.gameObject.activeSelf);
+            Assert.False(error.gameObject.activeSelf);
             bool Drawn(string part) => model.Part(part).GetComponent<MeshRenderer>().enabled;
 
             // Step 1: body and cover, with the cover's annotation, which outlines the cover.
@@ -105,12 +120,36 @@ namespace XR.Tests.Tools
             Assert.Empty(model.Root.GetComponentsInChildren<AnnotationViewModel>());
             Assert.False(sequence.Next());
 
-            // Home: back to the first step, the body's own material again.
-            Assert.True(sequence.Home());
+            // Back: the first step again, the body's own material again.
+            Assert.True(sequence.Back());
             Assert.Equal("Overview", view.CurrentSnapshot.name);
             Assert.Equal("Steel", model.Part("MESH_Body").GetComponent<MeshRenderer>().sharedMaterial.name);
             Assert.False(Drawn("MESH_Bolt1"));
             AssertNoExceptions();
+        }
+
+        [Fact]
+        public void APackageThatCannotBeReadShowsItsErrorAndClosingTheErrorRemovesTheSequence()
+        {
+            using var service = new FakeWebService();
+            Services(service);
+            var (_, progress, error) = ChooseExperience(service, System.Text.Encoding.ASCII.GetBytes("not a zip"), Guid.NewGuid());
+            var sequence = Make<SnapshotSequenceManager>();
+            var view = Make<SnapshotSequenceViewModel>("SnapshotSequencePanel");
+            Widgets(view);
+            SetField(sequence, "_snapshotSeqVM", view);
+            sequence.gameObject.SetActive(true);
+
+            Assert.True(RunUntil(() => error.gameObject.activeSelf));
+            Assert.Contains("Snapshot Sequence Load Error", Texts(error));
+            Assert.Contains("The experience definition data could not be found!", Texts(error));
+            Assert.False(progress.gameObject.activeSelf);
+            Assert.Equal(0, view.StageCount);
+
+            // OK on the error: the sequence view goes.
+            error.OnClose();
+            FrameLoop.Step();
+            Assert.True(view == null);
         }
     }
 }
