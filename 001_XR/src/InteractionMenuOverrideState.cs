@@ -6,7 +6,9 @@ public enum InteractionMenuOverrideState
     None,
     LayoutComponentManipulationAnalysis,
     ComponentAnimationSetup,
-    PhysicalGraphAnalysis,
-    FullClose,
-    PartialClose
+    // Other names for the states above: PhysicalGraphAnalysis is read by BasePanelBehaviour,
+    // FullClose and PartialClose by PathAnalysisPanel.
+    PhysicalGraphAnalysis = ComponentAnimationSetup,
+    FullClose = LayoutComponentManipulationAnalysis,
+    PartialClose = ComponentAnimationSetup
 }

@@ -149,15 +149,16 @@ namespace XR.Tests.Tools
             new System.Xml.Serialization.XmlSerializer(typeof(XR.External.SessionComment[])).Serialize(xml, comments);
             _sessionComments = xml.ToArray();
             LoadScene(listingRows: 3);
-            // The session reports its models loaded.
+            // The session reports its models loaded and puts the menu in its client mode (MultiUserManager): the
+            // panel is offered.
             ApplicationManager.Instance.SetEverythingLoaded(true);
+            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserClient);
+            Assert.True(_panel.IsAvailable);
 
             // The comments tab: the session's comments, checklists left out.
             _vm.ViewComments(true);
             Assert.True(RunUntil(() => _manager.IsPlaybackReady && _vm.CurrentCommentingState == CommentingState.Reviewing));
             FrameLoop.Step();
-            // (The panel itself stays hidden: it is offered only in the COMPOUND, PLANT and INTEGRATED menu modes,
-            // which nothing in the program enters; its pages are filled all the same.)
             var rows = _panel.GetComponentsInChildren<CommentReviewButton>(true).Where(r => r.gameObject.activeSelf).ToArray();
             Assert.Equal(2, rows.Length);
             Assert.Contains("Ann", rows[0].GetComponentsInChildren<TMP_Text>(true).Select(t => t.text));
