@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using SELVOTIA;
@@ -174,6 +175,28 @@ namespace XR.Tests.Solrelia2
             Assert.False(_panel.IsAvailable);
             Assert.False(_panel.gameObject.activeSelf);
             Assert.Equal("No PMIs", _panel.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.name == "PMI Title").text);
+        }
+
+        /// <summary>Offline with no server, a PMI package in the cache is loaded from there and kept; one not in the cache is not found.</summary>
+        [Fact]
+        public void Offline_ACachedPMIPackageIsLoadedAndKept_AndAMissingOneIsNotFound()
+        {
+            _cache.LoseServer();
+            var cached = PmiExperience(PmiXml);
+            string file = Path.Combine(_cache.Cache.CachePath, cached[0].Id + cached[0].File);
+            var package = File.ReadAllBytes(file);
+
+            PMIManager.Instance.ManageNewPMIExperience(1, _model.transform, _cadFile, cached);
+            var preview = _panel.GetComponentsInChildren<PMIPreviewRow>().Single();
+            Assert.True(RunUntil(() => preview.GetComponentInChildren<Button>().interactable));
+            Assert.Equal(package, File.ReadAllBytes(file));
+
+            PMIManager.Instance.RemoveTrackedPMIExperience(1);
+            FrameLoop.Step();
+            PMIManager.Instance.ManageNewPMIExperience(1, _model.transform, _cadFile, PmiExperience(null));
+            preview = _panel.GetComponentsInChildren<PMIPreviewRow>(true).Single(); // the panel closed with the first
+            Assert.True(RunUntil(() => preview.ErrorPanelVM.gameObject.activeSelf));
+            Assert.StartsWith("The experience file is not available at this time.", Panels.Text(preview.ErrorPanelVM));
         }
     }
 }

@@ -104,6 +104,9 @@ namespace XR.Tests.Solrelia2
             Licensing.SetWorkOfflineStatus(true);
         }
 
+        /// <summary>The server goes away: nothing answers the web client any more.</summary>
+        public void LoseServer() => _server.Dispose();
+
         /// <summary>Puts an experience (.exp zip holding the given entries) where the cache keeps it after a download.</summary>
         public string AddExperience(string cacheFileName, DateTime modifiedDate, params (string name, byte[] data)[] entries)
         {

@@ -33,16 +33,15 @@ namespace XR.Tests.Tools
         /// <summary>
         /// The CoreUI animation manager and panel, a loaded model, and its animation experience handed to the manager
         /// as VRStart.MonitorModelLoad does. The service holds the given package. The player starts working offline
-        /// (until a licence check on the start-up screens passes), and offline an experience is fetched only when an
-        /// earlier session left it in the cache: an out-of-date copy is there unless told otherwise.
+        /// (until a licence check on the start-up screens passes), and offline an experience is fetched only when the
+        /// cache does not hold it.
         /// </summary>
-        AnimationController LoadScene(byte[] package, bool cached = true)
+        AnimationController LoadScene(byte[] package)
         {
             _service = new FakeWebService();
             _experience = new Experience(Guid.NewGuid(), "Lift cover", "Animation", DateTime.UtcNow, "LiftCover.exp");
             _service.On("GET", $"Experiences/{_experience.Id}", _ => FakeWebService.Response.Bytes(package));
-            var cache = Services(_service);
-            if (cached) System.IO.File.WriteAllText(System.IO.Path.Combine(cache.CachePath, _experience.Id + _experience.File), "out of date");
+            Services(_service);
             Make<AssemblyDictionary>().gameObject.SetActive(true);
 
             // The CoreUI animation manager with its animations panel, and the animation controller prefab.
@@ -127,21 +126,18 @@ namespace XR.Tests.Tools
 
         /// <summary>A package that cannot be had or read is reported, and nothing is offered to play.</summary>
         [Theory]
-        [InlineData("offline, not cached", "The experience file is not available at this time.")]
         [InlineData("no animation.xml", "The animation data could not be found!")]
         [InlineData("no framesets", "The animation data holds no framesets.")]
         public void APackageThatCannotBeReadIsReportedAndNothingPlays(string package, string error)
         {
             var controller = package switch
             {
-                "offline, not cached" => LoadScene(Zip(("animation.xml", LiftCover)), cached: false),
                 "no animation.xml" => LoadScene(Zip(("readme.txt", "no animation"))),
                 _ => LoadScene(Zip(("animation.xml", "<Framesets count=\"0\" type=\"relative\" />"))),
             };
             Assert.True(RunUntil(() => Errors.Any(e => e.StartsWith("Animation Load Error: "))));
             Assert.StartsWith("Animation Load Error: " + error, Errors.Single(e => e.StartsWith("Animation Load Error: ")));
             Assert.False(controller.AnimationVM.PlaybackReady);
-            Assert.Equal(package == "offline, not cached", _service.Requests.IsEmpty);
             AssertNoExceptions();
         }
 }

@@ -563,11 +563,11 @@ namespace XR.External
             // Here the file name is built from the experience id rather than the model id.
             var fileName = Path.Combine(CachePath, id.ToString() + name);
             var downloadFile = true;
-            // When working offline, a download is attempted only if the file already exists.
+            // When working offline, a download is attempted only if the file is missing.
             // Online, it always downloads again.
             if (BaseLicensingManager.Instance.IsWorkingOffline)
             {
-                downloadFile = File.Exists(fileName);
+                downloadFile = !File.Exists(fileName);
             }
 
             if (downloadFile)
@@ -602,9 +602,9 @@ namespace XR.External
             var downloadFile = true;
             if (BaseLicensingManager.Instance.IsWorkingOffline)
             {
-                // When working offline, a download is attempted only if the file already exists.
+                // When working offline, a download is attempted only if the file is missing.
                 // Online, it always downloads again.
-                downloadFile = File.Exists(fileName);
+                downloadFile = !File.Exists(fileName);
             }
 
             if (downloadFile)
