@@ -10,7 +10,6 @@ namespace MeshLineRenderer
 		FlatRibbon,
 		Triangle,
 		Square,
-		Circle,
-		Hexagon
+		Circle
 	}
 }

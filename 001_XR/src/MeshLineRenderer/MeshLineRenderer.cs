@@ -9,7 +9,7 @@ using XR.Utility;
 namespace MeshLineRenderer
 {
     /// <summary>
-    /// Draws a freehand line from points in comp space. Square lines stay a flat strip of quads;
+    /// Draws a freehand line from points in comp space. FlatRibbon lines stay a flat strip of quads;
     /// other types draw a temporary strip and are replaced by an extruded spline when finished.
     /// </summary>
     [RequireComponent(typeof(MeshRenderer))]
@@ -42,7 +42,6 @@ namespace MeshLineRenderer
 
         /// <summary>
         /// A new dictionary is built on every access, so callers should cache it in tight loops.
-        /// Hexagon has no entry, so looking it up throws.
         /// </summary>
         public static Dictionary<LineType, int> LineSideDictionary
         {
@@ -107,12 +106,12 @@ namespace MeshLineRenderer
             {
                 switch (_type)
                 {
-                    case LineType.Square:
+                    case LineType.FlatRibbon:
                         AddLine(ml, MakeQuad(_previousPoint, pointCompSpace, lineSize, firstQuad));
                         break;
                     case LineType.Triangle:
+                    case LineType.Square:
                     case LineType.Circle:
-                    case LineType.Hexagon:
                         AddSplinePoint(pointCompSpace, firstQuad);
                         break;
                 }
@@ -335,9 +334,9 @@ namespace MeshLineRenderer
                 return;
             }
 
-            // Non-square lines throw away the preview strip and markers. A spline needs at least
+            // Non-ribbon lines throw away the preview strip and markers. A spline needs at least
             // two points; with fewer, nothing visible remains.
-            if (_type != LineType.Square)
+            if (_type != LineType.FlatRibbon)
             {
                 ml.Clear();
                 ml = null;

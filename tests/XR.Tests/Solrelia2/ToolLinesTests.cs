@@ -32,6 +32,8 @@ namespace XR.Tests.Solrelia2
             _lines = Make<DrawMeshLineManager>();
             SetField(_lines, "_lineRendererMaterial", new Material(Shader.Find("Unlit/Color")));
             SetField(_lines, "_splineLineRendererMaterial", new Material(Shader.Find("Universal Render Pipeline/Lit")));
+            foreach (var marker in new[] { "_triangleLineMarker", "_squareLineMarker", "_circleLineMarker" })
+                SetField(_lines, marker, Prefabs.Make<MeshRenderer>(marker).gameObject);
             // The equipped tool's nozzle, ahead of the right controller.
             _rayOrigin = new GameObject("Nozzle").transform;
             _rayOrigin.SetParent(_rig.Right.Object.transform, false);
@@ -59,8 +61,8 @@ namespace XR.Tests.Solrelia2
             base.Dispose();
         }
 
-        [Fact]
-        public void AStrokeOfTheTrigger_DrawsALine_ThatTheSavedLayoutDrawsAgain()
+        /// <summary>A stroke of the right trigger, 0.4 m to the right in 20 frames.</summary>
+        void Stroke()
         {
             _rig.Right.Press(_rig.Right.Trigger);
             FrameLoop.Step();
@@ -71,6 +73,12 @@ namespace XR.Tests.Solrelia2
             }
             _rig.Right.Release(_rig.Right.Trigger);
             FrameLoop.Step();
+        }
+
+        [Fact]
+        public void AStrokeOfTheTrigger_DrawsALine_ThatTheSavedLayoutDrawsAgain()
+        {
+            Stroke();
 
             var drawn = Assert.Single(_lineParent.GetComponentsInChildren<MeshLineRenderer.MeshLineRenderer>());
             Assert.Equal(21, drawn.Points.Length);
@@ -103,6 +111,23 @@ namespace XR.Tests.Solrelia2
             Assert.Equal(LineType.Square, redrawn.LineType);
         }
     
+        /// <summary>The ribbon stays a flat strip of quads; a square line is extruded along its stroke with four sides.</summary>
+        [Fact]
+        public void ARibbonStroke_IsAFlatStrip_AndASquareStroke_IsExtrudedWithFourSides()
+        {
+            _lines.SetSelectedLineType(LineType.FlatRibbon);
+            Stroke();
+            _lines.SetSelectedLineType(LineType.Square);
+            Stroke();
+
+            var (ribbon, square) = (Drawn()[0], Drawn()[1]);
+            Assert.Equal((LineType.FlatRibbon, LineType.Square), (ribbon.LineType, square.LineType));
+            Assert.Null(ribbon.GetComponent<UnityEngine.Splines.SplineExtrude>());
+            Assert.Equal(4 * ribbon.Points.Length, ribbon.GetComponent<MeshFilter>().sharedMesh.vertices.Length); // each side, front and back
+            Assert.Equal(4, square.GetComponent<UnityEngine.Splines.SplineExtrude>().Sides);
+            Assert.NotEmpty(square.GetComponent<MeshFilter>().sharedMesh.vertices);
+        }
+
         MeshLineRenderer.MeshLineRenderer[] Drawn() => _lineParent.GetComponentsInChildren<MeshLineRenderer.MeshLineRenderer>();
 
         Vector3[] Segment(Color colour, bool final, params float[] xs)
