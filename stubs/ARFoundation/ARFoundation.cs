@@ -1,6 +1,6 @@
 // Stand-in for AR Foundation 6 (UnityEngine.XR.ARFoundation: ARSession, ARSessionState, ARCameraManager,
 // ARPlaneManager, ARPlane, ARPlaneBoundaryChangedEventArgs) and its subsystem types
-// (UnityEngine.XR.ARSubsystems: PlaneClassifications, XRCameraSubsystem). No AR provider or passthrough
+// (UnityEngine.XR.ARSubsystems: PlaneClassifications, XRCameraSubsystem, XRSessionSubsystem). No AR provider or passthrough
 // camera is on this machine: an enabled session checks availability and reports Unsupported, the camera
 // manager receives no frames and the plane manager finds no planes.
 using System;
@@ -94,6 +94,9 @@ namespace UnityEngine.XR.ARSubsystems
         Seat = 1 << 10,
         SeatOfAnyType = Couch | Seat
     }
+
+    /// <summary>A provider's AR session subsystem; it exists only when a loader that provides one has initialized.</summary>
+    public class XRSessionSubsystem { }
 
     /// <summary>A provider's camera subsystem; it exists only when a loader that provides one has initialized.</summary>
     public class XRCameraSubsystem

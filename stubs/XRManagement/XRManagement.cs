@@ -14,6 +14,9 @@ namespace UnityEngine.XR.Management
         public virtual bool Start() => false;
         public virtual bool Stop() => true;
         public virtual bool Deinitialize() => true;
+
+        /// <summary>The subsystem of that type that the loader brought up; a loader that did not initialize has none.</summary>
+        public virtual T GetLoadedSubsystem<T>() where T : class => null;
     }
 
     public sealed class XRManagerSettings : ScriptableObject

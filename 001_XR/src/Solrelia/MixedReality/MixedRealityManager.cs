@@ -1,6 +1,10 @@
 namespace Solrelia.MixedReality
 {
     using UnityEngine;
+    using UnityEngine.XR.ARSubsystems;
+    using UnityEngine.XR.Management;
+    using UnityEngine.XR.OpenXR;
+    using Varjo.XR;
     using Solrelia.MixedReality.VarjoXR;
     using Solrelia.MixedReality.MetaXR;
     using Solrelia.MixedReality.FocusXR;
@@ -82,6 +86,25 @@ namespace Solrelia.MixedReality
             if (Instance == null)
             {
                 Instance = this;
+
+                // The device is the headset whose XR loader or runtime is active: Varjo's loader (as
+                // VarjoManager.Initialize checks it), a runtime offering VIVE passthrough (Focus), or a loader
+                // running an AR Foundation session (Meta).
+                XRLoader loader = XRGeneralSettings.Instance != null && XRGeneralSettings.Instance.Manager != null
+                    ? XRGeneralSettings.Instance.Manager.activeLoader : null;
+                if (loader is VarjoLoader)
+                {
+                    MixedRealityDeviceType = MixedRealityDevice.Varjo;
+                    _varjoManager.Initialize(this);
+                }
+                else if (OpenXRRuntime.IsExtensionEnabled("XR_HTC_passthrough"))
+                {
+                    MixedRealityDeviceType = MixedRealityDevice.Focus;
+                }
+                else if (loader != null && loader.GetLoadedSubsystem<XRSessionSubsystem>() != null)
+                {
+                    MixedRealityDeviceType = MixedRealityDevice.Meta;
+                }
 
                 // If mixed reality is not possible then disable this behaviour
                 if (MixedRealityDeviceType == MixedRealityDevice.None)
