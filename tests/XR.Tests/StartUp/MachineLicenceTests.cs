@@ -34,13 +34,13 @@ namespace XR.Tests.StartUp
         public void A_licence_file_the_program_cannot_read_is_kept_reported_back_and_the_servers_reason_shown()
         {
             Server.On("POST", "License/GetMachineLicenseFile", r => FakeWebService.Response.Bytes(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 16 }));
-            Server.On("POST", "License/GetMachineLicenseFailure", r => FakeWebService.Response.Text("This machine is not licensed for SpinFire XR."));
+            Server.On("POST", "License/GetMachineLicenseFailure", r => FakeWebService.Response.Text("This machine has no licence on this server."));
             var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom(Server.BaseUrl);
 
             Assert.True(RunUntil(() => panel.Result != null));
-            Assert.Equal("This machine is not licensed for SpinFire XR.", panel.Error.text);
+            Assert.Equal("This machine has no licence on this server.", panel.Error.text);
             Assert.True(panel.VM.gameObject.activeSelf);
             Assert.False(Licensing.IsValid);
             Assert.False(WebClientManager.Instance.IsEnabled);
