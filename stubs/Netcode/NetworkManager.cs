@@ -1,7 +1,8 @@
 // Stand-in for Netcode for GameObjects' NetworkManager, NetworkConfig and connection approval. A session
 // runs in this process: StartHost/StartServer listen on the transport's port, the host's own client is
 // approved and connected at once (callbacks fire, its player object spawns), and a client started by
-// another NetworkManager of this process connects to the server listening on its address and port. Talking
+// another NetworkManager of this process connects to the server listening on its address and port; a
+// server's objects are seen as the first client of this process that joined it sees them (LocalClient). Talking
 // to another process is not rebuilt: StartClient towards an address that nothing here hosts keeps trying
 // for the transport's ConnectTimeoutMS x MaxConnectAttempts, then reports the failed connection through
 // OnClientDisconnectCallback and DisconnectReason and shuts down (OnClientStopped), as Netcode does.
@@ -64,10 +65,12 @@ namespace Unity.Netcode
         NetworkManager m_Server;
 
         public bool IsServer { get; private set; }
-        public bool IsClient { get; private set; }
+        bool m_IsClient, m_IsConnectedClient;
+        /// <summary>A server is also a client when a client of this process has joined it (see LocalClient).</summary>
+        public bool IsClient => m_IsClient || LocalClient != null;
         public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
-        public bool IsConnectedClient { get; private set; }
+        public bool IsConnectedClient => m_IsConnectedClient || LocalClient != null;
         public bool IsApproved { get; private set; }
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -117,6 +120,18 @@ namespace Unity.Netcode
             }
         }
 
+        /// <summary>
+        /// The client of this process that joined this server first, when the server is not a host. There is one copy
+        /// of each spawned object in this process, shared by the server and the clients of this process that join it;
+        /// it is seen as that client sees it (its user is this process's; the clients that join later stand for users
+        /// elsewhere), so the server counts as that client too.
+        /// </summary>
+        internal NetworkManager LocalClient
+            => IsServer && !m_IsClient && m_InProcessClients.Count > 0 ? m_InProcessClients[m_InProcessClients.Keys.Min()] : null;
+
+        /// <summary>The client id this process's user has on this server (see LocalClient).</summary>
+        internal ulong LocalViewClientId => LocalClient?.LocalClientId ?? LocalClientId;
+
         internal bool TryGetClient(ulong clientId, out NetworkClient client) => m_ConnectedClients.TryGetValue(clientId, out client);
 
         void Awake()
@@ -146,7 +161,7 @@ namespace Unity.Netcode
             if (!CanStart("Host")) return false;
             if (!Listen()) return false;
             IsServer = true;
-            IsClient = true;
+            m_IsClient = true;
             LocalClientId = ServerClientId;
             OnServerStarted?.Invoke();
             OnClientStarted?.Invoke();
@@ -158,7 +173,7 @@ namespace Unity.Netcode
                 return false;
             }
             IsApproved = true;
-            IsConnectedClient = true;
+            m_IsConnectedClient = true;
             AddClient(ServerClientId, response);
             return true;
         }
@@ -177,7 +192,7 @@ namespace Unity.Netcode
                 Debug.LogError($"Invalid network endpoint: {address}:{transport.ConnectionData.Port}.");
                 return false;
             }
-            IsClient = true;
+            m_IsClient = true;
             IsListening = true;
             LocalClientId = 0;
             DisconnectReason = string.Empty;
@@ -286,7 +301,7 @@ namespace Unity.Netcode
                 if (server.Accept(this))
                 {
                     IsApproved = true;
-                    IsConnectedClient = true;
+                    m_IsConnectedClient = true;
                     OnClientConnectedCallback?.Invoke(LocalClientId);
                 }
                 else
@@ -330,7 +345,7 @@ namespace Unity.Netcode
 
         void ShutdownInternal()
         {
-            bool wasServer = IsServer, wasClient = IsClient, wasHost = IsHost;
+            bool wasServer = IsServer, wasClient = m_IsClient, wasHost = IsServer && m_IsClient;
             if (wasServer)
             {
                 foreach (var pair in m_InProcessClients.ToArray())
@@ -354,9 +369,9 @@ namespace Unity.Netcode
             SpawnManager = OwnSpawnManager;
             m_Connecting = false;
             IsServer = false;
-            IsClient = false;
+            m_IsClient = false;
             IsListening = false;
-            IsConnectedClient = false;
+            m_IsConnectedClient = false;
             IsApproved = false;
             ShutdownInProgress = false;
             LocalClientId = 0;

@@ -24,7 +24,7 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
 
-        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
+        public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalViewClientId;
 
         /// <summary>The NetworkBehaviours on this object and its children that belong to it.</summary>
         public List<NetworkBehaviour> ChildNetworkBehaviours
@@ -46,6 +46,13 @@ namespace Unity.Netcode
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false, destroyWithScene);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true, destroyWithScene);
+
+        /// <summary>Gives the object to another client (the server only).</summary>
+        public void ChangeOwnership(ulong newOwnerClientId)
+        {
+            if (!NetworkManager.IsServer) throw new NotServerException("Only the server can change ownership");
+            NetworkManager.SpawnManager.ChangeOwnership(this, newOwnerClientId);
+        }
 
         void SpawnInternal(ulong ownerClientId, bool playerObject, bool destroyWithScene)
         {
@@ -85,8 +92,8 @@ namespace Unity.Netcode
             OwnerClientId = newOwner;
             foreach (var behaviour in ChildNetworkBehaviours)
             {
-                if (previousOwner == manager.LocalClientId) behaviour.OnLostOwnership();
-                if (newOwner == manager.LocalClientId) behaviour.OnGainedOwnership();
+                if (previousOwner == manager.LocalViewClientId) behaviour.OnLostOwnership();
+                if (newOwner == manager.LocalViewClientId) behaviour.OnGainedOwnership();
             }
         }
 

@@ -32,6 +32,7 @@ namespace Unity.Netcode
 
         internal NetworkSpawnManager(NetworkManager networkManager)
         {
+            m_NetworkManager = networkManager;
             SpawnedObjects = new Dictionary<ulong, NetworkObject>();
             SpawnedObjectsList = new HashSet<NetworkObject>();
         }
@@ -39,6 +40,7 @@ namespace Unity.Netcode
         /// <summary>A client in this process sees the objects of the server it is connected to.</summary>
         internal NetworkSpawnManager(NetworkManager networkManager, NetworkSpawnManager serverView)
         {
+            m_NetworkManager = networkManager;
             SpawnedObjects = serverView.SpawnedObjects;
             SpawnedObjectsList = serverView.SpawnedObjectsList;
         }

@@ -16,17 +16,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public AvatarTests(ITestOutputHelper output) : base(output) { }
 
-        /// <summary>An avatar body prefab: neck tracking with its headset and glasses models, a skinned body.</summary>
-        static GameObject Torso()
-        {
-            var torso = Prefab("Torso", typeof(XR.Avatar.AvatarNeckTracking));
-            Wire(torso.GetComponent<XR.Avatar.AvatarNeckTracking>());
-            var body = new GameObject("Body");
-            body.transform.SetParent(torso.transform, false);
-            body.AddComponent<SkinnedMeshRenderer>().material = new Material((Shader)null);
-            return torso;
-        }
-
         /// <summary>
         /// A remote user's avatar is built from the data the user sent: the name badge, the headset model of
         /// the user's device, that device's controllers (the generic capsules hidden), the user's colour on the
@@ -38,8 +27,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
             BuildRig();
             SetField(StandbyWired<MultiUserManager>(), "pointerPinMaterial", new Material((Shader)null));
             StandbyWired<XR.General.DeviceManager>();
-            var options = Activator.CreateInstance(typeof(BaseRemoteUserBehaviour).GetNestedType("AvatarOptions", System.Reflection.BindingFlags.NonPublic));
-            options.GetType().GetField("torso").SetValue(options, Torso());
+            var options = AvatarOptions();
             var capsule = Child<MeshRenderer>();
             var oculusController = Go("Oculus controller", false);
             var viveController = Go("Vive controller");

@@ -36,11 +36,20 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return port;
         }
 
-        /// <summary>The rig, the start-up scene's menus, and the session settings the lobby stores.</summary>
-        protected void BuildStartup(ushort port, string userName = "ann")
+        /// <summary>
+        /// The rig, the start-up scene's menus, and the session settings the lobby stores; the web service is the
+        /// test's own, or the one at the URL given.
+        /// </summary>
+        protected void BuildStartup(ushort port, string userName = "ann", string webService = null)
         {
-            Web = StartWebService();
+            if (webService == null) Web = StartWebService();
+            else UseWebService(webService);
             BuildRig();
+            // The rig's XR origin, the player that a session places (as IRManager names it on a headset), and the
+            // device manager that gives the users' device icons.
+            Add<XROriginManager>();
+            StandbyWired<DeviceManager>();
+            SetField(IRManager.Instance, "<CurrentVRPlayer>k__BackingField", Go("Player").transform);
             var app = ApplicationManager.Instance;
             app.SetMenus(Wired<SelectModelViewModel>(null));
             app.SetProgressIndicator(AddWired<ProgressPanelViewModel>());
@@ -48,73 +57,53 @@ namespace XR.Tests.GuidesLayoutMultiUser
             app.SetErrorDisplay(ErrorPanel);
             StandbyWired<Solrelia.OpenXR.NavigationBehaviour>();
             MultiUserGlobalData.SetData("Line 3 review", port, new AvatarData { userName = userName, colour = Color.blue, body = AvatarBody.Head | AvatarBody.Torso }, Guid.Empty, string.Empty);
+            // The rig and the menus stay when the lobby loads the MultiUser scene.
+            foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects()) UnityEngine.Object.DontDestroyOnLoad(root);
         }
 
         /// <summary>
-        /// A session server in this process, listening on the port (the session server program's part: the
-        /// transport and the NetworkManager; the program's own client code connects to it).
+        /// The session server of a session that "ann" created, started on the port as the web service starts it
+        /// (stubs/SessionServer): before the program's client, so it is Netcode's singleton, as in a run.
         /// </summary>
-        protected NetworkManager HostSessionServer(ushort port, bool asHost = false)
-        {
-            var transport = Make<UnityTransport>();
-            transport.SetConnectionData("127.0.0.1", port, "0.0.0.0");
-            var server = transport.gameObject.AddComponent<NetworkManager>();
-            server.NetworkConfig.NetworkTransport = transport;
-            transport.gameObject.SetActive(true);
-            Xunit.Assert.True(asHost ? server.StartHost() : server.StartServer());
-            return server;
-        }
+        protected static void StartSessionServer(ushort port, string creator = "ann")
+            => Xunit.Assert.NotNull(StandIns.SessionServer.Launch(port, creator));
 
         /// <summary>
-        /// The session's action relay (NetworkedBehaviourManager) spawned by the server, as the session server
-        /// program spawns it: its action manager and the controllers of each action type come with it.
+        /// The start-up scene, then a session that this process's user ("ann") created, with the controllers' grab
+        /// behaviours, asleep in this rig, given what their start takes.
         /// </summary>
-        protected XRServer.NetworkedBehaviourManager SpawnActionRelay(NetworkManager server)
-        {
-            var relay = Make<NetworkObject>("Networked behaviours");
-            var manager = relay.gameObject.AddComponent<XRServer.NetworkedBehaviourManager>();
-            relay.gameObject.SetActive(true);
-            Xunit.Assert.Same(server, relay.NetworkManager);
-            relay.Spawn();
-            return manager;
-        }
-
-        /// <summary>
-        /// The start-up scene, then a session hosted here (the host's own client is this process's user) with the
-        /// rig's XR origin and the controllers' grab behaviours, asleep in this rig, given what their start takes.
-        /// </summary>
-        protected NetworkManager HostSessionWithRig()
+        protected ushort SessionWithRig()
         {
             var port = FreePort();
             BuildStartup(port);
-            var server = HostSessionServer(port, asHost: true);
-            Add<XROriginManager>();
+            StartSessionServer(port);
             foreach (var hand in new[] { Solrelia.OpenXR.ControllerHandedness.Right, Solrelia.OpenXR.ControllerHandedness.Left })
                 SetField(Solrelia.OpenXR.SolreliaControllerManager.Instance.ControllerHandler(hand).GrabBehaviour, "_gestureManager", Solrelia.OpenXR.GestureManager.Instance);
-            return server;
+            return port;
         }
 
-        /// <summary>The client's avatar prefab of the session's users, with its two controller placeholders.</summary>
-        protected void UseAvatarPrefab()
+        /// <summary>
+        /// Another user joins the session on the port, as that user's program does: its client connects and, once the
+        /// server has spawned its user, sends its avatar. Only its client runs here, not its scene.
+        /// </summary>
+        protected static UserNetworkBehaviour JoinAnotherUser(ushort port, string userName)
         {
-            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
-            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
-            Wire(avatar);
-            SetField(Client, "remoteUserPrefab", avatar.gameObject);
+            var transport = Make<UnityTransport>();
+            transport.SetConnectionData("127.0.0.1", port);
+            var client = transport.gameObject.AddComponent<NetworkManager>();
+            client.NetworkConfig.NetworkTransport = transport;
+            transport.gameObject.SetActive(true);
+            Xunit.Assert.True(client.StartClient());
+            UserNetworkBehaviour user = null;
+            Xunit.Assert.True(RunUntil(() => client.IsConnectedClient && (user = UnityEngine.Object.FindObjectsOfType<UserNetworkBehaviour>().FirstOrDefault(u => u.OwnerClientId == client.LocalClientId)) != null, 5));
+            user.SetUserDataServerRpc(new AvatarData { userName = userName, colour = Color.red, body = AvatarBody.Head | AvatarBody.Torso });
+            return user;
         }
 
-        /// <summary>A session object spawned by the server, as the session server program spawns it; a player object is its owner's user.</summary>
-        protected static T Spawn<T>(string name, ulong owner, bool player) where T : NetworkBehaviour
-        {
-            var networkObject = Make<NetworkObject>(name);
-            var behaviour = networkObject.gameObject.AddComponent<T>();
-            networkObject.gameObject.SetActive(true);
-            if (player) networkObject.SpawnAsPlayerObject(owner);
-            else networkObject.Spawn();
-            return behaviour;
-        }
-
-        /// <summary>The "MultiUser" scene: the network client (with a short connect timeout) and the session manager.</summary>
+        /// <summary>
+        /// The "MultiUser" scene: the network client (with a short connect timeout and the avatar prefab of the
+        /// session's users, with its body parts and two controller placeholders) and the session manager.
+        /// </summary>
         protected void BuildMultiUserScene(int connectTimeoutMs = 250, int connectAttempts = 4)
         {
             ClientTransport = Make<UnityTransport>();
@@ -127,6 +116,13 @@ namespace XR.Tests.GuidesLayoutMultiUser
             StandbyWired<XR.ProductStructure.ProductStructureManager>();
             Client = AddWired<NetworkClientMain>(("_networkManager", ClientNetwork), ("_unityTransport", ClientTransport),
                 ("_clientManager", AddWired<ClientManager>()));
+            var avatar = Prefab("Remote user", typeof(RemoteUserBehaviour)).GetComponent<RemoteUserBehaviour>();
+            SetField(avatar, "_controllerPlaceholders", new Transform[2]);
+            var options = AvatarOptions();
+            SetField(avatar, "maleOptions", options);
+            SetField(avatar, "femaleOptions", options);
+            Wire(avatar);
+            SetField(Client, "remoteUserPrefab", avatar.gameObject);
             Session = AddWired<MultiUserManager>();
         }
     }

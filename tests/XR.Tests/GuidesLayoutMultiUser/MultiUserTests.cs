@@ -9,7 +9,9 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Xunit.Abstractions;
 using XR.General;
+using XR.External;
 using XR.MultiUserClient;
+using XRServer;
 
 namespace XR.Tests.GuidesLayoutMultiUser
 {
@@ -18,28 +20,77 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public MultiUserTests(ITestOutputHelper output) : base(output) { }
 
-        [Fact]
-        public void HostSession_TheLobbyStartsItOnTheWebServiceAndEntersTheMultiUserScene()
+        /// <summary>The web service of a run (stubs/WebService) on a data folder of the test's, and the start-up scene on it.</summary>
+        StandIns.WebService StartUpOnWebService()
         {
-            BuildStartup(0);
-            Web.On("POST", "MultiUserSessions/Start", r => FakeWebService.Response.Text("7801"));
+            var web = new StandIns.WebService(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(DataPath, "web")).FullName);
+            OnDispose(web.Dispose);
+            BuildStartup(0, webService: web.Url);
+            return web;
+        }
+
+        /// <summary>The avatar shown here for the session's user of that name, once it has appeared.</summary>
+        static RemoteUserBehaviour AvatarOf(string userName)
+        {
+            RemoteUserBehaviour avatar = null;
+            Assert.True(RunUntil(() => (avatar = UnityEngine.Object.FindObjectsOfType<ClientNetworkBehaviour>()
+                .Where(u => !u.IsLocalPlayer && u.RemoteUser != null).Select(u => u.RemoteUser).FirstOrDefault(a => GetField<AvatarData>(a, "_avatarData").userName == userName)) != null, 5));
+            return avatar;
+        }
+
+        /// <summary>
+        /// The lobby creates a session: the web service starts its session server, the program joins it in the
+        /// MultiUser scene, its creator presents, and a second user who joins appears here as an avatar.
+        /// </summary>
+        [Fact]
+        public void HostSession_TheLobbyStartsItOnTheWebServiceAndItsCreatorPresentsToWhoeverJoins()
+        {
+            StartUpOnWebService();
             var lobby = AddWired<LobbyViewModel>();
             FrameLoop.Step();
-
             GetField<TMP_InputField>(lobby, "createUserName").text = "ann";
             GetField<TMP_InputField>(lobby, "createSessionName").text = "Line 3 review";
-            GetField<UnityEngine.UI.Toggle>(lobby, "_inviteAllToggle").isOn = true;
             lobby.CreateSession();
 
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MultiUser", 10));
-            var start = Web.Requests.Single(r => r.Path == "MultiUserSessions/Start");
-            var form = start.Body.Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => WebUtility.UrlDecode(p[1]));
-            Assert.Equal("Line 3 review", form["name"]);
-            Assert.Equal("ann", form["creator"]);
-            Assert.Equal("true", form["InviteAll"]);
-            Assert.Equal(7801, MultiUserGlobalData.Port);
             Assert.Equal("Line 3 review", MultiUserGlobalData.SessionName);
-            Assert.Equal("ann", MultiUserGlobalData.AvatarData.userName);
+            BuildMultiUserScene();
+            Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter, 10));
+
+            JoinAnotherUser((ushort)MultiUserGlobalData.Port, "bob");
+            var bob = AvatarOf("bob");
+            Assert.False(bob.IsRemoteUserHost);
+            Assert.True(Client.IsPresenter);
+        }
+
+        /// <summary>
+        /// The lobby joins a session that runs on the web service: the user follows, and the session's creator, who
+        /// comes in after, appears as an avatar and presents.
+        /// </summary>
+        [Fact]
+        public void JoinSession_TheLobbyJoinsARunningSessionWhoseCreatorPresents()
+        {
+            var web = StartUpOnWebService();
+            // Ann's program has started the session.
+            var start = System.Threading.Tasks.Task.Run(() => new System.Net.Http.HttpClient().PostAsync(web.Url + "MultiUserSessions/Start",
+                new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["name"] = "Weekly review", ["creator"] = "ann" })));
+            Assert.True(RunUntil(() => start.IsCompleted) && start.Result.IsSuccessStatusCode);
+            var lobby = AddWired<LobbyViewModel>();
+            FrameLoop.Step();
+            GetField<TMP_InputField>(lobby, "joinUserName").text = "bob";
+            var (running, _) = Await(WebClientManager.Instance.GetRunningSessionsAsync());
+            lobby.JoinSession(running.Single());
+
+            Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MultiUser", 10));
+            Assert.Equal("Weekly review", MultiUserGlobalData.SessionName);
+            BuildMultiUserScene();
+            Assert.True(RunUntil(() => Client.IsConnected && Client.LocalUserBehaviour != null, 10));
+
+            JoinAnotherUser((ushort)MultiUserGlobalData.Port, "ann");
+            var ann = AvatarOf("ann");
+            Assert.True(RunUntil(() => ann.IsRemoteUserHost, 5));
+            Assert.False(Client.IsPresenter);
+            Assert.False(Session.IsPresenter);
         }
 
         /// <summary>
@@ -72,9 +123,15 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var port = FreePort();
             BuildStartup(port);
-            // The Netcode singleton is the program's own client (the server is made after it).
+            // The Netcode singleton is the program's own client (the server is made after it): a server program that
+            // lets the client in and never starts the session.
             BuildMultiUserScene();
-            var server = HostSessionServer(port);
+            var transport = Make<UnityTransport>();
+            transport.SetConnectionData("127.0.0.1", port, "0.0.0.0");
+            var server = transport.gameObject.AddComponent<NetworkManager>();
+            server.NetworkConfig.NetworkTransport = transport;
+            transport.gameObject.SetActive(true);
+            Assert.True(server.StartServer());
 
             Assert.True(RunUntil(() => Client.IsConnected, 5));
             Assert.False(Client.IsConnecting);

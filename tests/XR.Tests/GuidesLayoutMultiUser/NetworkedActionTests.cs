@@ -18,19 +18,19 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public NetworkedActionTests(ITestOutputHelper output) : base(output) { }
 
-        NetworkManager _server;
+        ushort _port;
         NetworkedBehaviourManager _relay;
 
-        /// <summary>A session hosted here with its action relay, and the program's client joined to it.</summary>
+        /// <summary>A session that "ann" created, with its action relay, joined by this process's user ("bob").</summary>
         void JoinSessionWithRelay()
         {
-            var port = FreePort();
-            BuildStartup(port);
-            _server = HostSessionServer(port, asHost: true);
+            _port = FreePort();
+            BuildStartup(_port, "bob");
+            StartSessionServer(_port);
             BuildMultiUserScene();
             SetStatic(typeof(BaseComponentManagerBase), "Instance", Wired<ComponentManager>(null));
-            Assert.True(RunUntil(() => Client.IsConnected, 5));
-            _relay = SpawnActionRelay(_server);
+            Assert.True(RunUntil(() => Client.IsConnected && Client.LocalUserBehaviour != null, 5));
+            _relay = UnityEngine.Object.FindObjectOfType<NetworkedBehaviourManager>();
             FrameLoop.Step();
             UndoManager.Instance.Clear();
             OnDispose(() => UndoManager.Instance.Clear());
@@ -39,13 +39,16 @@ namespace XR.Tests.GuidesLayoutMultiUser
         static List<IUndoAction> History(string stack) => GetField<Stack<IUndoAction>>(UndoManager.Instance, stack).ToList();
 
         /// <summary>
-        /// A presenter's move goes out as the undo listener's bytes through the relay and comes back into the
-        /// session's undo history as the same move; a networked undo moves it to the redo side.
+        /// The presenter's move goes out as the undo listener's bytes through the relay (sent here as the presenter's
+        /// program sends it) and reaches this user's undo history as the same move; a networked undo moves it to the
+        /// redo side.
         /// </summary>
         [Fact]
         public void NetworkedUndo_APresentersMoveReachesTheSessionsUndoHistory()
         {
             JoinSessionWithRelay();
+            JoinAnotherUser(_port, "ann");
+            Assert.True(RunUntil(() => _relay.OwnerClientId != NetworkManager.ServerClientId && !_relay.IsOwner, 5));
             var listener = ApplicationManager.Instance.UndoActionListener;
             Assert.IsType<NetworkedUndoBehaviour>(listener);
 
@@ -76,12 +79,12 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             JoinSessionWithRelay();
             const int actionType = 42;
-            var actions = (NetworkedActionManager)GetField<INetworkedActionManager>(_relay, "_networkedActionManager");
+            var actions = _relay.GetComponent<NetworkedActionManager>();
             var state = Enumerable.Range(0, size).Select(i => (byte)(i * 7)).ToArray();
             actions.SetState(actionType, state);
             var incoming = GetField<IDictionary>(actions, "_incomingStates");
 
-            _relay.SetStatesForUser(Client.LocalUserBehaviour != null ? Client.LocalUserBehaviour.OwnerClientId : 1);
+            _relay.SetStatesForUser(Client.LocalUserBehaviour.OwnerClientId);
 
             Assert.Equal(chunks > 0, incoming.Contains(actionType));
             if (chunks > 0)

@@ -54,5 +54,21 @@ namespace XR.Tests.GuidesLayoutMultiUser
             SetField(Standby<Solrelia.Minimap.MinimapManager>(), "_minimapPanel", Child<Solrelia.Minimap.MinimapPanel>(null, false));
             ApplicationManager.Instance.SetMetaDataPanel(StandbyWired<XR.MetaData.MetaDataPanelViewModel>());
         }
+
+        /// <summary>
+        /// An avatar's body parts (a remote user's avatar options): a body prefab with neck tracking, its headset and
+        /// glasses models, and a skinned body.
+        /// </summary>
+        protected static object AvatarOptions()
+        {
+            var torso = Prefab("Torso", typeof(XR.Avatar.AvatarNeckTracking));
+            Wire(torso.GetComponent<XR.Avatar.AvatarNeckTracking>());
+            var body = new GameObject("Body");
+            body.transform.SetParent(torso.transform, false);
+            body.AddComponent<SkinnedMeshRenderer>().material = new Material((Shader)null);
+            var options = System.Activator.CreateInstance(typeof(XR.MultiUserClient.BaseRemoteUserBehaviour).GetNestedType("AvatarOptions", System.Reflection.BindingFlags.NonPublic));
+            options.GetType().GetField("torso").SetValue(options, torso);
+            return options;
+        }
     }
 }

@@ -264,18 +264,24 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var web = new FakeWebService();
             OnDispose(web.Dispose);
+            UseWebService(web.BaseUrl);
+            return web;
+        }
+
+        /// <summary>The licensing manager, the web client on the web service at the URL, and the file cache.</summary>
+        protected void UseWebService(string url)
+        {
             if (LicensingManager.Instance == null)
             {
                 Add<LicensingManager>();
                 FrameLoop.Step();
             }
 #pragma warning disable CS0612
-            WebClientManager.Create(web.BaseUrl);
+            WebClientManager.Create(url);
 #pragma warning restore CS0612
             var cache = new FileCacheManager(Path.Combine(DataPath, "XR"));
             Managers.Add<FileCacheManager>(cache);
             cache.ChangeServerCache(System.Guid.NewGuid(), "127.0.0.1"); // the connected server's cache
-            return web;
         }
     }
 }

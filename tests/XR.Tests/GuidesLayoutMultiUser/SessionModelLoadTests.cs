@@ -17,17 +17,12 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public SessionModelLoadTests(ITestOutputHelper output) : base(output) { }
 
-        NetworkManager _server;
         CADModelNetworkBehaviour _model;
-        UserNetworkBehaviour _presenter;
 
-        /// <summary>
-        /// A session hosted here with this process's own user as the presenter ("ann"), the session's model
-        /// object and its action relay, spawned as the session server program spawns them.
-        /// </summary>
+        /// <summary>A session that this process's user ("ann") created and presents, with the session's model object and action relay.</summary>
         void JoinSessionAsPresenter()
         {
-            _server = HostSessionWithRig();
+            SessionWithRig();
             // The measurement behaviour of the rig, which clears its rulers when an experience starts.
             Standby<XR.Measurement.MeasurementBehaviour>();
             // The model's dictionary and the material swapper, which a model load clears.
@@ -56,19 +51,8 @@ namespace XR.Tests.GuidesLayoutMultiUser
             comments.gameObject.SetActive(true);
             // This scene has no room transition.
             SetField(Session, "transitionManager", null);
-            UseAvatarPrefab();
-            Assert.True(RunUntil(() => Client.IsConnected, 5));
-
-            var relay = SpawnActionRelay(_server);
-            // The server half of the relay is this process's own action manager (the session server program's
-            // is not here), so the presenter's manipulation-box clear, sent when its networked behaviours turn on,
-            // would come straight back to its own manipulation manager and be sent again, without end: the relay
-            // hands manipulation actions to no handler here.
-            relay.GetComponent<NetworkedManipulationBehaviour>().SetActionHandler(null);
-            _model = Spawn<CADModelNetworkBehaviour>("CAD model", NetworkManager.ServerClientId, false);
-            _presenter = Spawn<UserNetworkBehaviour>("ann", NetworkManager.ServerClientId, true);
-            _presenter.SetActiveHost();
             Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter && !GetField<bool>(Session, "_isInitialising"), 5));
+            _model = UnityEngine.Object.FindObjectOfType<CADModelNetworkBehaviour>();
         }
 
         /// <summary>

@@ -12,28 +12,21 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public SessionModelTests(ITestOutputHelper output) : base(output) { }
 
-        NetworkManager _server;
         UserNetworkBehaviour _presenter;
         UserNetworkBehaviour _other;
 
         /// <summary>
-        /// A session hosted here with two users, this process's own (the presenter, "ann") and another who
-        /// joined ("bob"), and the session's model object, spawned as the session server program spawns them.
+        /// A session with two users, this process's own (the presenter, "ann", who created it) and another who
+        /// joined ("bob").
         /// </summary>
         void JoinSessionWithTwoUsers()
         {
-            _server = HostSessionWithRig();
+            var port = SessionWithRig();
             BuildMultiUserScene();
-            UseAvatarPrefab();
-            Assert.True(RunUntil(() => Client.IsConnected, 5));
-
-            Spawn<CADModelNetworkBehaviour>("CAD model", NetworkManager.ServerClientId, false);
-            _presenter = Spawn<UserNetworkBehaviour>("ann", NetworkManager.ServerClientId, true);
-            _presenter.SetActiveHost();
-            var otherId = _server.ConnectedClientsIds.Single(id => id != NetworkManager.ServerClientId);
-            _other = Spawn<UserNetworkBehaviour>("bob", otherId, true);
             // The session has started for this user: the presenter state arrived and the session manager is initialised.
             Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter && !GetField<bool>(Session, "_isInitialising"), 5));
+            _presenter = Client.LocalUserBehaviour;
+            _other = JoinAnotherUser(port, "bob");
         }
 
         /// <summary>
@@ -44,7 +37,8 @@ namespace XR.Tests.GuidesLayoutMultiUser
         public void PassPresenter_ClickingAnotherUsersAvatarMakesThemThePresenter()
         {
             JoinSessionWithTwoUsers();
-            var avatar = UnityEngine.Object.FindObjectsOfType<ClientNetworkBehaviour>().Single(u => !u.IsLocalPlayer).RemoteUser;
+            RemoteUserBehaviour avatar = null;
+            Assert.True(RunUntil(() => (avatar = UnityEngine.Object.FindObjectsOfType<ClientNetworkBehaviour>().Single(u => !u.IsLocalPlayer).RemoteUser) != null, 5));
             Assert.Equal(_other.OwnerClientId, GetField<ulong>(avatar, "_networkID"));
             Assert.False(avatar.IsRemoteUserHost);
 

@@ -37,17 +37,15 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var port = FreePort();
             BuildStartup(port);
             var row = MiscellaneousRow();
+            StartSessionServer(port);
             BuildMultiUserScene();
             var setup = Go("Dissonance setup", false);
             var comms = setup.AddComponent<DissonanceComms>();
             setup.AddComponent<DissonanceClient>();
             Add<DissonanceManager>(("dissonanceSetup", setup));
 
-            FrameLoop.Run(30);
-            Assert.False(setup.activeSelf);
-
-            HostSessionServer(port);
             Assert.True(RunUntil(() => setup.activeSelf, 5));
+            Assert.True(Client.IsConnected);
             FrameLoop.Step();
             var client = DissonanceClient.Instance;
             Assert.NotNull(client);
