@@ -2,10 +2,10 @@
 // runs in this process: StartHost/StartServer listen on the transport's port, the host's own client is
 // approved and connected at once (callbacks fire, its player object spawns), and a client started by
 // another NetworkManager of this process connects to the server listening on its address and port; a
-// server's objects are seen as the first client of this process that joined it sees them (LocalClient). Talking
-// to another process is not rebuilt: StartClient towards an address that nothing here hosts keeps trying
-// for the transport's ConnectTimeoutMS x MaxConnectAttempts, then reports the failed connection through
-// OnClientDisconnectCallback and DisconnectReason and shuts down (OnClientStopped), as Netcode does.
+// server's objects are seen as the first client of this process that joined it sees them (LocalClient).
+// Talking to another process is not rebuilt: StartClient towards an address that nothing here hosts keeps
+// trying for the transport's ConnectTimeoutMS x MaxConnectAttempts, then reports the failed connection
+// through OnClientDisconnectCallback and DisconnectReason and shuts down (OnClientStopped), as Netcode does.
 using System;
 using System.Collections.Generic;
 using System.Linq;

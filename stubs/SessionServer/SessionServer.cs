@@ -23,6 +23,7 @@ namespace StandIns
         string _creator;
         NetworkManager _network;
         NetworkObject _relay, _model;
+        readonly List<ulong> _joined = new List<ulong>();
 
         /// <summary>Starts the session server of the creator's session on the port; null when the port is taken.</summary>
         public static SessionServer Launch(ushort port, string creator)
@@ -45,11 +46,9 @@ namespace StandIns
 
         public void Stop() => Destroy(gameObject);
 
-        readonly List<ulong> _joined = new List<ulong>();
-
         void ClientConnected(ulong clientId) => _joined.Add(clientId);
 
-        /// <summary>A client that has joined gets its user at the end of the frame, as Netcode spawns at a frame's edge.</summary>
+        /// <summary>A client that has joined gets its user at the end of the frame, so that the user's parts start before they first update.</summary>
         void LateUpdate()
         {
             foreach (var clientId in _joined.ToArray())

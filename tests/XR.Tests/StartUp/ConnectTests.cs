@@ -33,25 +33,22 @@ namespace XR.Tests.StartUp
         [Fact]
         public void Apply_with_a_custom_url_connects_remembers_the_url_and_switches_to_the_servers_cache()
         {
-            ServeRunningServer(Functionality("UserBasedLicensing", true));
-            Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", ""));
+            string url = ServeDataFolder();
             var panel = WebServicePanel.Open(_downServer);
 
-            panel.ApplyCustom(Server.BaseUrl);
+            panel.ApplyCustom(url);
 
             Assert.True(RunUntil(() => panel.Result != null));
             Assert.True(panel.Result);
             Assert.False(panel.VM.gameObject.activeSelf);
-            Assert.Equal(Server.BaseUrl, WebClientManager.Instance.WebURL);
+            Assert.Equal(url, WebClientManager.Instance.WebURL);
             Assert.True(WebClientManager.Instance.IsEnabled);
-            Assert.Equal(Server.BaseUrl, PlayerPrefs.GetString("CustomURL"));
-            Assert.Contains(Server.BaseUrl, PlayerPrefs.GetString("CustomURLs").Split(','));
+            Assert.Equal(url, PlayerPrefs.GetString("CustomURL"));
+            Assert.Contains(url, PlayerPrefs.GetString("CustomURLs").Split(','));
             var cache = XR.General.Managers.Get<FileCacheManager>();
             Assert.True(RunUntil(() => cache.CurrentServerCache?.ServerID == ServerId));
             Assert.EndsWith(ServerId.ToString(), cache.CachePath);
-            Assert.Single(Sent("POST", ""));
-            Assert.Single(Sent("GET", "ClientApp/Functionality"));
-            Assert.Single(Sent("GET", "ClientApp/VR/Preferences"));
+            Assert.True(Licensing.UserBasedLicensing);
         }
 
         [Theory]

@@ -37,9 +37,10 @@ namespace XR.Tests.StartUp
         public void The_cache_button_downloads_the_model_dated_as_on_the_server_then_deletes_it()
         {
             var content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
-            // The model comes over a while, so that the download's start (reported through the main-thread
-            // queue) reaches the tile before its end.
-            OpenMenuWith(() => new FakeWebService.Response { Body = content, ContentType = "application/octet-stream", PauseMidBody = 300 });
+            ConnectTo(ServeDataFolder(data => WriteModel(data, "Common", "Pump housing", content, Modified)));
+            _menu = ModelSelectionMenu.Open(tiles: 2);
+            Assert.True(RunUntil(() => _menu.Shown.Length == 1));
+            _model = _menu.Tiles[0].CADFile;
             var cache = Managers.Get<FileCacheManager>();
             Assert.Equal("Download", Label);
 

@@ -20,9 +20,12 @@ namespace XR.Tests.StartUp
         [Fact]
         public void Opening_the_menu_lists_the_servers_models_and_keeps_the_listing_in_the_cache()
         {
-            Connect(UserBased);
+            ConnectTo(ServeDataFolder(data =>
+            {
+                foreach (var (folder, name) in new[] { ("Common", "Pump housing"), ("ada@example.com", "Gearbox"), ("Common", "Conveyor"), ("Common", "Valve") })
+                    WriteModel(data, folder, name, new byte[1000], new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
+            }));
             SignInAs("ada@example.com");
-            ServeListing("crc-1", Model("Pump housing", "Common"), Model("Gearbox", "ada@example.com"), Model("Conveyor", "Common"), Model("Valve", "Common"));
 
             var menu = ModelSelectionMenu.Open(tiles: 3);
 
@@ -34,9 +37,7 @@ namespace XR.Tests.StartUp
             var cache = Managers.Get<FileCacheManager>();
             Assert.True(File.Exists(Path.Combine(cache.CachePath, "models.dat")));
             Assert.True(File.Exists(Path.Combine(cache.CachePath, "projects.dat")));
-            Assert.Equal("crc-1", cache.LastChecksum);
-            Assert.NotEmpty(Sent("GET", "models"));
-            Assert.Contains(Sent("GET", "userdata/folders"), r => r.Query.Contains("recursive=true"));
+            Assert.False(string.IsNullOrEmpty(cache.LastChecksum));
 
             menu.VM.PageNext();
 

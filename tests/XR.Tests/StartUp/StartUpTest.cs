@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -38,10 +39,35 @@ namespace XR.Tests.StartUp
             FrameLoop.Step();
         }
 
+        StandIns.WebService _dataService;
+
         public override void Dispose()
         {
             Server.Dispose();
+            _dataService?.Dispose();
             base.Dispose();
+        }
+
+        /// <summary>
+        /// The web service of a run (stubs/WebService) on a data folder that the test writes: this test's server id,
+        /// the user ada@example.com (password "s3cret pass"), and what the test adds. Gives its URL.
+        /// </summary>
+        protected string ServeDataFolder(Action<string> write = null)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(DataPath, "web")).FullName;
+            File.WriteAllText(Path.Combine(folder, "server-id.txt"), ServerId.ToString());
+            File.WriteAllText(Path.Combine(folder, "users.txt"), "ada@example.com\ts3cret pass\n");
+            write?.Invoke(folder);
+            _dataService = new StandIns.WebService(folder);
+            return _dataService.Url;
+        }
+
+        /// <summary>A model file in a folder of the data folder's models, dated as given.</summary>
+        protected static void WriteModel(string dataFolder, string folder, string name, byte[] content, DateTime modified)
+        {
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(dataFolder, "models", folder)).FullName, name);
+            File.WriteAllBytes(file, content);
+            File.SetLastWriteTimeUtc(file, modified);
         }
 
         /// <summary>The file cache as StartUpManager.Awake registers it (common folder beside the data folder).</summary>
@@ -85,8 +111,14 @@ namespace XR.Tests.StartUp
             ServeRunningServer(functionality);
             Server.On("GET", "ClientApp/VR/Preferences", r => Xml("ArrayOfPreference", preferences));
             Server.On("GET", "License/UserFeatures", r => Xml("ArrayOfFeature", userFeatures));
+            ConnectTo(Server.BaseUrl);
+        }
+
+        /// <summary>Connects to the web service at the URL, as Connect does.</summary>
+        protected void ConnectTo(string url)
+        {
             var cache = RegisterCache();
-            WebClientManager.Create(Server.BaseUrl);
+            WebClientManager.Create(url);
             Licensing.StartTVPValidateRequest();
             Xunit.Assert.True(RunUntil(() => !Licensing.IsChecking) && Licensing.IsValid);
             Licensing.RefreshClientFunctionality();
