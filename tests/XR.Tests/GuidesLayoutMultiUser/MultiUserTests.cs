@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using TMPro;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
