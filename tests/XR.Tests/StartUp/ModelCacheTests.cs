@@ -76,8 +76,7 @@ namespace XR.Tests.StartUp
             var listed = _menu.Tiles[0].CADFile;
             _menu.PressCacheButton(0);
 
-            // The download has ended once its progress leaves 0: at -1, or at the 1 that its last progress report
-            // sets when it comes through the main-thread queue after the end.
+            // The download has ended once its progress leaves 0.
             Assert.True(RunUntil(() => Sent("GET", $"binarymodels/{_model.Id}").Length == 1 && listed.DownloadToCacheProgress != 0));
             FrameLoop.Run(6 * 60); // the tile gives the cache up to 5 s to list a download that reported 1
             Assert.False(File.Exists(Path.Combine(cache.CachePath, _model.Id.ToString())));

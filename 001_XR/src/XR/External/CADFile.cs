@@ -110,8 +110,10 @@ namespace XR.External
                 // concurrent call for this model.
                 _downloadToCacheProgress = 0;
                 // The wrapper keeps _downloadToCacheProgress current even when the caller passes
-                // no callback.
-                Action<float> cacheProgressCallback = progressCallback == null ? p => _downloadToCacheProgress = p : p => { _downloadToCacheProgress = p; progressCallback(p); };
+                // no callback. Reports come through the main thread and can land after the download
+                // has ended: such a report leaves the end (1 or -1) as it is.
+                Action<float> setProgress = p => { if (_downloadToCacheProgress >= 0 && _downloadToCacheProgress < 1) _downloadToCacheProgress = p; };
+                Action<float> cacheProgressCallback = progressCallback == null ? setProgress : p => { setProgress(p); progressCallback(p); };
                 // A fresh token that is never cancelled, so this download cannot be stopped from
                 // here.
                 string downloadedFile = await _cacheManager.RequestCADModelAsync(Id, ModifiedDate, new CancellationTokenSource().Token, cacheProgressCallback);
