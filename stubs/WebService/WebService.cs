@@ -21,7 +21,7 @@ using UnityEngine;
 
 namespace StandIns
 {
-    public sealed class WebService : IDisposable
+    public sealed partial class WebService : IDisposable
     {
         class Reply
         {
@@ -177,6 +177,10 @@ namespace StandIns
                 case "GET multiusersessions/getprevious":
                     return SessionList(_sessions.Values.Where(s => s.ModelId != null));
             }
+            // Each area's routes (WebService.<area>.cs) answer first; null where the route is none of theirs.
+            var answer = Listings(route, path, query, form, request, body) ?? Experiences(route, path, query, form, request, body)
+                ?? Comments(route, path, query, form, request, body) ?? Users(route, path, query, form, request, body);
+            if (answer != null) return answer;
             if (route.StartsWith("GET models/") && path.EndsWith("/info", StringComparison.OrdinalIgnoreCase))
             {
                 var model = ModelFiles().FirstOrDefault(m => string.Equals(path, $"Models/{m.id}/info", StringComparison.OrdinalIgnoreCase));

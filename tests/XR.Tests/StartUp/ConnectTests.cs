@@ -33,7 +33,7 @@ namespace XR.Tests.StartUp
         [Fact]
         public void Apply_with_a_custom_url_connects_remembers_the_url_and_switches_to_the_servers_cache()
         {
-            string url = ServeDataFolder();
+            string url = ServeDataFolder().Url;
             var panel = WebServicePanel.Open(_downServer);
 
             panel.ApplyCustom(url);

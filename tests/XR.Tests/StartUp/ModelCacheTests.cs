@@ -37,7 +37,7 @@ namespace XR.Tests.StartUp
         public void The_cache_button_downloads_the_model_dated_as_on_the_server_then_deletes_it()
         {
             var content = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
-            ConnectTo(ServeDataFolder(data => WriteModel(data, "Common", "Pump housing", content, Modified)));
+            ConnectTo(ServeDataFolder(data => WriteModel(data, "Common", "Pump housing", content, Modified)).Url);
             _menu = ModelSelectionMenu.Open(tiles: 2);
             Assert.True(RunUntil(() => _menu.Shown.Length == 1));
             _model = _menu.Tiles[0].CADFile;

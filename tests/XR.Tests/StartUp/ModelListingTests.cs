@@ -24,7 +24,7 @@ namespace XR.Tests.StartUp
             {
                 foreach (var (folder, name) in new[] { ("Common", "Pump housing"), ("ada@example.com", "Gearbox"), ("Common", "Conveyor"), ("Common", "Valve") })
                     WriteModel(data, folder, name, new byte[1000], new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
-            }));
+            }).Url);
             SignInAs("ada@example.com");
 
             var menu = ModelSelectionMenu.Open(tiles: 3);

@@ -29,7 +29,6 @@ namespace XR.Tests.StartUp
         protected const string UserBased = "<Functionality><Name>UserBasedLicensing</Name><Desc>-</Desc><Available>true</Available><Version /></Functionality>";
 
         protected readonly FakeWebService Server = new FakeWebService();
-        protected readonly Guid ServerId = Guid.NewGuid();
         protected LicensingManager Licensing;
 
         protected StartUpTest()
@@ -39,27 +38,10 @@ namespace XR.Tests.StartUp
             FrameLoop.Step();
         }
 
-        StandIns.WebService _dataService;
-
         public override void Dispose()
         {
             Server.Dispose();
-            _dataService?.Dispose();
             base.Dispose();
-        }
-
-        /// <summary>
-        /// The web service of a run (stubs/WebService) on a data folder that the test writes: this test's server id,
-        /// the user ada@example.com (password "s3cret pass"), and what the test adds. Gives its URL.
-        /// </summary>
-        protected string ServeDataFolder(Action<string> write = null)
-        {
-            string folder = Directory.CreateDirectory(Path.Combine(DataPath, "web")).FullName;
-            File.WriteAllText(Path.Combine(folder, "server-id.txt"), ServerId.ToString());
-            File.WriteAllText(Path.Combine(folder, "users.txt"), "ada@example.com\ts3cret pass\n");
-            write?.Invoke(folder);
-            _dataService = new StandIns.WebService(folder);
-            return _dataService.Url;
         }
 
         /// <summary>A model file in a folder of the data folder's models, dated as given.</summary>
