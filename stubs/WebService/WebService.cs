@@ -126,6 +126,8 @@ namespace StandIns
                 case "POST ":
                     return Reply.Text(_serverId);
                 case "GET clientapp/functionality":
+                    // The server's functionality as the data folder names it (ClientApp/Functionality), else user licences.
+                    if (ReadData("ClientApp/Functionality") is string named) return new Reply { Type = "application/xml", Body = Encoding.UTF8.GetBytes(named) };
                     return Reply.Xml(new XElement("ArrayOfFunctionality", new[] { "UserBasedLicensing", "CreateSession", "JoinSession", "UploadComments", "UseChecklists" }
                         .Select(name => new XElement("Functionality", new XElement("Name", name), new XElement("Desc", name), new XElement("Available", "true"), new XElement("Version")))));
                 case "GET clientapp/serversoftware":
