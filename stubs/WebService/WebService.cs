@@ -175,7 +175,8 @@ namespace StandIns
                 case "GET multiusersessions/getrunning":
                     return SessionList(_sessions.Values.Where(s => s.Server != null));
                 case "GET multiusersessions/getprevious":
-                    return SessionList(_sessions.Values.Where(s => s.ModelId != null));
+                    // withcommentsonly: a session that holds comments is listed too (WebService.Comments.cs).
+                    return SessionList(_sessions.Values.Where(s => s.ModelId != null).Concat(query["withcommentsonly"] == "true" ? CommentedSessions() : Enumerable.Empty<Session>()));
             }
             // Each area's routes (WebService.<area>.cs) answer first; null where the route is none of theirs.
             var answer = Listings(route, path, query, form, request, body) ?? Experiences(route, path, query, form, request, body)

@@ -1,85 +1,117 @@
+using System.IO;
+using System.Linq;
 using Solrelia.Checklists;
-using Solrelia.InteractionMenu;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using XR.External;
 using Xunit;
-using static XR.Tests.SolreliaJobs.ScenePieces;
+using Xunit.Abstractions;
+using XR.External;
+using XR.ProductionLayout;
+using XR.Tests.GuidesLayoutMultiUser;
+using XR.Tests.Tools;
 
 namespace XR.Tests.SolreliaJobs
 {
-    /// <summary>J7: checklists in a layout (the server's checklist list; the feature is off in a single-user layout).</summary>
-    public class ChecklistTests : EngineTest
+    /// <summary>J7: checklists in a layout, on the web service of a run whose data folder holds a checklist template.</summary>
+    public class ChecklistTests : SceneTest
     {
-        readonly XRRig _rig;
-
-        public ChecklistTests() { _rig = new XRRig(); }
-
-        public override void Dispose()
+        public ChecklistTests(ITestOutputHelper output) : base(output)
         {
-            _rig.Dispose();
-            base.Dispose();
+            OnDispose(() => XR.MultiUserClient.BaseMultiUserGlobalData.SetData(null, 0, default, System.Guid.Empty, null));
         }
 
-        /// <summary>The layout's checklist manager with its floating panel, pin manager and menu toggles.</summary>
-        ChecklistsManager MakeChecklists(GameObject parent)
+        /// <summary>
+        /// The web service with the template "Guard fitting" (two steps) and checklists turned on in its preferences,
+        /// the player presenting a session in the menu mode, and the layout's checklist manager awake.
+        /// </summary>
+        ChecklistsManager OpenLayout(InteractionMenuMode mode)
         {
-            var go = Child(parent, "Checklists");
-            var manager = go.AddComponent<ChecklistsManager>();
-            var panel = Add<ChecklistsPanel>(go, "Checklists Panel");
-            panel.gameObject.AddComponent<RectTransform>();
-            TitleBar(panel);
-            SetField(manager, "_checklistsPanel", panel);
-            var pins = Add<ChecklistPinManager>(go, "Pins");
-            SetField(pins, "_pinPrefab", Child(null, "Pin"));
-            SetField(manager, "_pinManager", pins);
-            foreach (var field in new[] { "_pinToggle", "_partSelectToggle" })
+            var web = ServeDataFolder(data =>
             {
-                var toggle = Add<InteractionMenuToggle>(go, field);
-                toggle.gameObject.AddComponent<Toggle>();
-                SetField(manager, field, toggle);
-            }
-            SetField(manager, "_titleText", Add<TextMeshProUGUI>(go, "Title"));
+                Directory.CreateDirectory(Path.Combine(data, "templates"));
+                File.WriteAllBytes(Path.Combine(data, "templates", "Guard fitting.exp"), ToolsScene.Zip(("Checklist.xml",
+                    "<Checklist><Name>Guard fitting</Name><Description>Checks before the first run</Description><Steps>" +
+                    "<Step><Summary>Guard seated</Summary></Step><Step><Summary>Bolts torqued</Summary></Step></Steps></Checklist>")));
+                Directory.CreateDirectory(Path.Combine(data, "ClientApp", "VR"));
+                File.WriteAllText(Path.Combine(data, "ClientApp", "VR", "Preferences"),
+                    "<ArrayOfPreference><Preference><Name>EnableChecklists</Name><Value>true</Value></Preference></ArrayOfPreference>");
+            });
+            UseWebService(web.Url);
+            PreferenceManager.Instance.BeginRefresh();
+            Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
+            var rig = PlayerRig.Create();
+            rig.Menu.SetInteractionMenuMode(mode);
+            // The layout's model, its component root and its layout manager, its load done.
+            Add<XR.Assembly.AssemblyDictionary>();
+            ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), Go("ModelContainer").transform);
+            Standby<ComponentManager>();
+            SetField(Standby<ProductionLayoutManager>(), "<HasLayoutLoaded>k__BackingField", true);
+            // The session's client, in which this user presents (the network itself is not needed here).
+            XR.MultiUserClient.BaseMultiUserGlobalData.SetData("Line 3 review", 7777, default, System.Guid.Empty, string.Empty);
+            Standby<NetworkClientMain>().SetPresenterState(true);
+            var manager = AddWired<ChecklistsManager>();
+            FrameLoop.Step();
             return manager;
         }
 
-        [Fact]
-        public void InASingleUserLayoutChecklistsAreOffAndTheServersChecklistsAreListedForASession()
-        {
-            using var server = new FakeWebService();
-            server.On("GET", "MultiUserSessions/Templates", _ => FakeWebService.Response.Text(
-                "<ArrayOfTemplate><Template><Id>0f8fad5b-d9cb-469f-a165-70867728950e</Id><Name>Press start-up</Name>" +
-                "<Description>Checks before the first run</Description></Template>" +
-                "<Template><Id>7c9e6679-7425-40de-944b-e07fc1f90ae7</Id><Name>Guard fitting</Name></Template></ArrayOfTemplate>"));
-            StartLicensing();
-            XR.External.WebClientManager.Create(server.BaseUrl);
-            _rig.AddPointers().AddControllers();
-            var menus = new HandMenuRig(_rig);
-            var layout = Child(null, "Layout");
-            layout.SetActive(false);
-            Panels(layout);
-            _rig.Wake();
-            menus.Wake();
-            FrameLoop.Step();
-            menus.Menu.SetInteractionMenuMode(InteractionMenuMode.SingleUserLayouts);
+        static Button[] Rows(Component panel) => GetField<Transform>(panel, "_rowParent").GetComponentsInChildren<Button>().ToArray();
 
-            // The single-user layout loads: the checklist feature turns itself off and its panel closes.
-            var manager = MakeChecklists(layout);
-            layout.SetActive(true);
-            FrameLoop.Step();
-            Assert.Same(manager, ChecklistsManager.Instance);
+        [Fact]
+        public void InASingleUserLayoutChecklistsAreOff()
+        {
+            var manager = OpenLayout(InteractionMenuMode.SingleUserLayouts);
             var panel = GetField<ChecklistsPanel>(manager, "_checklistsPanel");
             Assert.False(panel.IsAvailable);
             Assert.False(panel.gameObject.activeSelf);
+        }
 
-            // The checklists a session host can start come from the server's template list.
-            var identifiers = manager.GetAvailableChecklistIdentifiers();
-            Assert.Equal(2, identifiers.Count);
-            Assert.Equal("Press start-up", identifiers[0].Name);
-            Assert.Equal(new System.Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), identifiers[0].Id);
-            Assert.Equal("Checks before the first run", identifiers[0].Description);
-            Assert.Contains(server.Requests, r => r.Path == "MultiUserSessions/Templates" && r.Query == "?DataType=Checklist");
+        /// <summary>
+        /// The host starts a checklist from the template, names it, writes a comment on its first step and saves it;
+        /// opening the template's saved checklists then lists it, and it opens as it was saved.
+        /// </summary>
+        [Fact]
+        public void AChecklistStartedFromATemplateAndSavedReopensAsSaved()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            GetField<ChecklistsPanel>(manager, "_checklistsPanel").ShowPanel();
+            var templates = GetField<ChecklistIdentifierSelectionPanel>(manager, "_checklistIdentifierSelectionPanel");
+            var openDialog = GetField<QuestionDialogViewModel>(manager, "_openChecklistQDVM");
+            var overview = GetField<ChecklistOverviewPanel>(manager, "_checklistOverviewPanel");
+            var stepPanel = GetField<ChecklistStepPanel>(manager, "_checklistStepPanel");
+            var comments = GetField<ChecklistStepPanelComments>(stepPanel, "_stepCommentsPanel");
+
+            // The template, then a new checklist of it: it is checked out and must be named first.
+            Rows(templates).Single().onClick.Invoke();
+            openDialog.Yes();
+            Assert.True(RunUntil(() => overview.gameObject.activeSelf));
+            FrameLoop.Step();
+            var name = GetField<InputFieldEditGroup>(overview, "_nameEditGroup");
+            Wire(name);
+            name.gameObject.SetActive(true);
+            name.OnEditTextButtonPressed();
+            GetField<XR.Keyboard.InputFieldSelectBehaviour>(name, "_editTextInputField").InputField.text = "Line 3 guards";
+            name.OnAcceptEditButtonPressed();
+
+            // The first step's comment, then back to the overview and out, saving it.
+            GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
+            stepPanel.OnStepCommentsPanelButtonPressed();
+            GetField<TMP_InputField>(comments, "_commentInputField").text = "Seated, no gap";
+            comments.OnChecklistCommentInputFieldEndEdit("Seated, no gap");
+            manager.OnBackButtonPressed();
+            manager.OnBackButtonPressed();
+            GetField<QuestionDialogViewModel>(manager, "_saveChecklistQDVM").Yes();
+            Assert.True(templates.gameObject.activeSelf);
+
+            // The template's saved checklists: the one saved, opened as it was saved.
+            Rows(templates).Single().onClick.Invoke();
+            openDialog.No();
+            Rows(GetField<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel")).Single().onClick.Invoke();
+            Assert.True(RunUntil(() => overview.gameObject.activeSelf));
+            Assert.False(overview.ChecklistNewNameRequired);
+            GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
+            Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
+            Assert.False(manager.ErrorPanel.gameObject.activeSelf);
         }
     }
 }

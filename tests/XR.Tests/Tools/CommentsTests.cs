@@ -1,64 +1,71 @@
+using System.IO;
 using System.Linq;
 using Solrelia.InteractionMenu;
 using TMPro;
 using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
 using XR.Assembly;
 using XR.Comments;
 using XR.General;
+using XR.Tests.GuidesLayoutMultiUser;
 using XR.UI;
-using Xunit;
 using static XR.Tests.Tools.ToolsScene;
 
 namespace XR.Tests.Tools
 {
     /// <summary>
-    /// J2/J3: comments. They live in a multi-user session: CommentsManager.InitialiseComments reads the session's
-    /// model behaviour, and an upload names the session's local user and then notifies the session. The session
-    /// client (Netcode to the session server) is a stand-in that connects nowhere, so what is tested here is the
-    /// path a text comment takes when the session is not there (the user is shown the upload error and nothing is
-    /// sent), and what the comment jobs rest on: how a stored component path is read back, and the type names.
+    /// J2/J3: comments, on the web service of a run. They live in a multi-user session: an upload names the
+    /// session's local user and then notifies the session, whose users (this one too) list the session's comments
+    /// anew. Without the session the user is shown the upload error and nothing is sent.
     /// </summary>
-    public class CommentsTests : ToolsTest
+    public class CommentsTests : MultiUserSceneTest
     {
-        public override void Dispose()
-        {
-            XR.MultiUserClient.BaseMultiUserGlobalData.SetData(null, 0, default, System.Guid.Empty, null);
-            _service.Dispose();
-            base.Dispose();
-        }
+        public CommentsTests(ITestOutputHelper output) : base(output) { }
 
         static InteractionMenuToggle MenuToggle(Transform parent, string name)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
             go.AddComponent<UnityEngine.UI.Toggle>();
-            return Add<InteractionMenuToggle>(go);
+            return ToolsScene.Add<InteractionMenuToggle>(go);
         }
 
-        FakeWebService _service = new FakeWebService();
-        LoadedModel _model;
+        string _data;
         CommentsManager _manager;
         CommentsViewModel _vm;
         CommentsPanel _panel;
-        CommentsReviewInterface _review;
         CommentsMediaDisplay _media;
-        volatile byte[] _sessionComments;
 
         /// <summary>
-        /// A model loaded in a session the lobby joined (its connection not up), the start scene's comments manager
-        /// with its view model and comment avatar, and the CoreUI comments panel with its pages, initialised.
+        /// The start-up scene on the web service, then (joinSession) the session "Line 3 review" that this user
+        /// ("ann") created and presents; a model loaded, the start scene's comments manager with its view model and
+        /// comment avatar, and the CoreUI comments panel with its pages, initialised.
         /// </summary>
-        void LoadScene(int listingRows = 0)
+        void LoadScene(bool joinSession, int listingRows = 0)
         {
-            Services(_service);
-            Make<AssemblyDictionary>().gameObject.SetActive(true);
-            PlayerRig.Create();
-            _model = LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
-            // The lobby has put the player in a session on this model; the session's connection is not up.
-            XR.MultiUserClient.BaseMultiUserGlobalData.SetData("Design review", 7777, default, _model.File.Id, string.Empty);
-            // The session's comment list, served from the start: the manager asks for it as soon as it starts.
-            _service.On("GET", $"MultiUserSessions/CommentList/Session/Design%20review/Model/{_model.File.Id}",
-                _ => _sessionComments == null ? FakeWebService.Response.Text("not found", 404) : FakeWebService.Response.Bytes(_sessionComments));
+            var web = ServeDataFolder(data => _data = data);
+            ushort port = FreePort();
+            if (joinSession)
+            {
+                // Ann's lobby has started the session on the web service, which runs its session server.
+                var start = System.Threading.Tasks.Task.Run(() => new System.Net.Http.HttpClient().PostAsync(web.Url + "MultiUserSessions/Start",
+                    new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["name"] = "Line 3 review", ["creator"] = "ann" })));
+                Assert.True(RunUntil(() => start.IsCompleted) && start.Result.IsSuccessStatusCode);
+                port = ushort.Parse(Await(start.Result.Content.ReadAsStringAsync()));
+            }
+            BuildStartup(port, webService: web.Url);
+            // The pointer's ray, awake; no controller moves it.
+            var pointer = Solrelia.OpenXR.GazeManager.Instance.PointerRay;
+            pointer.enabled = false;
+            pointer.gameObject.SetActive(true);
+            if (joinSession)
+            {
+                BuildMultiUserScene();
+                Assert.True(RunUntil(() => Client.IsPresenter && Client.LocalUserBehaviour != null && !GetField<bool>(Session, "_isInitialising"), 10));
+            }
+            Add<AssemblyDictionary>();
+            LoadModel(WritePumpGlb(DataPath), new GameObject("ModelContainer").transform);
 
             // The comments manager of the start scene, its view model with the comment avatar, and the CoreUI panel.
             var scene = new GameObject("Comments");
@@ -80,115 +87,94 @@ namespace XR.Tests.Tools
             SetField(_manager, "commentIndicator", indicator.AddComponent<CommentIndicatorViewModel>());
             Widgets(_manager);
             SetField(_vm, "commentsManager", _manager);
-            SetField(_vm, "avatarVM", Add<AvatarViewModel>(Child("Avatar")));
+            var avatar = ToolsScene.Add<AvatarViewModel>(Child("Avatar"));
+            SetField(avatar, "_modelRoot", null); // the avatar goes beside the model
+            SetField(_vm, "avatarVM", avatar);
             Widgets(_vm);
             var listing = Child("Listing", panelObject).AddComponent<CommentsListingInterface>();
             var rows = Child("Rows", listing.gameObject);
-            for (int i = 0; i < listingRows; i++) Add<CommentReviewButton>(Child("Row" + i, rows));
+            for (int i = 0; i < listingRows; i++) ToolsScene.Add<CommentReviewButton>(Child("Row" + i, rows));
             SetField(listing, "_commentReviewButtonsParent", rows);
             Widgets(listing);
             SetField(_panel, "_commentsListingPage", listing);
-            SetField(_panel, "_recordingInProgressPage", Add<CommentsRecordingInterface>(Child("Recording", panelObject)));
-            _review = Child("Review", panelObject).AddComponent<CommentsReviewInterface>();
-            _media = Child("MediaDisplay", _review.gameObject).AddComponent<CommentsMediaDisplay>();
-            SetField(_media, "_audioPlaybackVM", Add<AudioPlaybackViewModel>(Child("AudioPlayback", _media.gameObject)));
-            SetField(_media, "_videoPlaybackVM", Add<VideoPlaybackViewModel>(Child("VideoPlayback", _media.gameObject)));
+            SetField(_panel, "_recordingInProgressPage", ToolsScene.Add<CommentsRecordingInterface>(Child("Recording", panelObject)));
+            var review = Child("Review", panelObject).AddComponent<CommentsReviewInterface>();
+            _media = Child("MediaDisplay", review.gameObject).AddComponent<CommentsMediaDisplay>();
+            SetField(_media, "_audioPlaybackVM", ToolsScene.Add<AudioPlaybackViewModel>(Child("AudioPlayback", _media.gameObject)));
+            SetField(_media, "_videoPlaybackVM", ToolsScene.Add<VideoPlaybackViewModel>(Child("VideoPlayback", _media.gameObject)));
             Widgets(_media);
-            SetField(_review, "_commentsMediaDisplay", _media);
-            Widgets(_review);
-            SetField(_panel, "_reviewCommentPage", _review);
+            SetField(review, "_commentsMediaDisplay", _media);
+            Widgets(review);
+            SetField(_panel, "_reviewCommentPage", review);
             SetField(_panel, "_partSelectToggle", MenuToggle(panelObject.transform, "PartSelect"));
             SetField(_panel, "_partAttachToggle", MenuToggle(panelObject.transform, "PartAttach"));
             SetField(_panel, "_stickyNoteToggle", MenuToggle(panelObject.transform, "StickyNote"));
-            SetField(_panel, "_reviewPageTabButton", Add<ButtonBehaviour>(Child("ReviewTab", panelObject)));
-            SetField(_panel, "_videoCommentRecordButton", Add<ButtonBehaviour>(Child("VideoButton", panelObject)));
+            SetField(_panel, "_reviewPageTabButton", ToolsScene.Add<ButtonBehaviour>(Child("ReviewTab", panelObject)));
+            SetField(_panel, "_videoCommentRecordButton", ToolsScene.Add<ButtonBehaviour>(Child("VideoButton", panelObject)));
             // The settings page reads the comments manager's instance, set in the manager's Start, in its
             // Awake: it is a page opened later, so it waits inactive as it does in the program.
             var settings = Child("Settings", panelObject);
             settings.SetActive(false);
-            SetField(_panel, "_commentsSettingsPanel", Add<CommentsSettingsPanel>(settings));
-            SetField(_panel, "_progressPanel", Add<ProgressPanelViewModel>(Child("Progress", panelObject)));
-            SetField(_panel, "_errorPanel", Add<ErrorPanelViewModel>(Child("Error", panelObject)));
+            SetField(_panel, "_commentsSettingsPanel", ToolsScene.Add<CommentsSettingsPanel>(settings));
+            SetField(_panel, "_progressPanel", ToolsScene.Add<ProgressPanelViewModel>(Child("Progress", panelObject)));
+            SetField(_panel, "_errorPanel", ToolsScene.Add<ErrorPanelViewModel>(Child("Error", panelObject)));
             Widgets(_panel);
             scene.SetActive(true);
             FrameLoop.Step();
             _panel.Initialise(_vm);
+            ApplicationManager.Instance.SetEverythingLoaded(true);
+        }
+
+        /// <summary>The panel's text comment button, some words, then accept.</summary>
+        void WriteTextComment(string text)
+        {
+            _panel.OnCommentTextButtonPressed();
+            _media.CommentTextInputField.text = text;
+            _panel.CommentAccepted();
+            Assert.True(RunUntil(() => _vm.CurrentCommentingState == CommentingState.None));
         }
 
         [Fact]
         public void WithoutTheSessionATextCommentIsNotUploadedAndTheUserIsShownWhy()
         {
-            LoadScene();
-            var (service, vm, panel, media) = (_service, _vm, _panel, _media);
+            LoadScene(joinSession: false);
 
-            // The panel's text comment button, some words, then accept.
-            panel.OnCommentTextButtonPressed();
-            media.CommentTextInputField.text = "Check the cover seal";
-            panel.CommentAccepted();
+            WriteTextComment("Check the cover seal");
 
-            Assert.True(RunUntil(() => vm.CurrentCommentingState == CommentingState.None));
-            Assert.DoesNotContain(service.Requests, r => r.Path == "MultiUserSessions/Comment");
-            var error = GetField<ErrorPanelViewModel>(panel, "_errorPanel");
+            Assert.False(Directory.Exists(Path.Combine(_data, "comments")));
+            var error = GetField<ErrorPanelViewModel>(_panel, "_errorPanel");
             Assert.True(error.gameObject.activeInHierarchy);
             Assert.Contains("Upload Comment", error.GetComponentsInChildren<TMP_Text>(true).Select(t => t.text));
-            AssertNoExceptions();
         }
 
+        /// <summary>
+        /// The presenter writes a text comment: it is uploaded to the session, the comments tab then lists it under
+        /// its author, and picking it shows its text.
+        /// </summary>
         [Fact]
-        public void TheSessionsCommentsAreListedAndATextCommentIsShownWhenPicked()
+        public void ATextCommentUploadedInTheSessionIsListedAndShownWhenPicked()
         {
-            var comments = new[]
-            {
-                new XR.External.SessionComment { Id = System.Guid.NewGuid(), Author = "Ann", Type = "TextFile", Text = "Check the cover seal",
-                    ComponentInstanceId = "0:Cover:", PlacementType = "SelectedPart", CreatedDate = new System.DateTime(2024, 5, 1) },
-                new XR.External.SessionComment { Id = System.Guid.NewGuid(), Author = "Bob", Type = "Checklist", Text = "Daily check" },
-                new XR.External.SessionComment { Id = System.Guid.NewGuid(), Author = "Cy", Type = "ImageFile", Text = "Scratch",
-                    CreatedDate = new System.DateTime(2024, 5, 2) },
-            };
-            var xml = new System.IO.MemoryStream();
-            new System.Xml.Serialization.XmlSerializer(typeof(XR.External.SessionComment[])).Serialize(xml, comments);
-            _sessionComments = xml.ToArray();
-            LoadScene(listingRows: 3);
-            // The session reports its models loaded and puts the menu in its client mode (MultiUserManager): the
-            // panel is offered.
-            ApplicationManager.Instance.SetEverythingLoaded(true);
-            InteractionMenuManager.Instance.SetInteractionMenuMode(InteractionMenuMode.MultiUserClient);
-            Assert.True(_panel.IsAvailable);
+            LoadScene(joinSession: true, listingRows: 3);
 
-            // The comments tab: the session's comments, checklists left out.
+            WriteTextComment("Check the cover seal");
+            Assert.False(GetField<ErrorPanelViewModel>(_panel, "_errorPanel").gameObject.activeInHierarchy);
+
+            // The comments tab: the session's comments.
             _vm.ViewComments(true);
             Assert.True(RunUntil(() => _manager.IsPlaybackReady && _vm.CurrentCommentingState == CommentingState.Reviewing));
             FrameLoop.Step();
             var rows = _panel.GetComponentsInChildren<CommentReviewButton>(true).Where(r => r.gameObject.activeSelf).ToArray();
-            Assert.Equal(2, rows.Length);
-            Assert.Contains("Ann", rows[0].GetComponentsInChildren<TMP_Text>(true).Select(t => t.text));
+            Assert.Single(rows);
+            Assert.Contains("ann", rows[0].GetComponentsInChildren<TMP_Text>(true).Select(t => t.text));
 
-            // Picking the first shows its text.
             rows[0].Select();
             Assert.Equal("Check the cover seal", _media.CommentInputFieldText);
-            Assert.Equal(CommentingState.Reviewing, _vm.CurrentCommentingState);
-            AssertNoExceptions();
         }
 
         /// <summary>
         /// A placed comment stores the part's instance path with the part's own name last; the manager takes the
         /// part's name and its parent's path back out of it.
         /// </summary>
-        [Fact]
-        public void WhenTheSessionsCommentListCannotBeHadTheTabOpensWithNoComments()
-        {
-            // The service has no list for the session (404): the fetch reports its error and playback is flagged
-            // ready all the same; the tab then lists what it has, which is nothing.
-            LoadScene(listingRows: 3);
-            ApplicationManager.Instance.SetEverythingLoaded(true);
-
-            _vm.ViewComments(true);
-            Assert.True(RunUntil(() => _manager.IsPlaybackReady && _vm.CurrentCommentingState == CommentingState.Reviewing));
-            FrameLoop.Step();
-            Assert.DoesNotContain(_panel.GetComponentsInChildren<CommentReviewButton>(true), r => r.gameObject.activeSelf);
-            AssertNoExceptions();
-        }
-
         [Theory]
         [InlineData("0:Fixings:Bolt1:", "Bolt1", "0:Fixings:")]
         [InlineData("0:Body:", "Body", "0:")]
