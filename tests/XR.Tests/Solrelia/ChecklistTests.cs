@@ -109,6 +109,7 @@ namespace XR.Tests.SolreliaJobs
             Rows(GetField<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel")).Single().onClick.Invoke();
             Assert.True(RunUntil(() => overview.gameObject.activeSelf));
             Assert.False(overview.ChecklistNewNameRequired);
+            Assert.Equal("Line 3 guards", GetField<Checklist>(manager, "_currentChecklist").Name);
             GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
             Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
             Assert.False(manager.ErrorPanel.gameObject.activeSelf);

@@ -529,7 +529,7 @@ namespace Solrelia.Checklists
             // Template loads take their name from the selected identifier. Instance loads, and
             // loads on participants where no identifier was chosen, use the name stored in the
             // file.
-            if (_currentIdentifier != null)
+            if (isFirstCheckout && _currentIdentifier != null)
             {
                 _currentChecklist.InitialiseAsHost(_currentIdentifier.Name);
             }
