@@ -174,6 +174,8 @@ namespace XR.Tests.GuidesLayoutMultiUser
         public void SaveGuide_ARefusedUploadShowsTheError()
         {
             OpenGuide(NewGuide("Pump service", 1));
+            // The client now on a web service that refuses the save.
+            Web = StartWebService();
             Web.On("POST", "Guides", r => FakeWebService.Response.Text("no space", 500));
             Start("_authorButton");
 
@@ -196,19 +198,18 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var xml = NewGuide("Pump service", 1);
             xml.Protected = true;
             OpenGuide(xml);
-            Web.On("POST", "Guides", r => FakeWebService.Response.Text("ok"));
             Start("_authorButton");
             QuitPanel.ShowPanel();
             Assert.False(GetField<GameObject>(QuitPanel, "_saveButton").activeSelf);
 
             QuitPanel.SaveClicked();
-            var upload = WaitForGuideUpload();
+            Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 15));
 
-            Assert.Equal("False", upload["Overwrite"].Text);
-            Assert.Matches(@"^Pump service_\d{2}\w{3}\d{2}-\d{6}$", upload["Name"].Text);
-            Assert.True(upload.ContainsKey("Folder"));
-            Assert.True(upload.ContainsKey("Layout"));
-            Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
+            var listed = ListGuides();
+            Assert.Contains(listed, g => g.Id == xml.Id);
+            var saved = Assert.Single(listed, g => g.Id != xml.Id);
+            Assert.Matches(@"^Pump service_\d{2}\w{3}\d{2}-\d{6}$", saved.Name);
+            Assert.Equal((Opened.Folder, Opened.FolderId, Opened.ProductionLayoutId), (saved.Folder, saved.FolderId, saved.ProductionLayoutId));
         }
 
         /// <summary>

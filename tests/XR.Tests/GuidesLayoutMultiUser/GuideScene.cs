@@ -13,6 +13,8 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using XR.External;
+using XR.General;
+using XR.ModelSelect;
 using XR.ProductionLayout;
 
 namespace XR.Tests.GuidesLayoutMultiUser
@@ -92,30 +94,62 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return loader.GuideXML;
         }
 
-        /// <summary>Waits for the guide's upload (POST Guides) and gives its fields.</summary>
-        protected Dictionary<string, Multipart.Part> WaitForGuideUpload(double seconds = 15)
-        {
-            FakeWebService.Request upload = null;
-            Assert.True(RunUntil(() => (upload = Web.Requests.FirstOrDefault(r => r.Method == "POST" && r.Path == "Guides")) != null, seconds), "The guide was not uploaded.");
-            return Multipart.Read(upload);
-        }
+        /// <summary>The guide that was opened, as the guide listing gave it.</summary>
+        protected Guide Opened;
 
         /// <summary>
-        /// The guide served by the web service and the guides scene opened on it (VRStart's part: the layout is
-        /// in, then GuidesManager.LoadGuide), up to the start panel being ready.
+        /// The web service (stubs/WebService) on a data folder holding the guide's package in the folder "Line 1", with a
+        /// server that supports guides (its preferences); the guides scene opened on the guide as a user opens it: the
+        /// guide picked from the guide listing, then VRStart's part (the layout is in, then GuidesManager.LoadGuide),
+        /// up to the start panel being ready.
         /// </summary>
         protected void OpenGuide(GuideXML xml)
         {
-            var package = new SaveGuide().SaveToZipBytes(xml);
-            Web = StartWebService();
-            Web.On("GET", "Guides/" + xml.Id, r => FakeWebService.Response.Bytes(package));
+            UseWebService(ServeDataFolder(data =>
+            {
+                string guides = Directory.CreateDirectory(Path.Combine(data, "guides")).FullName;
+                File.WriteAllBytes(Path.Combine(guides, xml.Id.ToString()), new SaveGuide().SaveToZipBytes(xml));
+                File.WriteAllText(Path.Combine(guides, xml.Id + ".xml"), $"<Guide><Name>{xml.Name}</Name><Folder>Line 1</Folder><ProductionLayoutId>{Guid.NewGuid()}</ProductionLayoutId></Guide>");
+                Directory.CreateDirectory(Path.Combine(data, "ClientApp", "VR"));
+                File.WriteAllText(Path.Combine(data, "ClientApp", "VR", "Preferences"), "<ArrayOfPreference><Preference><Name>GuidesSupport</Name><Value>true</Value></Preference></ArrayOfPreference>");
+            }).Url);
+            // Connected as start-up leaves it: online, with the server's preferences.
+            LicensingManager.Instance.SetWorkOfflineStatus(false);
+            PreferenceManager.Instance.BeginRefresh();
+            Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
             BuildGuideScene();
+            ApplicationManager.Instance.SetProgressIndicator(AddWired<ProgressPanelViewModel>());
+            AddWired<SelectableRefreshManager>();
             FrameLoop.Step();
 
-            Guides.LoadGuide(new Guide { Id = xml.Id, Name = xml.Name, FolderId = Guid.NewGuid(), ProductionLayoutId = Guid.NewGuid(), ModifiedDate = DateTime.UtcNow });
+            Opened = ListGuides().Single(g => g.Id == xml.Id);
+            Guides.LoadGuide(Opened);
             if (!RunUntil(() => GuideModelsManager.Instance.StartingModelsLoaded && ShapesManager.Instance.StartingShapesLoaded, 10))
                 throw new TimeoutException("The guide did not load.");
             FrameLoop.Step();
+        }
+
+        /// <summary>The guide listing of model selection (its guides view), refreshed from the web service.</summary>
+        protected Guide[] ListGuides()
+        {
+            var listing = ListingManager.Instance;
+            ModelListingSelectable[] listed = null;
+            listing.ChangeDisplayMode(EMenuType.Main, EDataViewMode.Guides, new SelectableListingFilterOptions());
+            // Read as model selection reads it once the refresh is complete.
+#pragma warning disable CS0612
+            listing.RefreshCompleteAction = () => listed = listing.GetCurrentListing(false);
+#pragma warning restore CS0612
+            listing.RefreshListingData();
+            Assert.True(RunUntil(() => listed != null, 10), "The guides were not listed.");
+            return listed.OfType<Guide>().ToArray();
+        }
+
+        /// <summary>The guide file of a listed guide, as the program downloads it to its cache.</summary>
+        protected GuideXML Download(Guide guide)
+        {
+            var download = Managers.Get<FileCacheManager>().RequestGuideAsync(guide);
+            Await(download);
+            return ReadPackage(File.ReadAllBytes(download.Result));
         }
 
         protected void BuildGuideScene()

@@ -22,7 +22,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
 
             OpenGuide(xml);
 
-            Assert.Contains(Web.Requests, r => r.Method == "GET" && r.Path == "Guides/" + xml.Id);
+            Assert.Equal("Line 1", Opened.Folder);
             Assert.True(StartPanel.gameObject.activeSelf);
             Assert.True(Button<Button>(StartPanel, "_operatorButton").interactable);
             Assert.Equal("Pump service", Button<TMP_Text>(StartPanel, "_guideNameText").text);
@@ -63,7 +63,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var xml = NewGuide("Pump service", 1);
             OpenGuide(xml);
-            Web.On("POST", "Guides", r => FakeWebService.Response.Text("ok"));
 
             Button<Button>(StartPanel, "_authorButton").onClick.Invoke();
             Assert.True(RunUntil(() => StepPanel.gameObject.activeSelf, 5));
@@ -78,12 +77,11 @@ namespace XR.Tests.GuidesLayoutMultiUser
             FrameLoop.Step();
 
             QuitPanel.SaveClicked();
-            var upload = WaitForGuideUpload();
+            var message = Button<TextMeshProUGUI>(QuitPanel, "_messageText");
+            Assert.True(RunUntil(() => message.text == "Guide saved.", 15));
 
-            Assert.Equal("True", upload["Overwrite"].Text);
-            Assert.Equal(xml.Id.ToString(), upload["Id"].Text);
-            Assert.Equal("guide.exp", upload["file"].FileName);
-            var saved = ReadPackage(upload["file"].Data);
+            // The guide is replaced: listed once, under its id, and what it holds now is what was saved.
+            var saved = Download(Assert.Single(ListGuides(), g => g.Id == xml.Id));
             Assert.Equal(new[] { xml.Tasks[0].Steps[0].StepID, newStep }, saved.Tasks[0].Steps.Select(s => s.StepID));
             Assert.Equal("Loosen the bolts", saved.Tasks[0].Steps[1].Name);
             Assert.NotEqual("", saved.Tasks[0].Steps[1].TetherPosition);
@@ -92,8 +90,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
             var states = Assert.Single(cloth.Instances).States;
             Assert.False(states.Single(st => st.StepId == xml.Tasks[0].Steps[0].StepID).Active);
             Assert.True(states.Single(st => st.StepId == newStep).Active);
-            var message = Button<TextMeshProUGUI>(QuitPanel, "_messageText");
-            Assert.True(RunUntil(() => message.text == "Guide saved.", 10));
             Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
         }
 
@@ -102,7 +98,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var xml = NewGuide("Pump service", 2);
             OpenGuide(xml);
-            Web.On("POST", "Guides", r => FakeWebService.Response.Text("ok"));
             Button<Button>(StartPanel, "_operatorButton").onClick.Invoke();
             Assert.True(RunUntil(() => StepPanel.gameObject.activeSelf, 5));
 
@@ -114,14 +109,12 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Button<Button>(StepPanel, "_quitButton").onClick.Invoke();
             Assert.True(GetField<GameObject>(QuitPanel, "_yesButton").activeSelf);
             QuitPanel.ExitYesClicked();
-            var upload = WaitForGuideUpload();
+            Assert.True(RunUntil(() => GetField<TextMeshProUGUI>(QuitPanel, "_messageText").text == "Comments saved.", 15));
 
-            var comment = Assert.Single(ReadPackage(upload["file"].Data).Comments);
+            var comment = Assert.Single(Download(Assert.Single(ListGuides(), g => g.Id == xml.Id)).Comments);
             Assert.Equal("The bolt is seized", comment.Text);
             Assert.Equal(xml.Tasks[0].Steps[0].StepID, comment.StepId);
             Assert.Equal(Tallafen.Guides.Comments.GuideCommentType.Text, comment.Type);
-            Assert.Equal("True", upload["Overwrite"].Text);
-            Assert.True(RunUntil(() => GetField<TextMeshProUGUI>(QuitPanel, "_messageText").text == "Comments saved.", 10));
             Assert.True(RunUntil(() => !QuitPanel.gameObject.activeSelf, 10));
         }
 

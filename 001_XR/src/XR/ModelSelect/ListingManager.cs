@@ -63,6 +63,7 @@ namespace XR.ModelSelect
         
         public override void RefreshListingData()
         {
+		        _currentSelectableListingManager.SetInitialRefreshState(false);
 		        switch (_currentDataViewMode)
 		        {
 		            case EDataViewMode.Guides:
@@ -119,6 +120,7 @@ namespace XR.ModelSelect
         /// </summary>
         protected override void SetDisplayMode(EDataViewMode newDisplayType)
         {
+            _currentDataViewMode = newDisplayType;
             switch (newDisplayType)
             {
                 case EDataViewMode.Guides:
