@@ -1,6 +1,17 @@
 // The web service stand-in's experiences, outputs, model items, the layout library (see WebService.cs).
+// A model's experiences are the files experiences/<model id>/<type>/<name>.exp and its outputs the files
+// outputs/<model id>/<type>/<name>; the layout library's components are the model files library/<category>/<name>.
+using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Xml;
+using System.Xml.Linq;
 
 namespace StandIns
 {
@@ -8,7 +19,141 @@ namespace StandIns
     {
         Reply Experiences(string route, string path, NameValueCollection query, NameValueCollection form, HttpListenerRequest request, byte[] body)
         {
+            string[] parts = path.Split('/');
+            switch (route)
+            {
+                case "POST experiences":
+                    // The experience replaces the model's one of that type and name (an id follows the path).
+                    var fields = MultipartFields(request.ContentType, body);
+                    var (_, data) = FormFile(request.ContentType, body);
+                    if (data == null || !Guid.TryParse(fields.GetValueOrDefault("Models"), out var modelId) || string.IsNullOrEmpty(fields.GetValueOrDefault("Name"))
+                        || string.IsNullOrEmpty(fields.GetValueOrDefault("Type")))
+                        return Reply.Text("An experience needs its model, type, name and file.", 400);
+                    var type = Directory.CreateDirectory(Path.Combine(_folder, "experiences", modelId.ToString(), Path.GetFileName(fields["Type"])));
+                    var stored = new FileInfo(Path.Combine(type.FullName, Path.GetFileName(fields["Name"]) + ".exp"));
+                    File.WriteAllBytes(stored.FullName, data);
+                    var saved = Attached("experiences", modelId.ToString()).First(e => e.file.FullName == stored.FullName);
+                    return Reply.Text(JsonSerializer.Serialize(new { experienceName = fields["Name"], files = new[] { new { id = saved.id.ToString(), name = stored.Name, size = data.Length.ToString() } } }));
+                case "DELETE experiences":
+                    string id = MultipartFields(request.ContentType, body).GetValueOrDefault("Id");
+                    var deleted = Attached("experiences").FirstOrDefault(e => e.id.ToString() == id);
+                    if (deleted.file == null) return Reply.Text("No such experience.", 404);
+                    deleted.file.Delete();
+                    return Reply.Text(deleted.id.ToString());
+                case "GET experiences":
+                    return ExperiencePage(query);
+                case "GET librarycomponents/categories":
+                    return Reply.Xml(new XElement("ArrayOfLibraryComponentCategory", LibraryFiles().GroupBy(c => c.folder).Select(g => new XElement("LibraryComponentCategory",
+                        new XElement("Name", g.Key), new XElement("ContentCounts", new XElement("Model", g.Count()))))));
+            }
+            if (request.HttpMethod != "GET") return null;
+            if (parts[0].Equals("Experiences", StringComparison.OrdinalIgnoreCase) && parts.Length <= 3)
+            {
+                // Experiences/{id}, or Experiences/{model id}/{file name}.
+                var experience = Attached("experiences", parts.Length == 3 ? parts[1].ToLowerInvariant() : "*")
+                    .FirstOrDefault(e => parts.Length == 3 ? e.file.Name == parts[2] : e.id.ToString() == parts[1].ToLowerInvariant());
+                return experience.file == null ? Reply.NotFound : new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(experience.file.FullName) };
+            }
+            if (parts[0].Equals("Output", StringComparison.OrdinalIgnoreCase) && parts.Length == 2)
+            {
+                var output = Attached("outputs").FirstOrDefault(o => o.id.ToString() == parts[1].ToLowerInvariant());
+                return output.file == null ? Reply.NotFound : new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(output.file.FullName) };
+            }
+            if (parts[0].Equals("binarymodels", StringComparison.OrdinalIgnoreCase) && parts.Length > 2)
+            {
+                // A model item's data (ItemData XML), as the file at that path.
+                string item = Path.Combine(_folder, path);
+                return File.Exists(item) ? new Reply { Type = "application/xml", Body = File.ReadAllBytes(item) } : Reply.NotFound;
+            }
+            // A library component is a model too: its info and its file.
+            var component = LibraryFiles().FirstOrDefault(c => parts.Length > 1 && c.id.ToString() == parts[1].ToLowerInvariant());
+            if (component.file != null && route == $"GET models/{component.id}/info")
+                return Reply.Xml(new XElement("ArrayOfCADFile", CadFile(component)));
+            if (component.file != null && route == $"GET binarymodels/{component.id}")
+                return new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(component.file.FullName) };
+            if (parts.Length == 4 && route.StartsWith("GET librarycomponents/categories/") && parts[3].Equals("Models", StringComparison.OrdinalIgnoreCase))
+            {
+                // The category's name is form-encoded in the path; the page is of that category (not of a folder).
+                string category = WebUtility.UrlDecode(request.Url.AbsolutePath.Trim('/').Split('/')[2]);
+                var page = new NameValueCollection(query);
+                page.Remove("folderID");
+                return Models(page, LibraryFiles().Where(c => c.folder == category));
+            }
             return null;
+        }
+
+        /// <summary>The files of a kind (experiences, outputs) attached to a model (or to any): the id is made from the path.</summary>
+        IEnumerable<(FileInfo file, Guid id, string model, string type)> Attached(string kind, string model = "*")
+        {
+            var root = new DirectoryInfo(Path.Combine(_folder, kind));
+            if (!root.Exists) return Enumerable.Empty<(FileInfo, Guid, string, string)>();
+            return root.EnumerateDirectories(model).SelectMany(m => m.EnumerateDirectories().SelectMany(t => t.EnumerateFiles()
+                .Select(f => (f, NameId($"{kind}/{m.Name}/{t.Name}/{f.Name}"), m.Name, t.Name))));
+        }
+
+        /// <summary>The layout library's components: library/&lt;category&gt;/&lt;file&gt;; the id is made from the path.</summary>
+        IEnumerable<(FileInfo file, Guid id, string folder)> LibraryFiles()
+        {
+            var library = new DirectoryInfo(Path.Combine(_folder, "library"));
+            if (!library.Exists) return Enumerable.Empty<(FileInfo, Guid, string)>();
+            return library.EnumerateDirectories().SelectMany(c => c.EnumerateFiles().Select(f => (f, NameId($"library/{c.Name}/{f.Name}"), c.Name)));
+        }
+
+        /// <summary>What a model's listing entry holds beside its file: its experiences, its outputs, a component's category.</summary>
+        IEnumerable<XElement> ModelAttachments((FileInfo file, Guid id, string folder) model)
+        {
+            var experiences = Attached("experiences", model.id.ToString()).ToList();
+            if (experiences.Count > 0)
+                yield return new XElement("ArrayOfExperience", experiences.Select(e => new XElement("Experience", new XAttribute("Id", e.id),
+                    new XAttribute("Name", Path.GetFileNameWithoutExtension(e.file.Name)), new XAttribute("FileSize", e.file.Length), new XAttribute("ModifiedDate", Date(e.file)),
+                    new XAttribute("Type", e.type), new XAttribute("File", e.file.Name))));
+            var outputs = Attached("outputs", model.id.ToString()).ToList();
+            if (outputs.Count > 0)
+                yield return new XElement("ArrayOfOutput", outputs.Select(o => new XElement("Outputs", new XAttribute("Id", o.id), new XAttribute("Name", o.file.Name),
+                    new XAttribute("Size", o.file.Length), new XAttribute("ModifiedDate", Date(o.file)), new XAttribute("Type", o.type))));
+            if (model.file.DirectoryName == Path.Combine(_folder, "library", model.folder))
+                yield return new XElement("ArrayOfRendererRecommendation", new XElement("RendererRecommendation", new XAttribute("Name", ":Lib_Component"), new XAttribute("Value", model.folder)));
+        }
+
+        static string Date(FileInfo file) => XmlConvert.ToString(file.LastWriteTimeUtc, XmlDateTimeSerializationMode.Utc);
+
+        /// <summary>The experiences of every model, a page of them (offset, limit, sort, order, hideCommon, filter by name, folderID) with the total.</summary>
+        Reply ExperiencePage(NameValueCollection query)
+        {
+            string name = Regex.Match(query["filter"] ?? "", "\"Name\":\"(.*)\"").Groups[1].Value;
+            var experiences = ModelFiles().SelectMany(m => Attached("experiences", m.id.ToString()).Select(e => (model: m, experience: e)))
+                .Where(x => !(query["hideCommon"] == "True" && x.model.folder == "Common"))
+                .Where(x => query["folderID"] == null || NameId(x.model.folder).ToString() == query["folderID"])
+                .Where(x => x.experience.file.Name.Contains(name, StringComparison.OrdinalIgnoreCase));
+            Func<FileInfo, object> key = query["sort"] switch
+            {
+                "ModifiedDate" => f => f.LastWriteTimeUtc,
+                "FileSize" => f => f.Length,
+                _ => f => f.Name
+            };
+            var sorted = (query["order"] == "desc" ? experiences.OrderByDescending(x => key(x.experience.file)) : experiences.OrderBy(x => key(x.experience.file))).ToList();
+            var page = sorted.Skip(int.TryParse(query["offset"], out int offset) ? offset : 0).Take(int.TryParse(query["limit"], out int limit) ? limit : sorted.Count);
+            return Reply.Xml(new XElement("ArrayOfExperience", new XAttribute("total", sorted.Count), page.Select(x => new XElement("Experience",
+                new XElement("Id", x.experience.id), new XElement("Name", Path.GetFileNameWithoutExtension(x.experience.file.Name)), new XElement("FileSize", x.experience.file.Length),
+                new XElement("ModifiedDate", Date(x.experience.file)), new XElement("Type", x.experience.type), new XElement("File", x.experience.file.Name),
+                new XElement("ModelId", x.model.id), new XElement("ModelName", x.model.file.Name), new XElement("ModelFolder", x.model.folder),
+                new XElement("ModelFolderId", x.model.folder == "" ? Guid.Empty : NameId(x.model.folder))))));
+        }
+
+        /// <summary>The fields of a multipart form (its parts without a file name), by name.</summary>
+        static Dictionary<string, string> MultipartFields(string contentType, byte[] body)
+        {
+            var fields = new Dictionary<string, string>();
+            var boundary = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)");
+            if (!boundary.Success) return fields;
+            foreach (string part in Encoding.UTF8.GetString(body).Split("--" + boundary.Groups[1].Value))
+            {
+                int headersEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+                if (headersEnd < 0 || part.Substring(0, headersEnd).Contains("filename")) continue;
+                var name = Regex.Match(part.Substring(0, headersEnd), "name=\"?([^\";\r\n]+)");
+                if (name.Success) fields[name.Groups[1].Value] = part.Substring(headersEnd + 4, part.Length - headersEnd - 6);
+            }
+            return fields;
         }
     }
 }

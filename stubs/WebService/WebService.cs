@@ -225,15 +225,15 @@ namespace StandIns
             });
         }
 
-        static XElement CadFile((FileInfo file, Guid id, string folder) model) => new XElement("CADFile",
+        XElement CadFile((FileInfo file, Guid id, string folder) model) => new XElement("CADFile",
             new XElement("Id", model.id), new XElement("Name", model.file.Name), new XElement("FileSize", model.file.Length),
             new XElement("ModifiedDate", XmlConvert.ToString(model.file.LastWriteTimeUtc, XmlDateTimeSerializationMode.Utc)),
-            new XElement("Folder", model.folder), new XElement("FolderId", model.folder == "" ? Guid.Empty : NameId(model.folder)));
+            new XElement("Folder", model.folder), new XElement("FolderId", model.folder == "" ? Guid.Empty : NameId(model.folder)), ModelAttachments(model));
 
-        /// <summary>The full listing, or a page of it (offset, limit, sort, order, hideCommon, search, folderID) with the total.</summary>
-        Reply Models(NameValueCollection query)
+        /// <summary>The full listing, or a page of it (offset, limit, sort, order, hideCommon, search, folderID) with the total (of the models, or the given files).</summary>
+        Reply Models(NameValueCollection query, IEnumerable<(FileInfo file, Guid id, string folder)> files = null)
         {
-            var models = ModelFiles().Where(m => !(query["hideCommon"] == "True" && m.folder == "Common"))
+            var models = (files ?? ModelFiles()).Where(m => !(query["hideCommon"] == "True" && m.folder == "Common"))
                 .Where(m => query["search"] == null || m.file.Name.Contains(query["search"], StringComparison.OrdinalIgnoreCase))
                 .Where(m => query["folderID"] == null || NameId(m.folder).ToString() == query["folderID"]);
             Func<(FileInfo file, Guid id, string folder), object> key = query["sort"] switch

@@ -14,36 +14,37 @@ namespace XR.Tests.GuidesLayoutMultiUser
 {
     /// <summary>
     /// J6: a production layout opened on the Pump model, edited through the layout behaviour's handlers (a component
-    /// added from the library, a placed one moved and locked), then saved back to the web service as layout.exp.
+    /// added from the web service's library, a placed one moved and locked), then saved back to the web service, which
+    /// lists it on the model (stubs/WebService on a data folder).
     /// </summary>
     public class LayoutEditingTests : SceneTest
     {
         public LayoutEditingTests(ITestOutputHelper output) : base(output) { }
 
         static readonly DateTime Modified = new DateTime(2024, 5, 1, 8, 0, 0, DateTimeKind.Utc);
-        FakeWebService _web;
         PlayerRig _rig;
         LoadedModel _model;
         LayoutBehaviour _layout;
-        CADFile _press, _fan;
+        CADFile _pump, _press, _fan;
 
-        /// <summary>A library component (the Pump file's geometry), downloaded to the cache as the model list left it.</summary>
-        CADFile Component(string name)
-        {
-            var file = new CADFile(Guid.NewGuid(), name, Modified, 0, null);
-            string path = Path.Combine(XR.General.Managers.Get<FileCacheManager>().CachePath, file.Id.ToString());
-            File.Copy(ToolsScene.WritePumpGlb(Directory.CreateDirectory(Path.Combine(DataPath, name)).FullName), path);
-            File.SetLastWriteTimeUtc(path, Modified);
-            return file;
-        }
-
-        /// <summary>The Pump model's layout "Line 3" opened from the cache, holding the Press at (1, 0, 2).</summary>
+        /// <summary>
+        /// The web service holds the Pump model and a library of a Press and a Fan. The Pump's layout "Line 3" is
+        /// opened from the cache, holding the Press at (1, 0, 2); the library is the one the layout's component list
+        /// pages from the web service (its categories, then each one's components).
+        /// </summary>
         void OpenLayout()
         {
-            _web = StartWebService();
-            _web.On("GET", "ClientApp/VR/Preferences", r => FakeWebService.Response.Text("<ArrayOfPreference/>"));
-            _press = Component("Press");
-            _fan = Component("Fan");
+            UseWebService(ServeDataFolder(folder =>
+            {
+                WritePumpModel(folder, "models/Pump.glb", Modified);
+                WritePumpModel(folder, "library/Presses/Press.glb", Modified);
+                WritePumpModel(folder, "library/Fans/Fan.glb", Modified);
+            }).Url);
+            _pump = ListedModels().Single();
+            var (categories, _) = Await(WebClientManager.Instance.GetLibraryComponentCategoriesAsync());
+            var library = categories.SelectMany(c => ListingPage(new ListingPageQueryLibraryComponents(EDataViewMode.Libraries, 0, 30, SortType.NameAsc, false, "", null, null, c.Name))).ToArray();
+            _press = library.Single(c => c.Name == "Press.glb");
+            _fan = library.Single(c => c.Name == "Fan.glb");
             var layout = new Layout
             {
                 name = "Line 3",
@@ -53,7 +54,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
                         Position = "1 0 2", Orientation = Vector3.zero.ToMatrix(), Station = "", Status = ComponentStatus.Unchanged }
                 }
             };
-            (_rig, _model, _layout) = OpenLayoutScene(new[] { _press, _fan },
+            (_rig, _model, _layout) = OpenLayoutScene(_pump, library,
                 (new Experience(Guid.NewGuid(), "Line 3", "FactoryLayout", Modified, "Line 3.exp"), new SaveLayout().SaveToZipBytes(layout)));
             // Of its Start, the edits need the manipulation manager it keeps.
             SetField(_layout, "_manipulationManager", AddWired<ManipulationManager>(("_manipulationHandler", AddWired<Solrelia.ModelManipulation.ManipulationHandler>())));
@@ -74,22 +75,15 @@ namespace XR.Tests.GuidesLayoutMultiUser
             _layout.ComponentTransform(1, new Vector3(3, 0, -1), new Vector3(0, 90, 0), false);
             _layout.ComponentLock(1);
 
-            // Save (the layout menu's save): the layout overwrites the opened one on the service.
+            // Save (the layout menu's save): the layout overwrites the opened one on the web service, which lists it
+            // on the Pump model; the cache downloads it from there.
             var opened = ExperienceData.Experience.Id;
-            var savedId = Guid.NewGuid();
-            _web.On("POST", "Experiences", r => FakeWebService.Response.Text("{\"files\":[{\"id\":\"" + savedId + "\"}]}"));
             _layout.SaveLayout();
-            Assert.True(RunUntil(() => ExperienceData.Experience.Id == savedId));
+            Assert.True(RunUntil(() => ExperienceData.Experience.Id != opened));
 
-            var upload = Multipart.Read(_web.Requests.Single(r => r.Method == "POST" && r.Path == "Experiences"));
-            Assert.Equal("FactoryLayout", upload["Type"].Text);
-            Assert.Equal(_model.File.Id.ToString(), upload["Models"].Text);
-            Assert.Equal("True", upload["Overwrite"].Text);
-            Assert.Equal(opened.ToString(), upload["Id"].Text);
-            Assert.Equal("Line 3", upload["Name"].Text);
-            Assert.Equal("layout.exp", upload["file"].FileName);
-            string file = Path.Combine(DataPath, "saved.exp");
-            File.WriteAllBytes(file, upload["file"].Data);
+            var listed = Await(WebClientManager.Instance.GetCADFileAsync(_pump.Id, false)).cad.Experiences.Single();
+            Assert.Equal(("Line 3", EExperienceType.Layout, ExperienceData.Experience.Id), (listed.Name, listed.ExperienceType, listed.Id));
+            string file = Await(XR.General.Managers.Get<FileCacheManager>().RequestExperienceAsync(_pump.Id, listed.File, listed.Id, listed.ModifiedDate));
             var reader = new LoadProductionLayoutFile();
             Assert.True(reader.LoadFromZip(file, out var error), error);
             var saved = reader.ProductionLayout.Components;

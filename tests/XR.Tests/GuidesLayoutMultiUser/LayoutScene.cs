@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 using XR.Assembly;
@@ -13,6 +15,21 @@ namespace XR.Tests.GuidesLayoutMultiUser
 {
     public abstract partial class SceneTest
     {
+        /// <summary>A model file (the Pump's geometry) at a path of the web service's data folder.</summary>
+        protected static void WritePumpModel(string folder, string path, DateTime modified)
+        {
+            string file = Path.Combine(folder, path);
+            File.Move(ToolsScene.WritePumpGlb(Directory.CreateDirectory(Path.GetDirectoryName(file)).FullName), file);
+            File.SetLastWriteTimeUtc(file, modified);
+        }
+
+        /// <summary>A page of a listing (the models, a library category's components) as the program reads it from the web service.</summary>
+        protected static CADFile[] ListingPage(BaseListingPageQuery query) =>
+            Await(WebClientManager.Instance.DownloadSelectableDataPageAsync(query, CancellationToken.None)).Selectables.Cast<CADFile>().ToArray();
+
+        /// <summary>The models the web service lists (the first page, by name).</summary>
+        protected static CADFile[] ListedModels() => ListingPage(new ListingPageQuery(EDataViewMode.CADFiles, 0, 30, SortType.NameAsc, false, "", null, null));
+
         /// <summary>
         /// The Pump model loaded, then a layout scene opened around it as far as a layout's load reaches (the web
         /// service's preferences, which the caller serves, read first): the model's experiences put where the cache
@@ -21,6 +38,10 @@ namespace XR.Tests.GuidesLayoutMultiUser
         /// behaviour standing by with its undo. The caller wires the rest of the behaviour and adds the layout manager.
         /// </summary>
         protected (PlayerRig rig, LoadedModel model, LayoutBehaviour layout) OpenLayoutScene(CADFile[] library, params (Experience experience, byte[] package)[] experiences)
+            => OpenLayoutScene(null, library, experiences);
+
+        /// <summary>The same, the model being the one the web service lists (its id).</summary>
+        protected (PlayerRig rig, LoadedModel model, LayoutBehaviour layout) OpenLayoutScene(CADFile listedModel, CADFile[] library, params (Experience experience, byte[] package)[] experiences)
         {
             PreferenceManager.Instance.BeginRefresh();
             Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
@@ -34,6 +55,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Add<AssemblyDictionary>();
             ApplicationManager.Instance.SetProgressIndicator(Panels.Progress());
             var model = ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), Go("ModelContainer").transform);
+            if (listedModel != null) model.File.Id = listedModel.Id;
 
             model.File.Experiences = experiences.Select(e => e.experience).ToArray();
             foreach (var (experience, package) in experiences)

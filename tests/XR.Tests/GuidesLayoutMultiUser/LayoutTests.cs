@@ -10,6 +10,7 @@ using TMPro;
 using UnityEngine;
 using Xunit;
 using Xunit.Abstractions;
+using XR.External;
 using XR.ModelSelect;
 using XR.ProductionLayout;
 using XR.UI;
@@ -22,7 +23,6 @@ namespace XR.Tests.GuidesLayoutMultiUser
         public LayoutTests(ITestOutputHelper output) : base(output) { }
 
         CreateLayoutBehaviour _panel;
-        FakeWebService _web;
         int _refreshes;
 
         static BaseTSInputField InputField()
@@ -37,16 +37,13 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return field;
         }
 
-        /// <summary>The create-layout panel of the model list, shown for a base model.</summary>
-        Guid ShowCreatePanel()
+        /// <summary>The create-layout panel of the model list, shown for a base model (the web service connected).</summary>
+        void ShowCreatePanel(Guid baseModel)
         {
-            _web = StartWebService();
             BuildRig();
             var toggle = AddWired<TSToggle>();
             _panel = Wired<CreateLayoutBehaviour>(null, ("_nameInput", InputField()), ("_descriptionInput", InputField()), ("_confirmButton", toggle));
-            var baseModel = Guid.NewGuid();
             _panel.Show(baseModel, async () => { _refreshes++; await System.Threading.Tasks.Task.CompletedTask; });
-            return baseModel;
         }
 
         static Layout ReadLayout(string dataPath, byte[] package)
@@ -58,11 +55,13 @@ namespace XR.Tests.GuidesLayoutMultiUser
             return loader.ProductionLayout;
         }
 
+        /// <summary>The new layout is stored on the base model by the web service (stubs/WebService), which lists it there.</summary>
         [Fact]
         public void CreateLayout_UploadsANewEmptyLayoutOnTheBaseModel()
         {
-            var baseModel = ShowCreatePanel();
-            _web.On("POST", "Experiences", r => FakeWebService.Response.Text("{\"files\":[{\"id\":\"" + Guid.NewGuid() + "\"}]}"));
+            UseWebService(ServeDataFolder(folder => WritePumpModel(folder, "models/Pump.glb", DateTime.UtcNow)).Url);
+            var baseModel = ListedModels().Single().Id;
+            ShowCreatePanel(baseModel);
             Assert.StartsWith("Layout_", GetField<BaseTSInputField>(_panel, "_nameInput").text);
 
             GetField<BaseTSInputField>(_panel, "_nameInput").text = "Line 3";
@@ -71,13 +70,10 @@ namespace XR.Tests.GuidesLayoutMultiUser
             _panel.OnConfirm();
 
             Assert.True(RunUntil(() => !_panel.gameObject.activeSelf, 10));
-            var upload = Multipart.Read(_web.Requests.Single(r => r.Method == "POST" && r.Path == "Experiences"));
-            Assert.Equal("FactoryLayout", upload["Type"].Text);
-            Assert.Equal(baseModel.ToString(), upload["Models"].Text);
-            Assert.Equal("Line 3", upload["Name"].Text);
-            Assert.Equal("False", upload["Overwrite"].Text);
-            Assert.Equal("layout.exp", upload["file"].FileName);
-            var layout = ReadLayout(DataPath, upload["file"].Data);
+            var listed = Await(WebClientManager.Instance.GetCADFileAsync(baseModel, false)).cad.Experiences.Single();
+            Assert.Equal(("Line 3", EExperienceType.Layout), (listed.Name, listed.ExperienceType));
+            string package = Await(XR.General.Managers.Get<FileCacheManager>().RequestExperienceAsync(baseModel, listed.File, listed.Id, listed.ModifiedDate));
+            var layout = ReadLayout(DataPath, File.ReadAllBytes(package));
             Assert.Equal("Line 3", layout.name);
             Assert.Equal("Body shop, second floor", layout.description);
             Assert.Equal(1, _refreshes);
@@ -90,8 +86,9 @@ namespace XR.Tests.GuidesLayoutMultiUser
         [Fact]
         public void CreateLayout_RefusesBadNamesAndReportsARefusedUpload()
         {
-            ShowCreatePanel();
-            _web.On("POST", "Experiences", r => FakeWebService.Response.Text("", 403));
+            var web = StartWebService();
+            web.On("POST", "Experiences", r => FakeWebService.Response.Text("", 403));
+            ShowCreatePanel(Guid.NewGuid());
             var confirm = GetField<TSToggle>(_panel, "_confirmButton");
             var message = GetField<TMP_Text>(_panel, "_messageLabel");
 
