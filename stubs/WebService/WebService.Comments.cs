@@ -9,7 +9,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
@@ -36,7 +35,7 @@ namespace StandIns
                     // The fields sent are changed (the display offset, the text); the rest stays.
                     if (!File.Exists(Path.Combine(ItemFolder("comments", id), "comment.xml"))) return Reply.NotFound;
                     var edited = XElement.Load(Path.Combine(ItemFolder("comments", id), "comment.xml"));
-                    var changes = CommentForm(request.ContentType, body).fields;
+                    var changes = Form(request.ContentType, body).fields;
                     foreach (var (field, element) in CommentFields.Where(f => f.field != "Author" && f.field != "SessionName" && changes[f.field] != null))
                         edited.SetElementValue(element, changes[field]);
                     edited.Save(Path.Combine(ItemFolder("comments", id), "comment.xml"));
@@ -55,7 +54,7 @@ namespace StandIns
             switch (route)
             {
                 case "POST multiusersessions/comment":
-                    var (fields, name, data) = CommentForm(request.ContentType, body);
+                    var (fields, name, data) = Form(request.ContentType, body);
                     if (fields["Type"] == "Checklist")
                     {
                         // A checklist saved to its instance: the upload is the instance's file from now on.
@@ -69,7 +68,7 @@ namespace StandIns
                     string folder = ItemFolder("comments", commentId);
                     if (Directory.Exists(folder)) Directory.Delete(folder, true);
                     Directory.CreateDirectory(folder);
-                    string email = request.Cookies["session"] != null && _signedIn.TryGetValue(request.Cookies["session"].Value, out var signedIn) ? signedIn : "";
+                    string email = SignedIn(request) ?? "";
                     new XElement("SessionComment", new XElement("Id", commentId), new XElement("AuthorEmail", email),
                         new XElement("CreatedDate", XmlConvert.ToString(DateTime.UtcNow, XmlDateTimeSerializationMode.Utc)),
                         CommentFields.Where(f => fields[f.field] != null).Select(f => new XElement(f.element, fields[f.field]))).Save(Path.Combine(folder, "comment.xml"));
@@ -90,7 +89,7 @@ namespace StandIns
                         .Select(i => new XElement("TemplateInstance", i.fields.Element("Id"),
                             new XElement("Name", ChecklistField(i.latest.FullName, "Name") ?? (string)i.fields.Element("Name")), i.fields.Element("TemplateId")))));
                 case "POST multiusersessions/uploadadhocchecklist":
-                    var (adhoc, adhocName, adhocData) = CommentForm(request.ContentType, body);
+                    var (adhoc, adhocName, adhocData) = Form(request.ContentType, body);
                     if (adhocData == null) return Reply.Text("No checklist was sent.", 400);
                     // The client sends the session's name escaped.
                     return Reply.Text(NewInstance(null, "Adhoc", Uri.UnescapeDataString(adhoc["SessionName"] ?? ""), adhocName, adhocData));
@@ -181,29 +180,6 @@ namespace StandIns
                 return entry == null ? null : (string)XElement.Load(entry.Open()).Element(field);
             }
             catch (InvalidDataException) { return null; }
-        }
-
-        /// <summary>The fields of a multipart form, by name, and its file (the part with a file name), or none.</summary>
-        static (NameValueCollection fields, string name, byte[] data) CommentForm(string contentType, byte[] body)
-        {
-            var fields = new NameValueCollection();
-            string name = null;
-            byte[] data = null;
-            var boundary = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)");
-            if (!boundary.Success) return (fields, null, null);
-            // Latin-1 keeps every byte as one character.
-            foreach (string part in Encoding.Latin1.GetString(body).Split("--" + boundary.Groups[1].Value))
-            {
-                int headersEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                if (headersEnd < 0) continue;
-                string headers = part.Substring(0, headersEnd);
-                byte[] value = Encoding.Latin1.GetBytes(part.Substring(headersEnd + 4, part.Length - headersEnd - 6));
-                var file = Regex.Match(headers, "filename=\"?([^\";\r\n]+)");
-                var field = Regex.Match(headers, "[; ]name=\"?([^\";\r\n]+)");
-                if (file.Success) (name, data) = (file.Groups[1].Value, value);
-                else if (field.Success) fields[field.Groups[1].Value] = Encoding.UTF8.GetString(value);
-            }
-            return (fields, name, data);
         }
     }
 }

@@ -7,7 +7,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -24,10 +23,9 @@ namespace StandIns
             {
                 case "POST experiences":
                     // The experience replaces the model's one of that type and name (an id follows the path).
-                    var fields = MultipartFields(request.ContentType, body);
-                    var (_, data) = FormFile(request.ContentType, body);
-                    if (data == null || !Guid.TryParse(fields.GetValueOrDefault("Models"), out var modelId) || string.IsNullOrEmpty(fields.GetValueOrDefault("Name"))
-                        || string.IsNullOrEmpty(fields.GetValueOrDefault("Type")))
+                    var (fields, _, data) = Form(request.ContentType, body);
+                    if (data == null || !Guid.TryParse(fields["Models"], out var modelId) || string.IsNullOrEmpty(fields["Name"])
+                        || string.IsNullOrEmpty(fields["Type"]))
                         return Reply.Text("An experience needs its model, type, name and file.", 400);
                     var type = Directory.CreateDirectory(Path.Combine(_folder, "experiences", modelId.ToString(), Path.GetFileName(fields["Type"])));
                     var stored = new FileInfo(Path.Combine(type.FullName, Path.GetFileName(fields["Name"]) + ".exp"));
@@ -35,7 +33,7 @@ namespace StandIns
                     var saved = Attached("experiences", modelId.ToString()).First(e => e.file.FullName == stored.FullName);
                     return Reply.Text(JsonSerializer.Serialize(new { experienceName = fields["Name"], files = new[] { new { id = saved.id.ToString(), name = stored.Name, size = data.Length.ToString() } } }));
                 case "DELETE experiences":
-                    string id = MultipartFields(request.ContentType, body).GetValueOrDefault("Id");
+                    string id = Form(request.ContentType, body).fields["Id"];
                     var deleted = Attached("experiences").FirstOrDefault(e => e.id.ToString() == id);
                     if (deleted.file == null) return Reply.Text("No such experience.", 404);
                     deleted.file.Delete();
@@ -138,22 +136,6 @@ namespace StandIns
                 new XElement("ModifiedDate", Date(x.experience.file)), new XElement("Type", x.experience.type), new XElement("File", x.experience.file.Name),
                 new XElement("ModelId", x.model.id), new XElement("ModelName", x.model.file.Name), new XElement("ModelFolder", x.model.folder),
                 new XElement("ModelFolderId", x.model.folder == "" ? Guid.Empty : NameId(x.model.folder))))));
-        }
-
-        /// <summary>The fields of a multipart form (its parts without a file name), by name.</summary>
-        static Dictionary<string, string> MultipartFields(string contentType, byte[] body)
-        {
-            var fields = new Dictionary<string, string>();
-            var boundary = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)");
-            if (!boundary.Success) return fields;
-            foreach (string part in Encoding.UTF8.GetString(body).Split("--" + boundary.Groups[1].Value))
-            {
-                int headersEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                if (headersEnd < 0 || part.Substring(0, headersEnd).Contains("filename")) continue;
-                var name = Regex.Match(part.Substring(0, headersEnd), "name=\"?([^\";\r\n]+)");
-                if (name.Success) fields[name.Groups[1].Value] = part.Substring(headersEnd + 4, part.Length - headersEnd - 6);
-            }
-            return fields;
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -32,19 +31,6 @@ namespace StandIns
             if (!s_Listings.TryGetValue(parts[0], out var listing)) return null;
             string area = Path.Combine(_folder, parts[0]);
 
-            // A text field of the multipart form.
-            string Field(string name)
-            {
-                string boundary = Regex.Match(request.ContentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
-                foreach (string part in Encoding.UTF8.GetString(body).Split("--" + boundary))
-                {
-                    int headersEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                    if (headersEnd >= 0 && Regex.IsMatch(part.Substring(0, headersEnd), $";\\s*name=\"?{name}\"?(;|\r|$)"))
-                        return part.Substring(headersEnd + 4, part.Length - headersEnd - 6);
-                }
-                return null;
-            }
-
             if (request.HttpMethod == "GET" && parts.Length == 1)
             {
                 var entries = ListedItems(area, listing.item).Where(e => query["datatype"] == null || (string)e.Element("Type") == query["datatype"]);
@@ -53,24 +39,24 @@ namespace StandIns
             if (request.HttpMethod == "GET" && parts.Length == 2 && Guid.TryParse(parts[1], out var id))
                 return File.Exists(Path.Combine(area, id.ToString())) ? new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(Path.Combine(area, id.ToString())) } : Reply.NotFound;
 
-            var (fileName, data) = FormFile(request.ContentType, body);
+            var (fields, fileName, data) = Form(request.ContentType, body);
             if (fileName != null) Directory.CreateDirectory(area);
             switch (route)
             {
                 case "POST guides":
                     // A new guide (Overwrite False) is the posted one's copy under a new id, with its name, folder and layout.
-                    if (fileName == null || !Guid.TryParse(Field("Id"), out var guideId)) return Reply.Text("A guide package and its id are required.", 400);
+                    if (fileName == null || !Guid.TryParse(fields["Id"], out var guideId)) return Reply.Text("A guide package and its id are required.", 400);
                     string source = Path.Combine(area, guideId + ".xml");
                     var guide = File.Exists(source) ? XElement.Load(source) : new XElement(listing.item);
-                    if (Field("Overwrite") != "True")
+                    if (fields["Overwrite"] != "True")
                     {
                         guideId = Guid.NewGuid();
                         string folder = ListedItems(area, listing.item).Select(g => (string)g.Element("Folder")).Concat(ModelFiles().Select(m => m.folder))
-                            .FirstOrDefault(f => ListedFolderId(f).ToString() == Field("Folder"));
+                            .FirstOrDefault(f => ListedFolderId(f).ToString() == fields["Folder"]);
                         if (folder != null) guide.SetElementValue("Folder", folder);
-                        guide.SetElementValue("ProductionLayoutId", Field("Layout"));
+                        guide.SetElementValue("ProductionLayoutId", fields["Layout"]);
                     }
-                    guide.SetElementValue("Name", Field("Name"));
+                    guide.SetElementValue("Name", fields["Name"]);
                     File.WriteAllBytes(Path.Combine(area, guideId.ToString()), data);
                     guide.Save(Path.Combine(area, guideId + ".xml"));
                     return Reply.Text(guideId.ToString());
@@ -78,10 +64,10 @@ namespace StandIns
                     // Uploaded to the signed-in user's folder (UploadFolder "Self"), as the type it is sent (DataType).
                     if (fileName == null) return Reply.Text("A file is required.", 400);
                     var fileId = Guid.NewGuid();
-                    string user = request.Cookies["session"] != null && _signedIn.TryGetValue(request.Cookies["session"].Value, out var email) ? email : null;
+                    string user = SignedIn(request);
                     File.WriteAllBytes(Path.Combine(area, fileId.ToString()), data);
-                    new XElement(listing.item, new XElement("Name", fileName), new XElement("Type", Field("DataType")),
-                        new XElement("Folder", Field("UploadFolder") == "Self" && user != null ? user : Field("UploadFolder"))).Save(Path.Combine(area, fileId + ".xml"));
+                    new XElement(listing.item, new XElement("Name", fileName), new XElement("Type", fields["DataType"]),
+                        new XElement("Folder", fields["UploadFolder"] == "Self" && user != null ? user : fields["UploadFolder"])).Save(Path.Combine(area, fileId + ".xml"));
                     return Reply.Text(JsonSerializer.Serialize(new { files = new[] { new { name = fileName, size = data.Length, fileId = fileId.ToString() } } }));
             }
             return null;

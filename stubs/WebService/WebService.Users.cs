@@ -29,7 +29,7 @@ namespace StandIns
             string anchor = Path.Combine(_folder, "anchors", Path.GetFileName(path));
             if (request.HttpMethod == "GET")
                 return File.Exists(anchor) ? new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(anchor) } : Reply.NotFound;
-            var (name, data) = FormFile(request.ContentType, body);
+            var (_, name, data) = Form(request.ContentType, body);
             if (name == null) return Reply.Text("No anchor was sent.", 400);
             Directory.CreateDirectory(Path.GetDirectoryName(anchor));
             File.WriteAllBytes(anchor, data);

@@ -143,7 +143,7 @@ namespace StandIns
                     _signedIn[token] = user[0];
                     return new Reply { Body = Encoding.UTF8.GetBytes("Sign in successful"), Cookie = $"session={token}; path=/" };
                 case "GET userdata/myroles":
-                    var signedIn = request.Cookies["session"] != null && _signedIn.TryGetValue(request.Cookies["session"].Value, out var email) ? Users().First(u => u[0] == email) : null;
+                    var signedIn = SignedIn(request) is string email ? Users().First(u => u[0] == email) : null;
                     if (signedIn == null) return Reply.Text("Not signed in.", 401);
                     return Reply.Xml(new XElement("ArrayOfRoles", (signedIn.Length > 2 ? signedIn[2].Split(',', StringSplitOptions.RemoveEmptyEntries) : new string[0])
                         .Select(role => new XElement("Role", new XElement("Id", role.Trim()), new XElement("Name", role.Trim())))));
@@ -199,7 +199,7 @@ namespace StandIns
                 return new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(file) };
             if (route.StartsWith("GET clientapp/") && route.EndsWith("/preferences"))
                 return Reply.Xml(new XElement("ArrayOfPreference"));
-            if ((request.HttpMethod == "POST" || request.HttpMethod == "PUT") && FormFile(request.ContentType, body) is var (name, data) && name != null)
+            if ((request.HttpMethod == "POST" || request.HttpMethod == "PUT") && Form(request.ContentType, body) is var (_, name, data) && name != null)
             {
                 string stored = Path.Combine(path, Path.GetFileName(name));
                 Directory.CreateDirectory(Path.Combine(_folder, path));
@@ -208,6 +208,9 @@ namespace StandIns
             }
             return Reply.NotFound;
         }
+
+        /// <summary>The e-mail address of the user signed in by the request's session cookie, or null.</summary>
+        string SignedIn(HttpListenerRequest request) => request.Cookies["session"] != null && _signedIn.TryGetValue(request.Cookies["session"].Value, out var email) ? email : null;
 
         string ReadData(string name) => File.Exists(Path.Combine(_folder, name)) ? File.ReadAllText(Path.Combine(_folder, name)) : null;
 
@@ -233,10 +236,13 @@ namespace StandIns
             new XElement("ModifiedDate", XmlConvert.ToString(model.file.LastWriteTimeUtc, XmlDateTimeSerializationMode.Utc)),
             new XElement("Folder", model.folder), new XElement("FolderId", model.folder == "" ? Guid.Empty : NameId(model.folder)), ModelAttachments(model));
 
-        /// <summary>The full listing, or a page of it (offset, limit, sort, order, hideCommon, search, folderID) with the total (of the models, or the given files).</summary>
+        /// <summary>
+        /// The full listing, or a page of it (offset, limit, sort, order, hideCommon, search, folderID) with the total (of the
+        /// models and the library's components, less those with excludeIfProp=:Lib_Component; or of the given files).
+        /// </summary>
         Reply Models(NameValueCollection query, IEnumerable<(FileInfo file, Guid id, string folder)> files = null)
         {
-            var models = (files ?? ModelFiles()).Where(m => !(query["hideCommon"] == "True" && m.folder == "Common"))
+            var models = (files ?? ModelFiles().Concat(query["excludeIfProp"] == ":Lib_Component" ? Enumerable.Empty<(FileInfo, Guid, string)>() : LibraryFiles())).Where(m => !(query["hideCommon"] == "True" && m.folder == "Common"))
                 .Where(m => query["search"] == null || m.file.Name.Contains(query["search"], StringComparison.OrdinalIgnoreCase))
                 .Where(m => query["folderID"] == null || NameId(m.folder).ToString() == query["folderID"]);
             Func<(FileInfo file, Guid id, string folder), object> key = query["sort"] switch
@@ -256,19 +262,27 @@ namespace StandIns
             new XAttribute("name", s.Name), new XAttribute("creator", s.Creator ?? ""), new XAttribute("port", s.Port), new XAttribute("startTime", s.Started),
             new XAttribute("isRunning", (s.Server != null).ToString().ToLowerInvariant()), new XAttribute("savedModelId", s.ModelId ?? ""), new XAttribute("savedExperienceName", s.Experience ?? "")))));
 
-        /// <summary>The file of a multipart form (its part with a file name), or no name.</summary>
-        static (string name, byte[] data) FormFile(string contentType, byte[] body)
+        /// <summary>The fields of a multipart form, by name, and its file (the part with a file name), or none.</summary>
+        static (NameValueCollection fields, string name, byte[] data) Form(string contentType, byte[] body)
         {
+            var fields = new NameValueCollection();
+            string name = null;
+            byte[] data = null;
             var boundary = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)");
-            if (!boundary.Success) return (null, null);
+            if (!boundary.Success) return (fields, null, null);
             // Latin-1 keeps every byte as one character.
             foreach (string part in Encoding.Latin1.GetString(body).Split("--" + boundary.Groups[1].Value))
             {
                 int headersEnd = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-                var name = headersEnd < 0 ? Match.Empty : Regex.Match(part.Substring(0, headersEnd), "filename=\"?([^\";\r\n]+)");
-                if (name.Success) return (name.Groups[1].Value, Encoding.Latin1.GetBytes(part.Substring(headersEnd + 4, part.Length - headersEnd - 6)));
+                if (headersEnd < 0) continue;
+                string headers = part.Substring(0, headersEnd);
+                byte[] value = Encoding.Latin1.GetBytes(part.Substring(headersEnd + 4, part.Length - headersEnd - 6));
+                var file = Regex.Match(headers, "filename=\"?([^\";\r\n]+)");
+                var field = Regex.Match(headers, "[; ]name=\"?([^\";\r\n]+)");
+                if (file.Success) (name, data) = (file.Groups[1].Value, value);
+                else if (field.Success) fields[field.Groups[1].Value] = Encoding.UTF8.GetString(value);
             }
-            return (null, null);
+            return (fields, name, data);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
                 WritePumpModel(folder, "library/Presses/Press.glb", Modified);
                 WritePumpModel(folder, "library/Fans/Fan.glb", Modified);
             }).Url);
-            _pump = ListedModels().Single();
+            _pump = ListedModels().Single(m => m.Name == "Pump.glb");
             var (categories, _) = Await(WebClientManager.Instance.GetLibraryComponentCategoriesAsync());
             var library = categories.SelectMany(c => ListingPage(new ListingPageQueryLibraryComponents(EDataViewMode.Libraries, 0, 30, SortType.NameAsc, false, "", null, null, c.Name))).ToArray();
             _press = library.Single(c => c.Name == "Press.glb");
