@@ -8,7 +8,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -115,27 +114,11 @@ namespace StandIns
 
         static string Date(FileInfo file) => XmlConvert.ToString(file.LastWriteTimeUtc, XmlDateTimeSerializationMode.Utc);
 
-        /// <summary>The experiences of every model, a page of them (offset, limit, sort, order, hideCommon, filter by name, folderID) with the total.</summary>
-        Reply ExperiencePage(NameValueCollection query)
-        {
-            string name = Regex.Match(query["filter"] ?? "", "\"Name\":\"(.*)\"").Groups[1].Value;
-            var experiences = ModelFiles().SelectMany(m => Attached("experiences", m.id.ToString()).Select(e => (model: m, experience: e)))
-                .Where(x => !(query["hideCommon"] == "True" && x.model.folder == "Common"))
-                .Where(x => query["folderID"] == null || NameId(x.model.folder).ToString() == query["folderID"])
-                .Where(x => x.experience.file.Name.Contains(name, StringComparison.OrdinalIgnoreCase));
-            Func<FileInfo, object> key = query["sort"] switch
-            {
-                "ModifiedDate" => f => f.LastWriteTimeUtc,
-                "FileSize" => f => f.Length,
-                _ => f => f.Name
-            };
-            var sorted = (query["order"] == "desc" ? experiences.OrderByDescending(x => key(x.experience.file)) : experiences.OrderBy(x => key(x.experience.file))).ToList();
-            var page = sorted.Skip(int.TryParse(query["offset"], out int offset) ? offset : 0).Take(int.TryParse(query["limit"], out int limit) ? limit : sorted.Count);
-            return Reply.Xml(new XElement("ArrayOfExperience", new XAttribute("total", sorted.Count), page.Select(x => new XElement("Experience",
-                new XElement("Id", x.experience.id), new XElement("Name", Path.GetFileNameWithoutExtension(x.experience.file.Name)), new XElement("FileSize", x.experience.file.Length),
-                new XElement("ModifiedDate", Date(x.experience.file)), new XElement("Type", x.experience.type), new XElement("File", x.experience.file.Name),
-                new XElement("ModelId", x.model.id), new XElement("ModelName", x.model.file.Name), new XElement("ModelFolder", x.model.folder),
-                new XElement("ModelFolderId", x.model.folder == "" ? Guid.Empty : NameId(x.model.folder))))));
-        }
+        /// <summary>The experiences of every model, or a page of them (ListedPage, by the model's folder).</summary>
+        Reply ExperiencePage(NameValueCollection query) => ListedPage("ArrayOfExperience", ModelFiles().SelectMany(m => Attached("experiences", m.id.ToString()).Select(e =>
+            new XElement("Experience", new XElement("Id", e.id), new XElement("Name", Path.GetFileNameWithoutExtension(e.file.Name)), new XElement("FileSize", e.file.Length),
+                new XElement("ModifiedDate", Date(e.file)), new XElement("Type", e.type), new XElement("File", e.file.Name),
+                new XElement("ModelId", m.id), new XElement("ModelName", m.file.Name), new XElement("ModelFolder", m.folder),
+                new XElement("ModelFolderId", m.folder == "" ? Guid.Empty : NameId(m.folder))))), query, "ModelFolder");
     }
 }

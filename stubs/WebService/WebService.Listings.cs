@@ -84,13 +84,16 @@ namespace StandIns
                 new XElement("FolderId", ListedFolderId((string)e.entry.Element("Folder"))),
                 e.entry.Elements().Where(x => !new[] { "Id", "FileSize", "ModifiedDate", "FolderId" }.Contains(x.Name.LocalName))));
 
-        /// <summary>The listing, or a page of it (offset, limit, sort, order, hideCommon, filter by Name, folderID) with the total.</summary>
-        static Reply ListedPage(string root, IEnumerable<XElement> entries, NameValueCollection query)
+        /// <summary>
+        /// The listing, or a page of it (offset, limit, sort, order, hideCommon, search or filter by Name, folderID) with the
+        /// total; the folder is the entries' element of that name (and its id, that name and Id).
+        /// </summary>
+        static Reply ListedPage(string root, IEnumerable<XElement> entries, NameValueCollection query, string folder = "Folder")
         {
-            string name = Regex.Match(query["filter"] ?? "", "\"Name\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
-            var items = entries.Where(e => !(query["hideCommon"] == "True" && (string)e.Element("Folder") == "Common"))
+            string name = query["search"] ?? Regex.Match(query["filter"] ?? "", "\"Name\"\\s*:\\s*\"([^\"]*)\"").Groups[1].Value;
+            var items = entries.Where(e => !(query["hideCommon"] == "True" && (string)e.Element(folder) == "Common"))
                 .Where(e => ((string)e.Element("Name") ?? "").Contains(name, StringComparison.OrdinalIgnoreCase))
-                .Where(e => query["folderID"] == null || (string)e.Element("FolderId") == query["folderID"]);
+                .Where(e => query["folderID"] == null || (string)e.Element(folder + "Id") == query["folderID"]);
             Func<XElement, object> key = query["sort"] switch
             {
                 "ModifiedDate" => e => (DateTime)e.Element("ModifiedDate"),

@@ -237,24 +237,11 @@ namespace StandIns
             new XElement("Folder", model.folder), new XElement("FolderId", model.folder == "" ? Guid.Empty : NameId(model.folder)), ModelAttachments(model));
 
         /// <summary>
-        /// The full listing, or a page of it (offset, limit, sort, order, hideCommon, search, folderID) with the total (of the
-        /// models and the library's components, less those with excludeIfProp=:Lib_Component; or of the given files).
+        /// The full listing, or a page of it (ListedPage), of the models and the library's components, less those with
+        /// excludeIfProp=:Lib_Component; or of the given files.
         /// </summary>
-        Reply Models(NameValueCollection query, IEnumerable<(FileInfo file, Guid id, string folder)> files = null)
-        {
-            var models = (files ?? ModelFiles().Concat(query["excludeIfProp"] == ":Lib_Component" ? Enumerable.Empty<(FileInfo, Guid, string)>() : LibraryFiles())).Where(m => !(query["hideCommon"] == "True" && m.folder == "Common"))
-                .Where(m => query["search"] == null || m.file.Name.Contains(query["search"], StringComparison.OrdinalIgnoreCase))
-                .Where(m => query["folderID"] == null || NameId(m.folder).ToString() == query["folderID"]);
-            Func<(FileInfo file, Guid id, string folder), object> key = query["sort"] switch
-            {
-                "ModifiedDate" => m => m.file.LastWriteTimeUtc,
-                "FileSize" => m => m.file.Length,
-                _ => m => m.file.Name
-            };
-            var sorted = (query["order"] == "desc" ? models.OrderByDescending(key) : models.OrderBy(key)).ToList();
-            var page = sorted.Skip(int.TryParse(query["offset"], out int offset) ? offset : 0).Take(int.TryParse(query["limit"], out int limit) ? limit : sorted.Count);
-            return Reply.Xml(new XElement("ArrayOfCADFile", new XAttribute("total", sorted.Count), page.Select(CadFile)));
-        }
+        Reply Models(NameValueCollection query, IEnumerable<(FileInfo file, Guid id, string folder)> files = null) => ListedPage("ArrayOfCADFile",
+            (files ?? ModelFiles().Concat(query["excludeIfProp"] == ":Lib_Component" ? Enumerable.Empty<(FileInfo, Guid, string)>() : LibraryFiles())).Select(CadFile), query);
 
         static Reply Checksum(Reply listing) => Reply.Text(Convert.ToHexString(MD5.HashData(listing.Body)));
 
