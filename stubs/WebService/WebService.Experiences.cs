@@ -1,4 +1,4 @@
-// The web service stand-in's experiences, outputs, model items, the layout library (see WebService.cs).
+// The web service stand-in's experiences, outputs and the layout library (see WebService.cs).
 // A model's experiences are the files experiences/<model id>/<type>/<name>.exp and its outputs the files
 // outputs/<model id>/<type>/<name>; the layout library's components are the model files library/<category>/<name>.
 using System;
@@ -56,18 +56,6 @@ namespace StandIns
                 var output = Attached("outputs").FirstOrDefault(o => o.id.ToString() == parts[1].ToLowerInvariant());
                 return output.file == null ? Reply.NotFound : new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(output.file.FullName) };
             }
-            if (parts[0].Equals("binarymodels", StringComparison.OrdinalIgnoreCase) && parts.Length > 2)
-            {
-                // A model item's data (ItemData XML), as the file at that path.
-                string item = Path.Combine(_folder, path);
-                return File.Exists(item) ? new Reply { Type = "application/xml", Body = File.ReadAllBytes(item) } : Reply.NotFound;
-            }
-            // A library component is a model too: its info and its file.
-            var component = LibraryFiles().FirstOrDefault(c => parts.Length > 1 && c.id.ToString() == parts[1].ToLowerInvariant());
-            if (component.file != null && route == $"GET models/{component.id}/info")
-                return Reply.Xml(new XElement("ArrayOfCADFile", CadFile(component)));
-            if (component.file != null && route == $"GET binarymodels/{component.id}")
-                return new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(component.file.FullName) };
             if (parts.Length == 4 && route.StartsWith("GET librarycomponents/categories/") && parts[3].Equals("Models", StringComparison.OrdinalIgnoreCase))
             {
                 // The category's name is form-encoded in the path; the page is of that category (not of a folder).

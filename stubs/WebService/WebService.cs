@@ -1,7 +1,8 @@
 // Stand-in for the program's web service (the server at the preference CustomURL): it serves one data folder on
 // 127.0.0.1 at a free port (Url), in the program's process, as the session servers it starts must be there. Start-up,
 // sign-in, listings, downloads, uploads and the multi-user lobby are answered from the data folder and the requests
-// (the README gives the folder's layout). It requires user licences and issues none: every License/* call is refused.
+// (the README gives the folder's layout). It requires user licences, unless the data folder names another functionality,
+// and issues none: every License/* call is refused.
 // MultiUserSessions/Start starts a session server (SessionServer) for the session on a free port.
 using System;
 using System.Collections.Generic;
@@ -184,28 +185,17 @@ namespace StandIns
             var answer = Listings(route, path, query, form, request, body) ?? Experiences(route, path, query, form, request, body)
                 ?? Comments(route, path, query, form, request, body) ?? Users(route, path, query, form, request, body);
             if (answer != null) return answer;
-            if (route.StartsWith("GET models/") && path.EndsWith("/info", StringComparison.OrdinalIgnoreCase))
-            {
-                var model = ModelFiles().FirstOrDefault(m => string.Equals(path, $"Models/{m.id}/info", StringComparison.OrdinalIgnoreCase));
-                return model.file == null ? Reply.NotFound : Reply.Xml(new XElement("ArrayOfCADFile", CadFile(model)));
-            }
-            if (route.StartsWith("GET binarymodels/"))
-            {
-                var model = ModelFiles().FirstOrDefault(m => string.Equals(path, $"binarymodels/{m.id}", StringComparison.OrdinalIgnoreCase));
-                return model.file == null ? Reply.NotFound : new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(model.file.FullName) };
-            }
+            // A model or a library component: its info and its file.
+            var model = ModelFiles().Concat(LibraryFiles()).FirstOrDefault(m => string.Equals(path, $"Models/{m.id}/info", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(path, $"binarymodels/{m.id}", StringComparison.OrdinalIgnoreCase));
+            if (request.HttpMethod == "GET" && model.file != null)
+                return path.EndsWith("/info", StringComparison.OrdinalIgnoreCase) ? Reply.Xml(new XElement("ArrayOfCADFile", CadFile(model)))
+                    : new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(model.file.FullName) };
             string file = Path.Combine(_folder, path);
             if (request.HttpMethod == "GET" && File.Exists(file))
                 return new Reply { Type = "application/octet-stream", Body = File.ReadAllBytes(file) };
             if (route.StartsWith("GET clientapp/") && route.EndsWith("/preferences"))
                 return Reply.Xml(new XElement("ArrayOfPreference"));
-            if ((request.HttpMethod == "POST" || request.HttpMethod == "PUT") && Form(request.ContentType, body) is var (_, name, data) && name != null)
-            {
-                string stored = Path.Combine(path, Path.GetFileName(name));
-                Directory.CreateDirectory(Path.Combine(_folder, path));
-                File.WriteAllBytes(Path.Combine(_folder, stored), data);
-                return Reply.Text(stored);
-            }
             return Reply.NotFound;
         }
 

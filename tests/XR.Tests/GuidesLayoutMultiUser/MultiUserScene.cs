@@ -68,6 +68,15 @@ namespace XR.Tests.GuidesLayoutMultiUser
         protected static void StartSessionServer(ushort port, string creator = "ann")
             => Xunit.Assert.NotNull(StandIns.SessionServer.Launch(port, creator));
 
+        /// <summary>The session started on the web service as its creator's lobby starts it (the web service runs its session server); its port.</summary>
+        protected static ushort StartSessionOn(StandIns.WebService web, string name, string creator)
+        {
+            var start = System.Threading.Tasks.Task.Run(() => new System.Net.Http.HttpClient().PostAsync(web.Url + "MultiUserSessions/Start",
+                new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["name"] = name, ["creator"] = creator })));
+            Xunit.Assert.True(RunUntil(() => start.IsCompleted) && start.Result.IsSuccessStatusCode);
+            return ushort.Parse(Await(start.Result.Content.ReadAsStringAsync()));
+        }
+
         /// <summary>
         /// The start-up scene, then a session that this process's user ("ann") created, with the controllers' grab
         /// behaviours, asleep in this rig, given what their start takes.

@@ -71,9 +71,7 @@ namespace XR.Tests.GuidesLayoutMultiUser
         {
             var web = StartUpOnWebService();
             // Ann's program has started the session.
-            var start = System.Threading.Tasks.Task.Run(() => new System.Net.Http.HttpClient().PostAsync(web.Url + "MultiUserSessions/Start",
-                new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["name"] = "Weekly review", ["creator"] = "ann" })));
-            Assert.True(RunUntil(() => start.IsCompleted) && start.Result.IsSuccessStatusCode);
+            StartSessionOn(web, "Weekly review", "ann");
             var lobby = AddWired<LobbyViewModel>();
             FrameLoop.Step();
             GetField<TMP_InputField>(lobby, "joinUserName").text = "bob";

@@ -49,10 +49,7 @@ namespace XR.Tests.Tools
             if (joinSession)
             {
                 // Ann's lobby has started the session on the web service, which runs its session server.
-                var start = System.Threading.Tasks.Task.Run(() => new System.Net.Http.HttpClient().PostAsync(web.Url + "MultiUserSessions/Start",
-                    new System.Net.Http.FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { ["name"] = "Line 3 review", ["creator"] = "ann" })));
-                Assert.True(RunUntil(() => start.IsCompleted) && start.Result.IsSuccessStatusCode);
-                port = ushort.Parse(Await(start.Result.Content.ReadAsStringAsync()));
+                port = StartSessionOn(web, "Line 3 review", "ann");
             }
             BuildStartup(port, webService: web.Url);
             // The pointer's ray, awake; no controller moves it.
