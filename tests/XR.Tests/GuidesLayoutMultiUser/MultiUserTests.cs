@@ -19,12 +19,16 @@ namespace XR.Tests.GuidesLayoutMultiUser
     {
         public MultiUserTests(ITestOutputHelper output) : base(output) { }
 
-        /// <summary>The web service of a run (stubs/WebService) on a data folder of the test's, and the start-up scene on it.</summary>
+        /// <summary>
+        /// The web service of a run (stubs/WebService) on a data folder of the test's, the start-up scene on it, and
+        /// its user ada@example.com, who has no avatar settings there, signed in.
+        /// </summary>
         StandIns.WebService StartUpOnWebService()
         {
-            var web = new StandIns.WebService(System.IO.Directory.CreateDirectory(System.IO.Path.Combine(DataPath, "web")).FullName);
-            OnDispose(web.Dispose);
+            var web = ServeDataFolder();
             BuildStartup(0, webService: web.Url);
+            var signIn = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.SignInAsync("ada@example.com", "s3cret pass"));
+            Assert.True(RunUntil(() => signIn.IsCompleted) && WebClientManager.Instance.IsSignedIn);
             return web;
         }
 
@@ -53,6 +57,9 @@ namespace XR.Tests.GuidesLayoutMultiUser
 
             Assert.True(RunUntil(() => SceneManager.GetActiveScene().name == "MultiUser", 10));
             Assert.Equal("Line 3 review", MultiUserGlobalData.SessionName);
+            // Without avatar settings on the web service, the user has the default avatar.
+            Assert.Equal(Color.white, MultiUserGlobalData.AvatarData.colour);
+            Assert.Equal(AvatarBody.Head | AvatarBody.Torso, MultiUserGlobalData.AvatarData.body);
             BuildMultiUserScene();
             Assert.True(RunUntil(() => Client.IsPresenter && Session.IsPresenter, 10));
 

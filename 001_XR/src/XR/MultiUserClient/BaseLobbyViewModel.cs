@@ -348,7 +348,7 @@ namespace XR.MultiUserClient
                 devicePlatform = BaseDeviceManager.Instance != null ? BaseDeviceManager.Instance.CurrentDevicePlatform : DevicePlatform.None,
             };
 
-            if (_avatarInfo != null)
+            if (_avatarInfo != null && !string.IsNullOrEmpty(_avatarInfo.Avatar))
             {
                 avatarData.colour = _avatarInfo.AvatarColour;
                 avatarData.isMale = _avatarInfo.Gender == AvatarGender.Male;
