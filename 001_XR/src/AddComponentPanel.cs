@@ -10,6 +10,7 @@ public class AddComponentPanel : BasePanelBehaviour
         // Only one instance is kept; an older panel is destroyed in favour of the newest.
         if (Instance != null)
         {
+            InteractionMenuManager.Instance.MenuModeChanged -= Instance.OnMenuModeChanged;
             Destroy(Instance.gameObject);
         }
 
