@@ -382,7 +382,7 @@ public class ControllerOverlayViewModel : MonoBehaviour
 			}
 
 			// Apply the correct touchpad state.
-			overlayData[_activeSet].upperFull.color = _touchpadTo;
+			overlayData[_activeSet].upperFull.color = disabledColour;
 		}
 		else
 		{
@@ -595,6 +595,47 @@ public class ControllerOverlayViewModel : MonoBehaviour
 		foreach (var set in overlayData)
 		{
 			set.Initialise();
+		}
+	}
+
+	private void OnDisable()
+	{
+		// Fades stop with the object, so each running fade is finished at its target colour.
+		if (_activeSet < 0)
+		{
+			return;
+		}
+
+		if (_changeUpper)
+		{
+			_changeUpper = false;
+			overlayData[_activeSet].upperFull.color = _upperTo;
+			if (overlayData[_activeSet].gripOn == GripOn.WithUpper)
+			{
+				overlayData[_activeSet].grip.color = _upperTo;
+			}
+		}
+
+		if (_changeLower)
+		{
+			_changeLower = false;
+			overlayData[_activeSet].lower.color = _lowerTo;
+			if (overlayData[_activeSet].gripOn == GripOn.WithLower)
+			{
+				overlayData[_activeSet].grip.color = _lowerTo;
+			}
+		}
+
+		if (_changeTouchpad)
+		{
+			_changeTouchpad = false;
+			overlayData[_activeSet].upperFull.color = _touchpadTo;
+		}
+
+		if (_changeGrip)
+		{
+			_changeGrip = false;
+			overlayData[_activeSet].grip.color = _gripTo;
 		}
 	}
 
