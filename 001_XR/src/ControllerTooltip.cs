@@ -216,7 +216,7 @@ public class ControllerTooltip : MonoBehaviour
             _line.SetPosition(2, transform.InverseTransformPoint(_originNode.position));
         }
 
-        _originNodeRenderer.enabled = !isMRMode;
+        _originNodeRenderer.enabled = !isMRMode && _line.gameObject.activeSelf;
     }
     
     private Vector3 NodeRepositioner(Vector3 currentPosition, float xChange, float yChange, float zChange)
