@@ -270,7 +270,7 @@ namespace DalriRa
                 _automatedProjectOpenID = projectID;
             }
 
-            if (!_projectsFetched)
+            if (!_projectsFetched || _refreshingProjects)
             {
                 RefreshCintooProjects();
             }
