@@ -69,6 +69,7 @@ namespace DalriRa
             }
             _meshCollider.sharedMesh = null;
             _colliderGenerated = false;
+            _initialised = false;
         }
         /// <summary>
         /// Updates the visuals of the mesh part, including vertices, indices, normals and any other data.
