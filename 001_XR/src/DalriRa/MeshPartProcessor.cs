@@ -157,7 +157,7 @@ namespace DalriRa
                 NodeVisibilityChanged(_activeCintooNodes[i], false, false);
             }
 
-            _activeCintooNodes.Clear();
+            lock (_toProcessLock) { _activeCintooNodes.Clear(); }
 
             //Clean up the active dictionaries/lists
             lock (_toProcessLock)
@@ -220,7 +220,7 @@ namespace DalriRa
             {
                 if (_activeCintooNodes.Contains(node) == false)
                 {
-                    _activeCintooNodes.Add(node);
+                    lock (_toProcessLock) { _activeCintooNodes.Add(node); }
 
                     if (_cintooNodeDictionary.ContainsKey(node) == true)
                     {
@@ -240,7 +240,7 @@ namespace DalriRa
             {
                 if (_activeCintooNodes.Contains(node) == true)
                 {
-                    _activeCintooNodes.Remove(node);
+                    lock (_toProcessLock) { _activeCintooNodes.Remove(node); }
 
                     //Ensure scan materials are cleared
                     if (_cintooNodeDictionary.ContainsKey(node) == true && _cintooNodeDictionary[node].GetCintooNodeType() == CintooNodeType.Scan)
