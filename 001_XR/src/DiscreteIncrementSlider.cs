@@ -144,10 +144,10 @@ public class DiscreteIncrementSlider : MonoBehaviour
     {
         value = Mathf.Clamp(value, MinValue, MaxValue);
 
-        // Clamps to the range, rounds to a multiple of the increment, then subtracts min to get a
-        // step index. For example, 0.6 with min 0 and increment 0.25 rounds to 0.5, which is step
+        // Clamps to the range, subtracts min, then rounds to the nearest whole number of increments
+        // to get a step index. For example, 0.6 with min 0 and increment 0.25 rounds to 0.5, which is step
         // 2.
-        return ((Mathf.Round((value / _incrementSize)) * _incrementSize) - MinValue) / _incrementSize;
+        return Mathf.Round((value - MinValue) / _incrementSize);
     }
 
     void Awake()
