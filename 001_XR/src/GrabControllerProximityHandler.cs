@@ -63,9 +63,8 @@ public class GrabControllerProximityHandler : MonoBehaviour
                     IsHit = true;
                     HitTransform = closestCollider.transform;
                     HitPosition = closestCollider.ClosestPoint(Origin);
-                    // Distance is reset to 0 on a hit, replacing any value a search step may have
-                    // written.
-                    Distance = 0.0f;
+                    // Distance is from the origin to the hit position.
+                    Distance = Vector3.Distance(Origin, HitPosition);
                     return;
                 }
             }
