@@ -29,9 +29,8 @@ namespace LanviTra{
             _text.text = label;
             _webCall = webCall;
             _callback = callback;
-            // Setting isOn to false fires the toggle's listener, which runs the callback and then
-            // makes the button non-interactable again.
-            _button.isOn = false;
+            // Setting isOn to false without notifying keeps the toggle's listener from running the callback.
+            _button.SetIsOnWithoutNotify(false);
             _button.interactable = true;
         }
 
