@@ -144,7 +144,7 @@ public class ManipulationManager : MonoBehaviour, IManipulationActionHandler
         {
             // Grouped requests are deferred until layout requests and material and component swap
             // late-join state are processed, since the group members may not exist yet.
-            if (LayoutBehaviour.Instance.UnprocessedRequests || !BaseSwapMaterialManager.Instance.NetworkedLateJoinProcessed ||
+            if ((LayoutBehaviour.Instance != null && LayoutBehaviour.Instance.UnprocessedRequests) || !BaseSwapMaterialManager.Instance.NetworkedLateJoinProcessed ||
                 (SwapComponentManager.Instance != null && !SwapComponentManager.Instance.NetworkedLateJoinProcessed))
             {
                 _delayedEncapsulateRequest.Add(index, true);
@@ -620,7 +620,7 @@ public class ManipulationManager : MonoBehaviour, IManipulationActionHandler
                                 _grabbedRoot = _topObject.gameObject;
                                 _grabbedInstance = BaseComponentInstance.EnsureComponentInstance(newObject, _topObject.transform);
                             }
-                            else if (ProductionLayoutManager.Instance.CanSplitComponents)
+                            else if (_canSplitComponents)
                             {
                                 // Walks up to the outermost ComponentInstance as the root while
                                 // keeping the nearest one as the part.
@@ -906,9 +906,9 @@ public class ManipulationManager : MonoBehaviour, IManipulationActionHandler
         }
         else
         {
-            // For an ungrouped part the locked check uses _layoutData from the last hover, not
-            // from this part.
-            if (_layoutData != null && _layoutData.Type == ComponentType.Locked)
+            // For an ungrouped part the locked check uses the layout data of this part.
+            var layoutData = _compManager.GetLayoutData(grabbedInstance.gameObject);
+            if (layoutData != null && layoutData.Type == ComponentType.Locked)
             {
                 if (PreferenceManager.Instance.UnlockComponentQuestionPrompt)
                 {
@@ -973,7 +973,10 @@ public class ManipulationManager : MonoBehaviour, IManipulationActionHandler
         if (ProductionLayoutManager.Instance != null)
         {
             // Falls back to the selected object when hovering has cleared _grabbedInstance;
-            // assumes one of them is set.
+            // nothing is restored when neither is set.
+            if (_grabbedInstance == null && _selectedObject == null)
+                return;
+
             var comp = _grabbedInstance != null ? _grabbedInstance : _selectedObject.GetComponent<ComponentInstance>();
 
             TryEncapsulateModel(comp, out _);
