@@ -77,8 +77,11 @@ public class MenuPositionManager : MonoBehaviour
                     RectTransform rtm2 = _transformStore[vrCompare].GetComponent<RectTransform>();
                     // Only the local position is copied again for RectTransforms. If the anchor
                     // has no RectTransform, rtm2 is null.
-                    rtm1.localPosition = rtm2.localPosition;
-                    Debug.LogWarning(rtm2.name + ", " + rtm2.localPosition.ToString());
+                    if (rtm2 != null)
+                    {
+                        rtm1.localPosition = rtm2.localPosition;
+                        Debug.LogWarning(rtm2.name + ", " + rtm2.localPosition.ToString());
+                    }
                 }
             }
             else
