@@ -305,6 +305,7 @@ namespace MeshLineRenderer
 
             if (firstPoint)
             {
+                _splinePositions.Add(new float3(_previousPoint.x, _previousPoint.y, _previousPoint.z));
                 _inProgressSplineStartPoint = CreateSplineLineEndMarker();
                 _inProgressSplineStartPoint.transform.position = worldSpace;
                 _inProgressSplineEndPoint = CreateSplineLineEndMarker();
