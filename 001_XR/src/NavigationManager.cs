@@ -485,7 +485,7 @@ public class NavigationManager : MonoBehaviour
             // surface.
             _navMesh.RecalculateNormals();
             
-            _navigationObject.SetActive(true);
+            _navigationObject.SetActive(_canAutoGenerate && NavigationBehaviour.Instance.IsTeleportActive);
         }
     }
     
