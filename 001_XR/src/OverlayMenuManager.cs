@@ -221,7 +221,7 @@ public class OverlayMenuManager : MonoBehaviour
             return;
         }
 
-        // Showing the graphics panel hides the overlay content; this code never turns that content
+        // Showing the graphics panel hides the overlay content; closing the panel turns that content
         // back on.
         _graphicsSettings.gameObject.SetActive(true);
         _graphicsSettingsPanelActive = true;
@@ -231,6 +231,7 @@ public class OverlayMenuManager : MonoBehaviour
     void OnGraphicsSettingsClosed()
     {
         _graphicsSettingsPanelActive = false;
+        _overlayContent.SetActive(true);
     }
     #endregion // Private Methods
 }
