@@ -39,6 +39,7 @@ public class PagedSelectionBehaviour : MonoBehaviour
         _onSelect = onSelect;
         // Rounded up, e.g. 11 items with 5 slots gives 3 pages.
         _totalPages = Mathf.CeilToInt((float)items.Length / _itemsPerPage);
+        _page = Mathf.Clamp(_page, 0, Mathf.Max(_totalPages - 1, 0));
 
         UpdateEntries();
     }
