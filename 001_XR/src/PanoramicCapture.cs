@@ -44,7 +44,7 @@ public class PanoramicCapture : MonoBehaviour
         }
     }
 
-    private void Upload360Picture(Texture2D texture)
+    private async void Upload360Picture(Texture2D texture)
     {
         // Re-render objects
         SetVisualElementsActiveState(true);
@@ -54,9 +54,17 @@ public class PanoramicCapture : MonoBehaviour
         async Task<(HttpStatusCode, string)> ExportImageAsync() 
             => await WebClientManager.Instance.ExportImageAsync(imageData, "360ViewerImage");
 
-        // .Result blocks the main thread until the upload finishes, so the frame stalls for the
-        // whole upload.
-        var response = Task.Run(ExportImageAsync).Result;
+        // The upload is awaited so the main thread keeps rendering while it runs.
+        (HttpStatusCode, string) response;
+        try
+        {
+            response = await Task.Run(ExportImageAsync);
+        }
+        catch (System.Exception ex)
+        {
+            _interactionMenuLayoutManager.ErrorVM.ShowError("Error Uploading 360 Image", $"Error: {ex.Message}", true);
+            return;
+        }
 
         var error = response.Item2;
 
