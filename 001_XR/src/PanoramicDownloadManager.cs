@@ -21,6 +21,7 @@ public class PanoramicDownloadManager : MonoBehaviour
 
     private bool    _cancelDownload = false;
     private bool    _panoramicPackageDownloadComplete = false;
+    private bool    _downloadFailed = false;
 
     public  string  PackagePath
     {
@@ -61,6 +62,7 @@ public class PanoramicDownloadManager : MonoBehaviour
         // Show progress screen
         InteractionMenuManager.Instance.ProgressIndicatorInterface.ShowProgress($"Downloading {_panoramaPackageContainer.Name}");
         InteractionMenuManager.Instance.ProgressIndicatorInterface.SetProgress(0f);
+        _downloadFailed = false;
 
         // Start tracking the file progress
         StartCoroutine(UpdateProgressPanel(_panoramaPackageContainer.FileSize));
@@ -70,7 +72,18 @@ public class PanoramicDownloadManager : MonoBehaviour
         BackgroundWorker workerThread = new BackgroundWorker();
         workerThread.DoWork += (s, e) =>
         {
-            Managers.Get<FileCacheManager>().RequestPanorama(PanoramicFileFromCADFile(_panoramaPackageContainer));
+            e.Result = Managers.Get<FileCacheManager>().RequestPanorama(PanoramicFileFromCADFile(_panoramaPackageContainer));
+        };
+        // RequestPanorama gives null when no package was downloaded; the waits end and the
+        // progress panel is closed.
+        workerThread.RunWorkerCompleted += (s, e) =>
+        {
+            if (e.Error != null || e.Result == null)
+            {
+                Debug.LogError($"Panorama download failed: {e.Error?.Message ?? _panoramaPackageContainer.Name}");
+                _downloadFailed = true;
+                InteractionMenuManager.Instance.ProgressIndicatorInterface.SetProgress(1f);
+            }
         };
         workerThread.RunWorkerAsync();
     }
@@ -180,7 +193,7 @@ public class PanoramicDownloadManager : MonoBehaviour
         // NaN, not an exception.
         float hundredPercent = fileSize / 100000f;
 
-        while(!_cancelDownload && !downloadFinished)
+        while(!_cancelDownload && !downloadFinished && !_downloadFailed)
         {
             if (File.Exists(_packagePath))
             {
@@ -216,6 +229,7 @@ public class PanoramicDownloadManager : MonoBehaviour
         // skipped.
         if (!ApplicationManager.Instance.FoundPanoramaInCache)
         {
+            _downloadFailed = false;
             FileInfo panoramicPackage = new FileInfo(_packagePath);
             if (File.Exists(_packagePath))
             {
@@ -238,7 +252,7 @@ public class PanoramicDownloadManager : MonoBehaviour
                 panoramicPackage = new FileInfo(_packagePath);
                 yield return new WaitForSeconds(.5f);
             }
-            while(!panoramicPackage.Exists);
+            while(!panoramicPackage.Exists && !_downloadFailed);
 
             // Wait until file size is complete
             do
@@ -247,7 +261,12 @@ public class PanoramicDownloadManager : MonoBehaviour
                 panoramicPackage.Refresh();
                 yield return new WaitForSeconds(.5f);
             }
-            while(panoramicPackage.Length != _panoramaPackageContainer.FileSize);
+            while(!_downloadFailed && panoramicPackage.Length != _panoramaPackageContainer.FileSize);
+
+            if (_downloadFailed)
+            {
+                yield break;
+            }
         }
         OnFileReadCompleted();
     }
