@@ -175,8 +175,13 @@ public class PathAnalysisPageVideoOptions : MonoBehaviour
         }
         
         // Closes the box before recording starts. The state is not yet StartRecording at this
-        // point, so the indicator is hidden here too.
+        // point, so the indicator is reactivated afterwards when it holds the recording camera.
         OnCloseButtonPressed(); // remove the Video Options Box from view in the UI
+
+        if (_alternativeViewToggle.isOn && _currentAlternativeViewIndicator != null)
+        {
+            _currentAlternativeViewIndicator.gameObject.SetActive(true);
+        }
 
         _manager.EnablePostRecordingVideoSetup();
 
