@@ -156,8 +156,14 @@ public class PointerPinBehaviour : MonoBehaviour, IGazeEnterExitHandler
         if (scale > 1.0f)
         {
             transform.localScale = Vector3.Scale(_originalPointerScale, newScale);
+            if (_pointerPinNameAnchor != null)
+            {
+                _pointerPinNameAnchor.localScale = _originalTooltipScale;
+            }
             return;
         }
+
+        transform.localScale = _originalPointerScale;
 
         if (_pointerPinNameAnchor != null)
         {
