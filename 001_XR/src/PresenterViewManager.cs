@@ -200,7 +200,7 @@ public class PresenterViewManager : MonoBehaviour
             RejectAllRequests();
             _presenterRequestViewPanel.SetActive(false);
         }
-        else if (_devicePresenterCapability == DevicePresenterCapability.ClientOnly)
+        else if (_devicePresenterCapability != DevicePresenterCapability.None)
         {
             _clientDisconnectButton.SetActive(false);
             _clientRequestButton.SetActive(true);
