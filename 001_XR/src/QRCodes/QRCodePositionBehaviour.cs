@@ -173,7 +173,7 @@ namespace QRCodes
                 XROriginManager.Transform.position = new Vector3(_centreQR.position.x, 0, _centreQR.position.z);
 
                 // Rotates about world up only, so the origin stays level.
-                float angle = Vector3.SignedAngle(XROriginManager.Transform.forward, forwardVector, Vector3.up);
+                float angle = Vector3.SignedAngle(XROriginManager.Transform.forward, Vector3.ProjectOnPlane(forwardVector, Vector3.up), Vector3.up);
                 XROriginManager.Transform.Rotate(Vector3.up, angle, Space.World);
 
             }
@@ -348,6 +348,10 @@ namespace QRCodes
         private void OnEnable()
         {
             SetButtonText();
+
+            // A delayed hide stopped by disabling is resumed.
+            if (_isDelayingHide)
+                StartCoroutine(HideGuidesWithDelay());
 
             // Subscribes only in collaboration, so the button text tracks presenter changes.
             if (ApplicationManager.Instance.IsInCollaboration)
