@@ -163,7 +163,7 @@ namespace SELVOTIA
             if (fullyHierarchyRefresh)
             {
                 PMIRowExpandStateChanged(ElementExpandState);
-                isOn = ElementExpandState == PMIExpandState.Expanded;
+                isOn = isOn && ElementExpandState == PMIExpandState.Expanded;
             }
 
             // Showing goes only into expanded branches. Hiding goes to every descendant, so
