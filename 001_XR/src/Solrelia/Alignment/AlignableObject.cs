@@ -356,7 +356,7 @@ namespace Solrelia.Alignment
         /// </summary>
         public void ShowAlignmentSurfaces()
         {
-            if(_surfaceHolder.activeInHierarchy) return;
+            if(_surfaceHolder.activeInHierarchy && System.Array.Exists(_alignmentSurfaces, s => s.activeSelf)) return;
             // The model's CADModel colliders are switched off while faces show, presumably so
             // selection rays reach the faces rather than the mesh.
             SetModelColliderState(false);
