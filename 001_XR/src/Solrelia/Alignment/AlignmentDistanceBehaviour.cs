@@ -121,6 +121,11 @@ namespace Solrelia.Alignment
                     var rulerManager = _focusedObject.GetComponentInParent<ModelRulerManager>();
                     if (rulerManager != null)
                     {
+                        if (_currentModelRulerManager != null && _currentModelRulerManager != rulerManager)
+                        {
+                            ToggleModelRulerManager(_currentModelRulerManager);
+                        }
+
                         _grabbedInstance = _focusedObject.GetComponentInParent<ComponentInstance>();
                         ToggleModelRulerManager(rulerManager);
                     }
