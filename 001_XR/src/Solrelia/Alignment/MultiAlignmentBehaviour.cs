@@ -723,7 +723,7 @@ namespace Solrelia.Alignment
                                 newCollectiveGameObject.transform.position += ray.point - rayStructs[i].Position;
                                 for (int j = 0; j < 6; ++j)
                                 {
-                                    rayStructs[i].Position = rayGameObjects[i].transform.position;
+                                    rayStructs[j].Position = rayGameObjects[j].transform.position;
                                 }
                             }
                             else
@@ -858,8 +858,10 @@ namespace Solrelia.Alignment
                 // Parents are restored before the redo values are read, so redo and undo are in
                 // the same local space.
                 aligning.gameObject.transform.parent = aligning.previousParentTransform;
-                aligning.componentInstance.SetTracking(true);
+                aligning.componentInstance.SetTracking(false);
             }
+            // Spacing runs before the redo values are read, so they match the final layout.
+            SpaceAligningModels();
             int q = 0;
             foreach (AligningObject aligning in _currentAligningObjects)
             {
@@ -880,9 +882,6 @@ namespace Solrelia.Alignment
 
             UndoManager.Instance.Add(undoAction);
 
-            // Spacing runs after the undo action is built, so positions changed by spacing are not
-            // part of the recorded redo values.
-            SpaceAligningModels();
             Destroy(newCollectiveGameObject);
 
             yield return null;
