@@ -123,6 +123,10 @@ namespace Solrelia.Checklists
                     {
                         //make sure instance available
                         ComponentInstance instance = AddComponentInstanceToPart(outline.gameObject);
+                        if (instance == null)
+                        {
+                            return;
+                        }
                         //by definition, instance is being opened as static model, so cannot include instance ID before saving
                         instance.AssignInstanceId(null);
 
