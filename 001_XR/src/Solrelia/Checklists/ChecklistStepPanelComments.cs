@@ -180,18 +180,16 @@ namespace Solrelia.Checklists
             _commentsVM.CommentUploadCompleted += OnSessionCommentUploadCompleted;
         }
 
-        public void OnViewAttachedSessionCommentButtonPressed()
+        public async void OnViewAttachedSessionCommentButtonPressed()
         {
             if (_commentsVM.CurrentCommentingState == CommentingState.Recording || _commentsVM.CurrentCommentingState == CommentingState.Saving)
             {
                 return;
             }
             Debug.LogWarning("Requesting view of session comment with GUID " + _currentStep.AttachedSessionCommentGUID);
-            // Waits on the async fetch with .Result, so this frame blocks until the comment
+            // Awaits the async fetch, so the frame is not blocked while the comment
             // arrives.
-            var returnTup = System.Threading.Tasks.Task.Run(
-                () => WebClientManager.Instance.GetCommentAsync(_currentStep.AttachedSessionCommentGUID)
-            ).Result;
+            var returnTup = await WebClientManager.Instance.GetCommentAsync(_currentStep.AttachedSessionCommentGUID);
             SessionComment commentToView = returnTup.Item1;
             Debug.LogWarningFormat("Got comment with author = {0}, sessionName = {1}", commentToView.Author, commentToView.SessionName);
             Debug.LogError("ChecklistsStepPanelComments was doing some call to MenuRowComments here");
