@@ -517,6 +517,12 @@ namespace Solrelia.GraphicsSettings
 
             // Call event to handle interface updates and change refreshes
             OnGraphicsPresetChanged?.Invoke();
+
+            // Refresh dependent models when the small mesh screen percentage has changed
+            if (previousGraphicsSettingsPreset != null && previousGraphicsSettingsPreset.SmallMeshScreenPercentage != graphicsSettingsPreset.SmallMeshScreenPercentage)
+            {
+                OnSmallMeshScreenPercentageChanged?.Invoke();
+            }
         }
 
         /// <summary>
@@ -583,13 +589,21 @@ namespace Solrelia.GraphicsSettings
             var xmlSerialiser = new XmlSerializer(typeof(GraphicsSettingsPreset));
 
             // If the file does exist then read it and deserialise the stored custom preset
-            using (ProgressStream streamReader = new ProgressStream(new FileStream(_customGraphicsPresetFilePath, FileMode.Open, FileAccess.Read, FileShare.Read), (new FileInfo(_customGraphicsPresetFilePath)).Length))
+            try
             {
-                // Set the relevant values for readability
-                readGraphicsSettingsPreset = (GraphicsSettingsPreset)xmlSerialiser.Deserialize(streamReader);
-                // The name is forced to "Custom" no matter what was saved. The Index is kept
-                // exactly as it was serialised.
-                readGraphicsSettingsPreset.Name = "Custom";
+                using (ProgressStream streamReader = new ProgressStream(new FileStream(_customGraphicsPresetFilePath, FileMode.Open, FileAccess.Read, FileShare.Read), (new FileInfo(_customGraphicsPresetFilePath)).Length))
+                {
+                    // Set the relevant values for readability
+                    readGraphicsSettingsPreset = (GraphicsSettingsPreset)xmlSerialiser.Deserialize(streamReader);
+                    // The name is forced to "Custom" no matter what was saved. The Index is kept
+                    // exactly as it was serialised.
+                    readGraphicsSettingsPreset.Name = "Custom";
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // An unreadable file falls back to the scene custom preset
+                return null;
             }
 
             return readGraphicsSettingsPreset;
