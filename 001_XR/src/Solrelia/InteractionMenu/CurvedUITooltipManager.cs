@@ -112,13 +112,15 @@ namespace Solrelia.InteractionMenu
             _tooltipDescriptionText.gameObject.SetActive(!string.IsNullOrEmpty(description));
             _currentTargetRectTransform = targetTransform;
             // The panel is reparented onto the target's CurvedUI canvas so it curves with it.
-            // Without a CurvedUISettings parent, the canvas rect from the previous target is kept,
-            // and it is null on first use.
+            // Without a CurvedUISettings parent, the target's root canvas rect is used for bounds.
             CurvedUISettings curved = _currentTargetRectTransform.GetComponentInParent<CurvedUISettings>();
             if(curved != null) {
                 _currentTargetCanvasRectTransform = curved.GetComponent<RectTransform>();
                 Transform parentCanvasTransform = curved.transform;
                 _tooltipPanel.transform.SetParent(parentCanvasTransform, false);
+            } else {
+                Canvas targetCanvas = _currentTargetRectTransform.GetComponentInParent<Canvas>();
+                _currentTargetCanvasRectTransform = targetCanvas != null ? targetCanvas.rootCanvas.GetComponent<RectTransform>() : null;
             }
             UpdateTooltipColors();
             UpdateTooltipPosition();
@@ -152,6 +154,7 @@ namespace Solrelia.InteractionMenu
             Vector3 localPos = new Vector3(_currentTargetRectTransform.rect.xMin, _currentTargetRectTransform.rect.yMin, 0.0f);
             Vector3 worldPos = _currentTargetRectTransform.TransformPoint(localPos);
             _tooltipPanel.transform.position = worldPos;
+            if(_currentTargetCanvasRectTransform == null) { return; }
             Vector2 canvasSize = _currentTargetCanvasRectTransform.sizeDelta;
             // If the panel passes the right edge or the bottom edge minus padding, the anchor
             // shifts left and up by the overshoot. For example, with canvas width 1000, padding 50
