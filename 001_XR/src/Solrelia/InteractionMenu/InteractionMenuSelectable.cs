@@ -240,7 +240,10 @@ namespace Solrelia.InteractionMenu
             // Only the RGB of the palette colour is applied, so any transparency set on the prefab
             // background is kept.
             _backgroundImage.color = UIHelpers.GetColorWithUnchangedAlpha(_backgroundImage.color, newPalette.BackgroundColor);
-            _selectableNameText.color = newPalette.IconColor;
+            if (_selectableNameText != null)
+            {
+                _selectableNameText.color = newPalette.IconColor;
+            }
 
             // With _ignoreIconColorChanges set, neither icon is recoloured. The name text is
             // always recoloured.
@@ -377,9 +380,14 @@ namespace Solrelia.InteractionMenu
 
             if (!string.IsNullOrEmpty(selectableName))
             {
-                // Only the label text is changed. _name, read for quick selectables during
-                // Initialise, is not updated here.
+                // The label text is changed, and for quick selectables _name is kept in step so
+                // SelectableName reports the new name.
                 _selectableNameText.text = selectableName;
+
+                if (_isQuickSelectable)
+                {
+                    _name = selectableName;
+                }
             }
         }
         #endregion Events & Methods
