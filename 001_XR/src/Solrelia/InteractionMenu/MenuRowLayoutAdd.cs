@@ -112,10 +112,17 @@ namespace Solrelia.InteractionMenu
         public override void RemoveRow(bool destroyRow = true)
         {
             // The panel container may have been moved out of this hierarchy by
-            // SetAddPanelAsSibling, so it is destroyed on its own.
-            Destroy(_panelContainer);
-            // destroyRow is not passed on, so the base call always uses its default.
-            base.RemoveRow();
+            // SetAddPanelAsSibling, so it is destroyed, or hidden, on its own with the row.
+            if (destroyRow)
+            {
+                Destroy(_panelContainer);
+            }
+            else
+            {
+                _panelContainer.SetActive(false);
+            }
+            // destroyRow is passed on to the base call.
+            base.RemoveRow(destroyRow);
         }
 
         /// <summary>
