@@ -87,6 +87,7 @@ namespace Solrelia.InteractionMenu
                     // The ungroup toggle comes back only if it was last made available, because
                     // showing all the selectables would otherwise reveal it unconditionally.
                     SetUngroupModeToggleActiveState(_ungroupModeToggleAvailable);
+                    _manipulationBoxToggle.SetSelectableActiveState(PreferenceManager.Instance.ShowManipulationBox);
                     ClearRowOverride();
                     break;
 
