@@ -114,6 +114,7 @@ namespace Solrelia.InteractionMenu
             OnNewQuickSelectable();
             _currentQuickSelectableType = QuickSelectableType.Button;
             _currentLinkedQuickButton = newQuickButton;
+            _currentLinkedQuickToggle = null;
 
             _iconImage.sprite = newQuickButton.SelectableSprite;
             _nameText.text = newQuickButton.SelectableName;
@@ -133,6 +134,7 @@ namespace Solrelia.InteractionMenu
                 OnNewQuickSelectable();
                 _currentQuickSelectableType = QuickSelectableType.Toggle;
                 _currentLinkedQuickToggle = newQuickToggle;
+                _currentLinkedQuickButton = null;
                 _nameText.text = newQuickToggle.SelectableName;
                 GetSecondaryIconImage(newQuickToggle);
             }
