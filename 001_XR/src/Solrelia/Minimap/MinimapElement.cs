@@ -183,8 +183,10 @@ namespace Solrelia.Minimap
         /// <param name="secondaryColor">New Color</param>
         public void SetSecondaryColor(Color secondaryColor)
         {
-            // Unlike the other setters, this does not call Initialise, so it needs Start to have
-            // run first.
+            // Like the other setters, this calls Initialise, so it also works before Start has
+            // run.
+            Initialise();
+
             _indicatorGraphicDefinition.SecondaryColor = secondaryColor;
             _minimapManager.UpdateElementIndicator(this);
         }
