@@ -413,7 +413,7 @@ namespace Solrelia.Minimap
             {
                 // Create and initialise a new indicator
                 MinimapElementIndicator indicator = Instantiate(_elementIndicatorPrefab).GetComponent<MinimapElementIndicator>();
-                indicator.transform.SetParent(GetParentForElementIndicator(element));
+                indicator.transform.SetParent(GetParentForElementIndicator(element), false);
                 indicator.Initialise(element);
 
                 _trackedElements.Add(element, indicator);
