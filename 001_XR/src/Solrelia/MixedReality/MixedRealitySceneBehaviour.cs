@@ -75,9 +75,9 @@ namespace Solrelia.MixedReality
                 XROriginManager.Transform.SetLocalPositionAndRotation(Vector3.zero, Quaternion.identity);
             }
 
-            // Camera and render settings are restored only when a skybox was cached on entering
+            // Camera and render settings are restored only when they were cached on entering
             // mixed reality.
-            if (_originalSkybox != null)
+            if (_currentMixedRealityState)
             {
                 _camera.clearFlags = _originalClearFlags;
                 _camera.backgroundColor = _originalBackground;
