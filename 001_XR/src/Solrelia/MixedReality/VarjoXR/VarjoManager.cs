@@ -189,10 +189,15 @@ namespace Solrelia.MixedReality.VarjoXR
 		{
 			if (IsUsingNearViewMode)
 			{
-				// Stopping only disables depth estimation. The depth test range and pass-through
-				// are left as they were.
+				// Stopping disables depth estimation and, if mixed reality is off, stops the
+				// pass-through near view started. The depth test range is left as it was.
 				IsUsingNearViewMode = false;
 				VarjoMixedReality.DisableDepthEstimation();
+				if (!_mixedrealityManager.IsUsingMixedReality)
+				{
+					VarjoMixedReality.StopRender();
+					VarjoRendering.SetOpaque(true);
+				}
 			}
 		}
 		#endregion
