@@ -1323,13 +1323,6 @@ namespace Solrelia.ModelManipulation
                 _manipStartedInTableTop = false;
             }
 
-            // Deferred calls run here before _processingEncapsulate is cleared.
-            if (_delayedProcessAction != null)
-            {
-                Debug.LogWarning("Processing Delayed Action");
-                _delayedProcessAction();
-            }
-
             // The constraint helper starts at the box pose, so the first constrained rotation
             // begins from where the box actually is.
             _constraintObject.transform.position = _manipulationBoxRoot.position;
@@ -1337,6 +1330,15 @@ namespace Solrelia.ModelManipulation
 
             _setupComplete = true;
             _processingEncapsulate = false;
+
+            // Deferred calls run here after _processingEncapsulate is cleared.
+            if (_delayedProcessAction != null)
+            {
+                Debug.LogWarning("Processing Delayed Action");
+                var delayedAction = _delayedProcessAction;
+                _delayedProcessAction = null;
+                delayedAction();
+            }
         }
 
         /// <summary>
@@ -2302,7 +2304,7 @@ namespace Solrelia.ModelManipulation
             _lowerCentre = GetLowerCentre(verticalAxis);
 
             // The box root moves by the gap between the lowest face centre and the hit point.
-            var newRootPos = _manipulationBoxVisualsTransform.position;
+            var newRootPos = _manipulationBoxRoot.position;
             newRootPos += _dropToFloorPoint - _lowerCentre;
             _manipulationBoxRoot.position = newRootPos;
 
