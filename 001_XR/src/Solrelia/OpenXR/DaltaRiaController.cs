@@ -54,10 +54,12 @@ namespace Solrelia.OpenXR
         private XRNode _xrNode = XRNode.LeftHand;
         
         /// <summary>
-        /// Maps each subscribed action to its input type. Filled once in Awake; Dictionary.Add
-        /// throws if two serialized properties resolve to the same InputAction.
+        /// Maps each subscribed action to its input type. Filled in Awake and updated by the action
+        /// setters; Dictionary.Add throws if two serialized properties resolve to the same InputAction.
         /// </summary>
         private Dictionary<InputAction, ControllerInputType> _inputActionDictionary = new Dictionary<InputAction, ControllerInputType>();
+
+        private bool _actionsSubscribed;
 
         public InputActionProperty TrackedStateAction
         {
@@ -89,43 +91,43 @@ namespace Solrelia.OpenXR
         public InputActionProperty ThumbstickAction
         {
             get => _thumbstickAction;
-            set => SetInputActionProperty(ref _thumbstickAction, value);
+            set { RebindInputAction(_thumbstickAction.action, value.action, ControllerInputType.Thumbstick); SetInputActionProperty(ref _thumbstickAction, value); }
         }
 
         public InputActionProperty ThumbstickClickAction
         {
             get => _thumbstickClickAction;
-            set => SetInputActionProperty(ref _thumbstickClickAction, value);
+            set { RebindInputAction(_thumbstickClickAction.action, value.action, ControllerInputType.ThumbstickPress); SetInputActionProperty(ref _thumbstickClickAction, value); }
         }
 
         public InputActionProperty ThumbstickTouchAction
         {
             get => _thumbstickTouchAction;
-            set => SetInputActionProperty(ref _thumbstickTouchAction, value);
+            set { RebindInputAction(_thumbstickTouchAction.action, value.action, ControllerInputType.ThumbstickTouch); SetInputActionProperty(ref _thumbstickTouchAction, value); }
         }
 
         public InputActionProperty TriggerAction
         {
             get => _triggerAction;
-            set => SetInputActionProperty(ref _triggerAction, value);
+            set { RebindInputAction(_triggerAction.action, value.action, ControllerInputType.Trigger); SetInputActionProperty(ref _triggerAction, value); }
         }
 
         public InputActionProperty GripAction
         {
             get => _gripAction;
-            set => SetInputActionProperty(ref _gripAction, value);
+            set { RebindInputAction(_gripAction.action, value.action, ControllerInputType.Grip); SetInputActionProperty(ref _gripAction, value); }
         }
 
         public InputActionProperty MenuAction
         {
             get => _menuAction;
-            set => SetInputActionProperty(ref _menuAction, value);
+            set { RebindInputAction(_menuAction.action, value.action, ControllerInputType.MenuButton); SetInputActionProperty(ref _menuAction, value); }
         }
 
         public InputActionProperty RotateAction
         {
             get => _rotateAction;
-            set => SetInputActionProperty(ref _rotateAction, value);
+            set { RebindInputAction(_rotateAction.action, value.action, ControllerInputType.RotateButton); SetInputActionProperty(ref _rotateAction, value); }
         }
         
         /// <summary>
@@ -225,7 +227,7 @@ namespace Solrelia.OpenXR
             // A UI press from the trigger is forwarded only while the gesture handler allows
             // trigger presses; otherwise it is forced to released so UI does not react
             // mid-gesture.
-            if (_solreliaControllerHandler.GestureHandler.CanPerformTriggerPress)
+            if (_solreliaControllerHandler != null && _solreliaControllerHandler.GestureHandler != null && _solreliaControllerHandler.GestureHandler.CanPerformTriggerPress)
             {
                 controllerState.uiPressInteractionState.SetFrameState(IsPressed(_triggerAction.action), ReadValue(_triggerAction.action));
             }
@@ -445,6 +447,28 @@ namespace Solrelia.OpenXR
             }
         }
         
+        private void RebindInputAction(InputAction oldAction, InputAction newAction, ControllerInputType controllerInputType)
+        {
+            if (!_actionsSubscribed || oldAction == newAction)
+            {
+                return;
+            }
+            if (oldAction != null)
+            {
+                _inputActionDictionary.Remove(oldAction);
+                oldAction.started -= OnActionStarted;
+                oldAction.performed -= OnActionPerformed;
+                oldAction.canceled -= OnActionCanceled;
+            }
+            if (newAction != null)
+            {
+                _inputActionDictionary[newAction] = controllerInputType;
+                newAction.started += OnActionStarted;
+                newAction.performed += OnActionPerformed;
+                newAction.canceled += OnActionCanceled;
+            }
+        }
+
         private static bool IsDisabledReferenceAction(InputActionProperty property)
         {
             // True only for an asset reference whose action exists but is disabled; direct actions
@@ -465,7 +489,7 @@ namespace Solrelia.OpenXR
         }
 
         /// <summary>
-        /// Callbacks are subscribed once here and removed in OnDestroy, not in OnEnable/OnDisable,
+        /// Callbacks are subscribed here (and moved by the action setters) and removed in OnDestroy, not in OnEnable/OnDisable,
         /// so they survive the component being disabled; values just stop changing while the direct
         /// actions are disabled.
         /// </summary>
@@ -535,6 +559,8 @@ namespace Solrelia.OpenXR
                 thumbstickTouchAction.performed += OnActionPerformed;
                 thumbstickTouchAction.canceled += OnActionCanceled;
             }
+
+            _actionsSubscribed = true;
         }
         
         /// <summary>
