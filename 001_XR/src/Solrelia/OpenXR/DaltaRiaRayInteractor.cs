@@ -93,8 +93,8 @@ namespace Solrelia.OpenXR
                 physicsRaycastDistance = physicsRaycastHit.distance;
             }
 
-            // The UI result is taken up front, even when no UI cast was found, and is only
-            // replaced below when a physics hit wins.
+            // The UI result is taken up front, even when no UI cast was found, and is set
+            // again below once the hit is decided (with the CurvedUI hit point for a UI hit).
             raycastResult = uiRaycastResult;
             bool uiHit = false;
             
@@ -138,6 +138,7 @@ namespace Solrelia.OpenXR
             {
                 raycastHitInfo = default(RaycastHit);
                 raycastHitInfo.point = uiRaycastResult.worldPosition;
+                raycastResult = uiRaycastResult;
             }
             // raycast against a collider/GameObject was hit
             else if (foundPhysicsRaycast)
@@ -209,6 +210,7 @@ namespace Solrelia.OpenXR
                 Vector3 p = Vector3.zero;
                 Vector3 dir = Vector3.zero;
                 float dist = 0f;
+                float travelled = 0f;
                 // Each segment is cast from the previous point to the next one, and the first
                 // segment that hits stops the walk.
                 for (int i = 1; i < numPoints; i++)
@@ -219,13 +221,13 @@ namespace Solrelia.OpenXR
                     foundPhysicsRaycast = Physics.Raycast(lastPos, dir, out physicsRaycastHit, dist, _raycastLayerMask.value);
                     if (foundPhysicsRaycast)
                     {
-                        // This distance is measured along the hit segment only, not along the
-                        // whole curve, so it is compared with the UI distance on a different
-                        // scale.
-                        physicsRaycastDistance = physicsRaycastHit.distance;
+                        // This distance is measured along the whole curve up to the hit, so it
+                        // is compared with the UI distance on the same scale.
+                        physicsRaycastDistance = travelled + physicsRaycastHit.distance;
                         break;
                     }
                     lastPos = p;
+                    travelled += dist;
                 }
             }
             
@@ -269,6 +271,7 @@ namespace Solrelia.OpenXR
             {
                 raycastHitInfo = default(RaycastHit);
                 raycastHitInfo.point = uiRaycastResult.worldPosition;
+                raycastResult = uiRaycastResult;
             }
             // raycast against a collider/GameObject was hit
             else if (foundPhysicsRaycast)
