@@ -416,6 +416,7 @@ namespace Solrelia.OpenXR
             // overridden. Tap, which EndGesture sets, keeps navigation on.
             if (_isNavigating && gesture != GestureAction.Tap)
             {
+                IsNavigating = false;
                 _isNavigating = false;
                 NavigationOverridden?.Invoke(true);
             }
@@ -763,6 +764,10 @@ namespace Solrelia.OpenXR
                 // EndGesture(true) sets Tap, which leaves _isNavigating as it is, and it may reset
                 // the menu row.
                 EndGesture(true);
+            }
+            else
+            {
+                IsNavigating = false;
             }
         }
 
