@@ -229,6 +229,7 @@ namespace Solrelia.OpenXR
             _isActive = false;
 
             if (!_isInMixedRealityMode && _navigationMode == NavigationMode.Teleport) {
+                SetTeleportMode(false);
                 TeleportModeChange?.Invoke(false);
                 _teleportationManager.EndTeleport();
             }
@@ -516,12 +517,12 @@ namespace Solrelia.OpenXR
         {
             try {
                 if (_isInMixedRealityMode != usingMixedReality) {
+                    if (usingMixedReality && _isActive) {
+                        StopNavigation();
+                    }
                     _isInMixedRealityMode = usingMixedReality;
                     _mixedRealityMode = MixedRealityMode.Off;
                     if (_isInMixedRealityMode) {
-                        if (_isActive) {
-                            StopNavigation();
-                        }
                         ControllerTooltipsManager.Instance.SetControllerTooltipMessage(ControllerHandedness.Right,
                                 ControllerTooltipsManager.ControllerTooltipType.MenuButton, _mixedRealityCycleModeMessage, false);
                         ControllerTooltipsManager.Instance.SetControllerTooltipMessage(ControllerHandedness.Right,
