@@ -56,6 +56,10 @@ namespace Solrelia.PathAnalysis.OrthogonalAnimation
             base.OnDestroy();
             Destroy(_selectedAnimationRow);
             _manager.CurrentOrthogonalAnimationControlTargetChanged -= ComponentAnimationToControlSelected;
+            if (_controlledComponent != null)
+            {
+                _controlledComponent.OnTimeElapsedUpdated -= SetSliderValue;
+            }
         }
 
         #region List Animations
