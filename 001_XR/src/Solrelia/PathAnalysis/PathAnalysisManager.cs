@@ -914,8 +914,7 @@ namespace Solrelia.PathAnalysis
             _newPathAnalysisDefsToSave.Add(definition);
             // The returned list is discarded. The call is made only for its side effect of
             // uploading pending video bytes.
-            GetDefinitionsToSaveToLayout(); // Call this to upload videos if needed
-            onComplete?.Invoke();
+            GetDefinitionsToSaveToLayoutAsync().ContinueWith(t => onComplete?.Invoke(), TaskScheduler.FromCurrentSynchronizationContext()); // Call this to upload videos if needed
         }
 
         /// <summary>
@@ -954,38 +953,8 @@ namespace Solrelia.PathAnalysis
 
             foreach(var newdef in _newPathAnalysisDefsToSave)
             {
-                // If there are some PathVideos, upload their bytes
-                if (newdef.PathVideos != null && newdef.PathVideos.Count > 0)
-                {
-                    var pvids = newdef.PathVideos;
-                    // This loops over a copy of the list, because failed uploads remove entries
-                    // from PathVideos while it runs.
-                    foreach (var pathVideo in pvids.ToList())
-                    {
-                        // If this pathvideo doesn't have its bytes attached (it's already online)
-                        if (pathVideo.VideoBytes == null)
-                        {
-                            continue;
-                        }
-
-                        // check file size is valid, raise error and remove video if not
-                        (var pathVideoGUID, var error) = Task.Run(async () => { return await WebClientManager.Instance.ExportNonProcMediaAsync(pathVideo.VideoBytes, "PathAnalysisVideo"); }).Result;
-                        // A non-empty error drops this video from the definition and moves on to
-                        // the next one. The definition itself is still kept and saved.
-                        if (!String.IsNullOrEmpty(error))
-                        {
-                            InteractionMenuManager.Instance.ErrorDisplayInterface.ShowError("Video Upload Error", "Error occurred while trying to upload video: " + error, true);
-                            newdef.PathVideos.Remove(pathVideo);
-                            continue;
-                        }
-
-                        // if no error, convert bytes back into GUID
-                        pathVideo.PathVideoGUID = pathVideoGUID;
-                        // Clearing the bytes after a successful upload marks the video as online.
-                        // Later passes will then skip it instead of uploading it a second time.
-                        pathVideo.VideoBytes = null;
-                    }
-                }
+                // Pending video bytes are not uploaded here: GetDefinitionsToSaveToLayoutAsync
+                // uploads them when a definition or the layout is saved.
 
                 // A new definition that has the same GUID as a layout definition replaces that
                 // definition rather than sitting beside it. This is how edited layout paths get
@@ -1137,7 +1106,7 @@ namespace Solrelia.PathAnalysis
                 newInstanceName = "";
             }
 
-            // This triggers the same video-upload pass as a save.
+            // This covers saved and pending definitions without uploading any videos.
             var allDefs = GetDefinitionsToSaveToLayout();
             foreach (var pad in allDefs)
             {
