@@ -313,8 +313,8 @@ namespace Solrelia.PathAnalysis
                 {
                     // The rest pose is put back before the constraint is removed, so the component
                     // returns to its place.
-                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.position = constraint.translationAtRest;
-                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.eulerAngles = constraint.rotationAtRest;
+                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.localPosition = constraint.translationAtRest;
+                    _pathToDisplay.LinkedComponentInstance.gameObject.transform.localEulerAngles = constraint.rotationAtRest;
                     
                     Destroy(constraint);
                 }
@@ -425,11 +425,11 @@ namespace Solrelia.PathAnalysis
             {
                 // User ghosts are toggled through the avatar model; other types use the ghost
                 // object, which is null when no component instance was found.
-                _userGhostVisuals.gameObject.SetActive(visible);
+                if (_userGhostVisuals != null) _userGhostVisuals.gameObject.SetActive(visible);
             }
             else
             {
-                _ghostVisuals.SetActive(visible);
+                if (_ghostVisuals != null) _ghostVisuals.SetActive(visible);
             }
         }
 
