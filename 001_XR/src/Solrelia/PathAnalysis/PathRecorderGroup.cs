@@ -137,7 +137,7 @@ namespace Solrelia.PathAnalysis
             if (usePostProcessing)
             {
                 PerformPostprocessing();
-                return _postProcessedPaths;
+                return _postProcessedPaths ?? RecordersAsPaths;
             }
 
             return RecordersAsPaths;
