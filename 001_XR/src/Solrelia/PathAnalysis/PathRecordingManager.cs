@@ -24,6 +24,9 @@ namespace Solrelia.PathAnalysis
 		PathRecorderGroup _currentRecorderGroup;
 		public PathRecorderGroup CurrentGroup => _currentRecorderGroup;
 
+		// True while this manager stops the group's recorders itself, which notifies (or not) on its own.
+		bool _stoppingRecorderGroup;
+
 		bool _componentTrackingStateActionSubscribed;
 
 		[SerializeField]
@@ -52,7 +55,9 @@ namespace Solrelia.PathAnalysis
 		{
 			if (_currentRecorderGroup != null)
 			{
+				_stoppingRecorderGroup = true;
 				_currentRecorderGroup.StopAllRecorders();
+				_stoppingRecorderGroup = false;
 				_currentRecorderGroup = null;
 			}
 		}
@@ -272,6 +277,10 @@ namespace Solrelia.PathAnalysis
 				Debug.LogWarning("No recorders in progress, so stopping entire recorder group");
 				StopMonitoringForComponentMovements();
 				_currentRecorderGroup.StopGroup(false);
+				if (!_stoppingRecorderGroup)
+				{
+					NotifyRecorderGroupStopped(_currentRecorderGroup, false);
+				}
 			}
 		}
 
@@ -279,7 +288,9 @@ namespace Solrelia.PathAnalysis
 		{
 			if (_currentRecorderGroup != null)
 			{
+				_stoppingRecorderGroup = true;
 				_currentRecorderGroup.StopGroup(isCancellation);
+				_stoppingRecorderGroup = false;
 			}
 		}
 
