@@ -12,6 +12,7 @@ namespace Solrelia.PointClouds
 
         private PointMeshData _pointMeshData;
         private int _index;
+        private Mesh _mesh;
 
         /// <summary>
         /// The data has to be assigned before CreateMeshFilter runs, because that method reads it.
@@ -31,6 +32,7 @@ namespace Solrelia.PointClouds
             // Vertices, indices and colours are paired by position, so the three lists in
             // PointMeshData must be the same length.
             Mesh mesh = new Mesh();
+            _mesh = mesh;
             mesh.SetVertices(_pointMeshData.Vertices);
 
             mesh.SetIndices(_pointMeshData.Indices.ToArray(), MeshTopology.Points, 0);
@@ -42,6 +44,14 @@ namespace Solrelia.PointClouds
             // The renderer bounds are only valid after sharedMesh is assigned, so this step must
             // come last.
             PointCloudManager.Instance.EncapsulateNewMeshInBounds(_meshRenderer.bounds);
+        }
+
+        private void OnDestroy()
+        {
+            if (_mesh != null)
+            {
+                Destroy(_mesh);
+            }
         }
     }
 }
