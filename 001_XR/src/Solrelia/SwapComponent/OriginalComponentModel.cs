@@ -147,11 +147,26 @@ namespace Solrelia.SwapComponent
         /// <param name="alternativeModelVisibility">The visibility of the generated component</param>
         public void AlternativeComponentModelLoaded(AlternativeComponentModel alternativeComponentModel, bool isHost, bool alternativeModelVisibility)
         {
-            // A hidden load is only stored for later swaps; the visible model, the lock state and
-            // the grouping are left as they are.
+            // A hidden load is stored for later swaps and given the group and lock state; the
+            // visible model is left as it is.
             if (!alternativeModelVisibility)
             {
                 _alternativeComponentModels.Add(alternativeComponentModel);
+                if (_isGroupedComponent)
+                {
+                    _groupingManager.SetUpGroupedComponent(_groupIndex, alternativeComponentModel.gameObject, alternativeComponentModel.ComponentInstance.Bounds);
+                    alternativeComponentModel.GroupedComponent = alternativeComponentModel.GetComponent<GroupedComponent>();
+                    alternativeComponentModel.GroupedComponent.SetGroupingIndicatorVisibility(false);
+                    alternativeComponentModel.GroupedComponent.SetGroupedComponentVisibility(false);
+                }
+                if (_componentState == ComponentType.Locked)
+                {
+                    _layoutBehaviour.ComponentLock(alternativeComponentModel.ComponentInstanceID);
+                }
+                else if (_componentState == ComponentType.Movable)
+                {
+                    _layoutBehaviour.ComponentUnlock(alternativeComponentModel.ComponentInstanceID);
+                }
                 alternativeComponentModel.gameObject.SetActive(false);
                 return;
             }
