@@ -77,9 +77,10 @@ namespace Solrelia.SwapComponent
         {
             for (int index = 0; index < _configurationsEntries.Count; index++)
             {
-                // Destroys the entry components; the list itself is not emptied here.
-                Destroy(_configurationsEntries[index]);
+                // Destroys the entry objects; the list is emptied afterwards.
+                Destroy(_configurationsEntries[index].gameObject);
             }
+            _configurationsEntries.Clear();
             _noConfigurationsPanel.SetActive(true);
         }
 
