@@ -199,6 +199,7 @@ namespace Solrelia.SwapComponent
             // If I'm ready to make the alternative swap request now...
             if (managerIsReady)
             {
+                if (component == null) { return; }
                 CADFile alternativeModel = BaseLibraryManager.Instance.GetCADFileFromGUID(alternativeGUID);
                 int altCompInstance = 0; // Used but discarded
                 // The out instance ID is required by the signature, but a remote-driven swap does
@@ -278,7 +279,7 @@ namespace Solrelia.SwapComponent
             {
                 // A reset is applied only to components that have an original model and are
                 // currently swapped. Anything else is ignored.
-                if (_originalComponents.ContainsKey(component) && _originalComponents[component].IsCurrentlySwapped)
+                if (component != null && _originalComponents.ContainsKey(component) && _originalComponents[component].IsCurrentlySwapped)
                 {
                     ResetComponent(component);
                     _minimapManager.UpdateMapRender();
@@ -644,7 +645,7 @@ namespace Solrelia.SwapComponent
                         List<ComponentInstance> matchingInstances = _compManager.GetMatchingComponentInstances(_currentInstance);
                         for (int i = 0; i < matchingInstances.Count; i++)
                         {
-                            ResetComponent(matchingInstances[i]);
+                            if (_originalComponents.ContainsKey(matchingInstances[i])) { ResetComponent(matchingInstances[i]); }
                         }
 
                         // Matching highlights are rebuilt so they sit on the originals again
