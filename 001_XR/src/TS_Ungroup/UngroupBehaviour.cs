@@ -105,7 +105,16 @@ namespace TS_Ungroup
         {
             _ungroupManager.SetIsProcessingState(true);
             Debug.LogWarningFormat("For Load Detail node {0}, binary file to load is {1}", childNode.UngroupObject.Name, childNode.UngroupObject.File);
-            await UngroupNodeAsync(childNode);
+            try
+            {
+                await UngroupNodeAsync(childNode);
+            }
+            catch
+            {
+                _ungroupManager.SetIsProcessingState(false);
+                InteractionMenuLayoutManager.Instance.ProgressVM.SetProgress(1f);
+                throw;
+            }
         }
 
         private async Task UngroupNodeAsync(UngroupNode childNode)
@@ -148,7 +157,7 @@ namespace TS_Ungroup
                         UndoManager.Instance.Add(
                         new UngroupAction(_childComponentInstance.InstanceId, childNode.UngroupObject.Name));
 
-                        if (MultiUserManager.Instance.IsPresenter && ApplicationManager.Instance.UndoActionListener != null)
+                        if (MultiUserManager.Instance != null && MultiUserManager.Instance.IsPresenter && ApplicationManager.Instance.UndoActionListener != null)
                         {
                             ApplicationManager.Instance.UndoActionListener.Ungroup(
                             _childComponentInstance.InstanceId, childNode.UngroupObject.Name);
