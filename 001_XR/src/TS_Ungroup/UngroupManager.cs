@@ -171,6 +171,7 @@ namespace TS_Ungroup
                 if (newFocusedObj == null && _focusedUngroupNode != null && _focusedObject)
                 {
                     _focusedUngroupNode.SetBoundsState(false, _focusedObject);
+                    _focusedUngroupNode = null;
                 }
 
 				// Ignore extra collider entries for same object (cost saving check)
