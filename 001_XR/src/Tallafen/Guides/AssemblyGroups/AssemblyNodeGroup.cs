@@ -142,7 +142,7 @@ namespace Tallafen.Guides.AssemblyGroups
             {
                 // In playback, groups that need no selection but should be labelled get a correct
                 // label once, unless one already exists.
-                if (!_guidesManager.IsAuthorMode && !AutoPlayback.AutoPlaybackManager.Instance.IsAutoPlaybackMode && DataManager.LabelShouldBeShowing(this, stepId) && !Labels.LabelManager.Instance.LabelAlreadyGenerated(MeshNode))
+                if (!_guidesManager.IsAuthorMode && !AutoPlayback.AutoPlaybackManager.Instance.IsAutoPlaybackMode && DataManager.LabelShouldBeShowing(this, stepId) && !Labels.LabelManager.Instance.LabelAlreadyGenerated(CoreNode.MeshNode))
                 {
                     Labels.LabelManager.Instance.GenerateLabelOnSelection(true, CoreNode.MeshNode, Name);
                 }
