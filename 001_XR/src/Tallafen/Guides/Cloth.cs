@@ -116,7 +116,7 @@ namespace Tallafen.Guides
 
                 // Calculate the new position along the circular path
                 var offsetX = Mathf.Cos(angle) * CLOTH_ANIMATION_RADIUS;
-                var offsetY = Mathf.Cos(angle) * CLOTH_ANIMATION_RADIUS;
+                var offsetY = Mathf.Sin(angle) * CLOTH_ANIMATION_RADIUS;
 
                 // use the right and up vectors of activator instead of cloth to ensure that the motion is
                 // performed in the same predictable plane relative to activator
