@@ -56,9 +56,10 @@ namespace Tallafen.Guides.Ghosts
                 // helpers keep their own materials.
                 if (r.gameObject.layer == LayerMask.NameToLayer("CADModel"))
                 {
-                    foreach (Material m in r.materials)
+                    Material[] newMats = r.materials;
+                    for (int i = 0; i < newMats.Length; i++)
                     {
-                        Material newMat = new Material(m);
+                        Material newMat = new Material(newMats[i]);
                         if (_useGlowPulse)
                         {
                             // The shader's transparent mode is set by hand: blend factors and a
@@ -73,12 +74,14 @@ namespace Tallafen.Guides.Ghosts
                             newMat.EnableKeyword("_EMISSION");
                         }
                         
-                        // Keyed by renderer, so a renderer with more than one material throws on
-                        // the second Add, and r.material only ever takes the first copy.
-                        _materialsDict.Add(r, newMat);
-                        r.material = newMat;
-                        r.UpdateGIMaterials();
+                        newMats[i] = newMat;
                     }
+
+                    // Keyed by renderer; all of its copies are reached through sharedMaterials.
+                    if (newMats.Length > 0)
+                        _materialsDict.Add(r, newMats[0]);
+                    r.materials = newMats;
+                    r.UpdateGIMaterials();
                 }
             }
         }
@@ -95,17 +98,18 @@ namespace Tallafen.Guides.Ghosts
             {
                 foreach (KeyValuePair<Renderer, Material> kvp in _materialsDict)
                 {
-                    Material mat = kvp.Value;
-                    
-                    Color clr = mat.GetColor("_Color");
-                    // Only alpha is pulsed; the RGB, already scaled by 1.5 for the glow, is read
-                    // back and kept.
-                    mat.SetColor("_Color", new Color(clr.r, clr.g, clr.b, GetAlphaValueForPulse()));
-
-                    if (_useGlowPulse)
+                    foreach (Material mat in kvp.Key.sharedMaterials)
                     {
-                        Color emissionColor = new Color(_emissionColor.r, _emissionColor.g, _emissionColor.b) * GetEmissionValueForPulse();
-                        mat.SetColor("_EmissionColor", emissionColor);
+                        Color clr = mat.GetColor("_Color");
+                        // Only alpha is pulsed; the RGB, already scaled by 1.5 for the glow, is read
+                        // back and kept.
+                        mat.SetColor("_Color", new Color(clr.r, clr.g, clr.b, GetAlphaValueForPulse()));
+
+                        if (_useGlowPulse)
+                        {
+                            Color emissionColor = new Color(_emissionColor.r, _emissionColor.g, _emissionColor.b) * GetEmissionValueForPulse();
+                            mat.SetColor("_EmissionColor", emissionColor);
+                        }
                     }
                 }
             }
