@@ -90,12 +90,12 @@ namespace Tallafen.Guides.Ghosts
             }
             
             // If the new start position is different than the old start position, we have to reinitialise the line handler to get new points.
-            if (_startTransform != startTransform) 
+            if (_startTransform != startTransform || _endTransform != endTransform) 
             {
-                // Only a changed start rebuilds the line points; a changed end alone keeps the old
-                // end point.
+                // A changed start or end rebuilds the line points.
                 _lineHandler.Initialise(this, startTransform, endTransform);
                 _startTransform = startTransform;
+                _endTransform = endTransform;
             }
             
             EnsureSineTimeCoroutineIsRunning();
