@@ -208,6 +208,15 @@ namespace Tallafen.Guides
 
         public async void LoadAnimatedModel(int modelsArrayIndex, int animatedModelsIndex)
         {
+            if(DataManager.Models[modelsArrayIndex].CADFile == null)
+            {
+                GuideStartPanel.Instance.ShowErrorPanel("Error:",
+                                                        $"Failed to find model '{DataManager.Models[modelsArrayIndex].Name}' " +
+                                                        $"\nwith Id {DataManager.Models[modelsArrayIndex].Id} " +
+                                                        $"\non the server. The model will not be loaded.",
+                                                        OnLoadError);
+                return;
+            }
             MediaPanel.Instance.ShowProgressPanel(DataManager.GetModelCAD(modelsArrayIndex).Name);
             _modelLoaded = false;
             IncreaseModelCount();
