@@ -30,6 +30,7 @@ namespace Tallafen.Guides
         private List<CADNode> _activeOutlineEffects = new List<CADNode>();
         private Vector3 _dropToFloorPoint = Vector3.zero;
         private bool _canSelectObject = true;
+        private Coroutine _hoverRoutine;
 
         /// <summary>
         /// A no-op put in place of the trigger press during grabs, and matched by reference when
@@ -174,7 +175,7 @@ namespace Tallafen.Guides
                 _gestureManager.PrimaryControllerGestureHandler.GripPressed += StartSecondaryGrab;
                 _gestureManager.PrimaryControllerGestureHandler.GripReleased += StopSecondaryGrab;
 
-                StartCoroutine(MonitorGrabHover());
+                if (_hoverRoutine == null) _hoverRoutine = StartCoroutine(MonitorGrabHover());
 
                 ControllerTooltipsManager.Instance.SetControllerTooltipMessage(ControllerHandedness.Right, ControllerTooltipsManager.ControllerTooltipType.Trigger, _grabTriggerTooltipMessage);
                 ControllerTooltipsManager.Instance.SetControllerTooltipMessage(ControllerHandedness.Right, ControllerTooltipsManager.ControllerTooltipType.Grip, _grabGripTooltipMessage);
@@ -217,7 +218,7 @@ namespace Tallafen.Guides
                 _gestureManager.PrimaryControllerGestureHandler.TriggerPressed += SelectObject;
                 _gestureManager.PrimaryControllerGestureHandler.TriggerReleased += EndSelectObject;
 
-                StartCoroutine(MonitorGrabHover());
+                if (_hoverRoutine == null) _hoverRoutine = StartCoroutine(MonitorGrabHover());
 
                 _pointerRayHandler.SetPointerMat(selectModePointerMat);
                 ApplicationManager.Instance.PointerTooltip.CloseTooltip.SetTooltipBehaviourEnabled(false);
@@ -599,9 +600,11 @@ namespace Tallafen.Guides
                 }
 
                 // The loop runs while any of the three modes is on. Switching from grab to select
-                // starts a second coroutine while the first may still run.
+                // keeps the running coroutine instead of starting a second one.
                 yield return null;
             } while (GrabModeEnabled || SelectModeEnabled || GroupNodeSelectionModeEnabled);
+
+            _hoverRoutine = null;
         }
 
         /// <summary>
@@ -874,13 +877,12 @@ namespace Tallafen.Guides
                                 }
                             }
 
+                            // A started grip grab blocks the trigger. It is cleared only in
+                            // StopSecondaryGrab.
+                            _gestureManager.PrimaryControllerGestureHandler.BlockTrigger = true;
                             StartCoroutine(MonitorSecondaryGrab());
                         }
                     }
-
-                    // Any valid grip target blocks the trigger, even if no grab starts. It is
-                    // cleared only in StopSecondaryGrab.
-                    _gestureManager.PrimaryControllerGestureHandler.BlockTrigger = true;
                 }
             }
         }
@@ -1526,6 +1528,8 @@ namespace Tallafen.Guides
             var componentInstances = new List<ComponentInstance>();
             var previousComponentInstanceParenting = new Dictionary<ComponentInstance, Transform>();
             componentInstances.Add(_grabbedInstance);
+            var grabbedRoot = _grabbedRoot;
+            var isSceneryGrab = _isSceneryAssy;
 
             // Scenery parts are given an instance id before the undo data reads it, so the undo
             // entry refers to a real id.
@@ -1760,9 +1764,9 @@ namespace Tallafen.Guides
 
             // After a scenery part is moved, its meshes are handed to navigation with the scenery
             // root.
-            if (_isSceneryAssy && NavigationManager.Instance != null)
+            if (isSceneryGrab && NavigationManager.Instance != null)
             {
-                NavigationManager.Instance.ModifyMeshes(_grabbedRoot.transform, _grabbedInstance.transform);
+                NavigationManager.Instance.ModifyMeshes(grabbedRoot.transform, componentInstances[0].transform);
             }
         }
 
