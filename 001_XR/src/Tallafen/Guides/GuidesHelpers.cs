@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 using XR.Utility;
 
@@ -14,9 +15,9 @@ namespace Tallafen.Guides
         /// <param name="v">Vector input to convert into a String</param>
         public static string GetString(Vector3 v)
         {
-            // Each component uses the current culture's float format, so a comma-decimal culture
-            // can write "1,5" where the parsers below treat commas as separators.
-            return string.Format("{0} {1} {2}", v.x.ToString(), v.y.ToString(), v.z.ToString());
+            // Each component uses the invariant float format, so the decimal separator is always a
+            // period and never clashes with the commas the parsers below treat as separators.
+            return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", v.x.ToString(CultureInfo.InvariantCulture), v.y.ToString(CultureInfo.InvariantCulture), v.z.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -25,7 +26,7 @@ namespace Tallafen.Guides
         /// <param name="q">Quaternion input to convert into a String</param>
         public static string GetString(Quaternion q)
         {
-            return string.Format("{0} {1} {2} {3}", q.x.ToString(), q.y.ToString(), q.z.ToString(), q.w.ToString());
+            return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", q.x.ToString(CultureInfo.InvariantCulture), q.y.ToString(CultureInfo.InvariantCulture), q.z.ToString(CultureInfo.InvariantCulture), q.w.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -111,9 +112,9 @@ namespace Tallafen.Guides
         /// <param name="floatString">string to convert to a float</param>
         public static float GetFloat(string floatString)
         {
-            // float.TryParse uses the current culture, so the decimal separator it expects depends
-            // on the machine.
-            if(float.TryParse(floatString, out float result))
+            // The invariant format reads the period as the decimal separator, as the values are
+            // written.
+            if(float.TryParse(floatString, NumberStyles.Float, CultureInfo.InvariantCulture, out float result))
             {
                 return result;
             }
