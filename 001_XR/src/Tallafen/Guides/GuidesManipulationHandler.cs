@@ -53,8 +53,8 @@ namespace Tallafen.Guides
             IManipulatable manipulable = _currentlyManipulatedObject.GetComponentInChildren<IManipulatable>();
             if (manipulable == null)
             {
-                // The fallback reads CompInstance inside a try block. Any exception aborts
-                // manipulation after IsManipulating has already been set true.
+                // The fallback reads CompInstance inside a try block. Any exception ends
+                // manipulation again, since IsManipulating has already been set true.
                 try
                 {
                     manipulable = _currentlyManipulatedObject.CompInstance;
@@ -62,6 +62,7 @@ namespace Tallafen.Guides
                 catch (Exception)
                 {
                     Debug.LogError("No IManipulatable found to manipulate!");
+                    EndManipulation();
                     return;
                 }
             }
