@@ -90,6 +90,7 @@ namespace Tallafen.Guides
                 if(!_outlinesToExclude.Contains(previousHoverOutline))
                     ActiveOutlineEffects.Remove(previousHoverOutline, false);
             }
+            _activeHoverHighlights.Clear();
 
             if (hoveredObject != null)
             {
