@@ -185,7 +185,7 @@ namespace Tallafen.Guides.Labels
                     // Shape labels are keyed by their shape, so the paired shape is the key to
                     // remove.
                     var shapeLabel = (ShapeLabel)label;
-                    if (_shapeLabels.ContainsKey(shapeLabel.PairedShape))
+                    if (_shapeLabels.TryGetValue(shapeLabel.PairedShape, out ShapeLabel mappedLabel) && mappedLabel == shapeLabel)
                     {
                         _shapeLabels.Remove(shapeLabel.PairedShape);
                     }
@@ -253,10 +253,11 @@ namespace Tallafen.Guides.Labels
 
             newLabel.Initialise(shape);
 
-            // Only one label is kept per shape; an older label for the same shape is dropped from
-            // the map but not destroyed.
+            // Only one label is kept per shape; an older label for the same shape is destroyed and
+            // dropped from the map.
             if (_shapeLabels.ContainsKey(shape))
             {
+                _shapeLabels[shape].DestroyLabel();
                 _shapeLabels.Remove(shape);
             }
             _shapeLabels.Add(shape, newLabel);
