@@ -106,9 +106,9 @@ namespace Tallafen.Guides
 
             // Move to the activator
             while ((ToolObj.transform.position - activator.ActiveTransform.position).magnitude > 0.005f ||
-                   Vector3.Angle(
-                       ToolObj.transform.eulerAngles,
-                       activator.ActiveTransform.eulerAngles
+                   Quaternion.Angle(
+                       ToolObj.transform.rotation,
+                       activator.ActiveTransform.rotation
                    ) >= 0.01f)
             {
                 // The loop ends only within 5 mm and the angle threshold of the activator.
