@@ -169,7 +169,7 @@ namespace Tallafen.Guides {
                 }
             }
 
-            if (!CurrentStepFailed)
+            if (StepComplete && !CurrentStepFailed)
                 RequirementFailed(false);
         }
 
