@@ -42,6 +42,8 @@ namespace Tallafen.Guides.Tether
         // private values
         private float _tetherDistance;
 
+        private Coroutine _monitorCoroutine;
+
         private const string TETHER_TAG = "Tether";
 
         // Public Values
@@ -91,9 +93,13 @@ namespace Tallafen.Guides.Tether
             {
                 SetResetTetherButtonActiveState(_guidesManager.IsAuthorMode);
                 SetGenerateTetherButtonActiveState(false);
-                // Each activation starts another monitor coroutine; the loop ends once the sphere
+                // Each activation replaces any running monitor coroutine; the loop ends once the sphere
                 // is unpositioned or inactive.
-                StartCoroutine(MonitorActiveTether());
+                if (_monitorCoroutine != null)
+                {
+                    StopCoroutine(_monitorCoroutine);
+                }
+                _monitorCoroutine = StartCoroutine(MonitorActiveTether());
             }
             else
             {
@@ -205,6 +211,11 @@ namespace Tallafen.Guides.Tether
             _isHolding = false;
             _hitObject.transform.position = pos;
             _hitObject = null;
+
+            if (PlatformHandler.IsVR)
+            {
+                GestureManager.Instance.SetNavigationEnabled(true);
+            }
         }
 
         /// <summary>
