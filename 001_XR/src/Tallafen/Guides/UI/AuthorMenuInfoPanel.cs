@@ -181,7 +181,7 @@ namespace Tallafen.Guides.UI
         {
             // Selecting the same object again is skipped unless forceRefresh is set, which saves
             // reloading the thumbnail and the outlines.
-            if (!forceRefresh && guidesObject == CurrentlyDisplayedObject)
+            if (!forceRefresh && guidesObject == CurrentlyDisplayedObject && (guidesObject.IsAssemblyNode || CurrentlyDisplayedNode == null))
             {
                 return;
             }
@@ -216,6 +216,10 @@ namespace Tallafen.Guides.UI
             CurrentlyDisplayedNode = guidesObject.IsAssemblyNode ? guidesObject.AsAssemblyNode.CADNode : null;
 
             await SetSprite(CurrentlyDisplayedObject);
+            if (CurrentlyDisplayedObject != guidesObject || CurrentlyDisplayedNode != (guidesObject.IsAssemblyNode ? guidesObject.AsAssemblyNode.CADNode : null))
+            {
+                return;
+            }
             SetNameText(CurrentlyDisplayedObject);
             SetTypeText(CurrentlyDisplayedObject);
             SetAssembledStateText(CurrentlyDisplayedObject);
