@@ -51,6 +51,10 @@ namespace Tallafen.Guides.UI
             {
                 SetVisibilityState(guidesObject, cadNode);
             }
+            else
+            {
+                _isVisible = true;
+            }
 
             if (_useInteractabilityOn)
             {
