@@ -503,9 +503,8 @@ namespace Tallafen.Guides.UI
                 if (child != null && child.CADNode == node)
                 {
                     Destroy(child.gameObject);
-                    // Returning here skips the create-button refresh at the end, so it only runs
-                    // when no matching button is found.
-                    return;
+                    // Breaking here still lets the create-button refresh at the end run.
+                    break;
                 }
             }
 
