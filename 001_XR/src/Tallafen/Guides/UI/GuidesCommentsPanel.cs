@@ -168,7 +168,14 @@ namespace Tallafen.Guides.UI
             _reviewButton.interactable = GuidesManager.Instance.IsAuthorMode;
             _textCommentButton.interactable = !GuidesManager.Instance.IsAuthorMode;
             _pictureCommentButton.interactable = !GuidesManager.Instance.IsAuthorMode;
-            // Cleared only after the save, because the switch above reads the type to pick the
+            if (!commentSaved)
+            {
+                _commentText.interactable = true;
+                _detailsFooterPanel.SetActive(true);
+                _maximiseImageButton.enabled = _commentType == GuideCommentType.Picture;
+                return;
+            }
+            // Cleared only after a successful save, because the switch above reads the type to pick the
             // save call; a Video or None type saves nothing and reports failure.
             _commentType = GuideCommentType.None;
         }
