@@ -132,6 +132,7 @@ namespace Tallafen.Guides.UI
             if (!GuidesManager.Instance.IsAuthorMode && Comments.GuidesCommentsManager.Instance.CommentsAddedThisSession)
             {
                 await SaveGuide(false, true, false, true);
+                return;
             }
             
             ClosePanel();
