@@ -261,6 +261,15 @@ namespace Tallafen.Guides.UI
         private async void OnProtectGuideConfirmed()
         {
             _protectGuideToggle.interactable = true;
+
+            if (_dataManager == null)
+            {
+                _protectGuideToggle.SetIsOnWithoutNotify(false);
+                _protectGuidePopup.SetActive(false);
+                RebuildLayout();
+                return;
+            }
+
             _dataManager.SetGuideProtected(true);
 
             await GuidesUI.QuitPanel.SaveProtectedGuide();
@@ -296,14 +305,14 @@ namespace Tallafen.Guides.UI
         #region Monobehaviour Callbacks
 
         /// <summary>
-        /// Extra copies are removed, but this copy still runs the rest of Awake and takes over
-        /// Instance.
+        /// Extra copies are removed and skip the rest of Awake, so Instance keeps the first copy.
         /// </summary>
         protected override void Awake()
         {
             if (Instance != null)
             {
                 Destroy(this);
+                return;
             }
 
             base.Awake();
