@@ -37,6 +37,7 @@ public class TransformScaler : MonoBehaviour
         if(_scalingModeOn)
         {
             StopCoroutine(_monitorScalingRoutine);
+            _currentlyScaling = false;
             CurrentMode = ScalingMode.Off;
         }
 
@@ -62,7 +63,13 @@ public class TransformScaler : MonoBehaviour
     public void SetScalingModeOff()
     {
         // Tooltips are restored only if a mode was on, so repeated calls are harmless. The monitor
-        // coroutine ends after its current frame, once it sees _scalingModeOn false.
+        // coroutine is stopped here and any gesture in progress is dropped.
+        if (_monitorScalingRoutine != null)
+        {
+            StopCoroutine(_monitorScalingRoutine);
+            _monitorScalingRoutine = null;
+        }
+        _currentlyScaling = false;
         if (_scalingModeOn)
         {
             ControllerTooltipsManager.Instance.RestoreDefaultControllerTooltipMessage(ControllerHandedness.Left, ControllerTooltipsManager.ControllerTooltipType.Grip);
