@@ -64,6 +64,8 @@ public class TwoHandleSlider : MonoBehaviour
         _maxValue = Mathf.Lerp(_valueRange.x, _valueRange.y, 1 - _sliderMax.value);
 
         UpdateBothLabels();
+
+        SliderValuesChanged?.Invoke(_minValue, _maxValue);
     }
 
     #endregion //Event Handler Methods
