@@ -647,7 +647,12 @@ public class VRStart : MonoBehaviour
                         if (_isLoadingGuide)
                         {
                             yield return new WaitUntil(() => ProductionLayoutManager.Instance.HasLayoutLoaded);
-                            SceneManager.LoadSceneAsync("ExperienceGuides", LoadSceneMode.Additive);
+                            var previousGuideScene = SceneManager.GetSceneByName("ExperienceGuides");
+                            if (previousGuideScene.IsValid() && previousGuideScene.isLoaded)
+                            {
+                                yield return SceneManager.UnloadSceneAsync(previousGuideScene);
+                            }
+                            yield return SceneManager.LoadSceneAsync("ExperienceGuides", LoadSceneMode.Additive);
                             yield return new WaitUntil(() => GuidesManager.Instance != null);
                             GuidesManager.Instance.LoadGuide(file.Guide);
                             // Clearing the flag here means that a later reload of the same file
@@ -780,6 +785,11 @@ public class VRStart : MonoBehaviour
                 }
             }
             _loadedExperienceScene = null;
+        }
+        var guideScene = SceneManager.GetSceneByName("ExperienceGuides");
+        if (guideScene.IsValid() && guideScene.isLoaded)
+        {
+            SceneManager.UnloadSceneAsync(guideScene);
         }
         modelContainer.RemoveContents();
         modelVM.ResetTransform();
