@@ -161,6 +161,7 @@ namespace XR.Animation
 
             _animationDef = _animationDefinitions[_definitionIndex];
             _frameCount = _animationDef.AnimationFrameset[_framesetIndex].FrameCount - 1;
+            if (Frame > _frameCount) Frame = _frameCount;
             _animationDef.SetupAnimations(_modelRoot, _scale);
 
             PlaybackReady = true;
