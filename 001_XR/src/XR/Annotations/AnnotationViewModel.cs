@@ -49,9 +49,9 @@ namespace XR.Annotations
             if (!string.IsNullOrEmpty(annotation.GetAnchorPositionValue()))
                 {
                 // In-scene anchored annotation
-                transform.localPosition = annotation.GetPositionValue().ToLHVector3();
-                // Anchor positions here are used without unit scaling, but UpdateVisuals scales
-                // the anchor by UnitScale.
+                transform.localPosition = annotation.GetPositionValue().ToLHVector3() * ApplicationManager.Instance.CurrentBaseCADFile.UnitScale;
+                // Positions are in CAD units and are scaled to scene units here, as UpdateVisuals
+                // does for the anchor.
                 StartCoroutine(UpdateVisuals(annotation)); // anchor used here
                 }
             else
@@ -147,9 +147,9 @@ namespace XR.Annotations
                 // Place the annotation at the extents of the screen's height, on the right-hand side, locally relative to the camera.
                 // We clamp this length to half the diameter of the volume using the focus distance scaled by the model size as a normalisation and then again scaled to account for the focus distance
                 CADFile mainCADFile = ApplicationManager.Instance.CurrentBaseCADFile;
-                // Half the model diameter converted by UnitScale. The divide here and the multiply
-                // on the next line are deliberate opposite conversions.
-                float solutionRadiusAtCADScale = mainCADFile.Diameter / mainCADFile.UnitScale / 2f; 
+                // Half the model diameter. Diameter is already in metres, the same units as the
+                // focus distance on the next line.
+                float solutionRadiusAtCADScale = mainCADFile.Diameter / 2f; 
                 float focusDistanceAtSolutionScale = (camToFocusMagnitude*mainCADFile.UnitScale)-0.3f; 
                 // The smaller of radius and focus distance, with the focus distance pulled 0.3 in.
                 float annotationDistance = Mathf.Min(solutionRadiusAtCADScale,focusDistanceAtSolutionScale);
