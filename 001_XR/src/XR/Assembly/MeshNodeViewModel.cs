@@ -146,12 +146,13 @@ namespace XR.Assembly
                     }
                     else
                     {
+                        var transparentMaterials = new Material[_materials[i].Length];
                         for (var m = 0; m < _materials[i].Length; m++)
                         {
-                            // Writing to an element of the copied materials array does not reach
-                            // the renderer, so parts with more than one material keep their look.
-                            renderer.materials[m] = mat;
+                            // Every material slot of the renderer gets the transparent material.
+                            transparentMaterials[m] = mat;
                         }
+                        renderer.materials = transparentMaterials;
                     }
                 }
             }
@@ -168,9 +169,8 @@ namespace XR.Assembly
                         rend.material = _materials[i][0];
                     else
                     {
-                        // Copies into a fresh array from renderer.materials, so the renderer's
-                        // materials are not changed here.
-                        _materials[i].CopyTo(rend.materials, 0);
+                        // Assigns the saved materials back to the renderer.
+                        rend.materials = _materials[i];
                     }
                 }
             }
