@@ -113,9 +113,13 @@ namespace XR.CADLoad
 			_cancelTokens.Add(cancelTokenSource);
 
 			// t.Result rethrows if the download threw, for example when cancelled while waiting on
-			// the semaphore, and then the token is not removed.
+			// the semaphore, so the token is removed before that happens.
 			return await DownloadFileAsync(file, isComponent, _modelContainerTransform, cancelTokenSource.Token).ContinueWith((t) =>
 			{
+				if (t.IsFaulted || t.IsCanceled)
+				{
+					RemoveCancellationSource(default, cancelTokenSource);
+				}
 				return RemoveCancellationSource(t.Result, cancelTokenSource);
 			});
 		}
@@ -315,7 +319,7 @@ namespace XR.CADLoad
 				                          cancelToken, 
 				                          ProgressHandler);
 
-			await loadTask;
+			await Task.WhenAny(loadTask);
 			IsComplete = true;
 			
 			if (loadTask.IsFaulted)
@@ -380,8 +384,7 @@ namespace XR.CADLoad
 		}
 		
 		/// <summary>
-		/// On failure this returns the current Error, which this method never sets, and IsComplete
-		/// is left unchanged.
+		/// On failure this sets Error, IsError and IsComplete, and returns the Error.
 		/// </summary>
 		private async Task<LoadManagerResult> DownloadUngroupedFileAsync(string fileName,CancellationToken cancelToken)
 		{
@@ -404,15 +407,27 @@ namespace XR.CADLoad
 				                          cancelToken, 
 				                          ProgressHandler);
 
-			await loadTask;
+			await Task.WhenAny(loadTask);
+			IsComplete = true;
 
 			if (loadTask.IsFaulted)
 			{
+				IsError = true;
+				Error = loadTask.Exception.Message;
 				return new LoadManagerResult(Error);
 			}
 
 			if (!loadTask.Result.hasCompletedSuccessfully)
 			{
+				IsError = true;
+				Error = loadTask.Result.errorMessage;
+				return new LoadManagerResult(Error);
+			}
+
+			if (modelContainer.childCount == 0)
+			{
+				IsError = true;
+				Error = "The model is empty";
 				return new LoadManagerResult(Error);
 			}
 
