@@ -673,9 +673,9 @@ namespace XR.CADModel
             {
                 if (!_isFollowing)
                 {
-                    // Records the world position, not the local one used when the entry is
+                    // Records the local position, the same space used when the entry is
                     // finished.
-                    _undoAction = new VisualisationMoveAction(transform.position);
+                    _undoAction = new VisualisationMoveAction(transform.localPosition);
                     UndoManager.Instance.Add(_undoAction);
                     UndoManager.Instance.SetState(false);
                     StartFollowing();
