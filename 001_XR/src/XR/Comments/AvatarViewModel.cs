@@ -71,8 +71,8 @@ namespace XR.Comments
                             SetParent(parent);
                         }
 
-                        // positionInModel is not converted, so both line ends are only in the same
-                        // space when the part and the assembly root share a frame.
+                        // positionInModel is stored relative to the attached part already (the
+                        // attachment point's local position), so only the view position is converted.
                         positionInView = parent.InverseTransformPoint(AssemblyManager.Instance.RootTransform.TransformPoint(positionInView));
                     }
                     else
@@ -95,7 +95,7 @@ namespace XR.Comments
 
                 // Re-parents only when the assembly changes, so repeated Show calls for the same
                 // assembly keep the existing alignment.
-                if (_id != newAssemblyId)
+                if (_id != newAssemblyId && newParent != null)
                 {
                     _id = newAssemblyId;
 
