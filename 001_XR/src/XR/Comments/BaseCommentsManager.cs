@@ -672,7 +672,7 @@ namespace XR.Comments
                 {
                     // Remove highlight from any current component
                     if (_highlightedComponent.HasValue)
-                        RemoveHighlight();
+                        RemoveHighlight(false);
                     // The selection materials are restored first and the comment materials second.
                     // This is needed because both dictionaries may hold the same renderers, and
                     // the originals must be reapplied last.
@@ -1135,9 +1135,9 @@ namespace XR.Comments
                             }
                         }
 
-                        if (!used)
+                        if (!used && placedComment.Value != null)
                         {
-                            Destroy(placedComment.Value);
+                            Destroy(placedComment.Value.gameObject);
                         }
                     }
 
@@ -1282,7 +1282,8 @@ namespace XR.Comments
                 {
                     foreach (var placedComment in _placedComments.Values)
                     {
-                        Destroy(placedComment);
+                        if (placedComment != null)
+                            Destroy(placedComment.gameObject);
                     }
                 }
             }
