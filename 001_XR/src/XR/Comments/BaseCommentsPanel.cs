@@ -198,7 +198,7 @@ namespace XR.Comments
                 // destroyed.
                 foreach (BasePlacedComment unsubmittedComment in BaseCommentsManager.Instance.UnsubmittedComments)
                 {
-                    Destroy(unsubmittedComment);
+                    Destroy(unsubmittedComment.gameObject);
                 }
             }
 
