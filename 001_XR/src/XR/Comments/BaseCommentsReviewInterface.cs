@@ -106,6 +106,7 @@ namespace XR.Comments
 
         public virtual void ReviewText(string commentText, bool reviewingBeforeCreation)
         {
+            ClearAttachedMedia();
             _currentCommentType = CommentType.Text;
             PrepareUIForDisplay(reviewingBeforeCreation, commentText);
         }
@@ -113,6 +114,7 @@ namespace XR.Comments
 
         public virtual void ReviewPicture(Texture2D imageTexture, bool reviewingBeforeCreation, string commentText = "")
         {
+            ClearAttachedMedia();
             _currentCommentType = CommentType.Picture;
             _attachedImage = imageTexture;
 
@@ -126,6 +128,7 @@ namespace XR.Comments
         
         public virtual void ReviewAudio(AudioClip audioClip, bool reviewingBeforeCreation, string commentText = "")
         {
+            ClearAttachedMedia();
             _currentCommentType = CommentType.Audio;
 
             // A null clip shows the text only, with the text area and attach button hidden.
@@ -142,6 +145,7 @@ namespace XR.Comments
         
         public virtual void ReviewVideo(string fileName, bool reviewingBeforeCreation, string commentText = "")
         {
+            ClearAttachedMedia();
             _currentCommentType = CommentType.Video;
 
             // A missing or zero-length file is treated as invalid media.
@@ -230,6 +234,14 @@ namespace XR.Comments
         }
 
         
+        private void ClearAttachedMedia()
+        {
+            _attachedImage = null;
+            _attachedAudio = null;
+            _attachedVideoFileName = null;
+        }
+
+
         public void LeaveCommentView()
         {
             ClearCommentPlayback();
