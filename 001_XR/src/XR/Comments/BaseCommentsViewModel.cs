@@ -728,6 +728,8 @@ namespace XR.Comments
 
         private IEnumerator MonitorUploadStickyNoteComment(StickyNoteComment stickyNoteComment)
         {
+            bool uploadSucceeded = false;
+
             try
             {
                 // Mark this asynchronous task so we know when it is complete.
@@ -742,17 +744,22 @@ namespace XR.Comments
                     stickyNoteComment.ShowError("Upload Comment", _error);
                     _error = string.Empty;
                 }
+                else
+                {
+                    // Only a new sticky note is linked to the id of the latest upload; overwriting an
+                    // existing note keeps its link.
+                    if (!stickyNoteComment.IsUploadedComment)
+                        BaseCommentsManager.Instance.LinkPlacedCommentAsync(BaseCommentsManager.Instance.LatestCommentUploadGuid, stickyNoteComment);
 
-                // Only a new sticky note is linked to the id of the latest upload; overwriting an
-                // existing note keeps its link.
-                if (!stickyNoteComment.IsUploadedComment)
-                    BaseCommentsManager.Instance.LinkPlacedCommentAsync(BaseCommentsManager.Instance.LatestCommentUploadGuid, stickyNoteComment);
+                    uploadSucceeded = true;
+                }
             }
             finally
             {
-                // Marked as uploaded even when the upload failed, so a retry will overwrite
+                // Marked as uploaded only when the upload succeeded, so a later save will overwrite
                 // instead of creating a new note.
-                stickyNoteComment.SetHasBeenUploadedState(true);
+                if (uploadSucceeded)
+                    stickyNoteComment.SetHasBeenUploadedState(true);
 
                 BaseCommentsPanel.Instance.RefreshCommentsListing(false);
             }
