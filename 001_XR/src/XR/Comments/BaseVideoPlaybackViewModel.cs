@@ -17,6 +17,7 @@ namespace XR.Comments
         protected VideoPlayer _videoPlayer;
         private Coroutine _playbackCoroutine;
         private long _desiredFrameAfterPreparation;
+        private RenderTexture _createdTexture;
 
         public VideoPlayer VideoPlayer => _videoPlayer;
 
@@ -175,6 +176,13 @@ namespace XR.Comments
 
                     _videoPlayer.targetTexture = newTarget;
                     _videoImage.texture = newTarget;
+
+                    if (_createdTexture != null)
+                    {
+                        _createdTexture.Release();
+                        Destroy(_createdTexture);
+                    }
+                    _createdTexture = newTarget;
                 }
                 else
                 {
