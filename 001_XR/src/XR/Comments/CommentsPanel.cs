@@ -62,12 +62,12 @@ namespace XR.Comments
         private bool _inReviewTab = true;
 
         // Public Properties
-        protected override ITSToggle PartAttachTSToggle => _partSelectToggle;
+        protected override ITSToggle PartAttachTSToggle => _partAttachToggle;
         /// <summary>
-        /// The attach and select properties each return the other toggle, so PartAttachTSToggle is
-        /// the part-select toggle and PartSelectTSToggle is the part-attach toggle.
+        /// The attach and select properties each return their own toggle, so PartAttachTSToggle is
+        /// the part-attach toggle and PartSelectTSToggle is the part-select toggle.
         /// </summary>
-        protected override ITSToggle PartSelectTSToggle => _partAttachToggle;
+        protected override ITSToggle PartSelectTSToggle => _partSelectToggle;
         protected override ITSToggle StickyNoteTSToggle => _stickyNoteToggle;
         public ProgressPanelViewModel ProgressPanel => _progressPanel;
         public ErrorPanelViewModel ErrorPanel => _errorPanel;
