@@ -233,7 +233,11 @@ namespace XR.External
 
         public Experience GetExperienceByName(string name)
         {
-            // Throws if Experiences is null, unlike GetUngroupIndexForCADFile.
+            // Returns null if Experiences is null, like GetUngroupIndexForCADFile.
+            if (Experiences == null)
+            {
+                return null;
+            }
             foreach (Experience experience in Experiences)
             {
                 if (experience.Name == name)
@@ -247,6 +251,10 @@ namespace XR.External
 
         public Experience GetExperienceByID(Guid id)
         {
+            if (Experiences == null)
+            {
+                return null;
+            }
             foreach (Experience experience in Experiences)
             {
                 if (experience.Id == id)
