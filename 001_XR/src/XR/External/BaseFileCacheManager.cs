@@ -1033,7 +1033,7 @@ namespace XR.External
         {
             // Only the first experience decides the type. Scan data is looked up by file name,
             // while everything else is checked by model id in the cache records.
-            if (file.Experiences != null && file.Experiences[0].ExperienceType == EExperienceType.ScanData)
+            if (file.Experiences != null && file.Experiences.Length > 0 && file.Experiences[0].ExperienceType == EExperienceType.ScanData)
             {
                 return GetGenericIDCachedStatus(file.Name);
             }
