@@ -26,6 +26,12 @@ namespace XR.External
         private readonly int _requesterPageOffset;
 
         /// <summary>
+        /// The page size as first requested, kept because PageSize is rewritten once folder counts
+        /// are applied.
+        /// </summary>
+        private readonly int _requesterPageSize;
+
+        /// <summary>
         /// Which data to pull from the query. Esentially which generic to use for the request.
         /// </summary>
         public EDataViewMode Mode { get; protected set; }
@@ -84,7 +90,7 @@ namespace XR.External
         /// Identifies whether not all of the folders listed in the query were added to the page.
         /// <br>Used for certain interactions and button call overrides (eg: returning to the top leve folders)</br>
         /// </summary>
-        public bool MoreFoldersToDisplayAfterThisPage { get => ImmediateFolderCount > (PageOffset + PageSize); }
+        public bool MoreFoldersToDisplayAfterThisPage { get => ImmediateFolderCount > (_requesterPageOffset + _requesterPageSize); }
 
         /// <summary>
         /// Base constructor for queryRequests
@@ -108,6 +114,7 @@ namespace XR.External
             FolderGUID = folderGuid;
             Requester = requester;
             _requesterPageOffset = pageOffset;
+            _requesterPageSize = pageSize;
         }
 
         /// <summary>
@@ -243,6 +250,10 @@ namespace XR.External
         public bool Equals(BaseListingPageQuery otherQuery)
         {
             // These are quick addition checks
+            if (this.Mode != otherQuery.Mode)
+            {
+                return false;
+            }
             if (this.PageOffset != otherQuery.PageOffset)
             {
                 return false;
