@@ -184,7 +184,10 @@ namespace XR.External
         /// <returns></returns>
         public bool HasEntry(string preferenceName)
         {
-            return _preferences.ContainsKey(preferenceName);
+            lock (_preferences)
+            {
+                return _preferences.ContainsKey(preferenceName);
+            }
         }
 
         /// <summary>
@@ -196,7 +199,10 @@ namespace XR.External
         {
             // A missing key or a value that is not "true"/"false" (case-insensitive) counts as
             // false.
-            return _preferences.ContainsKey(preferenceName) && bool.TryParse(_preferences[preferenceName], out var preferenceBool) && preferenceBool;
+            lock (_preferences)
+            {
+                return _preferences.ContainsKey(preferenceName) && bool.TryParse(_preferences[preferenceName], out var preferenceBool) && preferenceBool;
+            }
         }
 
         /// <summary>
@@ -206,12 +212,15 @@ namespace XR.External
         /// <returns></returns>
         public string EntryValue(string preferenceName)
         {
-            if (!_preferences.ContainsKey(preferenceName))
+            lock (_preferences)
             {
-                return null;
-            }
+                if (!_preferences.ContainsKey(preferenceName))
+                {
+                    return null;
+                }
 
-            return _preferences[preferenceName];
+                return _preferences[preferenceName];
+            }
         }
 
         private async Task RequestPreferencesAsync()
@@ -219,18 +228,24 @@ namespace XR.External
             try
             {
                 // Cleared before the request, so until it finishes every preference reads as its
-                // default, and the dictionary is read and written from different threads
-                // meanwhile.
-                _preferences.Clear();
+                // default. The dictionary is read and written from different threads meanwhile, so
+                // every access takes its lock.
+                lock (_preferences)
+                {
+                    _preferences.Clear();
+                }
 
                 var (preferences, error) = await WebClientManager.Instance.GetPreferencesAsync();
                 LastError = error;
                 if (preferences != null)
                 {
-                    foreach (var preference in preferences)
+                    lock (_preferences)
                     {
-                        // TryAdd keeps the first value when the server sends the same name twice.
-                        _preferences.TryAdd(preference.Name, preference.Value);
+                        foreach (var preference in preferences)
+                        {
+                            // TryAdd keeps the first value when the server sends the same name twice.
+                            _preferences.TryAdd(preference.Name, preference.Value);
+                        }
                     }
 
                     // Verbose mode is switched only after all values are stored, since it reads
@@ -273,7 +288,10 @@ namespace XR.External
         {
             // Unparseable values fall back to the default, so "yes" or "1" for a default-true key
             // still reads as true.
-            return _preferences.ContainsKey(preferenceName) && bool.TryParse(_preferences[preferenceName], out var boolValue) ? boolValue : defaultValue;
+            lock (_preferences)
+            {
+                return _preferences.ContainsKey(preferenceName) && bool.TryParse(_preferences[preferenceName], out var boolValue) ? boolValue : defaultValue;
+            }
         }
 
         /// <summary>
@@ -285,7 +303,10 @@ namespace XR.External
         {
             // float.TryParse uses the current culture, so "2.5" may fail to parse where the
             // decimal separator is a comma.
-            return _preferences.ContainsKey(preferenceName) && float.TryParse(_preferences[preferenceName], out var floatValue) ? floatValue : defaultValue;
+            lock (_preferences)
+            {
+                return _preferences.ContainsKey(preferenceName) && float.TryParse(_preferences[preferenceName], out var floatValue) ? floatValue : defaultValue;
+            }
         }
 
         /// <summary>
@@ -295,7 +316,10 @@ namespace XR.External
         /// <returns></returns>
         protected string StringValue(string preferenceName, string defaultValue = null)
         {
-            return !_preferences.TryGetValue(preferenceName, out var stringValue) ? defaultValue : stringValue;
+            lock (_preferences)
+            {
+                return !_preferences.TryGetValue(preferenceName, out var stringValue) ? defaultValue : stringValue;
+            }
         }
 
         /// <summary>
@@ -306,9 +330,17 @@ namespace XR.External
         protected Color? ColourValue(string preferenceName, Color? defaultValue = null)
         {
             var colourValue = defaultValue;
-            if (_preferences.ContainsKey(preferenceName))
+            string colourString = null;
+            lock (_preferences)
             {
-                var colourString = _preferences[preferenceName];
+                if (_preferences.ContainsKey(preferenceName))
+                {
+                    colourString = _preferences[preferenceName];
+                }
+            }
+
+            if (colourString != null)
+            {
                 // A leading '#' is added so both "FF0000" and "#FF0000" are accepted, as
                 // TryParseHtmlString expects HTML colour syntax.
                 if (!colourString.StartsWith("#"))
