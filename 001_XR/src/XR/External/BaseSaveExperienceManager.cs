@@ -51,7 +51,7 @@ namespace XR.External
         /// </summary>
         public void SaveAsNewExperience(Action onComplete, bool saveAsNew = false, string saveNameOverride = "", Func<SaveExperienceResponse, Task> saveCompleteHandler = null, bool showUI = true)
         {
-            MonitorBackgroundSaveAsync(onComplete, saveAsNew, saveNameOverride, saveCompleteHandler, showUI);
+            MonitorBackgroundSaveAsync(onComplete, true, saveNameOverride, saveCompleteHandler, showUI);
         }
 
         /// <summary>
@@ -63,8 +63,8 @@ namespace XR.External
         /// <param name="saveCompleteHandler">Method to handle the return of the SaveExperienceResponse.</param>
         private async void MonitorBackgroundSaveAsync(Action onComplete, bool saveAsNew = false, string saveNameOverride = "", Func<SaveExperienceResponse, Task> saveCompleteHandler = null, bool showUI = true)
         {
-            // async void: exceptions here are not returned to the caller, and onComplete is not
-            // invoked if one is thrown.
+            // async void: exceptions here are not returned to the caller; they are logged and
+            // onComplete is still invoked.
             _saveAsNew = saveAsNew;
             _saveNameOverride = saveNameOverride;
             string progressTitle = saveAsNew ? "Saving As New Layout..." : "Saving Current Layout";
@@ -81,14 +81,21 @@ namespace XR.External
                 BaseComponentManagerBase.Instance.SetSaveAsNewComponentStatus();
             }
 
-            var pathAnalysisManager = Solrelia.PathAnalysis.PathAnalysisManager.Instance;
-            var definitions = await BaseComponentManagerBase.Instance.GetPathAnalysisDefinitionsAsync();
-            // Definitions are fetched and given global positions before the layout is read.
-            pathAnalysisManager.EnsureDefinitionsContainGlobalPositions(definitions);
+            try
+            {
+                var pathAnalysisManager = Solrelia.PathAnalysis.PathAnalysisManager.Instance;
+                var definitions = await BaseComponentManagerBase.Instance.GetPathAnalysisDefinitionsAsync();
+                // Definitions are fetched and given global positions before the layout is read.
+                pathAnalysisManager.EnsureDefinitionsContainGlobalPositions(definitions);
 
-            var updatedLayoutData = await BaseComponentManagerBase.Instance.GetUpdatedLayoutAsync();
+                var updatedLayoutData = await BaseComponentManagerBase.Instance.GetUpdatedLayoutAsync();
 
-            await LayoutBackgroundSaveAsync(updatedLayoutData, saveCompleteHandler);
+                await LayoutBackgroundSaveAsync(updatedLayoutData, saveCompleteHandler);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
 
             if (showUI)
             {
