@@ -94,9 +94,8 @@ namespace XR.External
         {
             //Already queued up or currently downloading? No need for 2 threads to request this same frame :)
             if (_downloadToCacheProgress >= 0 && _downloadToCacheProgress < 1) return;
-            // Only InvalidOperationException is caught here; any other exception leaves the
-            // progress at its last reported value, which still counts as in progress and blocks
-            // later calls.
+            // Only InvalidOperationException is logged and swallowed here; any other exception
+            // resets the progress to -1 and is passed on to the caller.
             try
             {
                 if (_cacheManager == null)
@@ -134,6 +133,11 @@ namespace XR.External
             {
                 Debug.LogError(ex);
                 _downloadToCacheProgress = -1f;
+            }
+            catch (Exception)
+            {
+                _downloadToCacheProgress = -1f;
+                throw;
             }
         }
 
