@@ -147,7 +147,7 @@ namespace XR.General
             // LookAt points forward at the camera; the 180 degree turn makes the readable face
             // point at it instead.
             _textCanvas.LookAt(_camera.transform.position);
-            _textCanvas.Rotate(_textCanvas.up, 180f);
+            _textCanvas.Rotate(_textCanvas.up, 180f, Space.World);
         }
 
         //activates or deactivates the pop up
