@@ -719,14 +719,15 @@ namespace XR.General
         }
 
         /// <summary>
-        /// Created when the class is first used. The empty BeforeSceneLoad hook forces that to
-        /// happen on Unity's main thread, so _mainThreadID records the main thread.
+        /// Created when the class is first used. The BeforeSceneLoad hook reads it to force that
+        /// to happen on Unity's main thread, so _mainThreadID records the main thread.
         /// </summary>
         static readonly MainThreadInvoker _instance = new MainThreadInvoker();
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void OnRuntimeInitialized()
         {
+            _ = _instance._mainThreadID;
         }
 
         public static bool IsMainThread => Thread.CurrentThread.ManagedThreadId == _instance._mainThreadID;
