@@ -41,11 +41,15 @@ namespace XR.ManageCache
             _serverCacheHandler = serverCacheHandler; 
             _onSelectedCallback = onSelectedCallback;
             _onClearCacheCallback = onClearCacheCallback;
-            // The button is only ever hidden here, never re-shown. A pooled row that once had no
-            // clear callback keeps its button hidden when it is reused.
+            // The button is hidden when there is no clear callback and shown otherwise, so a pooled
+            // row reused for a cache with a clear callback shows its button again.
             if (_onClearCacheCallback == null)
             {
                 _clearCacheButton.SetActive(false);
+            }
+            else
+            {
+                _clearCacheButton.SetActive(true);
             }
             SetServerCacheDetails();
             SetRowVisibility(true);
