@@ -68,8 +68,7 @@ namespace XR.ManageCache
         {
             InitialiseServerCacheHandler(serverCachePath, serverPersistentDataPath);
             
-            // The null check is needed because a listing that fails to deserialise leaves
-            // _serverCachedFileListing null.
+            // The null check guards against the listing being absent.
             if (_serverCachedFileListing != null && _serverCachedFileListing.ServerID == Guid.Empty)
             {
                 _serverCachedFileListing.ServerID = Guid.NewGuid();
@@ -80,7 +79,7 @@ namespace XR.ManageCache
 
         /// <summary>
         /// Opens or creates the cache for a server that has just been identified. This assumes the
-        /// listing exists after initialising; if an unreadable file left it null, this throws.
+        /// listing exists after initialising; an unreadable file is replaced by an empty listing.
         /// </summary>
         public BaseServerCacheHandler(string serverCachePath, Guid serverID, string serverAlias, string serverPersistentDataPath)
         {
@@ -263,8 +262,7 @@ namespace XR.ManageCache
 
         public void AddToCachedUnderstanding(CachedFile cachedFile)
         {
-            // This creates and saves an empty listing first if none exists, for example after a
-            // failed read.
+            // This creates and saves an empty listing first if none exists.
             CreateServerCachedFileListing();
             _serverCachedFileListing.AddCachedFile(cachedFile);
         }
@@ -374,9 +372,8 @@ namespace XR.ManageCache
             }
             else
             {
-                // If the read fails, the listing stays null. Later calls then either return empty
-                // results or, in AddToCachedUnderstanding, create a new listing that overwrites
-                // the unreadable file.
+                // If the read fails, a new empty listing is created that overwrites the
+                // unreadable file.
                 ReadCachedUnderstandingFile();
             }
             
@@ -436,7 +433,8 @@ namespace XR.ManageCache
             catch (Exception)
             {
                 // Error occurred deserialising cache. This will be a result of a change in the ServerCache structure.
-                // This can be ignored.
+                // A new empty listing is created in its place.
+                CreateServerCachedFileListing();
             }
         }
 
