@@ -29,11 +29,11 @@ namespace XR.ManageCache
             Experience = experience;
             // With a CAD file, the path is built from the cache folder, the CAD id and the
             // experience name, and the filePath argument is ignored. For example, folder "c", id 7
-            // and name "X" give "c/7X.exp". Experience is assigned above so that FileName can be
+            // and name "X" give "c/7X.exp". Experience is assigned above so that its name can be
             // read here.
             if (cadFile != null)
             {
-                FilePath = $"{cacheFilePath}/{cadFile.Id.ToString()}{FileName}.exp";
+                FilePath = $"{cacheFilePath}/{cadFile.Id.ToString()}{Experience.Name}.exp";
             }
             else
             {
