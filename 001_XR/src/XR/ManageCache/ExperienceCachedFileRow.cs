@@ -34,7 +34,7 @@ namespace XR.ManageCache
             base.SetLinkedFile(experienceCachedFile, linkedPanel);
 
             _linkedExperience = experienceCachedFile.Experience;
-            // DisplayRelatedContent reads _linkedExperience without a null check, so it must be
+            // DisplayRelatedContent reads _linkedExperience, so it must be
             // assigned just before this call.
             DisplayRelatedContent(experienceCachedFile);
 
@@ -56,7 +56,7 @@ namespace XR.ManageCache
         private void DisplayRelatedContent(ExperienceCachedFile experienceCachedFile)
         {
             // Panoramic experiences show no linked data, even when a layout or CAD file is set.
-            if (_linkedExperience.ExperienceType == EExperienceType.PanoramicImages)
+            if (_linkedExperience != null && _linkedExperience.ExperienceType == EExperienceType.PanoramicImages)
             {
                 _relatedContentText.text = "No Linked Data";
                 _relatedContentThumbnailImage.sprite = AdditionalFileHelper.Instance.DefaultIcon;
