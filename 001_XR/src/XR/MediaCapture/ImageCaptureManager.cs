@@ -50,6 +50,10 @@ namespace XR.MediaCapture
             cubeMap.ConvertToEquirect(equirect, Camera.MonoOrStereoscopicEye.Mono);
 
             Texture2D equirectTexture2D = equirect.ToTexture2D();
+            cubeMap.Release();
+            Destroy(cubeMap);
+            equirect.Release();
+            Destroy(equirect);
             // The 360 path hands over the texture directly, without the PNG copy and validity
             // check that screenshots get.
             OnImageRecorded?.Invoke(equirectTexture2D);
