@@ -18,12 +18,13 @@ namespace XR.MediaCapture
             stream.Write(new byte[HEADER_SIZE], 0, HEADER_SIZE);
             ConvertAndWrite(stream, clip);
             WriteHeader(stream, clip);
+            stream.Seek(0, SeekOrigin.Begin);
             return stream;
         }
 
         public static AudioClip TrimSilence(AudioClip clip, float min)
         {
-            float[] samples = new float[clip.samples];
+            float[] samples = new float[clip.samples * clip.channels];
             clip.GetData(samples, 0);
 
             return TrimSilence(new List<float>(samples), min, clip.channels, clip.frequency, false);
@@ -31,7 +32,7 @@ namespace XR.MediaCapture
 
         public static AudioClip TrimEndSilence(AudioClip clip, float min)
         {
-            float[] samples = new float[clip.samples];
+            float[] samples = new float[clip.samples * clip.channels];
             clip.GetData(samples, 0);
 
             return TrimSilence(new List<float>(samples), min, clip.channels, clip.frequency, true);
@@ -60,8 +61,8 @@ namespace XR.MediaCapture
                 }
             
                 // When every sample is below the threshold, i equals Count and the whole list is
-                // removed.
-                samples.RemoveRange(0, i);
+                // removed. The cut starts at a whole sample frame, so channels stay in order.
+                samples.RemoveRange(0, i - i % channels);
             }
             
             if (samples.Count > 0)
@@ -75,6 +76,8 @@ namespace XR.MediaCapture
                         break;
                     }
                 }
+                // The kept part ends at the end of a whole sample frame.
+                i += channels - 1 - i % channels;
 
                 if (samples.Count > i + 1)
                 {
@@ -84,8 +87,8 @@ namespace XR.MediaCapture
 
             if (samples.Count > 0)
             {
-                // Samples are counted per sample frame, so this holds for mono input.
-                AudioClip clip = AudioClip.Create("TempClip", samples.Count, channels, hz, stream);
+                // The clip length is given in sample frames, so the interleaved count is divided by the channel count.
+                AudioClip clip = AudioClip.Create("TempClip", samples.Count / channels, channels, hz, stream);
                 clip.SetData(samples.ToArray(), 0);
                 return clip;
             }
@@ -98,7 +101,7 @@ namespace XR.MediaCapture
             if (clip.samples > 0)
             {
                 const int maxVal = 32767;
-                float[] samples = new float[clip.samples];
+                float[] samples = new float[clip.samples * clip.channels];
 
                 clip.GetData(samples, 0);
 
