@@ -265,9 +265,13 @@ namespace XR.MediaCapture
 			// waiting loops in the manager end.
 			if (!videoCapture.StartCapture())
 			{
+				// Hide the camera.
+				videoRecorderCamera.SetActive(false);
+
 				// Restart dissonance
 				if (DissonanceClient.Instance != null)
 				{
+					DissonanceClient.Instance.gameObject.SetActive(true);
 					DissonanceClient.Instance.EnableDissonance();
 				}
 
