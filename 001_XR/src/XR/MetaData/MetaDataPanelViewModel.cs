@@ -161,7 +161,11 @@ namespace XR.MetaData
         private void Update()
         {
             Initialise();
-            // Until initialisation succeeds _gestureManager is null and this line throws. The
+            if (!_hasInitialised)
+            {
+                return;
+            }
+            // The message panel is updated only after initialisation succeeds. The
             // message shows when the trigger has subscribers or info mode is off, unless a valid
             // metadata request exists.
             _notInInfoModeMessagePanel.SetActive((_gestureManager.PrimaryControllerGestureHandler.TriggerPressedHasSubscriptions || _applicationManager.IsShowInfoMode == false) && _hasValidMetadataRequest == false);
