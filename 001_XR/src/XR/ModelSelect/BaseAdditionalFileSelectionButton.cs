@@ -53,10 +53,9 @@ namespace XR.ModelSelect
             _deleteButton.SetActive(false);
 
             // The indicator button calls these actions depending on its own cached state; the
-            // download runs on a thread-pool task, so its progress callbacks arrive off the main
-            // thread.
+            // download is started on the main thread so its UI updates stay there.
             _cachedIndicatorButton.SetActions(
-                () => { Task.Run(DownloadLinkedAdditionalFileToCacheAsync); },
+                () => { _ = DownloadLinkedAdditionalFileToCacheAsync(); },
                 DeleteLinkedAdditionalFileFromCache
             );
         }
@@ -231,7 +230,7 @@ namespace XR.ModelSelect
             {
                 // Not awaited: the download continues in the background and reports through
                 // RefreshProgress.
-                Task.Run(async () => { await DownloadLinkedAdditionalFileToCacheAsync(); });
+                _ = DownloadLinkedAdditionalFileToCacheAsync();
             }
             else
             {
@@ -240,8 +239,7 @@ namespace XR.ModelSelect
         }
 
         /// <summary>
-        /// Runs off the main thread when started through Task.Run, so UI calls here run from a
-        /// worker thread.
+        /// Started on the main thread, so UI calls here run on the main thread.
         /// </summary>
         protected virtual async Task DownloadLinkedAdditionalFileToCacheAsync()
         {
@@ -332,7 +330,7 @@ namespace XR.ModelSelect
                     yield return null;
                 }
 
-                SetFileCachedStatus(true);
+                SetFileCachedStatus(_cacheableDataListing != null && _cacheableDataListing.DownloadToCacheProgress == 1f);
             }
             finally
             {
