@@ -208,7 +208,7 @@ namespace XR.ModelSelect
                     if (_guideView)
                     {
                         Experience guide = null;
-                        for (int i = 0; i < _file.Experiences.Length; i++)
+                        for (int i = 0; _file.Experiences != null && i < _file.Experiences.Length; i++)
                         {
                             if (_file.Experiences[i].ExperienceType == EExperienceType.Guide)
                             {
@@ -638,6 +638,7 @@ namespace XR.ModelSelect
 
             experienceDropdown.gameObject.SetActive(false);
             SetInteractable(true);
+            gameObject.SetActive(true);
             commonIcon.SetActive(false);
             experienceCountTooltip.gameObject.SetActive(false);
 
