@@ -32,7 +32,7 @@ namespace XR.ModelSelect
             // no second load starts.
             if (_currentPageRequests.ContainsKey(query.Requester))
             {
-                if (query.Equals(_currentPageRequests[query.Requester]))
+                if (query.Equals(_currentPageQueries[query.Requester]))
                 {
                     onCompleteCallback?.Invoke(null);
                     return;
@@ -55,6 +55,7 @@ namespace XR.ModelSelect
             var request = new LoadListingPage(query, onComplete);
 
             _currentPageRequests.Add(query.Requester, request);
+            _currentPageQueries[query.Requester] = query;
         }
 
         private void PageLoadCompleteCallback(ListingPageResult result)
@@ -69,6 +70,7 @@ namespace XR.ModelSelect
             if (_currentPageRequests.ContainsKey(result.Query.Requester))
             {
                 _currentPageRequests.Remove(result.Query.Requester);
+                _currentPageQueries.Remove(result.Query.Requester);
             }
 
             foreach (var selectable in result.Selectables)
@@ -84,7 +86,8 @@ namespace XR.ModelSelect
         public bool IsQueryCurrentlyBeingProcessed(BaseListingPageQuery queryToEvaluate)
         {
             return _currentPageRequests.ContainsKey(queryToEvaluate.Requester) &&
-                   _currentPageRequests[queryToEvaluate.Requester].Equals(queryToEvaluate);
+                   _currentPageQueries.ContainsKey(queryToEvaluate.Requester) &&
+                   _currentPageQueries[queryToEvaluate.Requester].Equals(queryToEvaluate);
         }
 
         public bool HasActiveQueryForRequester(BaseSelectModelViewModel requester)
@@ -98,6 +101,7 @@ namespace XR.ModelSelect
             {
                 _currentPageRequests[requester].CancelLoad();
                 _currentPageRequests.Remove(requester);
+                _currentPageQueries.Remove(requester);
             }
         }
 
@@ -227,6 +231,9 @@ namespace XR.ModelSelect
         /// </summary>
         private readonly Dictionary<BaseSelectModelViewModel, LoadListingPage> _currentPageRequests =
             new Dictionary<BaseSelectModelViewModel, LoadListingPage>();
+
+        private readonly Dictionary<BaseSelectModelViewModel, BaseListingPageQuery> _currentPageQueries =
+            new Dictionary<BaseSelectModelViewModel, BaseListingPageQuery>();
 
         private readonly List<CADFile> _pagedModeCADFileCache = new List<CADFile>();
 
