@@ -1824,13 +1824,18 @@ namespace XR.ModelSelect
                 return;
             }
             
+            // A null result while this menu's request still runs is an ignored duplicate request.
+            if (result == null && BasePagedListingManager.Instance.HasActiveQueryForRequester(this as BaseSelectModelViewModel))
+            {
+                return;
+            }
+            
             _pagedListingProgressIndicator.Hide();
             
             if (result == null || !String.IsNullOrEmpty(result.Error))
             {
-                // _errorDisplay is assigned only inside RefreshDataError, so it can still be null
-                // here if no refresh error has been shown before.
-                _errorDisplay.ShowError("Model Listing Error", result?.Error);
+                // RefreshDataError looks up the error display for this menu type when needed.
+                RefreshDataError("Model Listing Error", result?.Error, false);
                 return;
             }
             
