@@ -383,13 +383,23 @@ namespace XR.ModelSelect
         {
             // Waits half a second before re-fetching, which gives the server time to reflect the
             // delete.
+            CADFile file = _currentCADFile;
             await Task.Delay(500);
 
-            AcquireCADFileResult result = await BasePagedListingManager.Instance.AcquireIndividualCADFileAsync(_currentCADFile.Id, true, true);
+            AcquireCADFileResult result = await BasePagedListingManager.Instance.AcquireIndividualCADFileAsync(file.Id, true, true);
             if (result.CADFile != null)
             {
                 // Returns to the main thread before touching Unity objects in Display.
                 await Awaitable.MainThreadAsync();
+
+                if (_currentCADFile != file)
+                {
+                    // The overlay was closed or moved to another model meanwhile, so only the
+                    // linked panel is refreshed.
+                    _linkedSelectModelPanel.UpdateSelectedModel(result.CADFile);
+                    _linkedSelectModelPanel.RefreshModelData();
+                    return;
+                }
 
                 Display(result.CADFile);
                 // Set after Display, because Display clears the flag.
