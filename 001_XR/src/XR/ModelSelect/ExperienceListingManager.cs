@@ -90,16 +90,25 @@ namespace XR.ModelSelect
                     // folder is known; otherwise only the array entry is replaced.
                     if (!DataChanged && _projectFolderDictionary.ContainsKey(_modelFiles[i].FolderId))
                     {
-                        // Assumes a folder in _projectFolderDictionary also has an entry here;
-                        // AssignExperienceFiles fills both for the same id.
-                        List<CADFile> cadFilesInProject = _projectFolderCADFiles[_modelFiles[i].FolderId];
+                        // A folder in _projectFolderDictionary without an entry here starts
+                        // with an empty list.
+                        if (!_projectFolderCADFiles.TryGetValue(_modelFiles[i].FolderId, out List<CADFile> cadFilesInProject))
+                        {
+                            cadFilesInProject = new List<CADFile>();
+                        }
+                        bool foundInProject = false;
                         for (int j = 0; j < cadFilesInProject.Count; j++)
                         {
                             if (cadFilesInProject[j].Id == updatedModel.Id)
                             {
                                 cadFilesInProject[j] = updatedModel;
+                                foundInProject = true;
                                 break;
                             }
+                        }
+                        if (!foundInProject)
+                        {
+                            cadFilesInProject.Add(updatedModel);
                         }
                         _projectFolderCADFiles[_modelFiles[i].FolderId] = cadFilesInProject;
                         
@@ -450,12 +459,13 @@ namespace XR.ModelSelect
             }
 
             // ShowOnlyCommonFiles takes priority over ShowCommonFiles; experiences whose folder id
-            // is not in the full dictionary are dropped.
+            // is not in the dictionary of the view shown are dropped.
+            var folderDictionary = _filterOptions.CachedOnly ? _cachedProjectFolderDictionary : _projectFolderDictionary;
             if (_filterOptions.ShowOnlyCommonFiles)
             {
                 for (int i = experienceFilesList.Count - 1; i >= 0; i--)
                 {
-                    if (!_projectFolderDictionary.TryGetValue(experienceFilesList[i].AssociatedCADFile.FolderId,
+                    if (!folderDictionary.TryGetValue(experienceFilesList[i].AssociatedCADFile.FolderId,
                         out ProjectFolder projectFolder) || !projectFolder.IsCommonFolder)
                     {
                         experienceFilesList.RemoveAt(i);
@@ -480,7 +490,7 @@ namespace XR.ModelSelect
                     // those in common folders.
                     for (int i = experienceFilesList.Count - 1; i >= 0; i--)
                     {
-                        if (!_projectFolderDictionary.TryGetValue(experienceFilesList[i].AssociatedCADFile.FolderId,
+                        if (!folderDictionary.TryGetValue(experienceFilesList[i].AssociatedCADFile.FolderId,
                             out ProjectFolder projectFolder) || projectFolder.IsCommonFolder)
                         {
                             experienceFilesList.RemoveAt(i);
