@@ -281,13 +281,14 @@ namespace XR.ModelSelect
 				}
 			}
 
+			var folderDictionary = _filterOptions.CachedOnly ? _cachedProjectFolderDictionary : _projectFolderDictionary;
+
 			if (_filterOptions.ShowOnlyCommonFiles)
 			{
 				for (var i = filteredGuides.Count - 1; i >= 0; i--)
 				{
-					// Common-folder checks always use the server folder dictionary, including in
-					// the cached view.
-					if (!_projectFolderDictionary.TryGetValue(filteredGuides[i].FolderId, out ProjectFolder projectFolder) || !projectFolder.IsCommonFolder)
+					// Common-folder checks use the folder dictionary of the view shown.
+					if (!folderDictionary.TryGetValue(filteredGuides[i].FolderId, out ProjectFolder projectFolder) || !projectFolder.IsCommonFolder)
 					{
 						filteredGuides.RemoveAt(i);
 					}
@@ -306,9 +307,9 @@ namespace XR.ModelSelect
 				{
 					for (var i = filteredGuides.Count - 1; i >= 0; i--)
 					{
-						// Uses the indexer, which throws if a guide's FolderId is missing from the
-						// server dictionary, unlike the TryGetValue check above.
-						if (_projectFolderDictionary[filteredGuides[i].FolderId].IsCommonFolder)
+						// Guides whose FolderId is missing from the view's dictionary are kept, as
+						// they cannot be identified as common.
+						if (folderDictionary.TryGetValue(filteredGuides[i].FolderId, out ProjectFolder projectFolder) && projectFolder.IsCommonFolder)
 						{
 							filteredGuides.RemoveAt(i);
 						}
