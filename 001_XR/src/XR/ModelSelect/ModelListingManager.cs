@@ -240,6 +240,8 @@ namespace XR.ModelSelect
             base.ClearData();
 
             _projectFolderDictionary.Clear();
+            _modelFileDictionary.Clear();
+            _outputModelFileDictionary.Clear();
 
             _modelFiles = null;
             _rootFolders = null;
@@ -497,7 +499,10 @@ namespace XR.ModelSelect
                 {
                     // The new folders come before the existing roots. They are only added when at
                     // least one new folder was created.
-                    rootProjectFolders.AddRange(targetRootFolders);
+                    if (targetRootFolders != null)
+                    {
+                        rootProjectFolders.AddRange(targetRootFolders);
+                    }
 
                     targetRootFolders = rootProjectFolders.ToArray();
                 }
@@ -557,13 +562,14 @@ namespace XR.ModelSelect
             List<ProjectFolder> filteredProjects = GetFilteredProjects();
 
 
+            var folderDictionary = _filterOptions.CachedOnly ? _cachedProjectFolderDictionary : _projectFolderDictionary;
+
             if (_filterOptions.ShowOnlyCommonFiles)
             {
                 for (int i = filteredModels.Count - 1; i >= 0; i--)
                 {
-                    // A file whose folder is not in the full dictionary is dropped. The cached
-                    // folder dictionary is not checked here, even in the cached view.
-                    if (!_projectFolderDictionary.TryGetValue(filteredModels[i].FolderId, out ProjectFolder projectFolder) || !projectFolder.IsCommonFolder)
+                    // A file whose folder is not in the dictionary of the view shown is dropped.
+                    if (!folderDictionary.TryGetValue(filteredModels[i].FolderId, out ProjectFolder projectFolder) || !projectFolder.IsCommonFolder)
                     {
                         filteredModels.RemoveAt(i);
                     }
@@ -584,7 +590,7 @@ namespace XR.ModelSelect
                 {
                     for (int i = filteredModels.Count - 1; i >= 0; i--)
                     {
-                        if (!_projectFolderDictionary.TryGetValue(filteredModels[i].FolderId, out ProjectFolder projectFolder) || projectFolder.IsCommonFolder)
+                        if (!folderDictionary.TryGetValue(filteredModels[i].FolderId, out ProjectFolder projectFolder) || projectFolder.IsCommonFolder)
                         {
                             filteredModels.RemoveAt(i);
                         }
