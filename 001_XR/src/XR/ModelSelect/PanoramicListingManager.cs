@@ -227,7 +227,10 @@ namespace XR.ModelSelect
 
 				if (foldersCreated.Count > 0)
 				{
-					foldersCreated.AddRange(targetRootFolders);
+					if (targetRootFolders != null)
+					{
+						foldersCreated.AddRange(targetRootFolders);
+					}
 					targetRootFolders = foldersCreated.ToArray();
 				}
 			}
@@ -275,11 +278,13 @@ namespace XR.ModelSelect
 				}
 			}
 
+			var folderDictionary = _filterOptions.CachedOnly ? _cachedProjectFolderDictionary : _projectFolderDictionary;
+
 			if (_filterOptions.ShowOnlyCommonFiles)
 			{
 				for (var i = filteredPanoramicFiles.Count - 1; i >= 0; i--)
 				{
-					if (!_projectFolderDictionary.TryGetValue(filteredPanoramicFiles[i].FolderId, out var projectFolder) || !projectFolder.IsCommonFolder)
+					if (!folderDictionary.TryGetValue(filteredPanoramicFiles[i].FolderId, out var projectFolder) || !projectFolder.IsCommonFolder)
 					{
 						filteredPanoramicFiles.RemoveAt(i);
 					}
@@ -298,9 +303,8 @@ namespace XR.ModelSelect
 				{
 					for (var i = filteredPanoramicFiles.Count - 1; i >= 0; i--)
 					{
-						// Throws KeyNotFoundException if a file's FolderId is not in the server
-						// dictionary.
-						if (_projectFolderDictionary[filteredPanoramicFiles[i].FolderId].IsCommonFolder)
+						// Files whose FolderId is not in the current view's dictionary are kept.
+						if (folderDictionary.TryGetValue(filteredPanoramicFiles[i].FolderId, out var fileFolder) && fileFolder.IsCommonFolder)
 						{
 							filteredPanoramicFiles.RemoveAt(i);
 						}
