@@ -468,6 +468,8 @@ namespace XR.ModelSelect
             LinkProjectFolders(ref _cachedProjectFolders, ref _cachedProjectFolderDictionary,
                 ref _cachedRootFolders);
 
+            AssignCommonFolders();
+
             _projectFolderDictionary.Clear();
 
             CopyProjects(projectFolders, ref _projectFolders, ref _projectFolderDictionary);
