@@ -129,7 +129,8 @@ namespace XR.MultiUserClient
 		/// </summary>
 		protected virtual void PassHost(ulong Id)
 		{
-			((CadModelBehaviour)ModelBehaviour).IsHosting = false;
+			if (ModelBehaviour != null)
+				((CadModelBehaviour)ModelBehaviour).IsHosting = false;
 			foreach (PointerBehaviour pointerBehaviour in _pointerBehaviours)
 				pointerBehaviour.IsHosting = false;
 		}
@@ -332,7 +333,17 @@ namespace XR.MultiUserClient
 			// The host name is used unchanged if DNS returns no IPv4 or IPv4-mapped address.
 			string hostAddress = WebClientManager.Instance.HostName;
 			// DNS resolution here is synchronous and blocks the main thread during Start.
-			System.Net.IPAddress [] hostAddresses = System.Net.Dns.GetHostAddresses(WebClientManager.Instance.HostName);
+			System.Net.IPAddress [] hostAddresses;
+			try
+			{
+				hostAddresses = System.Net.Dns.GetHostAddresses(WebClientManager.Instance.HostName);
+			}
+			catch (System.Net.Sockets.SocketException e)
+			{
+				Debug.LogError($"Failed to resolve host {WebClientManager.Instance.HostName}: {e.Message}");
+				NetworkFailure();
+				return;
+			}
 
 			if(hostAddresses != null && hostAddresses.Length > 0)
 			{
