@@ -58,7 +58,7 @@ namespace XR.MultiUserClient
                 case SwapMaterialType.ResetMaterials:
                     // While late-join state is loading, live commands are deferred so the older
                     // snapshot cannot overwrite them.
-                    if(!_processingDelayedCommands)
+                    if(!_processingDelayedCommands && _actionHandler != null)
                         _actionHandler.ResetMaterials();
                     else
                         _additionalDelayedCommands.Add(() => {
@@ -66,7 +66,7 @@ namespace XR.MultiUserClient
                         });
                     break;
                 case SwapMaterialType.ChangeConfiguration:
-                    if(!_processingDelayedCommands)
+                    if(!_processingDelayedCommands && _actionHandler != null)
                         _actionHandler.ChangeConfiguration(value);
                     else
                         _additionalDelayedCommands.Add(() => {
@@ -81,7 +81,7 @@ namespace XR.MultiUserClient
             switch ((SwapMaterialType)actionId)
             {
                 case SwapMaterialType.ChangeMaterial:
-                    if(!_processingDelayedCommands)
+                    if(!_processingDelayedCommands && _actionHandler != null)
                         _actionHandler.ChangeMaterial(sValue1, (MaterialSelectionMode)iValue1, sValue2);
                     else
                         _additionalDelayedCommands.Add(() => {
@@ -96,7 +96,7 @@ namespace XR.MultiUserClient
             switch ((SwapMaterialType)actionId)
             {
                 case SwapMaterialType.ResetMaterial:
-                    if(!_processingDelayedCommands)
+                    if(!_processingDelayedCommands && _actionHandler != null)
                         _actionHandler.ResetMaterial(text, (MaterialSelectionMode)intValue);
                     else
                         _additionalDelayedCommands.Add(() => {
@@ -131,6 +131,12 @@ namespace XR.MultiUserClient
                 _actionHandler.SetActiveState(_isActive);
                 if (_state != null)
                     StartCoroutine(LoadState(_state));
+                else if (!_processingDelayedCommands)
+                {
+                    foreach (var command in _additionalDelayedCommands)
+                        command();
+                    _additionalDelayedCommands.Clear();
+                }
             }
         }
 
