@@ -475,6 +475,13 @@ namespace XR.MultiUserClient
                 // An ID of -1 means the pin is attached to the current base CAD file instead of a
                 // component instance.
                 GameObject partGo = MultiUserManager.Instance.GetComponentManager.GetInstanceObject(meshName);
+                if (partGo == null)
+                {
+                    Debug.LogWarning(
+                        $"RemoteUserBehaviour.CreatePointerPin: Failed to find part {meshName}");
+                    Destroy(pointerPinGo);
+                    return;
+                }
                 pointerPinGo.transform.parent = partGo.transform;
                 unitScale = ApplicationManager.Instance.CurrentBaseCADFile.UnitScale;
             }
