@@ -33,6 +33,7 @@ namespace XR.MultiUserClient
 
         public override void PerformBoolStringAction(int modelRef, int actionId, bool bValue, string sValue)
         {
+            if (_actionHandler == null) return;
             switch (actionId)
             {
                 // actionId 0 sets the visibility of one named instance. actionId 1 shows all
