@@ -40,6 +40,9 @@ namespace XR.MultiUserClient
         
         public override void PerformBoolAction(int modelRef, int actionId, bool value)
         {
+            if (_actionHandler == null)
+                return;
+
             switch ((SnapshotAction)actionId)
             {
                 case SnapshotAction.ToggleAnnotations:
@@ -58,6 +61,9 @@ namespace XR.MultiUserClient
         
         public override void PerformIntAction(int modelRef, int actionId, int value)
         {
+            if (_actionHandler == null)
+                return;
+
             switch (actionId)
             {
                 case (int)SnapshotAction.ShowStage:
