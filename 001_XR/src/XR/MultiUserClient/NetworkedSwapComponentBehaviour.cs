@@ -65,12 +65,14 @@ namespace XR.MultiUserClient
         /// </summary>
         public override void PerformBoolAction(int modelRef, int actionId, bool value)
         {
+            if (_actionHandler == null) return;
             if (actionId == 1) //ResetModel
                 _actionHandler.ResetToOriginal(modelRef);
         }
 
         public override void PerformIntStringAction(int modelRef, int actionId, int value, string sValue)
         {
+            if (_actionHandler == null) return;
             // sValue must be a GUID string or the Guid constructor throws.
             if(actionId == 0) //LoadAlternativeModel
                 _actionHandler.LoadAlternativeModel(modelRef, value, new Guid(sValue), true);
@@ -82,6 +84,7 @@ namespace XR.MultiUserClient
 
         public override void PerformIntIntStringAction(int modelRef, int actionId, int iValue1, int iValue2, string sValue)
         {
+            if (_actionHandler == null) return;
             if (actionId == (int)SwapComponentAction.NewConfigurationString)
                 _actionHandler.ReceiveConfigurationXMLStringSegment(iValue1, iValue2, sValue);
         }
@@ -138,10 +141,11 @@ namespace XR.MultiUserClient
 
             var state = GetStateFromChunks();
 
-            StartCoroutine(LoadState(state));
-
-            // Also stored in _state, so a handler set later will replay it.
-            _state = state;
+            // Without a handler, the state is kept in _state until SetActionHandler replays it.
+            if (_actionHandler != null)
+                StartCoroutine(LoadState(state));
+            else
+                _state = state;
             _stateChunks.Clear();
         }
 
