@@ -42,6 +42,7 @@ namespace XR.MultiUserClient
         {
             if (_actionHandler != null)
             {
+                _processingState = true;
                 StartCoroutine(LoadState(state));
             }
         }
@@ -1586,24 +1587,29 @@ namespace XR.MultiUserClient
                 }
             }
 
+            // One frame passes before the queue is drained, so commands arriving during that frame
+            // are still held back and applied by the drain loop below.
+            yield return null;
+
             // Live commands that were queued during collection and replay are applied in arrival
             // order after the history. They are always treated as undo-side actions, not redo. The
-            // list is never cleared here, so a second state load would replay these same commands
-            // again.
+            // list is cleared afterwards, so a later state load does not replay them again.
             for (int i = 0; i < _additionalDelayedCommands.Count; i++)
             {
                 UndoActionType command = _additionalDelayedCommands[i].Item1;
-                using MemoryStream stream = new MemoryStream(_additionalDelayedCommands[i].Item2);
+                byte[] payload = _additionalDelayedCommands[i].Item2;
+                // Null and empty payloads are handled as on the live path.
+                if (payload == null || payload.Length == 0)
+                {
+                    ProcessNetworkedMessage(command, null);
+                    continue;
+                }
+                using MemoryStream stream = new MemoryStream(payload);
                 using BinaryReader input = new BinaryReader(stream);
-                // A queued command with a null byte array would throw when building the
-                // MemoryStream, unlike the live path, which handles null and empty payloads.
                 ProcessNetworkedMessage(command, input);
             }
 
-            // One frame passes before queuing stops, so commands arriving during that frame are
-            // still held back. Because the drain loop has already finished, those commands stay in
-            // the list without being applied until the next load.
-            yield return null;
+            _additionalDelayedCommands.Clear();
             _processingState = false;
         }
 
