@@ -181,7 +181,7 @@ namespace XR.ProductStructure
             {
                 if (!(outlinable is CADNode cadNode)) { continue; }
                 if (node.Assembly != cadNode.Assembly) { continue; }
-                if (!node.IsAncestorOf(cadNode)) { continue; }
+                if (!cadNode.IsAncestorOf(node)) { continue; }
 
                 toReHighlight.Add(cadNode);
             }
