@@ -491,14 +491,14 @@ namespace XR.ProductStructure
             var assemblyGuid = assembly.CADFile.Id;
             _modelButtonsGroupedByGuid[assemblyGuid].Add(newEntryButton);
 
-            // While the grouped listing is shown, new buttons stay hidden unless they belong to
+            // While a grouped view is shown, new buttons stay hidden unless they belong to
             // the file being viewed.
-            if (_currentDisplayType == DisplayType.GroupedListing && _currentViewedModelGrouping != assemblyGuid) { newEntryButton.gameObject.SetActive(false); }
+            if (_currentDisplayType != DisplayType.IndividualListing && _currentViewedModelGrouping != assemblyGuid) { newEntryButton.gameObject.SetActive(false); }
         }
 
         /// <summary>
-        /// Runs before RemoveModelGroupingEntry in RemoveCADAssemblyEntry. The button stays in the
-        /// per-file list until that whole file's grouping is removed.
+        /// Runs before RemoveModelGroupingEntry in RemoveCADAssemblyEntry. The button is also
+        /// taken out of its per-file list.
         /// </summary>
         protected void RemoveModelEntry(CADAssembly assembly)
         {
@@ -506,6 +506,7 @@ namespace XR.ProductStructure
             {
                 var oldButton = _modelButtons[assembly];
                 oldButton.gameObject.SetActive(false);
+                if (_modelButtonsGroupedByGuid.TryGetValue(assembly.CADFile.Id, out var groupedButtons)) { groupedButtons.Remove(oldButton); }
                 _inactiveModelEntries.Add(oldButton);
                 _modelButtons.Remove(assembly);
             }
