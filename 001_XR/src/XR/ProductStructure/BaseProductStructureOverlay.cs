@@ -98,7 +98,7 @@ namespace XR.ProductStructure
                         return;
                     // Returns when nothing is loaded. Otherwise it shows the dictionary's default
                     // assembly.
-                    if ((_currentAssembly == null) && (AssemblyDictionary.Instance.GetAssembly() == null))
+                    if (AssemblyDictionary.Instance.GetAssembly() == null)
                         return;
 
                     ShowInfoForAssembly(AssemblyDictionary.Instance.GetAssembly());
@@ -147,6 +147,10 @@ namespace XR.ProductStructure
             {
                 _selectedSearchNode = null;
                 panelNode.UnselectNode();
+                if (_selectedNode != null && _selectedNode.PanelNode != null)
+                    _selectedNode.PanelNode.UnselectNode();
+                _selectedNode = null;
+                return;
             }
             
             if (_selectedNode != null && _selectedNode.PanelNode != null)
@@ -243,6 +247,13 @@ namespace XR.ProductStructure
             // refreshed only on the last expansion.
             for (int i = nodes.Count-1; i > 0; i--)
             {
+                if (nodes[i].PanelNode.IsExpanded)
+                {
+                    if (i == 1)
+                        foreach (var activeNode in _activeNodes)
+                            activeNode.UpdateNodeColour();
+                    continue;
+                }
                 if (nodes[i].Type != NodeType.Leaf || CanExpandNode)
                     ExpandNode(nodes[i].PanelNode, i==1);
             }
