@@ -203,7 +203,7 @@ namespace XR.ProductStructure
 
                 // State 0 means none locked, 2 means all locked and 1 means mixed. For example, 3
                 // locked out of 3 gives 2, and 1 locked out of 3 gives 1.
-                int state = _lockedIds.Count == 0 ? 0 : _lockedIds.Count == _assemblyGroup.Count ? 2 : 1;
+                int state = _lockedIds.Count == 0 ? 0 : _lockedIds.Count == _assemblyGroup.Count - _numberOfSceneryComponents ? 2 : 1;
                 _threeStateLockToggle.SetToggleVisuals(state);
                 // Only the host can interact with the toggle.
                 _lockToggle.interactable = _isHost;
