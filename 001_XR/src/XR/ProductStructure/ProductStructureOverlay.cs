@@ -105,7 +105,7 @@ namespace XR.ProductStructure
         {
             base.SelectNode(panelNode);
 
-            if (GuidesManager.Instance != null && GuidesManager.Instance.IsAuthorMode)
+            if (_selectedNode != null && GuidesManager.Instance != null && GuidesManager.Instance.IsAuthorMode)
             {
                 if (_selectedNode.GuidesNodeComponent != null)
                 {
@@ -184,6 +184,7 @@ namespace XR.ProductStructure
             else
             {
                 base.SearchNodes(searchString);
+                SetSearchButtonStates(searchString);
                 // Passing false means the picker is closed as though the panel close button was
                 // not pressed.
                 HideColorPicker(false);
