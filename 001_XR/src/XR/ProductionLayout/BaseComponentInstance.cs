@@ -360,10 +360,10 @@ namespace XR.ProductionLayout
                     {
                         // determine if this component is a subcomponent of another
                         int parentInstanceId = -1;
-                        // The walk starts at this transform and keeps overwriting the result. So
-                        // parentInstanceId ends as the topmost ComponentInstance in the hierarchy,
-                        // which may be this one itself.
-                        for (var transformWalker = transform; transformWalker != null; transformWalker = transformWalker.parent)
+                        // The walk starts at the parent transform and keeps overwriting the
+                        // result, so parentInstanceId ends as the topmost ComponentInstance above
+                        // this one: the root that receivers resolve the path from.
+                        for (var transformWalker = transform.parent; transformWalker != null; transformWalker = transformWalker.parent)
                         {
                             if (transformWalker.GetComponent<ComponentInstance>() != null)
                             {
@@ -476,7 +476,7 @@ namespace XR.ProductionLayout
             {
                 _isAnimating = true;
 
-                if (gameObject.activeSelf)
+                if (gameObject.activeInHierarchy)
                 {
                     StartCoroutine(AnimateTransform());
                 }
@@ -682,8 +682,9 @@ namespace XR.ProductionLayout
 
             _box.transform.SetPositionAndRotation(overrideBounds.center, Quaternion.identity);
             // The size is divided by the node scale to undo the scale inherited from the parent.
-            _box.transform.localScale = overrideBounds.size / _nodeVM.transform.localScale.x;
-            Bounds = overrideBounds.size / _nodeVM.transform.localScale.x;
+            float nodeScale = _nodeVM != null ? _nodeVM.transform.localScale.x : transform.localScale.x;
+            _box.transform.localScale = overrideBounds.size / nodeScale;
+            Bounds = overrideBounds.size / nodeScale;
         }
 
         public Vector3 GetXRCentre()
@@ -998,8 +999,8 @@ namespace XR.ProductionLayout
             }
             else
             {
-                // _ghostCheck is a single enumerator made in Awake. Once it finishes, restarting
-                // it does not run it again.
+                // A fresh enumerator is made for each grab, so the check runs every time.
+                _ghostCheck = CheckIfGhostShouldSpawn();
                 StartCoroutine(_ghostCheck);
             }
         }
