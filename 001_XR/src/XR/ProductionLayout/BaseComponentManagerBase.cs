@@ -325,10 +325,9 @@ namespace XR.ProductionLayout
                     // GetChild(0) throws when there is none.
                     basePos -= meshContainer.transform.TransformPoint(meshContainer.transform.GetChild(0).localPosition);
                     componentLayout.Position = basePos.ToFullString();
-                    // Dictionary.Add throws if this InstanceID already has a calculated position.
-                    // So each instance can only take this path once until the dictionary is
-                    // cleared, and Clear() does not clear it.
-                    _calculatedComponentPositions.Add(componentLayout.InstanceID, componentLayout.Position);
+                    // A later calculation for the same InstanceID replaces the earlier one.
+                    // Clear() does not clear this dictionary.
+                    _calculatedComponentPositions[componentLayout.InstanceID] = componentLayout.Position;
                 }
 
 
