@@ -28,7 +28,7 @@ namespace XR.ProductionLayout
                                               CADAssembly assembly = null)
         {
             base.AddFixedAssembly(cadfile, instanceId, meshContainer, storeLayout, sceneryLayout,
-                                  guideRefs, null);
+                                  guideRefs, assembly);
             NavigationManager.Instance.AddMeshes(meshContainer.transform);
         }
 
