@@ -169,7 +169,7 @@ namespace XR.ProductionLayout
             var focusedObject = _pointerRayHandler.FocusedObject;
             // Copies only objects on the CAD model layer that are not part of the scenery, and
             // only when the pointer is not over UI.
-            if (focusedObject != null && !focusedObject.GetComponentInParent<SceneryAssembly>()
+            if (!_pasting && focusedObject != null && !focusedObject.GetComponentInParent<SceneryAssembly>()
                 && focusedObject.layer == _cadModelLayer)
             {                
                 var pointedComponentInstance = focusedObject.GetComponentInParent<ComponentInstance>();
