@@ -19,6 +19,8 @@ namespace XR.ProductionLayout
         public override void SetToolActiveState(bool active)
         {
             base.SetToolActiveState(active);
+            if (active)
+                StartCoroutine(ShowIndicator());
         }
 
         /// <summary>
