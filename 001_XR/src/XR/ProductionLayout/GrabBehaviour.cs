@@ -987,7 +987,14 @@ namespace XR.ProductionLayout
             {
                 // The laser grab distance is measured to the origin of the hit object, not to the
                 // hit point.
-                _grabDistanceFromLaserSource = Vector3.Magnitude(_gazeRayHandler.Hit.transform.position - _gazeRayHandler.RayOriginPosition);
+                if (_gazeRayHandler.Hit.transform != null)
+                {
+                    _grabDistanceFromLaserSource = Vector3.Magnitude(_gazeRayHandler.Hit.transform.position - _gazeRayHandler.RayOriginPosition);
+                }
+                else
+                {
+                    _grabDistanceFromLaserSource = 0.0f;
+                }
             }
 
             _isGripping = true;
