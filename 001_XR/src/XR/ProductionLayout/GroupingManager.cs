@@ -157,14 +157,19 @@ namespace XR.ProductionLayout
                 // Found an empty grouped collection
                 if(componentCollection.Value.Count == 0)
                 {
-                    availableIndex = componentCollection.Key;
-                    break;
+                    return componentCollection.Key;
                 }
                 // Collection has a group, so move onto next one
                 else
                 {
                     availableIndex++;
                 }
+            }
+
+            availableIndex = 0;
+            while(_groupedComponentCollections.ContainsKey(availableIndex))
+            {
+                availableIndex++;
             }
 
             return availableIndex;
@@ -208,9 +213,13 @@ namespace XR.ProductionLayout
                 if(index > _preDefinedColours.Length - 1)
                 {
                     float alpha = currentMaterial.color.a;
-                    Color randomColour = Random.ColorHSV(0f, 1f, 1f, 1f, 1f, 1f);
-                    randomColour.a = alpha;
-                    _randomlyGeneratedColours.Add(index, randomColour);
+                    Color randomColour;
+                    if(!_randomlyGeneratedColours.TryGetValue(index, out randomColour))
+                    {
+                        randomColour = Random.ColorHSV(0f, 1f, 1f, 1f, 1f, 1f);
+                        randomColour.a = alpha;
+                        _randomlyGeneratedColours.Add(index, randomColour);
+                    }
                     currentMaterial.color = randomColour;
                 }
                 else
