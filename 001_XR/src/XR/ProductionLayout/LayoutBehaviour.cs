@@ -493,7 +493,7 @@ namespace XR.ProductionLayout
 
             // When undo/redo is off (hide/show mode), the multi-user overlay follows the active
             // state instead.
-            if (!_undoActive)
+            if (!_undoActive && MultiUserManager.Instance != null)
             {
                 MultiUserManager.Instance.SetHideOverlayDisplay(isActive, true);
             }
@@ -670,8 +670,8 @@ namespace XR.ProductionLayout
             CADFile file = null;
             var baseModel = await BaseLibraryManager.Instance.GetCADFileFromGUIDAsync(baseModelId);
 
-            // Throws if the base model lookup returned null.
-            if (baseModel.Outputs != null && baseModel.Outputs.Length > 0)
+            // A null base model lookup falls through to the missing model below.
+            if (baseModel != null && baseModel.Outputs != null && baseModel.Outputs.Length > 0)
             {
                 // There is no break, so if several outputs share the id the last match wins.
                 for (int i = 0; i < baseModel.Outputs.Length; i++)
