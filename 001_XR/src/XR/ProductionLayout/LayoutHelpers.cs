@@ -35,6 +35,9 @@ namespace XR.ProductionLayout {
                     }
 
                     layoutComponent = componentManager.GetLayoutDataById(group[i].InstanceId);
+                    if (layoutComponent == null) {
+                        continue;
+                    }
                     bLocked = layoutComponent.Type == ComponentType.Locked || layoutComponent.Type == ComponentType.Rigid;
                     if (bLocked) {
                         return bLocked;
