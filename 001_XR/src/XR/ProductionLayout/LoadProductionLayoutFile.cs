@@ -25,11 +25,11 @@ namespace XR.ProductionLayout
         /// </summary>
         public bool LoadFromZip(string zipFile, out string error)
         {
-            // ToolMeshLines is not reset here, so a package without tool lines keeps the previous
-            // value.
+            // All loaded parts are reset here, so a package without tool lines reports none.
             error = string.Empty;
             ProductionLayout = null;
             PathAnalysisDefinitions = null;
+            ToolMeshLines = null;
 
             try
             {
