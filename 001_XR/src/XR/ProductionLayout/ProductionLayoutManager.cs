@@ -145,10 +145,10 @@ namespace XR.ProductionLayout
             {
                 _loadQueue.Clear();
 
+                int survivorCount = iterator;
                 iterator = 0;
-                // This re-enqueues queueCount - 1 entries. That equals the number of survivors
-                // when exactly one queued entry had the cancelled id. FIFO order is kept.
-                while (iterator < queueCount-1)
+                // This re-enqueues every surviving entry. FIFO order is kept.
+                while (iterator < survivorCount)
                 {
                     _loadQueue.Enqueue(newList[iterator++]);
                 }
@@ -1447,8 +1447,8 @@ namespace XR.ProductionLayout
                         yield return new WaitUntil(() => task.IsCompleted);
 
                         // Find the slice output of the base model
-                        XR.External.CADFile baseModel = task.Result;
-                        if (baseModel.Outputs != null && baseModel.Outputs.Length != 0)
+                        XR.External.CADFile baseModel = task.IsCompletedSuccessfully ? task.Result : null;
+                        if (baseModel != null && baseModel.Outputs != null && baseModel.Outputs.Length != 0)
                         {
                             for (int n = 0; n < baseModel.Outputs.Length; n++)
                             {
@@ -2141,7 +2141,7 @@ namespace XR.ProductionLayout
                 }
             }
 
-            if (error.StartsWith("Error"))
+            if (saveResponse.files is null || error.StartsWith("Error"))
             {
                 _layoutMenuManager.ErrorVM.SetCloseAction(null);
                 _layoutMenuManager.ErrorVM.ShowError("Save Layout", error);
