@@ -106,9 +106,9 @@ namespace XR.ProductionLayout
                                 zipfile.Save(result);
                             }
 
-                            // GetBuffer can return unused bytes after the zip data, so the array
-                            // may be longer than the archive.
-                            resultData = result.GetBuffer();
+                            // ToArray copies only the written bytes, so the array matches the
+                            // archive length.
+                            resultData = result.ToArray();
                         }
                     }
                 }
