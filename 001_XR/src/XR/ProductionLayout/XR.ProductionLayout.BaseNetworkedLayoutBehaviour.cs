@@ -725,10 +725,11 @@ namespace XR.ProductionLayout
 
             // Load the state from the players local state container
             var state = GetStateFromChunks();
-            StartCoroutine(LoadState(state));
-            // Also kept in _state, which SetActionHandler would replay if the handler is set
-            // again.
-            _state = state;
+            // Without a handler, the state is kept in _state until SetActionHandler replays it.
+            if (_actionHandler != null)
+                StartCoroutine(LoadState(state));
+            else
+                _state = state;
             _stateChunks.Clear();
         }
 
