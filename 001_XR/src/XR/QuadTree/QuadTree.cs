@@ -65,7 +65,7 @@ namespace XR.QuadTree
             _quadTreeBoxContainers.Remove(QTContainer);
             // After removal this cell no longer refers to the box, but the box may still be
             // visible under other cells, so DisableCheck looks at the parents it has left.
-            if (!_boxIndicatorsActive)
+            if (_boxIndicatorsActive)
             {
                 QTContainer.DisableCheck();
             }
