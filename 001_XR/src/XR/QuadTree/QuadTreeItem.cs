@@ -192,13 +192,17 @@ namespace XR.QuadTree
 
         private void OnDisable()
         {
-            foreach (QuadTree QT in _quadTreeParentCollection)
+            foreach (QuadTree QT in new List<QuadTree>(_quadTreeParentCollection))
             {
                 // A cell under an inactive object has already cleared its own list in its
                 // OnDisable.
                 if (QT != null && QT.gameObject.activeInHierarchy)
                 {
                     QT.ForgetChild(this);
+                }
+                if (_quadTreeParentCollection.Remove(QT))
+                {
+                    _quadTreeParentLost?.Invoke(QT);
                 }
             }
             _quadTreeParentCollection.Clear();
