@@ -180,9 +180,9 @@ namespace XR.SwapMaterial
             _materialName.text = _exampleMaterialRenderer.sharedMaterial.name;
             // Sliders use the 0-255 scale, so material values are multiplied back by 255.
             _metallicSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat("_Metallic") * 255f;
-            // Reads "_Glossiness" only, unlike ChangeColourValues, which also handles
-            // "_Smoothness".
-            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat("_Glossiness") * 255f;
+            // Reads "_Glossiness", or "_Smoothness" when the shader lacks it, like
+            // ChangeColourValues.
+            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat(_exampleMaterialRenderer.sharedMaterial.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness") * 255f;
         }
 
         protected virtual void InitializeDefaultProperties()
