@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using Solrelia.Minimap;
 using UnityEngine;
 using XR.Assembly;
@@ -258,6 +259,9 @@ namespace XR.SwapMaterial
             {
                 _componentChangedRendererEntries.Remove(componentInstanceID);
             }
+
+            // Lets the next SwapMaterial repaint the reset part even if it repeats the last one.
+            _previousMaterial = null;
 
             if (_selectedMaterialTransform != null)
             {
@@ -591,10 +595,9 @@ namespace XR.SwapMaterial
                             if (_meshNodeProperties[model].Materials.Count == 1 && _renderers.ContainsKey(_meshNodeProperties[model].Materials[0]))
                             {
                                 UpdateSelectionUnderstanding(model, partModel.transform);
-                                // This aliases the list stored in _renderers rather than copying
-                                // it. Clear() on the current selection would empty that stored
-                                // list.
-                                _currentSelectedRenderers = _renderers[_materialsDictionary[_selectedMaterialTransform][0]];
+                                // This copies the list stored in _renderers, so Clear() on the
+                                // current selection leaves that stored list intact.
+                                _currentSelectedRenderers = new List<Renderer>(_renderers[_materialsDictionary[_selectedMaterialTransform][0]]);
                                 canSelect = true;
                             }
 
@@ -869,17 +872,17 @@ namespace XR.SwapMaterial
         /// <summary>
         /// Expects comma-separated values: name, r, g, b, a, metallic, smoothness, at least 7
         /// fields. For example "Red,1,0,0,1,0.5,0.3" gives an opaque red. Any alpha other than
-        /// exactly 1 uses the transparent base. float.Parse follows the current culture and throws
+        /// exactly 1 uses the transparent base. float.Parse uses the invariant culture and throws
         /// on malformed input.
         /// </summary>
         public virtual Material InterpretMaterial(string materialPropertiesString)
         {
             var materialProperties = materialPropertiesString.Split(',');
             var materialName = materialProperties[0];
-            var materialColor = new Color(float.Parse(materialProperties[1]), float.Parse(materialProperties[2]),
-                float.Parse(materialProperties[3]), float.Parse(materialProperties[4]));
-            var materialMetallic = float.Parse(materialProperties[5]);
-            var materialSmoothness = float.Parse(materialProperties[6]);
+            var materialColor = new Color(float.Parse(materialProperties[1], CultureInfo.InvariantCulture), float.Parse(materialProperties[2], CultureInfo.InvariantCulture),
+                float.Parse(materialProperties[3], CultureInfo.InvariantCulture), float.Parse(materialProperties[4], CultureInfo.InvariantCulture));
+            var materialMetallic = float.Parse(materialProperties[5], CultureInfo.InvariantCulture);
+            var materialSmoothness = float.Parse(materialProperties[6], CultureInfo.InvariantCulture);
 
             var material = new Material(materialColor.a == 1 ? _opaqueMaterial : _transparentMaterial)
             {
@@ -981,7 +984,7 @@ namespace XR.SwapMaterial
                         {
                             _activeMaterialTransform = partReferenceParent;
                             _selectedMaterialTransform = partReference;
-                            _currentSelectedRenderers = _renderers[_materialsDictionary[_selectedMaterialTransform][0]];
+                            _currentSelectedRenderers = new List<Renderer>(_renderers[_materialsDictionary[_selectedMaterialTransform][0]]);
                         }
 
                         break;
@@ -1088,24 +1091,34 @@ namespace XR.SwapMaterial
                 // zero while it runs, so ChangeMaterial and ResetMaterial calls made meanwhile
                 // queue behind it instead of running first.
                 var command = _delayedMaterialSwapCommands[0];
-                switch (command.SwapMaterialType)
+                try
                 {
-                    case SwapMaterialType.ResetMaterial:
-                        SelectComponent(command.Part, command.SelectionMode);
-                        ResetMaterial();
-                        break;
-                    case SwapMaterialType.ChangeMaterial:
-                        SelectComponent(command.Part, command.SelectionMode);
-                        SwapMaterial(InterpretMaterial(command.AdditionalProperties));
-                        break;
-                    case SwapMaterialType.ChangeConfiguration:
-                        if (_customConfigurationBehaviour != null)
-                        {
-                            _customConfigurationBehaviour.ApplyConfiguration(command.CustomIndex);
-                        }
-                        break;
+                    switch (command.SwapMaterialType)
+                    {
+                        case SwapMaterialType.ResetMaterial:
+                            SelectComponent(command.Part, command.SelectionMode);
+                            ResetMaterial();
+                            break;
+                        case SwapMaterialType.ChangeMaterial:
+                            SelectComponent(command.Part, command.SelectionMode);
+                            SwapMaterial(InterpretMaterial(command.AdditionalProperties));
+                            break;
+                        case SwapMaterialType.ChangeConfiguration:
+                            if (_customConfigurationBehaviour != null)
+                            {
+                                _customConfigurationBehaviour.ApplyConfiguration(command.CustomIndex);
+                            }
+                            break;
+                    }
                 }
-                _delayedMaterialSwapCommands.RemoveAt(0);
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+                if (_delayedMaterialSwapCommands.Count > 0)
+                {
+                    _delayedMaterialSwapCommands.RemoveAt(0);
+                }
             }
 
             _isProcessingRequests = false;
