@@ -134,5 +134,18 @@ namespace XR.Tests.Tools2
             Assert.Equal("good", _panoramas.CurrentPanoramicPoint.PanoramicPoint.Name);
             Assert.Equal(8, RenderSettings.skybox.mainTexture.width);
         }
+
+        [Fact]
+        public void APackageTheServerDoesNotHaveClosesTheProgressPanel()
+        {
+            var id = Guid.NewGuid();
+            using var service = new FakeWebService();
+            Scene(service);
+
+            Open(new PanoramicFile { Id = id, Name = "Gone", FileSize = 1000 });
+            Assert.True(_progress.gameObject.activeSelf);
+            Assert.True(RunUntil(() => !_progress.gameObject.activeSelf, 5), "the progress panel stays open");
+            Assert.Empty(_panoramas.PanoramicPoints);
+        }
     }
 }
