@@ -98,5 +98,22 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.Equal(ComponentType.Movable, fan.Type);
             Assert.Equal(ComponentManager.Instance.GetComponentForInstance(2).transform.position, fan.Position.ToVector3());
         }
+
+        [Fact]
+        public void ALockUndoneInComponentModeBeforeAnyPartIsPicked_UnlocksThePart()
+        {
+            OpenLayout();
+            var press = ComponentManager.Instance.GetComponentForInstance(1);
+
+            // The Press locked as the lock tool does it, then the manipulation box put in component mode.
+            XR.UndoRedo.UndoManager.Instance.Add(new XR.UndoRedo.LockAction(1));
+            _layout.ComponentLock(1);
+            Assert.Equal(ComponentType.Locked, ComponentManager.Instance.GetLayoutData(press.gameObject).Type);
+            GetField<ManipulationManager>(_layout, "_manipulationManager").ChangeManipulationBoxMode(ManipulationManager.ManipulationBoxMode.ComponentManipulation);
+            FrameLoop.Step();
+
+            Await(XR.UndoRedo.UndoManager.Instance.UndoAsync());
+            Assert.Equal(ComponentType.Movable, ComponentManager.Instance.GetLayoutData(press.gameObject).Type);
+        }
     }
 }
