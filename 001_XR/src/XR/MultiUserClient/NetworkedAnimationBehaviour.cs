@@ -42,6 +42,7 @@ namespace XR.MultiUserClient
 
         public override void PerformIntBoolAction(int modelRef, int actionId, int iValue, bool bValue)
         {
+            if (_actionHandler == null) return;
             // actionId is not passed on; every int/bool action on this channel is treated as a
             // playback command.
             _actionHandler.NetworkedCommand(modelRef, actionId, iValue, bValue);
@@ -49,6 +50,7 @@ namespace XR.MultiUserClient
 
         public override void PerformIntIntAction(int modelRef, int actionId, int iValue1, int iValue2)
         {
+            if (_actionHandler == null) return;
             // actionId is ignored and modelRef is forwarded as the first argument of
             // ChangeAnimation.
             _actionHandler.ChangeAnimation(modelRef, iValue1, iValue2);
