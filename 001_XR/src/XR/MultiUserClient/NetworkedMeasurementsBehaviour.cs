@@ -34,6 +34,7 @@ namespace XR.MultiUserClient
         public override void PerformIntStringVector3StructArrayAction(int modelRef, int actionId, int value,
             StringVector3Struct[] vectors)
         {
+            if (_actionHandler == null) return;
             // Messages whose array length does not match the kind are dropped: two points for
             // PointToPoint and Offset, one point for Floor and Position.
             switch ((MeasurementType) actionId)
