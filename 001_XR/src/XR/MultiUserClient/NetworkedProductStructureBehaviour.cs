@@ -63,6 +63,7 @@ namespace XR.MultiUserClient
         public override void PerformAnyAction(int modelRef, int actionId, bool[] booleans, int[] integers, string[] strings,
             Vector3[] vector3s)
         {
+            if (_actionHandler == null) return;
             switch (actionId)
             {
                 // Action 2 carries the path in strings[0] and the RGB colour string in strings[1].
@@ -78,6 +79,7 @@ namespace XR.MultiUserClient
 
         public override void PerformBoolStringAction(int modelRef, int actionId, bool bValue, string sValue)
         {
+            if (_actionHandler == null) return;
             switch (actionId)
             {
                 case 1:
