@@ -113,6 +113,27 @@ namespace XR.Tests.Solrelia2
             Assert.Null(BaseComponentManagerBase.Instance.GetComponentForInstance(part.InstanceId));
         }
 
+        /// <summary>A node hovered and then looked away from is not ungrouped by a trigger aimed at nothing.</summary>
+        [Fact]
+        public void TheTriggerAimedAtNothing_AfterHoveringANode_UngroupsNothing()
+        {
+            OpenLayout(true);
+            Assert.True(RunUntil(LayoutLoaded));
+            var fixings = _model.Part("Fixings").gameObject;
+
+            _layout.UngroupMode(true);
+            _rig.Aim(_model.Part("MESH_Bolt1").position);
+            _rig.Aim(_rig.Right.Root.transform.position + Vector3.up * 10);
+            FrameLoop.Step();
+            _rig.RightTrigger(true);
+            _rig.RightTrigger(false);
+            FrameLoop.Run(30);
+
+            Assert.True(fixings.activeSelf);
+            Assert.Null(fixings.GetComponent<UngroupNode>().UngroupedReplacement);
+            Assert.Null(UndoManager.Instance.UndoAction);
+        }
+
         /// <summary>Without the EnableUngroupStructure preference the layout sets up no ungrouping.</summary>
         [Fact]
         public void WithoutTheUngroupPreference_TheLayoutOffersNoUngroup()
