@@ -68,6 +68,30 @@ namespace XR.Tests.GuidesLayoutMultiUser
         }
 
         /// <summary>
+        /// A peer's undo that arrives while this user's late-join history is loading is applied after it, and the
+        /// presenter's later edits still reach the history.
+        /// </summary>
+        [Fact]
+        public void NetworkedUndo_AnUndoDuringTheLateJoinLoad_DoesNotHoldBackLaterEdits()
+        {
+            JoinSessionWithRelay();
+            JoinAnotherUser(_port, "ann");
+            Assert.True(RunUntil(() => _relay.OwnerClientId != NetworkManager.ServerClientId && !_relay.IsOwner, 5));
+            var listener = (NetworkedUndoBehaviour)ApplicationManager.Instance.UndoActionListener;
+            ApplicationManager.Instance.SetEverythingLoaded(true);
+
+            // The history announced as one chunk, a peer's undo (no payload) queued, then the empty history.
+            listener.ReceiveStateAlert(1);
+            listener.PerformByteArrayAction(0, (int)UndoActionType.Undo, null);
+            listener.ReceiveChunk(new byte[4]);
+            FrameLoop.Run(10);
+
+            new MoveAction(7, new Vector3(1, 0, 2), Quaternion.identity, new Vector3(3, 0, 2), Quaternion.identity).NetworkUndoAction(listener);
+            Assert.True(RunUntil(() => History("_undoActions").Count == 1, 2));
+            Assert.IsType<MoveAction>(History("_undoActions").Single());
+        }
+
+        /// <summary>
         /// The session's state of an action type reaches a user who joins late whole when it is small, and in
         /// 1300-byte chunks announced first and sent one a frame after a second when it is larger; either way the
         /// user's action manager ends with the same bytes.
