@@ -64,6 +64,36 @@ namespace XR.Tests.SolreliaJobs
             Assert.True((model.transform.position - new Vector3(2, 1.4f, 3)).magnitude < 1e-4f, "model at " + model.transform.position);
             Assert.False(GetField<Transform>(behaviour, "_guideLine").gameObject.activeSelf);
         }
+
+        /// <summary>A code lying a little tilted on its table still turns the user to face the way it points, level.</summary>
+        [Fact]
+        public void ATiltedCodeTurnsTheUserToItsHeadingOnly()
+        {
+            _rig.AddPointers();
+            _rig.OriginObject.AddComponent<XROriginManager>();
+            var qr = ScenePieces.Child(_rig.Root, "QR Code");
+            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
+            var centre = ScenePieces.Child(qr, "Centre").transform;
+            centre.SetPositionAndRotation(new Vector3(1, 0.8f, 2), Quaternion.Euler(20, 45, 0));
+            SetField(behaviour, "_centreQR", centre);
+            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
+            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
+                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            var model = ScenePieces.Child(_rig.Root, "Model");
+            model.AddComponent<CADModelViewModel>();
+            var container = ScenePieces.Child(model, "Mesh Container");
+            ScenePieces.Child(container, "Press").AddComponent<MeshNodeViewModel>().MeshBounds = new Bounds(Vector3.zero, Vector3.one);
+            _rig.Wake();
+            FrameLoop.Step();
+            var file = new CADFile { Name = "Press", Id = System.Guid.NewGuid() };
+            SetCurrentModel(file);
+            AssemblyManager.Instance.ManageAssembly(container, file);
+
+            behaviour.OnQRCodeButtonPressed();
+
+            var origin = _rig.OriginObject.transform;
+            Assert.True(Vector3.Angle(origin.forward, new Vector3(1, 0, 1)) < 0.01f, "origin faces " + origin.forward);
+        }
     
         [Fact]
         public void ASavedQROffsetPutsThatPointOfTheModelOnAnUprightCodeAndTheGuideShowsIt()
