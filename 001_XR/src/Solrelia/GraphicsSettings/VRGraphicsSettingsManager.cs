@@ -44,9 +44,8 @@ namespace Solrelia.GraphicsSettings
         #region Protected Functions
         protected override void ApplyGraphicsSettingsPreset(GraphicsSettingsPreset graphicsSettingsPreset, GraphicsSettingsPreset previousGraphicsSettingsPreset = null)
         {
-            // The previous preset is not passed to the base class; only the platform step receives
-            // it.
-            base.ApplyGraphicsSettingsPreset(graphicsSettingsPreset);
+            // The previous preset is passed on, so the base class can compare the two.
+            base.ApplyGraphicsSettingsPreset(graphicsSettingsPreset, previousGraphicsSettingsPreset);
             ApplyPlatformSettings(previousGraphicsSettingsPreset);
         }
         #endregion
