@@ -140,5 +140,24 @@ namespace XR.Tests.Tools
             Assert.True(Vector3.Distance(before, _modelView.position) < 1e-4f);
             AssertNoExceptions();
         }
+
+        [Fact]
+        public void TheBoxTurnedOffWhileItIsBeingBuiltHidesAndCanBeTurnedOnAgain()
+        {
+            LoadScene();
+
+            // The toggle on, and off again before the box is built.
+            _manager.ToggleManipulationVisibility(true);
+            Assert.True(_handler.ProcessingEncapsulate);
+            _manager.ToggleManipulationVisibility(false);
+            Assert.True(RunUntil(() => !_handler.ProcessingEncapsulate, 2));
+            var visuals = GetField<GameObject>(_handler, "_manipulationBoxVisuals");
+            Assert.False(visuals.activeSelf);
+
+            // The toggle on again: the box is built and shown.
+            _manager.ToggleManipulationVisibility(true);
+            Assert.True(RunUntil(() => visuals.activeSelf && !_handler.ProcessingEncapsulate, 2));
+            AssertNoExceptions();
+        }
     }
 }
