@@ -113,5 +113,32 @@ namespace XR.Tests.SolreliaJobs
             Assert.False(manager.OnSliderValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.EyeTextureResolutionScale, 0.9f));
             Assert.Equal(30f, manager.GetValueFromPreset(GraphicsSettingsInterfaceOptionTypeEnum.ShadowDistance));
         }
+
+        [Fact]
+        public void AChangedSmallMeshPercentageIsAppliedToTheModelsLevelsOfDetail()
+        {
+            var manager = MakeManager(out _);
+            var lodGroup = new GameObject("Part").AddComponent<LODGroup>();
+            lodGroup.SetLODs(new[] { new LOD(), new LOD() });
+            var groups = new[] { lodGroup };
+            new GameObject("Model").AddComponent<XR.UI.LODGroupsHandler>().SetLODGroups(ref groups);
+
+            manager.OnSliderValueChanged(GraphicsSettingsInterfaceOptionTypeEnum.SmallMeshScreenPercentage, 2f);
+            manager.ApplyCurrentConfiguration();
+
+            Assert.Equal(0.02f, lodGroup.GetLODs()[0].screenRelativeTransitionHeight, 4);
+        }
+
+        [Fact]
+        public void AnUnreadableCustomPresetFileFallsBackToTheScenesCustomPreset()
+        {
+            Directory.CreateDirectory(Application.persistentDataPath);
+            File.WriteAllText(Path.Combine(Application.persistentDataPath, "CustomGraphicsPreset.dat"), "<?xml version=\"1.0\"?><GraphicsSettingsPreset><Name>Cus");
+            var manager = MakeManager(out var asset);
+
+            // High is in use as on a first start, and the custom preset is the scene's.
+            Assert.Equal(8, asset.msaaSampleCount);
+            Assert.Equal(2, manager.GetPresetFromIndex(3).AntiAliasing);
+        }
     }
 }
