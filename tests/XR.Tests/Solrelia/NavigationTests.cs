@@ -206,5 +206,66 @@ namespace XR.Tests.SolreliaJobs
             FrameLoop.Run(30);
             Assert.True((new Vector3(_rig.Head.position.x, 0, _rig.Head.position.z) - new Vector3(5, 0, 5)).magnitude < 1e-3f, "head over " + _rig.Head.position);
         }
+
+        [Fact]
+        public void LeavingTeleportWithTheMenuButtonWhileAimingGivesTheTriggerBackToThePointer()
+        {
+            _rig.AddPointers();
+            var nav = AddNavigation(out _);
+            _rig.Wake();
+            nav.StartNavigation();
+            FrameLoop.Step();
+            int pointerPresses = 0;
+            _rig.Right.Gesture.TriggerPressed += () => pointerPresses++;
+            var right = _rig.Right;
+
+            // Menu twice: Walk -> Fly -> Teleport; touching the stick starts an aim.
+            for (int i = 0; i < 2; i++)
+            {
+                right.Press(right.Menu);
+                FrameLoop.Step();
+                right.Release(right.Menu);
+                FrameLoop.Step();
+            }
+            right.Press(right.ThumbstickTouch);
+            FrameLoop.Step();
+            Assert.True(nav.IsPerformingTeleportSelection);
+
+            // The menu button, pressed while still touching the stick, moves on to Walk.
+            right.Press(right.Menu);
+            FrameLoop.Step();
+            right.Release(right.Menu);
+            right.Release(right.ThumbstickTouch);
+            FrameLoop.Step();
+            Assert.False(nav.IsTeleportActive);
+            Assert.False(nav.IsPerformingTeleportSelection);
+
+            // The trigger reaches the pointer's handler again.
+            right.Press(right.Trigger);
+            FrameLoop.Step();
+            right.Release(right.Trigger);
+            FrameLoop.Step();
+            Assert.Equal(1, pointerPresses);
+        }
+
+        [Fact]
+        public void AGestureStartedWhileTheStickWalksEndsTheWalkForGoodOnceTheStickIsLetGo()
+        {
+            var nav = AddNavigation(out _);
+            _rig.Wake();
+            nav.StartNavigation();
+            FrameLoop.Step();
+
+            _rig.Right.Stick(new Vector2(0, 1));
+            FrameLoop.Step();
+            Assert.True(_rig.Gestures.IsNavigating);
+
+            // A zoom started from a menu while the stick is still pushed overrides navigation.
+            _rig.Gestures.StartZoomGesture();
+            _rig.Right.Stick(Vector2.zero);
+            FrameLoop.Step();
+            Assert.False(nav.IsNavigationActive);
+            Assert.False(_rig.Gestures.IsNavigating);
+        }
     }
 }
