@@ -107,6 +107,38 @@ namespace XR.Tests.SolreliaJobs
             Assert.True(saved.GetTotalElapsedTime() > 0.5f);
         }
     
+        [Fact]
+        public void ARecordingWhoseOnlyTrackerGoesAwayEndsOnItsOwn_AndACancelEndsAGroupOnce()
+        {
+            _rig.AddPointers().AddControllers();
+            var manager = AddPathAnalysis();
+            _rig.Wake();
+            FrameLoop.Step();
+            manager.EnsureInstance();
+            var recording = manager.GetComponent<PathRecordingManager>();
+            recording.Initialise(manager);
+            var stops = new List<bool>();
+            recording.RecorderGroupStopped += (group, cancelled) => stops.Add(cancelled);
+
+            // Any new tracker is recorded; when the only tracked object goes away the group has ended.
+            recording.SetNewTrackerReactionMode(NewTrackerReactionMode.RecordAny);
+            var walker = new GameObject("Walker").AddComponent<PathAnalysisTransformTracker>();
+            walker.Initialise(TrackedObjectType.User);
+            FrameLoop.Run(10);
+            Assert.True(recording.CurrentGroup.HasRecordersInProgress);
+            walker.Remove();
+            FrameLoop.Step();
+            Assert.Equal(new[] { false }, stops);
+
+            // A new group cancelled from the panel is reported once, as cancelled.
+            recording.ClearCurrentRecorderGroup();
+            new GameObject("Walker 2").AddComponent<PathAnalysisTransformTracker>().Initialise(TrackedObjectType.User);
+            FrameLoop.Run(10);
+            manager.StopRecorderGroup(true);
+            Assert.Equal(new[] { false, true }, stops);
+            Assert.Null(recording.CurrentGroup);
+        }
+
         /// <summary>A saved layout's path analysis file: one user walking one metre forward, then two to the right.</summary>
         const string SavedPathAnalysisXml = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <ArrayOfPathAnalysisDefinition>
