@@ -219,6 +219,23 @@ namespace XR.Tests.Solrelia2
             Assert.False(valve.gameObject.activeInHierarchy);
         }
 
+        [Fact]
+        public void ResettingTheSelectedComponentWithSwapAllOn_LeavesAMatchingComponentThatWasNeverSwappedAsItIs()
+        {
+            OpenLayout(true);
+            var pump = AddComponent("Pump");
+            var other = AddComponent("Pump");
+            other.transform.position += new Vector3(3, 0, 0);
+            SwapFor(pump, "Valve");
+
+            // Swap-all is turned on after the swap, then the selected pump is reset.
+            GetField<Toggle>(_panel, "_selectAllToggle").isOn = true;
+            GetField<Button>(_panel, "_resetSelectedButton").onClick.Invoke();
+            Assert.False(pump.OriginalComponentModel.IsCurrentlySwapped);
+            Assert.True(pump.MeshNodeVM.gameObject.activeInHierarchy);
+            Assert.True(other.MeshNodeVM.gameObject.activeInHierarchy);
+        }
+
         /// <summary>
         /// The swaps are saved as a configuration experience of the model (configuration.xml); after the session
         /// resets the component, the XML arriving in segments (out of order) is listed, and its entry swaps the
