@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Tallafen.Guides.AssemblyGroups;
@@ -925,9 +926,9 @@ namespace Tallafen.Guides
                 {
                     ManipulationLocks = $"{constraints.LockManipulationInX} {constraints.LockManipulationInY} {constraints.LockManipulationInZ}",
                     RotationLocks = $"{constraints.LockRotationInX} {constraints.LockRotationInY} {constraints.LockRotationInZ}",
-                    LimitsX = constraints.LocalMinXRotation + " " + constraints.LocalMaxXRotation,
-                    LimitsY = constraints.LocalMinYRotation + " " + constraints.LocalMaxYRotation,
-                    LimitsZ = constraints.LocalMinZRotation + " " + constraints.LocalMaxZRotation,
+                    LimitsX = constraints.LocalMinXRotation.ToString(CultureInfo.InvariantCulture) + " " + constraints.LocalMaxXRotation.ToString(CultureInfo.InvariantCulture),
+                    LimitsY = constraints.LocalMinYRotation.ToString(CultureInfo.InvariantCulture) + " " + constraints.LocalMaxYRotation.ToString(CultureInfo.InvariantCulture),
+                    LimitsZ = constraints.LocalMinZRotation.ToString(CultureInfo.InvariantCulture) + " " + constraints.LocalMaxZRotation.ToString(CultureInfo.InvariantCulture),
                     Pivot = constraints.PivotType.ToString(),
                     OriginalPosition = GuidesHelpers.GetString(constraints.OriginalPosition),
                     OriginalRotation = GuidesHelpers.GetString(constraints.OriginalRotation),
