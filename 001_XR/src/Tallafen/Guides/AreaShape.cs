@@ -1,3 +1,4 @@
+using System.Globalization;
 using Tallafen.Guides.XML;
 using UnityEngine;
 using XR.Utility;
@@ -21,7 +22,7 @@ namespace Tallafen.Guides
             Color = color;
             ApplyColor();
             var data = ShapeData;
-            if (data != null) data.Colour = GuidesHelpers.GetString(new Vector3(color.r, color.g, color.b)) + " " + color.a;
+            if (data != null) data.Colour = GuidesHelpers.GetString(new Vector3(color.r, color.g, color.b)) + " " + color.a.ToString(CultureInfo.InvariantCulture);
         }
 
         protected override void ApplyData(ShapeInstanceXML data)
