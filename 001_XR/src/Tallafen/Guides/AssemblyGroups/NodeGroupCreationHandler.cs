@@ -103,8 +103,8 @@ namespace Tallafen.Guides.AssemblyGroups
         {
             if (_selectedNodes.Contains(node))
             {
-                NodeGroupManager.Instance.GroupsPanel.RemoveNodeFromMultiSelectPanel(node);
                 _selectedNodes.Remove(node);
+                NodeGroupManager.Instance.GroupsPanel.RemoveNodeFromMultiSelectPanel(node);
 
                 ActiveOutlineEffects.Remove(node);
                 HighlightedObjectOutlineEffectManager.RemoveFromExclusionList(node);
