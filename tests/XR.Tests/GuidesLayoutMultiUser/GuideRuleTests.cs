@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Ionic.Zip;
 using Tallafen.Guides;
 using Tallafen.Guides.Comments;
+using Tallafen.Guides.Tether;
 using Tallafen.Guides.UI;
 using Tallafen.Guides.XML;
 using TMPro;
@@ -186,6 +188,82 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.StartsWith("Error", GetField<TMP_Text>(errorPanel, "_errorText").text);
             Assert.True(QuitPanel.gameObject.activeSelf);
             Assert.False(Guides.SaveInProgress);
+        }
+
+        /// <summary>
+        /// An operator's comment save the web service refuses on exit leaves the guide open on the error, so
+        /// the comment can be saved again.
+        /// </summary>
+        [Fact]
+        public void ExitGuide_ARefusedCommentSaveKeepsTheGuideOpen()
+        {
+            OpenGuide(NewGuide("Pump service", 1));
+            var kept = Go("Guide pointer");
+            GetField<List<GameObject>>(Guides, "_objectsToKeep").Add(kept);
+            Web = StartWebService();
+            Web.On("POST", "Guides", r => FakeWebService.Response.Text("no space", 500));
+            Start("_operatorButton");
+            CommentsPanel.RecordTextCommentClicked();
+            Button<TMP_InputField>(CommentsPanel, "_commentText").text = "The bolt is seized";
+            CommentsPanel.AcceptComment();
+            FrameLoop.Step();
+
+            QuitPanel.ExitYesClicked();
+
+            var errorPanel = GetField<XR.General.ErrorPanelViewModel>(QuitPanel, "_errorPanel");
+            Assert.True(RunUntil(() => errorPanel.gameObject.activeInHierarchy, 15));
+            FrameLoop.Run(60);
+            Assert.True(QuitPanel.gameObject.activeSelf);
+            Assert.True(kept != null);
+        }
+
+        /// <summary>
+        /// An animated model the author adds that the web service does not list is reported and left out, and
+        /// the load is released for the next model.
+        /// </summary>
+        [Fact]
+        public void AddAnimatedModel_OneNotOnTheServerIsReportedAndLeftOut()
+        {
+            OpenGuide(NewGuide("Pump service", 1));
+            Start("_authorButton");
+            Guides.DataManager.Models.Add(new ModelXML { Id = Guid.NewGuid(), Name = "Crane" });
+
+            GuideModelsManager.Instance.LoadAnimatedModel(Guides.DataManager.Models.Count - 1, -1);
+            FrameLoop.Step();
+            Assert.StartsWith("Failed to find model 'Crane'", GetField<TMP_Text>(StartPanel, "_errorMessageText").text);
+            Button<Button>(StartPanel, "_errorOkButton").onClick.Invoke();
+
+            Assert.True(GetField<bool>(GuideModelsManager.Instance, "_modelLoaded"));
+            Assert.Empty(Errors);
+            Assert.Empty(GuideModelsManager.Instance.LoadedObjects);
+        }
+
+        /// <summary>
+        /// On a machine whose culture writes a decimal comma, a tether the author places is kept where it was
+        /// placed.
+        /// </summary>
+        [Fact]
+        public void Tether_IsKeptOnACommaDecimalMachine()
+        {
+            OpenGuide(NewGuide("Pump service", 1));
+            Start("_authorButton");
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            try
+            {
+                CultureInfo.CurrentCulture = comma;
+                Camera.main.transform.position = new Vector3(0.25f, 1.5f, 0.75f);
+                Button<Button>(StepPanel, "_generateTetherButton").onClick.Invoke();
+                TetherSphere.Instance.SaveStepTetherPosition();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            var stored = Guides.DataManager.GetTetherPosition(StepTracker.Instance.CurrentStep);
+            Assert.True((stored - (Camera.main.transform.position + Camera.main.transform.forward)).magnitude < 1e-4f, stored.ToString());
         }
 
         /// <summary>
