@@ -159,6 +159,39 @@ namespace XR.Tests.StartUp
         }
 
         [Fact]
+        public void An_ungrouped_file_that_is_not_a_model_ends_the_load_with_its_reason()
+        {
+            ConnectUnregistered();
+            LoadScene();
+            File.WriteAllText(Path.Combine(DataPath, "Part.bin"), "<html>Maintenance</html>");
+
+            var load = BaseLoadManager.Instance.ManageUngroupAsync(DataPath, "Part.bin");
+            Assert.True(RunUntil(() => load.IsCompleted));
+            var result = load.GetAwaiter().GetResult();
+
+            Assert.True(result.IsError);
+            Assert.StartsWith("The model file could not be read", result.Error);
+            Assert.True(BaseLoadManager.Instance.IsComplete);
+            Assert.True(BaseLoadManager.Instance.IsError);
+        }
+
+        [Fact]
+        public void A_load_cancelled_while_it_waits_for_another_leaves_nothing_to_cancel()
+        {
+            ConnectUnregistered();
+            var model = ServeModel("Pump.glb", PumpGlb(), new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
+            var other = ServeModel("Fan.glb", PumpGlb(), new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc));
+            LoadScene();
+
+            var first = BaseLoadManager.Instance.ManageAsync(model);
+            var waiting = BaseLoadManager.Instance.ManageAsync(other); // one load at a time: this one waits
+            BaseLoadManager.Instance.CancelLoad();
+            Assert.True(RunUntil(() => first.IsCompleted && waiting.IsCompleted));
+
+            Assert.False(BaseLoadManager.Instance.CanCancel);
+        }
+
+        [Fact]
         public void With_user_licensing_a_model_is_not_loaded_when_the_server_refuses_its_Visualization_licence()
         {
             Connect(UserBased, Feature("XR_Visualization"));
