@@ -65,6 +65,21 @@ namespace XR.Tests.StartUp
             Assert.Equal("Download", Label);
         }
 
+        [Fact]
+        public void A_cache_whose_listing_cannot_be_read_opens_empty_for_its_server()
+        {
+            // a listing the program cannot read, e.g. one written by an older version
+            string folder = Directory.CreateDirectory(Path.Combine(ApplicationManager.XR_COMMON_FOLDER_PATH, "cache", ServerId.ToString())).FullName;
+            File.WriteAllText(Path.Combine(folder, "cachedUnderstanding.dat"), "<ServerCachedFileListing><CachedFiles>");
+
+            Connect();
+
+            var cache = Managers.Get<FileCacheManager>();
+            Assert.Equal(ServerId, cache.CurrentServerCache.ServerID);
+            Assert.EndsWith(ServerId.ToString(), cache.CachePath);
+            Assert.Empty(cache.CurrentServerCache.GetListOfAllCachedFiles());
+        }
+
         [Theory]
         [InlineData(404)]
         [InlineData(200)] // an empty answer

@@ -139,5 +139,20 @@ namespace XR.Tests.Tools2
             Assert.Equal(0.2f, kept[0]);
             Assert.Null(SaveWav.TrimSilence(AudioClip.Create("Audio", 1000, 1, 44100, false), 0.005f));
         }
+
+        [Fact]
+        public void A_stereo_recording_is_saved_with_both_channels_whole()
+        {
+            var clip = AudioClip.Create("Audio", 2, 2, 8000, false);
+            clip.SetData(new[] { 0.5f, -0.5f, 1f, 0f }, 0);
+
+            byte[] wav;
+            using (var stream = (MemoryStream)SaveWav.ConvertToWAV(clip)) wav = stream.ToArray();
+            Assert.Equal(44 + 8, wav.Length);
+            Assert.Equal(2, BitConverter.ToInt16(wav, 22));      // stereo
+            Assert.Equal(8, BitConverter.ToInt32(wav, 40));
+            Assert.Equal(new short[] { 16383, -16383, 32767, 0 },
+                new[] { BitConverter.ToInt16(wav, 44), BitConverter.ToInt16(wav, 46), BitConverter.ToInt16(wav, 48), BitConverter.ToInt16(wav, 50) });
+        }
     }
 }
