@@ -143,5 +143,57 @@ namespace XR.Tests.Tools
             Assert.Equal("Paint", cover.sharedMaterial.name);
             AssertNoExceptions();
         }
+
+        [Fact]
+        public void APartResetOnItsOwnTakesTheSamePaintAgain()
+        {
+            LoadScene();
+            ApplicationManager.Instance.SetSwapMaterialVisibility(true);
+            var blue = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Blue", color = Color.blue };
+            _panel.SelectMaterial(blue);
+            var cover = _model.Part("MESH_Cover").GetComponent<MeshRenderer>();
+            _rig.Aim(_model.Part("MESH_Cover").position);
+            _rig.RightTrigger(true);
+            _rig.RightTrigger(false);
+            _panel.ResetMaterial();
+            Assert.Equal("Paint", cover.sharedMaterial.name);
+
+            _rig.RightTrigger(true);
+            _rig.RightTrigger(false);
+            Assert.Same(blue, cover.sharedMaterial);
+            AssertNoExceptions();
+        }
+
+        /// <summary>Swaps received before the model's parts are registered wait; one that can't be read is passed over.</summary>
+        [Fact]
+        public void AQueuedSwapThatCannotBeReadDoesNotHoldUpTheOnesBehindIt()
+        {
+            LoadScene();
+            _swap.ResetMaterialPanel();
+            _swap.ChangeMaterial("0:Fixings:Bolt1:MESH_Bolt1", MaterialSelectionMode.Selected, "Blue, matt,0,0,1,1,0,0.5");
+            _swap.ChangeMaterial("0:Fixings:Bolt1:MESH_Bolt1", MaterialSelectionMode.Selected, "Red,1,0,0,1,0.5,0.3");
+            _swap.AddModelReferences(AssemblyManager.Instance.RootNode.transform, _model.File.Id);
+
+            Assert.True(RunUntil(() => _model.Part("MESH_Bolt1").GetComponent<MeshRenderer>().sharedMaterial.name == "Red", 2));
+            _swap.ChangeMaterial("0:Fixings:Bolt2:MESH_Bolt2", MaterialSelectionMode.Selected, "Red,1,0,0,1,0.5,0.3");
+            Assert.Equal("Red", _model.Part("MESH_Bolt2").GetComponent<MeshRenderer>().sharedMaterial.name);
+        }
+
+        [Fact]
+        public void AParticipantWithACommaDecimalLocaleReadsAMaterialAsSent()
+        {
+            LoadScene();
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var material = _swap.InterpretMaterial("Red,1,0,0,1,0.5,0.3");
+                Assert.Equal(0.5f, material.GetFloat("_Metallic"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
 }
 }
