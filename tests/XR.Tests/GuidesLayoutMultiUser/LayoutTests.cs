@@ -162,6 +162,27 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.Equal("The experience package file could not be found!", error);
         }
 
+        /// <summary>A saved package is its archive and no more; a package without tool lines, read after one with them, has none.</summary>
+        [Fact]
+        public void LayoutPackage_HoldsOnlyItsArchiveAndToolLinesDoNotCarryOver()
+        {
+            var layout = new Layout { name = "Line 3", Components = new LayoutComponent[0], teleport = new LayoutTeleport() };
+            var lines = new ToolLines { Lines = new List<MeshLine> { new MeshLine { InstanceId = 7, Width = 0.01f, ColourString = "1 0 0 1", PositionStrings = new List<string> { "0 0 0", "1 0 0" } } } };
+            var withLines = Path.Combine(DataPath, "lines.exp");
+            File.WriteAllBytes(withLines, new SaveLayout().SaveToZipBytes(layout, null, lines));
+            var package = new SaveLayout().SaveToZipBytes(layout, null, null);
+            // The archive ends with its end-of-central-directory record (22 bytes, no comment).
+            Assert.Equal(0x06054b50u, BitConverter.ToUInt32(package, package.Length - 22));
+            var withoutLines = Path.Combine(DataPath, "plain.exp");
+            File.WriteAllBytes(withoutLines, package);
+
+            var loader = new LoadProductionLayoutFile();
+            Assert.True(loader.LoadFromZip(withLines, out var error), error);
+            Assert.Single(loader.ToolMeshLines.Lines);
+            Assert.True(loader.LoadFromZip(withoutLines, out error), error);
+            Assert.Null(loader.ToolMeshLines);
+        }
+
         /// <summary>The layout as XML reads it back (lists left unset read as empty).</summary>
         static Layout Reread(Layout layout) => (Layout)new XmlSerializer(typeof(Layout)).Deserialize(new StringReader(Serialize(layout)));
 
