@@ -238,7 +238,8 @@ namespace XR.SwapMaterial
         }
 
         /// <summary>
-        /// Rewrites the whole file from the dictionary; smoothness is read from _Glossiness.
+        /// Rewrites the whole file from the dictionary; smoothness is read from _Glossiness, or from
+        /// _Smoothness when the shader lacks it.
         /// </summary>
         private void SaveCustomMaterials()
         {
@@ -264,7 +265,7 @@ namespace XR.SwapMaterial
                     writer.WriteAttributeString("Blue", mat.b.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Alpha", mat.a.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Metallic", keyVal.Value.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture));
-                    writer.WriteAttributeString("Smoothness", keyVal.Value.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("Smoothness", keyVal.Value.GetFloat(keyVal.Value.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness").ToString(CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
 
                     writer.WriteEndElement();
