@@ -124,7 +124,7 @@ namespace XR.SwapMaterial
                     Name = materialList[i].name,
                     MaterialColour = materialList[i].color,
                     Metallic = materialList[i].GetFloat("_Metallic"),
-                    Smoothness = materialList[i].GetFloat("_Glossiness")
+                    Smoothness = materialList[i].GetFloat(materialList[i].HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness")
                 };
 
 
@@ -188,7 +188,7 @@ namespace XR.SwapMaterial
                     Name = materialList[i].name,
                     MaterialColour = materialList[i].color,
                     Metallic = materialList[i].GetFloat("_Metallic"),
-                    Smoothness = materialList[i].GetFloat("_Glossiness")
+                    Smoothness = materialList[i].GetFloat(materialList[i].HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness")
                 };
 
 
