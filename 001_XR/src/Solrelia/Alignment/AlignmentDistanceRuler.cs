@@ -159,7 +159,7 @@ namespace Solrelia.Alignment
         private void MakeTextReadable()
         {
             // Half turn about up so the text face points toward the viewer.
-            TextCanvas.Rotate(TextCanvas.up, 180);
+            TextCanvas.Rotate(TextCanvas.up, 180, Space.World);
             UpdateLabelAnchorPositions();
             Vector2 textStart = _playerCamera.WorldToScreenPoint(_textStartAnchor);
             Vector2 textEnd = _playerCamera.WorldToScreenPoint(_textEndAnchor);
@@ -167,7 +167,7 @@ namespace Solrelia.Alignment
             // mirrored or upside down, so it is spun about its forward axis.
             if (textStart.x > textEnd.x)
             {
-                TextCanvas.Rotate(TextCanvas.forward, 180);
+                TextCanvas.Rotate(TextCanvas.forward, 180, Space.World);
             }
 
             // With 0.5 the label sits at the midpoint, e.g. start (0,0,0) and end (1,0,0) give
