@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 namespace XR.Utility
@@ -18,8 +19,9 @@ namespace XR.Utility
                     material.GetFloat("_Smoothness") : 
                     0);
             
-            return $"{material.name}," + $"{material.color.r}," + $"{material.color.g}," +
-                $"{material.color.b}," + $"{material.color.a}," + $"{metallic}," + $"{smoothness}";
+            // Numbers are written in the invariant format, as the comma separates the values.
+            return FormattableString.Invariant(
+                $"{material.name},{material.color.r},{material.color.g},{material.color.b},{material.color.a},{metallic},{smoothness}");
         }
     }
 }
