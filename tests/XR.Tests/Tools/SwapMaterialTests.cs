@@ -189,6 +189,16 @@ namespace XR.Tests.Tools
             {
                 var material = _swap.InterpretMaterial("Red,1,0,0,1,0.5,0.3");
                 Assert.Equal(0.5f, material.GetFloat("_Metallic"));
+
+                // A swap of this participant's own is written as text for its redo.
+                ApplicationManager.Instance.SetSwapMaterialVisibility(true);
+                _panel.SelectMaterial(material);
+                _rig.Aim(_model.Part("MESH_Cover").position);
+                _rig.RightTrigger(true);
+                _rig.RightTrigger(false);
+                Await(UndoManager.Instance.UndoAsync());
+                Await(UndoManager.Instance.RedoAsync());
+                Assert.Equal(0.5f, _model.Part("MESH_Cover").GetComponent<MeshRenderer>().sharedMaterial.GetFloat("_Metallic"));
             }
             finally
             {
