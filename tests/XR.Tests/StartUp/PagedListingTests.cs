@@ -50,6 +50,23 @@ namespace XR.Tests.StartUp
             Assert.Empty(Sent("GET", "models/checksum")); // no full listing
         }
 
+        [Fact]
+        public void A_refresh_asked_for_twice_shows_the_page_and_no_error()
+        {
+            Connect(UserBased, preferences: Preference("UsePagedModelListing", "true"));
+            ServePages();
+            var menu = ModelSelectionMenu.Open(tiles: 3);
+            Assert.True(RunUntil(() => menu.Shown.Length == 3));
+            int before = Sent("GET", "models").Length;
+
+            menu.VM.RefreshSelectableFilterListing();
+            menu.VM.RefreshSelectableFilterListing();
+
+            Assert.True(RunUntil(() => Sent("GET", "models").Length > before));
+            Assert.False(RunUntil(() => menu.ErrorPanel.gameObject.activeSelf, 1));
+            Assert.Equal(new[] { "Conveyor", "Gearbox", "Pump housing" }, menu.Shown);
+        }
+
         [Theory]
         [InlineData("name", "Name", "desc")] // the name sort is already chosen: pressing it again turns it round
         [InlineData("date", "ModifiedDate", "desc")]
