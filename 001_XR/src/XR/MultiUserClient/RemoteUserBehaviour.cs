@@ -67,7 +67,9 @@ namespace XR.MultiUserClient
 		{
 			base.CreatePointerPin(meshName, index, position, rotation, componentInstanceID);
 
-			var newPointerPin = _pointerPinDictionary[index];
+			// No pin is added when its part is not found.
+			if (!_pointerPinDictionary.TryGetValue(index, out var newPointerPin))
+				return;
 			// Multiplying by the root x scale keeps pins at a consistent world size on a scaled
 			// model, for example a 0.5 root halves the pin.
 			newPointerPin.transform.localScale *= newPointerPin.transform.root.localScale.x;
