@@ -270,13 +270,14 @@ namespace XR.External
                     _isDownloading = true;
                     // Because this lambda is typed as Action, the download call cannot await it.
                     // The model lookup and cache registration may finish after this method has
-                    // returned.
+                    // returned, and a cancelled load skips the registration, as nothing could
+                    // catch an exception from here.
                     Action cacheDataCallback = async () =>
                     {
                         if (!_serverCacheManager.IsModelCached(id.ToString()))
                         {
-                            CADFile cadFile = await GetCADFileFromGUIDAsync(id).WithCancellation(cancellationToken);
-                            if (cadFile != null)
+                            CADFile cadFile = await GetCADFileFromGUIDAsync(id);
+                            if (cadFile != null && !cancellationToken.IsCancellationRequested)
                             {
                                 CacheModelFile(cadFile, fileName);
                             }
