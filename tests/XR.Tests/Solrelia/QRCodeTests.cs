@@ -23,6 +23,20 @@ namespace XR.Tests.SolreliaJobs
             base.Dispose();
         }
 
+        /// <summary>The QR code the tracker found, with its centre at the given pose and its guides.</summary>
+        QRCodePositionBehaviour QRCode(Vector3 position, Quaternion rotation, out Transform centre)
+        {
+            var qr = ScenePieces.Child(_rig.Root, "QR Code");
+            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
+            centre = ScenePieces.Child(qr, "Centre").transform;
+            centre.SetPositionAndRotation(position, rotation);
+            SetField(behaviour, "_centreQR", centre);
+            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
+            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
+                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            return behaviour;
+        }
+
         [Fact]
         public void TheQRButtonPutsTheUsersFloorUnderTheCodeFacingItAndStandsTheModelOnIt()
         {
@@ -38,14 +52,7 @@ namespace XR.Tests.SolreliaJobs
             part.AddComponent<MeshNodeViewModel>().MeshBounds = new Bounds(Vector3.zero, new Vector3(2, 1, 2));
 
             // The QR code the tracker found: lying flat on a table, turned a quarter to the right.
-            var qr = ScenePieces.Child(_rig.Root, "QR Code");
-            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
-            var centre = ScenePieces.Child(qr, "Centre").transform;
-            centre.SetPositionAndRotation(new Vector3(2, 0.9f, 3), Quaternion.Euler(0, 90, 0));
-            SetField(behaviour, "_centreQR", centre);
-            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
-            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
-                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            var behaviour = QRCode(new Vector3(2, 0.9f, 3), Quaternion.Euler(0, 90, 0), out var centre);
             _rig.Wake();
             FrameLoop.Step();
             var file = new CADFile { Name = "Press", Id = System.Guid.NewGuid() };
@@ -71,14 +78,7 @@ namespace XR.Tests.SolreliaJobs
         {
             _rig.AddPointers();
             _rig.OriginObject.AddComponent<XROriginManager>();
-            var qr = ScenePieces.Child(_rig.Root, "QR Code");
-            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
-            var centre = ScenePieces.Child(qr, "Centre").transform;
-            centre.SetPositionAndRotation(new Vector3(1, 0.8f, 2), Quaternion.Euler(20, 45, 0));
-            SetField(behaviour, "_centreQR", centre);
-            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
-            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
-                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            var behaviour = QRCode(new Vector3(1, 0.8f, 2), Quaternion.Euler(20, 45, 0), out _);
             var model = ScenePieces.Child(_rig.Root, "Model");
             model.AddComponent<CADModelViewModel>();
             var container = ScenePieces.Child(model, "Mesh Container");
@@ -107,14 +107,7 @@ namespace XR.Tests.SolreliaJobs
             part.AddComponent<MeshNodeViewModel>().MeshBounds = new Bounds(Vector3.zero, Vector3.one);
 
             // A code fixed upright on a wall: its forward (out of the printed face) points up, its up along the wall.
-            var qr = ScenePieces.Child(_rig.Root, "QR Code");
-            var behaviour = qr.AddComponent<QRCodePositionBehaviour>();
-            var centre = ScenePieces.Child(qr, "Centre").transform;
-            centre.SetPositionAndRotation(new Vector3(4, 1.2f, 0), Quaternion.Euler(-90, 90, 0));
-            SetField(behaviour, "_centreQR", centre);
-            SetField(behaviour, "_buttonActionText", Add<TextMeshProUGUI>(qr, "Button Text"));
-            foreach (var guide in new[] { "_guideLine", "_offsetLine", "_originIndicator", "_offsetIndicator" })
-                SetField(behaviour, guide, ScenePieces.Child(qr, guide).transform);
+            var behaviour = QRCode(new Vector3(4, 1.2f, 0), Quaternion.Euler(-90, 90, 0), out var centre);
             _rig.Wake();
             FrameLoop.Step();
             // The model's file keeps the point to put on the code, in the root's own space.

@@ -125,19 +125,31 @@ namespace Tallafen.Guides
         }
 
         /// <summary>
+        /// Shows the error for a model whose CAD file was not found on the server.
+        /// </summary>
+        private bool ShowErrorIfCADFileMissing(int modelsArrayIndex)
+        {
+            if(DataManager.Models[modelsArrayIndex].CADFile != null)
+            {
+                return false;
+            }
+            GuideStartPanel.Instance.ShowErrorPanel("Error:",
+                                                    $"Failed to find model '{DataManager.Models[modelsArrayIndex].Name}' " +
+                                                    $"\nwith Id {DataManager.Models[modelsArrayIndex].Id} " +
+                                                    $"\non the server. The model will not be loaded.",
+                                                    OnLoadError);
+            return true;
+        }
+
+        /// <summary>
         /// async void, so callers cannot await it. They must poll _modelLoaded instead.
         /// </summary>
         public async void LoadModel(int modelsArrayIndex, int instanceArrayIndex, bool asComponent)
         {
             // A missing CAD file shows an error. OnLoadError then sets _modelLoaded when the panel
             // is dismissed, which lets LoadGuideModels continue with the next model.
-            if(DataManager.Models[modelsArrayIndex].CADFile == null)
+            if(ShowErrorIfCADFileMissing(modelsArrayIndex))
             {
-                GuideStartPanel.Instance.ShowErrorPanel("Error:",
-                                                        $"Failed to find model '{DataManager.Models[modelsArrayIndex].Name}' " +
-                                                        $"\nwith Id {DataManager.Models[modelsArrayIndex].Id} " +
-                                                        $"\non the server. The model will not be loaded.",
-                                                        OnLoadError);
                 return;
             }
             GuidesUI.MediaPanel.ShowProgressPanel(DataManager.Models[modelsArrayIndex].CADFile.Name);
@@ -208,13 +220,8 @@ namespace Tallafen.Guides
 
         public async void LoadAnimatedModel(int modelsArrayIndex, int animatedModelsIndex)
         {
-            if(DataManager.Models[modelsArrayIndex].CADFile == null)
+            if(ShowErrorIfCADFileMissing(modelsArrayIndex))
             {
-                GuideStartPanel.Instance.ShowErrorPanel("Error:",
-                                                        $"Failed to find model '{DataManager.Models[modelsArrayIndex].Name}' " +
-                                                        $"\nwith Id {DataManager.Models[modelsArrayIndex].Id} " +
-                                                        $"\non the server. The model will not be loaded.",
-                                                        OnLoadError);
                 return;
             }
             MediaPanel.Instance.ShowProgressPanel(DataManager.GetModelCAD(modelsArrayIndex).Name);

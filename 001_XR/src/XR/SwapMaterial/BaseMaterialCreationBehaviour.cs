@@ -182,7 +182,7 @@ namespace XR.SwapMaterial
             _metallicSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat("_Metallic") * 255f;
             // Reads "_Glossiness", or "_Smoothness" when the shader lacks it, like
             // ChangeColourValues.
-            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat(_exampleMaterialRenderer.sharedMaterial.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness") * 255f;
+            _smoothnessSlider.value = _exampleMaterialRenderer.sharedMaterial.GetFloat(_exampleMaterialRenderer.sharedMaterial.SmoothnessProperty()) * 255f;
         }
 
         protected virtual void InitializeDefaultProperties()

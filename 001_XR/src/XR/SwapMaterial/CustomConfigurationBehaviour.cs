@@ -10,6 +10,7 @@ using TMPro;
 using Ionic.Zip;
 using XR.Assembly;
 using XR.External;
+using XR.Utility;
 
 namespace XR.SwapMaterial
 {
@@ -124,7 +125,7 @@ namespace XR.SwapMaterial
                     Name = materialList[i].name,
                     MaterialColour = materialList[i].color,
                     Metallic = materialList[i].GetFloat("_Metallic"),
-                    Smoothness = materialList[i].GetFloat(materialList[i].HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness")
+                    Smoothness = materialList[i].GetFloat(materialList[i].SmoothnessProperty())
                 };
 
 
@@ -188,7 +189,7 @@ namespace XR.SwapMaterial
                     Name = materialList[i].name,
                     MaterialColour = materialList[i].color,
                     Metallic = materialList[i].GetFloat("_Metallic"),
-                    Smoothness = materialList[i].GetFloat(materialList[i].HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness")
+                    Smoothness = materialList[i].GetFloat(materialList[i].SmoothnessProperty())
                 };
 
 

@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using XR.Utility;
 
 namespace XR.SwapMaterial
 {
@@ -55,7 +56,7 @@ namespace XR.SwapMaterial
 
                 mat.SetColor("_Color", new Color(materialChange.MaterialColour.r, materialChange.MaterialColour.g, materialChange.MaterialColour.b, materialChange.MaterialColour.a));
                 mat.SetFloat("_Metallic", materialChange.Metallic);
-                mat.SetFloat(mat.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness", materialChange.Smoothness);
+                mat.SetFloat(mat.SmoothnessProperty(), materialChange.Smoothness);
 
                 // A single material instance is shared by every location listed under this change.
                 foreach (MaterialAppliedLocation aptLocation in materialChange.materialAppliedLocations.materialAppliedLocations)

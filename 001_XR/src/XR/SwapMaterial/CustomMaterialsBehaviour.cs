@@ -7,6 +7,7 @@ using UnityEngine;
 using TMPro;
 using XR.General;
 using XR.External;
+using XR.Utility;
 
 namespace XR.SwapMaterial
 {
@@ -265,7 +266,7 @@ namespace XR.SwapMaterial
                     writer.WriteAttributeString("Blue", mat.b.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Alpha", mat.a.ToString(CultureInfo.InvariantCulture));
                     writer.WriteAttributeString("Metallic", keyVal.Value.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture));
-                    writer.WriteAttributeString("Smoothness", keyVal.Value.GetFloat(keyVal.Value.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness").ToString(CultureInfo.InvariantCulture));
+                    writer.WriteAttributeString("Smoothness", keyVal.Value.GetFloat(keyVal.Value.SmoothnessProperty()).ToString(CultureInfo.InvariantCulture));
                     writer.WriteEndElement();
 
                     writer.WriteEndElement();

@@ -8,6 +8,12 @@ namespace XR.Utility
     /// </summary>
     internal static class MaterialExtensions
     {
+        /// <summary>
+        /// The shader's smoothness property: "_Glossiness", or "_Smoothness" when the shader has no "_Glossiness".
+        /// </summary>
+        public static string SmoothnessProperty(this Material material) =>
+            material.HasProperty("_Glossiness") ? "_Glossiness" : "_Smoothness";
+
         public static string ToDataString(this Material material)
         {
             // Defaults to 0 for materials that have missing data
