@@ -66,6 +66,7 @@ namespace XR.Tests.Tools
             configurations.SaveConfiguration();
 #pragma warning restore CS0612
 
+            Assert.True(RunUntil(() => service.Requests.Any(r => r.Method == "POST" && r.Path == "Experiences")));
             var upload = service.Requests.Single(r => r.Method == "POST" && r.Path == "Experiences");
             var form = FormParts(upload);
             Assert.Equal("MaterialConfiguration", System.Text.Encoding.UTF8.GetString(form["Type"]));

@@ -108,7 +108,7 @@ namespace XR.SwapMaterial
         }
 
         [Obsolete]
-        private void SaveMaterialConfiguration(string configurationName, Dictionary<Material, List<Renderer>> changedReferences)
+        private async void SaveMaterialConfiguration(string configurationName, Dictionary<Material, List<Renderer>> changedReferences)
         {
             // The inner ConfigurationDefinition is created up front because the fields below are
             // written straight into it.
@@ -165,8 +165,8 @@ namespace XR.SwapMaterial
             // If the bytes are less than 10, there's no info stored so we don't want to save it
             if (zipData != null && zipData.Length > 10)
             {
-                // This blocks the calling thread until the upload completes.
-                Task.Run(async () => await XR.External.WebClientManager.Instance.UploadMaterialConfigurationAsync(_swapMaterialManager.GetModelID, zipData)).Wait();
+                // The upload is awaited so the calling thread is not held while it completes.
+                await XR.External.WebClientManager.Instance.UploadMaterialConfigurationAsync(_swapMaterialManager.GetModelID, zipData);
             }
         }
 
