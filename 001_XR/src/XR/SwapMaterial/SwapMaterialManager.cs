@@ -1,3 +1,4 @@
+using System.Globalization;
 using UnityEngine;
 using XR.General;
 using XR.Assembly;
@@ -25,8 +26,8 @@ namespace XR.SwapMaterial
 
         /// <summary>
         /// Fields are comma separated and the string always ends with a trailing comma, e.g.
-        /// "Steel,0.5,0.5,0.5,1,1,0.8,". Floats use the current culture, so a comma decimal
-        /// separator would split a value into two fields. The material needs _Metallic and
+        /// "Steel,0.5,0.5,0.5,1,1,0.8,". Floats use the invariant culture, so the decimal
+        /// separator is always a point. The material needs _Metallic and
         /// _Glossiness properties.
         /// </summary>
         public string CreateStringFromMaterial(Material material)
@@ -35,13 +36,13 @@ namespace XR.SwapMaterial
 
             data += material.name + ",";
 
-            data += material.color.r + ",";
-            data += material.color.g + ",";
-            data += material.color.b + ",";
-            data += material.color.a + ",";
+            data += material.color.r.ToString(CultureInfo.InvariantCulture) + ",";
+            data += material.color.g.ToString(CultureInfo.InvariantCulture) + ",";
+            data += material.color.b.ToString(CultureInfo.InvariantCulture) + ",";
+            data += material.color.a.ToString(CultureInfo.InvariantCulture) + ",";
 
-            data += material.GetFloat("_Metallic") + ",";
-            data += material.GetFloat("_Glossiness") + ",";
+            data += material.GetFloat("_Metallic").ToString(CultureInfo.InvariantCulture) + ",";
+            data += material.GetFloat("_Glossiness").ToString(CultureInfo.InvariantCulture) + ",";
 
             return data;
         }
