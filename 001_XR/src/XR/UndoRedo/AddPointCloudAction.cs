@@ -21,8 +21,11 @@ namespace XR.UndoRedo
 
 			var fileCache = Managers.Get<FileCacheManager>();
 			var cachedCADFile = fileCache.GetKnownCADFileFromGUID(modelId);
-			DetailText = cachedCADFile.Name + " (" + cachedCADFile.FileSize.ToSizeString() + ")";
-			IsConfirmationRequired = cachedCADFile.FileSize >= 103833600L;
+			if (cachedCADFile != null)
+			{
+				DetailText = cachedCADFile.Name + " (" + cachedCADFile.FileSize.ToSizeString() + ")";
+				IsConfirmationRequired = cachedCADFile.FileSize >= 103833600L;
+			}
 		}
 
 		public override string ShortDescription
