@@ -130,20 +130,15 @@ namespace XR.Tests.Tools2
             Assert.False(panel.Redo.interactable);
             Assert.Equal("<i>nothing to redo</i>", panel.RedoLabel.text);
 
-            // rewinding to the oldest row makes it the current entry: the moves after it are undone
+            // rewinding to the oldest row undoes it and the moves after it
             var rows = ActiveRows(panel);
             rows[rows.Count - 1].OnRewindButtonPressed();
             FrameLoop.Step();
-            Assert.Equal(new Vector3(3, 0, 0), component.transform.localPosition);
-            Assert.True(panel.Undo.interactable);
-            Assert.True(panel.Redo.interactable);
-            Assert.Single(_undo.RedoHistory);
-            Assert.Equal(2, ActiveRows(panel).Count);
-
-            panel.Controller.OnUndoButtonPressedAsync();
-            FrameLoop.Step();
             Assert.Equal(new Vector3(1, 0, 0), component.transform.localPosition);
             Assert.Equal("<i>nothing to undo</i>", panel.UndoLabel.text);
+            Assert.True(panel.Redo.interactable);
+            Assert.Equal(2, _undo.RedoHistory.Length);
+            Assert.Equal(2, ActiveRows(panel).Count);
         }
 
         /// <summary>An action of some tool: it logs what is done to it.</summary>
@@ -194,16 +189,16 @@ namespace XR.Tests.Tools2
             var steps = "abcd".Select(n => new Step(n.ToString(), log)).ToArray();
             foreach (var s in steps) _undo.Add(s);
 
-            // back: the later entries are undone newest first and the chosen one becomes current
+            // back: the entries down to and including the chosen one are undone newest first
             Await(_undo.RollToAction(steps[1]));
-            Assert.Equal(new[] { "undo d", "undo c" }, log);
-            Assert.Same(steps[1], _undo.UndoAction);
-            Assert.Same(steps[2], _undo.RedoAction);
+            Assert.Equal(new[] { "undo d", "undo c", "undo b" }, log);
+            Assert.Same(steps[0], _undo.UndoAction);
+            Assert.Same(steps[1], _undo.RedoAction);
 
             // forward: the entries up to and including the chosen one are redone oldest first
             log.Clear();
             Await(_undo.RollToAction(steps[3]));
-            Assert.Equal(new[] { "redo c", "redo d" }, log);
+            Assert.Equal(new[] { "redo b", "redo c", "redo d" }, log);
             Assert.Same(steps[3], _undo.UndoAction);
             Assert.False(_undo.CanRedo);
 

@@ -517,15 +517,14 @@ namespace XR.UndoRedo
                         // don't do anything, but catch errors in case manager is teared down during undo
                     }
 
-                    // This check is needed before the while condition runs, because Peek on an
-                    // emptied undo stack would throw.
+                    // This check stops the loop as soon as the target itself has been undone.
                     if (undoAction == rollToAction)
                     {
                         break;
                     }
 
                 }
-                while (_undoActions.Peek() != rollToAction);
+                while (undoAction != rollToAction);
             }
             else if (hadRedoActions && _redoActions.Contains(rollToAction)) // test to see if it's on the redo stack
             {
