@@ -10,7 +10,7 @@ namespace XR.Utility
     {
         public static string ToRGBString(this Color colour)
         {
-            return $"{colour.r},{colour.g},{colour.b}";
+            return string.Format(CultureInfo.CreateSpecificCulture("en-US"), "{0},{1},{2}", colour.r, colour.g, colour.b);
         }
 
         public static string ToRGBAString(this Color colour)
