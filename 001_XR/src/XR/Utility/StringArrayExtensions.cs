@@ -9,8 +9,8 @@ namespace XR.Utility
         {
             foreach (string keyValue in keyValueArray)
             {
-                string[] keyValuePair = keyValue.Split('=');
-                if (keyValuePair[0].Trim().Equals(key, System.StringComparison.OrdinalIgnoreCase))
+                string[] keyValuePair = keyValue.Split(new[] { '=' }, 2);
+                if (keyValuePair.Length > 1 && keyValuePair[0].Trim().Equals(key, System.StringComparison.OrdinalIgnoreCase))
                 {
                     return keyValuePair[1].Trim();
                 }
