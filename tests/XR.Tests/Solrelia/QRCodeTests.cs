@@ -122,6 +122,10 @@ namespace XR.Tests.SolreliaJobs
             Assert.True(offsetMarker.gameObject.activeSelf);
             Assert.Equal(part.transform.TransformPoint(new Vector3(0, -0.5f, 0.25f)), offsetMarker.position);
             Assert.True(GetField<Transform>(behaviour, "_offsetLine").gameObject.activeSelf);
+            // The point may also be typed with a space after each comma.
+            file.RendererRecommendations[0].Value = "0, -0.5, 0.25";
+            behaviour.OnShowPositionGuide();
+            Assert.Equal(part.transform.TransformPoint(new Vector3(0, -0.5f, 0.25f)), offsetMarker.position);
 
             behaviour.OnQRCodeButtonPressed();
             // With the code's forward pointing up, the origin turns to face along the code's up instead.

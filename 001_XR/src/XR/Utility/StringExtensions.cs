@@ -142,7 +142,7 @@ namespace XR.Utility
         /// <returns>An array of the float representations of the string (e.g. "0.0, 1.0, 2.0" becomes an array of 0.0,1.0,2.0).</returns>
         public static float[] ToFloats(this string data)
         {
-            _values = data.Split(',', ' ');
+            _values = data.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             _floats = new float[_values.Length];
             for (int i = 0; i < _values.Length; i++)
             {
@@ -234,10 +234,10 @@ namespace XR.Utility
 
         public static float[] To4x4Matrix(this string data)
         {
-            _values = data.Split(',', ' ');
+            _values = data.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             _floats = new float[16];
             int i = 0;
-            for (; i < _values.Length; i++)
+            for (; i < _values.Length && i < 16; i++)
             {
                 _floats[i] = _values[i].ToFloat();
             }
