@@ -10,7 +10,7 @@ namespace XR.Utility
           public static Transform FindTransformInDescendants(this Transform transform,
                string transformName)
           {
-               foreach (Transform child in transform.GetComponentInChildren<Transform>())
+               foreach (Transform child in transform)
                {
                     if (child.name == transformName)
                     {
@@ -61,8 +61,9 @@ namespace XR.Utility
           public static void RemoveContents(this Transform container)
           {
                var destroyObjects = new System.Collections.Generic.List<GameObject>(container.childCount);
-               foreach (Transform child in container)
+               for (int i = container.childCount - 1; i >= 0; i--)
                {
+                    Transform child = container.GetChild(i);
                     child.gameObject.SetActive(false);
                     child.parent = null;
                     destroyObjects.Add(child.gameObject);
