@@ -68,9 +68,13 @@ namespace XR.VersionCompatibility
             }
 
             // For "3-beta", Revision is 3 and ExtraStringData is "beta". A third part with no
-            // hyphen and no number makes IndexOf return -1, and the slice [..-1] throws; Create
-            // catches this and returns null.
+            // hyphen and no number leaves Revision at 0.
             int hyphenIndex = revisionString.IndexOf('-');
+
+            if (hyphenIndex < 0)
+            {
+                return;
+            }
             string remainingString = revisionString[(hyphenIndex + 1)..];
             revisionString = revisionString[..hyphenIndex];
 
