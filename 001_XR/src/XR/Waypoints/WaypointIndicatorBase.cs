@@ -60,7 +60,7 @@ namespace XR.Waypoints
 			_waypointTypeIndicatorView.SetActive(_waypointDefinition.Type == WaypointType.ViewPosition);
 
 			if (_label != null)
-				_label.SetLabelHeight((int)_waypointDefinition.Type == (int)WaypointType.FeetPosition ? _labelHeightAboveViewIndicator : _labelHeightAboveFeetIndicator);
+				_label.SetLabelHeight((int)_waypointDefinition.Type == (int)WaypointType.ViewPosition ? _labelHeightAboveViewIndicator : _labelHeightAboveFeetIndicator);
 
 			if (_projector != null)
 				_projector.enabled = _waypointDefinition.Type == WaypointType.ViewPosition;
@@ -78,7 +78,8 @@ namespace XR.Waypoints
 			transform.rotation = Quaternion.identity;
 
 			SetBeingEditedState(false);
-			_label.SetLinkedEditLabel(null);
+			if (_label != null)
+				_label.SetLinkedEditLabel(null);
 			gameObject.SetActive(false);
 		}
 
