@@ -309,7 +309,7 @@ namespace XR.Waypoints
 
 		private void SaveCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
 		{
-			string result = e.Result as string;
+			string result = e.Error != null ? "Error: " + e.Error.Message : e.Result as string;
 
 			if (String.IsNullOrEmpty(result))
 				result = "Error: failed to save Waypoints";
