@@ -100,17 +100,18 @@ namespace XRServer
                 }
                 _cadModel.SetTransform(_position.Value, _rotation.Value, _scale.Value);
             }
-            else
+            if (IsServer)
             {
                 Log("[CADModelNetworkBehaviour] initialising for server");
                 // Replaces the null defaults so that later ToString calls on these values have an
                 // object to work on.
-                _expId.Value = new NGOString();
+                if (_expId.Value == null) _expId.Value = new NGOString();
                 _modelId.Value = new NGOString();
                 
                 _position.Value = Vector3.zero;
                 _rotation.Value = Vector3.zero;
                 _scale.Value = 1f;
+                if (IsClient) RefreshTransform();
             }
         }
         
