@@ -290,7 +290,7 @@ namespace Tallafen.Guides
 
         private void SaveCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            string result = e.Result.ToString();
+            string result = e.Error != null ? "Error: " + e.Error.Message : e.Result.ToString();
             if (string.IsNullOrEmpty(result))
             {
                 result = "Error: failed to save guide.";
