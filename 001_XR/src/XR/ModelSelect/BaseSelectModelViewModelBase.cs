@@ -1824,8 +1824,9 @@ namespace XR.ModelSelect
                 return;
             }
             
-            // A null result while this menu's request still runs is an ignored duplicate request.
-            if (result == null && BasePagedListingManager.Instance.HasActiveQueryForRequester(this as BaseSelectModelViewModel))
+            // A null result is an ignored duplicate of a request that shows its own page, whether
+            // or not that request has finished by now.
+            if (result == null)
             {
                 return;
             }
