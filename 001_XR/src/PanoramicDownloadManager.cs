@@ -62,7 +62,6 @@ public class PanoramicDownloadManager : MonoBehaviour
         // Show progress screen
         InteractionMenuManager.Instance.ProgressIndicatorInterface.ShowProgress($"Downloading {_panoramaPackageContainer.Name}");
         InteractionMenuManager.Instance.ProgressIndicatorInterface.SetProgress(0f);
-        _downloadFailed = false;
 
         // Start tracking the file progress
         StartCoroutine(UpdateProgressPanel(_panoramaPackageContainer.FileSize));

@@ -17,7 +17,7 @@ namespace Tallafen.Guides
         {
             // Each component uses the invariant float format, so the decimal separator is always a
             // period and never clashes with the commas the parsers below treat as separators.
-            return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", v.x.ToString(CultureInfo.InvariantCulture), v.y.ToString(CultureInfo.InvariantCulture), v.z.ToString(CultureInfo.InvariantCulture));
+            return string.Format("{0} {1} {2}", v.x.ToString(CultureInfo.InvariantCulture), v.y.ToString(CultureInfo.InvariantCulture), v.z.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Tallafen.Guides
         /// <param name="q">Quaternion input to convert into a String</param>
         public static string GetString(Quaternion q)
         {
-            return string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}", q.x.ToString(CultureInfo.InvariantCulture), q.y.ToString(CultureInfo.InvariantCulture), q.z.ToString(CultureInfo.InvariantCulture), q.w.ToString(CultureInfo.InvariantCulture));
+            return string.Format("{0} {1} {2} {3}", q.x.ToString(CultureInfo.InvariantCulture), q.y.ToString(CultureInfo.InvariantCulture), q.z.ToString(CultureInfo.InvariantCulture), q.w.ToString(CultureInfo.InvariantCulture));
         }
 
         /// <summary>
