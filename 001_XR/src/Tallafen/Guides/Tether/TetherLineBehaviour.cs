@@ -35,18 +35,17 @@ namespace Tallafen.Guides.Tether
             // Midpoint of the straight line from B to A.
             _midPoint = _bPos + ((PointA.position - _bPos) / 2f);
 
-            // Despite the name, this is the vertical gap from A up to B; it is negative when the
-            // sphere is above the fixed point.
-            float distBetweenAAndMidPoint = PointB.position.y - PointA.position.y;
+            // Negative when the sphere is above the fixed point.
+            float heightFromAToB = PointB.position.y - PointA.position.y;
             // Drops the middle control point by half the height gap, less 0.1, so the curve sags.
             // Example: with A at y 0 and B at y 2, the midpoint is at y 1 and Point2 ends up at y
             // 0.1.
-            Point2.position = _midPoint - new Vector3(0f, (distBetweenAAndMidPoint / 2) - 0.1f, 0f);
+            Point2.position = _midPoint - new Vector3(0f, (heightFromAToB / 2) - 0.1f, 0f);
 
             _a3midPoint = Point2.position + ((PointA.position - Point2.position) / 2f);
-            float distBetweenAAndA3Midpoint = Point2.position.y - PointA.position.y;
+            float heightFromAToPoint2 = Point2.position.y - PointA.position.y;
             // Same sag applied between Point2 and A, so the curve bends smoothly near the sphere.
-            Point1.position = _a3midPoint - new Vector3(0f, distBetweenAAndA3Midpoint / 2, 0f);
+            Point1.position = _a3midPoint - new Vector3(0f, heightFromAToPoint2 / 2, 0f);
 
             float BOFFSET_Y = PointB.position.y - 0.1f;
             // Moves Point3 one seventh of the way from B toward Point2 horizontally and 0.1 below
