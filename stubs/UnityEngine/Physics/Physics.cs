@@ -1,7 +1,7 @@
 // Stand-in for Unity's physics module (UnityEngine.Physics, colliders, Rigidbody, RaycastHit, LayerMask):
 // ray and overlap queries test the world bounds of the enabled colliders of active objects (spheres as
 // spheres; rays against a non-convex mesh collider test its mesh's triangles and report the triangle hit);
-// no simulation runs. Layer names are the project's settings, which the first commit does not hold:
+// no simulation runs. Layer names are the project's settings, which are not in the repository:
 // Unity's built-in layers keep their numbers and each other name gets the next free user layer when first asked.
 using System;
 using System.Collections.Generic;
