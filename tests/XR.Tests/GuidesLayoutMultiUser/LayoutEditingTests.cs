@@ -13,7 +13,7 @@ using XR.Utility;
 namespace XR.Tests.GuidesLayoutMultiUser
 {
     /// <summary>
-    /// J6: a production layout opened on the Pump model, edited through the layout behaviour's handlers (a component
+    /// A production layout opened on the Pump model, edited through the layout behaviour's handlers (a component
     /// added from the web service's library, a placed one moved and locked), then saved back to the web service, which
     /// lists it on the model (stubs/WebService on a data folder).
     /// </summary>

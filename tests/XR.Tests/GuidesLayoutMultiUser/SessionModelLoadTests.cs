@@ -12,7 +12,7 @@ using XRServer;
 
 namespace XR.Tests.GuidesLayoutMultiUser
 {
-    /// <summary>J8: the presenter of a session loads a model for everyone.</summary>
+    /// <summary>The presenter of a session loads a model for everyone.</summary>
     public class SessionModelLoadTests : MultiUserSceneTest
     {
         public SessionModelLoadTests(ITestOutputHelper output) : base(output) { }

@@ -7,7 +7,7 @@ using XRServer;
 
 namespace XR.Tests.GuidesLayoutMultiUser
 {
-    /// <summary>J8: the presenter of a session passes the presenter role to another user.</summary>
+    /// <summary>The presenter of a session passes the presenter role to another user.</summary>
     public class SessionModelTests : MultiUserSceneTest
     {
         public SessionModelTests(ITestOutputHelper output) : base(output) { }

@@ -7,7 +7,7 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J4: signing in through an Active Directory provider that the server names. No sign-in authority
+    /// Signing in through an Active Directory provider that the server names. No sign-in authority
     /// answers here, so the tests follow the discovery of the provider and the program's own error path.
     /// </summary>
     public class ActiveDirectoryTests : StartUpTest

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J1: connecting to a web service from the web-service panel, and the rules its validation follows.</summary>
+    /// <summary>Connecting to a web service from the web-service panel, and the rules its validation follows.</summary>
     public class ConnectTests : StartUpTest
     {
         readonly FakeWebService _downServer = new FakeWebService();

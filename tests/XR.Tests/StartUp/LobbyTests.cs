@@ -15,7 +15,7 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J6: the multi-user lobby's calls to the web service: creating a session, joining a running one,
+    /// The multi-user lobby's calls to the web service: creating a session, joining a running one,
     /// and opening a saved one from a share link. What follows (the MultiUser scene and its network
     /// session) belongs to the multi-user tests.
     /// </summary>

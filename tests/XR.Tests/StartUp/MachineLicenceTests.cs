@@ -7,7 +7,7 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J2: the machine licence that the web service issues when user-based licensing is off. Its file is
+    /// The machine licence that the web service issues when user-based licensing is off. Its file is
     /// encrypted for the program by the licence server; a test cannot issue one, so the tests follow what the
     /// program does with a file it cannot accept and with the server's refusals.
     /// </summary>

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J11: a model tile's cache button downloads the model to the server's cache, or deletes it from there.</summary>
+    /// <summary>A model tile's cache button downloads the model to the server's cache, or deletes it from there.</summary>
     public class ModelCacheTests : StartUpTest
     {
         static readonly DateTime Modified = new DateTime(2024, 5, 1, 10, 30, 0, DateTimeKind.Utc);

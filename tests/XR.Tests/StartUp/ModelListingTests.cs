@@ -8,7 +8,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J9: the model selection menu lists the server's models (the full listing, kept in the cache).</summary>
+    /// <summary>The model selection menu lists the server's models (the full listing, kept in the cache).</summary>
     public class ModelListingTests : StartUpTest
     {
 

@@ -16,7 +16,7 @@ using Mesh = SharpGLTF.Schema2.Mesh;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J12: selecting a model and loading it. As VRStart does on ModelSelected: the feature licence check
+    /// Selecting a model and loading it. As VRStart does on ModelSelected: the feature licence check
     /// for the view (Visualization), then the load manager downloads the file to the cache and builds the
     /// model from its binary glTF.
     /// </summary>

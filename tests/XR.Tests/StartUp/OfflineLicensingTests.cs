@@ -13,7 +13,7 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J8: taking licences offline from the offline licensing panel. The feature licence files are issued
+    /// Taking licences offline from the offline licensing panel. The feature licence files are issued
     /// encrypted by the licence server, which a test cannot do; the tests follow the panel's gates and the
     /// server's refusal.
     /// </summary>

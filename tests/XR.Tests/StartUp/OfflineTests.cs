@@ -6,7 +6,7 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// J7: working offline from a cached server. A cache qualifies only through a licence the licence
+    /// Working offline from a cached server. A cache qualifies only through a licence the licence
     /// server issued (a machine licence the program accepts, or licences taken offline), which a test
     /// cannot produce; so these tests follow the refusal the user sees.
     /// </summary>

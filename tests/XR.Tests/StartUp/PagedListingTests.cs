@@ -6,7 +6,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J10: with the server's paged listing preference on, the menu asks the server for one page at a time.</summary>
+    /// <summary>With the server's paged listing preference on, the menu asks the server for one page at a time.</summary>
     public class PagedListingTests : StartUpTest
     {
 

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J14 settings, J15 library credits and J13 clearing the cache, all from the settings panel.</summary>
+    /// <summary>Settings, library credits and clearing the cache, all from the settings panel.</summary>
     public class SettingsTests : StartUpTest
     {
         [Fact]

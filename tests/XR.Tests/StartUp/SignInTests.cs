@@ -9,7 +9,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J3: signing in with e-mail and password from the sign-in panel, and the rules around it.</summary>
+    /// <summary>Signing in with e-mail and password from the sign-in panel, and the rules around it.</summary>
     public class SignInTests : StartUpTest
     {
         const string User = "ada@example.com";

@@ -9,9 +9,9 @@ using Xunit;
 namespace XR.Tests.StartUp
 {
     /// <summary>
-    /// The StartUp scene driven by StartUpManager: the automatic connection to the last server (J1), the
-    /// start of a single-user session (J5), the multi-user gate (J6), the version warning (J16) and the
-    /// branding and default layout (J18).
+    /// The StartUp scene driven by StartUpManager: the automatic connection to the last server, the
+    /// start of a single-user session, the multi-user gate, the version warning and the
+    /// branding and default layout.
     /// </summary>
     public class StartUpSceneTests : StartUpTest
     {

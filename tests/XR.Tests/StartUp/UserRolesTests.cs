@@ -7,7 +7,7 @@ using Xunit;
 
 namespace XR.Tests.StartUp
 {
-    /// <summary>J17: the user's roles, read from the server when the connection changes (sign-in), decide layout rights.</summary>
+    /// <summary>The user's roles, read from the server when the connection changes (sign-in), decide layout rights.</summary>
     public class UserRolesTests : StartUpTest
     {
         public UserRolesTests()

@@ -11,7 +11,7 @@ using static XR.Tests.Tools.ToolsScene;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J5: play the animation of an animation experience from the animations panel.</summary>
+    /// <summary>Play the animation of an animation experience from the animations panel.</summary>
     public class AnimationTests : ToolsTest
     {
         /// <summary>One frame of an instance: up (0,1,0), forward (0,0,1), at the position in millimetres.</summary>

@@ -15,7 +15,7 @@ using static XR.Tests.Tools.ToolsScene;
 namespace XR.Tests.Tools
 {
     /// <summary>
-    /// J2/J3: comments, on the web service of a run. They live in a multi-user session: an upload names the
+    /// Comments, on the web service of a run. They live in a multi-user session: an upload names the
     /// session's local user and then notifies the session, whose users (this one too) list the session's comments
     /// anew. Without the session the user is shown the upload error and nothing is sent.
     /// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace XR.Tests.Tools
 {
     /// <summary>
-    /// J9: hide the parts the pointer selects (select-to-hide), show the last hidden part (left stick down), show all
+    /// Hide the parts the pointer selects (select-to-hide), show the last hidden part (left stick down), show all
     /// (left grip). The left stick's up (VRStart.HideComponent) reads the pointer VRStart takes in its Start, which
     /// a test cannot run (it opens the model selection and clears the model), so it is not used here.
     /// </summary>

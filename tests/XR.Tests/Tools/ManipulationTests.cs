@@ -8,7 +8,7 @@ using static XR.Tests.Tools.ToolsScene;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J12: move the model with the manipulation box, from the menu's toggle, the pointer and the trigger.</summary>
+    /// <summary>Move the model with the manipulation box, from the menu's toggle, the pointer and the trigger.</summary>
     public class ManipulationTests : ToolsTest
     {
         PlayerRig _rig;

@@ -11,7 +11,7 @@ using static XR.Tests.Tools.ToolsScene;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J7: save the painted parts as a material configuration, upload it, and apply it again.</summary>
+    /// <summary>Save the painted parts as a material configuration, upload it, and apply it again.</summary>
     public class MaterialConfigurationTests : ToolsTest
     {
         [Fact]

@@ -12,7 +12,7 @@ using static XR.Tests.Tools.ToolsScene;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J1: measure with the rulers, from the measure menu's toggles, the pointer and the trigger.</summary>
+    /// <summary>Measure with the rulers, from the measure menu's toggles, the pointer and the trigger.</summary>
     public class MeasurementTests : ToolsTest
     {
         PlayerRig _rig;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J8: in info mode, the part the pointer selects shows its metadata from the web service, filtered.</summary>
+    /// <summary>In info mode, the part the pointer selects shows its metadata from the web service, filtered.</summary>
     public class MetaDataTests : ToolsTest
     {
         const string CoverData =

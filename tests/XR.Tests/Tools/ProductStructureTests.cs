@@ -9,7 +9,7 @@ using Xunit;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J10: browse the product structure, search it, outline a part; its hide toggle (J9 from the panel).</summary>
+    /// <summary>Browse the product structure, search it, outline a part; its hide toggle.</summary>
     public class ProductStructureTests : ToolsTest
     {
         LoadedModel _model;

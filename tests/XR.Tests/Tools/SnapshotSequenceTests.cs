@@ -17,7 +17,7 @@ using static XR.Tests.Tools.ToolsScene;
 namespace XR.Tests.Tools
 {
     /// <summary>
-    /// J4: play a snapshot sequence with its annotations, through the experience scene's SnapshotSequenceManager,
+    /// Play a snapshot sequence with its annotations, through the experience scene's SnapshotSequenceManager,
     /// which reports on the application's progress indicator and error display.
     /// </summary>
     public class SnapshotSequenceTests : ToolsTest

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace XR.Tests.Tools
 {
-    /// <summary>J6: paint a part with the paintbrush, then reset the materials.</summary>
+    /// <summary>Paint a part with the paintbrush, then reset the materials.</summary>
     public class SwapMaterialTests : ToolsTest
     {
         PlayerRig _rig;
