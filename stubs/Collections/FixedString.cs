@@ -26,8 +26,7 @@ namespace Unity.Collections
 
         internal static int Compare(byte* a, int aLength, byte* b, int bLength)
         {
-            int c = new ReadOnlySpan<byte>(a, aLength).SequenceCompareTo(new ReadOnlySpan<byte>(b, bLength));
-            return c;
+            return new ReadOnlySpan<byte>(a, aLength).SequenceCompareTo(new ReadOnlySpan<byte>(b, bLength));
         }
 
         internal static int Hash(byte* buffer, int length)
