@@ -29,7 +29,7 @@ namespace UnityEngine
         public void Normalize()
         {
             float m = magnitude;
-            if (m > 1E-05f) this = this / m; else this = zero;
+            if (m > Vector3.kEpsilon) this = this / m; else this = zero;
         }
 
         public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
