@@ -20,7 +20,7 @@ using XR.ProductionLayout;
 
 namespace XR.Tests.GuidesLayoutMultiUser
 {
-    /// <summary>The rules the guide jobs rest on: step completion, grading, the guide file, loading and saving.</summary>
+    /// <summary>The rules the guide tests rest on: step completion, grading, the guide file, loading and saving.</summary>
     public class GuideRuleTests : GuideSceneTest
     {
         public GuideRuleTests(ITestOutputHelper output) : base(output) { }

@@ -47,9 +47,9 @@ namespace XR.Tests.Tools
     }
 
     /// <summary>
-    /// The scene pieces the tools jobs share: a small binary glTF model written with SharpGLTF, loaded through the
+    /// The scene pieces the tools tests share: a small binary glTF model written with SharpGLTF, loaded through the
     /// program's ModelLoadFactory and joined the way BaseLoadManager and VRStart join a main model; and plain uGUI
-    /// widgets for the serialized fields of a prefab that a job only draws with.
+    /// widgets for the serialized fields of a prefab that a test only draws with.
     /// </summary>
     public static class ToolsScene
     {
