@@ -56,7 +56,7 @@ namespace XR.Tests.StartUp
                 SetField(m.VM, "pageText", m.PageText = Ui<TextMeshProUGUI>("Page"));
                 var container = Ui<RectTransform>("Tiles");
                 m.Tiles = Enumerable.Range(0, tiles).Select(i => Tile(container, i)).ToArray();
-                SetField(m.VM, "modelContainer", (Transform)container);
+                SetField(m.VM, "modelContainer", container);
                 SetField(m.VM, "_pagedListingProgressIndicator", m.PageProgress = PagedProgress());
                 foreach (var sort in new[] { "_sortNameButton", "_sortDateButton", "_sortSizeButton" })
                 {
