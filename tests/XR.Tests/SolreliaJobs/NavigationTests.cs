@@ -40,7 +40,7 @@ namespace XR.Tests.SolreliaJobs
             var ray = right.AddComponent<DaltaRiaRayInteractor>();
             SetField(ray, "_eventSystemSwitcher", switcher);
             SetField(ray, "_xrRayInteractor", xrRay);
-            SetField(ray, "_raycastLayerMask", (LayerMask)(-1));
+            SetField(ray, "_raycastLayerMask", (LayerMask)Physics.AllLayers);
 
             teleport = go.AddComponent<TeleportationManager>();
             var nav = go.AddComponent<NavigationBehaviour>();

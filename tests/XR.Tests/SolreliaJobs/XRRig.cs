@@ -198,7 +198,7 @@ namespace XR.Tests.SolreliaJobs
                 EngineTest_SetField(ray, "_eventSystemSwitcher", switcher);
                 EngineTest_SetField(ray, "_smoothPointerHandler", smooth);
                 EngineTest_SetField(ray, "_xrRayInteractor", xrRay);
-                EngineTest_SetField(ray, "_raycastLayerMask", (LayerMask)(-1));
+                EngineTest_SetField(ray, "_raycastLayerMask", (LayerMask)Physics.AllLayers);
                 var gazeRay = hand.Object.AddComponent<GazeRayHandler>();
                 EngineTest_SetField(gazeRay, "_gazeManager", Gaze);
                 EngineTest_SetField(gazeRay, "_rayInteractor", ray);
