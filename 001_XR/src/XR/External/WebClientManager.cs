@@ -188,7 +188,7 @@ namespace XR.External
 
 				// A 200 response with an empty or unknown-length body is not accepted as a valid
 				// service.
-				if (((int) response.StatusCode == (int) 200) && (response.Content.Headers.ContentLength ?? -1) > 0) {
+				if (((int) response.StatusCode == 200) && (response.Content.Headers.ContentLength ?? -1) > 0) {
 					string responseValidTVPMessage = await response.Content.ReadAsStringAsync().WithCancellation(cancellationToken);
 					// The service can answer 200 while it is still initialising. That body text is
 					// turned into a ServiceUnavailable-style message, so a starting server is not
