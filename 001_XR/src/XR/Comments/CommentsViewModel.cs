@@ -176,7 +176,7 @@ namespace XR.Comments
 	        {
 		        while (videoCaptureManager.IsRecording && videoCaptureManager.Progress < 1f)
 		        {
-			        _commentsPanel.SetRecordingProgress((float)videoCaptureManager.Progress);
+			        _commentsPanel.SetRecordingProgress(videoCaptureManager.Progress);
 			        yield return null;
 		        }
 
@@ -215,7 +215,7 @@ namespace XR.Comments
 
 	        while (audioCaptureManager.IsRecording)
 	        {
-		        _commentsPanel.SetRecordingProgress((float)audioCaptureManager.Progress);
+		        _commentsPanel.SetRecordingProgress(audioCaptureManager.Progress);
 		        yield return null;
 	        }
 
