@@ -35,7 +35,7 @@ namespace XR.Comments
             foreach (BasePlacedComment placedComment in _baseCommentsManager.GetAllCommentsInWorld())
                 placedComment.SetCanvasScale(value);
 
-            _baseCommentsManager.PlacedCommentsScale = Mathf.Clamp(value, 0.0005f, 0.005f);
+            _baseCommentsManager.PlacedCommentsScale = Mathf.Clamp(value, BaseCommentsManager.MINIMUM_PLACED_COMMENTS_SCALE, BaseCommentsManager.MAXIMUM_PLACED_COMMENTS_SCALE);
         }
 
         /// <summary>
