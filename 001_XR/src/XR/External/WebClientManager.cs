@@ -761,9 +761,7 @@ namespace XR.External
 			content.Append(Uri.EscapeUriString("Password") + "=" + Uri.EscapeDataString(password) + "&");
 			content.Append(Uri.EscapeUriString("DeviceType") + "=" + Uri.EscapeDataString(ApplicationManager.Instance.DeviceModel));
 
-			string error;
-			var (response, error1) = await PostTextAsync("SignIn", content.ToString());
-			error = error1;
+			var (response, error) = await PostTextAsync("SignIn", content.ToString());
 			var result = string.Empty;
 
 			if (response != null) {
