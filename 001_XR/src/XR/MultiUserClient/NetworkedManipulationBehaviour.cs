@@ -150,12 +150,12 @@ namespace XR.MultiUserClient
                     // nothing else is read.
                     if (reader.ReadBoolean())
                     {
-                        var instructionBoxInView = reader.ReadBoolean();
+                        var grouped = reader.ReadBoolean();
                         // The Int16 is read before the bool it pairs with, but the order on the
                         // wire is bool then Int16.
-                        var toggleGroupInstanceToggleGroup = reader.ReadInt16();
-                        _actionHandler.NetworkedEncapsulateModels(toggleGroupInstanceToggleGroup,
-                            instructionBoxInView);
+                        var encapsulateIndex = reader.ReadInt16();
+                        _actionHandler.NetworkedEncapsulateModels(encapsulateIndex,
+                            grouped);
                         
                         var vectorArrayCount = reader.ReadInt16();
                         // A count of 0 means no box transform was sent and none is applied.
