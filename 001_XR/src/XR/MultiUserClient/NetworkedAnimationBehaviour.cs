@@ -134,7 +134,7 @@ namespace XR.MultiUserClient
 
         /// <summary>
         /// Applies one record per frame. Layout: a type byte, then three Int16 values for Selection
-        /// (model, native, instance) or three Int16 values plus a bool for Playback. An unknown
+        /// (model, definition, animation) or three Int16 values plus a bool for Playback. An unknown
         /// type byte reads no payload, so every later record is misaligned.
         /// </summary>
         private IEnumerator LoadState(byte[] state)
@@ -151,9 +151,9 @@ namespace XR.MultiUserClient
                             case AnimationCommandType.Selection:
                             {
                                 var modelRef = reader.ReadInt16();
-                                var nativeId = reader.ReadInt16();
-                                var instanceId = reader.ReadInt16();
-                                _actionHandler.ChangeAnimation(modelRef, nativeId, instanceId);
+                                var animationDefinitionId = reader.ReadInt16();
+                                var animationId = reader.ReadInt16();
+                                _actionHandler.ChangeAnimation(modelRef, animationDefinitionId, animationId);
                                 break;
                             }
                             case AnimationCommandType.Playback:
