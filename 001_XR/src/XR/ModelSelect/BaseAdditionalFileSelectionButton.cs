@@ -164,9 +164,9 @@ namespace XR.ModelSelect
             // GameObject, can run.
             if (_cacheableDataListing != null)
             {
-                var cachedraw = _cacheableDataListing.DownloadToCacheProgress;
+                var downloadProgress = _cacheableDataListing.DownloadToCacheProgress;
 
-                if (cachedraw >= 0f && cachedraw < 1f)
+                if (downloadProgress >= 0f && downloadProgress < 1f)
                 {
                     // Always show the prefab if it is being downloaded
                     if (!_selectedModelOverlay.gameObject.activeInHierarchy)
@@ -247,10 +247,10 @@ namespace XR.ModelSelect
 
             _downloadProgressPanel.SetProgress(0f, true);
 
-            var cachedraw = _cacheableDataListing.DownloadToCacheProgress;
+            var downloadProgress = _cacheableDataListing.DownloadToCacheProgress;
 
             // Only download if not already downloading
-            if (cachedraw < 0f || cachedraw >= 1f)
+            if (downloadProgress < 0f || downloadProgress >= 1f)
             {
                 await _cacheableDataListing.DownloadToCacheAsync(RefreshProgress);
                 // Marked cached only when the listing reports exactly 1 on completion; any other
@@ -317,15 +317,15 @@ namespace XR.ModelSelect
 
                 while (_cacheableDataListing != null)
                 {
-                    var cachedraw = _cacheableDataListing.DownloadToCacheProgress;
+                    var downloadProgress = _cacheableDataListing.DownloadToCacheProgress;
 
-                    if (!(cachedraw >= 0f && cachedraw < 1f))
+                    if (!(downloadProgress >= 0f && downloadProgress < 1f))
                     {
                         break;
                     }
 
                     _downloadProgressPanel.gameObject.SetActive(true);
-                    _downloadProgressPanel.SetProgress(cachedraw);
+                    _downloadProgressPanel.SetProgress(downloadProgress);
 
                     yield return null;
                 }
