@@ -127,12 +127,12 @@ namespace XR.MediaCapture
 
 				// Wait for Video Recording to Complete.
 				float TimeStamp = Time.time;
-				float TimeOut   = _videoRecorder.MaxTime;
+				float maxTime   = _videoRecorder.MaxTime;
 				while (_videoRecorder.IsRecording && _progress < 1.0f)
 				{
 					// Progress is elapsed time over MaxTime, so 7.5 s into a 15 s limit gives 0.5.
 					// The loop ends at 1.0 or as soon as the recorder stops by itself.
-					_progress = (Time.time - TimeStamp) / TimeOut;
+					_progress = (Time.time - TimeStamp) / maxTime;
 					yield return null;
 				}
 
