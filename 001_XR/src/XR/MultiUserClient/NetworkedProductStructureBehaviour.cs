@@ -22,7 +22,7 @@ namespace XR.MultiUserClient
         /// Type id passed with every server RPC so the manager routes replies back to this
         /// behaviour.
         /// </summary>
-        private readonly int _networkedActionType = 11;
+        private readonly int _networkedActionType = (int)NetworkedActionType.ProductStructure;
 
         private bool _isActive = true;
 
