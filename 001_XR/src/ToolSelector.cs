@@ -157,13 +157,13 @@ public class ToolSelector : BasePanelBehaviour
 
             // A stored width of 0 means no slider width has been set, so the slider shows its
             // minimum. Otherwise metres become millimetres, e.g. 0.005 gives 5.
-            var sliderValue = tool.CurrentSliderWidth == 0 ? _widthSlider.minValue : tool.CurrentSliderWidth * 1000;
+            var sliderValue = tool.CurrentSliderWidth == 0 ? _widthSlider.minValue : tool.CurrentSliderWidth * CONVERT_TO_MM_VALUE;
             // Set without notify so showing a tool doesn't write the width back to it and clear
             // its preset toggle.
             _widthSlider.SetValueWithoutNotify(sliderValue);
             UpdateWidthSliderUI(sliderValue, tool.ToolWidthType == LayoutTool.WidthType.Slider);
 
-            _widthTextInput.SetTextWithoutNotify((tool.CurrentTextWidth * 1000).ToString());
+            _widthTextInput.SetTextWithoutNotify((tool.CurrentTextWidth * CONVERT_TO_MM_VALUE).ToString());
             _widthTextToggle.SetIsOnWithoutNotify(tool.ToolWidthType == LayoutTool.WidthType.Text);
         }
         else
@@ -181,7 +181,7 @@ public class ToolSelector : BasePanelBehaviour
     /// </summary>
     public void OnWidthSliderValueChanged(float sliderValue)
     {
-        _toolManager.SetCurrentToolCustomWidth(sliderValue / 1000f, LayoutTool.WidthType.Slider);
+        _toolManager.SetCurrentToolCustomWidth(sliderValue / CONVERT_TO_MM_VALUE, LayoutTool.WidthType.Slider);
         UpdateWidthSliderUI(sliderValue, true);
         DisablePresetWidthToggles();
     }
@@ -215,7 +215,7 @@ public class ToolSelector : BasePanelBehaviour
 
     public void OnSliderToggled()
     {
-        _toolManager.SetCurrentToolCustomWidth(_widthSlider.value / 1000f, LayoutTool.WidthType.Slider);
+        _toolManager.SetCurrentToolCustomWidth(_widthSlider.value / CONVERT_TO_MM_VALUE, LayoutTool.WidthType.Slider);
         DisablePresetWidthToggles();
     }
 
@@ -371,7 +371,7 @@ public class ToolSelector : BasePanelBehaviour
     {
         if (float.TryParse(textValue, out var width))
         {
-            _toolManager.SetCurrentToolCustomWidth(width / 1000f, LayoutTool.WidthType.Text);
+            _toolManager.SetCurrentToolCustomWidth(width / CONVERT_TO_MM_VALUE, LayoutTool.WidthType.Text);
         }
     }
 
