@@ -559,7 +559,7 @@ namespace DalriRa
 
             // This callback may run off the main thread, so the panel work is handed to the
             // dispatcher.
-            MainThreadDispatcher.Instance.Call(_projectsFetchedDispatcher, (object)null);
+            MainThreadDispatcher.Instance.Call(_projectsFetchedDispatcher, null);
 
             if (!string.IsNullOrEmpty(_automatedProjectOpenID))
             {

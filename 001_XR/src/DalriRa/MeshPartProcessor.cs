@@ -348,7 +348,7 @@ namespace DalriRa
             if (_processingThreads.Count == 0)
             {
                 // For example, 8 cores with the default modifier of 2 gives 16 threads.
-                int threadCount = (int)(SystemInfo.processorCount * _threadCountModifier);
+                int threadCount = SystemInfo.processorCount * _threadCountModifier;
 
                 if (threadCount == 0)
                 {
