@@ -157,7 +157,7 @@ namespace Tallafen.Guides
         {
             ObjectType = GuideObjectType.Component;
 
-            DataManager.PairWithData((GuidesObject)this, modelsIndex, componentsIndex);
+            DataManager.PairWithData(this, modelsIndex, componentsIndex);
             Name = DataManager.GetName(this);
             Thumbnail = DataManager.GetSprite(this);
 
