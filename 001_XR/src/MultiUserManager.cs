@@ -1144,8 +1144,8 @@ public class MultiUserManager : MonoBehaviour
     IEnumerator MonitorStart()
     {
         // Alpha is zero, so this fades the camera in from the startup fade rather than to black.
-        Color black = new Color(0, 0, 0, 0);
-        CameraFadeManager.Instance.FadeToColorOverTime(black, 2f, null);
+        Color transparentBlack = new Color(0, 0, 0, 0);
+        CameraFadeManager.Instance.FadeToColorOverTime(transparentBlack, 2f, null);
 
         if(BaseNetworkClientMain.Instance.IsConnecting == true)
         {
