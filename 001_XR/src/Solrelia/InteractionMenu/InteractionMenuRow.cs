@@ -387,7 +387,7 @@ namespace Solrelia.InteractionMenu
         /// </summary>
         public void AddSelectableRelativeToRight(InteractionMenuSelectable selectable)
         {
-            Transform parent = _selectablesParent != null ? (Transform)_selectablesParent : transform;
+            Transform parent = _selectablesParent != null ? _selectablesParent : transform;
             selectable.transform.SetParent(parent, false);
             selectable.transform.SetAsLastSibling();
 
