@@ -136,7 +136,7 @@ namespace Solrelia.GraphicsSettings
                 case 2: return _highPreset;
                 // The loaded or copied custom configuration takes priority. The inspector custom
                 // asset is only used before Initialise has created that copy.
-                case 3: return _customPresetConfig != null ? _customPresetConfig : _customPreset;
+                case CUSTOM_PRESET_INDEX: return _customPresetConfig != null ? _customPresetConfig : _customPreset;
             }
 
             // Fallback for out of range indexes, such as a stale PlayerPrefs value.
