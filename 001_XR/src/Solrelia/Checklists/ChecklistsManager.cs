@@ -844,7 +844,7 @@ namespace Solrelia.Checklists
             UnityEngine.Debug.LogWarning("Exiting out of Checklist - ChecklistModified = " + checklistModified);
             UnityEngine.Debug.LogWarning("Exiting out of Checklist - IsFirstCheckout = " + _isFirstCheckout);
 
-            string id = "All unsaved changes to this Checklist will be lost when changing Presenter. Do you want to Save this Checklist?";
+            string presenterChangeMessage = "All unsaved changes to this Checklist will be lost when changing Presenter. Do you want to Save this Checklist?";
 
             if (_checklistOverviewPanel.ChecklistNewNameRequired)
             {
@@ -852,7 +852,7 @@ namespace Solrelia.Checklists
             }
             else if (_isFirstCheckout)
             {
-                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save this Checklist to the server?" : id, EDialogButtons.All,
+                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save this Checklist to the server?" : presenterChangeMessage, EDialogButtons.All,
                 () =>
                 {
                     SaveChecklistAndReturn();
@@ -864,7 +864,7 @@ namespace Solrelia.Checklists
             }
             else // Existing Checklist
             {
-                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save the changes to this Checklist?" : id, EDialogButtons.All,
+                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save the changes to this Checklist?" : presenterChangeMessage, EDialogButtons.All,
                 () =>
                 {
                     SaveChecklistAndReturn();
@@ -887,7 +887,7 @@ namespace Solrelia.Checklists
             UnityEngine.Debug.LogWarning("Exiting out of Checklist - ChecklistModified = " + checklistModified);
             UnityEngine.Debug.LogWarning("Exiting out of Checklist - IsFirstCheckout = " + _isFirstCheckout);
 
-            string id = "All unsaved changes to this Checklist will be lost when changing Presenter. Do you want to Save this Checklist?";
+            string presenterChangeMessage = "All unsaved changes to this Checklist will be lost when changing Presenter. Do you want to Save this Checklist?";
 
             if (_checklistOverviewPanel.ChecklistNewNameRequired)
             {
@@ -895,7 +895,7 @@ namespace Solrelia.Checklists
             }
             else if (_isFirstCheckout)
             {
-                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save this Checklist to the server?" : id, EDialogButtons.All,
+                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save this Checklist to the server?" : presenterChangeMessage, EDialogButtons.All,
                 async () =>
                 {
                     await SaveChecklistAndReturnAsync();
@@ -907,7 +907,7 @@ namespace Solrelia.Checklists
             }
             else // Existing Checklist
             {
-                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save the changes to this Checklist?" : id, EDialogButtons.All,
+                _saveChecklistQDVM.Show(!isChangeHostIntercept ? "Do you want to save the changes to this Checklist?" : presenterChangeMessage, EDialogButtons.All,
                 async () =>
                 {
                     await SaveChecklistAndReturnAsync();
