@@ -1965,8 +1965,7 @@ namespace Solrelia.ModelManipulation
                 var nodeTransform = nodeVM.transform;
                 var recalcBoundArray = nodeVM.RendererBounds.size;
                 var size = recalcBoundArray * nodeTransform.localScale.x;
-                var scaledSize = size;
-                BoundsBox.localScale = scaledSize;
+                BoundsBox.localScale = size;
                 size += new Vector3(PADDING, PADDING, PADDING);
                 BoxHandle.localScale = size;
                 _manipulationBoxVisualsTransform.rotation = nodeTransform.rotation;
@@ -1978,20 +1977,19 @@ namespace Solrelia.ModelManipulation
 
                 var extents = Vector3.zero;
 
-                var size2 = size;
-                float minValue = Mathf.Min(size2.x, size2.y, size2.z);
+                float minValue = Mathf.Min(size.x, size.y, size.z);
 
                 if (minValue > 1f)
                 {
                     defaultSize = (Mathf.Lerp(0.05f / scale, 1.0f / scale, (minValue - 0.21f / scale) / (5.0f / scale)));
-                    extents = size2 * (defaultSize / minValue);
+                    extents = size * (defaultSize / minValue);
                 }
                 else
                 {
                     defaultSize = minValue / 4.0f;
-                    extents = size2 / 4.0f;
+                    extents = size / 4.0f;
                 }
-                controlSize = size2 / 2.0f;
+                controlSize = size / 2.0f;
 
                 yield return null;
                 // The first argument is the half-size, placing handles at the box faces; the third
