@@ -1963,8 +1963,8 @@ namespace Solrelia.ModelManipulation
                 } while (nodeVM == null);
 
                 var nodeTransform = nodeVM.transform;
-                var recalcBoundArray = nodeVM.RendererBounds.size;
-                var size = recalcBoundArray * nodeTransform.localScale.x;
+                var rendererBoundsSize = nodeVM.RendererBounds.size;
+                var size = rendererBoundsSize * nodeTransform.localScale.x;
                 BoundsBox.localScale = size;
                 size += new Vector3(PADDING, PADDING, PADDING);
                 BoxHandle.localScale = size;
