@@ -1070,8 +1070,8 @@ namespace Solrelia.PathAnalysis
                 Vector3 compOffsetFromGlbPos = comp.transform.GetChild(0).localPosition;
                 PANodePos -= compOffsetFromGlbPos;
             }
-            var _glbOffset = BaseComponentManagerBase.Instance.SceneryOffset;
-            PANodePos -= _glbOffset;
+            var sceneryOffset = BaseComponentManagerBase.Instance.SceneryOffset;
+            PANodePos -= sceneryOffset;
             PANodePos /= ApplicationManager.Instance.CurrentBaseCADFile.UnitScale;
 
             return PANodePos;
