@@ -37,7 +37,7 @@ namespace XR.UndoRedo
         public override Task Redo()
         {
             // Ids of 10000 or more set the flag passed as the third argument to UpdateOffset.
-            BaseMeasurementBehaviour.Instance.UpdateOffset(_instanceId, _positionData, _instanceId >= 10000, true);
+            BaseMeasurementBehaviour.Instance.UpdateOffset(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 
             return Task.CompletedTask;
         }

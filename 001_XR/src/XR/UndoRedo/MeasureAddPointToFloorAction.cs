@@ -35,7 +35,7 @@ namespace XR.UndoRedo
         public override Task Redo()
         {
             // The 10000 id threshold is the same one used for offset measurements.
-            BaseMeasurementBehaviour.Instance.UpdatePointToFloor(_instanceId, _positionData, _instanceId >= 10000, true);
+            BaseMeasurementBehaviour.Instance.UpdatePointToFloor(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 
             return Task.CompletedTask;
         }

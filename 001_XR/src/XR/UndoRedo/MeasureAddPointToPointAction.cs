@@ -45,7 +45,7 @@ namespace XR.UndoRedo
 		{
 			// Redo re-creates the measurement under its original instance id. The third argument
 			// is true for ids of 10000 and above.
-			BaseMeasurementBehaviour.Instance.UpdatePointToPoint(_instanceId, _positionData, _instanceId >= 10000, true);
+			BaseMeasurementBehaviour.Instance.UpdatePointToPoint(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 			return Task.CompletedTask;
 		}
 

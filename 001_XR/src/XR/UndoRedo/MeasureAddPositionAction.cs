@@ -39,7 +39,7 @@ namespace XR.UndoRedo
 		{
 			// Redo re-creates the position measurement under its original id. The flag is true for
 			// ids of 10000 and above.
-			BaseMeasurementBehaviour.Instance.UpdatePosition(_instanceId, _positionData, _instanceId >= 10000, true);
+			BaseMeasurementBehaviour.Instance.UpdatePosition(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 			return Task.CompletedTask;
 		}
 

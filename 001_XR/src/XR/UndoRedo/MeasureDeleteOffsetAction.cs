@@ -55,7 +55,7 @@ namespace XR.UndoRedo
 		{
 			// Undo rebuilds the offset under the same instance id, so later actions that refer to
 			// that id still resolve. The flag is true for ids of 10000 and above.
-			BaseMeasurementBehaviour.Instance.UpdateOffset(_instanceId, _positionData, _instanceId >= 10000, true);
+			BaseMeasurementBehaviour.Instance.UpdateOffset(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 			return Task.CompletedTask;
 		}
 	}

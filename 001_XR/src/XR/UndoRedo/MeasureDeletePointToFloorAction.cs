@@ -49,7 +49,7 @@ namespace XR.UndoRedo
 		{
 			// Undo re-creates the measurement with its original id. The flag is true when the id
 			// is 10000 or more.
-			BaseMeasurementBehaviour.Instance.UpdatePointToFloor(_instanceId, _positionData, _instanceId >= 10000, true);
+			BaseMeasurementBehaviour.Instance.UpdatePointToFloor(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 			return Task.CompletedTask;
 		}
 	}

@@ -54,7 +54,7 @@ namespace XR.UndoRedo
 		{
 			// Undo rebuilds the measurement under the same instance id from the two stored
 			// mesh/point pairs. The flag is true for ids of 10000 and above.
-			BaseMeasurementBehaviour.Instance.UpdatePointToPoint(_instanceId, _positionData, _instanceId >= 10000, true);
+			BaseMeasurementBehaviour.Instance.UpdatePointToPoint(_instanceId, _positionData, _instanceId >= BaseMeasurementBehaviour.CLIENT_ID_START_INDEX, true);
 			return Task.CompletedTask;
 		}
 	}
