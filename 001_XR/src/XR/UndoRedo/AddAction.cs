@@ -34,7 +34,7 @@ namespace XR.UndoRedo
 			if (cachedCADFile != null)
 			{
 				_detailText = cachedCADFile.Name + " (" + cachedCADFile.FileSize.ToSizeString() + ")";
-				_isConfirmationRequired = cachedCADFile.FileSize >= 103833600L;
+				_isConfirmationRequired = cachedCADFile.FileSize >= BaseUndoManager.LARGE_FILE_SIZE;
 			}
 			else
 			{
@@ -80,7 +80,7 @@ namespace XR.UndoRedo
 			if (cadFile != null)
 			{
 				_detailText = cadFile.Name + " (" + cadFile.FileSize.ToSizeString() + ")";
-				_isConfirmationRequired = cadFile.FileSize >= 103833600L;
+				_isConfirmationRequired = cadFile.FileSize >= BaseUndoManager.LARGE_FILE_SIZE;
 			}
 		}
 	}

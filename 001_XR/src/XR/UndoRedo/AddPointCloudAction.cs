@@ -24,7 +24,7 @@ namespace XR.UndoRedo
 			if (cachedCADFile != null)
 			{
 				DetailText = cachedCADFile.Name + " (" + cachedCADFile.FileSize.ToSizeString() + ")";
-				IsConfirmationRequired = cachedCADFile.FileSize >= 103833600L;
+				IsConfirmationRequired = cachedCADFile.FileSize >= BaseUndoManager.LARGE_FILE_SIZE;
 			}
 		}
 
