@@ -120,7 +120,7 @@ namespace XR.ProductionLayout
                 
                 // Same scaling as the slider, so the millimetre maximum is ten times the slider
                 // maximum.
-                float maxValue = (int) MeasurementConfiguration.DimensionUnits == 0 ? _incrementalMoveSlider.maxValue * 10.0f : _incrementalMoveSlider.maxValue;
+                float maxValue = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? _incrementalMoveSlider.maxValue * 10.0f : _incrementalMoveSlider.maxValue;
                 float minValue = _incrementalMoveSlider.minValue;
                 
                 // Out-of-range input is clamped and written back to the field. Text that does not
@@ -148,7 +148,7 @@ namespace XR.ProductionLayout
 
         private void OnEnable()
         {
-            int index = (int) MeasurementConfiguration.DimensionUnits == 0 ? 0 : 1; //0 = mm, 1 = in
+            int index = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? 0 : 1; //0 = mm, 1 = in
             string formattedLabel = index == 0 ? "mm" : "\"";
 
             smallLabel.text = _values[index][0] + formattedLabel;
@@ -160,7 +160,7 @@ namespace XR.ProductionLayout
             // example, 2 in becomes 50.8 mm) and then clamped to the new range.
             if (_previousUnits != index)
             {
-                _incrementMoveTextFieldValue = index == 0 ? _incrementMoveTextFieldValue * MM_INCH_CONVERSION_VALUE : _incrementMoveTextFieldValue / 25.4f;
+                _incrementMoveTextFieldValue = index == 0 ? _incrementMoveTextFieldValue * MM_INCH_CONVERSION_VALUE : _incrementMoveTextFieldValue / MM_INCH_CONVERSION_VALUE;
                 
                 float maxValue = index == 0 ? (int) _incrementalMoveSlider.maxValue * 10 : (int) _incrementalMoveSlider.maxValue;
                 _incrementMoveTextFieldValue = Mathf.Clamp(_incrementMoveTextFieldValue, _incrementalMoveSlider.minValue, maxValue);
