@@ -131,8 +131,8 @@ namespace XR.RoomTransition
         protected override void ChangeSliderLimit(float newOuterLimit)
         {
             // Converts metres to slider units, so a 100 m limit becomes 1000.
-            _innerRadiusSlider.maxValue = newOuterLimit * 10;
-            _outerRadiusSlider.maxValue = newOuterLimit * 10;
+            _innerRadiusSlider.maxValue = newOuterLimit * SLIDER_INCREMENT;
+            _outerRadiusSlider.maxValue = newOuterLimit * SLIDER_INCREMENT;
         }
 
         protected override void UpdateSliders()
