@@ -60,7 +60,7 @@ namespace XR.Waypoints
 			_waypointTypeIndicatorView.SetActive(_waypointDefinition.Type == WaypointType.ViewPosition);
 
 			if (_label != null)
-				_label.SetLabelHeight((int)_waypointDefinition.Type == (int)WaypointType.ViewPosition ? _labelHeightAboveViewIndicator : _labelHeightAboveFeetIndicator);
+				_label.SetLabelHeight(_waypointDefinition.Type == WaypointType.ViewPosition ? _labelHeightAboveViewIndicator : _labelHeightAboveFeetIndicator);
 
 			if (_projector != null)
 				_projector.enabled = _waypointDefinition.Type == WaypointType.ViewPosition;
