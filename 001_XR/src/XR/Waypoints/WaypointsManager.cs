@@ -23,7 +23,7 @@ namespace XR.Waypoints
 			// Feet waypoints map to positioning type 1 (feet) and all others to 0 (head). Panoramic points pass
 			// a null rotation, while other points use the indicator's rotation.
 			NavigationBehaviour.Instance.TeleportToPoint(
-					(PlayerPositioningType)(waypointSelected.Type == WaypointType.FeetPosition ? 1 : 0),
+					waypointSelected.Type == WaypointType.FeetPosition ? PlayerPositioningType.FeetPosition : PlayerPositioningType.HeadPosition,
 					waypointSelected.LinkedIndicator.Transform.position,
 					waypointSelected is PanoramicWaypoint ? (Quaternion?)null : waypointSelected.LinkedIndicator.Transform.rotation,
 					0.2f,
