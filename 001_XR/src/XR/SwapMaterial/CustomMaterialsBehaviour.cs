@@ -138,7 +138,7 @@ namespace XR.SwapMaterial
 
         public void EditCustomMaterial()
         {
-            _swapMaterialsViewModel.ChangeCustomMenu(1);
+            _swapMaterialsViewModel.ChangeCustomMenu((int)CustomMaterialPanelMode.CreateMaterial);
             HideCustomMaterialPanel();
             _materialCreationBehaviour.EditCustomMaterial(_customOptionsSelectedMaterial);
         }
