@@ -941,11 +941,11 @@ namespace XR.ProductionLayout
                         sceneryHolder.AssignInstanceId(data.instanceId);
                         sceneryHolder.UpdateTransform();
 
-                        var serversCallbackID = ApplicationManager.Instance.LayoutActionListener;
-                        if (serversCallbackID != null)
+                        var layoutActionListener = ApplicationManager.Instance.LayoutActionListener;
+                        if (layoutActionListener != null)
                         {
                             // Bounds are necessary to inform everybody of how big any hardcoded models are
-                            serversCallbackID.MissingComponentBounds(sceneryHolder.InstanceId, normalisedBounds.extents / meshRoot.transform.lossyScale.x);
+                            layoutActionListener.MissingComponentBounds(sceneryHolder.InstanceId, normalisedBounds.extents / meshRoot.transform.lossyScale.x);
                         }
                     }
                 }
