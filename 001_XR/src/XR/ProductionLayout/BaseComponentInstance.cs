@@ -694,8 +694,8 @@ namespace XR.ProductionLayout
 
         public Vector3 WorldBottomLeftCorner()
         {
-            Vector3 _topLeftCorner = new Vector3(-0.5f, -0.5f, -0.5f);
-            return _box.transform.TransformPoint(_topLeftCorner);
+            Vector3 bottomLeftCorner = new Vector3(-0.5f, -0.5f, -0.5f);
+            return _box.transform.TransformPoint(bottomLeftCorner);
         }
 
         /// <summary>
