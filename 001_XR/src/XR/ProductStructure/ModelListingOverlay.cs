@@ -25,7 +25,7 @@ namespace XR.ProductStructure
         private ProductStructurePanelModelButton _currentColourPickerTarget = null;
         #endregion
 
-        public override void SetVisibility(bool visibility, bool a = true)
+        public override void SetVisibility(bool visibility, bool forceShow = true)
         {
             gameObject.SetActive(visibility);
             if (_currentDisplayType == DisplayType.GroupedCollection)
