@@ -60,10 +60,10 @@ namespace XR.SnapshotSequence
                     }
                 }
             }
-            catch (Exception error2)
+            catch (Exception ex)
             {
-                Debug.LogException(error2);
-                error = "Failed to process the Snapshots data:\n" + error2.Message;
+                Debug.LogException(ex);
+                error = "Failed to process the Snapshots data:\n" + ex.Message;
                 Snapshots = null;
             }
 
