@@ -1824,9 +1824,10 @@ namespace XR.ModelSelect
                 return;
             }
             
-            // A null result is an ignored duplicate of a request that shows its own page, whether
-            // or not that request has finished by now.
-            if (result == null)
+            // A null result is an ignored duplicate, and a cancelled one was replaced by a newer
+            // request; either way, that request shows its own page, whether or not it has finished
+            // by now.
+            if (result == null || result.Error == "Cancelled")
             {
                 return;
             }
