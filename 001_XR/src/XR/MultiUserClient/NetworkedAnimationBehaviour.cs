@@ -77,19 +77,17 @@ namespace XR.MultiUserClient
 
         public void PlayAnimation(int instanceId, int animationCommandType, int frameNumber, bool loop)
         {
-            // Channel 4 identifies animation traffic on the manager; the other behaviours use 5, 6
-            // and 7.
-            _networkedBehaviourManager.IntBoolActionServerRpc(4, instanceId, animationCommandType, frameNumber, loop);
+            _networkedBehaviourManager.IntBoolActionServerRpc((int)NetworkedActionType.Animation, instanceId, animationCommandType, frameNumber, loop);
         }
 
         public void ChangeAnimation(int instanceId, int animationDefinitionId, int animationId)
         {
-            _networkedBehaviourManager.IntIntActionServerRpc(4, instanceId, 0, animationDefinitionId, animationId);
+            _networkedBehaviourManager.IntIntActionServerRpc((int)NetworkedActionType.Animation, instanceId, 0, animationDefinitionId, animationId);
         }
 
         public void RemoveAnimation(int instanceId)
         {
-            _networkedBehaviourManager.BoolActionServerRpc(4, instanceId, 0, false);
+            _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Animation, instanceId, 0, false);
         }
 
         private IEnumerator WaitForSegments(int segmentsToReceive)

@@ -64,14 +64,14 @@ namespace XR.MultiUserClient
 
         public void SetInstanceVisibility(bool visibility, string instanceName)
         {
-            _networkedBehaviourManager.BoolStringActionServerRpc(6, 0, 0, visibility, instanceName);
+            _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.HideShow, 0, 0, visibility, instanceName);
         }
 
         public void ShowAllInstances()
         {
             // The visibility flag and empty name are placeholders; receivers only check actionId
             // 1.
-            _networkedBehaviourManager.BoolStringActionServerRpc(6, 0, 1, true, string.Empty);
+            _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.HideShow, 0, 1, true, string.Empty);
         }
 
         public void OnComponentHidden(string a)

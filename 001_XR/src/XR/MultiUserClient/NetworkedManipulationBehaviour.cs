@@ -85,22 +85,22 @@ namespace XR.MultiUserClient
 
         public void ClearManipulationBox()
         {
-            _networkedBehaviourManager.BoolActionServerRpc(7, 0, 0, false);
+            _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Manipulation, 0, 0, false);
         }
 
         public void EncapsulateModels(int index, bool grouped)
         {
-            _networkedBehaviourManager.IntBoolActionServerRpc(7, 0, 0, index, grouped);
+            _networkedBehaviourManager.IntBoolActionServerRpc((int)NetworkedActionType.Manipulation, 0, 0, index, grouped);
         }
 
         public void PositionSectioningPlane(int planeIndex, Vector3 position)
         {
-            _networkedBehaviourManager.IntVectorActionServerRpc(7, 0, 0, planeIndex, position);
+            _networkedBehaviourManager.IntVectorActionServerRpc((int)NetworkedActionType.Manipulation, 0, 0, planeIndex, position);
         }
 
         public void UpdateManipulationBoxTransform(Vector3[] vectors)
         {
-            _networkedBehaviourManager.IntVectorArrayActionServerRpc(7, 0, 0, 0, vectors);
+            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Manipulation, 0, 0, 0, vectors);
         }
 
         private IEnumerator WaitForSegments(int segmentsToReceive)

@@ -80,7 +80,7 @@ namespace XR.MultiUserClient
             // Sends nothing if the manager was not found in Awake. The third argument 1 matches
             // MeasurementType.PointToPoint, as implied by the case values in LoadState.
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc(5, 0, 1, instanceId,
+                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc((int)NetworkedActionType.Measurement, 0, 1, instanceId,
                     new[]
                     {
                         new StringVector3Struct {StringValue = meshA, VectorValue = pointA},
@@ -92,7 +92,7 @@ namespace XR.MultiUserClient
         {
             // 2 selects Offset.
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc(5, 0, 2, instanceId,
+                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc((int)NetworkedActionType.Measurement, 0, 2, instanceId,
                     new[]
                     {
                         new StringVector3Struct {StringValue = meshA, VectorValue = pointA},
@@ -104,7 +104,7 @@ namespace XR.MultiUserClient
         {
             // 3 selects the floor measurement; only one point is sent.
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc(5, 0, 3, instanceId,
+                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc((int)NetworkedActionType.Measurement, 0, 3, instanceId,
                     new[]
                     {
                         new StringVector3Struct {StringValue = mesh, VectorValue = point}
@@ -115,7 +115,7 @@ namespace XR.MultiUserClient
         {
             // 4 selects Position.
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc(5, 0, 4, instanceId,
+                _networkedBehaviourManager.IntStringVector3StructArrayActionServerRpc((int)NetworkedActionType.Measurement, 0, 4, instanceId,
                     new[]
                     {
                         new StringVector3Struct {StringValue = mesh, VectorValue = point}

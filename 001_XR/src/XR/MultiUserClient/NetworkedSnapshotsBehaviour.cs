@@ -1,5 +1,6 @@
 using UnityEngine;
 using XR.SnapshotSequence;
+using XRServer;
 
 namespace XR.MultiUserClient
 {
@@ -88,26 +89,26 @@ namespace XR.MultiUserClient
         }
 
         /// <summary>
-        /// 3 is this behaviour's type id. Home, Next, Back and ShowStage all send the same
+        /// Home, Next, Back and ShowStage all send the same
         /// ShowStage action, with home encoded as stage 0.
         /// </summary>
-        public void Home() => _networkedBehaviourManager.IntActionServerRpc(3, 0, (int)SnapshotAction.ShowStage, 0);
+        public void Home() => _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ShowStage, 0);
         
-        public void Next(int stage) => _networkedBehaviourManager.IntActionServerRpc(3, 0, (int)SnapshotAction.ShowStage, stage);
+        public void Next(int stage) => _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ShowStage, stage);
 
-        public void Back(int stage) => _networkedBehaviourManager.IntActionServerRpc(3, 0, (int)SnapshotAction.ShowStage, stage);
+        public void Back(int stage) => _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ShowStage, stage);
 
-        public void ShowStage(int stage) => _networkedBehaviourManager.IntActionServerRpc(3, 0, (int)SnapshotAction.ShowStage, stage);
+        public void ShowStage(int stage) => _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ShowStage, stage);
 
         /// <summary>
         /// These throw if no NetworkedBehaviourManager was found in Awake, unlike the product
         /// structure senders.
         /// </summary>
-        public void Annotations(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc(3, 0, (int)SnapshotAction.ToggleAnnotations, isOn);
+        public void Annotations(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ToggleAnnotations, isOn);
 
-        public void ShowAll(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc(3, 0, (int)SnapshotAction.ToggleShowAll, isOn);
+        public void ShowAll(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ToggleShowAll, isOn);
 
-        public void HideAll(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc(3, 0, (int)SnapshotAction.ToggleHideAll, isOn);
+        public void HideAll(bool isOn) => _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Snapshot, 0, (int)SnapshotAction.ToggleHideAll, isOn);
 
         private void Awake()
         {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using XR.Utility;
+using XRServer;
 
 namespace XR.MultiUserClient
 {
@@ -107,19 +108,19 @@ namespace XR.MultiUserClient
         public void LoadAlternativeModel(int instanceID, int alternativeIndex, string alternativeGUID)
         {
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntStringActionServerRpc(10, instanceID, (int)SwapComponentAction.LoadAlternativeModel, alternativeIndex, alternativeGUID);
+                _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.SwapComponent, instanceID, (int)SwapComponentAction.LoadAlternativeModel, alternativeIndex, alternativeGUID);
         }
 
         public void ResetToOriginal(int instanceID)
         {
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.BoolActionServerRpc(10, instanceID, (int)SwapComponentAction.ResetModel, true);
+                _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.SwapComponent, instanceID, (int)SwapComponentAction.ResetModel, true);
         }
 
         public void RemoveModel(int instanceID)
         {
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.BoolActionServerRpc(10, instanceID, (int)SwapComponentAction.RemoveModel, true);
+                _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.SwapComponent, instanceID, (int)SwapComponentAction.RemoveModel, true);
         }
 
         /// <summary>
@@ -128,7 +129,7 @@ namespace XR.MultiUserClient
         public void SetConfigurationXMLString(int totalSegments, int segmentIndex, string configurationXMLString)
         {
             if (_networkedBehaviourManager != null)
-                _networkedBehaviourManager.IntIntTextActionServerRpc(10, 0, (int)SwapComponentAction.NewConfigurationString, totalSegments, segmentIndex, configurationXMLString);
+                _networkedBehaviourManager.IntIntTextActionServerRpc((int)NetworkedActionType.SwapComponent, 0, (int)SwapComponentAction.NewConfigurationString, totalSegments, segmentIndex, configurationXMLString);
         }
 
         private IEnumerator WaitForSegments(int segmentsToReceive)

@@ -126,10 +126,10 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                // Every message is sent with the same 50 and 0 as its first two arguments, and
+                // Every message is sent with the same action type and 0 as its first two arguments, and
                 // only the action id differs. The receiving side relies on the UndoActionType
                 // value alone.
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Add, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Add, data);
             }
         }
 
@@ -159,7 +159,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.AddPosed, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.AddPosed, data);
             }
         }
 
@@ -182,7 +182,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.AddPointCloud, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.AddPointCloud, data);
             }
         }
 
@@ -223,7 +223,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Delete, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Delete, data);
             }
         }
 
@@ -247,7 +247,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.DeletePosed, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.DeletePosed, data);
             }
         }
 
@@ -266,7 +266,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Lock, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Lock, data);
             }
         }
 
@@ -285,7 +285,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Unlock, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Unlock, data);
             }
         }
 
@@ -310,7 +310,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Group, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Group, data);
             }
         }
 
@@ -330,7 +330,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Ungroup, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Ungroup, data);
             }
         }
 
@@ -354,7 +354,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Move, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Move, data);
             }
         }
 
@@ -387,7 +387,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MoveMulti, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MoveMulti, data);
             }
         }
 
@@ -411,7 +411,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MoveScenery, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MoveScenery, data);
             }
         }
 
@@ -445,7 +445,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MultiModelMove, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MultiModelMove, data);
             }
         }
 
@@ -474,7 +474,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Align, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Align, data);
             }
         }
 
@@ -499,7 +499,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationDrop,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationDrop,
                     data);
             }
         }
@@ -520,7 +520,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationFullScale,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationFullScale,
                     data);
             }
         }
@@ -546,7 +546,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationManipulate,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationManipulate,
                     data);
             }
         }
@@ -567,7 +567,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationMove,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationMove,
                     data);
             }
         }
@@ -593,7 +593,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationReset,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationReset,
                     data);
             }
         }
@@ -614,7 +614,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) UndoActionType.VisualisationResetPosition,
                     data);
             }
@@ -636,7 +636,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) UndoActionType.VisualisationResetRotation,
                     data);
             }
@@ -658,7 +658,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationResetScale,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationResetScale,
                     data);
             }
         }
@@ -686,7 +686,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationRevolve,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationRevolve,
                     data);
             }
         }
@@ -710,7 +710,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationRotate,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationRotate,
                     data);
             }
         }
@@ -731,7 +731,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationScale,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationScale,
                     data);
             }
         }
@@ -753,7 +753,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationTranslate,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationTranslate,
                     data);
             }
         }
@@ -778,7 +778,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.VisualisationView,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.VisualisationView,
                     data);
             }
         }
@@ -807,7 +807,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) (isAdd ? UndoActionType.MeasureAddPointToPoint : UndoActionType.MeasureDeletePointToPoint),
                     data);
             }
@@ -833,7 +833,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) (isAdd ? UndoActionType.MeasureAddOffset : UndoActionType.MeasureDeleteOffset), data);
             }
         }
@@ -855,7 +855,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) (isAdd
                         ? UndoActionType.MeasureAddPointToFloor
                         : UndoActionType.MeasureDeletePointToFloor),
@@ -880,7 +880,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0,
                     (int) (isAdd ? UndoActionType.MeasureAddPosition : UndoActionType.MeasureDeletePosition), data);
             }
         }
@@ -917,7 +917,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MeasureDeleteAll,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MeasureDeleteAll,
                     data);
             }
         }
@@ -942,7 +942,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MaterialChange, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MaterialChange, data);
             }
         }
 
@@ -972,7 +972,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.MaterialResetAll, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.MaterialResetAll, data);
             }
         }
 
@@ -994,7 +994,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.OutlineToggle, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.OutlineToggle, data);
             }
         }
 
@@ -1018,7 +1018,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.OutlineColour, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.OutlineColour, data);
             }
         }
 
@@ -1039,7 +1039,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.OutlineGroupToggle,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.OutlineGroupToggle,
                     data);
             }
         }
@@ -1063,7 +1063,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.OutlineGroupColour,
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.OutlineGroupColour,
                     data);
             }
         }
@@ -1084,7 +1084,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.HideAction, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.HideAction, data);
             }
         }
 
@@ -1104,7 +1104,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.ShowAction, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.ShowAction, data);
             }
         }
 
@@ -1131,7 +1131,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.ShowAllAction, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.ShowAllAction, data);
             }
         }
 
@@ -1165,7 +1165,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.ToolLineAdd, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.ToolLineAdd, data);
             }
         }
 
@@ -1195,7 +1195,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.ToolLineErase, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.ToolLineErase, data);
             }
         }
 
@@ -1234,7 +1234,7 @@ namespace XR.MultiUserClient
                     }
                 }
 
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.ToolLineEraseAll, data);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.ToolLineEraseAll, data);
             }
         }
 
@@ -1245,7 +1245,7 @@ namespace XR.MultiUserClient
         {
             if (_networkedBehaviourManager != null)
             {
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Undo, null);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Undo, null);
             }
         }
 
@@ -1253,7 +1253,7 @@ namespace XR.MultiUserClient
         {
             if (_networkedBehaviourManager != null)
             {
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.Redo, null);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.Redo, null);
             }
         }
 
@@ -1261,7 +1261,7 @@ namespace XR.MultiUserClient
         {
             if (_networkedBehaviourManager != null)
             {
-                _networkedBehaviourManager.ByteArrayActionServerRpc(50, 0, (int) UndoActionType.UndoAll, null);
+                _networkedBehaviourManager.ByteArrayActionServerRpc((int)NetworkedActionType.Undo, 0, (int) UndoActionType.UndoAll, null);
             }
         }
 

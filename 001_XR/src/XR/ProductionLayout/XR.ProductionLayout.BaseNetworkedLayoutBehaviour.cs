@@ -421,9 +421,9 @@ namespace XR.ProductionLayout
         /// <remarks>Sends RPC request to the server</remarks>
         public void TableView(bool isOn)
         {
-            // Every layout RPC uses modelRef 2 and actionId 0. The third number is the action that
+            // Every layout RPC sends modelRef 0. The third number is the action that
             // the matching Perform* switch dispatches on.
-            _networkedBehaviourManager.BoolActionServerRpc(2, 0, 0, isOn);
+            _networkedBehaviourManager.BoolActionServerRpc((int)NetworkedActionType.Layout, 0, 0, isOn);
         }
 
         /// <summary>
@@ -518,7 +518,7 @@ namespace XR.ProductionLayout
 
         public void ComponentRemove(int instanceId, bool isComponent)
         {
-            _networkedBehaviourManager.IntBoolActionServerRpc(2, 0, 2, instanceId, isComponent);
+            _networkedBehaviourManager.IntBoolActionServerRpc((int)NetworkedActionType.Layout, 0, 2, instanceId, isComponent);
         }
 
         /// <summary>
@@ -527,7 +527,7 @@ namespace XR.ProductionLayout
         /// <param name="instanceId"></param>
         public void ComponentLock(int instanceId)
         {
-            _networkedBehaviourManager.IntActionServerRpc(2, 0, 5, instanceId);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, 5, instanceId);
         }
 
         /// <summary>
@@ -536,7 +536,7 @@ namespace XR.ProductionLayout
         /// <param name="instanceId"></param>
         public void ComponentUnlock(int instanceId)
         {
-            _networkedBehaviourManager.IntActionServerRpc(2, 0, 6, instanceId);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, 6, instanceId);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace XR.ProductionLayout
             if (_networkedBehaviourManager != null && _networkedBehaviourManager.isClient)
             {
                 var vectors = new Vector3[] { position, rotation };
-                _networkedBehaviourManager.IntVectorArrayActionServerRpc(2, 0, 3, instanceId, vectors);
+                _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, 3, instanceId, vectors);
             }
         }
 
@@ -561,7 +561,7 @@ namespace XR.ProductionLayout
         /// <param name="points"></param>
         public void SealerGunLine(int instanceId, Vector3[] points)
         {
-            _networkedBehaviourManager.IntVectorArrayActionServerRpc(2, 0, 19, instanceId, points);
+            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, 19, instanceId, points);
         }
 
         /// <summary>
@@ -569,7 +569,7 @@ namespace XR.ProductionLayout
         /// </summary>
         public void EraseSealerLines()
         {
-            _networkedBehaviourManager.IntActionServerRpc(2, 0, 20, 0);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, 20, 0);
         }
 
         /// <summary>
@@ -578,7 +578,7 @@ namespace XR.ProductionLayout
         /// <param name="id"></param>
         public void EraseSealerLine(int id)
         {
-            _networkedBehaviourManager.IntActionServerRpc(2, 0, 22, id);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, 22, id);
         }
 
         /// <summary>
@@ -594,7 +594,7 @@ namespace XR.ProductionLayout
             // The first vector carries no position. Its x holds the index and its y holds isOn as
             // 1 or 0; for example index 3 with isOn true gives (3, 1, 0).
             var vectors = new[] { new Vector3(index, isOn ? 1 : 0, 0), pointA, pointB };
-            _networkedBehaviourManager.IntVectorArrayActionServerRpc(2, 0, 9, instanceId, vectors);
+            _networkedBehaviourManager.IntVectorArrayActionServerRpc((int)NetworkedActionType.Layout, 0, 9, instanceId, vectors);
         }
 
         /// <summary>
@@ -604,7 +604,7 @@ namespace XR.ProductionLayout
         /// <param name="bounds"></param>
         public void MissingComponentBounds(int componentId, Vector3 bounds)
         {
-            _networkedBehaviourManager.IntVectorActionServerRpc(2, 0, 10, componentId, bounds);
+            _networkedBehaviourManager.IntVectorActionServerRpc((int)NetworkedActionType.Layout, 0, 10, componentId, bounds);
         }
 
         /// <summary>
@@ -614,7 +614,7 @@ namespace XR.ProductionLayout
         /// <param name="nodeName"></param>
         public void UngroupComponent(int componentId, string nodeName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc(2, 0, 11, componentId, nodeName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, 11, componentId, nodeName);
         }
 
         /// <summary>
@@ -624,7 +624,7 @@ namespace XR.ProductionLayout
         /// <param name="nodeName"></param>
         public void UngroupComponentUndo(int componentId, string nodeName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc(2, 0, 12, componentId, nodeName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, 12, componentId, nodeName);
         }
 
         /// <summary>
@@ -634,7 +634,7 @@ namespace XR.ProductionLayout
         /// <param name="posedModelName"></param>
         public void PosedComponentAdd(int instanceId, string posedModelName)
         {
-            _networkedBehaviourManager.IntStringActionServerRpc(2, 0, 13, instanceId, posedModelName);
+            _networkedBehaviourManager.IntStringActionServerRpc((int)NetworkedActionType.Layout, 0, 13, instanceId, posedModelName);
         }
 
         /// <summary>
@@ -644,7 +644,7 @@ namespace XR.ProductionLayout
         /// <param name="poseIndex"></param>
         public void PoseablePoseChange(int instanceId, int poseIndex)
         {
-            _networkedBehaviourManager.IntIntActionServerRpc(2, 0, 14, instanceId, poseIndex);
+            _networkedBehaviourManager.IntIntActionServerRpc((int)NetworkedActionType.Layout, 0, 14, instanceId, poseIndex);
         }
 
         /// <summary>
@@ -654,7 +654,7 @@ namespace XR.ProductionLayout
         /// <param name="checklistID"></param>
         public void ChecklistLoad(bool isInstanceLoad, string checklistID)
         {
-            _networkedBehaviourManager.BoolStringActionServerRpc(2, 0, 15, isInstanceLoad, checklistID);
+            _networkedBehaviourManager.BoolStringActionServerRpc((int)NetworkedActionType.Layout, 0, 15, isInstanceLoad, checklistID);
         }
 
         /// <summary>
@@ -663,7 +663,7 @@ namespace XR.ProductionLayout
         /// <param name="stepIndex"></param>
         public void ChecklistStepChanged(int stepIndex)
         {
-            _networkedBehaviourManager.IntActionServerRpc(2, 0, 16, stepIndex);
+            _networkedBehaviourManager.IntActionServerRpc((int)NetworkedActionType.Layout, 0, 16, stepIndex);
         }
 
         /// <summary>
@@ -674,7 +674,7 @@ namespace XR.ProductionLayout
         /// <param name="modificationContent"></param>
         public void ChecklistStepModify(int stepIndex, int modificationType, string modificationContent)
         {
-            _networkedBehaviourManager.IntIntTextActionServerRpc(2, 0, 17, stepIndex, modificationType, modificationContent);
+            _networkedBehaviourManager.IntIntTextActionServerRpc((int)NetworkedActionType.Layout, 0, 17, stepIndex, modificationType, modificationContent);
         }
 
         /// <summary>
@@ -685,7 +685,7 @@ namespace XR.ProductionLayout
         /// <param name="colour"></param>
         public void GroupComponent(int componentId, int groupId, Vector3 colour)
         {
-            _networkedBehaviourManager.IntIntVectorActionServerRpc(2, 0, 18, componentId, groupId, colour);
+            _networkedBehaviourManager.IntIntVectorActionServerRpc((int)NetworkedActionType.Layout, 0, 18, componentId, groupId, colour);
         }
 
         /// <summary>
