@@ -569,14 +569,14 @@ namespace XR.ModelSelect
 
             if (_cacheableDataListing != null)
             {
-                bool monitorDownload = true;
+                bool showCachedStatus = true;
                 // The progress monitor is picked up again only in the Load menu, so a tile rebound
                 // in the middle of a download keeps showing its progress.
                 if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
-                        monitorDownload = false;
+                        showCachedStatus = false;
                         // StartCoroutine needs the host object to be active in the hierarchy, so
                         // it is activated first.
                         if (!_linkedSelectModelVM.gameObject.activeInHierarchy) _linkedSelectModelVM.gameObject.EnsureActive();
@@ -588,7 +588,7 @@ namespace XR.ModelSelect
                     }
                 }
 
-                if (monitorDownload)
+                if (showCachedStatus)
                 {
                     bool isCachedStatus = _cacheManager.GetFileCachedStatus(cadFile);
                     SetFileCachedStatus(isCachedStatus);
@@ -644,12 +644,12 @@ namespace XR.ModelSelect
 
             if (_cacheableDataListing != null)
             {
-                bool monitorDownload = true;
+                bool showCachedStatus = true;
                 if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
-                        monitorDownload = false;
+                        showCachedStatus = false;
                         if (!_linkedSelectModelVM.gameObject.activeInHierarchy) _linkedSelectModelVM.gameObject.EnsureActive();
                         _linkedSelectModelVM.StartCoroutine(MonitorDownloadToCache());
                     }
@@ -659,7 +659,7 @@ namespace XR.ModelSelect
                     }
                 }
 
-                if (monitorDownload)
+                if (showCachedStatus)
                 {
                     bool isCachedStatus = _cacheManager.GetFileCachedStatus(guide);
                     SetFileCachedStatus(isCachedStatus);
@@ -700,12 +700,12 @@ namespace XR.ModelSelect
 
             if (_cacheableDataListing != null)
             {
-                bool monitorDownload = true;
+                bool showCachedStatus = true;
                 if (_linkedSelectModelVM.SelectModelMenuType == EMenuType.Main)
                 {
                     if (_cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
                     {
-                        monitorDownload = false;
+                        showCachedStatus = false;
                         if (!_linkedSelectModelVM.gameObject.activeInHierarchy) _linkedSelectModelVM.gameObject.EnsureActive();
                         _linkedSelectModelVM.StartCoroutine(MonitorDownloadToCache());
                     }
@@ -715,7 +715,7 @@ namespace XR.ModelSelect
                     }
                 }
 
-                if (monitorDownload)
+                if (showCachedStatus)
                 {
                     bool isCachedStatus = _cacheManager.GetFileCachedStatus(panoramicFile);
                     SetFileCachedStatus(isCachedStatus);
