@@ -98,15 +98,15 @@ namespace XR.Utility
 			}
 		}
 		
-		public static Vector3 RotationToXRSpace(this Vector3 eulerXR)
+		public static Vector3 RotationToXRSpace(this Vector3 eulerWorld)
 		{
 			if (XROriginManager.Transform != null)
 			{
-				return (Quaternion.Inverse(XROriginManager.Transform.rotation) * Quaternion.Euler(eulerXR)).eulerAngles;
+				return (Quaternion.Inverse(XROriginManager.Transform.rotation) * Quaternion.Euler(eulerWorld)).eulerAngles;
 			}
 			else
 			{
-				return eulerXR;
+				return eulerWorld;
 			}
 		}
 		
