@@ -7,7 +7,7 @@ using Xunit;
 using XR.Assembly;
 using XR.External;
 using XR.ProductionLayout;
-using XR.Tests.SolreliaJobs;
+using XR.Tests.SolreliaFeatures;
 using XR.Tests.Tools;
 using XR.UndoRedo;
 

@@ -1,0 +1,118 @@
+using System.IO;
+using System.Linq;
+using Solrelia.Checklists;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Xunit.Abstractions;
+using XR.External;
+using XR.ProductionLayout;
+using XR.Tests.GuidesLayoutMultiUser;
+using XR.Tests.Tools;
+
+namespace XR.Tests.SolreliaFeatures
+{
+    /// <summary>Checklists in a layout, on the web service of a run whose data folder holds a checklist template.</summary>
+    public class ChecklistTests : SceneTest
+    {
+        public ChecklistTests(ITestOutputHelper output) : base(output)
+        {
+            OnDispose(() => XR.MultiUserClient.BaseMultiUserGlobalData.SetData(null, 0, default, System.Guid.Empty, null));
+        }
+
+        /// <summary>
+        /// The web service with the template "Guard fitting" (two steps) and checklists turned on in its preferences,
+        /// the player presenting a session in the menu mode, and the layout's checklist manager awake.
+        /// </summary>
+        ChecklistsManager OpenLayout(InteractionMenuMode mode)
+        {
+            var web = ServeDataFolder(data =>
+            {
+                Directory.CreateDirectory(Path.Combine(data, "templates"));
+                File.WriteAllBytes(Path.Combine(data, "templates", "Guard fitting.exp"), ToolsScene.Zip(("Checklist.xml",
+                    "<Checklist><Name>Guard fitting</Name><Description>Checks before the first run</Description><Steps>" +
+                    "<Step><Summary>Guard seated</Summary></Step><Step><Summary>Bolts torqued</Summary></Step></Steps></Checklist>")));
+                Directory.CreateDirectory(Path.Combine(data, "ClientApp", "VR"));
+                File.WriteAllText(Path.Combine(data, "ClientApp", "VR", "Preferences"),
+                    "<ArrayOfPreference><Preference><Name>EnableChecklists</Name><Value>true</Value></Preference></ArrayOfPreference>");
+            });
+            UseWebService(web.Url);
+            PreferenceManager.Instance.BeginRefresh();
+            Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
+            var rig = PlayerRig.Create();
+            rig.Menu.SetInteractionMenuMode(mode);
+            // The layout's model, its component root and its layout manager, its load done.
+            Add<XR.Assembly.AssemblyDictionary>();
+            ToolsScene.LoadModel(ToolsScene.WritePumpGlb(DataPath), Go("ModelContainer").transform);
+            Standby<ComponentManager>();
+            SetField(Standby<ProductionLayoutManager>(), "<HasLayoutLoaded>k__BackingField", true);
+            // The session's client, in which this user presents (the network itself is not needed here).
+            XR.MultiUserClient.BaseMultiUserGlobalData.SetData("Line 3 review", 7777, default, System.Guid.Empty, string.Empty);
+            Standby<NetworkClientMain>().SetPresenterState(true);
+            var manager = AddWired<ChecklistsManager>();
+            FrameLoop.Step();
+            return manager;
+        }
+
+        static Button[] Rows(Component panel) => GetField<Transform>(panel, "_rowParent").GetComponentsInChildren<Button>().ToArray();
+
+        [Fact]
+        public void InASingleUserLayoutChecklistsAreOff()
+        {
+            var manager = OpenLayout(InteractionMenuMode.SingleUserLayouts);
+            var panel = GetField<ChecklistsPanel>(manager, "_checklistsPanel");
+            Assert.False(panel.IsAvailable);
+            Assert.False(panel.gameObject.activeSelf);
+        }
+
+        /// <summary>
+        /// The host starts a checklist from the template, names it, writes a comment on its first step and saves it;
+        /// opening the template's saved checklists then lists it, and it opens as it was saved.
+        /// </summary>
+        [Fact]
+        public void AChecklistStartedFromATemplateAndSavedReopensAsSaved()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            GetField<ChecklistsPanel>(manager, "_checklistsPanel").ShowPanel();
+            var templates = GetField<ChecklistIdentifierSelectionPanel>(manager, "_checklistIdentifierSelectionPanel");
+            var openDialog = GetField<QuestionDialogViewModel>(manager, "_openChecklistQDVM");
+            var overview = GetField<ChecklistOverviewPanel>(manager, "_checklistOverviewPanel");
+            var stepPanel = GetField<ChecklistStepPanel>(manager, "_checklistStepPanel");
+            var comments = GetField<ChecklistStepPanelComments>(stepPanel, "_stepCommentsPanel");
+
+            // The template, then a new checklist of it: it is checked out and must be named first.
+            Rows(templates).Single().onClick.Invoke();
+            openDialog.Yes();
+            Assert.True(RunUntil(() => overview.gameObject.activeSelf));
+            FrameLoop.Step();
+            var name = GetField<InputFieldEditGroup>(overview, "_nameEditGroup");
+            Wire(name);
+            name.gameObject.SetActive(true);
+            name.OnEditTextButtonPressed();
+            GetField<XR.Keyboard.InputFieldSelectBehaviour>(name, "_editTextInputField").InputField.text = "Line 3 guards";
+            name.OnAcceptEditButtonPressed();
+
+            // The first step's comment, then back to the overview and out, saving it.
+            GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
+            stepPanel.OnStepCommentsPanelButtonPressed();
+            GetField<TMP_InputField>(comments, "_commentInputField").text = "Seated, no gap";
+            comments.OnChecklistCommentInputFieldEndEdit("Seated, no gap");
+            manager.OnBackButtonPressed();
+            manager.OnBackButtonPressed();
+            GetField<QuestionDialogViewModel>(manager, "_saveChecklistQDVM").Yes();
+            Assert.True(templates.gameObject.activeSelf);
+
+            // The template's saved checklists: the one saved, opened as it was saved.
+            Rows(templates).Single().onClick.Invoke();
+            openDialog.No();
+            Rows(GetField<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel")).Single().onClick.Invoke();
+            Assert.True(RunUntil(() => overview.gameObject.activeSelf));
+            Assert.False(overview.ChecklistNewNameRequired);
+            Assert.Equal("Line 3 guards", GetField<Checklist>(manager, "_currentChecklist").Name);
+            GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
+            Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
+            Assert.False(manager.ErrorPanel.gameObject.activeSelf);
+        }
+    }
+}
