@@ -110,7 +110,10 @@ namespace XR.CADLoad
 			RefreshSettings();
 
 			var cancelTokenSource = new CancellationTokenSource();
-			_cancelTokens.Add(cancelTokenSource);
+			lock (_cancelTokens)
+			{
+				_cancelTokens.Add(cancelTokenSource);
+			}
 
 			// t.Result rethrows if the download threw, for example when cancelled while waiting on
 			// the semaphore, so the token is removed before that happens.
@@ -141,7 +144,10 @@ namespace XR.CADLoad
 			RefreshSettings();
 
 			var cancelTokenSource = new CancellationTokenSource();
-			_cancelTokens.Add(cancelTokenSource);
+			lock (_cancelTokens)
+			{
+				_cancelTokens.Add(cancelTokenSource);
+			}
 
 			return await DownloadUngroupedFileAsync(fileName, cancelTokenSource.Token).ContinueWith((t) =>
 			{
@@ -178,7 +184,11 @@ namespace XR.CADLoad
 		/// </summary>
 		private LoadManagerResult RemoveCancellationSource(LoadManagerResult result, CancellationTokenSource cancelTokenSource)
 		{
-			_cancelTokens.Remove(cancelTokenSource);
+			// Loads finish on pool threads, and two may finish at once.
+			lock (_cancelTokens)
+			{
+				_cancelTokens.Remove(cancelTokenSource);
+			}
 
 			MainThreadInvoker.Invoke(() =>
 			{
