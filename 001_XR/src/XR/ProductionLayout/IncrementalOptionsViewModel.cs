@@ -31,7 +31,7 @@ namespace XR.ProductionLayout
             get
             {
                 // Any unit other than millimetres is treated as inches.
-                int index = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? 0 : 1; //0 = mm, 1 = in
+                int index = MeasurementConfiguration.DimensionUnits == MeasurementUnitType.Millimeters ? 0 : 1; //0 = mm, 1 = in
                 float metresPerUnit = index == 0 ? 0.001f : 0.0254f;
 
                 // Small, Medium and Large index the preset table. CustomMaxSelect uses the slider
@@ -99,7 +99,7 @@ namespace XR.ProductionLayout
             // inches the value is used as is.
             int displayValue = (int) value;
 
-            if ((int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters)
+            if (MeasurementConfiguration.DimensionUnits == MeasurementUnitType.Millimeters)
             {
                 displayValue *= 10;
                 _incrementalMoveValueText.text = $"{displayValue}mm";
@@ -120,7 +120,7 @@ namespace XR.ProductionLayout
                 
                 // Same scaling as the slider, so the millimetre maximum is ten times the slider
                 // maximum.
-                float maxValue = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? _incrementalMoveSlider.maxValue * 10.0f : _incrementalMoveSlider.maxValue;
+                float maxValue = MeasurementConfiguration.DimensionUnits == MeasurementUnitType.Millimeters ? _incrementalMoveSlider.maxValue * 10.0f : _incrementalMoveSlider.maxValue;
                 float minValue = _incrementalMoveSlider.minValue;
                 
                 // Out-of-range input is clamped and written back to the field. Text that does not
@@ -148,7 +148,7 @@ namespace XR.ProductionLayout
 
         private void OnEnable()
         {
-            int index = (int) MeasurementConfiguration.DimensionUnits == (int) Unit.Millimeters ? 0 : 1; //0 = mm, 1 = in
+            int index = MeasurementConfiguration.DimensionUnits == MeasurementUnitType.Millimeters ? 0 : 1; //0 = mm, 1 = in
             string formattedLabel = index == 0 ? "mm" : "\"";
 
             smallLabel.text = _values[index][0] + formattedLabel;
