@@ -171,6 +171,19 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.Null(Guides.DataManager);
         }
 
+        /// <summary>A second guides manager that wakes while one runs removes itself; the open guide still starts.</summary>
+        [Fact]
+        public void OpenGuide_ASecondManagerLeavesTheFirstInCharge()
+        {
+            OpenGuide(NewGuide("Pump service", 1));
+            var second = Add<GuidesManager>(("_objectsToKeep", new List<GameObject>()));
+            FrameLoop.Step();
+
+            Assert.True(second == null);
+            Assert.Same(Guides, GuidesManager.Instance);
+            Start("_operatorButton");
+        }
+
         /// <summary>A save the web service refuses leaves the quit panel open on the error.</summary>
         [Fact]
         public void SaveGuide_ARefusedUploadShowsTheError()

@@ -350,11 +350,10 @@ namespace Tallafen.Guides
         #region Unity
         private void Awake()
         {
-            // A duplicate destroys its own GameObject, yet Instance is still reassigned to it
-            // below.
             if (Instance != null && Instance != this)
             {
                 Destroy(gameObject);
+                return;
             }
             Instance = this;
             foreach(GameObject obj in _objectsToKeep)
