@@ -89,6 +89,27 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Assert.Contains("You passed every step of the guide!", GetField<TMP_Text>(EndPanel, "_reportText").text);
         }
 
+        /// <summary>A run with two of three steps failed is advised the lowest training level, not the same one.</summary>
+        [Fact]
+        public void Grading_ARunFarBelowThePassRateIsAdvisedTheLowestLevel()
+        {
+            var xml = NewGuide("Pump service", 3);
+            var steps = StepIds(xml);
+            AddActivator(xml, ActivatorType.Cloth, steps[0]);
+            AddActivator(xml, ActivatorType.Cloth, steps[1]);
+            OpenGuide(xml);
+            Start("_operatorButton", 3);
+
+            Next();
+            Next();
+            Next();
+
+            Assert.True(EndPanel.gameObject.activeSelf);
+            var summary = GetField<TMP_Text>(EndPanel, "_summaryText").text;
+            Assert.Contains("try again at training level 0 (AutoPlayback).", summary);
+            Assert.DoesNotContain("Try again at this level.", summary);
+        }
+
         /// <summary>
         /// The guide file keeps what a guide holds (tasks and steps with their tether, description and
         /// criticality, objects' states with their ghosts, constraints, tools, media, point clouds, comments with

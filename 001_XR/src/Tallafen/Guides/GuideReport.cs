@@ -86,21 +86,21 @@ namespace Tallafen.Guides {
                     Failed = false;
                 }
             }
-            else if (passPoints < passRate * 0.8f)
-            {
-                _summary.AppendLine("Try again at this level.");
-            }
-			else if (passPoints < passRate * 0.6f)
-			{
-				_summary.AppendLine("Try again at a lower training level.");
-			}
-			else if (passPoints < passRate * 0.5f)
-            {
-                _summary.AppendLine("Try again at training level 1.");
-            }
             else if (passPoints < passRate * 0.4f)
             {
                 _summary.AppendLine("If available, try again at training level 0 (AutoPlayback).");
+            }
+			else if (passPoints < passRate * 0.5f)
+			{
+				_summary.AppendLine("Try again at training level 1.");
+			}
+			else if (passPoints < passRate * 0.6f)
+            {
+                _summary.AppendLine("Try again at a lower training level.");
+            }
+            else if (passPoints < passRate * 0.8f)
+            {
+                _summary.AppendLine("Try again at this level.");
             }
         }
 	}
