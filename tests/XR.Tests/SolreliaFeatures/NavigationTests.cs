@@ -231,6 +231,13 @@ namespace XR.Tests.SolreliaFeatures
             FrameLoop.Step();
             Assert.True(nav.IsPerformingTeleportSelection);
 
+            // While aiming, the trigger does not reach the pointer.
+            right.Press(right.Trigger);
+            FrameLoop.Step();
+            right.Release(right.Trigger);
+            FrameLoop.Step();
+            Assert.Equal(0, pointerPresses);
+
             // The menu button, pressed while still touching the stick, moves on to Walk.
             right.Press(right.Menu);
             FrameLoop.Step();

@@ -655,7 +655,7 @@ namespace Solrelia.OpenXR
         {
             // Old subscribers are cached so the restore method can bring them back.
             if(TriggerPressed != null)
-                TriggerPressed.RemoveDelegates(out _triggerDelegates);
+                ActionExtensions.RemoveDelegates(ref TriggerPressed, out _triggerDelegates);
 
             // The new handler may be the only subscriber, which turns off the default selection in
             // ControllerValueChange.
@@ -673,7 +673,7 @@ namespace Solrelia.OpenXR
 
             // Only cached subscribers are re-added.
             if (_triggerDelegates != null)
-                TriggerPressed.AddDelegates(ref _triggerDelegates);
+                ActionExtensions.AddDelegates(ref TriggerPressed, ref _triggerDelegates);
         }
 
         /// <summary>
@@ -734,13 +734,13 @@ namespace Solrelia.OpenXR
         {
             // Each event is cached separately, so any combination of them may be empty.
             if (TouchPressed != null)
-                TouchPressed.RemoveDelegates(out _touchDelegates);
+                ActionExtensions.RemoveDelegates(ref TouchPressed, out _touchDelegates);
             // Up and down are emptied too, so directional presses stop during the replacement.
             if (TouchUpPressed != null)
-                TouchUpPressed.RemoveDelegates(out _touchUpDelegates);
+                ActionExtensions.RemoveDelegates(ref TouchUpPressed, out _touchUpDelegates);
             // Down presses are cached the same way.
             if (TouchDownPressed != null)
-                TouchDownPressed.RemoveDelegates(out _touchDownDelegates);
+                ActionExtensions.RemoveDelegates(ref TouchDownPressed, out _touchDownDelegates);
 
             // Only TouchPressed gets the replacement. With TouchPressed subscribed,
             // DetermineTouchpadPress does nothing.
@@ -759,13 +759,13 @@ namespace Solrelia.OpenXR
 
             // Each cached list is restored only if it was filled by Replace.
             if (_touchDelegates != null)
-                TouchPressed.AddDelegates(ref _touchDelegates);
+                ActionExtensions.AddDelegates(ref TouchPressed, ref _touchDelegates);
             // Up presses are restored.
             if(_touchUpDelegates != null)
-                TouchUpPressed.AddDelegates(ref _touchUpDelegates);
+                ActionExtensions.AddDelegates(ref TouchUpPressed, ref _touchUpDelegates);
             // Down presses are restored.
             if (_touchDownDelegates != null)
-                TouchDownPressed.AddDelegates(ref _touchDownDelegates);
+                ActionExtensions.AddDelegates(ref TouchDownPressed, ref _touchDownDelegates);
         }
 
         /// <summary>

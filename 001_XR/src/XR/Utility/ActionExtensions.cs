@@ -4,7 +4,7 @@ namespace XR.Utility
 {
      internal static class ActionExtensions
      {
-          public static void RemoveDelegates(this Action controllerAction,
+          public static void RemoveDelegates(ref Action controllerAction,
                out Delegate[] delegates)
           {
                delegates = controllerAction.GetInvocationList();
@@ -14,7 +14,7 @@ namespace XR.Utility
                }
           }
 
-          public static void AddDelegates(this Action controllerAction,
+          public static void AddDelegates(ref Action controllerAction,
                ref Delegate[] delegates)
           {
                foreach (var del in delegates)
