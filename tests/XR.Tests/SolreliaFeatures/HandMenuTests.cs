@@ -103,5 +103,27 @@ namespace XR.Tests.SolreliaFeatures
             FrameLoop.Run(30);
             Assert.False(menus.MenuCanvas.activeInHierarchy);
         }
+
+        [Fact]
+        public void APopupMenuThePointerMovesOntoWhileItFadesInStaysOpenWhenItsActivatorIsLeft_AndClosesWhenThePointerLeavesIt()
+        {
+            var popup = Make<XR.UI.PopupMenuViewModel>("Popup");
+            popup.gameObject.AddComponent<CanvasGroup>();
+            SetField(popup, "optionButtons", ScenePieces.Child(popup.gameObject, "Options").transform);
+
+            // The activator shows it; the pointer moves onto the menu while it still fades in, and the activator lets go.
+            popup.Show(0);
+            FrameLoop.Run(5);
+            var pointer = new UnityEngine.EventSystems.PointerEventData(null);
+            popup.OnPointerEnter(pointer);
+            popup.Hide();
+            FrameLoop.Run(60);
+            Assert.True(popup.gameObject.activeSelf);
+            Assert.Equal(1f, popup.GetComponent<CanvasGroup>().alpha);
+
+            popup.OnPointerExit(pointer);
+            FrameLoop.Run(60);
+            Assert.False(popup.gameObject.activeSelf);
+        }
     }
 }

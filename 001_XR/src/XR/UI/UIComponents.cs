@@ -292,9 +292,9 @@ namespace XR.UI
 
         public void OnPointerEnter(PointerEventData eventData)
         {
+            _isMouseOver = true;
             if (_isHiding || _isShowing == false)
             {
-                _isMouseOver = true;
                 _isHiding = false;
                 _isShowing = true;
 
