@@ -92,5 +92,13 @@ namespace XR.Tests.SolreliaFeatures
             Assert.Contains(GetField<Material>(_pump.Outline, "_fillMaterial"), materials);
             Assert.Equal(Color.yellow, _pump.Outline.OutlineColor);
         }
+
+        [Fact]
+        public void APartDescendsFromItsAssembly_AndTheTopAssemblyFromNoPart()
+        {
+            Assert.True(_housing.IsDescendantOf(_pump));
+            Assert.False(_housing.IsDescendantOf(_shaft));
+            Assert.False(_pump.IsDescendantOf(_housing));
+        }
     }
 }

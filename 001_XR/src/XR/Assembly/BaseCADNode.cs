@@ -169,13 +169,13 @@ namespace XR.Assembly
         
         /// <summary>
         /// The top node counts as an ancestor of every node. The recursion stops at the top node's
-        /// children, so Parent must not be null below the top node.
+        /// children; the top node, having no parent, descends from no other node.
         /// </summary>
         public bool IsDescendantOf(CADNode node)
         {
             if (node == Parent || node == Assembly.TopNode)
                 return true;
-            return Parent != Assembly.TopNode && Parent.IsDescendantOf(node);
+            return Parent != null && Parent != Assembly.TopNode && Parent.IsDescendantOf(node);
         }
 
         public bool IsAncestorOf(CADNode node)
