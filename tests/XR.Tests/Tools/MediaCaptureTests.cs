@@ -63,6 +63,15 @@ namespace XR.Tests.Tools
             var png = screenshot.EncodeToPNG();
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
 
+            // a screenshot of a camera that draws into a texture of its own is that camera's view, at twice its size
+            var camera = new GameObject("PreviewCamera").AddComponent<Camera>();
+            camera.targetTexture = new RenderTexture(320, 240, 24);
+            Texture2D view = null;
+            manager.RecordImage(2, camera).OnImageRecorded += t => view = t;
+            Assert.True(RunUntil(() => view != null, 2));
+            Assert.Equal(640, view.width);
+            Assert.Equal(480, view.height);
+
             Texture2D panorama = null;
             manager.Record360Image().OnImageRecorded += t => panorama = t;
             Assert.True(RunUntil(() => panorama != null, 2));

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using UnityEngine;
+using XR.Utility;
 
 #pragma warning disable 0649
 
@@ -13,12 +14,28 @@ namespace XR.MediaCapture
         /// </summary>
         public Action<Texture2D> OnImageRecorded = null;
 
-        protected IEnumerator RecordingScreenshot(int superSize)
+        protected IEnumerator RecordingScreenshot(int superSize, Camera camera = null)
         {
             // Captures after rendering finishes so the frame is complete.
             yield return new WaitForEndOfFrame(); //prevent the current loading image being screen captured
 
-            Texture2D screenshot = ScreenCapture.CaptureScreenshotAsTexture(superSize);
+            Texture2D screenshot;
+            if (camera == null)
+            {
+                screenshot = ScreenCapture.CaptureScreenshotAsTexture(superSize);
+            }
+            else
+            {
+                // A requested camera renders its own view, at superSize times its pixel size.
+                RenderTexture target = new RenderTexture(camera.pixelWidth * superSize, camera.pixelHeight * superSize, 24);
+                RenderTexture cameraTarget = camera.targetTexture;
+                camera.targetTexture = target;
+                camera.Render();
+                camera.targetTexture = cameraTarget;
+                screenshot = target.ToTexture2D();
+                target.Release();
+                Destroy(target);
+            }
             yield return null;
 
             screenshot.Apply();

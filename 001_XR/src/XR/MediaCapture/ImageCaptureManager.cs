@@ -18,7 +18,7 @@ namespace XR.MediaCapture
                 _imageCapture.regularCamera = camera;
             }
 
-            StartCoroutine(RecordingScreenshot(superSize));
+            StartCoroutine(RecordingScreenshot(superSize, camera));
         }
 
         public void Record360Screenshot()
