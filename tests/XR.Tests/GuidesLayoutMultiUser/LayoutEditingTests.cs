@@ -115,5 +115,24 @@ namespace XR.Tests.GuidesLayoutMultiUser
             Await(XR.UndoRedo.UndoManager.Instance.UndoAsync());
             Assert.Equal(ComponentType.Movable, ComponentManager.Instance.GetLayoutData(press.gameObject).Type);
         }
+
+        [Fact]
+        public void AComponentRemovedThroughTheComponentManager_LeavesTheNavigationMesh()
+        {
+            OpenLayout();
+            // The scene's load manager moves a loaded component from the hidden layer to the CADModel layer.
+            var loader = (XR.CADLoad.BaseLoadManager)XR.CADLoad.BaseLoadManager.Instance;
+            SetField(loader, "_hiddenLayer", LayerMask.NameToLayer("Hidden"));
+            SetField(loader, "_modelLayer", LayerMask.NameToLayer("CADModel"));
+            Assert.True(Await(_layout.ComponentAdd(2, _fan.Id, true, new List<Guid>())));
+            Assert.True(RunUntil(() => ComponentManager.Instance.GetComponentForInstance(2) != null));
+            var fan = ComponentManager.Instance.GetComponentForInstance(2);
+            var navigationRoots = GetField<System.Collections.IDictionary>(NavigationManager.Instance, "_navRoots");
+            Assert.True(navigationRoots.Contains(fan.transform));
+
+            // A guide's object deleted in author mode removes its component so.
+            Await(ComponentManager.Instance.RemoveAsync(2, fan.gameObject));
+            Assert.False(navigationRoots.Contains(fan.transform));
+        }
     }
 }

@@ -39,11 +39,7 @@ namespace XR.ProductionLayout
             // may destroy the instance.
             AssemblyDictionary.Instance.RemoveAssembly(instanceId);
 
-            // Only scenery instances had meshes registered that need removing here.
-            if (HasSceneryInstance(instanceId))
-            {
-                NavigationManager.Instance.RemoveMeshes(instance.transform, true);
-            }
+            NavigationManager.Instance.RemoveMeshes(instance.transform, true);
 
             base.Remove(instanceId, instance);
         }
@@ -52,10 +48,7 @@ namespace XR.ProductionLayout
         {
             AssemblyDictionary.Instance.RemoveAssembly(instanceId);
 
-            if (HasSceneryInstance(instanceId))
-            {
-                NavigationManager.Instance.RemoveMeshes(instance.transform, true);
-            }
+            NavigationManager.Instance.RemoveMeshes(instance.transform, true);
 
             return base.RemoveAsync(instanceId, instance);
         }
