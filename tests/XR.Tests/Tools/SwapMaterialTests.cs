@@ -179,6 +179,28 @@ namespace XR.Tests.Tools
             Assert.Equal("Red", _model.Part("MESH_Bolt2").GetComponent<MeshRenderer>().sharedMaterial.name);
         }
 
+        /// <summary>In a loaded layout, a reset received while its part's component is loading again waits for the part.</summary>
+        [Fact]
+        public void AResetReceivedBeforeItsPartIsRegisteredInALoadedLayoutWaitsForThePart()
+        {
+            LoadScene();
+            // The layout manager of a layout scene, its load done.
+            var layout = Make<XR.ProductionLayout.ProductionLayoutManager>();
+            typeof(XR.ProductionLayout.ProductionLayoutManager).GetProperty("Instance").SetValue(null, layout);
+            SetField(layout, "<HasLayoutLoaded>k__BackingField", true);
+            var bolt = _model.Part("MESH_Bolt1").GetComponent<MeshRenderer>();
+            _swap.ChangeMaterial("0:Fixings:Bolt1:MESH_Bolt1", MaterialSelectionMode.Selected, "Red,1,0,0,1,0.5,0.3");
+            Assert.Contains(bolt, _swap.GetChangedRenderers());
+
+            // The component leaves the layout and loads again; the reset arrives in between.
+            _swap.RemoveModelReferences(AssemblyManager.Instance.RootNode.transform);
+            _swap.ResetMaterial("0:Fixings:Bolt1:MESH_Bolt1", MaterialSelectionMode.Selected);
+            _swap.AddModelReferences(AssemblyManager.Instance.RootNode.transform, _model.File.Id);
+
+            Assert.True(RunUntil(() => !_swap.GetChangedRenderers().Contains(bolt), 2));
+            AssertNoExceptions();
+        }
+
         [Fact]
         public void AParticipantWithACommaDecimalLocaleReadsAMaterialAsSent()
         {

@@ -411,7 +411,7 @@ namespace XR.SwapMaterial
             {
                 if (ProductionLayoutManager.Instance != null)
                 {
-                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && SwapComponentLoaded())
+                    if (ProductionLayoutManager.Instance.HasLayoutLoaded && _referenceDictionary.ContainsKey(pathName) && SwapComponentLoaded())
                     {
                         hasPartReference = true;
                     }
