@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using XR.External;
 using XR.General;
 using XR.ManageCache;
@@ -63,6 +64,67 @@ namespace XR.Tests.StartUp
             Assert.False(cache.GetCachedStatus(CachedFileType.Model, _model.Id));
             Assert.False(_menu.Tiles[0].IsCached);
             Assert.Equal("Download", Label);
+        }
+
+        /// <summary>
+        /// The menu lists a model of the web service's data folder; experiences saved on it afterwards are read
+        /// from its info, as the paged listing's tiles read them.
+        /// </summary>
+        Experience[] OpenMenuWithExperiences(params string[] names)
+        {
+            string data = null;
+            ConnectTo(ServeDataFolder(folder => WriteModel(data = folder, "Common", "Pump housing", new byte[] { 7 }, Modified)).Url);
+            _menu = ModelSelectionMenu.Open(tiles: 2);
+            Assert.True(RunUntil(() => _menu.Shown.Length == 1));
+            var saved = Directory.CreateDirectory(Path.Combine(data, "experiences", _menu.Tiles[0].CADFile.Id.ToString(), "Waypoints"));
+            foreach (var name in names)
+                File.WriteAllBytes(Path.Combine(saved.FullName, name + ".exp"), new byte[] { 1, 2, 3 });
+            var model = Await(WebClientManager.Instance.GetCADFileAsync(_menu.Tiles[0].CADFile.Id, false)).cad;
+            return names.Select(name => model.Experiences.Single(e => e.Name == name)).ToArray();
+        }
+
+        /// <summary>An experience tile of the menu, as its prefab is wired, showing the experience.</summary>
+        ExperienceButtonViewModel ExperienceTile(Experience experience)
+        {
+            var tile = Make<Button>("ExperienceTile").gameObject.AddComponent<ExperienceButtonViewModel>();
+            foreach (var text in new[] { "_experienceNameText", "_dateText", "_modelNameText", "_projectFolderNameText", "_projectFolderCountText" })
+                SetField(tile, text, Child<TextMeshProUGUI>(tile, text));
+            SetField(tile, "_modelImage", Child<Image>(tile, "Thumbnail"));
+            SetField(tile, "_thumbnailBackingImage", Child<Image>(tile, "Backing"));
+            SetField(tile, "_commonIcon", Child<RectTransform>(tile, "Common").gameObject);
+            var progress = ProgressPanel();
+            progress.transform.SetParent(tile.transform, false);
+            SetField(tile, "_downloadToCacheProgressPanel", progress);
+            var cacheButton = Child<FileCacheStatusIndicatorButton>(tile, "CacheStatus");
+            SetField(cacheButton, "_cachedStatusTextLabel", Child<TextMeshProUGUI>(cacheButton, "Label"));
+            SetField(cacheButton, "_downloadPromptString", "Download");
+            SetField(cacheButton, "_deletePromptString", "Delete");
+            SetField(tile, "_cachedIndicatorButton", cacheButton);
+            tile.gameObject.SetActive(true);
+            tile.SetLinkedSelectModelViewModel(_menu.VM);
+            tile.SetFile(experience);
+            return tile;
+        }
+
+        static string CacheLabel(ExperienceButtonViewModel tile) => GetField<TMP_Text>(GetField<FileCacheStatusIndicatorButton>(tile, "_cachedIndicatorButton"), "_cachedStatusTextLabel").text;
+
+        [Fact]
+        public void The_experience_tiles_cache_indicator_downloads_an_uncached_experience_and_deletes_a_cached_one()
+        {
+            var experience = OpenMenuWithExperiences("Line walk").Single();
+            var cache = Managers.Get<FileCacheManager>();
+            var tile = ExperienceTile(experience);
+            Assert.Equal("Download", CacheLabel(tile));
+
+            tile.OnCachedIndicatorButtonPressed();
+
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => experience.DownloadToCacheProgress >= 0, 5000)); // as for a model tile
+            Assert.True(RunUntil(() => CacheLabel(tile) == "Delete" && cache.GetExperienceCachedStatus(experience)));
+
+            tile.OnCachedIndicatorButtonPressed();
+
+            Assert.False(cache.GetExperienceCachedStatus(experience));
+            Assert.Equal("Download", CacheLabel(tile));
         }
 
         [Fact]

@@ -161,12 +161,12 @@ namespace XR.ModelSelect
         }
 
         /// <summary>
-        /// When the tile is marked cached this starts a download, and when it is not cached it
+        /// When the tile is not marked cached this starts a download, and when it is cached it
         /// removes the cache entry. Both handlers return early if there is no cacheable listing.
         /// </summary>
         public void OnCachedIndicatorButtonPressed()
         {
-            if (_isCached)
+            if (!_isCached)
                 DownloadLinkedExperienceToCache();
             else
                 DeleteLinkedExperienceFromCache();
