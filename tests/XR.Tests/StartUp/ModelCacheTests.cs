@@ -128,6 +128,23 @@ namespace XR.Tests.StartUp
         }
 
         [Fact]
+        public void An_experience_tile_reused_during_a_download_leaves_its_new_experience_uncached()
+        {
+            var experiences = OpenMenuWithExperiences("Line walk", "Station tour");
+            var cache = Managers.Get<FileCacheManager>();
+            var tile = ExperienceTile(experiences[0]);
+
+            tile.OnCachedIndicatorButtonPressed();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => experiences[0].DownloadToCacheProgress >= 0, 5000));
+            tile.SetFile(experiences[1]); // the menu shows another page on its tiles
+
+            Assert.True(RunUntil(() => cache.GetExperienceCachedStatus(experiences[0])));
+            FrameLoop.Run(3);
+            Assert.Equal("Download", CacheLabel(tile));
+            Assert.False(cache.GetExperienceCachedStatus(experiences[1]));
+        }
+
+        [Fact]
         public void A_cache_whose_listing_cannot_be_read_opens_empty_for_its_server()
         {
             // a listing the program cannot read, e.g. one written by an older version

@@ -209,11 +209,12 @@ namespace XR.ModelSelect
 
         /// <summary>
         /// Polls once per frame while progress is in [0, 1). A negative value means progress cannot
-        /// be detected, and 1 means the download is done. The loop stops early if Deactivate clears
-        /// the listing.
+        /// be detected, and 1 means the download is done. The loop stops early if the tile is
+        /// cleared or shows another listing.
         /// </summary>
         public IEnumerator MonitorDownloadToCache()
         {
+            ICacheableData listing = _cacheableDataListing;
 
             if (_cacheableDataListing == null)
                 yield break;
@@ -225,7 +226,7 @@ namespace XR.ModelSelect
             // progress in [0, 1). Without it the loop could exit at once and mark the item cached.
             yield return null; // Add extra delay
 
-            while (_cacheableDataListing != null && _cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
+            while (_cacheableDataListing == listing && _cacheableDataListing.DownloadToCacheProgress >= 0 && _cacheableDataListing.DownloadToCacheProgress < 1)
             {
                 _downloadToCacheProgressPanel.gameObject.SetActive(true);
                 _downloadToCacheProgressPanel.SetProgress(_cacheableDataListing.DownloadToCacheProgress);
@@ -235,9 +236,9 @@ namespace XR.ModelSelect
 
             _downloadToCacheProgressPanel.SetProgress(1);
 
-            // When the tile was cleared while the download ran, the cached indicator of whatever
-            // the tile shows now is left unchanged.
-            if (_cacheableDataListing != null)
+            // When the tile was cleared or reused while the download ran, the cached indicator of
+            // whatever the tile shows now is left unchanged.
+            if (_cacheableDataListing == listing)
                 SetFileCachedStatus(true);
         }
 
@@ -369,8 +370,8 @@ namespace XR.ModelSelect
                             _linkedSelectModelVM.gameObject.EnsureActive();
 
                         // The coroutine runs on the view model rather than on this tile, so it
-                        // keeps running if this tile is deactivated, and it watches the listing
-                        // field, not a fixed item.
+                        // keeps running if this tile is deactivated, and it stops once the tile
+                        // shows another item.
                         _linkedSelectModelVM.StartCoroutine(MonitorDownloadToCache());
                     }
                     else
