@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using XR.External;
 using XR.General;
+using XR.ModelSelect;
 using Xunit;
 
 namespace XR.Tests.StartUp
@@ -81,6 +82,30 @@ namespace XR.Tests.StartUp
 
             menu.ErrorPanel.OnClose();
             Assert.True(exited);
+        }
+
+        [Theory]
+        [InlineData(EDataViewMode.CADFiles)]
+        [InlineData(EDataViewMode.Experiences)]
+        public void Models_listed_again_are_counted_once_in_their_folder(EDataViewMode view)
+        {
+            Connect(UserBased);
+            Ui<SelectableRefreshManager>();
+            FrameLoop.Step();
+            var listing = ListingManager.Instance;
+            listing.SetProjects(new[] { new ProjectFolder { Id = UserFolderId, Name = "ada@example.com", Type = "User" } });
+            var models = new[] { Model("Gearbox", "ada@example.com"), Model("Press", "ada@example.com") };
+            foreach (var model in models)
+                model.Experiences = new[] { new Experience(Guid.NewGuid(), model.Name + " line", "Layout", model.ModifiedDate, model.Name + " line.exp") };
+            var options = new SelectableListingFilterOptions();
+            options.SetProjectsListing(true);
+
+            for (int load = 0; load < 2; load++) // a refresh sets the models again
+            {
+                Await(listing.SetModelFilesAsync(models));
+                listing.ChangeDisplayMode(EMenuType.Main, view, options);
+                Assert.Equal(2, Await(listing.GetCurrentListingAsync(false)).OfType<ProjectFolder>().Single().SelectableCount);
+            }
         }
     }
 }

@@ -319,6 +319,7 @@ namespace XR.ModelSelect
             {
                 // The cached path uses _cachedExperienceFiles as given, while the full path first
                 // rebuilds experiences from _modelFiles.
+                ResetProjectsListing();
                 GetAllExperiences();
                 AssignExperienceFiles(ref _experienceFiles, ref _projectFolderDictionary, ref _rootFolders);
             }
@@ -347,6 +348,7 @@ namespace XR.ModelSelect
             }
             else
             {
+                ResetProjectsListing();
                 GetAllExperiences();
                 AssignExperienceFiles(ref _experienceFiles, ref _projectFolderDictionary, ref _rootFolders);
             }

@@ -427,6 +427,7 @@ namespace XR.ModelSelect
             }
             else
             {
+                ResetProjectsListing();
                 AssignCADFiles(ref _modelFiles, ref _projectFolderDictionary, ref _rootFolders);
             }
 
@@ -449,6 +450,7 @@ namespace XR.ModelSelect
             }
             else
             {
+                ResetProjectsListing();
                 AssignCADFiles(ref _modelFiles, ref _projectFolderDictionary, ref _rootFolders);
             }
 

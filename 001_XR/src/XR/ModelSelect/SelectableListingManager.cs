@@ -479,6 +479,20 @@ namespace XR.ModelSelect
         }
 
         /// <summary>
+        /// Rebuild the projects listing from the folders last set, so files from an earlier pass
+        /// are not added to its folders twice.
+        /// </summary>
+        protected void ResetProjectsListing()
+        {
+            _projectFolderDictionary.Clear();
+
+            CopyProjects(_projectFolders, ref _projectFolders, ref _projectFolderDictionary);
+            LinkProjectFolders(ref _projectFolders, ref _projectFolderDictionary, ref _rootFolders);
+
+            AssignCommonFolders();
+        }
+
+        /// <summary>
         /// Reset the cached projects listing to the normal project listing.
         /// This is required when using a normal listing within this model,
         /// but requesting cached files.
