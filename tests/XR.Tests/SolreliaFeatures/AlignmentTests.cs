@@ -78,6 +78,57 @@ namespace XR.Tests.SolreliaFeatures
             return (alignment, components, material, selected, alignable);
         }
 
+        /// <summary>
+        /// The distance tool's ruler prefab (a line between two caps under its pivot, and a label canvas) and the
+        /// ruler display settings, as the layout scene holds them.
+        /// </summary>
+        void AddDistanceRulers()
+        {
+            var holder = Child(null, "Prefabs");
+            holder.SetActive(false);
+            var prefab = Child(holder, "Alignment Distance Ruler");
+            var ruler = prefab.AddComponent<AlignmentDistanceRuler>();
+            var pivot = Child(prefab, "Line Pivot");
+            SetField(ruler, "rulerLine", Child(pivot, "Line").transform);
+            SetField(ruler, "rulerStart", Child(pivot, "Start Cap").transform);
+            SetField(ruler, "rulerEnd", Child(pivot, "End Cap").transform);
+            var canvas = Child(prefab, "Text Canvas");
+            canvas.AddComponent<RectTransform>();
+            SetField(ruler, "TextCanvas", canvas.transform);
+            var text = Child(canvas, "Distance");
+            text.AddComponent<RectTransform>();
+            SetField(ruler, "RulerText", text.AddComponent<TMPro.TextMeshProUGUI>());
+            var distance = Add<AlignmentDistanceBehaviour>(_rig.Root, "Alignment Distance");
+            SetField(distance, "AlignmentDistanceRuler", ruler);
+            SetField(distance, "alignmentLayerMask", (LayerMask)(-1));
+            Add<XR.Measurement.RulerDisplayManager>(_rig.Root, "Ruler Display");
+        }
+
+        [Fact]
+        public void ADistanceRulersLabelStandsOffItsLineTowardTheViewer()
+        {
+            var (_, components, _, _, _) = Setup();
+            AddDistanceRulers();
+            AlignmentSnappingManager.Instance.GetSnappingPlane().AddComponent<BoxCollider>().size = new Vector3(1, 1, 0.01f);
+            var crate = LayoutPieces.AddPart(components, "Crate", new Vector3(1, 1, 1), new Vector3(0, 0.5f, 2), 1);
+            Faces(LayoutPieces.AddPart(components, "Table", new Vector3(1, 1, 1), new Vector3(1.3f, 0.5f, 2), 2));
+            var node = crate.transform.GetChild(0).gameObject;
+            var rulers = node.AddComponent<ModelRulerManager>();
+            rulers.SetAlignableObjectReference(Faces(crate));
+            FrameLoop.Step();
+
+            // The crate's rulers shown: the one to the table, 0.3 m from the crate's right face.
+            rulers.EnableRulers();
+            FrameLoop.Step();
+            var ruler = rulers.GetAlignmentDistanceRulers()[0];
+            Assert.True(ruler.GetVisibility());
+            Assert.InRange(ruler.GetDistance(), 0.29f, 0.31f);
+            var middle = (ruler.GetStartPosition() + ruler.GetEndPosition()) / 2;
+            var label = ruler.GetTextTransform().parent.position;
+            var eye = _rig.Camera.transform.position;
+            Assert.True(Vector3.Distance(eye, label) < Vector3.Distance(eye, middle) - 0.05f, "label at " + label + ", line centre " + middle);
+        }
+
         [Fact]
         public void PickingTheTableTopThenTheCratesBottomAndConfirmingSetsTheCrateOnTheTableWithAnUndoStep()
         {

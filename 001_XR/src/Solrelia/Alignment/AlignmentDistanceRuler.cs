@@ -176,10 +176,6 @@ namespace Solrelia.Alignment
             TextCanvas.position = position +
                                   (TextCanvas.up * _rulerDisplayManager.LabelHeight - TextCanvas.forward * _rulerDisplayManager.LabelAboveNodeHeight) *
                                   TextCanvas.parent.lossyScale.x;
-
-            // Resets the canvas to its parent's origin, overriding the offset position set just
-            // above.
-            TextCanvas.localPosition = Vector3.zero;
         }
 
         private void UpdateLabelAnchorPositions()
