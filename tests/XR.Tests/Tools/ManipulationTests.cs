@@ -142,6 +142,23 @@ namespace XR.Tests.Tools
         }
 
         [Fact]
+        public void AMoveLockInYHidesTheYHandlesAndLeavesTheZHandlesToDrag()
+        {
+            LoadScene();
+            _manager.ToggleManipulationVisibility(true);
+            Assert.True(RunUntil(() => GetField<GameObject>(_handler, "_manipulationBoxVisuals").activeSelf, 2));
+
+            // The part may not move up or down: its Y handles go, its X and Z handles stay.
+            var constraints = new TransformConstraints(_modelView.position, _modelView.rotation, _modelView.parent, _modelView.localPosition, _modelView.localRotation);
+            constraints.ConstrainYAxisManipulation(true);
+            _handler.OnConstraintChange(constraints);
+            Assert.All(GetField<Transform[]>(_handler, "OrthogonalPosYHandles"), h => Assert.False(h.gameObject.activeSelf));
+            Assert.All(GetField<Transform[]>(_handler, "OrthogonalPosZHandles"), h => Assert.True(h.gameObject.activeSelf));
+            Assert.All(GetField<Transform[]>(_handler, "OrthogonalPosXHandles"), h => Assert.True(h.gameObject.activeSelf));
+            AssertNoExceptions();
+        }
+
+        [Fact]
         public void TheBoxTurnedOffWhileItIsBeingBuiltHidesAndCanBeTurnedOnAgain()
         {
             LoadScene();

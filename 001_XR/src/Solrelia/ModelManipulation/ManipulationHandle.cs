@@ -170,10 +170,10 @@ namespace Solrelia.ModelManipulation
                     gameObject.SetActive(!constraints.LockManipulationInX);
                     break;
                 case HandleType.OrthPositionY:
-                    gameObject.SetActive(!constraints.LockManipulationInZ);
+                    gameObject.SetActive(!constraints.LockManipulationInY);
                     break;
                 case HandleType.OrthPositionZ:
-                    gameObject.SetActive(!constraints.LockManipulationInY);
+                    gameObject.SetActive(!constraints.LockManipulationInZ);
                     break;
                 case HandleType.Scale:
                     gameObject.SetActive(constraints.CanScale);

@@ -954,7 +954,7 @@ namespace Solrelia.ModelManipulation
 
             if (manipulationHandles == null)
             {
-                manipulationHandles = _manipulationBoxVisualsTransform.GetComponentsInChildren<ManipulationHandle>();
+                manipulationHandles = _manipulationBoxVisualsTransform.GetComponentsInChildren<ManipulationHandle>(true);
             }
 
             foreach (var element in manipulationHandles)
@@ -1281,7 +1281,7 @@ namespace Solrelia.ModelManipulation
 
             if (manipulationHandles == null)
             {
-                manipulationHandles = _manipulationBoxVisualsTransform.GetComponentsInChildren<ManipulationHandle>();
+                manipulationHandles = _manipulationBoxVisualsTransform.GetComponentsInChildren<ManipulationHandle>(true);
             }
 
             foreach (var element in manipulationHandles)
