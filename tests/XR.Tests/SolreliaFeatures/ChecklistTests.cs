@@ -16,6 +16,8 @@ namespace XR.Tests.SolreliaFeatures
     /// <summary>Checklists in a layout, on the web service of a run whose data folder holds a checklist template.</summary>
     public class ChecklistTests : SceneTest
     {
+        StandIns.WebService _web;
+
         public ChecklistTests(ITestOutputHelper output) : base(output)
         {
             OnDispose(() => XR.MultiUserClient.BaseMultiUserGlobalData.SetData(null, 0, default, System.Guid.Empty, null));
@@ -27,7 +29,7 @@ namespace XR.Tests.SolreliaFeatures
         /// </summary>
         ChecklistsManager OpenLayout(InteractionMenuMode mode)
         {
-            var web = ServeDataFolder(data =>
+            _web = ServeDataFolder(data =>
             {
                 Directory.CreateDirectory(Path.Combine(data, "templates"));
                 File.WriteAllBytes(Path.Combine(data, "templates", "Guard fitting.exp"), ToolsScene.Zip(("Checklist.xml",
@@ -37,7 +39,7 @@ namespace XR.Tests.SolreliaFeatures
                 File.WriteAllText(Path.Combine(data, "ClientApp", "VR", "Preferences"),
                     "<ArrayOfPreference><Preference><Name>EnableChecklists</Name><Value>true</Value></Preference></ArrayOfPreference>");
             });
-            UseWebService(web.Url);
+            UseWebService(_web.Url);
             PreferenceManager.Instance.BeginRefresh();
             Assert.True(RunUntil(() => !PreferenceManager.Instance.IsProcessing));
             var rig = PlayerRig.Create();
@@ -113,6 +115,49 @@ namespace XR.Tests.SolreliaFeatures
             GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
             Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
             Assert.False(manager.ErrorPanel.gameObject.activeSelf);
+        }
+
+        /// <summary>The host's new ad-hoc checklist, named (its steps open once it has a name).</summary>
+        static ChecklistOverviewPanel StartAdhocChecklist(ChecklistsManager manager, string name)
+        {
+            GetField<ChecklistsPanel>(manager, "_checklistsPanel").ShowPanel();
+            manager.AdhocModeSelected();
+            GetField<QuestionDialogViewModel>(manager, "_openChecklistQDVM").Yes();
+            var overview = GetField<ChecklistOverviewPanel>(manager, "_checklistOverviewPanel");
+            var nameGroup = GetField<InputFieldEditGroup>(overview, "_nameEditGroup");
+            Wire(nameGroup);
+            nameGroup.gameObject.SetActive(true);
+            nameGroup.OnEditTextButtonPressed();
+            GetField<XR.Keyboard.InputFieldSelectBehaviour>(nameGroup, "_editTextInputField").InputField.text = name;
+            nameGroup.OnAcceptEditButtonPressed();
+            return overview;
+        }
+
+        /// <summary>
+        /// The web service is gone when the host saves: the error shows and the checklist stays open with its edits,
+        /// saved from the back button and again before handing presenting over.
+        /// </summary>
+        [Fact]
+        public void AChecklistWhoseSaveFailsStaysOpenWithItsEdits()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            var overview = StartAdhocChecklist(manager, "Line 3 walkround");
+            var checklist = GetField<Checklist>(manager, "_currentChecklist");
+            var save = GetField<QuestionDialogViewModel>(manager, "_saveChecklistQDVM");
+            _web.Dispose();
+
+            manager.OnBackButtonPressed();
+            save.Yes();
+            Assert.True(manager.ErrorPanel.gameObject.activeSelf);
+            Assert.Same(checklist, GetField<Checklist>(manager, "_currentChecklist"));
+            Assert.True(overview.gameObject.activeSelf);
+
+            manager.ErrorPanel.Close();
+            _ = XR.MultiUserClient.BaseNetworkClientMain.Instance.ChangeHostAsync(2);
+            save.Yes();
+            Assert.True(RunUntil(() => manager.ErrorPanel.gameObject.activeSelf));
+            Assert.Same(checklist, GetField<Checklist>(manager, "_currentChecklist"));
+            Assert.True(manager.HasUnsavedChecklist());
         }
     }
 }

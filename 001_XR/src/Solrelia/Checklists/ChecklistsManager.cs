@@ -370,7 +370,7 @@ namespace Solrelia.Checklists
         }
 
         [System.Obsolete]
-        private void SaveChecklistInstance(Checklist checklist, bool isAdhocSave = false)
+        private bool SaveChecklistInstance(Checklist checklist, bool isAdhocSave = false)
         {
             checklist.ModelId = AssemblyManager.Instance.Id;
             checklist.SessionName = MultiUserGlobalData.SessionName;
@@ -387,17 +387,18 @@ namespace Solrelia.Checklists
             if (!string.IsNullOrEmpty(error))
             {
                 _errorPanelVM.ShowError("Failed to Save Checklist", error, true);
-                return;
+                return false;
             }
 
             UnityEngine.Debug.Log("Successfully saved and uploaded checklist to server");
+            return true;
         }
 
         /// <summary>
         /// Stamps the session context, zips the checklist, and uploads it. Ad-hoc saves are flagged
         /// so the server treats them as ad-hoc instances.
         /// </summary>
-        private async Task SaveChecklistInstanceAsync(Checklist checklist, bool isAdhocSave = false)
+        private async Task<bool> SaveChecklistInstanceAsync(Checklist checklist, bool isAdhocSave = false)
         {
             checklist.ModelId = AssemblyManager.Instance.Id;
             checklist.SessionName = MultiUserGlobalData.SessionName;
@@ -416,10 +417,11 @@ namespace Solrelia.Checklists
             if (!string.IsNullOrEmpty(error))
             {
                 _errorPanelVM.ShowError("Failed to Save Checklist", error, true);
-                return;
+                return false;
             }
 
             UnityEngine.Debug.Log("Successfully saved and uploaded checklist to server");
+            return true;
         }
 
         public async Task DeleteChecklistInstanceAsync(Guid checklistInstanceID)
@@ -924,13 +926,19 @@ namespace Solrelia.Checklists
         {
             if (IsAdhocCreationMode)
             {
-                SaveChecklistInstance(_currentChecklist, true);
+                if (!SaveChecklistInstance(_currentChecklist, true))
+                {
+                    return;
+                }
             }
             else
             {
                 if (IsAdhocCreationMode || _currentChecklist.GetChecklistModifiedStatus() || _isFirstCheckout)
                 {
-                    SaveChecklistInstance(_currentChecklist);
+                    if (!SaveChecklistInstance(_currentChecklist))
+                    {
+                        return;
+                    }
                 }
             }
 
@@ -945,13 +953,19 @@ namespace Solrelia.Checklists
         {
             if (IsAdhocCreationMode)
             {
-                await SaveChecklistInstanceAsync(_currentChecklist, true);
+                if (!await SaveChecklistInstanceAsync(_currentChecklist, true))
+                {
+                    return;
+                }
             }
             else
             {
                 if (IsAdhocCreationMode || _currentChecklist.GetChecklistModifiedStatus() || _isFirstCheckout)
                 {
-                    await SaveChecklistInstanceAsync(_currentChecklist);
+                    if (!await SaveChecklistInstanceAsync(_currentChecklist))
+                    {
+                        return;
+                    }
                 }
             }
 
