@@ -159,5 +159,33 @@ namespace XR.Tests.SolreliaFeatures
             Assert.Same(checklist, GetField<Checklist>(manager, "_currentChecklist"));
             Assert.True(manager.HasUnsavedChecklist());
         }
+
+        /// <summary>
+        /// Presenting changes hands while an ad-hoc checklist stays open: its step details and the add-step button are
+        /// editable only while this user presents.
+        /// </summary>
+        [Fact]
+        public void AnAdhocStepIsEditableOnlyWhileThisUserPresents()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            var overview = StartAdhocChecklist(manager, "Line 3 walkround");
+            GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
+            var stepPanel = GetField<ChecklistStepPanel>(manager, "_checklistStepPanel");
+            var details = GetField<ChecklistStepPanelDetails>(stepPanel, "_stepDetailsPanel");
+            var edit = GetField<GameObject>(details, "_stepEditGroup");
+            var addStep = GetField<GameObject>(stepPanel, "_addNextStepButton");
+            Assert.True(edit.activeSelf);
+            Assert.True(addStep.activeSelf);
+
+            var client = XR.MultiUserClient.BaseNetworkClientMain.Instance;
+            client.SetPresenterState(false);
+            Assert.False(edit.activeSelf);
+            Assert.True(GetField<GameObject>(details, "_stepReviewGroup").activeSelf);
+            Assert.False(addStep.activeSelf);
+
+            client.SetPresenterState(true);
+            Assert.True(manager.IsAdhocCreationMode);
+            Assert.True(edit.activeSelf);
+        }
     }
 }

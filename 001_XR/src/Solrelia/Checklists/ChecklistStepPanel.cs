@@ -139,6 +139,7 @@ namespace Solrelia.Checklists
         public void OnHostStatusChanged(bool isHost)
         {
             _isHost = isHost;
+            OnAdhocCreationModeChanged(_checklistsManager.IsAdhocCreationMode);
         }
 
         #endregion IsHost
@@ -147,8 +148,8 @@ namespace Solrelia.Checklists
         // Subscribed to the Checklists Manager event for when the session creation mode changes
         public void OnAdhocCreationModeChanged(bool isAdhoc)
         {
-            // Only the host gets the add-next button, and only in adhoc mode. A later host change
-            // does not re-run this check.
+            // Only the host gets the add-next button, and only in adhoc mode. A host change runs
+            // this check again.
             bool showAddNextButton = isAdhoc && _isHost;
             // Adhoc Check In Mode functionality
             _addNextStepButton.SetActive(showAddNextButton);

@@ -32,6 +32,7 @@ namespace Solrelia.Checklists
             {
                 base.Initialise(stepPanel);
                 _checklistsManager.AdhocCreationModeChanged += OnAdhocCreationModeChanged;
+                _checklistsManager.HostStatusChanged += OnHostStatusChanged;
                 _stepSummaryEditGroup.ValueEditAccepted += OnStepSummaryChangeApplied;
             }
         }
@@ -44,6 +45,7 @@ namespace Solrelia.Checklists
         private void OnDestroy()
         {
             _checklistsManager.AdhocCreationModeChanged -= OnAdhocCreationModeChanged;
+            _checklistsManager.HostStatusChanged -= OnHostStatusChanged;
             _stepSummaryEditGroup.ValueEditAccepted -= OnStepSummaryChangeApplied;
         }
 
@@ -80,12 +82,17 @@ namespace Solrelia.Checklists
         // Called from base class event for when Adhoc Master/Viewer mode is changed
         public void OnAdhocCreationModeChanged(bool isAdhoc)
         {
-            // Edit mode needs both adhoc mode and host status. It is re-evaluated only when the
-            // adhoc mode changes.
+            // Edit mode needs both adhoc mode and host status, so it is re-evaluated when either
+            // changes.
             bool showEditMode = isAdhoc && _checklistsManager.IsHost;
 
             _stepReviewGroup.SetActive(!showEditMode);
             _stepEditGroup.SetActive(showEditMode);
+        }
+
+        private void OnHostStatusChanged(bool isHost)
+        {
+            OnAdhocCreationModeChanged(_checklistsManager.IsAdhocCreationMode);
         }
 
         public void OnStepDescriptionDictateButtonPressed()
