@@ -19,7 +19,7 @@ namespace XR.Tests.StartUp
         CADFile _model;
         ModelSelectionMenu _menu;
 
-        void OpenMenuWith(Func<FakeWebService.Response> modelFile)
+        void OpenMenuWith(Func<FakeWebService.Response> modelFile, string experiences = "")
         {
             Connect(UserBased);
             _model = ServeModel("Pump housing", new byte[1], Modified);
@@ -27,6 +27,10 @@ namespace XR.Tests.StartUp
             _model.FolderId = CommonFolderId;
             Server.On("GET", $"binarymodels/{_model.Id}", r => modelFile());
             ServeListing("crc-1", _model);
+            // The model's entry, in the listing and in its info, with its experiences.
+            string entry = CadFileXml(_model).Replace("</CADFile>", experiences + "</CADFile>");
+            Server.On("GET", "models", r => Xml("ArrayOfCADFile", entry));
+            Server.On("GET", $"Models/{_model.Id}/info", r => Xml("ArrayOfCADFile", entry));
             _menu = ModelSelectionMenu.Open(tiles: 2);
             Assert.True(RunUntil(() => _menu.Shown.Length == 1));
         }
@@ -78,6 +82,20 @@ namespace XR.Tests.StartUp
             Assert.Equal(ServerId, cache.CurrentServerCache.ServerID);
             Assert.EndsWith(ServerId.ToString(), cache.CachePath);
             Assert.Empty(cache.CurrentServerCache.GetListOfAllCachedFiles());
+        }
+
+        [Fact]
+        public void An_experience_with_no_model_linked_is_downloaded_with_its_model()
+        {
+            // The model's listing names its experience; the experience is known by its id and name only.
+            var experience = new Experience(Guid.NewGuid(), "Line A", "FactoryLayout", Modified, "");
+            OpenMenuWith(() => FakeWebService.Response.Bytes(new byte[1]), $"<ArrayOfExperience><Experience Id=\"{experience.Id}\" Name=\"Line A\" Type=\"FactoryLayout\" /></ArrayOfExperience>");
+            Server.On("GET", $"Experiences/{experience.Id}", r => FakeWebService.Response.Bytes(new byte[] { 1, 2, 3 }));
+            var cache = Managers.Get<FileCacheManager>();
+
+            var download = System.Threading.Tasks.Task.Run(() => experience.DownloadToCacheAsync());
+
+            Assert.True(RunUntil(() => download.IsCompleted && cache.GetCachedStatus(CachedFileType.Model, _model.Id) && cache.GetExperienceCachedStatus(experience)), $"{download.Exception}");
         }
 
         [Theory]

@@ -119,11 +119,11 @@ namespace XR.External
                 else
                 {
                     //Experience
-                    additionalFileTask = _cacheManager.RequestExperienceAsync(await this.GetLinkedModelGUIDAsync(), Name + ".exp", Id, ModifiedDate, false, progressHandler);
+                    // The linked model is fetched by its GUID, so that it is checked and cached with this file.
+                    AssociatedCADFile = await _cacheManager.GetModelAsync(await this.GetLinkedModelGUIDAsync());
+                    additionalFileTask = _cacheManager.RequestExperienceAsync(AssociatedCADFile.Id, Name + ".exp", Id, ModifiedDate, false, progressHandler);
                 }
 
-                // This call passes AssociatedCADFile even when it is null, as happens on the
-                // experience path that looked up the linked GUID.
                 if (_cacheManager.GetFileCachedStatus(AssociatedCADFile) == false)
                 {
                     // this means we need to download the CAD file or if it exists check that it is up to date.
