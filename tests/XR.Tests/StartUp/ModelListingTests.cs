@@ -64,6 +64,19 @@ namespace XR.Tests.StartUp
         }
 
         [Fact]
+        public void A_custom_listing_timeout_from_the_preferences_still_lists_the_models()
+        {
+            Connect(UserBased, preferences: Preference("ModelListingWebCallTimeoutSeconds", "120"));
+            ServeListing("crc-1", Model("Pump housing", "Common"), Model("Conveyor", "Common"));
+
+            var menu = ModelSelectionMenu.Open(tiles: 4);
+
+            Assert.True(RunUntil(() => menu.Shown.Length == 2));
+            Assert.Equal(new[] { "Conveyor", "Pump housing" }, menu.Shown);
+            Assert.False(menu.ErrorPanel.gameObject.activeSelf);
+        }
+
+        [Fact]
         public void A_listing_the_server_cannot_give_is_reported_and_closing_the_report_leaves_the_menu()
         {
             Connect(UserBased);

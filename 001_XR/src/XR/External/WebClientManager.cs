@@ -103,8 +103,8 @@ namespace XR.External
 				UseCookies = true
 			};
 
-			// A fixed 30-second timeout applies to every call on this client unless it is
-			// overridden for the model listing.
+			// A fixed 30-second timeout applies to every call on this client; a custom model
+			// listing timeout goes on a client of its own.
 			_client = new HttpClient(handler) {
 				Timeout = TimeSpan.FromSeconds(TIMEOUT),
 				BaseAddress = baseAddress
@@ -627,18 +627,22 @@ namespace XR.External
 
 		public async Task DownloadAllModelDataAsync(string fileName, CancellationToken cancellationToken, IProgress<float> progress = null) {
 			int timeoutInSeconds = PreferenceManager.Instance.ModelListingTimeoutSeconds; 
+			HttpClient client = _client;
 			if (timeoutInSeconds > 0) {
 				Debug.Log($"[WebServer] Custom Model Listing Web Call Timeout value obtained, setting /models call timeout to {timeoutInSeconds} seconds");
-				// The longer timeout for the model listing is applied to the shared client, so
-				// other calls made during this download also get it.
-				_client.Timeout = TimeSpan.FromSeconds(timeoutInSeconds);
+				// The shared client's timeout cannot change once it has sent a request, so the model
+				// listing gets a client of its own (same cookies) with the custom timeout; other
+				// calls keep the default.
+				client = new HttpClient(new HttpClientHandler { CookieContainer = _cookies, UseCookies = true }) {
+					Timeout = TimeSpan.FromSeconds(timeoutInSeconds),
+					BaseAddress = _client.BaseAddress
+				};
 			}
-			await DownloadToFileAsync("models", fileName, progress, cancellationToken);
-			// The default timeout is restored only when a custom value was applied.
+			await DownloadToFileAsync("models", fileName, progress, cancellationToken, client);
 			// DownloadToFileAsync catches its own exceptions, so this line is reached even after a
 			// failed download.
-			if (timeoutInSeconds > 0) { //revert the client timeout value back to default
-				_client.Timeout = TimeSpan.FromSeconds(TIMEOUT);
+			if (timeoutInSeconds > 0) { //release the listing's own client
+				client.Dispose();
 			}
 		}
 
@@ -1746,14 +1750,14 @@ namespace XR.External
 			return (response, error);
 		}
 
-		private async Task<bool> DownloadToFileAsync(string requestUri, string fileName, IProgress<float> progress, CancellationToken cancellationToken) {
+		private async Task<bool> DownloadToFileAsync(string requestUri, string fileName, IProgress<float> progress, CancellationToken cancellationToken, HttpClient client = null) {
 			HttpResponseMessage response = null;
 			bool success = false;
 			string error = string.Empty;
 
 			try {
 				// have to use ResponseHeadersRead since reading the stream doesn't work when downloading large files
-				response = await _client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+				response = await (client ?? _client).GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 				long contentLength = response.Content.Headers.ContentLength ?? -1;
 				// Both a 200 status and a positive Content-Length are required. A chunked or
 				// length-less 200 response is treated as a failure, and no file is created.
