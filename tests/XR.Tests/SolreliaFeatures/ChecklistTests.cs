@@ -114,5 +114,19 @@ namespace XR.Tests.SolreliaFeatures
             Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
             Assert.False(manager.ErrorPanel.gameObject.activeSelf);
         }
+
+        /// <summary>A checklist saved in a session whose name has spaces is sent under the session's name, as a comment is.</summary>
+        [Fact]
+        public void AChecklistIsUploadedUnderItsSessionsName()
+        {
+            var web = StartWebService().On("POST", "MultiUserSessions/Comment", r => FakeWebService.Response.Text(""));
+            var checklist = new Checklist { SessionName = "Line 3 review", UserPosition = "0,0,0", UserRotation = "0,0,0", ModelPosition = "0,0,0" };
+
+            var upload = System.Threading.Tasks.Task.Run(() => WebClientManager.Instance.UploadChecklistAsync(checklist, System.Guid.NewGuid(), false));
+
+            Assert.True(RunUntil(() => upload.IsCompleted));
+            Assert.Equal("", upload.Result);
+            Assert.Equal("Line 3 review", Multipart.Read(web.Requests.Single(r => r.Path == "MultiUserSessions/Comment"))["SessionName"].Text);
+        }
     }
 }

@@ -1563,7 +1563,7 @@ namespace XR.External
 
 			try {
 				MultipartFormDataContent content = new MultipartFormDataContent();
-				content.Add(new StringContent(Uri.EscapeDataString(checklist.SessionName)), "SessionName");
+				content.Add(new StringContent(checklist.SessionName), "SessionName");
 				content.Add(new StringContent(checklist.ModelId.ToString()), "ModelId");
 				content.Add(new StringContent(UserName), "Author");
 				content.Add(new StringContent("Checklist"), "Type");
