@@ -73,11 +73,12 @@ public class PanoramicDownloadManager : MonoBehaviour
         {
             e.Result = Managers.Get<FileCacheManager>().RequestPanorama(PanoramicFileFromCADFile(_panoramaPackageContainer));
         };
-        // RequestPanorama gives null when no package was downloaded; the waits end and the
-        // progress panel is closed.
+        // RequestPanorama gives null when no package was downloaded, and a package that ended at
+        // another size than expected is not whole either; the waits end and the progress panel is
+        // closed.
         workerThread.RunWorkerCompleted += (s, e) =>
         {
-            if (e.Error != null || e.Result == null)
+            if (e.Error != null || e.Result == null || new FileInfo((string)e.Result).Length != _panoramaPackageContainer.FileSize)
             {
                 Debug.LogError($"Panorama download failed: {e.Error?.Message ?? _panoramaPackageContainer.Name}");
                 _downloadFailed = true;
@@ -203,8 +204,8 @@ public class PanoramicDownloadManager : MonoBehaviour
                 // update progress panel
                 InteractionMenuManager.Instance.ProgressIndicatorInterface.SetProgress(percComplete);
 
-                // Only an exact size match ends the loop; apart from that, only cancellation stops
-                // it.
+                // Only an exact size match ends the loop; apart from that, cancellation or a failed
+                // download stops it.
                 if (currentFileSize == fileSize)
                 {
                     InteractionMenuManager.Instance.ProgressIndicatorInterface.SetProgress(1f);

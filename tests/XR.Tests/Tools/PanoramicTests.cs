@@ -147,5 +147,18 @@ namespace XR.Tests.Tools
             Assert.True(RunUntil(() => !_progress.gameObject.activeSelf, 5), "the progress panel stays open");
             Assert.Empty(_panoramas.PanoramicPoints);
         }
+
+        [Fact]
+        public void APackageThatEndsAtAnotherSizeThanListedClosesTheProgressPanel()
+        {
+            var package = Package(("Site/01-entrance.png", new Texture2D(8, 4).EncodeToPNG()));
+            var id = Guid.NewGuid();
+            using var service = new FakeWebService().On("GET", $"360Viewer/{id}", r => FakeWebService.Response.Bytes(package));
+            Scene(service);
+
+            Open(new PanoramicFile { Id = id, Name = "Site", FileSize = package.Length + 100, ModifiedDate = new DateTime(2024, 5, 1) });
+            Assert.True(RunUntil(() => !_progress.gameObject.activeSelf, 5), "the progress panel stays open");
+            Assert.Empty(_panoramas.PanoramicPoints);
+        }
     }
 }
