@@ -91,8 +91,7 @@ namespace StandIns
                 case "POST multiusersessions/uploadadhocchecklist":
                     var (adhoc, adhocName, adhocData) = Form(request.ContentType, body);
                     if (adhocData == null) return Reply.Text("No checklist was sent.", 400);
-                    // The client sends the session's name escaped.
-                    return Reply.Text(NewInstance(null, "Adhoc", Uri.UnescapeDataString(adhoc["SessionName"] ?? ""), adhocName, adhocData));
+                    return Reply.Text(NewInstance(null, "Adhoc", adhoc["SessionName"] ?? "", adhocName, adhocData));
                 case "POST multiusersessions/deletetemplateinstances":
                     if (!Directory.Exists(ItemFolder("template-instances", form["Id"] ?? ""))) return Reply.NotFound;
                     Directory.Delete(ItemFolder("template-instances", form["Id"]), true);

@@ -202,8 +202,8 @@ namespace Solrelia.Alignment
                 //If is is right on the touch pad, rotate right
                 if (pos.x > 0.1f && pos.x > 0.1f + Mathf.Abs(pos.y))
                 {
-                    // Right is negative because the angle is applied about the object's own up
-                    // axis, so -90 turns it clockwise seen from above.
+                    // Right gives -90 about the object's own up axis (counter-clockwise seen from
+                    // above), as the other grab behaviours turn.
                     _rotateAmount = -90;
                 }
                 //If is is left on the touch pad, rotate left.
