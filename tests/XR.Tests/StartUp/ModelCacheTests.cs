@@ -96,14 +96,7 @@ namespace XR.Tests.StartUp
             SetField(tile, "_modelImage", Child<Image>(tile, "Thumbnail"));
             SetField(tile, "_thumbnailBackingImage", Child<Image>(tile, "Backing"));
             SetField(tile, "_commonIcon", Child<RectTransform>(tile, "Common").gameObject);
-            var progress = ProgressPanel();
-            progress.transform.SetParent(tile.transform, false);
-            SetField(tile, "_downloadToCacheProgressPanel", progress);
-            var cacheButton = Child<FileCacheStatusIndicatorButton>(tile, "CacheStatus");
-            SetField(cacheButton, "_cachedStatusTextLabel", Child<TextMeshProUGUI>(cacheButton, "Label"));
-            SetField(cacheButton, "_downloadPromptString", "Download");
-            SetField(cacheButton, "_deletePromptString", "Delete");
-            SetField(tile, "_cachedIndicatorButton", cacheButton);
+            ModelSelectionMenu.WireCacheIndicator(tile);
             tile.gameObject.SetActive(true);
             tile.SetLinkedSelectModelViewModel(_menu.VM);
             tile.SetFile(experience);

@@ -89,6 +89,14 @@ namespace XR.Tests.StartUp
                 SetField(tile, "modelImage", Child<Image>(tile, "Thumbnail"));
                 SetField(tile, "commonIcon", Child<RectTransform>(tile, "Common").gameObject);
                 SetField(tile, "thumbnailBackingImage", Child<Image>(tile, "Backing"));
+                WireCacheIndicator(tile);
+                tile.gameObject.SetActive(true);
+                return tile;
+            }
+
+            /// <summary>A tile's download progress panel and cache status button, as the tile prefabs wire them.</summary>
+            internal static void WireCacheIndicator(Component tile)
+            {
                 var progress = ProgressPanel();
                 progress.transform.SetParent(tile.transform, false);
                 SetField(tile, "_downloadToCacheProgressPanel", progress);
@@ -97,8 +105,6 @@ namespace XR.Tests.StartUp
                 SetField(cacheButton, "_downloadPromptString", "Download");
                 SetField(cacheButton, "_deletePromptString", "Delete");
                 SetField(tile, "_cachedIndicatorButton", cacheButton);
-                tile.gameObject.SetActive(true);
-                return tile;
             }
 
             static CircularProgressDisplay PagedProgress()
