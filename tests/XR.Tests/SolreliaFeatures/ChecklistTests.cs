@@ -84,6 +84,7 @@ namespace XR.Tests.SolreliaFeatures
             var comments = GetField<ChecklistStepPanelComments>(stepPanel, "_stepCommentsPanel");
 
             // The template, then a new checklist of it: it is checked out and must be named first.
+            Assert.True(RunUntil(() => Rows(templates).Length == 1));
             Rows(templates).Single().onClick.Invoke();
             openDialog.Yes();
             Assert.True(RunUntil(() => overview.gameObject.activeSelf));
@@ -108,13 +109,51 @@ namespace XR.Tests.SolreliaFeatures
             // The template's saved checklists: the one saved, opened as it was saved.
             Rows(templates).Single().onClick.Invoke();
             openDialog.No();
-            Rows(GetField<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel")).Single().onClick.Invoke();
+            var saved = GetField<ChecklistInstanceSelectionPanel>(manager, "_checklistInstanceSelectionPanel");
+            Assert.True(RunUntil(() => Rows(saved).Length == 1));
+            Rows(saved).Single().onClick.Invoke();
             Assert.True(RunUntil(() => overview.gameObject.activeSelf));
             Assert.False(overview.ChecklistNewNameRequired);
             Assert.Equal("Line 3 guards", GetField<Checklist>(manager, "_currentChecklist").Name);
             GetField<Transform>(overview, "_stepRowParent").GetComponentsInChildren<Button>().First().onClick.Invoke();
             Assert.Equal("Seated, no gap", GetField<TMP_InputField>(comments, "_commentInputField").text);
             Assert.False(manager.ErrorPanel.gameObject.activeSelf);
+        }
+
+        /// <summary>
+        /// The panel opens while the server is slow to list the templates: the frames go on meanwhile, and the
+        /// templates' list shows once the server has answered.
+        /// </summary>
+        [Fact]
+        public void OpeningChecklistsOnASlowServerLeavesTheFramesRunning()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            var answer = new System.Threading.ManualResetEventSlim();
+            bool answered = false;
+            var slow = new FakeWebService().On("GET", "MultiUserSessions/Templates", r => { answer.Wait(5000); answered = true; return FakeWebService.Response.Text("", 503); });
+            OnDispose(slow.Dispose);
+#pragma warning disable CS0612
+            WebClientManager.Create(slow.BaseUrl);
+#pragma warning restore CS0612
+
+            GetField<ChecklistsPanel>(manager, "_checklistsPanel").ShowPanel();
+            Assert.True(RunUntil(() => slow.Requests.Count == 1));
+            Assert.False(answered);
+            answer.Set();
+            Assert.True(RunUntil(() => GetField<ChecklistIdentifierSelectionPanel>(manager, "_checklistIdentifierSelectionPanel").gameObject.activeSelf));
+        }
+
+        /// <summary>A participant whose checklist has not loaded yet, or was closed, ignores the presenter's step changes and edits.</summary>
+        [Fact]
+        public void APresentersStepChangeOrEditBeforeTheChecklistHasLoadedIsIgnored()
+        {
+            var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
+            XR.MultiUserClient.BaseNetworkClientMain.Instance.SetPresenterState(false);
+
+            manager.NetworkReceiveChecklistStepChange(1);
+            manager.NetworkReceiveChecklistStepModify(0, (int)ChecklistModificationType.StepSummary, "Guard seated");
+
+            Assert.Null(GetField<Checklist>(manager, "_currentChecklist"));
         }
 
         /// <summary>The host's new ad-hoc checklist, named (its steps open once it has a name).</summary>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -62,13 +63,13 @@ namespace Solrelia.Checklists
 
         /// <summary>
         /// Shows the list again on return; with refreshChecklistSelection the templates are fetched
-        /// from the server anew.
+        /// from the server anew, on a worker thread.
         /// </summary>
-        public void OnReturnFromChecklistOverview(bool refreshChecklistSelection = false)
+        public async void OnReturnFromChecklistOverview(bool refreshChecklistSelection = false)
         {
             if (refreshChecklistSelection)
             {
-                DisplayChecklistIdentifiers(ChecklistsManager.Instance.GetAvailableChecklistIdentifiers());
+                DisplayChecklistIdentifiers(await Task.Run(ChecklistsManager.Instance.GetAvailableChecklistIdentifiers));
             }
             else
             {

@@ -169,7 +169,9 @@ namespace Solrelia.Checklists
 
                 if (_isHost)
                 {
-                    DisplayChecklistIdentifiersSelection(GetAvailableChecklistIdentifiers());
+                    // The templates are fetched on a worker thread and shown on the main thread,
+                    // so a slow server does not stall rendering.
+                    Task.Run(GetAvailableChecklistIdentifiers).ContinueWith(t => DisplayChecklistIdentifiersSelection(t.Result), TaskScheduler.FromCurrentSynchronizationContext());
                 }
                 else
                 {
@@ -220,9 +222,9 @@ namespace Solrelia.Checklists
             {
                 EnterAdhocCreationMode();
             },
-            () =>
+            async () =>
             {
-                DisplayChecklistInstancesSelection(GetChecklistInstanceIdentifiersForChecklist(null));
+                DisplayChecklistInstancesSelection(await Task.Run(() => GetChecklistInstanceIdentifiersForChecklist(null)));
             });
 
             _openChecklistQDVM.SetTitleText("Ad-Hoc Checklists");
@@ -825,9 +827,9 @@ namespace Solrelia.Checklists
             {
                 ProgressToChecklistOverview();
             },
-            () =>
+            async () =>
             {
-                DisplayChecklistInstancesSelection(GetChecklistInstanceIdentifiersForChecklist(_currentIdentifier));
+                DisplayChecklistInstancesSelection(await Task.Run(() => GetChecklistInstanceIdentifiersForChecklist(_currentIdentifier)));
             });
 
             _openChecklistQDVM.SetTitleText(identifier.Name);
@@ -1389,10 +1391,16 @@ namespace Solrelia.Checklists
 
         /// <summary>
         /// A negative index means "show the overview". An index beyond the step count is ignored
-        /// rather than clamped.
+        /// rather than clamped, and so is a change that arrives while no checklist is loaded.
         /// </summary>
         public void NetworkReceiveChecklistStepChange(int stepIndex)
         {
+            if (_currentChecklist == null)
+            {
+                UnityEngine.Debug.LogError("Received Step Change while no checklist is loaded, ignoring");
+                return;
+            }
+
             if (stepIndex >= _currentChecklist.Steps.Count)
             {
                 UnityEngine.Debug.LogError("Recieved Step Change index which is greater than number of steps, ignoring now, but will change when step is added");
@@ -1414,10 +1422,16 @@ namespace Solrelia.Checklists
 
         /// <summary>
         /// Applies one mirrored edit. For per-step edits, the step index is range-checked before
-        /// any access.
+        /// any access. An edit that arrives while no checklist is loaded is ignored.
         /// </summary>
         public void NetworkReceiveChecklistStepModify(int stepIndex, int modificationType, string modificationContent)
         {
+            if (_currentChecklist == null)
+            {
+                UnityEngine.Debug.LogError("In NetworkReceiveChecklistStepModify, received modification while no checklist is loaded, ignoring");
+                return;
+            }
+
             int modificationContentStatus = -1;
             // Parsed for every message, but the result is only used for StepStatus, which is sent
             // as the enum's int value.
