@@ -130,11 +130,7 @@ namespace XR.Tests.SolreliaFeatures
             var manager = OpenLayout(InteractionMenuMode.MultiUserHostLayouts);
             var answer = new System.Threading.ManualResetEventSlim();
             bool answered = false;
-            var slow = new FakeWebService().On("GET", "MultiUserSessions/Templates", r => { answer.Wait(5000); answered = true; return FakeWebService.Response.Text("", 503); });
-            OnDispose(slow.Dispose);
-#pragma warning disable CS0612
-            WebClientManager.Create(slow.BaseUrl);
-#pragma warning restore CS0612
+            var slow = StartWebService().On("GET", "MultiUserSessions/Templates", r => { answer.Wait(5000); answered = true; return FakeWebService.Response.Text("", 503); });
 
             GetField<ChecklistsPanel>(manager, "_checklistsPanel").ShowPanel();
             Assert.True(RunUntil(() => slow.Requests.Count == 1));
